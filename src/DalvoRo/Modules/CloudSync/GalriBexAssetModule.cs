@@ -1,6 +1,5 @@
 using MelonLoader;
 using MelonLoader.Utils;
-using DalvoRo.Modules.Assets;
 using DalvoRo.Modules.Diagnostics;
 using System;
 using System.Collections.Concurrent;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using MelonLoader;
 using MelonLoader.Utils;
 using DalvoRo.Modules.Diagnostics;
-using DalvoRo.Modules.Utilities;
 
 namespace DalvoRo.Modules.CloudSync;
 

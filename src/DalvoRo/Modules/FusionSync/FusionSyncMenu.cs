@@ -1,6 +1,4 @@
 using LabFusion.Network;
-using DalvoRo.Core;
-using DalvoRo.Core.UI.Controls;
 using BoneLib;
 using UnityEngine;
 

@@ -21,11 +21,7 @@ using System.ComponentModel.Design.Serialization;
 using UnityEngine.Rendering;
 using System.Net.Http;
 using DalvoRo.Modules.Milsim;
-using DalvoRo.Modules.GalriBexAFK;
-using DalvoRo.Modules.AutomaticGunSelector;
 using DalvoRo.Modules.GalriBexUI;
-using DalvoRo.Modules.Connections;
-using DalvoRo.Modules.Social;
 using DalvoRo.Modules.Localization;
 
 namespace DalvoRo.Modules.GalriBexUI;

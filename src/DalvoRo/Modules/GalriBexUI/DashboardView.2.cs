@@ -12,24 +12,12 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.UI;
 using GalriBex.UI.Core;
-using GalriBex.UI.Boneworks;
-using DalvoRo.Modules.Core.Infrastructure;
 using DalvoRo.Modules.FusionSync;
-using DalvoRo.Modules.Lobby;
 using DalvoRo.Modules.Milsim;
-using DalvoRo.Modules.Tools;
-using DalvoRo.Modules.Content;
-using DalvoRo.Modules.Networking;
-using GalriBex.Modding.Hub;
 using DalvoRo.Modules.CloudSync;
 using DalvoRo.Modules.Diagnostics;
 using DalvoRo.Modules.GalriBexUI;
-using DalvoRo.Modules.Spectator;
 using DalvoRo.Modules.Medical;
-using DalvoRo.Modules.Hub;
-using DalvoRo.Modules.Audio;
-using DalvoRo.Modules.Creditations;
-using DalvoRo.Modules.Social;
 
 namespace DalvoRo.Modules.GalriBexUI;
 

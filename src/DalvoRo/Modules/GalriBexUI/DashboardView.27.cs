@@ -4,16 +4,8 @@ using BoneLib;
 
 using UnityEngine;
 
-using DalvoRo.DroneSystem;
-using DalvoRo.Hub.UI;
-using DalvoRo.Modules.Audio;
-using DalvoRo.Modules.FreefallMod;
 using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.Milsim;
-using DalvoRo.Modules.Platform;
-using DalvoRo.Modules.Protection;
-using DalvoRo.Modules.Weapons;
-using DalvoRo.Util;
 
 namespace DalvoRo.Modules.GalriBexUI
 {

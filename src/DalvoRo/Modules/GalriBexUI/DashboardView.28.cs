@@ -9,20 +9,9 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Il2CppSLZ.Bonelab;
 using Il2CppTMPro;
-using DalvoRo.Core;
-using DalvoRo.Modules.Audio;
-using DalvoRo.Modules.BoneMenu;
 using DalvoRo.Modules.Milsim;
-using DalvoRo.Modules.Health;
 using DalvoRo.Modules.Medical;
 using GalriBex.UI.Core;
-using DalvoRo.Modules.Physics;
-using DalvoRo.Modules.Settings;
-using DalvoRo.Modules.System;
-using DalvoRo.Modules.Performance;
-using DalvoRo.Modules.Weather;
-using DalvoRo.Modules.UI;
-using DalvoRo.Modules.Scenario;
 using DalvoRo.Modules.Localization;
 
 namespace DalvoRo.Modules.GalriBexUI

@@ -1,9 +1,7 @@
 using UnityEngine;
 using BoneLib;
 using DalvoRo.Modules.Milsim;
-using DalvoRo.Modules.Economy;
 using System.Linq;
-using DalvoRo.Managers;
 
 namespace DalvoRo.Modules.GalriBexUI
 {

@@ -7,7 +7,6 @@ using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using DalvoRo.Modules.Misc;
 using DalvoRo.Modules.Milsim;
 namespace DalvoRo.Modules.GalriBexUI;
 

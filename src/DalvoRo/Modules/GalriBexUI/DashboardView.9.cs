@@ -6,12 +6,10 @@ using UnityEngine.UI;
 using TMPro;
 using Il2CppTMPro;
 using DalvoRo;
-using DalvoRo.Data;
 using DalvoRo.Modules.Admin;
 using DalvoRo.Modules.CloudSync;
 using DalvoRo.Modules.FusionSync;
 using DalvoRo.Modules.Localization;
-using DalvoRo.Modules.Lobby;
 using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.Milsim;
 

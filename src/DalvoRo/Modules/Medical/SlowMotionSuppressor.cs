@@ -2,7 +2,6 @@ using System;
 using MelonLoader;
 using HarmonyLib;
 using Il2CppSLZ.Marrow;
-using DalvoRo.Core;
 
 namespace DalvoRo.Modules.Medical;
 

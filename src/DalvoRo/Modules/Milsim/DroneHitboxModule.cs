@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Pool;
-using DalvoRo.Core;
 using DalvoRo.Modules.Diagnostics;
 using UnityEngine;
 using MelonLoader;

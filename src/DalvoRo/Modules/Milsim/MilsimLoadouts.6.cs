@@ -19,7 +19,6 @@ using Il2CppSLZ.Marrow.Combat;
 using Il2CppSLZ.Marrow.Behaviours;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using BoneLib;
-using DalvoRo.Hub;
 
 namespace DalvoRo.Modules.Milsim
 {

@@ -10,17 +10,11 @@ using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
 using MelonLoader;
-using DalvoRo.Modules.Avatars;
-using DalvoRo.Modules.Cloud;
 using DalvoRo.Modules.Corpses;
 using DalvoRo.Modules.Diagnostics;
 using DalvoRo.Modules.FusionSync;
-using DalvoRo.Modules.Icons;
 using DalvoRo.Modules.Medical;
-using DalvoRo.Modules.Menu;
 using DalvoRo.Modules.PlayerLifecycle;
-using DalvoRo.Modules.Security.PackTrust;
-using DalvoRo.Modules.Vehicles;
 using UnityEngine;
 
 using MarrowPhys = Il2CppSLZ.Marrow.RigManager;

@@ -17,13 +17,8 @@ using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Data;
 using Il2CppSLZ.Bonelab;
 using System.Collections.Concurrent;
-using DalvoRo.Core;
 using DalvoRo.Modules.FusionSync;
-using DalvoRo.Modules.Hint;
 using DalvoRo.Modules.Medical;
-using DalvoRo.Modules.StatIDC;
-using DalvoRo.Modules.Permissions;
-using DalvoRo.Modules.Player;
 
 namespace DalvoRo.Modules.Milsim;
 

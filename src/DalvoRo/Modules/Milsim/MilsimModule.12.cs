@@ -17,8 +17,6 @@ using DalvoRo.Modules.FusionSync;
 using DalvoRo.Modules.Combat;
 using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.Diagnostics;
-using DalvoRo.Modules.Needles;
-using DalvoRo.Protocol;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

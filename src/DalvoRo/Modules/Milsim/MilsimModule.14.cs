@@ -7,15 +7,10 @@ using Il2CppInterop.Runtime;
 using Il2CppSLZ.Marrow;
 using BoneLib;
 using MelonLoader;
-using DalvoRo.Modules.Core;
 using DalvoRo.Modules.Diagnostics;
 using DalvoRo.Modules.FusionSync;
 using DalvoRo.Modules.Medical;
-using DalvoRo.Modules.Party;
 using DalvoRo.Modules.PlayerLifecycle;
-using DalvoRo.UI;
-using DalvoRo.UI.WristRadar;
-using Spectrum.CoOp;
 using Il2CppSLZ.VRMK;
 using GalriBex.Milsim;
 

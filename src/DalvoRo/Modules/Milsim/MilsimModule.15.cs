@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using DalvoRo.Core;
-using DalvoRo.Core.Settings;
 using DalvoRo.Modules.Combat;
 using DalvoRo.Modules.Diagnostics;
 using DalvoRo.Modules.Medical;

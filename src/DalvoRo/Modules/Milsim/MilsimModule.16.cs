@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DalvoRo.Core;
-using DalvoRo.Modules.Voice;
 using UnityEngine;
 
 namespace DalvoRo.Modules.Milsim

@@ -5,13 +5,8 @@ using System.Text.Json.Serialization;
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
-using DalvoRo.Modules.Gamemode;
-using DalvoRo.Modules.AI;
-using DalvoRo.Modules.Equipment;
 using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.PlayerLifecycle;
-using DalvoRo.Modules.Respawn;
-using DalvoRo.Modules.LnrvPvp;
 using DalvoRo.Modules.FusionSync;
 namespace DalvoRo.Modules.Milsim;
 internal static partial class MilsimModule

@@ -1,7 +1,6 @@
 namespace GalriBex.UI.Core;
 
 using System.Globalization;
-using GalriBex.UI.Runtime;
 
 /// <summary>
 /// A semantic UI action emitted by a screen and routed by the brain.

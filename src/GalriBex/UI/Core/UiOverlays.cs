@@ -1,7 +1,6 @@
 namespace GalriBex.UI.Core;
 
 using System.Globalization;
-using GalriBex.UI.Runtime;
 
 /// <summary>
 /// Declares the in-world overlays — capture progress, the down countdown, the runtime

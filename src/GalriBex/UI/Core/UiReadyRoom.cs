@@ -1,4 +1,3 @@
-using GalriBex.Game;
 #nullable enable
 namespace GalriBex.UI.Core
 {

@@ -1,16 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GalriBex.Audio;
 using GalriBex.Content;
-using GalriBex.Models;
-using GalriBex.Network;
-using GalriBex.Platform;
-using GalriBex.Sim;
-using GalriBex.Spawns;
-using GalriBex.Util;
-using GalriBex.Vehicles;
-using GalriBex.World;
 #nullable enable
 namespace GalriBex.UI.Core
 {
