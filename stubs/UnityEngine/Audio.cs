@@ -1,0 +1,107 @@
+// Stand-in for the engine's audio: AudioSource, AudioClip (keeps its samples), AudioListener,
+// audio filters and UnityEngine.Audio mixer groups. Plain: nothing is heard; a source remembers
+// its settings and whether it plays, and PlayOneShot calls are recorded.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using UnityEngine.Audio;
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+
+    public class AudioClip : Object
+    {
+        float[] _data = { };
+        public int samples { get; private set; }
+        public int channels { get; private set; } = 1;
+        public int frequency { get; private set; } = 44100;
+        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+        public bool SetData(Il2CppStructArray<float> data, int offsetSamples)
+        {
+            int start = offsetSamples * channels;
+            if (data == null || start < 0 || start > _data.Length) return false;
+            for (int i = 0; i < data.Length && start + i < _data.Length; i++) _data[start + i] = data[i];
+            return true;
+        }
+        public bool GetData(Il2CppStructArray<float> data, int offsetSamples)
+        {
+            int start = offsetSamples * channels;
+            if (data == null || start < 0 || start > _data.Length) return false;
+            for (int i = 0; i < data.Length && start + i < _data.Length; i++) data[i] = _data[start + i];
+            return true;
+        }
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool mute { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public float spatialBlend { get; set; }
+        public float dopplerLevel { get; set; } = 1f;
+        public float spread { get; set; }
+        public float reverbZoneMix { get; set; } = 1f;
+        public int priority { get; set; } = 128;
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public bool bypassReverbZones { get; set; }
+        public bool ignoreListenerVolume { get; set; }
+        public AudioRolloffMode rolloffMode { get; set; }
+        public AudioMixerGroup outputAudioMixerGroup { get; set; }
+        public bool isPlaying { get; private set; }
+        public float time { get; set; }
+        public readonly List<(AudioClip Clip, float Volume)> OneShots = new();
+        readonly Dictionary<AudioSourceCurveType, AnimationCurve> _curves = new();
+
+        public void Play() { isPlaying = clip != null; time = 0f; }
+        public void Play(ulong delay) => Play();
+        public void Stop() { isPlaying = false; time = 0f; }
+        public void Pause() => isPlaying = false;
+        public void UnPause() => isPlaying = clip != null;
+        public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);
+        public void PlayOneShot(AudioClip c, float volumeScale) => OneShots.Add((c, volumeScale));
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _curves[type] = curve;
+        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => _curves.TryGetValue(type, out var c) ? c : null;
+    }
+
+    public class AudioListener : Behaviour
+    {
+        public static float volume { get; set; } = 1f;
+        public static bool pause { get; set; }
+    }
+
+    public class AudioReverbFilter : Behaviour
+    {
+        public float decayTime { get; set; } = 1f;
+        public float room { get; set; } = -1000f;
+        public float dryLevel { get; set; }
+        public float reverbLevel { get; set; }
+    }
+
+    public class AudioEchoFilter : Behaviour
+    {
+        public float delay { get; set; } = 500f;
+        public float decayRatio { get; set; } = 0.5f;
+        public float wetMix { get; set; } = 1f;
+        public float dryMix { get; set; } = 1f;
+    }
+
+    public class AudioLowPassFilter : Behaviour
+    {
+        public float cutoffFrequency { get; set; } = 5000f;
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixer : Object { }
+    public class AudioMixerGroup : Object
+    {
+        public AudioMixer audioMixer { get; set; }
+    }
+}

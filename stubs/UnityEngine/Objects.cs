@@ -1,0 +1,570 @@
+// Stand-in for the engine's object model: UnityEngine.Object, GameObject, Component, Transform,
+// Behaviour, MonoBehaviour, ScriptableObject, Resources and scenes. Objects live in a registry
+// (FindObjectsOfType, Find); Destroy takes effect at the end of the frame (when the host calls
+// Time.AdvanceFrame), DestroyImmediate at once. A destroyed object compares equal to null and
+// converts to false, as in the engine. Transforms keep a real parent/child hierarchy.
+using Il2CppInterop.Runtime.InteropTypes;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
+    public class Object : Il2CppObjectBase
+    {
+        static int _nextId;
+        static readonly List<Object> Registry = new();
+        static readonly List<(Object obj, float due)> Pending = new();
+        static int _dead;
+
+        int _id = Interlocked.Decrement(ref _nextId);
+        string _name = "";
+        internal bool Destroyed;
+
+        public Object() { lock (Registry) Registry.Add(this); }
+
+        public virtual string name { get => _name; set => _name = value ?? ""; }
+        public HideFlags hideFlags { get; set; }
+        public int GetInstanceID() => _id;
+        public override string ToString() => $"{name} ({GetType().FullName})";
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
+        public override int GetHashCode() => _id;
+
+        internal static bool Alive(Object o) => o is not null && !o.Destroyed;
+        public static implicit operator bool(Object o) => Alive(o);
+        public static bool operator ==(Object a, Object b)
+        {
+            bool la = Alive(a), lb = Alive(b);
+            if (!la || !lb) return la == lb;
+            return ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+
+        public static void Destroy(Object obj) => Destroy(obj, 0f);
+        public static void Destroy(Object obj, float t)
+        {
+            if (!Alive(obj)) return;
+            lock (Pending) Pending.Add((obj, Time.time + MathF.Max(0f, t)));
+        }
+        public static void DestroyImmediate(Object obj) => DestroyNow(obj);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            if (Alive(go)) go.transform.root.gameObject.SceneHandle = SceneManager.DontDestroyOnLoadHandle;
+        }
+
+        // Runs the Destroy calls that are due; called by Time.AdvanceFrame at the end of a frame.
+        internal static void ProcessPendingDestroys(float now)
+        {
+            List<Object> due;
+            lock (Pending)
+            {
+                due = Pending.Where(p => p.due <= now).Select(p => p.obj).ToList();
+                Pending.RemoveAll(p => p.due <= now);
+            }
+            foreach (var o in due) DestroyNow(o);
+        }
+
+        static void DestroyNow(Object obj)
+        {
+            if (!Alive(obj)) return;
+            obj.OnDestroyNow();
+            obj.Destroyed = true;
+            lock (Registry)
+            {
+                if (++_dead > 1024 && _dead > Registry.Count / 2) { Registry.RemoveAll(o => o.Destroyed); _dead = 0; }
+            }
+        }
+        internal virtual void OnDestroyNow() { }
+
+        internal static IEnumerable<Object> LiveObjects()
+        {
+            Object[] snapshot;
+            lock (Registry) snapshot = Registry.ToArray();
+            return snapshot.Where(o => !o.Destroyed);
+        }
+
+        static bool InActiveScene(Object o) => o switch
+        {
+            GameObject g => g.activeInHierarchy,
+            Component c => c.gameObject.activeInHierarchy,
+            _ => true,
+        };
+
+        public static T[] FindObjectsOfType<T>() where T : Object => LiveObjects().OfType<T>().Where(InActiveScene).ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
+            LiveObjects().OfType<T>().Where(o => includeInactive || InActiveScene(o)).ToArray();
+        public static T FindObjectOfType<T>() where T : Object => LiveObjects().OfType<T>().FirstOrDefault(InActiveScene);
+        public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type type) =>
+            new(LiveObjects().Where(o => type.Managed.IsInstanceOfType(o) && InActiveScene(o)).ToArray());
+
+        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, true);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)CloneObject(original, parent, worldPositionStays);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            var clone = (T)CloneObject(original, null, true);
+            var t = (clone as GameObject)?.transform ?? (clone as Component)?.transform;
+            t?.SetPositionAndRotation(position, rotation);
+            return clone;
+        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            var clone = (T)CloneObject(original, parent, true);
+            var t = (clone as GameObject)?.transform ?? (clone as Component)?.transform;
+            t?.SetPositionAndRotation(position, rotation);
+            return clone;
+        }
+
+        static Object CloneObject(Object original, Transform parent, bool worldPositionStays)
+        {
+            if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (original is GameObject go) return CloneHierarchy(go, parent, worldPositionStays, true);
+            if (original is Component c)
+            {
+                var copy = CloneHierarchy(c.gameObject, parent, worldPositionStays, true);
+                return copy.components[c.gameObject.components.IndexOf(c)];
+            }
+            var clone = original.ShallowCopy();
+            clone.name = original.name + "(Clone)";
+            return clone;
+        }
+
+        static GameObject CloneHierarchy(GameObject source, Transform parent, bool worldPositionStays, bool top)
+        {
+            var go = (GameObject)source.ShallowCopy();
+            go.name = top ? source.name + "(Clone)" : source.name;
+            go.components = new List<Component>();
+            foreach (var c in source.components)
+            {
+                var cc = (Component)c.ShallowCopy();
+                cc.BindTo(go);
+                if (cc is Transform t) t.ResetHierarchy();
+            }
+            foreach (var child in source.transform.Children.ToArray())
+                CloneHierarchy(child.gameObject, go.transform, false, false);
+            if (top)
+            {
+                go.SceneHandle = SceneManager.ActiveHandle;
+                if (parent != null) go.transform.SetParent(parent, worldPositionStays);
+            }
+            else go.transform.SetParentRaw(parent);
+            return go;
+        }
+
+        internal Object ShallowCopy()
+        {
+            var copy = (Object)MemberwiseClone();
+            copy.InitCopy();
+            return copy;
+        }
+        void InitCopy()
+        {
+            _id = Interlocked.Decrement(ref _nextId);
+            NewPointer();
+            Destroyed = false;
+            lock (Registry) Registry.Add(this);
+        }
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal List<Component> components = new();
+        internal int SceneHandle = SceneManager.ActiveHandle;
+        bool _active = true;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name)
+        {
+            this.name = name;
+            new Transform().BindTo(this);
+        }
+        public GameObject(string name, params System.Type[] components) : this(name)
+        {
+            foreach (var t in components) AddComponent(t);
+        }
+
+        public Transform transform => components.Count > 0 ? (Transform)components[0] : null;
+        public GameObject gameObject => this;
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool CompareTag(string t) => tag == t;
+        public bool activeSelf => _active;
+        public bool activeInHierarchy => !Destroyed && _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public void SetActive(bool value) => _active = value;
+        public Scene scene => new(transform.root.gameObject.SceneHandle);
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Il2CppSystem.Type type) => AddComponent(type.Managed);
+        public Component AddComponent(System.Type type)
+        {
+            if (typeof(Transform).IsAssignableFrom(type))
+            {
+                if (type.IsInstanceOfType(transform)) return transform;
+                return ReplaceTransform((Transform)Activator.CreateInstance(type));
+            }
+            var c = (Component)Activator.CreateInstance(type);
+            if (c.NeedsRectTransform && transform is not RectTransform) ReplaceTransform(new RectTransform());
+            c.BindTo(this);
+            c.OnAdded();
+            return c;
+        }
+
+        Transform ReplaceTransform(Transform t)
+        {
+            var old = transform;
+            t.BindTo(this, 0);
+            t.TakeOver(old);
+            components.Remove(old);
+            old.Destroyed = true;
+            return t;
+        }
+
+        public T GetComponent<T>() => Components<T>(this).FirstOrDefault();
+        public Component GetComponent(Il2CppSystem.Type type) => GetComponent(type.Managed);
+        public Component GetComponent(System.Type type) => components.FirstOrDefault(c => !c.Destroyed && type.IsInstanceOfType(c));
+        public Component GetComponent(string type) => components.FirstOrDefault(c => !c.Destroyed && c.GetType().Name == type);
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T[] GetComponents<T>() => Components<T>(this).ToArray();
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => InChildren<T>(this, includeInactive).FirstOrDefault();
+        public Il2CppArrayBase<T> GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => InChildren<T>(this, includeInactive).ToArray();
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => InParents<T>(this, includeInactive).FirstOrDefault();
+        public Il2CppArrayBase<T> GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
+        public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) => InParents<T>(this, includeInactive).ToArray();
+
+        internal static IEnumerable<T> Components<T>(GameObject go) =>
+            go.components.ToArray().Where(c => !c.Destroyed).OfType<T>();
+        internal static IEnumerable<T> InChildren<T>(GameObject go, bool includeInactive)
+        {
+            if (!includeInactive && !go.activeInHierarchy) yield break;
+            foreach (var c in Components<T>(go)) yield return c;
+            foreach (var child in go.transform.Children.ToArray())
+                foreach (var c in InChildren<T>(child.gameObject, includeInactive)) yield return c;
+        }
+        internal static IEnumerable<T> InParents<T>(GameObject go, bool includeInactive)
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                    foreach (var c in Components<T>(t.gameObject)) yield return c;
+        }
+
+        public static GameObject Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (name.Contains('/'))
+            {
+                var parts = name.TrimStart('/').Split('/', 2);
+                foreach (var root in LiveObjects().OfType<GameObject>().Where(g => g.transform.parent == null && g.activeInHierarchy && g.name == parts[0]))
+                {
+                    var t = parts.Length > 1 ? root.transform.Find(parts[1]) : root.transform;
+                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
+                }
+                return null;
+            }
+            return LiveObjects().OfType<GameObject>().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
+        }
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            var mesh = Mesh.Primitive(type);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule:
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
+            }
+            return go;
+        }
+
+        internal override void OnDestroyNow()
+        {
+            foreach (var child in transform.Children.ToArray()) DestroyImmediate(child.gameObject);
+            transform.SetParentRaw(null);
+            foreach (var c in components) c.Destroyed = true;
+        }
+    }
+
+    public class Component : Object
+    {
+        GameObject _gameObject;
+        public GameObject gameObject => _gameObject;
+        public Transform transform => _gameObject?.transform;
+        public override string name { get => _gameObject?.name ?? base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
+        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
+        public bool CompareTag(string t) => _gameObject.CompareTag(t);
+        internal virtual bool NeedsRectTransform => false;
+        internal virtual void OnAdded() { }
+
+        internal void BindTo(GameObject go, int index = -1)
+        {
+            _gameObject = go;
+            if (index < 0) go.components.Add(this); else go.components.Insert(index, this);
+        }
+
+        public T GetComponent<T>() => _gameObject.GetComponent<T>();
+        public Component GetComponent(Il2CppSystem.Type type) => _gameObject.GetComponent(type);
+        public Component GetComponent(System.Type type) => _gameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
+        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
+        public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
+        public Il2CppArrayBase<T> GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>(false);
+        public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
+        public Il2CppArrayBase<T> GetComponentsInParent<T>() => _gameObject.GetComponentsInParent<T>(false);
+        public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) => _gameObject.GetComponentsInParent<T>(includeInactive);
+
+        internal override void OnDestroyNow()
+        {
+            if (this is Transform) { DestroyImmediate(_gameObject); return; }
+            _gameObject?.components.Remove(this);
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        public MonoBehaviour() { }
+        public MonoBehaviour(IntPtr pointer) { }
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static ScriptableObject CreateInstance(Il2CppSystem.Type type) => (ScriptableObject)Activator.CreateInstance(type.Managed);
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
+
+    public class Transform : Component, IEnumerable<Transform>
+    {
+        Transform _parent;
+        internal List<Transform> Children = new();
+        Vector3 _localPosition, _localScale = Vector3.one;
+        Quaternion _localRotation = Quaternion.identity;
+
+        internal void ResetHierarchy()
+        {
+            _parent = null;
+            Children = new List<Transform>();
+        }
+
+        internal void TakeOver(Transform old)
+        {
+            _localPosition = old._localPosition; _localRotation = old._localRotation; _localScale = old._localScale;
+            _parent = old._parent;
+            if (_parent != null) _parent.Children[_parent.Children.IndexOf(old)] = this;
+            foreach (var c in old.Children) { c._parent = this; Children.Add(c); }
+            old.Children.Clear();
+            old._parent = null;
+        }
+
+        internal void SetParentRaw(Transform parent)
+        {
+            _parent?.Children.Remove(this);
+            _parent = parent;
+            parent?.Children.Add(this);
+        }
+
+        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public void SetParent(Transform p) => SetParent(p, true);
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (p == this || (p != null && p.IsChildOf(this))) return;
+            Vector3 pos = position, scale = lossyScale; Quaternion rot = rotation;
+            SetParentRaw(p);
+            if (worldPositionStays)
+            {
+                position = pos; rotation = rot;
+                var ps = p != null ? p.lossyScale : Vector3.one;
+                _localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            }
+        }
+        static float Div(float a, float b) => MathF.Abs(b) < 1e-12f ? 0f : a / b;
+
+        public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
+        public int childCount => Children.Count;
+        public Transform GetChild(int index) => Children[index];
+        public int GetSiblingIndex() => _parent != null ? _parent.Children.IndexOf(this) : 0;
+        public void SetSiblingIndex(int index)
+        {
+            if (_parent == null) return;
+            _parent.Children.Remove(this);
+            _parent.Children.Insert(Math.Clamp(index, 0, _parent.Children.Count), this);
+        }
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public bool IsChildOf(Transform p)
+        {
+            for (var t = this; t != null; t = t._parent) if (t == p) return true;
+            return false;
+        }
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                t = t.Children.FirstOrDefault(c => c.name == part);
+                if (t == null) return null;
+            }
+            return t;
+        }
+        public IEnumerator<Transform> GetEnumerator() => Children.ToList().GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
+        public Quaternion localRotation { get => _localRotation; set => _localRotation = value.normalized; }
+        public Vector3 localScale { get => _localScale; set => _localScale = value; }
+        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
+
+        public Vector3 position
+        {
+            get => _parent != null ? _parent.TransformPoint(_localPosition) : _localPosition;
+            set => _localPosition = _parent != null ? _parent.InverseTransformPoint(value) : value;
+        }
+        public Quaternion rotation
+        {
+            get => _parent != null ? _parent.rotation * _localRotation : _localRotation;
+            set => _localRotation = (_parent != null ? Quaternion.Inverse(_parent.rotation) * value : value).normalized;
+        }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 lossyScale => _parent != null ? Vector3.Scale(_parent.lossyScale, _localScale) : _localScale;
+
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                var m = Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
+                return _parent != null ? _parent.localToWorldMatrix * m : m;
+            }
+        }
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        public Vector3 TransformPoint(Vector3 p)
+        {
+            var v = _localPosition + _localRotation * Vector3.Scale(_localScale, p);
+            return _parent != null ? _parent.TransformPoint(v) : v;
+        }
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            var q = _parent != null ? _parent.InverseTransformPoint(p) : p;
+            var v = Quaternion.Inverse(_localRotation) * (q - _localPosition);
+            return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
+        }
+        public Vector3 TransformVector(Vector3 p)
+        {
+            var v = _localRotation * Vector3.Scale(_localScale, p);
+            return _parent != null ? _parent.TransformVector(v) : v;
+        }
+        public Vector3 InverseTransformVector(Vector3 p)
+        {
+            var q = _parent != null ? _parent.InverseTransformVector(p) : p;
+            var v = Quaternion.Inverse(_localRotation) * q;
+            return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
+        }
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+
+        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void Translate(Vector3 t) => Translate(t, Space.Self);
+        public void Translate(Vector3 t, Space space) => position += space == Space.Self ? TransformDirection(t) : t;
+        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
+        public void Rotate(Vector3 euler, Space space)
+        {
+            var q = Quaternion.Euler(euler);
+            if (space == Space.Self) localRotation = _localRotation * q; else rotation = q * rotation;
+        }
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
+        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
+        public void LookAt(Vector3 target, Vector3 worldUp)
+        {
+            var d = target - position;
+            if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d, worldUp);
+        }
+    }
+
+    public enum Space { World, Self }
+
+    public static class Resources
+    {
+        public static Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Il2CppSystem.Type type) =>
+            new(Object.LiveObjects().Where(type.Managed.IsInstanceOfType).ToArray());
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.LiveObjects().OfType<T>().ToArray();
+        public static AsyncOperation UnloadUnusedAssets() => new();
+    }
+
+    public class AsyncOperation
+    {
+        public bool isDone => true;
+        public float progress => 1f;
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public readonly struct Scene
+    {
+        internal readonly int Handle;
+        internal Scene(int handle) => Handle = handle;
+        public string name => SceneManager.NameOf(Handle);
+        public string path => Handle > 0 ? "Assets/Scenes/" + name + ".unity" : "";
+        public bool isLoaded => IsValid();
+        public bool IsValid() => Handle != 0 && SceneManager.NameOf(Handle) != null;
+        public GameObject[] GetRootGameObjects()
+        {
+            int handle = Handle;
+            return Object.LiveObjects().OfType<GameObject>().Where(g => g.transform.parent == null && g.SceneHandle == handle).ToArray();
+        }
+    }
+
+    public static class SceneManager
+    {
+        internal const int DontDestroyOnLoadHandle = -1;
+        static readonly Dictionary<int, string> Names = new() { [1] = "Main", [DontDestroyOnLoadHandle] = "DontDestroyOnLoad" };
+        internal static int ActiveHandle = 1;
+        internal static string NameOf(int handle) => Names.TryGetValue(handle, out var n) ? n : null;
+
+        public static int sceneCount => 1;
+        public static Scene GetSceneAt(int index) => index == 0 ? GetActiveScene() : throw new ArgumentException("Invalid scene index");
+        public static Scene GetActiveScene() => new(ActiveHandle);
+
+        // Host hook: replaces the loaded scene with a new one of this name; root objects of the old
+        // scene are destroyed, those kept with DontDestroyOnLoad stay.
+        public static void LoadScene(string sceneName)
+        {
+            int old = ActiveHandle;
+            foreach (var go in new Scene(old).GetRootGameObjects()) Object.DestroyImmediate(go);
+            Names.Remove(old);
+            ActiveHandle = old + 1;
+            Names[ActiveHandle] = sceneName;
+        }
+    }
+}

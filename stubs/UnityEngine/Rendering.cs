@@ -1,0 +1,307 @@
+// Stand-in for the engine's rendering types: renderers, meshes, materials, shaders, textures,
+// cameras, lights, Graphics, SystemInfo and UnityEngine.Rendering enums. Plain: they keep what is
+// set on them and record calls; nothing is drawn. Texture2D keeps its pixels (see Texture.cs).
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        Material[] _materials = { };
+        public bool enabled { get; set; } = true;
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public int sortingOrder { get; set; }
+        public uint renderingLayerMask { get; set; } = 1;
+        public virtual Bounds bounds => new(transform.position, Vector3.zero);
+        public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = value == null ? new Material[0] : new[] { value }; }
+        public Material material
+        {
+            get { if (_materials.Length > 0 && _materials[0] != null && !_materials[0].IsInstance) _materials[0] = new Material(_materials[0]) { IsInstance = true }; return sharedMaterial; }
+            set => sharedMaterial = value;
+        }
+        public Il2CppReferenceArray<Material> sharedMaterials { get => new(_materials); set => _materials = value == null ? new Material[0] : value.ToArray(); }
+        public Il2CppReferenceArray<Material> materials
+        {
+            get { for (int i = 0; i < _materials.Length; i++) if (_materials[i] != null && !_materials[i].IsInstance) _materials[i] = new Material(_materials[i]) { IsInstance = true }; return new(_materials); }
+            set => sharedMaterials = value;
+        }
+        MaterialPropertyBlock _block;
+        public void SetPropertyBlock(MaterialPropertyBlock block) => _block = block;
+        public void GetPropertyBlock(MaterialPropertyBlock block) { if (_block != null) block.CopyFrom(_block); }
+        public bool HasPropertyBlock() => _block != null;
+    }
+
+    public class MeshRenderer : Renderer
+    {
+        public override Bounds bounds { get { var m = GetComponent<MeshFilter>()?.sharedMesh; return m != null ? Collider.BoxBounds(transform, m.bounds.center, m.bounds.size) : base.bounds; } }
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public Il2CppReferenceArray<Transform> bones { get; set; } = new(0);
+        public Transform rootBone { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+        readonly Dictionary<int, float> _blend = new();
+        public float GetBlendShapeWeight(int i) => _blend.TryGetValue(i, out var w) ? w : 0f;
+        public void SetBlendShapeWeight(int i, float w) => _blend[i] = w;
+        public void BakeMesh(Mesh mesh) { if (sharedMesh != null) mesh.CopyFrom(sharedMesh); }
+        public override Bounds bounds => sharedMesh != null ? Collider.BoxBounds(transform, sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds;
+    }
+
+    public class LineRenderer : Renderer
+    {
+        Vector3[] _points = { };
+        public int positionCount { get => _points.Length; set => Array.Resize(ref _points, value); }
+        public bool useWorldSpace { get; set; } = true;
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public float widthMultiplier { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public void SetPosition(int i, Vector3 p) => _points[i] = p;
+        public Vector3 GetPosition(int i) => _points[i];
+        public void SetPositions(Il2CppStructArray<Vector3> points) { _points = points.ToArray(); }
+    }
+
+    public class TrailRenderer : Renderer
+    {
+        public float time { get; set; } = 5f;
+        public bool emitting { get; set; } = true;
+        public float widthMultiplier { get; set; } = 1f;
+        public void Clear() { }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh ??= new Mesh(); set => sharedMesh = value; }
+    }
+
+    public class Mesh : Object
+    {
+        Vector3[] _vertices = { }, _normals = { };
+        Vector2[] _uv = { };
+        Color32[] _colors = { };
+        readonly List<int[]> _triangles = new() { new int[0] };
+        public Mesh() => name = "";
+        public Bounds bounds { get; set; }
+        public bool isReadable => true;
+        public int vertexCount => _vertices.Length;
+        public int subMeshCount { get => _triangles.Count; set { while (_triangles.Count < value) _triangles.Add(new int[0]); while (_triangles.Count > Math.Max(1, value)) _triangles.RemoveAt(_triangles.Count - 1); } }
+        public int blendShapeCount => 0;
+        public Il2CppStructArray<Vector3> vertices { get => _vertices; set => _vertices = value.ToArray(); }
+        public Il2CppStructArray<Vector3> normals { get => _normals; set => _normals = value.ToArray(); }
+        public Il2CppStructArray<Vector2> uv { get => _uv; set => _uv = value.ToArray(); }
+        public Il2CppStructArray<Color32> colors32 { get => _colors; set => _colors = value.ToArray(); }
+        public Il2CppStructArray<int> triangles { get => _triangles.SelectMany(t => t).ToArray(); set { _triangles.Clear(); _triangles.Add(value.ToArray()); } }
+        public void SetVertices(Il2CppStructArray<Vector3> v) => vertices = v;
+        public void SetUVs(int channel, Il2CppStructArray<Vector2> v) { if (channel == 0) uv = v; }
+        public void SetColors(Il2CppStructArray<Color32> c) => colors32 = c;
+        public void SetTriangles(Il2CppStructArray<int> t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); _triangles[submesh] = t.ToArray(); }
+        public void SetTriangles(Il2CppStructArray<int> t, int submesh, bool calculateBounds) { SetTriangles(t, submesh); if (calculateBounds) RecalculateBounds(); }
+        public Il2CppStructArray<int> GetTriangles(int submesh) => _triangles[submesh];
+        public void Clear() { _vertices = new Vector3[0]; _normals = new Vector3[0]; _uv = new Vector2[0]; _colors = new Color32[0]; _triangles.Clear(); _triangles.Add(new int[0]); }
+        public void RecalculateBounds()
+        {
+            if (_vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(_vertices[0], Vector3.zero);
+            foreach (var v in _vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+        public void RecalculateNormals() => _normals = new Vector3[_vertices.Length];
+        public void MarkDynamic() { }
+        public void UploadMeshData(bool markNoLongerReadable) { }
+        internal void CopyFrom(Mesh m)
+        {
+            _vertices = (Vector3[])m._vertices.Clone(); _normals = (Vector3[])m._normals.Clone(); _uv = (Vector2[])m._uv.Clone();
+            _colors = (Color32[])m._colors.Clone(); _triangles.Clear(); _triangles.AddRange(m._triangles); bounds = m.bounds;
+        }
+
+        internal static Mesh Primitive(PrimitiveType type) => new()
+        {
+            name = type.ToString(),
+            bounds = type switch
+            {
+                PrimitiveType.Plane => new Bounds(Vector3.zero, new Vector3(10, 0, 10)),
+                PrimitiveType.Quad => new Bounds(Vector3.zero, new Vector3(1, 1, 0)),
+                PrimitiveType.Capsule or PrimitiveType.Cylinder => new Bounds(Vector3.zero, new Vector3(1, 2, 1)),
+                _ => new Bounds(Vector3.zero, Vector3.one),
+            },
+        };
+    }
+
+    public class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> Known = new();
+        static readonly Dictionary<string, int> Ids = new();
+        internal readonly List<(string Name, ShaderPropertyType Type)> Properties = new();
+        public static Shader Find(string name)
+        {
+            lock (Known) { if (!Known.TryGetValue(name, out var s)) Known[name] = s = new Shader { name = name }; return s; }
+        }
+        public static int PropertyToID(string name) { lock (Ids) { if (!Ids.TryGetValue(name, out var id)) Ids[name] = id = Ids.Count + 1; return id; } }
+        internal static string NameOf(int id) { lock (Ids) return Ids.FirstOrDefault(p => p.Value == id).Key ?? "#" + id; }
+        public int GetPropertyCount() => Properties.Count;
+        public string GetPropertyName(int i) => Properties[i].Name;
+        public ShaderPropertyType GetPropertyType(int i) => Properties[i].Type;
+        public int FindPropertyIndex(string name) => Properties.FindIndex(p => p.Name == name);
+        public Vector2 GetPropertyRangeLimits(int i) => new(0f, 1f);
+        public float GetPropertyDefaultFloatValue(int i) => 0f;
+        internal void Declare(string name, ShaderPropertyType type) { if (FindPropertyIndex(name) < 0) Properties.Add((name, type)); }
+
+        public static readonly Dictionary<string, object> Globals = new();
+        public static void SetGlobalFloat(string name, float v) => Globals[name] = v;
+        public static void SetGlobalFloat(int id, float v) => Globals[NameOf(id)] = v;
+        public static void SetGlobalVector(string name, Vector4 v) => Globals[name] = v;
+        public static void SetGlobalVector(int id, Vector4 v) => Globals[NameOf(id)] = v;
+        public static void SetGlobalVectorArray(string name, Il2CppStructArray<Vector4> v) => Globals[name] = v.ToArray();
+        public static void SetGlobalVectorArray(int id, Il2CppStructArray<Vector4> v) => Globals[NameOf(id)] = v.ToArray();
+        public static void SetGlobalTexture(string name, Texture t) => Globals[name] = t;
+        public static void SetGlobalTexture(int id, Texture t) => Globals[NameOf(id)] = t;
+    }
+
+    // Every material accepts every property: values set are kept and read back, and the shader
+    // learns the property (for GetPropertyCount).
+    public class Material : Object
+    {
+        readonly Dictionary<string, object> _values = new();
+        readonly HashSet<string> _keywords = new();
+        internal bool IsInstance;
+        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
+        public Material(Material source)
+        {
+            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            foreach (var p in source._values) _values[p.Key] = p.Value;
+            _keywords.UnionWith(source._keywords);
+        }
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = 2000;
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public bool HasProperty(string name) => true;
+        public bool HasProperty(int id) => true;
+
+        void Set(string n, object v, ShaderPropertyType t) { _values[n] = v; shader?.Declare(n, t); }
+        T Get<T>(string n, T fallback) => _values.TryGetValue(n, out var v) && v is T t ? t : fallback;
+        public void SetColor(string n, Color c) => Set(n, c, ShaderPropertyType.Color);
+        public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
+        public Color GetColor(string n) => Get(n, Color.white);
+        public Color GetColor(int id) => GetColor(Shader.NameOf(id));
+        public void SetFloat(string n, float v) => Set(n, v, ShaderPropertyType.Float);
+        public void SetFloat(int id, float v) => SetFloat(Shader.NameOf(id), v);
+        public float GetFloat(string n) => Get(n, 0f);
+        public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
+        public void SetInt(string n, int v) => SetFloat(n, v);
+        public void SetInt(int id, int v) => SetFloat(id, v);
+        public int GetInt(string n) => (int)GetFloat(n);
+        public void SetVector(string n, Vector4 v) => Set(n, v, ShaderPropertyType.Vector);
+        public void SetVector(int id, Vector4 v) => SetVector(Shader.NameOf(id), v);
+        public Vector4 GetVector(string n) => Get(n, Vector4.zero);
+        public void SetVectorArray(string n, Il2CppStructArray<Vector4> v) => Set(n, v.ToArray(), ShaderPropertyType.Vector);
+        public void SetVectorArray(int id, Il2CppStructArray<Vector4> v) => SetVectorArray(Shader.NameOf(id), v);
+        public void SetTexture(string n, Texture t) => Set(n, t, ShaderPropertyType.Texture);
+        public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
+        public Texture GetTexture(string n) => Get<Texture>(n, null);
+        public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
+        public void SetTextureScale(string n, Vector2 s) => _values[n + "_ST.scale"] = s;
+        public void SetTextureOffset(string n, Vector2 o) => _values[n + "_ST.offset"] = o;
+        public void EnableKeyword(string k) => _keywords.Add(k);
+        public void DisableKeyword(string k) => _keywords.Remove(k);
+        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
+    }
+
+    public class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, object> _values = new();
+        public bool isEmpty => _values.Count == 0;
+        public void Clear() => _values.Clear();
+        public void SetColor(string n, Color c) => _values[n] = c;
+        public void SetColor(int id, Color c) => _values[Shader.NameOf(id)] = c;
+        public void SetFloat(string n, float v) => _values[n] = v;
+        public void SetFloat(int id, float v) => _values[Shader.NameOf(id)] = v;
+        public void SetVector(string n, Vector4 v) => _values[n] = v;
+        public void SetVector(int id, Vector4 v) => _values[Shader.NameOf(id)] = v;
+        public void SetTexture(string n, Texture t) => _values[n] = t;
+        public void SetTexture(int id, Texture t) => _values[Shader.NameOf(id)] = t;
+        public Color GetColor(string n) => _values.TryGetValue(n, out var v) && v is Color c ? c : default;
+        public float GetFloat(string n) => _values.TryGetValue(n, out var v) && v is float f ? f : 0f;
+        internal void CopyFrom(MaterialPropertyBlock b) { _values.Clear(); foreach (var p in b._values) _values[p.Key] = p.Value; }
+    }
+
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+    public class Camera : Behaviour
+    {
+        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        public static Camera current => main;
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float aspect { get; set; } = 1f;
+        public float depth { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = Color.black;
+        public RenderTexture targetTexture { get; set; }
+        public bool allowHDR { get; set; }
+        public bool allowMSAA { get; set; }
+        public int RenderCount { get; private set; }
+        public void Render()
+        {
+            RenderCount++;
+            if (targetTexture != null && clearFlags == CameraClearFlags.SolidColor) Array.Fill(targetTexture.Pixels, backgroundColor);
+        }
+        public Vector3 WorldToViewportPoint(Vector3 p)
+        {
+            var l = transform.InverseTransformPoint(p);
+            if (orthographic) return new Vector3(0.5f + l.x / (2f * orthographicSize * aspect), 0.5f + l.y / (2f * orthographicSize), l.z);
+            float h = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * l.z;
+            return h == 0 ? new Vector3(0.5f, 0.5f, l.z) : new Vector3(0.5f + l.x / (2f * h * aspect), 0.5f + l.y / (2f * h), l.z);
+        }
+    }
+
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public LightShadows shadows { get; set; }
+    }
+
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest) => (dest ?? RenderTexture.active)?.CopyFrom(source);
+        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
+        public static void CopyTexture(Texture src, Texture dst) => dst.CopyFrom(src);
+    }
+
+    public static class SystemInfo
+    {
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        public static string graphicsDeviceName => "Null Device";
+        public static int maxTextureSize => 16384;
+        public static bool supportsAsyncGPUReadback => false;
+        public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.None;
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum CullMode { Off, Front, Back }
+    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Vulkan = 21 }
+    [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
+}
