@@ -1,0 +1,29 @@
+// Stand-in for the loader's MelonLogger: every line goes to standard output with a time stamp.
+// Colours are accepted and not shown.
+namespace MelonLoader;
+
+public class MelonLogger
+{
+    internal static void Write(string name, string level, string text)
+    {
+        var prefix = "[" + DateTime.Now.ToString("HH:mm:ss.fff") + "]";
+        if (!string.IsNullOrEmpty(name)) prefix += " [" + name + "]";
+        if (level != null) prefix += " [" + level + "]";
+        Console.Out.WriteLine(prefix + " " + text);
+    }
+
+    public static void Msg(string text) => Write(null, null, text);
+    public static void Warning(string text) => Write(null, "WARNING", text);
+    public static void Error(string text) => Write(null, "ERROR", text);
+
+    /// <summary>A logger carrying a mod's name (a mod's LoggerInstance).</summary>
+    public class Instance
+    {
+        public Instance(string name) { Name = name; }
+        public string Name { get; }
+        public void Msg(string text) => Write(Name, null, text);
+        public void Msg(ConsoleColor color, string text) => Write(Name, null, text);
+        public void Warning(string text) => Write(Name, "WARNING", text);
+        public void Error(string text) => Write(Name, "ERROR", text);
+    }
+}
