@@ -116,6 +116,31 @@ namespace DalvoRo.Modules.Medical
             _prefs.SaveToFile();
         }
 
+        internal static bool FallDamageEnabled => Enabled;
+
+        /// <summary>
+        /// Turning fall damage off drops any fall being tracked.
+        /// </summary>
+        internal static void SetFallDamageEnabled(bool enabled)
+        {
+            Enabled = enabled;
+            if (!enabled)
+                ResetFall();
+            SavePrefs();
+        }
+
+        internal static void SetMatchOnly(bool matchOnly)
+        {
+            MatchOnly = matchOnly;
+            SavePrefs();
+        }
+
+        internal static void SetSeverity(float severity)
+        {
+            Severity = Mathf.Clamp(severity, MinSeverity, MaxSeverity);
+            SavePrefs();
+        }
+
         internal static void OnSceneReady()
         {
             ResetFall();

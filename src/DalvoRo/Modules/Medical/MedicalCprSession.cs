@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using BoneLib;
+using Il2CppSLZ.Marrow;
 using DalvoRo.Modules.Diagnostics;
 using DalvoRo.Modules.FusionSync;
 using UnityEngine;

@@ -365,7 +365,7 @@ namespace DalvoRo.Modules.Medical
                     normalized,
                     "BONELAB player damage event",
                     "Unknown",
-                    explosive: false,
+                    isProjectile: false,
                     debugDetails: "channel=event; rawPart=unavailable; mapped=Chest; attackType=unavailable; hook=fallback",
                     weaponType: GalriBexWeaponType.Unknown), logInjury: false);
 
