@@ -290,7 +290,7 @@ internal static partial class MilsimLoadouts
     }
 
     /// <summary>
-    /// Returns null unless this is the local rig, in an active session and lifecycle phase, and not
+    /// Returns null unless this is the local rig, in an active session with no lifecycle phase running, and not
     /// dead, respawning or incapacitated. Items are keyed by pool root, so hand and holster
     /// references to one object become a single entry.
     /// </summary>
@@ -298,7 +298,7 @@ internal static partial class MilsimLoadouts
     {
         if (!GalriBexRuntime.ModEnabled || !MilsimModule.SessionActive ||
             rig != BoneLib.Player.RigManager ||
-            PlayerLifecycleModule.Phase != LifecyclePhase.Active ||
+            PlayerLifecycleModule.Phase != PlayerLifecyclePhase.Idle ||
             (MedicalModule.Enabled &&
              (MedicalModule.LocalProfile.State == MedicalState.Dead ||
               MedicalModule.LocalProfile.State == MedicalState.Respawning ||

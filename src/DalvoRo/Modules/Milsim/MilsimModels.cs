@@ -24,9 +24,9 @@ namespace DalvoRo.Modules.Milsim
         /// Stored as an int inside the ledger, and setting goes through Restore, so the ledger
         /// holds the state.
         /// </summary>
-        internal GalriBex.Milsim.RallyDamageState RallyState
+        internal RallyDamageState RallyState
         {
-            get => (GalriBex.Milsim.RallyDamageState)DamageLedger.State;
+            get => (RallyDamageState)DamageLedger.State;
             set => DamageLedger.Restore((int)value);
         }
         internal readonly GalriBex.Milsim.RallySpawnBudget RallyBudget = new GalriBex.Milsim.RallySpawnBudget();

@@ -294,8 +294,8 @@ internal static partial class MilsimModule
                     !float.TryParse(parts[0], System.Globalization.NumberStyles.Float, invariant, out float rawMarkerX) ||
                     !float.TryParse(parts[1], System.Globalization.NumberStyles.Float, invariant, out float rawMarkerY) ||
                     !float.TryParse(parts[2], System.Globalization.NumberStyles.Float, invariant, out float rawMarkerZ)) { DenyRequest(requesterName, "place marker", "Bad marker position", requesterId); break; }
-                // An undefined marker kind falls back to EnemySpotted rather than being refused.
-                var markerKind = Enum.IsDefined(typeof(MilsimMarkerKind), valueA) ? (MilsimMarkerKind)valueA : MilsimMarkerKind.EnemySpotted;
+                // An undefined marker kind falls back to Enemy rather than being refused.
+                var markerKind = Enum.IsDefined(typeof(MilsimMarkerKind), valueA) ? (MilsimMarkerKind)valueA : MilsimMarkerKind.Enemy;
                 AddMapMarkerInternal(requesterId, requesterName, markerTeam, markerKind, new Vector3(rawMarkerX, rawMarkerY, rawMarkerZ), parts.Length >= 4 ? parts[3] : "");
                 break;
             }

@@ -360,10 +360,10 @@ internal static partial class MilsimModule
         if (team == MilsimTeam.Unassigned)
         { result = "Join a team before placing markers"; return false; }
         // Only these four kinds are accepted, which also rejects undefined values cast from ints.
-        if (kind != MilsimMarkerKind.Planned &&
+        if (kind != MilsimMarkerKind.Enemy &&
             kind != MilsimMarkerKind.Attack &&
             kind != MilsimMarkerKind.Defend &&
-            kind != MilsimMarkerKind.InProgress)
+            kind != MilsimMarkerKind.Rally)
         { result = "Choose a valid marker type"; return false; }
         if (GalriBexClock.Now < _nextLocalMarkerAt)
         { result = "Marker placed too recently"; return false; }

@@ -318,7 +318,7 @@ namespace DalvoRo.Modules.Milsim
             // rally radius, and outside the skip window. Team spawns pass unconditionally.
             var spawns = GetLocalSpawnChoices(forSelection)
                 .Where(s => !s.IsRally ||
-                    (s.RallyState == MilsimRallyState.Idle &&
+                    (s.RallyState == RallyDamageState.Operational &&
                      s.RallySpawnsRemaining > 0 &&
                      !IsSpawnThreatenedForTeam(s, playerTeam, localPlatformId) &&
                      GalriBexClock.Now >= _rallySkipUntil))
