@@ -102,6 +102,19 @@ namespace DalvoRo.Modules.Milsim
                 ApplyScaleToTracked();
         }
 
+        internal static void SetEnabled(bool value)
+        {
+            Enabled = value;
+            SavePrefs();
+        }
+
+        internal static void SetHitboxScale(float value)
+        {
+            // The dashboard stepper stays inside 1-8; a value outside is clamped, not refused.
+            HitboxScale = Mathf.Clamp(value, MinScale, MaxScale);
+            SavePrefs();
+        }
+
         internal static void OnRuntimeSettingsChanged()
         {
             if (!GalriBexRuntime.ModEnabled || !Enabled)

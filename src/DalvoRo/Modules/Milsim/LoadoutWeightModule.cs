@@ -112,6 +112,21 @@ namespace DalvoRo.Modules.Milsim
             Invalidate("prefs_changed");
         }
 
+        /// <summary>The dashboard's "use in-game item mass" setting: physics mass instead of the name estimate.</summary>
+        internal static bool UseGameMassEstimates => UsePhysicalMass;
+
+        internal static void SetEnabled(bool value)
+        {
+            Enabled = value;
+            SavePrefs();
+        }
+
+        internal static void SetUseGameMassEstimates(bool value)
+        {
+            UsePhysicalMass = value;
+            SavePrefs();
+        }
+
         internal static void OnRuntimeSettingsChanged()
         {
             if (!GalriBexRuntime.ModEnabled) { ResetRuntime(); return; }

@@ -120,6 +120,16 @@ namespace DalvoRo.Modules.Milsim
             _prefs.SaveToFile(false);
             MilsimModule.MarkDirty(); result = "Movement updated"; return true;
         }
+        internal static float SpeedMultiplier => Settings.SpeedMultiplier;
+        internal static bool ReadySpeedEnabled => Settings.WeaponStanceEnabled;
+        internal static bool SlopeGripEnabled => Settings.StandingGripEnabled;
+        internal static bool SetSpeedMultiplier(float value)
+            => ChangeSetting("locomotion_speed", value, out _);
+        internal static bool SetReadySpeedEnabled(bool value)
+            => ChangeSetting("locomotion_weapon_stance", value ? 1f : 0f, out _);
+        internal static bool SetSlopeGripEnabled(bool value)
+            => ChangeSetting("locomotion_standing_grip", value ? 1f : 0f, out _);
+        internal static string GetStatusLine() => StatusLine;
         internal static void SetDiagnostics(bool value)
         {
             DiagnosticsEnabled = value;
