@@ -139,6 +139,8 @@ internal static partial class MilsimLoadouts
         internal string SyncState = "SYNCED";
         internal bool HasPendingUpdate;
         internal bool IsLocal => string.Equals(StorageKey, LocalPackName, System.StringComparison.OrdinalIgnoreCase);
+        /// <summary>The pack's identity in the library: its storage key (see SystemBasePackId).</summary>
+        internal string Id => StorageKey;
     }
 
     private sealed class PackMetadataFile

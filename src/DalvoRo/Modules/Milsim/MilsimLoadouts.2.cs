@@ -28,7 +28,7 @@ internal static partial class MilsimLoadouts
     internal static string GetPresetAvatarLabel(string presetName, MilsimTeam team)
     {
         var barcode = GetPresetAvatar(presetName, team);
-        return string.IsNullOrWhiteSpace(barcode) ? "Faction whitelist" : ShortAvatarBarcode(barcode);
+        return string.IsNullOrWhiteSpace(barcode) ? "Faction whitelist" : MilsimAvatarWhitelist.ShortBarcode(barcode);
     }
 
     internal static bool SetPresetAvatarFromCurrent(string presetName, MilsimTeam team, out string result)
@@ -70,7 +70,7 @@ internal static partial class MilsimLoadouts
         if (!Save()) { result = _lastResult; return false; }
         MilsimModule.NotifyLoadoutsChanged();
         result = barcode.Length > 0
-            ? preset.Name + " avatar: " + ShortAvatarBarcode(barcode)
+            ? preset.Name + " avatar: " + MilsimAvatarWhitelist.ShortBarcode(barcode)
             : preset.Name + " now uses the faction avatar whitelist";
         DiagnosticsTelemetry.Event("milsim", "loadout_avatar_set", result: result);
 

@@ -635,7 +635,7 @@ internal static partial class MilsimLoadouts
                     AmmoHeavy = ClampAmmo(preset.AmmoHeavy),
                     MedicalSupplies = preset.MedicalSupplies?.Clone()
                         ?? MedicalSupplyRule.LegacyDefaultsForPreset(preset.Name),
-                    AvatarBarcode = NormalizeAvatarBarcode(preset.AvatarBarcode)
+                    AvatarBarcode = NormalizeBarcode(preset.AvatarBarcode)
                 });
             }
         }
@@ -717,7 +717,7 @@ internal static partial class MilsimLoadouts
                         supplies.Medkits.ToString(CultureInfo.InvariantCulture),
                         supplies.Morphine.ToString(CultureInfo.InvariantCulture),
                         supplies.Saline.ToString(CultureInfo.InvariantCulture),
-                        NormalizeAvatarBarcode(p.AvatarBarcode)
+                        NormalizeBarcode(p.AvatarBarcode)
                     }
                         .Concat(p.Items ?? [])
                         .Select(v => Sanitize(v, recordSep, fieldSep)));
@@ -781,7 +781,7 @@ internal static partial class MilsimLoadouts
                         Morphine = ParseSupplyField(fields[9]),
                         Saline = ParseSupplyField(fields[10])
                     },
-                    AvatarBarcode = NormalizeAvatarBarcode(fields[11]),
+                    AvatarBarcode = NormalizeBarcode(fields[11]),
                     Items = fields.Skip(12)
                         .Where(f => !string.IsNullOrWhiteSpace(f))
                         .ToList()
@@ -866,7 +866,7 @@ internal static partial class MilsimLoadouts
 
         string preview = string.Join(
             ", ",
-            avatars.Take(Mathf.Max(1, maxItems)).Select(ShortAvatarBarcode));
+            avatars.Take(Mathf.Max(1, maxItems)).Select(MilsimAvatarWhitelist.ShortBarcode));
         // Example: 5 avatars with maxItems 3 gives three short names followed by "+2".
         return avatars.Count <= maxItems
             ? preview

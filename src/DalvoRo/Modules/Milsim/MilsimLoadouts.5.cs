@@ -963,7 +963,7 @@ namespace DalvoRo.Modules.Milsim
             return clean.Length > 24 ? clean.Substring(0, 24).Trim() : clean;
         }
 
-        private static string CleanText(string value, int maxLength, string fallback)
+        private static string CleanText(string value, int maxLength, string fallback = "")
         {
             string clean = (value ?? "")
                 .Replace('\u001E', ' ')

@@ -163,7 +163,7 @@ namespace DalvoRo.Modules.Milsim
                         preset.Team = MilsimFactions.GetTeam(preset.FactionId);
                         // PlayerLimit is held to 0..64, so 100 becomes 64 and -1 becomes 0.
                         preset.PlayerLimit = Mathf.Clamp(preset.PlayerLimit, 0, 64);
-                        preset.AvatarBarcode = NormalizeAvatarBarcode(preset.AvatarBarcode);
+                        preset.AvatarBarcode = NormalizeBarcode(preset.AvatarBarcode);
                         if (preset.MedicalSupplies == null)
                         {
                             preset.MedicalSupplies = DalvoRo.Modules.Medical.MedicalSupplyRule.LegacyDefaultsForPreset(preset.Name);
@@ -198,7 +198,7 @@ namespace DalvoRo.Modules.Milsim
                                 AmmoHeavy = preset.AmmoHeavy,
                                 MedicalSupplies = preset.MedicalSupplies?.Clone() ??
                                     DalvoRo.Modules.Medical.MedicalSupplyRule.LegacyDefaultsForPreset(preset.Name),
-                                AvatarBarcode = NormalizeAvatarBarcode(preset.AvatarBarcode)
+                                AvatarBarcode = NormalizeBarcode(preset.AvatarBarcode)
                             });
                             migrated = true;
                         }
@@ -233,7 +233,7 @@ namespace DalvoRo.Modules.Milsim
             AmmoMedium = preset.AmmoMedium,
             AmmoHeavy = preset.AmmoHeavy,
             MedicalSupplies = preset.MedicalSupplies?.Clone(),
-            AvatarBarcode = NormalizeAvatarBarcode(preset.AvatarBarcode)
+            AvatarBarcode = NormalizeBarcode(preset.AvatarBarcode)
         };
 
         /// <summary>
@@ -309,7 +309,7 @@ namespace DalvoRo.Modules.Milsim
                 foreach (var preset in _presets)
                 {
                     preset.Team = MilsimFactions.GetTeam(preset.FactionId);
-                    preset.AvatarBarcode = NormalizeAvatarBarcode(preset.AvatarBarcode);
+                    preset.AvatarBarcode = NormalizeBarcode(preset.AvatarBarcode);
                 }
                 // During pack activation the write is skipped and reported as success.
                 if (_packActivationInProgress) return true;
@@ -329,7 +329,7 @@ namespace DalvoRo.Modules.Milsim
             }
         }
 
-        internal static LoadoutSlotIntent ClassifyLoadoutSlotIntent(string? barcode, GameObject? liveObject)
+        internal static LoadoutSlotIntent ClassifyLoadoutSlotIntent(string? barcode, GameObject? liveObject = null)
         {
             // Magazines never get a holster intent.
             if (IsMagazineLike(liveObject, barcode)) return LoadoutSlotIntent.Unknown;
@@ -400,7 +400,7 @@ namespace DalvoRo.Modules.Milsim
                 DalvoRo.Modules.Diagnostics.PerformanceDiagnostics.Trace(
                     "loadout", "holster_claim_poolee",
                     $"{ShortBarcode(barcode)} | {entry.SourceReason} | {Mathf.Sqrt(bestDistanceSq):0.00} m from request");
-                ClaimExpectedSpawn(entry, go, bindReliableToVisual: false);
+                ClaimExpectedSpawn(entry, go, exactCallback: false);
                 _deferredSpawnClaims.Remove(id);
             }
             catch (Exception ex)

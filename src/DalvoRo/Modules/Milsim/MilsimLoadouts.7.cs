@@ -237,7 +237,7 @@ internal static partial class MilsimLoadouts
     private static readonly Dictionary<int, GameObject> _knownLocalSlottedItems = new();
 
     // Time-bounded spawn ownership claims (poolee + expiry).
-    private static readonly Dictionary<int, (Poolee Pool, float Expiry)> _deferredSpawnClaims = new();
+    private static readonly Dictionary<int, (Poolee Poolee, float Expires)> _deferredSpawnClaims = new();
 
     /// <summary>
     /// Guards pack storage files. UpdateAutomaticPackUpdates holds it while reading metadata,
