@@ -25,6 +25,10 @@ namespace DalvoRo.Modules.GalriBexUI
 {
     internal static partial class DashboardView
     {
+        /// <summary>
+        /// Same names in the same order as GalriBex.UI.Core.UiPageId: the two are cast into each
+        /// other (DashboardView.26.cs), so a page is added to both at the same place.
+        /// </summary>
         private enum PageId
         {
             Home,
@@ -41,6 +45,7 @@ namespace DalvoRo.Modules.GalriBexUI
             DeveloperBoard,
             Fusion,
             ServerBrowser,
+            PlayerKit,
             PlayerReadyLobby,
             PlayerReadyLive,
             PlayerField,
@@ -48,11 +53,15 @@ namespace DalvoRo.Modules.GalriBexUI
             PlayerRoster,
             PlayerKitSupplies,
             PlayerVehicleRequest,
+            TeamControl,
+            PlayerMedic,
             SquadAssembly,
             SquadCommand,
             SquadQueue,
             SquadRoster,
             SquadPolicy,
+            SquadPoints,
+            HostSetup,
             HostSetupOverview,
             HostLiveControl,
             HostWorld,
@@ -62,8 +71,10 @@ namespace DalvoRo.Modules.GalriBexUI
             SetupContent,
             SetupWorld,
             HostOptions,
-            HostSetup,
             HostSettings,
+            HostInitialVehicles,
+            HostLiveVehicles,
+            HostRespawnTokens,
             PlayerTeamsLoadout,
             MilsimLateJoin,
             MilsimOverview,
@@ -94,7 +105,17 @@ namespace DalvoRo.Modules.GalriBexUI
             DeveloperLayers,
             DeveloperTelemetry,
             FeedbackDetails,
-            DeveloperPlatforms
+            DeveloperPlatforms,
+            SettingsAccessibility,
+            SettingsTelemetry,
+            SettingsIdentity,
+            JoinConfirm,
+            CommunityConnect,
+            Maps,
+            Missions,
+            SquadBoard,
+            PlayerEquipmentAssess,
+            Missing
         }
 
         private enum SettingsCategory
