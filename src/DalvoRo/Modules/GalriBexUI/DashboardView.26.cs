@@ -197,6 +197,30 @@ namespace DalvoRo.Modules.GalriBexUI
             return created;
         }
 
+        /// <summary>A button without a Button component counts as interactable.</summary>
+        private static bool IsButtonInteractable(GameObject buttonObject)
+        {
+            var button = buttonObject != null ? buttonObject.GetComponent<Button>() : null;
+            return button == null || button.interactable;
+        }
+
+        private static void SetButtonInteractable(GameObject buttonObject, bool interactable)
+        {
+            var button = buttonObject != null ? buttonObject.GetComponent<Button>() : null;
+            if (button != null && button.interactable != interactable) button.interactable = interactable;
+        }
+
+        /// <summary>
+        /// When a button turns interactable again it shows the press shrink for the given seconds,
+        /// which UpdateButtonMotion eases back, so the player sees that it can be pressed.
+        /// </summary>
+        private static void PulseButtonAfterReenable(GameObject buttonObject, bool wasInteractable, bool interactable, float seconds)
+        {
+            if (wasInteractable || !interactable || buttonObject == null) return;
+            foreach (var entry in _buttons)
+                if (entry?.Rect != null && entry.Rect.gameObject == buttonObject) { entry.PressedUntil = GalriBexClock.Unscaled + seconds; return; }
+        }
+
         private static void DispatchSharedAction(UiAction action)
         {
             if (action == null || action.Id == UiActionId.None) return;

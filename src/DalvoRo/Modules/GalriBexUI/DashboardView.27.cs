@@ -11,9 +11,6 @@ namespace DalvoRo.Modules.GalriBexUI
 {
     internal static partial class DashboardView
     {
-        // Compact tablet tile width used by mode/faction picker lists inside dashboard panels.
-        private const float PickerTileW = 100f;
-
 
         /// <summary>
         /// Copies match rules, objectives, spawn choices, starting vehicles and setup state into

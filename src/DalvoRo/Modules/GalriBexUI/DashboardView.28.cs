@@ -121,7 +121,7 @@ namespace DalvoRo.Modules.GalriBexUI
         private static float _vehicleRequestNoticeUntil = -1f;
         private static string _flaggedNotice = "";
         private static float _flaggedNoticeUntil = -1f;
-        private static readonly UnityEngine.Color BwsCream = new UnityEngine.Color(0.886f, 0.886f, 0.855f, 1f);
+        private static readonly UnityEngine.Color VelmenixCream = new UnityEngine.Color(0.886f, 0.886f, 0.855f, 1f);
         private static readonly Dictionary<DalvoRo.Modules.Medical.MedicalBodyRegion, RegionWidget> _regionWidgets =
             new Dictionary<DalvoRo.Modules.Medical.MedicalBodyRegion, RegionWidget>();
         private static readonly UiNavigationHistory _navigationHistory = new UiNavigationHistory();
