@@ -271,7 +271,7 @@ internal static partial class DashboardView
             SBCloud.IsPaired ? "REFRESH WEBSITE PACKS" : "OPEN ACCOUNT PAIRING", 10f, () =>
             {
                 // When unpaired, the button navigates to the pairing page instead of refreshing.
-                if (SBCloud.IsPaired) GalriBexCloudSyncModule.RequestPackList(force: true);
+                if (SBCloud.IsPaired) GalriBexCloudSyncModule.RequestPackList(refreshBase: true);
                 else ShowPage(PageId.AccountPairing);
                 _nextStatusRefresh = 0f;
             });
@@ -280,6 +280,6 @@ internal static partial class DashboardView
         // attempt changes the status, rebuilding this page no longer re-requests the list. It also
         // skips when a request is already busy or packs are already listed.
         if (SBCloud.IsPaired && SBCloud.PackListing.Count == 0 && !SBCloud.IsPackBusy && SBCloud.PackListStatus == "Website packs not loaded yet")
-            GalriBexCloudSyncModule.RequestPackList(force: true);
+            GalriBexCloudSyncModule.RequestPackList(refreshBase: true);
     }
 }

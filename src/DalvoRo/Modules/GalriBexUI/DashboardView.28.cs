@@ -210,11 +210,11 @@ namespace DalvoRo.Modules.GalriBexUI
                 case UiActionId.CycleInitialVehicleSpawn:
                 {
                     var team = UiTypeBridge.ToMilsim(action.Team);
-                    var plan = MilsimModule.InitialVehicles.FirstOrDefault(value => value.Team == team);
+                    var plan = MilsimModule.InitialVehicles.FirstOrDefault(value => value.Team == (int)team && value.Barcode == action.Text);
                     var spawnPoints = MilsimModule.Respawns.Where(point => point.Team == team).ToList();
-                    // When there is no plan for the team, plan?.SpawnPointId is null and matches
+                    // When there is no plan for the team and vehicle, plan?.SpawnId is null and matches
                     // no point, so spawnIndex starts at -1.
-                    var spawnIndex = spawnPoints.FindIndex(point => point.Id == plan?.SpawnPointId);
+                    var spawnIndex = spawnPoints.FindIndex(point => point.Id == plan?.SpawnId);
                     // A team without a plan starts from a count of zero.
                     var count = plan?.Count ?? 0;
                     if (action.Id == UiActionId.CycleInitialVehicleSpawn)

@@ -92,7 +92,7 @@ internal static partial class DashboardView
             "REFRESH WEBSITE PACKS",
             () =>
             {
-                CloudSyncModule.RequestPackList(manual: true);
+                CloudSyncModule.RequestPackList(refreshBase: true);
                 _nextStatusRefresh = 0f;
             });
     }
