@@ -11,7 +11,6 @@ using DalvoRo.Modules.Milsim;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SharedNetworking = GalriBex_Lib.Fusion.Networking;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -19,7 +18,6 @@ using FilePath = System.IO.Path;
 
 using UnityEngine.XR;
 using UiColor = GalriBex.UI.Core.UiColor;
-using UiModalAction = GalriBex.UI.Core.UiModalAction;
 
 namespace DalvoRo.Modules.GalriBexUI
 {
