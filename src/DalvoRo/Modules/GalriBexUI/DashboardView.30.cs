@@ -11,7 +11,6 @@ using DalvoRo.Modules.Milsim;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SharedNetworking = GalriBex_Lib.Fusion.Networking;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -19,12 +18,15 @@ using FilePath = System.IO.Path;
 
 using UnityEngine.XR;
 using UiColor = GalriBex.UI.Core.UiColor;
-using UiModalAction = GalriBex.UI.Core.UiModalAction;
 
 namespace DalvoRo.Modules.GalriBexUI
 {
     internal static partial class DashboardView
     {
+        /// <summary>
+        /// Same names in the same order as GalriBex.UI.Core.UiPageId: the two are cast into each
+        /// other (DashboardView.26.cs), so a page is added to both at the same place.
+        /// </summary>
         private enum PageId
         {
             Home,
@@ -41,6 +43,7 @@ namespace DalvoRo.Modules.GalriBexUI
             DeveloperBoard,
             Fusion,
             ServerBrowser,
+            PlayerKit,
             PlayerReadyLobby,
             PlayerReadyLive,
             PlayerField,
@@ -48,11 +51,15 @@ namespace DalvoRo.Modules.GalriBexUI
             PlayerRoster,
             PlayerKitSupplies,
             PlayerVehicleRequest,
+            TeamControl,
+            PlayerMedic,
             SquadAssembly,
             SquadCommand,
             SquadQueue,
             SquadRoster,
             SquadPolicy,
+            SquadPoints,
+            HostSetup,
             HostSetupOverview,
             HostLiveControl,
             HostWorld,
@@ -62,8 +69,10 @@ namespace DalvoRo.Modules.GalriBexUI
             SetupContent,
             SetupWorld,
             HostOptions,
-            HostSetup,
             HostSettings,
+            HostInitialVehicles,
+            HostLiveVehicles,
+            HostRespawnTokens,
             PlayerTeamsLoadout,
             MilsimLateJoin,
             MilsimOverview,
@@ -94,7 +103,17 @@ namespace DalvoRo.Modules.GalriBexUI
             DeveloperLayers,
             DeveloperTelemetry,
             FeedbackDetails,
-            DeveloperPlatforms
+            DeveloperPlatforms,
+            SettingsAccessibility,
+            SettingsTelemetry,
+            SettingsIdentity,
+            JoinConfirm,
+            CommunityConnect,
+            Maps,
+            Missions,
+            SquadBoard,
+            PlayerEquipmentAssess,
+            Missing
         }
 
         private enum SettingsCategory
