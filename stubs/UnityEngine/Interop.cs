@@ -41,6 +41,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         void IList<T>.Insert(int index, T item) => throw new NotSupportedException();
         void IList<T>.RemoveAt(int index) => throw new NotSupportedException();
         public static implicit operator Il2CppArrayBase<T>(T[] items) => items == null ? null : new Il2CppArrayBase<T>(items);
+        public static implicit operator T[](Il2CppArrayBase<T> array) => array?.Items;
     }
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
@@ -48,7 +49,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppStructArray(long length) : base(new T[length]) { }
         public Il2CppStructArray(T[] items) : base((T[])items.Clone()) { }
         public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new Il2CppStructArray<T>(items);
-        public static implicit operator T[](Il2CppStructArray<T> array) => array?.Items;
     }
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : class
@@ -57,7 +57,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppReferenceArray(T[] items) : base((T[])items.Clone()) { }
         internal Il2CppReferenceArray(T[] items, bool share) : base(share ? items : (T[])items.Clone()) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null : new Il2CppReferenceArray<T>(items);
-        public static implicit operator T[](Il2CppReferenceArray<T> array) => array?.Items;
     }
 }
 
@@ -90,7 +89,10 @@ namespace Il2CppInterop.Runtime.Attributes
 
 namespace Il2CppSystem
 {
-    public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase { }
+    public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    {
+        public Type GetIl2CppType() => Type.From(GetType());
+    }
 
     public sealed class Type : Object
     {

@@ -460,6 +460,21 @@ namespace UnityEngine
         public Vector3 GetPoint(float d) => origin + _direction * d;
     }
 
+    public struct Plane
+    {
+        public Vector3 normal;
+        public float distance;
+        public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
+        public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(normal, p) + distance;
+        public bool Raycast(Ray ray, out float enter)
+        {
+            float vdot = Vector3.Dot(ray.direction, normal), ndot = -Vector3.Dot(ray.origin, normal) - distance;
+            if (MathF.Abs(vdot) < 1e-12f) { enter = 0f; return false; }
+            enter = ndot / vdot;
+            return enter > 0f;
+        }
+    }
+
     public struct Rect : IEquatable<Rect>
     {
         public float x, y, width, height;
@@ -525,6 +540,7 @@ namespace UnityEngine
         public Vector3 MultiplyPoint(Vector3 p) { var v = MultiplyPoint3x4(p); float w = m30 * p.x + m31 * p.y + m32 * p.z + m33; return w != 0 ? v / w : v; }
         public Vector3 MultiplyVector(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
         public Vector4 GetColumn(int c) => new(this[0, c], this[1, c], this[2, c], this[3, c]);
+        public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
         public Matrix4x4 inverse
         {
             get

@@ -18,8 +18,21 @@ namespace UnityEngine
     {
         readonly Dictionary<HumanBodyBones, Transform> _bones = new();
         public void SetBoneTransform(HumanBodyBones bone, Transform t) => _bones[bone] = t;
+        public bool isHuman => true;
         public Transform GetBoneTransform(HumanBodyBones bone) =>
             _bones.TryGetValue(bone, out var t) && t != null ? t : GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == bone.ToString());
+    }
+
+    public class TerrainData : Object
+    {
+        public Vector3 size { get; set; } = new(1000f, 600f, 1000f);
+    }
+
+    public class Terrain : Behaviour
+    {
+        public static Il2CppReferenceArray<Terrain> activeTerrains => FindObjectsOfType<Terrain>().Where(t => t.enabled).ToArray();
+        public TerrainData terrainData { get; set; }
+        public Material materialTemplate { get; set; }
     }
 
     public class ClothSphereColliderPair

@@ -14,7 +14,7 @@ namespace UnityEngine
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-    public class Object : Il2CppObjectBase
+    public class Object : Il2CppSystem.Object
     {
         static int _nextId;
         static readonly List<Object> Registry = new();
@@ -194,6 +194,7 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
+        public bool isStatic { get; set; }
         public bool activeSelf => _active;
         public bool activeInHierarchy => !Destroyed && _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _active = value;

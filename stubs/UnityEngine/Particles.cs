@@ -135,8 +135,6 @@ namespace UnityEngine
         public float maxParticleSize { get; set; } = 0.5f;
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
-        public UnityEngine.Rendering.LightProbeUsage lightProbeUsage { get; set; }
-        public UnityEngine.Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; }
     }
 }
 
@@ -144,4 +142,5 @@ namespace UnityEngine.Rendering
 {
     public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 }

@@ -116,6 +116,25 @@ namespace UnityEngine
         public float steerAngle { get; set; }
         public Vector3 center { get; set; }
         public override Bounds bounds => new(transform.TransformPoint(center), Vector3.one * (2f * radius));
+
+        // The wheel hangs from its centre along -up by the suspension; it is grounded when a ray
+        // down that far (plus its radius) meets a collider of another body.
+        bool Ground(out RaycastHit hit)
+        {
+            var own = attachedRigidbody;
+            var origin = transform.TransformPoint(center);
+            foreach (var h in Physics.RaycastAll(origin, -transform.up, suspensionDistance + radius, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                if (h.collider != this && (own == null || h.collider.attachedRigidbody != own)) { hit = h; return true; }
+            hit = default;
+            return false;
+        }
+        public bool isGrounded => enabled && gameObject.activeInHierarchy && Ground(out _);
+        public void GetWorldPose(out Vector3 pos, out Quaternion quat)
+        {
+            var origin = transform.TransformPoint(center);
+            pos = Ground(out var hit) ? origin - transform.up * (hit.distance - radius) : origin - transform.up * suspensionDistance;
+            quat = transform.rotation;
+        }
     }
 
     public class Rigidbody : Component
@@ -173,6 +192,22 @@ namespace UnityEngine
             else if (mode == ForceMode.VelocityChange) velocity += force;
         }
 
+        // Sweeps each of the body's colliders as a sphere of its smallest half extent along the
+        // direction; hits on the body's own colliders are left out.
+        public Il2CppStructArray<RaycastHit> SweepTestAll(Vector3 direction, float maxDistance, QueryTriggerInteraction q)
+        {
+            var own = GetComponentsInChildren<Collider>(true).Where(c => c.attachedRigidbody == this).ToList();
+            var hits = new List<RaycastHit>();
+            foreach (var c in own)
+            {
+                var b = c.bounds;
+                float r = MathF.Min(b.extents.x, MathF.Min(b.extents.y, b.extents.z));
+                foreach (var h in Physics.SphereCastAll(b.center, r, direction, maxDistance, Physics.AllLayers, q))
+                    if (!own.Contains(h.collider)) hits.Add(h);
+            }
+            return hits.OrderBy(h => h.distance).ToArray();
+        }
+
         public Vector3 GetPointVelocity(Vector3 p) => velocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass);
         public void MovePosition(Vector3 p) => position = p;
         public void MoveRotation(Quaternion r) => rotation = r;
@@ -190,11 +225,37 @@ namespace UnityEngine
         public float breakForce { get; set; } = float.PositiveInfinity;
         public float breakTorque { get; set; } = float.PositiveInfinity;
         public bool enableCollision { get; set; }
+        public float connectedMassScale { get; set; } = 1f;
     }
 
-    public class HingeJoint : Joint { public Vector3 axis { get; set; } = Vector3.right; }
+    public enum ConfigurableJointMotion { Locked, Limited, Free }
+    public struct SoftJointLimit { public float limit, bounciness, contactDistance; }
+
+    public class HingeJoint : Joint
+    {
+        public Vector3 axis { get; set; } = Vector3.right;
+        // Rotation of the body about the axis relative to its connected body (or the world), degrees.
+        public float angle
+        {
+            get
+            {
+                var rel = Quaternion.Inverse(connectedBody != null ? connectedBody.rotation : Quaternion.identity) * transform.rotation;
+                float a = Mathf.DeltaAngle(0f, 2f * MathF.Atan2(Vector3.Dot(new Vector3(rel.x, rel.y, rel.z), axis.normalized), rel.w) * Mathf.Rad2Deg);
+                return a;
+            }
+        }
+    }
     public class FixedJoint : Joint { }
-    public class ConfigurableJoint : Joint { }
+    public class ConfigurableJoint : Joint
+    {
+        public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion zMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularXMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularYMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularZMotion { get; set; } = ConfigurableJointMotion.Free;
+        public SoftJointLimit linearLimit { get; set; }
+    }
 
     public static class Physics
     {
@@ -262,6 +323,8 @@ namespace UnityEngine
             hitInfo = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }
+        public static Il2CppStructArray<RaycastHit> SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            Cast(origin, direction, radius, maxDistance, layerMask, q).ToArray();
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, Il2CppStructArray<RaycastHit> results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Fill(results, Cast(origin, direction, radius, maxDistance, layerMask, q));
 

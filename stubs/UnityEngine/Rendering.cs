@@ -15,6 +15,17 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
         public uint renderingLayerMask { get; set; } = 1;
+        public bool forceRenderingOff { get; set; }
+        public bool allowOcclusionWhenDynamic { get; set; } = true;
+        public int sortingLayerID { get; set; }
+        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
+        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
+        public Transform probeAnchor { get; set; }
+        public int lightmapIndex { get; set; } = -1;
+        public Vector4 lightmapScaleOffset { get; set; } = new(1, 1, 0, 0);
+        public int realtimeLightmapIndex { get; set; } = -1;
+        public Vector4 realtimeLightmapScaleOffset { get; set; } = new(1, 1, 0, 0);
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = value == null ? new Material[0] : new[] { value }; }
         public Material material
@@ -45,11 +56,13 @@ namespace UnityEngine
         public Il2CppReferenceArray<Transform> bones { get; set; } = new(0);
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
+        Bounds? _localBounds;
+        public Bounds localBounds { get => _localBounds ?? sharedMesh?.bounds ?? default; set => _localBounds = value; }
         readonly Dictionary<int, float> _blend = new();
         public float GetBlendShapeWeight(int i) => _blend.TryGetValue(i, out var w) ? w : 0f;
         public void SetBlendShapeWeight(int i, float w) => _blend[i] = w;
         public void BakeMesh(Mesh mesh) { if (sharedMesh != null) mesh.CopyFrom(sharedMesh); }
-        public override Bounds bounds => sharedMesh != null ? Collider.BoxBounds(transform, sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds;
+        public override Bounds bounds => Collider.BoxBounds(rootBone ?? transform, localBounds.center, localBounds.size);
     }
 
     public class LineRenderer : Renderer
@@ -57,6 +70,11 @@ namespace UnityEngine
         Vector3[] _points = { };
         public int positionCount { get => _points.Length; set => Array.Resize(ref _points, value); }
         public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public LineAlignment alignment { get; set; }
+        public LineTextureMode textureMode { get; set; }
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
@@ -72,7 +90,34 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public bool emitting { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;
-        public void Clear() { }
+        public bool autodestruct { get; set; }
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public float minVertexDistance { get; set; } = 0.1f;
+        public int numCapVertices { get; set; }
+        public int ClearCount { get; private set; }
+        public void Clear() => ClearCount++;
+    }
+
+    public enum LineAlignment { View, TransformZ }
+    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+
+    public struct LOD
+    {
+        public float screenRelativeTransitionHeight;
+        public Il2CppReferenceArray<Renderer> renderers;
+        public LOD(float screenRelativeTransitionHeight, Il2CppReferenceArray<Renderer> renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
+    }
+
+    public class LODGroup : Component
+    {
+        LOD[] _lods = { };
+        public bool enabled { get; set; } = true;
+        public LOD[] GetLODs() => (LOD[])_lods.Clone();
+        public void SetLODs(LOD[] lods) => _lods = (LOD[])lods.Clone();
     }
 
     public class MeshFilter : Component
@@ -84,7 +129,8 @@ namespace UnityEngine
     public class Mesh : Object
     {
         Vector3[] _vertices = { }, _normals = { };
-        Vector2[] _uv = { };
+        Vector2[] _uv = { }, _uv3 = { };
+        Vector4[] _tangents = { };
         Color32[] _colors = { };
         readonly List<int[]> _triangles = new() { new int[0] };
         public Mesh() => name = "";
@@ -96,6 +142,8 @@ namespace UnityEngine
         public Il2CppStructArray<Vector3> vertices { get => _vertices; set => _vertices = value.ToArray(); }
         public Il2CppStructArray<Vector3> normals { get => _normals; set => _normals = value.ToArray(); }
         public Il2CppStructArray<Vector2> uv { get => _uv; set => _uv = value.ToArray(); }
+        public Il2CppStructArray<Vector2> uv3 { get => _uv3; set => _uv3 = value.ToArray(); }
+        public Il2CppStructArray<Vector4> tangents { get => _tangents; set => _tangents = value.ToArray(); }
         public Il2CppStructArray<Color32> colors32 { get => _colors; set => _colors = value.ToArray(); }
         public Il2CppStructArray<int> triangles { get => _triangles.SelectMany(t => t).ToArray(); set { _triangles.Clear(); _triangles.Add(value.ToArray()); } }
         public void SetVertices(Il2CppStructArray<Vector3> v) => vertices = v;
@@ -145,6 +193,7 @@ namespace UnityEngine
         }
         public static int PropertyToID(string name) { lock (Ids) { if (!Ids.TryGetValue(name, out var id)) Ids[name] = id = Ids.Count + 1; return id; } }
         internal static string NameOf(int id) { lock (Ids) return Ids.FirstOrDefault(p => p.Value == id).Key ?? "#" + id; }
+        public bool isSupported => true;
         public int GetPropertyCount() => Properties.Count;
         public string GetPropertyName(int i) => Properties[i].Name;
         public ShaderPropertyType GetPropertyType(int i) => Properties[i].Type;
@@ -182,6 +231,10 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        readonly Dictionary<string, bool> _passes = new();
+        public int FindPass(string pass) => -1;
+        public void SetShaderPassEnabled(string pass, bool enabled) => _passes[pass] = enabled;
+        public bool GetShaderPassEnabled(string pass) => !_passes.TryGetValue(pass, out var e) || e;
         public bool HasProperty(string name) => true;
         public bool HasProperty(int id) => true;
 
@@ -227,6 +280,7 @@ namespace UnityEngine
         public void SetVector(int id, Vector4 v) => _values[Shader.NameOf(id)] = v;
         public void SetTexture(string n, Texture t) => _values[n] = t;
         public void SetTexture(int id, Texture t) => _values[Shader.NameOf(id)] = t;
+        public void SetVectorArray(int id, Il2CppStructArray<Vector4> v) => _values[Shader.NameOf(id)] = v.ToArray();
         public Color GetColor(string n) => _values.TryGetValue(n, out var v) && v is Color c ? c : default;
         public float GetFloat(string n) => _values.TryGetValue(n, out var v) && v is float f ? f : 0f;
         internal void CopyFrom(MaterialPropertyBlock b) { _values.Clear(); foreach (var p in b._values) _values[p.Key] = p.Value; }
@@ -284,6 +338,16 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest) => (dest ?? RenderTexture.active)?.CopyFrom(source);
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
         public static void CopyTexture(Texture src, Texture dst) => dst.CopyFrom(src);
+        public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, Texture dst, int dstElement, int dstMip, int dstX, int dstY)
+        {
+            for (int y = 0; y < srcHeight; y++)
+                for (int x = 0; x < srcWidth; x++)
+                {
+                    int sx = srcX + x, sy = srcY + y, dx = dstX + x, dy = dstY + y;
+                    if (sx < src.W && sy < src.H && dx < dst.W && dy < dst.H && sx >= 0 && sy >= 0 && dx >= 0 && dy >= 0)
+                        dst.Pixels[dy * dst.W + dx] = src.Pixels[sy * src.W + sx];
+                }
+        }
     }
 
     public static class SystemInfo

@@ -87,6 +87,7 @@ namespace UnityEngine
         public bool Reinitialize(int w, int h) { Resize(w, h); return true; }
         public bool Reinitialize(int w, int h, TextureFormat f, bool mipChain) { format = f; Resize(w, h); return true; }
 
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) => ReadPixels(source, destX, destY);
         public void ReadPixels(Rect source, int destX, int destY)
         {
             var src = RenderTexture.active;

@@ -14,6 +14,7 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
+        public Vector3 anchoredPosition3D { get => new(anchoredPosition.x, anchoredPosition.y, localPosition.z); set { anchoredPosition = value; var p = localPosition; p.z = value.z; localPosition = p; } }
         public Vector2 sizeDelta { get; set; } = new(100f, 100f);
         public Vector2 offsetMin
         {
@@ -46,6 +47,23 @@ namespace UnityEngine
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public static class ColorUtility
+    {
+        public static bool TryParseHtmlString(string s, out Color color)
+        {
+            color = Color.clear;
+            if (string.IsNullOrEmpty(s) || s[0] != '#') return false;
+            var hex = s[1..];
+            if (hex.Length is 3 or 4) hex = string.Concat(hex.Select(c => new string(c, 2)));
+            if (hex.Length is not (6 or 8) || !uint.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out uint v)) return false;
+            if (hex.Length == 6) v = (v << 8) | 0xFF;
+            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            return true;
+        }
+        public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
+        public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
+    }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
@@ -69,10 +87,21 @@ namespace UnityEngine
         public bool ignoreParentGroups { get; set; }
     }
 
+    public struct CharacterInfo
+    {
+        public int index, advance, minX, maxX, minY, maxY;
+        public Vector2 uvBottomLeft, uvBottomRight, uvTopLeft, uvTopRight;
+    }
+
+    // Plain: a font has an empty glyph atlas and yields no glyphs.
     public class Font : Object
     {
         public Font() { }
         public Font(string name) => this.name = name;
+        Material _material;
+        public Material material { get => _material ??= new Material(Shader.Find("GUI/Text Shader")) { mainTexture = new Texture2D(256, 256, TextureFormat.Alpha8, false) }; set => _material = value; }
+        public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
+        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style) { info = default; return false; }
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new(fontname);
         public static string[] GetOSInstalledFontNames() => new string[0];
     }
@@ -108,9 +137,26 @@ namespace UnityEngine
 
 namespace UnityEngine.Events
 {
+    // The engine's delegate types, reached from managed delegates by implicit conversion.
+    public class UnityAction : Il2CppSystem.Object
+    {
+        readonly Action _body;
+        public UnityAction(Action body) => _body = body;
+        public void Invoke() => _body?.Invoke();
+        public static implicit operator UnityAction(Action body) => body == null ? null : new UnityAction(body);
+    }
+
+    public class UnityAction<T> : Il2CppSystem.Object
+    {
+        readonly Action<T> _body;
+        public UnityAction(Action<T> body) => _body = body;
+        public void Invoke(T value) => _body?.Invoke(value);
+        public static implicit operator UnityAction<T>(Action<T> body) => body == null ? null : new UnityAction<T>(body);
+    }
+
     public class UnityEventBase
     {
-        protected readonly List<Delegate> Listeners = new();
+        protected readonly List<object> Listeners = new();
         public void RemoveAllListeners() => Listeners.Clear();
         public int GetPersistentEventCount() => 0;
         public int ListenerCount => Listeners.Count;
@@ -118,16 +164,16 @@ namespace UnityEngine.Events
 
     public class UnityEvent : UnityEventBase
     {
-        public void AddListener(Action call) => Listeners.Add(call);
-        public void RemoveListener(Action call) => Listeners.Remove(call);
-        public void Invoke() { foreach (Action a in Listeners.ToArray()) a(); }
+        public void AddListener(UnityAction call) => Listeners.Add(call);
+        public void RemoveListener(UnityAction call) => Listeners.Remove(call);
+        public void Invoke() { foreach (UnityAction a in Listeners.ToArray()) a.Invoke(); }
     }
 
     public class UnityEvent<T> : UnityEventBase
     {
-        public void AddListener(Action<T> call) => Listeners.Add(call);
-        public void RemoveListener(Action<T> call) => Listeners.Remove(call);
-        public void Invoke(T value) { foreach (Action<T> a in Listeners.ToArray()) a(value); }
+        public void AddListener(UnityAction<T> call) => Listeners.Add(call);
+        public void RemoveListener(UnityAction<T> call) => Listeners.Remove(call);
+        public void Invoke(T value) { foreach (UnityAction<T> a in Listeners.ToArray()) a.Invoke(value); }
     }
 }
 
@@ -240,6 +286,18 @@ namespace UnityEngine.UI
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Navigation navigation { get; set; } = new() { mode = Navigation.Mode.Automatic };
         public Graphic targetGraphic { get; set; }
+        // Interactable unless a CanvasGroup above it (up to one ignoring its parents) forbids it.
+        public bool IsInteractable()
+        {
+            if (!interactable) return false;
+            for (var t = transform; t != null; t = t.parent)
+                foreach (var g in t.GetComponents<CanvasGroup>())
+                {
+                    if (g.enabled && !g.interactable) return false;
+                    if (g.ignoreParentGroups) return true;
+                }
+            return true;
+        }
     }
 
     public class Button : Selectable
