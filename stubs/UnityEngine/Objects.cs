@@ -3,6 +3,7 @@
 // (FindObjectsOfType, Find); Destroy takes effect at the end of the frame (when the host calls
 // Time.AdvanceFrame), DestroyImmediate at once. A destroyed object compares equal to null and
 // converts to false, as in the engine. Transforms keep a real parent/child hierarchy.
+using System.Reflection;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.SceneManagement;
@@ -124,36 +125,38 @@ namespace UnityEngine
         static Object CloneObject(Object original, Transform parent, bool worldPositionStays)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject go) return CloneHierarchy(go, parent, worldPositionStays, true);
-            if (original is Component c)
+            var root = (original as GameObject) ?? (original as Component)?.gameObject;
+            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            if (root == null)
             {
-                var copy = CloneHierarchy(c.gameObject, parent, worldPositionStays, true);
-                return copy.components[c.gameObject.components.IndexOf(c)];
+                var single = original.ShallowCopy();
+                map[original] = single;
+                Cloning.Fix(map);
+                single.name = original.name + "(Clone)";
+                return single;
             }
-            var clone = original.ShallowCopy();
-            clone.name = original.name + "(Clone)";
-            return clone;
+            var go = CloneHierarchy(root, map);
+            Cloning.Fix(map);
+            go.name = root.name + "(Clone)";
+            go.SceneHandle = SceneManager.ActiveHandle;
+            if (parent != null) go.transform.SetParent(parent, worldPositionStays);
+            return map[original];
         }
 
-        static GameObject CloneHierarchy(GameObject source, Transform parent, bool worldPositionStays, bool top)
+        static GameObject CloneHierarchy(GameObject source, Dictionary<Object, Object> map)
         {
             var go = (GameObject)source.ShallowCopy();
-            go.name = top ? source.name + "(Clone)" : source.name;
+            map[source] = go;
             go.components = new List<Component>();
             foreach (var c in source.components)
             {
                 var cc = (Component)c.ShallowCopy();
+                map[c] = cc;
                 cc.BindTo(go);
                 if (cc is Transform t) t.ResetHierarchy();
             }
             foreach (var child in source.transform.Children.ToArray())
-                CloneHierarchy(child.gameObject, go.transform, false, false);
-            if (top)
-            {
-                go.SceneHandle = SceneManager.ActiveHandle;
-                if (parent != null) go.transform.SetParent(parent, worldPositionStays);
-            }
-            else go.transform.SetParentRaw(parent);
+                CloneHierarchy(child.gameObject, map).transform.SetParentRaw(go.transform);
             return go;
         }
 
@@ -169,6 +172,46 @@ namespace UnityEngine
             NewPointer();
             Destroyed = false;
             lock (Registry) Registry.Add(this);
+        }
+    }
+
+    // Instantiate's copy rules for the fields of copied objects: objects of the copied hierarchy
+    // become their copies, other engine objects (assets) stay shared, containers and helper objects
+    // are copied, events start without runtime listeners.
+    internal static class Cloning
+    {
+        const BindingFlags Own = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        static readonly MethodInfo Copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        internal static void Fix(Dictionary<Object, Object> map)
+        {
+            foreach (var clone in map.Values.ToList())
+                for (var t = clone.GetType(); t != typeof(Object); t = t.BaseType)
+                    if (t != typeof(Component) && t != typeof(Transform) && t != typeof(GameObject))
+                        foreach (var f in t.GetFields(Own)) f.SetValue(clone, Fresh(f.GetValue(clone), map, 0));
+        }
+
+        static object Fresh(object v, Dictionary<Object, Object> map, int depth)
+        {
+            switch (v)
+            {
+                case null or string or Delegate or Il2CppSystem.Type: return v;
+                case Object o: return map.TryGetValue(o, out var c) ? c : o;
+                case Events.UnityEventBase: return Activator.CreateInstance(v.GetType());
+            }
+            var type = v.GetType();
+            if (type.IsValueType || depth > 3) return v;
+            if (v is Array a)
+            {
+                var copy = (Array)a.Clone();
+                if (!type.GetElementType().IsValueType)
+                    for (int i = 0; i < copy.Length; i++) copy.SetValue(Fresh(copy.GetValue(i), map, depth + 1), i);
+                return copy;
+            }
+            var result = Copy.Invoke(v, null);
+            for (var t = type; t != null && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(Own)) f.SetValue(result, Fresh(f.GetValue(result), map, depth + 1));
+            return result;
         }
     }
 
