@@ -56,17 +56,14 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public float time { get; set; }
         public readonly List<(AudioClip Clip, float Volume)> OneShots = new();
-        readonly Dictionary<AudioSourceCurveType, AnimationCurve> _curves = new();
+        public readonly Dictionary<AudioSourceCurveType, AnimationCurve> CustomCurves = new();
 
         public void Play() { isPlaying = clip != null; time = 0f; }
         public void Play(ulong delay) => Play();
         public void Stop() { isPlaying = false; time = 0f; }
-        public void Pause() => isPlaying = false;
-        public void UnPause() => isPlaying = clip != null;
         public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);
         public void PlayOneShot(AudioClip c, float volumeScale) => OneShots.Add((c, volumeScale));
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _curves[type] = curve;
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => _curves.TryGetValue(type, out var c) ? c : null;
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => CustomCurves[type] = curve;
     }
 
     public class AudioListener : Behaviour
@@ -75,33 +72,11 @@ namespace UnityEngine
         public static bool pause { get; set; }
     }
 
-    public class AudioReverbFilter : Behaviour
-    {
-        public float decayTime { get; set; } = 1f;
-        public float room { get; set; } = -1000f;
-        public float dryLevel { get; set; }
-        public float reverbLevel { get; set; }
-    }
-
-    public class AudioEchoFilter : Behaviour
-    {
-        public float delay { get; set; } = 500f;
-        public float decayRatio { get; set; } = 0.5f;
-        public float wetMix { get; set; } = 1f;
-        public float dryMix { get; set; } = 1f;
-    }
-
-    public class AudioLowPassFilter : Behaviour
-    {
-        public float cutoffFrequency { get; set; } = 5000f;
-    }
+    public class AudioReverbFilter : Behaviour { }
+    public class AudioEchoFilter : Behaviour { }
 }
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object { }
-    public class AudioMixerGroup : Object
-    {
-        public AudioMixer audioMixer { get; set; }
-    }
+    public class AudioMixerGroup : Object { }
 }

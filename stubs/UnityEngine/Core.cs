@@ -47,7 +47,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new() { value = v };
         public static int NameToLayer(string name) => Names.FirstOrDefault(p => p.Value == name, new(-1, null)).Key;
         public static string LayerToName(int layer) => Names.TryGetValue(layer, out var n) ? n : "";
-        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | (1 << l));
 
         // Host hook: gives a layer its name (the game's project settings).
         public static void DefineLayer(int layer, string name) => Names[layer] = name;

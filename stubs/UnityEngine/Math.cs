@@ -299,14 +299,11 @@ namespace UnityEngine
         public static float Sqrt(float v) => MathF.Sqrt(v);
         public static float Sin(float v) => MathF.Sin(v);
         public static float Cos(float v) => MathF.Cos(v);
-        public static float Tan(float v) => MathF.Tan(v);
         public static float Asin(float v) => MathF.Asin(v);
         public static float Acos(float v) => MathF.Acos(v);
-        public static float Atan(float v) => MathF.Atan(v);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Exp(float v) => MathF.Exp(v);
         public static float Log(float v) => MathF.Log(v);
-        public static float Log10(float v) => MathF.Log10(v);
         public static float Pow(float a, float b) => MathF.Pow(a, b);
         public static float Sign(float v) => v >= 0 ? 1f : -1f;
         public static float Floor(float v) => MathF.Floor(v);
@@ -319,7 +316,6 @@ namespace UnityEngine
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - MathF.Abs(t - length); }
         public static float MoveTowards(float a, float b, float maxDelta) => MathF.Abs(b - a) <= maxDelta ? b : a + MathF.Sign(b - a) * maxDelta;
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
         public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
@@ -376,22 +372,6 @@ namespace UnityEngine
         public static bool operator !=(Color x, Color y) => !(x == y);
         public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
         public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            float max = MathF.Max(c.r, MathF.Max(c.g, c.b)), min = MathF.Min(c.r, MathF.Min(c.g, c.b)), d = max - min;
-            v = max; s = max > 0 ? d / max : 0;
-            if (d <= 0) { h = 0; return; }
-            if (max == c.r) h = (c.g - c.b) / d + (c.g < c.b ? 6 : 0);
-            else if (max == c.g) h = (c.b - c.r) / d + 2;
-            else h = (c.r - c.g) / d + 4;
-            h /= 6f;
-        }
-        public static Color HSVToRGB(float h, float s, float v)
-        {
-            h = Mathf.Repeat(h, 1f) * 6f; int i = (int)MathF.Floor(h) % 6; float f = h - MathF.Floor(h);
-            float p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
-            return i switch { 0 => new(v, t, p), 1 => new(q, v, p), 2 => new(p, v, t), 3 => new(p, q, v), 4 => new(t, p, v), _ => new(v, p, q) };
-        }
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -424,7 +404,6 @@ namespace UnityEngine
         public void Expand(float amount) => extents += new Vector3(amount, amount, amount) * 0.5f;
         public void Expand(Vector3 amount) => extents += amount * 0.5f;
         public bool Contains(Vector3 p) { var a = min; var b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
-        public bool Intersects(Bounds o) { var a = min; var b = max; var c = o.min; var d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
@@ -465,7 +444,6 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
-        public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(normal, p) + distance;
         public bool Raycast(Ray ray, out float enter)
         {
             float vdot = Vector3.Dot(ray.direction, normal), ndot = -Vector3.Dot(ray.origin, normal) - distance;
@@ -499,75 +477,22 @@ namespace UnityEngine
         public override string ToString() => string.Create(CultureInfo.InvariantCulture, $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})");
     }
 
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
-        public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
-        public float this[int row, int col]
+        public void SetColumn(int c, Vector4 v)
         {
-            get => this[row + col * 4];
-            set => this[row + col * 4] = value;
-        }
-        public float this[int i]
-        {
-            get => i switch { 0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31, 8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, 15 => m33, _ => throw new IndexOutOfRangeException() };
-            set { switch (i) { case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break; case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break; case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break; case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break; default: throw new IndexOutOfRangeException(); } }
-        }
-        public static Matrix4x4 TRS(Vector3 t, Quaternion q, Vector3 s)
-        {
-            var r = Rotate(q);
-            var m = identity;
-            for (int row = 0; row < 3; row++) { m[row, 0] = r[row, 0] * s.x; m[row, 1] = r[row, 1] * s.y; m[row, 2] = r[row, 2] * s.z; }
-            m.m03 = t.x; m.m13 = t.y; m.m23 = t.z;
-            return m;
-        }
-        public static Matrix4x4 Rotate(Quaternion q)
-        {
-            float x = q.x, y = q.y, z = q.z, w = q.w;
-            var m = identity;
-            m.m00 = 1 - 2 * (y * y + z * z); m.m01 = 2 * (x * y - w * z); m.m02 = 2 * (x * z + w * y);
-            m.m10 = 2 * (x * y + w * z); m.m11 = 1 - 2 * (x * x + z * z); m.m12 = 2 * (y * z - w * x);
-            m.m20 = 2 * (x * z - w * y); m.m21 = 2 * (y * z + w * x); m.m22 = 1 - 2 * (x * x + y * y);
-            return m;
-        }
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-        {
-            var m = new Matrix4x4();
-            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) { float s = 0; for (int k = 0; k < 4; k++) s += a[r, k] * b[k, c]; m[r, c] = s; }
-            return m;
-        }
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyPoint(Vector3 p) { var v = MultiplyPoint3x4(p); float w = m30 * p.x + m31 * p.y + m32 * p.z + m33; return w != 0 ? v / w : v; }
-        public Vector3 MultiplyVector(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
-        public Vector4 GetColumn(int c) => new(this[0, c], this[1, c], this[2, c], this[3, c]);
-        public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
-        public Matrix4x4 inverse
-        {
-            get
+            switch (c)
             {
-                // Gauss-Jordan elimination with partial pivoting.
-                var a = this; var inv = identity;
-                for (int c = 0; c < 4; c++)
-                {
-                    int p = c;
-                    for (int r = c + 1; r < 4; r++) if (MathF.Abs(a[r, c]) > MathF.Abs(a[p, c])) p = r;
-                    if (MathF.Abs(a[p, c]) < 1e-12f) return new Matrix4x4();
-                    for (int k = 0; k < 4; k++) { (a[c, k], a[p, k]) = (a[p, k], a[c, k]); (inv[c, k], inv[p, k]) = (inv[p, k], inv[c, k]); }
-                    float d = a[c, c];
-                    for (int k = 0; k < 4; k++) { a[c, k] /= d; inv[c, k] /= d; }
-                    for (int r = 0; r < 4; r++)
-                    {
-                        if (r == c) continue;
-                        float f = a[r, c];
-                        for (int k = 0; k < 4; k++) { a[r, k] -= f * a[c, k]; inv[r, k] -= f * inv[c, k]; }
-                    }
-                }
-                return inv;
+                case 0: m00 = v.x; m10 = v.y; m20 = v.z; m30 = v.w; break;
+                case 1: m01 = v.x; m11 = v.y; m21 = v.z; m31 = v.w; break;
+                case 2: m02 = v.x; m12 = v.y; m22 = v.z; m32 = v.w; break;
+                case 3: m03 = v.x; m13 = v.y; m23 = v.z; m33 = v.w; break;
+                default: throw new IndexOutOfRangeException();
             }
         }
-        public bool Equals(Matrix4x4 o) { for (int i = 0; i < 16; i++) if (this[i] != o[i]) return false; return true; }
-        public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
-        public override int GetHashCode() => HashCode.Combine(m00, m11, m22, m03, m13, m23);
+        public Vector3 MultiplyPoint3x4(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
+        public Vector3 MultiplyVector(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
     }
 
     public static class Random
@@ -583,7 +508,5 @@ namespace UnityEngine
         }
         public static Vector3 insideUnitSphere => onUnitSphere * MathF.Cbrt(value);
         public static Vector2 insideUnitCircle { get { float t = Range(0f, 2f * MathF.PI), r = MathF.Sqrt(value); return new(r * MathF.Cos(t), r * MathF.Sin(t)); } }
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
     }
 }

@@ -454,7 +454,6 @@ namespace UnityEngine
             _parent.Children.Insert(Math.Clamp(index, 0, _parent.Children.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform p)
         {
             for (var t = this; t != null; t = t._parent) if (t == p) return true;
@@ -495,16 +494,6 @@ namespace UnityEngine
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
-        public Matrix4x4 localToWorldMatrix
-        {
-            get
-            {
-                var m = Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
-                return _parent != null ? _parent.localToWorldMatrix * m : m;
-            }
-        }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
         public Vector3 TransformPoint(Vector3 p)
         {
             var v = _localPosition + _localRotation * Vector3.Scale(_localScale, p);
@@ -521,12 +510,6 @@ namespace UnityEngine
         {
             var v = _localRotation * Vector3.Scale(_localScale, p);
             return _parent != null ? _parent.TransformVector(v) : v;
-        }
-        public Vector3 InverseTransformVector(Vector3 p)
-        {
-            var q = _parent != null ? _parent.InverseTransformVector(p) : p;
-            var v = Quaternion.Inverse(_localRotation) * q;
-            return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;

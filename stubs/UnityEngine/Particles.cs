@@ -60,7 +60,6 @@ namespace UnityEngine
         public class MainModule
         {
             public bool loop = true, playOnAwake = true;
-            public float duration = 5f, simulationSpeed = 1f;
             public int maxParticles = 1000;
             public ParticleSystemSimulationSpace simulationSpace;
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, gravityModifier = 0f;
@@ -70,14 +69,14 @@ namespace UnityEngine
         public class EmissionModule
         {
             public bool enabled = true;
-            public MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f;
+            public MinMaxCurve rateOverTime = 10f;
         }
 
         public class ShapeModule
         {
             public bool enabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float angle = 25f, radius = 1f, radiusThickness = 1f, arc = 360f;
+            public float angle = 25f, radius = 1f;
             public Vector3 position, rotation, scale = Vector3.one;
         }
 
@@ -103,8 +102,6 @@ namespace UnityEngine
         public NoiseModule noise { get; } = new();
 
         public bool isPlaying { get; private set; }
-        public bool isEmitting => isPlaying;
-        public bool isStopped => !isPlaying && particleCount == 0;
         public int particleCount { get; private set; }
         public uint randomSeed { get; set; }
         public readonly List<EmitParams> Emitted = new();

@@ -24,20 +24,10 @@ namespace UnityEngine
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
-    public class PhysicMaterial : Object
-    {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-    }
-
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material { get => sharedMaterial ??= new PhysicMaterial(); set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         // World-space axis-aligned bounds of the shape.
@@ -111,9 +101,6 @@ namespace UnityEngine
     {
         public float radius { get; set; } = 0.5f;
         public float suspensionDistance { get; set; } = 0.3f;
-        public float motorTorque { get; set; }
-        public float brakeTorque { get; set; }
-        public float steerAngle { get; set; }
         public Vector3 center { get; set; }
         public override Bounds bounds => new(transform.TransformPoint(center), Vector3.one * (2f * radius));
 
@@ -159,7 +146,7 @@ namespace UnityEngine
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        bool _sleeping;
+        internal bool Sleeping;
 
         public readonly List<(string Kind, Vector3 Value, Vector3 Point, ForceMode Mode)> AppliedForces = new();
 
@@ -187,7 +174,7 @@ namespace UnityEngine
         {
             AppliedForces.Add((kind, force, point, mode));
             if (isKinematic) return;
-            _sleeping = false;
+            Sleeping = false;
             if (mode == ForceMode.Impulse) velocity += force / MathF.Max(mass, 1e-6f);
             else if (mode == ForceMode.VelocityChange) velocity += force;
         }
@@ -208,12 +195,8 @@ namespace UnityEngine
             return hits.OrderBy(h => h.distance).ToArray();
         }
 
-        public Vector3 GetPointVelocity(Vector3 p) => velocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass);
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
-        public void Sleep() { _sleeping = true; velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() => _sleeping = false;
-        public bool IsSleeping() => _sleeping;
+        public void Sleep() { Sleeping = true; velocity = Vector3.zero; angularVelocity = Vector3.zero; }
+        public void WakeUp() => Sleeping = false;
     }
 
     public class Joint : Component
@@ -222,8 +205,6 @@ namespace UnityEngine
         public Vector3 anchor { get; set; }
         public Vector3 connectedAnchor { get; set; }
         public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
         public bool enableCollision { get; set; }
         public float connectedMassScale { get; set; } = 1f;
     }
@@ -245,7 +226,6 @@ namespace UnityEngine
             }
         }
     }
-    public class FixedJoint : Joint { }
     public class ConfigurableJoint : Joint
     {
         public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;

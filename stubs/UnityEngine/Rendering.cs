@@ -42,7 +42,6 @@ namespace UnityEngine
         MaterialPropertyBlock _block;
         public void SetPropertyBlock(MaterialPropertyBlock block) => _block = block;
         public void GetPropertyBlock(MaterialPropertyBlock block) { if (_block != null) block.CopyFrom(_block); }
-        public bool HasPropertyBlock() => _block != null;
     }
 
     public class MeshRenderer : Renderer
@@ -58,9 +57,8 @@ namespace UnityEngine
         public bool updateWhenOffscreen { get; set; }
         Bounds? _localBounds;
         public Bounds localBounds { get => _localBounds ?? sharedMesh?.bounds ?? default; set => _localBounds = value; }
-        readonly Dictionary<int, float> _blend = new();
-        public float GetBlendShapeWeight(int i) => _blend.TryGetValue(i, out var w) ? w : 0f;
-        public void SetBlendShapeWeight(int i, float w) => _blend[i] = w;
+        public readonly Dictionary<int, float> BlendShapeWeights = new();
+        public void SetBlendShapeWeight(int i, float w) => BlendShapeWeights[i] = w;
         public void BakeMesh(Mesh mesh) { if (sharedMesh != null) mesh.CopyFrom(sharedMesh); }
         public override Bounds bounds => Collider.BoxBounds(rootBone ?? transform, localBounds.center, localBounds.size);
     }
@@ -81,7 +79,6 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public void SetPosition(int i, Vector3 p) => _points[i] = p;
-        public Vector3 GetPosition(int i) => _points[i];
         public void SetPositions(Il2CppStructArray<Vector3> points) { _points = points.ToArray(); }
     }
 
@@ -162,7 +159,6 @@ namespace UnityEngine
         }
         public void RecalculateNormals() => _normals = new Vector3[_vertices.Length];
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
         internal void CopyFrom(Mesh m)
         {
             _vertices = (Vector3[])m._vertices.Clone(); _normals = (Vector3[])m._normals.Clone(); _uv = (Vector2[])m._uv.Clone();
@@ -199,7 +195,6 @@ namespace UnityEngine
         public ShaderPropertyType GetPropertyType(int i) => Properties[i].Type;
         public int FindPropertyIndex(string name) => Properties.FindIndex(p => p.Name == name);
         public Vector2 GetPropertyRangeLimits(int i) => new(0f, 1f);
-        public float GetPropertyDefaultFloatValue(int i) => 0f;
         internal void Declare(string name, ShaderPropertyType type) { if (FindPropertyIndex(name) < 0) Properties.Add((name, type)); }
 
         public static readonly Dictionary<string, object> Globals = new();
@@ -218,14 +213,14 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, object> _values = new();
-        readonly HashSet<string> _keywords = new();
+        internal readonly HashSet<string> Keywords = new();
         internal bool IsInstance;
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
         public Material(Material source)
         {
             shader = source.shader; name = source.name; renderQueue = source.renderQueue;
             foreach (var p in source._values) _values[p.Key] = p.Value;
-            _keywords.UnionWith(source._keywords);
+            Keywords.UnionWith(source.Keywords);
         }
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
@@ -250,10 +245,8 @@ namespace UnityEngine
         public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
         public void SetInt(string n, int v) => SetFloat(n, v);
         public void SetInt(int id, int v) => SetFloat(id, v);
-        public int GetInt(string n) => (int)GetFloat(n);
         public void SetVector(string n, Vector4 v) => Set(n, v, ShaderPropertyType.Vector);
         public void SetVector(int id, Vector4 v) => SetVector(Shader.NameOf(id), v);
-        public Vector4 GetVector(string n) => Get(n, Vector4.zero);
         public void SetVectorArray(string n, Il2CppStructArray<Vector4> v) => Set(n, v.ToArray(), ShaderPropertyType.Vector);
         public void SetVectorArray(int id, Il2CppStructArray<Vector4> v) => SetVectorArray(Shader.NameOf(id), v);
         public void SetTexture(string n, Texture t) => Set(n, t, ShaderPropertyType.Texture);
@@ -262,9 +255,8 @@ namespace UnityEngine
         public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
         public void SetTextureScale(string n, Vector2 s) => _values[n + "_ST.scale"] = s;
         public void SetTextureOffset(string n, Vector2 o) => _values[n + "_ST.offset"] = o;
-        public void EnableKeyword(string k) => _keywords.Add(k);
-        public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
+        public void EnableKeyword(string k) => Keywords.Add(k);
+        public void DisableKeyword(string k) => Keywords.Remove(k);
     }
 
     public class MaterialPropertyBlock
@@ -292,7 +284,6 @@ namespace UnityEngine
     {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         public static Camera current => main;
-        public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
@@ -303,20 +294,12 @@ namespace UnityEngine
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = Color.black;
         public RenderTexture targetTexture { get; set; }
-        public bool allowHDR { get; set; }
         public bool allowMSAA { get; set; }
         public int RenderCount { get; private set; }
         public void Render()
         {
             RenderCount++;
             if (targetTexture != null && clearFlags == CameraClearFlags.SolidColor) Array.Fill(targetTexture.Pixels, backgroundColor);
-        }
-        public Vector3 WorldToViewportPoint(Vector3 p)
-        {
-            var l = transform.InverseTransformPoint(p);
-            if (orthographic) return new Vector3(0.5f + l.x / (2f * orthographicSize * aspect), 0.5f + l.y / (2f * orthographicSize), l.z);
-            float h = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * l.z;
-            return h == 0 ? new Vector3(0.5f, 0.5f, l.z) : new Vector3(0.5f + l.x / (2f * h * aspect), 0.5f + l.y / (2f * h), l.z);
         }
     }
 
@@ -329,7 +312,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
     }
 

@@ -16,9 +16,7 @@ namespace Il2CppTMPro
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     public enum AtlasPopulationMode { Static, Dynamic }
 
-    public class TMP_Asset : ScriptableObject { }
-
-    public class TMP_FontAsset : TMP_Asset
+    public class TMP_FontAsset : ScriptableObject
     {
         readonly HashSet<uint> _characters = new();
         public Font sourceFontFile { get; private set; }
@@ -62,7 +60,6 @@ namespace Il2CppTMPro
         public Color32 outlineColor { get; set; } = new(0, 0, 0, 255);
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         public int MeshUpdates { get; private set; }
-        public void SetText(string value) => text = value;
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => MeshUpdates++;
     }
 

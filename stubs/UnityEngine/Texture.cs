@@ -46,12 +46,10 @@ namespace UnityEngine
     {
         static Texture2D _white;
         public static Texture2D whiteTexture => _white ??= Filled(Color.white);
-        public static Texture2D blackTexture => Filled(Color.black);
         static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); Array.Fill(t.Pixels, c); return t; }
 
         bool _readable = true;
         public TextureFormat format { get; private set; }
-        public int mipmapCount { get; }
         public override bool isReadable => _readable;
         public int ApplyCount { get; private set; }
 
@@ -61,7 +59,6 @@ namespace UnityEngine
         {
             Resize(width, height);
             this.format = format;
-            mipmapCount = mipChain ? 1 + (int)MathF.Log2(Math.Max(1, Math.Max(width, height))) : 1;
         }
 
         public Color GetPixel(int x, int y) => Pixels[Wrap(y, H) * W + Wrap(x, W)];
@@ -84,8 +81,6 @@ namespace UnityEngine
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { ApplyCount++; if (makeNoLongerReadable) _readable = false; }
-        public bool Reinitialize(int w, int h) { Resize(w, h); return true; }
-        public bool Reinitialize(int w, int h, TextureFormat f, bool mipChain) { format = f; Resize(w, h); return true; }
 
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) => ReadPixels(source, destX, destY);
         public void ReadPixels(Rect source, int destX, int destY)
@@ -142,13 +137,12 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        bool _created;
+        public bool Created { get; private set; }
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { Resize(width, height); this.depth = depth; this.format = format; }
         public RenderTexture(RenderTexture source) : this(source.width, source.height, source.depth, source.format) { antiAliasing = source.antiAliasing; }
-        public bool Create() => _created = true;
-        public bool IsCreated() => _created;
-        public void Release() => _created = false;
+        public bool Create() => Created = true;
+        public void Release() => Created = false;
         public static RenderTexture GetTemporary(int width, int height, int depth = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new(width, height, depth, format);
         public static void ReleaseTemporary(RenderTexture rt) { rt?.Release(); Destroy(rt); }
     }

@@ -1,5 +1,5 @@
 // Stand-in for the engine's UI: RectTransform, Canvas, CanvasGroup, fonts, sprites, TextMesh,
-// UnityEngine.UI (Graphic, Image, RawImage, Text, Button, Toggle, Mask, Outline, layout),
+// UnityEngine.UI (Graphic, Image, RawImage, Text, Button),
 // UnityEngine.Events (UnityEvent) and UnityEngine.EventSystems. Plain: nothing is laid out or drawn;
 // the components keep what is set on them. Button.onClick.Invoke() runs the listeners, which is how
 // a press is simulated.
@@ -36,14 +36,6 @@ namespace UnityEngine
                 return new Rect(-Vector2.Scale(size, pivot), size);
             }
         }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var parentSize = parent is RectTransform p ? p.rect.size : Vector2.zero;
-            var d = sizeDelta;
-            d[(int)axis] = size - parentSize[(int)axis] * (anchorMax[(int)axis] - anchorMin[(int)axis]);
-            sizeDelta = d;
-        }
-        public enum Axis { Horizontal, Vertical }
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -65,7 +57,6 @@ namespace UnityEngine
         public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
     }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
     public class Canvas : Behaviour
     {
@@ -74,9 +65,6 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public static void ForceUpdateCanvases() { }
     }
 
     public class CanvasGroup : Behaviour
@@ -106,33 +94,14 @@ namespace UnityEngine
         public static string[] GetOSInstalledFontNames() => new string[0];
     }
 
-    public class Sprite : Object
-    {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
-    }
-
-    public class SpriteRenderer : Renderer
-    {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-    }
+    public class SpriteRenderer : Renderer { }
 
     public class TextMesh : Component
     {
         public string text { get; set; } = "";
-        public Color color { get; set; } = Color.white;
         public int fontSize { get; set; }
         public float characterSize { get; set; } = 1f;
-        public TextAnchor anchor { get; set; }
-        public TextAlignment alignment { get; set; }
-        public FontStyle fontStyle { get; set; }
-        public Font font { get; set; }
-        public bool richText { get; set; } = true;
     }
-    public enum TextAlignment { Left, Center, Right }
 }
 
 namespace UnityEngine.Events
@@ -146,35 +115,18 @@ namespace UnityEngine.Events
         public static implicit operator UnityAction(Action body) => body == null ? null : new UnityAction(body);
     }
 
-    public class UnityAction<T> : Il2CppSystem.Object
-    {
-        readonly Action<T> _body;
-        public UnityAction(Action<T> body) => _body = body;
-        public void Invoke(T value) => _body?.Invoke(value);
-        public static implicit operator UnityAction<T>(Action<T> body) => body == null ? null : new UnityAction<T>(body);
-    }
-
     public class UnityEventBase
     {
         protected readonly List<object> Listeners = new();
         public void RemoveAllListeners() => Listeners.Clear();
-        public int GetPersistentEventCount() => 0;
-        public int ListenerCount => Listeners.Count;
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Listeners.Add(call);
-        public void RemoveListener(UnityAction call) => Listeners.Remove(call);
         public void Invoke() { foreach (UnityAction a in Listeners.ToArray()) a.Invoke(); }
     }
 
-    public class UnityEvent<T> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T> call) => Listeners.Add(call);
-        public void RemoveListener(UnityAction<T> call) => Listeners.Remove(call);
-        public void Invoke(T value) { foreach (UnityAction<T> a in Listeners.ToArray()) a.Invoke(value); }
-    }
 }
 
 namespace UnityEngine.EventSystems
@@ -184,28 +136,7 @@ namespace UnityEngine.EventSystems
         internal override bool NeedsRectTransform => true;
     }
 
-    public class EventSystem : UIBehaviour
-    {
-        public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject go) => currentSelectedGameObject = go;
-    }
-
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) => currentInputModule = eventSystem;
-        public EventSystem currentInputModule { get; }
-        public GameObject selectedObject { get; set; }
-        public bool used { get; private set; }
-        public void Use() => used = true;
-    }
-
-    public class PointerEventData : BaseEventData
-    {
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 position { get; set; }
-        public GameObject pointerEnter { get; set; }
-    }
+    public class BaseEventData { }
 }
 
 namespace UnityEngine.UI
@@ -218,26 +149,13 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>(true);
         public void SetAllDirty() { }
-        public void SetVerticesDirty() { }
-        public void SetMaterialDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { var c = color; c.a = alpha; color = c; }
     }
 
     public class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
-    public class Image : MaskableGraphic
-    {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get; set; } = 1f;
-        public bool preserveAspect { get; set; }
-    }
+    public class Image : MaskableGraphic { }
 
     public class RawImage : MaskableGraphic
     {
@@ -248,27 +166,16 @@ namespace UnityEngine.UI
     public class Text : MaskableGraphic
     {
         public string text { get; set; } = "";
-        public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
-        public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
-        public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
-        public bool resizeTextForBestFit { get; set; }
-        public float lineSpacing { get; set; } = 1f;
     }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 
     public struct ColorBlock
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
+        public float fadeDuration;
         public static ColorBlock defaultColorBlock => new()
         {
             normalColor = Color.white, highlightedColor = new(0.96f, 0.96f, 0.96f), pressedColor = new(0.78f, 0.78f, 0.78f),
-            selectedColor = new(0.96f, 0.96f, 0.96f), disabledColor = new(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1f, fadeDuration = 0.1f,
+            selectedColor = new(0.96f, 0.96f, 0.96f), disabledColor = new(0.78f, 0.78f, 0.78f, 0.5f), fadeDuration = 0.1f,
         };
     }
 
@@ -305,45 +212,4 @@ namespace UnityEngine.UI
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new();
     }
-
-    public class Toggle : Selectable
-    {
-        public class ToggleEvent : UnityEvent<bool> { }
-        bool _isOn;
-        public ToggleEvent onValueChanged { get; set; } = new();
-        public Graphic graphic { get; set; }
-        public bool isOn { get => _isOn; set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); } }
-        public void SetIsOnWithoutNotify(bool value) => _isOn = value;
-    }
-
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-    }
-
-    public class Outline : UIBehaviour
-    {
-        public Color effectColor { get; set; } = new(0, 0, 0, 0.5f);
-        public Vector2 effectDistance { get; set; } = new(1, -1);
-        public bool useGraphicAlpha { get; set; } = true;
-    }
-
-    public class LayoutElement : UIBehaviour
-    {
-        public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1;
-        public float minHeight { get; set; } = -1;
-        public float preferredWidth { get; set; } = -1;
-        public float preferredHeight { get; set; } = -1;
-        public float flexibleWidth { get; set; } = -1;
-        public float flexibleHeight { get; set; } = -1;
-    }
-
-    public class CanvasScaler : UIBehaviour
-    {
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
-    }
-
-    public class GraphicRaycaster : UIBehaviour { }
 }
