@@ -24,10 +24,13 @@ namespace UnityEngine
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
+    public class PhysicMaterial : Object { }
+
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
+        public PhysicMaterial sharedMaterial { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         // World-space axis-aligned bounds of the shape.
