@@ -1,0 +1,253 @@
+// Host hook of the game stand-in (not part of the game's own surface): the program that plays the
+// game's part builds the local player rig and the UI rig, installs spawnable crates, builds guns
+// and magazines, and advances the game's own per-frame work (projectiles in flight, vehicles)
+// through this class. Game actions themselves are the game types' own methods
+// (Gun.Fire, Hand.AttachObject, InventorySlotReceiver.OnHandDrop, Poolee.Despawn, ...).
+using Il2CppSLZ.Bonelab;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.AI;
+using Il2CppSLZ.Marrow.Data;
+using Il2CppSLZ.Marrow.Interaction;
+using Il2CppSLZ.Marrow.Warehouse;
+using UnityEngine;
+
+namespace GameHost
+{
+    public static class GameWorld
+    {
+        public static RigManager LocalRig { get; private set; }
+
+        /// <summary>Builds the local player's rig (and the UI rig and ammo pouch) with its feet at the position.</summary>
+        public static RigManager CreateLocalRig(Vector3 position)
+        {
+            LocalRig = CreateRig("[RigManager (Blank)]", position);
+            AmmoInventory.Instance = LocalRig.gameObject.AddComponent<AmmoInventory>();
+            CreateUIRig();
+            return LocalRig;
+        }
+
+        /// <summary>Builds a player rig: physics rig with head, chest, pelvis, feet, hands and body-part receivers; remap rig; controller rig; holsters; avatar.</summary>
+        public static RigManager CreateRig(string name, Vector3 position)
+        {
+            var root = new GameObject(name);
+            root.transform.position = position;
+            var rig = root.AddComponent<RigManager>();
+            rig.health = root.AddComponent<Player_Health>();
+            var proxy = root.AddComponent<TriggerRefProxy>();
+            proxy.triggerType = TriggerRefProxy.TriggerType.Player;
+            proxy.root = root;
+
+            var physics = Child(root.transform, "PhysicsRig", Vector3.zero).gameObject.AddComponent<PhysicsRig>();
+            physics.manager = rig;
+            physics.marrowEntity = physics.gameObject.AddComponent<MarrowEntity>();
+            rig.physicsRig = physics;
+            Transform body = physics.transform;
+            physics.m_pelvis = Part(rig, body, "Pelvis", new Vector3(0f, 1f, 0f), 0.15f, PlayerDamageReceiver.BodyPart.STOMACH);
+            physics.m_chest = Part(rig, body, "Chest", new Vector3(0f, 1.35f, 0f), 0.2f, PlayerDamageReceiver.BodyPart.CHEST);
+            physics.m_head = Part(rig, body, "Head", new Vector3(0f, 1.7f, 0f), 0.12f, PlayerDamageReceiver.BodyPart.HEAD);
+            physics.m_kneeLf = Part(rig, body, "KneeLf", new Vector3(-0.12f, 0.5f, 0f), 0.08f, PlayerDamageReceiver.BodyPart.LEFTLOWERLEG);
+            physics.m_kneeRt = Part(rig, body, "KneeRt", new Vector3(0.12f, 0.5f, 0f), 0.08f, PlayerDamageReceiver.BodyPart.RIGHTLOWERLEG);
+            physics.m_footLf = Child(body, "FootLf", new Vector3(-0.12f, 0.05f, 0f));
+            physics.m_footRt = Child(body, "FootRt", new Vector3(0.12f, 0.05f, 0f));
+            physics.feet = Child(body, "Feet", Vector3.zero).gameObject;
+            physics.rbFeet = physics.feet.AddComponent<Rigidbody>();
+            physics.rbKnee = physics.m_kneeLf.gameObject.AddComponent<Rigidbody>();
+            physics.torso = physics.m_chest.gameObject.AddComponent<PhysTorso>();
+            physics.torso.rbPelvis = physics.m_pelvis.gameObject.AddComponent<Rigidbody>();
+            physics.torso.rbChest = physics.m_chest.gameObject.AddComponent<Rigidbody>();
+            physics.torso.rbHead = physics.m_head.gameObject.AddComponent<Rigidbody>();
+            physics.physG = physics.feet.AddComponent<PhysGrounder>();
+            physics.leftHand = MakeHand(rig, physics, Handedness.LEFT, new Vector3(-0.3f, 1.2f, 0.3f));
+            physics.rightHand = MakeHand(rig, physics, Handedness.RIGHT, new Vector3(0.3f, 1.2f, 0.3f));
+            physics.m_handLf = physics.leftHand.transform;
+            physics.m_handRt = physics.rightHand.transform;
+
+            var remap = Child(root.transform, "RemapRig", Vector3.zero).gameObject.AddComponent<RemapRig>();
+            remap.manager = rig;
+            rig.remapHeptaRig = remap;
+            rig.remapRigs = new[] { remap };
+
+            var controllers = Child(root.transform, "ControllerRig", Vector3.zero).gameObject.AddComponent<OpenControllerRig>();
+            controllers.headset = Child(controllers.transform, "Headset", new Vector3(0f, 1.7f, 0f));
+            controllers.leftController = Child(controllers.transform, "LeftController", new Vector3(-0.3f, 1.2f, 0.3f)).gameObject.AddComponent<BaseController>();
+            controllers.leftController.handedness = Handedness.LEFT;
+            controllers.rightController = Child(controllers.transform, "RightController", new Vector3(0.3f, 1.2f, 0.3f)).gameObject.AddComponent<BaseController>();
+            controllers.rightController.handedness = Handedness.RIGHT;
+            rig.openControllerRig = controllers;
+
+            Child(physics.m_pelvis, "SideRt", new Vector3(0.2f, 0f, 0f)).gameObject.AddComponent<InventorySlotReceiver>().slotType = SlotType.HIP | SlotType.BODY;
+            Child(physics.m_chest, "BackRt", new Vector3(0.15f, 0.1f, -0.15f)).gameObject.AddComponent<InventorySlotReceiver>().slotType = SlotType.SHOULDER | SlotType.BODY;
+            rig.avatar = Child(root.transform, "Avatar", Vector3.zero).gameObject.AddComponent<Il2CppSLZ.VRMK.Avatar>();
+            return rig;
+        }
+
+        static Hand MakeHand(RigManager rig, PhysicsRig physics, Handedness side, Vector3 at)
+        {
+            string label = side == Handedness.LEFT ? "Hand (left)" : "Hand (right)";
+            var part = side == Handedness.LEFT ? PlayerDamageReceiver.BodyPart.LEFTHAND : PlayerDamageReceiver.BodyPart.RIGHTHAND;
+            Transform t = Part(rig, physics.transform, label, at, 0.06f, part);
+            var hand = t.gameObject.AddComponent<Hand>();
+            hand.handedness = side;
+            hand.manager = rig;
+            hand.palmPositionTransform = Child(t, "Palm", new Vector3(0f, 0f, 0.05f));
+            hand.Animator = t.gameObject.AddComponent<HandPoseAnimator>();
+            hand.physHand = t.gameObject.AddComponent<PhysHand>();
+            hand.physHand.hand = hand;
+            hand.physHand.physBody = physics;
+            t.GetComponent<PlayerDamageReceiver>().hand = hand;
+            return hand;
+        }
+
+        /// <summary>A body part: a sphere collider with the damage receiver for that part.</summary>
+        static Transform Part(RigManager rig, Transform parent, string name, Vector3 at, float radius, PlayerDamageReceiver.BodyPart part)
+        {
+            Transform t = Child(parent, name, at);
+            t.gameObject.AddComponent<SphereCollider>().radius = radius;
+            var receiver = t.gameObject.AddComponent<PlayerDamageReceiver>();
+            receiver.bodyPart = part;
+            receiver.health = rig.health;
+            return t;
+        }
+
+        static Transform Child(Transform parent, string name, Vector3 localPosition)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = localPosition;
+            return go.transform;
+        }
+
+        static void CreateUIRig()
+        {
+            var root = new GameObject("UIRig");
+            var ui = root.AddComponent<UIRig>();
+            UIRig.Instance = ui;
+            ui.leftUIController = Child(root.transform, "LeftUIController", Vector3.zero).gameObject.AddComponent<UIControllerInput>();
+            ui.rightUIController = Child(root.transform, "RightUIController", Vector3.zero).gameObject.AddComponent<UIControllerInput>();
+            ui.leftUIController._cursorTarget = LocalRig.openControllerRig.leftController.transform;
+            ui.rightUIController._cursorTarget = LocalRig.openControllerRig.rightController.transform;
+            Transform feedback = Child(Child(root.transform, "DATAMANAGER", Vector3.zero), "CONTROL_FEEDBACK", Vector3.zero);
+            feedback.gameObject.AddComponent<Feedback_Tactile>();
+            feedback.gameObject.AddComponent<Feedback_Audio>();
+
+            var menu = Child(root.transform, "PopUpMenu", Vector3.zero).gameObject.AddComponent<PopUpMenuView>();
+            PopUpMenuView.instance = menu;
+            ui.popUpMenu = menu;
+            menu.radialPageView = Child(menu.transform, "RadialPage", Vector3.zero).gameObject.AddComponent<PageView>();
+            menu.preferencesPanelView = Child(menu.transform, "PreferencesPanel", Vector3.zero).gameObject.AddComponent<PreferencesPanelView>();
+            var pages = new GameObject[3];
+            for (int i = 0; i < pages.Length; i++) pages[i] = Child(menu.preferencesPanelView.transform, "Page" + i, Vector3.zero).gameObject;
+            menu.preferencesPanelView.pages = pages;
+            menu.cursorStart = Child(menu.transform, "CursorStart", Vector3.zero).gameObject;
+            menu.cursorMid = Child(menu.transform, "CursorMid", Vector3.zero).gameObject;
+            menu.cursorEnd = Child(menu.transform, "CursorEnd", Vector3.zero).gameObject;
+        }
+
+        /// <summary>Presses the radial menu item in the direction; false when there is none.</summary>
+        public static bool PressRadialItem(PageItem.Directions direction)
+        {
+            PageItem item = UIRig.Instance?.popUpMenu?.radialPageView?.m_HomePage.items.Find(i => i != null && i.direction == direction);
+            if (item == null) return false;
+            item.callback?.Invoke();
+            return true;
+        }
+
+        /// <summary>Installs a spawnable crate whose copies come from build.</summary>
+        public static SpawnableCrate InstallCrate(string barcode, string title, Func<GameObject> build)
+        {
+            var crate = ScriptableObject.CreateInstance<SpawnableCrate>();
+            crate.name = title;
+            crate.Title = title;
+            crate.Barcode = new Barcode(barcode);
+            crate.Build = build;
+            AssetWarehouse.Instance.AddCrate(crate);
+            return crate;
+        }
+
+        /// <summary>A cartridge whose projectile flies at the velocity and deals the damage.</summary>
+        public static CartridgeData CreateCartridge(string name, float velocity, float damage)
+        {
+            var projectile = ScriptableObject.CreateInstance<ProjectileData>();
+            projectile.name = name + " projectile";
+            projectile.startVelocity = velocity;
+            projectile.damageMultiplier = damage;
+            var cartridge = ScriptableObject.CreateInstance<CartridgeData>();
+            cartridge.name = name;
+            cartridge.Name = name;
+            cartridge.projectile = projectile;
+            return cartridge;
+        }
+
+        /// <summary>A gun: host, body, trigger grip, fire point, sound and a weapon slot of the kind.</summary>
+        public static Gun BuildGun(string name, CartridgeData cartridge, SlotType slot)
+        {
+            var root = new GameObject(name);
+            var host = root.AddComponent<InteractableHost>();
+            host._marrowBody = root.AddComponent<MarrowBody>();
+            host._marrowBody.Validate(root.AddComponent<Rigidbody>(), host.marrowEntity = root.AddComponent<MarrowEntity>());
+            var gun = root.AddComponent<Gun>();
+            gun.host = host;
+            gun.defaultCartridge = cartridge;
+            gun.gunSFX = root.AddComponent<GunSFX>();
+            gun.gunSFX._gunshotMap = root.AddComponent<Il2CppSLZ.Marrow.Audio.ManagedAudioPlayer>();
+            gun.gunSFX._gunshotMap._clip = AudioClip.Create(name + " shot", 4410, 1, 44100, false);
+            gun.firePointTransform = Child(root.transform, "firePoint", new Vector3(0f, 0.05f, 0.4f));
+            gun.triggerGrip = Child(root.transform, "TriggerGrip", Vector3.zero).gameObject.AddComponent<TargetGrip>();
+            host.DecorateHostOnChildGrips(root.transform);
+            Child(root.transform, "WeaponSlot", Vector3.zero).gameObject.AddComponent<WeaponSlot>().slotType = slot;
+            return gun;
+        }
+
+        /// <summary>A magazine holding the rounds of the cartridge.</summary>
+        public static Magazine BuildMagazine(CartridgeData cartridge, int rounds)
+        {
+            var magazine = new GameObject("Magazine").AddComponent<Magazine>();
+            magazine.magazineState.cartridgeData = cartridge;
+            magazine.magazineState.maxRounds = Math.Max(rounds, magazine.magazineState.maxRounds);
+            magazine.magazineState.SetCartridge(rounds);
+            return magazine;
+        }
+
+        /// <summary>Seats the magazine in the gun's well and runs Magazine.OnInsert.</summary>
+        public static void InsertMagazine(Gun gun, Magazine magazine)
+        {
+            if (gun.magazine) EjectMagazine(gun);
+            magazine.transform.SetParent(gun.transform, false);
+            gun.magazine = magazine;
+            magazine.OnInsert();
+        }
+
+        /// <summary>Runs Magazine.OnEject and drops the magazine out of the gun.</summary>
+        public static Magazine EjectMagazine(Gun gun)
+        {
+            Magazine magazine = gun.magazine;
+            if (!magazine) return null;
+            magazine.OnEject();
+            gun.magazine = null;
+            magazine.transform.SetParent(null, true);
+            return magazine;
+        }
+
+        /// <summary>An explosion at the position; its OnEnable pushes and damages what is in the radius.</summary>
+        public static SimpleExplosionForce Explode(Vector3 position, float radius, float power, float damage)
+        {
+            var go = new GameObject("Explosion");
+            go.transform.position = position;
+            var blast = go.AddComponent<SimpleExplosionForce>();
+            blast.radius = radius;
+            blast.power = power;
+            blast.damage = damage;
+            blast.OnEnable();
+            return blast;
+        }
+
+        /// <summary>The game's own per-frame work: projectiles in flight and vehicles. The host calls it once a frame.</summary>
+        public static void Step()
+        {
+            foreach (Projectile projectile in UnityEngine.Object.FindObjectsOfType<Projectile>())
+                if (projectile && !projectile.isFinished) projectile.Update();
+            foreach (Atv atv in UnityEngine.Object.FindObjectsOfType<Atv>())
+                if (atv && atv.isActiveAndEnabled) atv.Update();
+        }
+    }
+}

@@ -1,0 +1,37 @@
+// Stands in for the rest of the game that the mod touches: the time manager's slow motion, decal
+// projectors, and the avatar (Il2CppSLZ.Marrow, Il2CppSLZ.VFX, Il2CppSLZ.VRMK).
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace Il2CppSLZ.Marrow
+{
+    public static class TimeManager
+    {
+        public static bool slowMoEnabled = true;
+    }
+}
+
+namespace Il2CppSLZ.VFX
+{
+    /// <summary>The texture atlas a decal is cut from.</summary>
+    public class DecalAtlasData : ScriptableObject { }
+
+    public class DecalProjector : MonoBehaviour
+    {
+        public Material decalMaterial;
+        public DecalAtlasData atlasData;
+        public int decalsApplied;
+
+        /// <summary>Projects the decal onto what lies under it (only counted).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ApplyDecal() => decalsApplied++;
+    }
+}
+
+namespace Il2CppSLZ.VRMK
+{
+    public class Avatar : MonoBehaviour
+    {
+        public Animator animator;
+    }
+}

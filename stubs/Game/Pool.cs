@@ -1,0 +1,113 @@
+// Stands in for the game's spawning and pooling: Spawnable, AssetSpawner, the Poolee on every
+// spawned object, and the spawn gun (Il2CppSLZ.Marrow.Data, .Pool, Il2CppSLZ.Bonelab). A spawn runs
+// AssetSpawner.Spawn -> Poolee.OnSpawn -> Poolee.OnSpawnEvent -> the spawn callback; a despawn runs
+// Poolee.Despawn -> Poolee.OnDespawnEvent.
+using System.Runtime.CompilerServices;
+using Il2CppInterop.Runtime.InteropTypes;
+using Il2CppSLZ.Marrow.Data;
+using Il2CppSLZ.Marrow.Pool;
+using Il2CppSLZ.Marrow.Warehouse;
+using UnityEngine;
+
+namespace Il2CppSLZ.Marrow.Data
+{
+    public class Spawnable : Il2CppObjectBase
+    {
+        public SpawnableCrateReference crateRef;
+    }
+}
+
+namespace Il2CppSLZ.Marrow.Pool
+{
+    public class Poolee : MonoBehaviour
+    {
+        public SpawnableCrate SpawnableCrate;
+        public bool IsInPool = true;
+        public int spawnCount;
+
+        /// <summary>Taken out of the pool and placed in the world.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnSpawn()
+        {
+            IsInPool = false;
+            spawnCount++;
+            gameObject.SetActive(true);
+            OnSpawnEvent();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnSpawnEvent()
+        {
+            foreach (Magazine magazine in GetComponentsInChildren<Magazine>(true)) magazine.OnPoolInitialize();
+        }
+
+        /// <summary>Returns the object to its pool.</summary>
+        public void Despawn()
+        {
+            if (IsInPool) return;
+            OnDespawnEvent();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnDespawnEvent()
+        {
+            foreach (Gun gun in GetComponentsInChildren<Gun>(true)) gun.OnPoolDeInitialize();
+            IsInPool = true;
+            gameObject.SetActive(false);
+        }
+    }
+
+    public static class AssetSpawner
+    {
+        static readonly Dictionary<string, Spawnable> Registered = new();
+        static readonly Dictionary<string, List<Poolee>> Pools = new();
+
+        public static void Register(Spawnable spawnable)
+        {
+            string id = spawnable?.crateRef?.Barcode?.ID;
+            if (!string.IsNullOrEmpty(id)) Registered[id] = spawnable;
+        }
+
+        /// <summary>Spawns the crate at the pose, reusing a pooled copy when one is free; the callback gets null when the crate is not installed.</summary>
+        public static void Spawn(Spawnable spawnable, Vector3 position, Quaternion rotation, Il2CppSystem.Nullable<Vector3>? scale, Transform parent, bool ignorePolicy, Il2CppSystem.Nullable<int>? groupId, Il2CppSystem.Action<GameObject> spawnCallback, Il2CppSystem.Action<GameObject> despawnCallback)
+        {
+            SpawnableCrate crate = spawnable?.crateRef?.Crate;
+            if (!crate || crate.Build == null) { spawnCallback?.Invoke(null); return; }
+            if (!Pools.TryGetValue(crate.Barcode.ID, out List<Poolee> pool)) Pools[crate.Barcode.ID] = pool = new List<Poolee>();
+            Poolee poolee = pool.Find(p => p && p.IsInPool);
+            if (!poolee)
+            {
+                GameObject built = crate.Build();
+                built.name = crate.name;
+                poolee = built.GetComponent<Poolee>();
+                if (!poolee) poolee = built.AddComponent<Poolee>();
+                poolee.SpawnableCrate = crate;
+                pool.Add(poolee);
+            }
+            Transform root = poolee.transform;
+            if (parent) root.SetParent(parent);
+            root.SetPositionAndRotation(position, rotation);
+            poolee.OnSpawn();
+            spawnCallback?.Invoke(poolee.gameObject);
+        }
+    }
+}
+
+namespace Il2CppSLZ.Bonelab
+{
+    /// <summary>The spawn gun: spawns its selected crate in front of the muzzle.</summary>
+    public class SpawnGun : MonoBehaviour
+    {
+        public SpawnableCrate _selectedCrate;
+        public GameObject lastSpawned;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnCrate()
+        {
+            if (!_selectedCrate) return;
+            var spawnable = new Spawnable { crateRef = new SpawnableCrateReference(_selectedCrate.Barcode.ID) };
+            AssetSpawner.Register(spawnable);
+            AssetSpawner.Spawn(spawnable, transform.position + transform.forward, transform.rotation, null, null, false, null, (Il2CppSystem.Action<GameObject>)new Action<GameObject>(go => lastSpawned = go), null);
+        }
+    }
+}
