@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using DalvoRo.Modules.FusionSync;
 using DalvoRo.Modules.Medical;
-using PackNetworkLog = DalvoRo.Modules.Diagnostics.NetworkLog;
 
 namespace DalvoRo.Modules.Milsim
 {
