@@ -1,6 +1,7 @@
 using MelonLoader;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Pool;
+using Il2CppSLZ.Marrow.Warehouse;
 using LabFusion.Entities;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using System;
