@@ -1,6 +1,7 @@
 // Stand-in for the engine's audio: AudioSource, AudioClip (keeps its samples), AudioListener,
 // audio filters and UnityEngine.Audio mixer groups. Plain: nothing is heard; a source remembers
-// its settings and whether it plays, and PlayOneShot calls are recorded.
+// its settings and whether it plays (until Stop, or the clip's end by Time.time unless it loops),
+// and PlayOneShot calls are recorded.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.Audio;
 
@@ -53,14 +54,22 @@ namespace UnityEngine
         public bool ignoreListenerVolume { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public bool isPlaying { get; private set; }
-        public float time { get; set; }
+        float _started, _offset;
+        bool _playing;
+        float Elapsed => _offset + (Time.time - _started) * MathF.Abs(pitch);
+        // Plays from Play() until Stop(), or until the clip's end when it does not loop (by Time.time).
+        public bool isPlaying => _playing && clip != null && (loop || Elapsed < clip.length);
+        public float time
+        {
+            get => !isPlaying ? _offset : loop && clip.length > 0 ? Elapsed % clip.length : Elapsed;
+            set { _offset = value; _started = Time.time; }
+        }
         public readonly List<(AudioClip Clip, float Volume)> OneShots = new();
         public readonly Dictionary<AudioSourceCurveType, AnimationCurve> CustomCurves = new();
 
-        public void Play() { isPlaying = clip != null; time = 0f; }
+        public void Play() { _playing = clip != null; _started = Time.time; }
         public void Play(ulong delay) => Play();
-        public void Stop() { isPlaying = false; time = 0f; }
+        public void Stop() { _playing = false; _offset = 0f; }
         public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);
         public void PlayOneShot(AudioClip c, float volumeScale) => OneShots.Add((c, volumeScale));
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => CustomCurves[type] = curve;

@@ -592,6 +592,7 @@ namespace UnityEngine.SceneManagement
             Names.Remove(old);
             ActiveHandle = old + 1;
             Names[ActiveHandle] = sceneName;
+            Time.MarkLevelLoad();
         }
     }
 }
