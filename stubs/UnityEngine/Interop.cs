@@ -41,7 +41,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         void IList<T>.Insert(int index, T item) => throw new NotSupportedException();
         void IList<T>.RemoveAt(int index) => throw new NotSupportedException();
         public static implicit operator Il2CppArrayBase<T>(T[] items) => items == null ? null : new Il2CppArrayBase<T>(items);
-        public static implicit operator T[](Il2CppArrayBase<T> array) => array?.Items;
+        public static implicit operator T[](Il2CppArrayBase<T> array) => (T[])array?.Items.Clone();
     }
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
