@@ -53,7 +53,6 @@ namespace UnityEngine
         public bool bypassReverbZones { get; set; }
         public bool ignoreListenerVolume { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
         float _started, _offset;
         bool _playing;
         float Elapsed => _offset + (Time.time - _started) * MathF.Abs(pitch);

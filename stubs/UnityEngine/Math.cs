@@ -502,7 +502,7 @@ namespace UnityEngine
         public static float value => (float)_rng.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * (float)_rng.NextDouble();
         public static int Range(int min, int max) => max <= min ? min : _rng.Next(min, max);
-        public static Vector3 onUnitSphere
+        static Vector3 onUnitSphere
         {
             get { float z = Range(-1f, 1f), t = Range(0f, 2f * MathF.PI), r = MathF.Sqrt(1 - z * z); return new(r * MathF.Cos(t), r * MathF.Sin(t), z); }
         }

@@ -45,7 +45,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Il2CppStructArray<Vector3> vertices { get; set; } = new(0);
         public Il2CppReferenceArray<ClothSphereColliderPair> sphereColliders { get; set; } = new(0);
-        public Il2CppReferenceArray<CapsuleCollider> capsuleColliders { get; set; } = new(0);
         public int MotionClears { get; private set; }
         public void ClearTransformMotion() => MotionClears++;
     }

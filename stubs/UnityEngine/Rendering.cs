@@ -75,7 +75,6 @@ namespace UnityEngine
         public int numCornerVertices { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public void SetPosition(int i, Vector3 p) => _points[i] = p;
@@ -86,7 +85,6 @@ namespace UnityEngine
     {
         public float time { get; set; } = 5f;
         public bool emitting { get; set; } = true;
-        public float widthMultiplier { get; set; } = 1f;
         public bool autodestruct { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;

@@ -53,8 +53,6 @@ namespace UnityEngine
             color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
             return true;
         }
-        public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
-        public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
     }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
@@ -118,7 +116,6 @@ namespace UnityEngine.Events
     public class UnityEventBase
     {
         protected readonly List<object> Listeners = new();
-        public void RemoveAllListeners() => Listeners.Clear();
     }
 
     public class UnityEvent : UnityEventBase
