@@ -1,5 +1,5 @@
-// Stand-in for the engine's core services: Time, LayerMask, Application, SystemInfo,
-// QualitySettings, RenderSettings and the serialization attributes.
+// Stand-in for the engine's core services: Time, LayerMask, Application, QualitySettings,
+// RenderSettings, animation curves, gradients and the serialization attribute.
 //
 // Host hooks (public, called by the program that plays the game's part):
 //   Time.AdvanceFrame(float dt)      ends the current frame (runs due Destroy calls) and starts the

@@ -1,7 +1,7 @@
 // Stand-in for the engine's physics: colliders, Rigidbody, joints, Physics queries and RaycastHit.
 // Queries are real geometry against the enabled colliders on active objects, honouring layer masks
 // and trigger handling: boxes are oriented boxes, spheres and capsules are exact, a mesh collider
-// (and a wheel collider) counts as its world bounds. There is no simulation: a Rigidbody keeps what
+// counts as its world bounds, a wheel as a sphere (it finds ground by a ray down its suspension). There is no simulation: a Rigidbody keeps what
 // is set on it, applies impulses and velocity changes to its velocity at once and records every
 // force and torque added (AppliedForces) for a caller to read back.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;

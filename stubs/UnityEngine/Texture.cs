@@ -1,7 +1,8 @@
 // Stand-in for the engine's textures: Texture, Texture2D, RenderTexture and ImageConversion.
 // Textures keep their pixels (row 0 is the bottom row, as in the engine). Graphics.Blit copies
 // pixels between textures (resampled, the material is not run); ReadPixels reads the active
-// render texture; Camera.Render draws nothing. ImageConversion reads and writes real PNG files
+// render texture; Camera.Render only clears its target to the background colour (solid-colour
+// cameras). ImageConversion reads and writes real PNG files
 // (8-bit grey, grey+alpha, RGB, RGBA and palette images, not interlaced).
 using System.IO.Compression;
 using System.Runtime.InteropServices;
