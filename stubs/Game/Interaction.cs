@@ -15,6 +15,7 @@ namespace Il2CppSLZ.Marrow.Interaction
     {
         public bool validated;
         public bool preventDisableOnCull;
+        public bool IsCulled;
 
         public void Validate() => validated = true;
         public void PreventDisableOnCull(bool prevent) => preventDisableOnCull = prevent;
@@ -90,6 +91,9 @@ namespace Il2CppSLZ.Marrow
         public bool HasHost => Host != null;
         public bool IsEnabled => enabled && (gripOptions & InteractionOptions.DisableGrab) == 0;
         public bool IsFarHoverEnabled => Host is InteractableHost host && host.farHoverEnabled;
+
+        /// <summary>The first hand holding the grip's host, or null.</summary>
+        public Hand GetHand() => Host is InteractableHost host && host.HandCount() > 0 ? host.GetHand(0) : null;
     }
 
     public class TargetGrip : Grip
