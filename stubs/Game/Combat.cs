@@ -171,8 +171,8 @@ namespace Il2CppSLZ.Marrow
     public class Magazine : MonoBehaviour
     {
         public MagazineState magazineState = new MagazineState();
-        public Transform firstCartridgeTarget;
-        public Transform secondCartridgeTarget;
+        public GameObject firstCartridgeTarget;
+        public GameObject secondCartridgeTarget;
         public int bulletArtShown;
         public bool claimed;
 
@@ -205,8 +205,8 @@ namespace Il2CppSLZ.Marrow
         public void CheckBulletArt()
         {
             bulletArtShown = Math.Min(2, magazineState.AmmoCount);
-            if (firstCartridgeTarget) firstCartridgeTarget.gameObject.SetActive(bulletArtShown > 0);
-            if (secondCartridgeTarget) secondCartridgeTarget.gameObject.SetActive(bulletArtShown > 1);
+            if (firstCartridgeTarget) firstCartridgeTarget.SetActive(bulletArtShown > 0);
+            if (secondCartridgeTarget) secondCartridgeTarget.SetActive(bulletArtShown > 1);
         }
     }
 

@@ -76,9 +76,14 @@ namespace Il2CppSLZ.Marrow
             if (rig) rig.activeSeat = this;
         }
 
-        public void EgressRig()
+        /// <summary>Lets the seated rig out; immediate skips the exit move.</summary>
+        public void EgressRig(bool immediate)
         {
-            if (rigManager && rigManager.activeSeat == this) rigManager.activeSeat = null;
+            if (rigManager && rigManager.activeSeat == this)
+            {
+                rigManager.activeSeat = null;
+                if (!immediate) rigManager.transform.position = transform.position + transform.right;
+            }
             rigManager = null;
         }
     }
