@@ -24,6 +24,7 @@ namespace Il2CppSLZ.Marrow.Pool
         public SpawnableCrate SpawnableCrate;
         public bool IsInPool = true;
         public int spawnCount;
+        internal Il2CppSystem.Action<GameObject> despawnCallback;
 
         /// <summary>Taken out of the pool and placed in the world.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -54,24 +55,28 @@ namespace Il2CppSLZ.Marrow.Pool
             foreach (Gun gun in GetComponentsInChildren<Gun>(true)) gun.OnPoolDeInitialize();
             IsInPool = true;
             gameObject.SetActive(false);
+            Il2CppSystem.Action<GameObject> callback = despawnCallback;
+            despawnCallback = null;
+            callback?.Invoke(gameObject);
         }
     }
 
     public static class AssetSpawner
     {
-        static readonly Dictionary<string, Spawnable> Registered = new();
+        static readonly HashSet<string> Registered = new();
         static readonly Dictionary<string, List<Poolee>> Pools = new();
 
         public static void Register(Spawnable spawnable)
         {
             string id = spawnable?.crateRef?.Barcode?.ID;
-            if (!string.IsNullOrEmpty(id)) Registered[id] = spawnable;
+            if (!string.IsNullOrEmpty(id)) Registered.Add(id);
         }
 
-        /// <summary>Spawns the crate at the pose, reusing a pooled copy when one is free; the callback gets null when the crate is not installed.</summary>
+        /// <summary>Spawns the crate at the pose, reusing a pooled copy when one is free; the callback gets null when the spawnable was not registered or its crate is not installed.</summary>
         public static void Spawn(Spawnable spawnable, Vector3 position, Quaternion rotation, Il2CppSystem.Nullable<Vector3>? scale, Transform parent, bool ignorePolicy, Il2CppSystem.Nullable<int>? groupId, Il2CppSystem.Action<GameObject> spawnCallback, Il2CppSystem.Action<GameObject> despawnCallback)
         {
-            SpawnableCrate crate = spawnable?.crateRef?.Crate;
+            string id = spawnable?.crateRef?.Barcode?.ID;
+            SpawnableCrate crate = id != null && Registered.Contains(id) ? spawnable.crateRef.Crate : null;
             if (!crate || crate.Build == null) { spawnCallback?.Invoke(null); return; }
             if (!Pools.TryGetValue(crate.Barcode.ID, out List<Poolee> pool)) Pools[crate.Barcode.ID] = pool = new List<Poolee>();
             Poolee poolee = pool.Find(p => p && p.IsInPool);
@@ -87,6 +92,8 @@ namespace Il2CppSLZ.Marrow.Pool
             Transform root = poolee.transform;
             if (parent) root.SetParent(parent);
             root.SetPositionAndRotation(position, rotation);
+            if (scale is { HasValue: true } size) root.localScale = size.Value;
+            poolee.despawnCallback = despawnCallback;
             poolee.OnSpawn();
             spawnCallback?.Invoke(poolee.gameObject);
         }
