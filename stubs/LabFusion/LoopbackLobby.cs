@@ -316,7 +316,6 @@ namespace LabFusion.Network
 
     public sealed class NetworkLayer
     {
-        public string Title => "Loopback";
         public string ServerCode => LoopbackLobby.Code;
     }
 

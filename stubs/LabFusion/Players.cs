@@ -48,7 +48,6 @@ namespace LabFusion.SDK.Metadata
         private readonly string _key;
         internal MetadataBool(NetworkMetadata metadata, string key) { _metadata = metadata; _key = key; }
         public bool GetValue() => _metadata.TryGetMetadata(_key, out string v) && v == "True";
-        public void SetValue(bool value) => _metadata.TrySetMetadata(_key, value.ToString());
     }
 }
 
@@ -97,8 +96,6 @@ namespace LabFusion.Player
         private static readonly SortedDictionary<byte, PlayerID> _players = new();
 
         public static PlayerID LocalID { get; private set; }
-        public static byte LocalSmallID => LocalID?.SmallID ?? 0;
-        public static ulong LocalPlatformID => LocalID?.PlatformID ?? 0UL;
         public static int PlayerCount => _players.Count;
         public static IReadOnlyCollection<PlayerID> PlayerIDs => _players.Values.ToList();
 
