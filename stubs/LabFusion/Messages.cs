@@ -57,6 +57,8 @@ namespace LabFusion.Network
         public byte[] Bytes;
         /// <summary>True while the host handles a message that came to it (before any relay on).</summary>
         public bool IsServerHandled;
+        /// <summary>Set once the host has relayed it on, so a handler that handles it again later does not relay it twice.</summary>
+        internal bool Relayed;
 
         public T ReadData<T>() where T : INetSerializable, new() => NetReader.Read<T>(Bytes);
     }
@@ -102,8 +104,11 @@ namespace LabFusion.Network
         /// itself only when it is one of the receivers.</summary>
         public override void Handle(ReceivedMessage received)
         {
-            if (received.IsServerHandled && !LoopbackLobby.RelayOn(this, received))
-                return;
+            if (received.IsServerHandled && !received.Relayed)
+            {
+                received.Relayed = true;
+                if (!LoopbackLobby.RelayOn(this, received)) return;
+            }
             CheckExpectedConditions(received);
             OnHandleMessage(received);
         }
