@@ -535,13 +535,20 @@ namespace LabFusion.Utilities
 
 namespace LabFusion.Scene
 {
-    /// <summary>The level this peer is in, as the host reports it.</summary>
+    using LabFusion.Player;
+
+    /// <summary>The level this peer is in; while it loads, the others see the player as loading.</summary>
     public static class FusionSceneManager
     {
         private static bool _loading;
         public static string Barcode { get; private set; }
         public static bool IsLoading() => _loading;
 
-        public static void SetLevel(string barcode, bool loading = false) { Barcode = barcode; _loading = loading; }
+        public static void SetLevel(string barcode, bool loading = false)
+        {
+            Barcode = barcode;
+            _loading = loading;
+            PlayerIDManager.LocalID?.Metadata.Metadata.TrySetMetadata("Loading", loading.ToString());
+        }
     }
 }
