@@ -212,7 +212,7 @@ namespace LabFusion.Network
 
         private static void AtHost(Connection from, Frame frame)
         {
-            if (!from.SmallId.HasValue && frame.Tag != NativeMessageTag.ConnectionRequest) return;
+            if (!_clients.Contains(from) || (!from.SmallId.HasValue && frame.Tag != NativeMessageTag.ConnectionRequest)) return;
             if (from.SmallId.HasValue) { frame.Sender = from.SmallId; frame.Platform = from.PlatformId; }
             else frame.Sender = null;
             CurrentConnection = from;
