@@ -1,3 +1,5 @@
+using GalriBex.Milsim;
+
 namespace DalvoRo.Modules.Milsim;
 
 internal static class WarVfxSurfacePolicy
