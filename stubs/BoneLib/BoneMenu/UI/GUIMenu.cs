@@ -18,6 +18,7 @@ public class GUIMenu : MonoBehaviour
 
     internal static void Create()
     {
+        if (Instance != null) Destroy(Instance.gameObject);
         var root = new GameObject("BoneMenu");
         Instance = root.AddComponent<GUIMenu>();
         var view = new GameObject("PageView");
