@@ -2,6 +2,7 @@ using BoneLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace GalriBex.Milsim
 {

@@ -5,6 +5,7 @@ using DalvoRo.Modules.CloudSync;
 using DalvoRo.Modules.Diagnostics;
 using DalvoRo.Modules.Localization;
 using DalvoRo.Modules.GalriBexUI;
+using Object = UnityEngine.Object;
 
 namespace DalvoRo.Modules.Admin
 {

@@ -4,6 +4,7 @@ using Il2CppSLZ.Marrow;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;
+using Object = UnityEngine.Object;
 
 namespace DalvoRo.Modules.Ballistics;
 

@@ -1,6 +1,7 @@
 using MelonLoader;
 using UnityEngine;
 using Il2CppInterop.Runtime;
+using Object = UnityEngine.Object;
 
 namespace DalvoRo.Modules.BulletFX;
 

@@ -1,6 +1,7 @@
 using MelonLoader;
 using UnityEngine;
 using DalvoRo.Modules.Diagnostics;
+using Object = UnityEngine.Object;
 
 namespace DalvoRo.Modules.Combat;
 

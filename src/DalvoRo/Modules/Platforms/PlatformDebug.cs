@@ -7,6 +7,7 @@ using Il2CppSLZ.Marrow.Interaction;
 using MelonLoader;
 using UnityEngine;
 using DalvoRo.Modules.Developer;
+using Object = UnityEngine.Object;
 
 namespace DalvoRo.Modules.Platforms;
 

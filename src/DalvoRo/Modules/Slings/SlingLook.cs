@@ -1,6 +1,7 @@
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace DalvoRo.Modules.Slings
 {
