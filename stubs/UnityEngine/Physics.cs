@@ -428,19 +428,19 @@ namespace UnityEngine
             {
                 var o = ToLocal(origin); var d = Quaternion.Inverse(_rot) * dir;
                 var h = _half + Vector3.one * radius;
-                float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity; int axis = -1; float sign = 0;
+                float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity; int axis = -1;
                 for (int i = 0; i < 3; i++)
                 {
                     if (MathF.Abs(d[i]) < 1e-12f) { if (o[i] < -h[i] || o[i] > h[i]) return false; continue; }
                     float t1 = (-h[i] - o[i]) / d[i], t2 = (h[i] - o[i]) / d[i];
-                    float s = -1f;
-                    if (t1 > t2) { (t1, t2) = (t2, t1); s = 1f; }
-                    if (t1 > tmin) { tmin = t1; axis = i; sign = s; }
+                    if (t1 > t2) (t1, t2) = (t2, t1);
+                    if (t1 > tmin) { tmin = t1; axis = i; }
                     tmax = MathF.Min(tmax, t2);
                 }
                 if (axis < 0 || tmin > tmax || tmin < 0) return false;
                 t = tmin;
-                var ln = Vector3.zero; ln[axis] = sign;
+                // The ray enters through the face that looks against it.
+                var ln = Vector3.zero; ln[axis] = d[axis] > 0 ? -1f : 1f;
                 n = _rot * ln;
             }
             else
