@@ -209,6 +209,12 @@ namespace LabFusion.Entities
             entity.SetOwner(id);
             entity.IsOwnerLocked = true;
             if (!id.IsMe) player.CreateRep();
+            var rig = player.RigRefs?.RigManager;
+            if (rig)
+            {
+                MarrowEntityExtender.Attach(entity, rig.physicsRig ? rig.physicsRig.marrowEntity : null);
+                InventorySlotReceiverExtender.Attach(entity, rig.GetComponentsInChildren<InventorySlotReceiver>(true));
+            }
             entity.Register((ushort)(id.SmallID + 1));
             _players[id.SmallID] = player;
         }

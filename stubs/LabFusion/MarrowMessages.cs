@@ -128,7 +128,8 @@ namespace LabFusion.Marrow.Messages
             var weapon = EntityLookup.Get(data.WeaponID)?.GetExtender<WeaponSlotExtender>()?.Component;
             if (slots == null || !weapon || data.SlotIndex >= slots.Components.Length) return;
             var slot = slots.Components[data.SlotIndex];
-            if (slot && weapon.interactableHost) slot.InsertInSlot(weapon.interactableHost);
+            var host = weapon.interactableHost ? weapon.interactableHost : weapon.GetComponentInParent<InteractableHost>();
+            if (slot && host) slot.InsertInSlot(host);
         }
     }
 
