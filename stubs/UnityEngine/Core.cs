@@ -1,5 +1,5 @@
-// Stand-in for the engine's core services: Time, LayerMask, Application, SystemInfo,
-// QualitySettings, RenderSettings and the serialization attributes.
+// Stand-in for the engine's core services: Time, LayerMask, Application, QualitySettings,
+// RenderSettings, animation curves, gradients and the serialization attribute.
 //
 // Host hooks (public, called by the program that plays the game's part):
 //   Time.AdvanceFrame(float dt)      ends the current frame (runs due Destroy calls) and starts the
@@ -47,7 +47,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new() { value = v };
         public static int NameToLayer(string name) => Names.FirstOrDefault(p => p.Value == name, new(-1, null)).Key;
         public static string LayerToName(int layer) => Names.TryGetValue(layer, out var n) ? n : "";
-        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | (1 << l));
 
         // Host hook: gives a layer its name (the game's project settings).
         public static void DefineLayer(int layer, string name) => Names[layer] = name;
