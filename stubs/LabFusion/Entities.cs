@@ -127,6 +127,7 @@ namespace LabFusion.Entities
             MarrowEntityExtender.Attach(entity, root.GetComponentInChildren<MarrowEntity>(true));
             MagazineExtender.Attach(entity, root.GetComponentInChildren<Magazine>(true));
             WeaponSlotExtender.Attach(entity, root.GetComponentInChildren<WeaponSlot>(true));
+            FlyingGunExtender.Attach(entity, root.GetComponentInChildren<FlyingGun>(true));
             GunExtender.Attach(entity, root.GetComponentsInChildren<Gun>(true));
             GripExtender.Attach(entity, root.GetComponentsInChildren<Grip>(true));
             InventorySlotReceiverExtender.Attach(entity, root.GetComponentsInChildren<InventorySlotReceiver>(true));
@@ -336,6 +337,7 @@ namespace LabFusion.Marrow.Extenders
     public sealed class PooleeExtender : EntityComponentExtender<PooleeExtender, Poolee> { }
     public sealed class MagazineExtender : EntityComponentExtender<MagazineExtender, Magazine> { }
     public sealed class WeaponSlotExtender : EntityComponentExtender<WeaponSlotExtender, WeaponSlot> { }
+    public sealed class FlyingGunExtender : EntityComponentExtender<FlyingGunExtender, FlyingGun> { }
     public sealed class MarrowEntityExtender : EntityComponentExtender<MarrowEntityExtender, MarrowEntity>, IMarrowEntityExtender
     {
         public MarrowEntity MarrowEntity => Component;

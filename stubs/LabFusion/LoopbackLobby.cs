@@ -9,7 +9,9 @@
 //                                          (all handlers run on the caller's thread) and sends the local
 //                                          player's position.
 //   LoopbackLobby.Leave()                  leave or close the lobby.
-//   FusionSceneManager.SetLevel(barcode, loading)  the level this peer is in or is loading.
+//   The level comes from the menu library's level hooks (BoneLib.Hooking), or FusionSceneManager.SetLevel.
+//   Load this assembly before the mod starts, as the loader does with every mod (the mod looks for it
+//   among the loaded assemblies, and the level hooks are followed from then on).
 // The local identity is the Steam sign-in stand-in's id (Steamworks.SteamSignIn.Id) and LocalPlayer.Username.
 // The host is small id 0; joiners get 1, 2, ... The host relays every message on by its route
 // (ToServer, ToClients, ToOtherClients, ToTarget/ToTargets) and stamps the sender's small id and
@@ -549,6 +551,15 @@ namespace LabFusion.Scene
             Barcode = barcode;
             _loading = loading;
             PlayerIDManager.LocalID?.Metadata.Metadata.TrySetMetadata("Loading", loading.ToString());
+        }
+
+#pragma warning disable CA2255 // runs when the loader loads this assembly, before any level loads
+        [System.Runtime.CompilerServices.ModuleInitializer]
+#pragma warning restore CA2255
+        internal static void Follow()
+        {
+            BoneLib.Hooking.OnLevelLoading += info => SetLevel(info.barcode, true);
+            BoneLib.Hooking.OnLevelLoaded += info => SetLevel(info.barcode, false);
         }
     }
 }

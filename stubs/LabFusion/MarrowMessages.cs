@@ -168,8 +168,10 @@ namespace LabFusion.Marrow.Messages
         public override void OnHandleMessage(ReceivedMessage received)
         {
             var data = received.ReadData<NimbusGunNoClipData>();
-            if (EntityLookup.Get(data.NimbusGunID) is { } entity)
-                Console.Out.WriteLine("[Fusion] No-clip " + (data.NoClip ? "on" : "off") + " for entity " + entity.ID);
+            var gun = EntityLookup.Get(data.NimbusGunID)?.GetExtender<FlyingGunExtender>()?.Component;
+            if (!gun) return;
+            if (data.NoClip) gun.EnableNoClip();
+            else gun.DisableNoClip(gun.triggerGrip ? gun.triggerGrip.GetHand() : null);
         }
     }
 }
