@@ -127,6 +127,7 @@ namespace LabFusion.Entities
             MarrowEntityExtender.Attach(entity, root.GetComponentInChildren<MarrowEntity>(true));
             MagazineExtender.Attach(entity, root.GetComponentInChildren<Magazine>(true));
             WeaponSlotExtender.Attach(entity, root.GetComponentInChildren<WeaponSlot>(true));
+            FlyingGunExtender.Attach(entity, root.GetComponentInChildren<FlyingGun>(true));
             GunExtender.Attach(entity, root.GetComponentsInChildren<Gun>(true));
             GripExtender.Attach(entity, root.GetComponentsInChildren<Grip>(true));
             InventorySlotReceiverExtender.Attach(entity, root.GetComponentsInChildren<InventorySlotReceiver>(true));
@@ -209,6 +210,12 @@ namespace LabFusion.Entities
             entity.SetOwner(id);
             entity.IsOwnerLocked = true;
             if (!id.IsMe) player.CreateRep();
+            var rig = player.RigRefs?.RigManager;
+            if (rig)
+            {
+                MarrowEntityExtender.Attach(entity, rig.physicsRig ? rig.physicsRig.marrowEntity : null);
+                InventorySlotReceiverExtender.Attach(entity, rig.GetComponentsInChildren<InventorySlotReceiver>(true));
+            }
             entity.Register((ushort)(id.SmallID + 1));
             _players[id.SmallID] = player;
         }
@@ -330,6 +337,7 @@ namespace LabFusion.Marrow.Extenders
     public sealed class PooleeExtender : EntityComponentExtender<PooleeExtender, Poolee> { }
     public sealed class MagazineExtender : EntityComponentExtender<MagazineExtender, Magazine> { }
     public sealed class WeaponSlotExtender : EntityComponentExtender<WeaponSlotExtender, WeaponSlot> { }
+    public sealed class FlyingGunExtender : EntityComponentExtender<FlyingGunExtender, FlyingGun> { }
     public sealed class MarrowEntityExtender : EntityComponentExtender<MarrowEntityExtender, MarrowEntity>, IMarrowEntityExtender
     {
         public MarrowEntity MarrowEntity => Component;

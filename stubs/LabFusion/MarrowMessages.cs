@@ -128,7 +128,8 @@ namespace LabFusion.Marrow.Messages
             var weapon = EntityLookup.Get(data.WeaponID)?.GetExtender<WeaponSlotExtender>()?.Component;
             if (slots == null || !weapon || data.SlotIndex >= slots.Components.Length) return;
             var slot = slots.Components[data.SlotIndex];
-            if (slot && weapon.interactableHost) slot.InsertInSlot(weapon.interactableHost);
+            var host = weapon.interactableHost ? weapon.interactableHost : weapon.GetComponentInParent<InteractableHost>();
+            if (slot && host) slot.InsertInSlot(host);
         }
     }
 
@@ -167,8 +168,10 @@ namespace LabFusion.Marrow.Messages
         public override void OnHandleMessage(ReceivedMessage received)
         {
             var data = received.ReadData<NimbusGunNoClipData>();
-            if (EntityLookup.Get(data.NimbusGunID) is { } entity)
-                Console.Out.WriteLine("[Fusion] No-clip " + (data.NoClip ? "on" : "off") + " for entity " + entity.ID);
+            var gun = EntityLookup.Get(data.NimbusGunID)?.GetExtender<FlyingGunExtender>()?.Component;
+            if (!gun) return;
+            if (data.NoClip) gun.EnableNoClip();
+            else gun.DisableNoClip(gun.triggerGrip ? gun.triggerGrip.GetHand() : null);
         }
     }
 }
