@@ -241,6 +241,6 @@ internal static partial class MilsimLoadouts
         /// <summary>
         /// Keyed by object instance, so each carried object holds one position and rotation pair.
         /// </summary>
-        internal readonly Dictionary<GameObject, (Vector3, Quaternion)> Items = new();
+        internal readonly Dictionary<GameObject, (Vector3 Position, Quaternion Rotation)> Items = new();
     }
 }

@@ -541,7 +541,7 @@ namespace DalvoRo.Modules.Milsim
             try
             {
                 target = RenderTexture.GetTemporary(ClothWidth, ClothHeight, 0, RenderTextureFormat.ARGB32);
-                Graphics.Blit(source, target, new Vector2(fit.scaleX, fit.scaleY), new Vector2(fit.offsetX, fit.offsetY));
+                Graphics.Blit(source, target, new Vector2(fit.widthU, fit.heightU), new Vector2(fit.offsetX, fit.offsetY));
                 RenderTexture.active = target;
                 var tex = new Texture2D(ClothWidth, ClothHeight, TextureFormat.RGBA32, true)
                     { hideFlags = HideFlags.DontUnloadUnusedAsset };

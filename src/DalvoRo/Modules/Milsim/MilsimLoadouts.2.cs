@@ -72,7 +72,7 @@ internal static partial class MilsimLoadouts
         result = barcode.Length > 0
             ? preset.Name + " avatar: " + MilsimAvatarWhitelist.ShortBarcode(barcode)
             : preset.Name + " now uses the faction avatar whitelist";
-        DiagnosticsTelemetry.Event("milsim", "loadout_avatar_set", result: result);
+        DiagnosticsTelemetry.Event("milsim", "loadout_avatar_set", "info", result);
 
         // Apply immediately if this is the local trooper's current loadout.
         if (MilsimModule.SessionActive
@@ -232,7 +232,7 @@ internal static partial class MilsimLoadouts
         {
             result = "All " + preset.Name + " items were restored to your holsters";
             _lastResult = result;
-            DiagnosticsTelemetry.Event("milsim", "loadout_equipped", result: result);
+            DiagnosticsTelemetry.Event("milsim", "loadout_equipped", "info", result);
             return true;
         }
 
@@ -509,7 +509,7 @@ internal static partial class MilsimLoadouts
 
         result = $"Saved {collected.Count} item(s) as {FormatTeam(team)} preset {presetName}";
         _lastResult = result;
-        DiagnosticsTelemetry.Event("milsim", "loadout_saved", result: result);
+        DiagnosticsTelemetry.Event("milsim", "loadout_saved", "info", result);
         MelonLogger.Msg("[Milsim] " + result + ": " + string.Join(", ", collected));
         return true;
     }
@@ -563,7 +563,7 @@ internal static partial class MilsimLoadouts
             ? $"{presetName}: ammo set to L{Mathf.Max(preset.AmmoLight, 0)} / M{Mathf.Max(preset.AmmoMedium, 0)} / H{Mathf.Max(preset.AmmoHeavy, 0)}"
             : presetName + ": ammo set to 0";
         _lastResult = result;
-        DiagnosticsTelemetry.Event("milsim", "loadout_ammo_set", result: result);
+        DiagnosticsTelemetry.Event("milsim", "loadout_ammo_set", "info", result);
         return true;
     }
 
@@ -596,7 +596,7 @@ internal static partial class MilsimLoadouts
             var preset = GetLocalPreset();
             if (preset is null || !preset.HasAmmoRule)
             {
-                DiagnosticsTelemetry.Event("milsim", "loadout_ammo_applied", result: "Ammo cleared to 0; no loadout ammo rule");
+                DiagnosticsTelemetry.Event("milsim", "loadout_ammo_applied", "info", "Ammo cleared to 0; no loadout ammo rule");
                 return;
             }
 
@@ -605,7 +605,7 @@ internal static partial class MilsimLoadouts
             AddAmmo(inventory, inventory.mediumAmmoGroup, medium);
             AddAmmo(inventory, inventory.heavyAmmoGroup, heavy);
             DiagnosticsTelemetry.Event("milsim", "loadout_ammo_applied",
-                result: $"{preset.Name}: L{Mathf.Max(light,0)} / M{Mathf.Max(medium,0)} / H{Mathf.Max(heavy,0)}");
+                "info", $"{preset.Name}: L{Mathf.Max(light,0)} / M{Mathf.Max(medium,0)} / H{Mathf.Max(heavy,0)}");
         }
         catch (Exception ex)
         {

@@ -256,7 +256,7 @@ internal static partial class MilsimLoadouts
             vehicle,
             position,
             team,
-            initial: true);
+            initialAllocation: true);
         if (expectedToken == 0)
         {
             return false;
@@ -396,7 +396,7 @@ internal static partial class MilsimLoadouts
             configured,
             position,
             team,
-            initial: false);
+            initialAllocation: false);
         if (!SpawnItem(configured.Barcode, position, rotation, false, "equip"))
         {
             VehicleDamageModule.CancelExpectedSpawn(expectedToken);

@@ -242,7 +242,7 @@ internal static partial class MilsimModule
 			}
 			return LeaveTeam(out result);
 		}
-		if (team != MilsimTeam.Unassigned && !CanJoinTeamSlot(GetLocalId(), team, bypassApprovalLock: !CanManage, out result))
+		if (team != MilsimTeam.Unassigned && !CanJoinTeamSlot(GetLocalId(), team, enforceBalance: !CanManage, out result))
 		{
 			return false;
 		}
@@ -311,7 +311,7 @@ internal static partial class MilsimModule
 		{
 			return GetLateJoinDeploymentReadiness(out result);
 		}
-		if (!CanJoinTeamSlot(GetLocalId(), _nextTeam, bypassApprovalLock: !CanManage, out result))
+		if (!CanJoinTeamSlot(GetLocalId(), _nextTeam, enforceBalance: !CanManage, out result))
 		{
 			return false;
 		}
@@ -325,7 +325,7 @@ internal static partial class MilsimModule
 			result = "Choose Loadout";
 			return false;
 		}
-		if (ResolveLocalSpawn(allowTeamFallback: true) == null)
+		if (ResolveLocalSpawn(forSelection: true) == null)
 		{
 			result = "Choose an available spawn";
 			return false;
@@ -369,7 +369,7 @@ internal static partial class MilsimModule
 			result = "Selected loadout is unavailable; choose another loadout";
 			return false;
 		}
-		if (!CanJoinTeamSlot(GetLocalId(), _nextTeam, bypassApprovalLock: !CanManage, out result) || !CanUseLoadout(GetLocalId(), _nextTeam, _nextLoadout, out result))
+		if (!CanJoinTeamSlot(GetLocalId(), _nextTeam, enforceBalance: !CanManage, out result) || !CanUseLoadout(GetLocalId(), _nextTeam, _nextLoadout, out result))
 		{
 			return false;
 		}
@@ -514,7 +514,7 @@ internal static partial class MilsimModule
 			{
 				// The deployment is finished before the roster entry is cleared, while its token
 				// is still known.
-				FinishDeployment(platformId, admission.Token, clearHostLateJoin: false, quarantineLiveEntity: true);
+				FinishDeployment(platformId, admission.Token, used: false, confirmed: true);
 			}
 			MilsimHostAccessModule.RevokePlayerAdmission(platformId);
 			MilsimTeam oldTeam = MilsimTeam.Unassigned;
@@ -633,7 +633,7 @@ internal static partial class MilsimModule
 		}
 		else
 		{
-			RemoveTeamRally(rally, broadcastLifecycle: true);
+			RemoveTeamRally(rally, retainWreck: true);
 			NotifyRallyDestroyed(rally);
 		}
 		DiagnosticsTelemetry.Event("milsim", "rally_damage", "info", $"{rallyId} | {shooter} | shot {shot} | {rally.RallyState}");
@@ -659,7 +659,7 @@ internal static partial class MilsimModule
 				// line of sight holds.
 				if (!((center - position).sqrMagnitude > targetRadius * targetRadius) && ExplosionModule.HasRallyBlastLineOfSight(position, center, sourceRoot, rally.Id))
 				{
-					RemoveTeamRally(rally, broadcastLifecycle: true);
+					RemoveTeamRally(rally, retainWreck: true);
 					NotifyRallyDestroyed(rally);
 					DiagnosticsTelemetry.Event("milsim", "rally_explosion_destroyed", "info", $"{rally.Id} | distance {Vector3.Distance(position, center):0.00} | core {targetRadius:0.00}");
 				}

@@ -544,7 +544,7 @@ internal static partial class MilsimModule
         // A running match redeploys into the new scene. Late joiners are left to their own
         // deployment path.
         if (SessionActive && !LateJoinPending)
-            BeginMatchDeployment(force: false);
+            BeginMatchDeployment(afterCleanup: false);
     }
 
     /// <summary>

@@ -100,7 +100,7 @@ internal static partial class MilsimModule
         string name = GetLocalName();
         // Only non-hosts need an open spawn slot to join. A refused join is logged at most once
         // every 2 seconds so repeated clicks do not flood telemetry.
-        if (!CanJoinTeamSlot(id, team, requireOpenSpawn: !CanManage,
+        if (!CanJoinTeamSlot(id, team, enforceBalance: !CanManage,
                 out result))
         {
             if (GalriBexClock.Now >= _nextLocalTeamRefusalLogAt)
@@ -299,13 +299,13 @@ internal static partial class MilsimModule
 
         // Only the team's own spawn counts here. Tickets are checked separately below, with a cost
         // of 1.
-        MilsimRespawnPoint spawn = ResolveLocalSpawn(allowAlternateSpawn: false);
+        MilsimRespawnPoint spawn = ResolveLocalSpawn(forSelection: false);
         if (spawn == null)
         {
             result = "No " + team.DisplayName() + " spawn exists in this level";
             return false;
         }
-        if (!CanSelectRespawn(spawn, out result, requireTickets: false))
+        if (!CanSelectRespawn(spawn, out result, forSelection: false))
             return false;
         if (!CanAffordLateJoinTicket(team, out result))
             return false;

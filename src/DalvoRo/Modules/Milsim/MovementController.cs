@@ -335,14 +335,14 @@ namespace DalvoRo.Modules.Milsim
             // not stop it.
             _nextLog = Time.realtimeSinceStartup + .2f;
             StatusLine = Active
-                ? (Settings.WeaponStanceEnabled && WeaponStance.Current != WeaponStance.Stance.Unknown
+                ? (Settings.WeaponStanceEnabled && WeaponStance.Current != WeaponStance.Stance.None
                     ? $"Native | {_appliedMultiplier:P0} | {WeaponStance.Label} x{_stanceFactor:0.00}"
                     : $"Native | {_appliedMultiplier:P0}")
                 : "Native / held";
             if (StandingGrip.Gripping) StatusLine += " | grip";
             if (!DiagnosticsEnabled) return;
             DiagnosticsTelemetry.Event("locomotion", "sample", "info",
-                FormattableString.Invariant($"mode=native multiplier={_appliedMultiplier:0.000} " +
+                string.Create(System.Globalization.CultureInfo.InvariantCulture, $"mode=native multiplier={_appliedMultiplier:0.000} " +
                     $"stance={WeaponStance.Label} stanceFactor={_stanceFactor:0.000} aim={WeaponStance.AimScore01:0.00} match={MilsimModule.SessionActive} active={Active} " +
                     $"input={_input.x:0.000},{_input.y:0.000} nativeInputPressed={_nativeInputPressed} " +
                     $"nativeCap={_nativeCap:0.000} adaptedCap={_adaptedCap:0.000} callAdapted={_callAdapted} " +
