@@ -695,7 +695,7 @@ namespace DalvoRo
             RunStep(nameof(MatchRecordModule) + ".LevelReady",
                 () => MatchRecordModule.OnPlayableLevelReady(title));
             RunStep("CloudSync.LevelReady",
-                () => GalriBexCloudSyncModule.OnPlayableLevelReady(info, persistVisit: false));
+                () => GalriBexCloudSyncModule.OnPlayableLevelReady(info, forceCapture: false));
             // Only a reload of the same identity reaches the rebuild steps. A different level has
             // already stopped the old session above.
             if (!sameIdentity)

@@ -285,7 +285,7 @@ internal static class GameplayStatisticsModule
                     DiagnosticsTelemetry.Event("statistics", "kill_faction_unresolved", "warning",
                         $"event {eventId} | victim {victimPlatformId} | transmitted faction '{victimFactionId ?? ""}' | kill still counted");
                 MatchRecordModule.RecordKill(eventId, victimPlatformId, name,
-                    victimFactionId, victimFactionName, Vector3.zero);
+                    victimFactionId, victimFactionName, Vector3.zero, hasVictimPosition: false);
                 MelonLogger.Msg($"[Statistics] Confirmed kill #{Kills} | victim {PlayerLabel.Resolve(name, victimPlatformId)} " +
                     $"| {MilsimFactions.GetId(MilsimModule.GetLocalTeam())} vs {CleanFactionId(victimFactionId)} | event {eventId}");
                 DiagnosticsTelemetry.Event("statistics", "kill_confirmed", "info",
