@@ -101,10 +101,10 @@ namespace DalvoRo.Modules.GalriBexUI
             CreateText("MetricValue_" + label, pos + new Vector2(8f, -10f), new Vector2(126f, 26f), 22f, TextAlignmentOptions.Left, "<b>" + value + "</b>", DashboardTheme.TextWhite);
         }
 
-        private static void CreateFeatureCard(Vector2 pos, Vector2 size, string label, string subtitle, DashIcon icon, Action onClick, bool wide)
+        private static void CreateFeatureCard(Vector2 pos, Vector2 size, string label, string subtitle, DashIcon icon, Action onClick, bool wide = false, bool emphasized = false)
         {
             GameObject b = CreateButton("Feature_" + label, pos, size, "", wide ? 26f : 20f, onClick);
-            TintButton(b, DashboardTheme.ButtonBrown, 0.94f);
+            TintButton(b, emphasized ? DashboardTheme.Orange : DashboardTheme.ButtonBrown, emphasized ? 0.3f : 0.94f);
             // This dereferences _page directly, so cards may only be built while a page exists,
             // unlike helpers that fall back to layer 0.
             GameObject iconObj = new GameObject("Icon") { layer = _page.layer };
@@ -332,7 +332,7 @@ namespace DalvoRo.Modules.GalriBexUI
             edge.raycastTarget = false; edge.rectTransform.sizeDelta = size * _scale;
         }
 
-        private static GameObject CreateColorRect(string name, Vector2 pos, Vector2 size, Color color, float alpha, float rotation = 0f, Transform parent = null)
+        private static GameObject CreateColorRect(string name, Vector2 pos, Vector2 size, Color color, float alpha = 1f, float rotation = 0f, Transform parent = null)
         {
             // Abs and the floor of 2 keep the texture size positive and non-degenerate for flipped
             // or tiny rects. A size of (0.4, -6) gives a 2x6 texture, while the rect itself keeps

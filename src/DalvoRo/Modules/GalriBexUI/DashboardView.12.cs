@@ -3,6 +3,7 @@ using System.Linq;
 using CollectionsGeneric = System.Collections.Generic;
 using BoneLib;
 using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Bonelab;
 using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -197,14 +197,14 @@ namespace DalvoRo.Modules.GalriBexUI
             Vector2 size,
             Color color,
             Transform parent,
-            bool outline = false)
+            bool edgeOnly = false)
         {
             GameObject go = new GameObject(name);
             go.transform.SetParent(parent, false);
             RawImage image = go.AddComponent<RawImage>();
             // The texture is requested at the rounded pixel size of the panel, so 120.4 × 30.6
             // asks for 120 × 31.
-            image.texture = outline
+            image.texture = edgeOnly
                 ? DashboardTheme.GetOutlineTexture(Mathf.RoundToInt(size.x), Mathf.RoundToInt(size.y))
                 : DashboardTheme.GetFillTexture(Mathf.RoundToInt(size.x), Mathf.RoundToInt(size.y));
             image.color = color;

@@ -94,7 +94,7 @@ namespace DalvoRo.Modules.GalriBexUI
                 int itemCount = MilsimLoadouts.GetPresetItemCount(preset, selectedTeam);
                 int playerLimit = MilsimLoadouts.GetPresetPlayerLimit(preset, selectedTeam);
                 string preview = MilsimLoadouts.GetPresetItemPreview(preset, selectedTeam, 4);
-                bool hasAmmo = MilsimLoadouts.GetPresetAmmo(preset, selectedTeam).HasAny;
+                bool hasAmmo = MilsimLoadouts.GetPresetAmmo(preset, selectedTeam).HasRule;
                 bool hasAvatar = !string.IsNullOrWhiteSpace(MilsimLoadouts.GetPresetAvatar(preset, selectedTeam));
 
                 CreatePanel($"RefinedDesignerCard_{i}", new Vector2(0f, y), new Vector2(530f, 126f),

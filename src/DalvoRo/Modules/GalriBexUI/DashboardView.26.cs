@@ -159,7 +159,7 @@ namespace DalvoRo.Modules.GalriBexUI
                 case UiFlagChip chip: CreateFlagChipRaw(parent == null ? position + parentOffset : position, size, chip.FlagCode, chip.Tag, UiTypeBridge.ToUnity(chip.Color)); break;
                 case UiToggle toggle:
                     var capturedAction = toggle.Action;
-                    CreateToggleSized(position + parentOffset, size, toggle.FontSize, toggle.Text, () => toggle.Value, _ => DispatchSharedAction(capturedAction));
+                    CreateToggleSized(position + parentOffset, size, toggle.FontSize, toggle.Text, () => toggle.On, _ => DispatchSharedAction(capturedAction));
                     break;
                 case UiButton button: { var built = RenderSharedButton(button, position + parentOffset, size); contentParent = built ? built.transform : null; offset = contentParent ? Vector2.zero : position + parentOffset; break; }
                 // The feedback bar is drawn by its own builder, and its children are not rendered.
@@ -411,7 +411,7 @@ namespace DalvoRo.Modules.GalriBexUI
             // preview is limited to 6 items.
             local.ItemPreview = MilsimLoadouts.GetPresetItemPreview(local.CurrentLoadoutName, MilsimModule.GetLocalTeam(), 6) ?? "";
             var ammo = MilsimLoadouts.GetPresetAmmo(local.CurrentLoadoutName, MilsimModule.GetLocalTeam());
-            local.AmmoRuleSet = ammo.RuleSet;
+            local.AmmoRuleSet = ammo.HasRule;
             local.AmmoLight = ammo.Light; local.AmmoMedium = ammo.Medium; local.AmmoHeavy = ammo.Heavy;
             local.MedicalSupplyLine = MedicalModule.GetSupplyStatusLine() ?? "";
             local.CarriedMassKg = LoadoutWeightModule.CurrentMassKg;

@@ -74,7 +74,7 @@ namespace DalvoRo.Modules.GalriBexUI
                     // Plans match on team plus barcode, ignoring case. A vehicle with no plan
                     // shows count 0 and spawn id 0.
                     var plan = MilsimModule.InitialVehicles.FirstOrDefault(plan =>
-                        plan.Team == team && string.Equals(plan.Barcode, vehicle.Barcode, System.StringComparison.OrdinalIgnoreCase));
+                        plan.Team == (int)team && string.Equals(plan.Barcode, vehicle.Barcode, System.StringComparison.OrdinalIgnoreCase));
                     s.InitialVehicleOptions.Add(new GalriBex.UI.Core.UiInitialVehicleOption
                     {
                         Team = UiTypeBridge.ToUi(team),
@@ -86,12 +86,12 @@ namespace DalvoRo.Modules.GalriBexUI
                     });
                 }
 
-            // Computed once with limits applied. Each enabled respawn is marked eligible only if
-            // its Id is in this list.
-            var eligible = MilsimModule.GetLocalSpawnChoices(respectLimits: true);
+            // Computed once: the spawns the local player could select now (team, rally state and
+            // budget, threat). Each listed respawn is marked eligible only if its Id is in this list.
+            var eligible = MilsimModule.GetLocalSpawnChoices().Where(r => MilsimModule.CanSelectRespawn(r, out _)).ToList();
             m.Spawns.Clear();
-            // Disabled respawns never reach the spawn list, even if one is still the selected id.
-            foreach (var rp in MilsimModule.Respawns.Where(r => r.Enabled))
+            // Respawns of other scenes never reach the spawn list, even if one is still the selected id.
+            foreach (var rp in MilsimModule.Respawns.Where(r => r.LevelName == MilsimModule.CurrentSceneName))
                 m.Spawns.Add(new GalriBex.UI.Core.UiSpawnSnapshot
                 {
                     Id        = rp.Id,
@@ -106,9 +106,9 @@ namespace DalvoRo.Modules.GalriBexUI
 
             // Setup tab state.
             s.Setup.ActiveFactionCount = MilsimFactions.ActiveTeams.Count;
-            // Only enabled roster entries count toward the required-spawn check.
+            // Only roster entries placed on a team count toward the required-spawn check.
             s.Setup.HasRequiredSpawns  = HasRequiredSpawns(
-                MilsimModule.GetRoster().Where(r => r.Enabled).ToList());
+                MilsimModule.GetRoster().Where(r => r.Team != MilsimTeam.Unassigned).ToList());
 
             s.Setup.LoadoutNames.Clear();
             // With no team selected the loadout list stays empty.

@@ -344,10 +344,10 @@ namespace DalvoRo.Modules.GalriBexUI
                 }
                 case UiActionId.RequestVehicle:
                 {
-                    // The vehicle is looked up again by id in the local team's current list. An id
-                    // from an older list, or from another team's list, fails here.
+                    // The vehicle is looked up again by name (ignoring case) in the local team's current
+                    // list. A name from an older list, or from another team's list, fails here.
                     var vehicle = MilsimLoadouts.GetFactionVehicles(MilsimModule.GetLocalTeam())
-                        .FirstOrDefault(value => value.Id == action.Text);
+                        .FirstOrDefault(value => string.Equals(value.Name, action.Text, StringComparison.OrdinalIgnoreCase));
                     if (vehicle == null) return UiActionResult.Failed("That vehicle is no longer available");
                     var message = string.Empty;
                     // The request result is not checked. The page routes to the request screen
@@ -393,7 +393,7 @@ namespace DalvoRo.Modules.GalriBexUI
                     }
                     // The player may have left between the roster being drawn and the click, so
                     // the entry is looked up again.
-                    var entry = MilsimModule.GetRoster().FirstOrDefault(value => value.PlayerId == playerId);
+                    var entry = MilsimModule.GetRoster().FirstOrDefault(value => value.PlatformId == playerId);
                     if (entry == null) return UiActionResult.Failed("That player has left");
                     SelectRosterPlayer(entry);
                     return UiActionResult.Route(UiPageId.MilsimPlayerEdit);

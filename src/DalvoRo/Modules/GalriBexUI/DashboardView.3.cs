@@ -571,10 +571,10 @@ namespace DalvoRo.Modules.GalriBexUI
                 DashboardTheme.TextWhite);
             CreatePanel("LateJoinTicketStatus", new Vector2(122f, -48f),
                 new Vector2(236f, 42f), DashboardTheme.Coffee, 0.34f);
-            // The disabled check comes first. Spectrum is shown as having no team yet, so no lives
-            // count is read for it.
+            // The disabled check comes first. A player with no team yet is asked to choose one, so no
+            // lives count is read for it.
             string liveStatus = !MilsimRules.RespawnTokensEnabled ? "SIDE LIVES OFF" :
-                MilsimModule.GetLocalTeam() == MilsimTeam.Spectrum
+                MilsimModule.GetLocalTeam() == MilsimTeam.Unassigned
                     ? "CHOOSE A TEAM"
                     : MilsimModule.GetTeamTokens(MilsimModule.GetLocalTeam()) + " SIDE LIVES LEFT";
             CreateText("LateJoinTicketStatusText", new Vector2(122f, -48f),

@@ -179,7 +179,7 @@ internal static partial class DashboardView
 
         var teams = MilsimFactions.ActiveTeams.ToArray();
         if (!teams.Contains(_avatarTeamFilter))
-            _avatarTeamFilter = teams.Length > 0 ? teams[0] : MilsimTeam.ARMY_EG;
+            _avatarTeamFilter = teams.Length > 0 ? teams[0] : MilsimTeam.Team1;
 
         var xPositions = SpreadPositions(teams.Length, teams.Length <= 3 ? 160f : 134f);
         for (int i = 0; i < teams.Length; i++)
