@@ -99,7 +99,7 @@ namespace DalvoRo.Modules.GalriBexUI
                     Team      = UiTypeBridge.ToUi(rp.Team),
                     Eligible  = eligible.Any(e => e.Id == rp.Id),
                     IsRally   = rp.IsRally,
-                    Damaged   = rp.IsRally && rp.RallyState != MilsimRallyState.Normal,
+                    Damaged   = rp.IsRally && rp.RallyState != RallyDamageState.Operational,
                     Threatened = rp.EnemiesNearby || MilsimModule.IsSelectedSpawnThreatened(rp),
                     Selected  = rp.Id == MilsimModule.SelectedLocalSpawnId
                 });
