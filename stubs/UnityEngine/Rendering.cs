@@ -317,6 +317,7 @@ namespace UnityEngine
     {
         public static void Blit(Texture source, RenderTexture dest) => (dest ?? RenderTexture.active)?.CopyFrom(source);
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => (dest ?? RenderTexture.active)?.CopyFrom(source, scale, offset);
         public static void CopyTexture(Texture src, Texture dst) => dst.CopyFrom(src);
         public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, Texture dst, int dstElement, int dstMip, int dstX, int dstY)
         {

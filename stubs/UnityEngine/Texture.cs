@@ -37,9 +37,13 @@ namespace UnityEngine
             int x = Math.Clamp((int)(u * W), 0, W - 1), y = Math.Clamp((int)(v * H), 0, H - 1);
             return Pixels[y * W + x];
         }
-        internal void CopyFrom(Texture src)
+        // Each pixel takes the source at its UV times scale plus offset (nearest pixel).
+        internal void CopyFrom(Texture src) => CopyFrom(src, Vector2.one, Vector2.zero);
+        internal void CopyFrom(Texture src, Vector2 scale, Vector2 offset)
         {
-            for (int y = 0; y < H; y++) for (int x = 0; x < W; x++) Pixels[y * W + x] = src.Sample((x + 0.5f) / W, (y + 0.5f) / H);
+            for (int y = 0; y < H; y++)
+                for (int x = 0; x < W; x++)
+                    Pixels[y * W + x] = src.Sample((x + 0.5f) / W * scale.x + offset.x, (y + 0.5f) / H * scale.y + offset.y);
         }
     }
 
