@@ -108,7 +108,7 @@ internal static class SuppressionFX
         AudioListener.volume = _baseVolume * mult * _medicalVolumeMultiplier;
     }
 
-    internal static void SetMedicalMuffle(bool active, float volumeMultiplier)
+    internal static void SetMedicalMuffle(bool active, float volumeMultiplier = 1f)
     {
         if (!GalriBexRuntime.ModEnabled || GalriBexRuntime.CinematicMode) active = false;
         float target = active

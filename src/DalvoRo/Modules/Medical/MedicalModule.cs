@@ -358,7 +358,7 @@ namespace DalvoRo.Modules.Medical
 
                 // The fallback event has no attack data. It normalizes without explosive or weapon
                 // information and always maps the hit to Chest.
-                float normalized = MedicalRules.NormalizeDamage(rawDamage);
+                float normalized = MedicalRules.NormalizeDamage(rawDamage, isProjectile: false);
                 MedicalInjury injury = ApplyDamage(new MedicalDamagePacket(
                     MedicalBodyRegion.Chest,
                     rawDamage,

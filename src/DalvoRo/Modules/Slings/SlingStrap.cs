@@ -657,7 +657,7 @@ sealed class SlingStrap
 			{
 				float angle = (c - straight) / reach - Mathf.PI * 0.5f;
 				across = new(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
-				o = new(straight * 0.5f, 0f, 0f) + across * reach;
+				o = new Vector3(straight * 0.5f, 0f, 0f) + across * reach;
 			}
 			else if (c < straight + rim + straight)
 			{
@@ -667,7 +667,7 @@ sealed class SlingStrap
 			{
 				float angle = (c - span - rim) / reach + Mathf.PI * 0.5f;
 				across = new(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
-				o = new(-straight * 0.5f, 0f, 0f) + across * reach;
+				o = new Vector3(-straight * 0.5f, 0f, 0f) + across * reach;
 			}
 
 			for (int j = 0; j < 6; j++)
