@@ -1,0 +1,195 @@
+// The start: plays the mod loader's and the game's part. It sets up the loader's folders, builds
+// the game stand-in's local player, creates the mod's Core, applies its Harmony patches the way the
+// loader does, calls the loader callbacks in the loader's order, raises the menu library's level
+// events, runs frames with the engine's Time advancing, and reads game actions from a script.
+//
+//   dotnet run --project stubs/Host -- [--root DIR] [--frames N] [--script FILE|-] [--level TITLE]
+//                                       [--service URL]   (the cloud service the mod talks to)
+//
+// Script lines (one game action each; '#' starts a comment):
+//   frames N                    run N frames
+//   level TITLE [BARCODE]       load a level (scene loaded/initialized, level loading/loaded)
+//   move X Y Z                  move the local player's rig
+//   gun [NAME]                  put a gun with a loaded magazine in the right hand
+//   fire [N]                    fire the held gun N times (a frame between shots)
+//   hit PART DAMAGE [TYPE]      an attack on a body part (HEAD, CHEST, LEFTLOWERLEG, ...)
+//   explode X Y Z [RADIUS]      an explosion
+//   fall SPEED                  the feet land at SPEED m/s
+//   menu PAGE/.../ELEMENT       press a BoneMenu element; "menu" alone lists the tree
+//   radial DIRECTION            press a radial quick-menu item (N, NE, E, ...)
+//   button NAME                 press the engine button (dashboard, ready room) named NAME
+//   host PORT | join CODE       host or join a multiplayer lobby on this machine
+//   quit
+using BoneLib;
+using BoneLib.BoneMenu;
+using GameHost;
+using HarmonyLib;
+using Il2CppSLZ.Bonelab;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Combat;
+using Il2CppSLZ.Marrow.Data;
+using LabFusion.Network;
+using MelonLoader;
+using MelonLoader.Utils;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace Host;
+
+public static class Program
+{
+    const float FrameSeconds = 1f / 90f;
+    static DalvoRo.Core _core;
+    static int _sceneIndex;
+
+    public static int Main(string[] args)
+    {
+        var options = new Dictionary<string, string>();
+        for (int i = 0; i + 1 < args.Length; i += 2) options[args[i].TrimStart('-')] = args[i + 1];
+        string root = options.GetValueOrDefault("root", Path.Combine(Directory.GetCurrentDirectory(), "host-run"));
+        if (options.TryGetValue("service", out var service)) SetPreference(root, "GalriBex_CloudSync", "ServiceUrl", service);
+        Start(root, options.GetValueOrDefault("level", "Test Range"));
+        RunFrames(int.Parse(options.GetValueOrDefault("frames", "0")));
+        if (options.TryGetValue("script", out var script))
+            using (var reader = script == "-" ? Console.In : new StreamReader(script))
+                for (string line; (line = reader.ReadLine()) != null;)
+                    if (!Run(line)) break;
+        Quit();
+        return 0;
+    }
+
+    /// <summary>Sets up the folders and the player, creates and starts the mod, loads the first level.</summary>
+    public static DalvoRo.Core Start(string root, string level)
+    {
+        MelonEnvironment.SetRoot(root);
+        GameWorld.CreateLocalRig(Vector3.zero);
+        Menu.Initialize();
+        _core = new DalvoRo.Core();
+        _core.Register("GalriBex", typeof(DalvoRo.Core).Assembly.GetName().Version?.ToString());
+        new Harmony("DalvoRo").PatchAll(typeof(DalvoRo.Core).Assembly);
+        _core.OnInitializeMelon();
+        LoadLevel(level, "Host." + level.Replace(" ", ""));
+        return _core;
+    }
+
+    /// <summary>Writes one preference into the loader's preferences file, as a player editing it would.</summary>
+    public static void SetPreference(string root, string category, string entry, string value)
+    {
+        string path = Path.Combine(root, "UserData", "MelonPreferences.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        var prefs = File.Exists(path) ? System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path)).AsObject() : new System.Text.Json.Nodes.JsonObject();
+        if (prefs[category] is not System.Text.Json.Nodes.JsonObject section) prefs[category] = section = new System.Text.Json.Nodes.JsonObject();
+        section[entry] = value;
+        File.WriteAllText(path, prefs.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+    }
+
+    public static void LoadLevel(string title, string barcode)
+    {
+        var info = new LevelInfo(title, barcode);
+        Hooking.RaiseLevelLoading(info);
+        SceneManager.LoadScene(title);
+        _core.OnSceneWasLoaded(++_sceneIndex, title);
+        _core.OnSceneWasInitialized(_sceneIndex, title);
+        Hooking.RaiseLevelLoaded(info);
+        Console.WriteLine($"[Host] level loaded: {title} ({barcode})");
+    }
+
+    public static void RunFrames(int count)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            Time.AdvanceFrame(FrameSeconds);
+            LoopbackLobby.Pump();
+            GameWorld.Step();
+            _core.OnFixedUpdate();
+            _core.OnUpdate();
+            _core.OnLateUpdate();
+        }
+    }
+
+    public static void Quit()
+    {
+        _core.OnApplicationQuit();
+        _core.OnDeinitializeMelon();
+        MelonPreferences.Save();
+        LoopbackLobby.Leave();
+        Console.WriteLine("[Host] quit");
+    }
+
+    /// <summary>Runs one script line; false on quit.</summary>
+    public static bool Run(string line)
+    {
+        var words = line.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return true;
+        string Arg(int i, string fallback = null) => words.Length > i ? words[i] : fallback;
+        float Num(int i, float fallback = 0f) => words.Length > i ? float.Parse(words[i], System.Globalization.CultureInfo.InvariantCulture) : fallback;
+        RigManager rig = GameWorld.LocalRig;
+        switch (words[0])
+        {
+            case "frames": RunFrames((int)Num(1, 1)); break;
+            case "level": LoadLevel(Arg(1, "Test Range"), Arg(2, "Host." + Arg(1, "TestRange"))); break;
+            case "move":
+                rig.transform.position = new Vector3(Num(1), Num(2), Num(3));
+                Console.WriteLine($"[Host] player at {rig.transform.position}");
+                break;
+            case "gun":
+            {
+                var cartridge = GameWorld.CreateCartridge("5.56mm", 900f, 1f);
+                Gun gun = GameWorld.BuildGun(Arg(1, "M4 Rifle"), cartridge, SlotType.SHOULDER);
+                GameWorld.InsertMagazine(gun, GameWorld.BuildMagazine(cartridge, 30));
+                rig.physicsRig.rightHand.AttachObject(gun.triggerGrip.gameObject);
+                Console.WriteLine($"[Host] holding {gun.name}");
+                break;
+            }
+            case "fire":
+            {
+                Gun gun = rig.physicsRig.rightHand.m_CurrentAttachedGO ? rig.physicsRig.rightHand.m_CurrentAttachedGO.GetComponentInParent<Gun>() : null;
+                if (!gun) { Console.WriteLine("[Host] no gun in hand"); break; }
+                for (int i = 0; i < (int)Num(1, 1); i++) { gun.Fire(); RunFrames(1); }
+                Console.WriteLine($"[Host] fired {gun.name}, {gun.magazine?.magazineState.AmmoCount} left");
+                break;
+            }
+            case "hit":
+            {
+                var part = Enum.Parse<PlayerDamageReceiver.BodyPart>(Arg(1, "CHEST"), true);
+                var receiver = rig.GetComponentsInChildren<PlayerDamageReceiver>().FirstOrDefault(r => r.bodyPart == part);
+                var attack = new Attack { damage = Num(2, 1f), attackType = Enum.Parse<AttackType>(Arg(3, "Piercing"), true), origin = rig.transform.position + Vector3.forward * 10f, direction = Vector3.back };
+                receiver?.ReceiveAttack(attack);
+                Console.WriteLine($"[Host] hit {part} for {attack.damage}" + (receiver ? "" : " (no receiver)"));
+                break;
+            }
+            case "explode":
+                GameWorld.Explode(new Vector3(Num(1), Num(2), Num(3)), Num(4, 5f), 100f, 1f);
+                Console.WriteLine("[Host] explosion");
+                break;
+            case "fall":
+                rig.physicsRig.rbFeet.velocity = new Vector3(0f, -Num(1, 10f), 0f);
+                RunFrames(1);
+                rig.physicsRig.rbFeet.velocity = Vector3.zero;
+                RunFrames(1);
+                Console.WriteLine($"[Host] landed at {Num(1, 10f)} m/s");
+                break;
+            case "menu":
+                if (words.Length == 1) foreach (var entry in Menu.List()) Console.WriteLine(entry);
+                else Console.WriteLine($"[Host] menu {string.Join(' ', words.Skip(1))}: " + (Menu.Press(string.Join(' ', words.Skip(1))) ? "pressed" : "not found"));
+                break;
+            case "radial":
+                Console.WriteLine($"[Host] radial {Arg(1)}: " + (GameWorld.PressRadialItem(Enum.Parse<PageItem.Directions>(Arg(1, "N"), true)) ? "pressed" : "no item"));
+                break;
+            case "button":
+            {
+                string name = string.Join(' ', words.Skip(1));
+                var button = UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b && b.gameObject.activeInHierarchy && b.gameObject.name == name);
+                button?.onClick.Invoke();
+                Console.WriteLine($"[Host] button {name}: " + (button ? "pressed" : "not found"));
+                break;
+            }
+            case "host": LoopbackLobby.Host(int.Parse(Arg(1, "7777"))); Console.WriteLine($"[Host] hosting on {Arg(1, "7777")}"); break;
+            case "join": LoopbackLobby.Join(Arg(1, "7777")); Console.WriteLine($"[Host] joined {Arg(1, "7777")}"); break;
+            case "quit": return false;
+            default: Console.WriteLine($"[Host] unknown action: {words[0]}"); break;
+        }
+        return true;
+    }
+}
