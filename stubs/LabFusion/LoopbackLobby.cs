@@ -83,7 +83,8 @@ namespace LabFusion.Network
             int colon = code.LastIndexOf(':');
             int port = int.Parse(colon >= 0 ? code[(colon + 1)..] : code);
             var client = new TcpClient();
-            client.Connect(IPAddress.Loopback, port);
+            try { client.Connect(IPAddress.Loopback, port); }
+            catch (SocketException e) { client.Dispose(); Log("Could not reach lobby " + code + ": " + e.Message); return; }
             _server = new Connection { Client = client, Stream = client.GetStream() };
             Port = port;
             var server = _server;
