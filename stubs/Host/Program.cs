@@ -8,6 +8,7 @@
 //
 // Script lines (one game action each; '#' starts a comment):
 //   frames N                    run N frames
+//   wait SECONDS                run frames in real time (for two copies sharing a lobby)
 //   level TITLE [BARCODE]       load a level (scene loaded/initialized, level loading/loaded)
 //   move X Y Z                  move the local player's rig
 //   gun [NAME]                  put a gun with a loaded magazine in the right hand
@@ -128,6 +129,9 @@ public static class Program
         switch (words[0])
         {
             case "frames": RunFrames((int)Num(1, 1)); break;
+            case "wait":
+                for (var until = DateTime.UtcNow.AddSeconds(Num(1, 1f)); DateTime.UtcNow < until; Thread.Sleep((int)(FrameSeconds * 1000f))) RunFrames(1);
+                break;
             case "level": LoadLevel(Arg(1, "Test Range"), Arg(2, "Host." + Arg(1, "TestRange"))); break;
             case "move":
                 rig.transform.position = new Vector3(Num(1), Num(2), Num(3));

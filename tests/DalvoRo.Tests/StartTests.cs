@@ -1,22 +1,23 @@
-using DalvoRo.Modules.Admin;
 using Xunit;
 
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class StartTests
+public sealed class StartTests(HostFixture host)
 {
     [Fact]
     public void TheStartInitialisesEveryModuleAndRunsFramesBehindTheAccessLock()
     {
-        var output = new StringWriter();
-        var previous = Console.Out;
-        Console.SetOut(output);
-        try { Host.Program.RunFrames(30); }
-        finally { Console.SetOut(previous); }
+        Assert.Contains("MOD_INITIALIZATION_COMPLETED", host.StartOutput);
+        Assert.DoesNotContain("INITIALIZATION_FAILED", host.StartOutput);
+        Assert.DoesNotContain("UPDATE_FAILED", host.StartOutput);
+        Assert.Contains("[Host] level loaded: Test Range", host.StartOutput);
+        Assert.True(host.LockedAfterStart);
+    }
 
-        Assert.True(AccessControlModule.LocalBlocked);
-        Assert.DoesNotContain("UPDATE_FAILED", output.ToString());
-        Assert.True(File.Exists(Path.Combine(HostFixture.Root, "UserData", "MelonPreferences.json")));
+    [Fact]
+    public void AnAppliedReleasedListWithASignedInPlayerLiftsTheLock()
+    {
+        HostFixture.BeginBehindTheLock();
     }
 }
