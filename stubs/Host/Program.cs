@@ -64,7 +64,6 @@ public static class Program
     public static DalvoRo.Core Start(string root, string level)
     {
         MelonEnvironment.SetRoot(root);
-        GameWorld.CreateLocalRig(Vector3.zero);
         Menu.Initialize();
         _core = new DalvoRo.Core();
         _core.Register("GalriBex", typeof(DalvoRo.Core).Assembly.GetName().Version?.ToString());
@@ -90,6 +89,8 @@ public static class Program
         var info = new LevelInfo(title, barcode);
         Hooking.RaiseLevelLoading(info);
         SceneManager.LoadScene(title);
+        // The game spawns the player's rig in every level it loads.
+        GameWorld.CreateLocalRig(Vector3.zero);
         _core.OnSceneWasLoaded(++_sceneIndex, title);
         _core.OnSceneWasInitialized(_sceneIndex, title);
         Hooking.RaiseLevelLoaded(info);
