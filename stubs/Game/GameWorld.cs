@@ -21,6 +21,7 @@ namespace GameHost
         public static RigManager CreateLocalRig(Vector3 position)
         {
             LocalRig = CreateRig("[RigManager (Blank)]", position);
+            LocalRig.health.isLocalPlayer = true;
             AmmoInventory.Instance = LocalRig.gameObject.AddComponent<AmmoInventory>();
             CreateUIRig();
             return LocalRig;
@@ -241,9 +242,11 @@ namespace GameHost
             return blast;
         }
 
-        /// <summary>The game's own per-frame work: projectiles in flight and vehicles. The host calls it once a frame.</summary>
+        /// <summary>The game's own per-frame work: held objects follow their hands, projectiles fly, vehicles drive. The host calls it once a frame.</summary>
         public static void Step()
         {
+            foreach (Hand hand in UnityEngine.Object.FindObjectsOfType<Hand>())
+                if (hand && hand.HasAttachedObject()) hand.FollowPalm();
             foreach (Projectile projectile in UnityEngine.Object.FindObjectsOfType<Projectile>())
                 if (projectile && !projectile.isFinished) projectile.Update();
             foreach (Atv atv in UnityEngine.Object.FindObjectsOfType<Atv>())

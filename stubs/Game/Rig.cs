@@ -167,13 +167,24 @@ namespace Il2CppSLZ.Marrow
 
         public bool HasAttachedObject() => m_CurrentAttachedGO;
 
-        /// <summary>Takes hold of the object's grip host.</summary>
+        /// <summary>Takes hold of the object's grip host, which then sits in the palm.</summary>
         public void AttachObject(GameObject target)
         {
             if (HasAttachedObject()) DetachObject();
             m_CurrentAttachedGO = target;
             InteractableHost host = target ? target.GetComponentInParent<InteractableHost>() : null;
             if (host) host.OnHandAttached(this);
+            FollowPalm();
+        }
+
+        /// <summary>Keeps the held object in the palm.</summary>
+        internal void FollowPalm()
+        {
+            if (!m_CurrentAttachedGO) return;
+            InteractableHost host = m_CurrentAttachedGO.GetComponentInParent<InteractableHost>();
+            Transform held = host ? host.transform : m_CurrentAttachedGO.transform;
+            Transform palm = palmPositionTransform ? palmPositionTransform : transform;
+            held.SetPositionAndRotation(palm.position, palm.rotation);
         }
 
         public void DetachObject()
@@ -279,6 +290,8 @@ namespace Il2CppSLZ.Marrow
 
         public bool isDead;
         public int deathCount;
+        /// <summary>The static damage and death callbacks speak for the local player only.</summary>
+        internal bool isLocalPlayer;
 
         /// <summary>A hit on one of the player's body parts: scaled by the part, then taken.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -293,7 +306,7 @@ namespace Il2CppSLZ.Marrow
         public void TAKEDAMAGE(float damage)
         {
             if (isDead || damage <= 0f) return;
-            OnPlayerDamageReceived?.Invoke(damage);
+            if (isLocalPlayer) OnPlayerDamageReceived?.Invoke(damage);
             if (healthMode == HealthMode.Invincible) return;
             curr_Health -= damage;
             if (curr_Health <= 0f) ApplyKillDamage();
@@ -313,7 +326,7 @@ namespace Il2CppSLZ.Marrow
         {
             isDead = true;
             deathCount++;
-            OnPlayerDeath?.Invoke();
+            if (isLocalPlayer) OnPlayerDeath?.Invoke();
         }
 
         public override void SetFullHealth()
