@@ -17,13 +17,14 @@ namespace GameHost
     {
         public static RigManager LocalRig { get; private set; }
 
-        /// <summary>Builds the local player's rig (and the UI rig and ammo pouch) with its feet at the position.</summary>
+        /// <summary>Builds the local player's rig (and the UI rig and ammo pouch) with its feet at the position; both outlive level loads.</summary>
         public static RigManager CreateLocalRig(Vector3 position)
         {
             LocalRig = CreateRig("[RigManager (Blank)]", position);
             LocalRig.health.isLocalPlayer = true;
             AmmoInventory.Instance = LocalRig.gameObject.AddComponent<AmmoInventory>();
-            CreateUIRig();
+            UnityEngine.Object.DontDestroyOnLoad(LocalRig.gameObject);
+            UnityEngine.Object.DontDestroyOnLoad(CreateUIRig());
             return LocalRig;
         }
 
@@ -118,7 +119,7 @@ namespace GameHost
             return go.transform;
         }
 
-        static void CreateUIRig()
+        static GameObject CreateUIRig()
         {
             var root = new GameObject("UIRig");
             var ui = root.AddComponent<UIRig>();
@@ -142,6 +143,7 @@ namespace GameHost
             menu.cursorStart = Child(menu.transform, "CursorStart", Vector3.zero).gameObject;
             menu.cursorMid = Child(menu.transform, "CursorMid", Vector3.zero).gameObject;
             menu.cursorEnd = Child(menu.transform, "CursorEnd", Vector3.zero).gameObject;
+            return root;
         }
 
         /// <summary>Presses the radial menu item in the direction; false when there is none.</summary>
