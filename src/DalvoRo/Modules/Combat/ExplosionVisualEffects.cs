@@ -408,7 +408,10 @@ namespace DalvoRo.Modules.Combat
                 new Color(0.55f, 0.12f, 0.02f, 0.35f), new Color(1f, 0.55f, 0.15f, 0.85f),
                 true, 0.02f, rng);
 
-            if (FireFlipbook.Ready && FireFlipbook.FlameSheet)
+            // Until the flame sheet is baked the fire is glow only; the bake starts here if no
+            // settings change has started it yet.
+            if (!FireFlipbook.Ready) FireFlipbook.BeginBake();
+            else if (FireFlipbook.FlameSheet)
             {
                 for (int index = 0; index < surface.Length && index < 3; index++)
                 {
