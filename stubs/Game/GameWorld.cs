@@ -17,11 +17,13 @@ namespace GameHost
     {
         public static RigManager LocalRig { get; private set; }
 
-        /// <summary>Builds the local player's rig (and the UI rig and ammo pouch) with its feet at the position.</summary>
+        /// <summary>Builds the local player's rig (with the view camera, and the UI rig and ammo pouch) with its feet at the position.</summary>
         public static RigManager CreateLocalRig(Vector3 position)
         {
             LocalRig = CreateRig("[RigManager (Blank)]", position);
             AmmoInventory.Instance = LocalRig.gameObject.AddComponent<AmmoInventory>();
+            // The player's view camera sits on the headset.
+            LocalRig.openControllerRig.headset.gameObject.AddComponent<Camera>().gameObject.tag = "MainCamera";
             CreateUIRig();
             return LocalRig;
         }

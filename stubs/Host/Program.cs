@@ -1,7 +1,8 @@
-// The start: plays the mod loader's and the game's part. It sets up the loader's folders, builds
-// the game stand-in's local player, creates the mod's Core, applies its Harmony patches the way the
-// loader does, calls the loader callbacks in the loader's order, raises the menu library's level
-// events, runs frames with the engine's Time advancing, and reads game actions from a script.
+// The start: plays the mod loader's and the game's part. It sets up the loader's folders, creates
+// the mod's Core, applies its Harmony patches the way the loader does, calls the loader callbacks
+// in the loader's order, raises the menu library's level events (building the game stand-in's
+// local player in each level), runs frames with the engine's Time advancing, prints the access
+// lock panel's texts when it is shown, and reads game actions from a script.
 //
 //   dotnet run --project stubs/Host -- [--root DIR] [--frames N] [--script FILE|-] [--level TITLE]
 //                                       [--service URL]   (the cloud service the mod talks to)
@@ -52,6 +53,7 @@ public static class Program
         if (options.TryGetValue("service", out var service)) SetPreference(root, "GalriBex_CloudSync", "ServiceUrl", service);
         Start(root, options.GetValueOrDefault("level", "Test Range"));
         RunFrames(int.Parse(options.GetValueOrDefault("frames", "0")));
+        PrintLockPanel();
         if (options.TryGetValue("script", out var script))
             using (var reader = script == "-" ? Console.In : new StreamReader(script))
                 for (string line; (line = reader.ReadLine()) != null;)
@@ -64,7 +66,6 @@ public static class Program
     public static DalvoRo.Core Start(string root, string level)
     {
         MelonEnvironment.SetRoot(root);
-        GameWorld.CreateLocalRig(Vector3.zero);
         Menu.Initialize();
         _core = new DalvoRo.Core();
         _core.Register("GalriBex", typeof(DalvoRo.Core).Assembly.GetName().Version?.ToString());
@@ -90,6 +91,8 @@ public static class Program
         var info = new LevelInfo(title, barcode);
         Hooking.RaiseLevelLoading(info);
         SceneManager.LoadScene(title);
+        // Loading a scene destroys the last one's objects; the game spawns the player's rig into the new level.
+        GameWorld.CreateLocalRig(Vector3.zero);
         _core.OnSceneWasLoaded(++_sceneIndex, title);
         _core.OnSceneWasInitialized(_sceneIndex, title);
         Hooking.RaiseLevelLoaded(info);
@@ -107,6 +110,15 @@ public static class Program
             _core.OnUpdate();
             _core.OnLateUpdate();
         }
+    }
+
+    /// <summary>Prints the texts of the mod's access lock panel while it is shown.</summary>
+    public static void PrintLockPanel()
+    {
+        var panel = GameObject.Find("GalriBexBlacklistScreen");
+        if (!panel || !panel.activeInHierarchy) { Console.WriteLine("[Host] lock panel: not shown"); return; }
+        foreach (var text in panel.GetComponentsInChildren<Il2CppTMPro.TMP_Text>())
+            Console.WriteLine("[Host] lock panel: " + text.text.Replace("\n", " | "));
     }
 
     public static void Quit()

@@ -64,15 +64,16 @@ namespace DalvoRo.Modules.Admin
             var reason = canPair ? blacklisted
                 ? BuildBlacklistedPairingBody() : BuildPairingBody()
                 : BuildBody(AccessControlModule.LocalBlockReason);
-            reason += "\n<size=60%>Support code: "
-                      + AccessControlModule.LocalDecisionCode + "</size>";
+            reason += "\n<size=60%>Support code: ";
+            // The code itself is appended after translation, so it reads as logged.
+            var code = AccessControlModule.LocalDecisionCode + "</size>";
             // Text is reassigned only when the composed string changes, which avoids re-localizing
             // and re-laying out TextMeshPro every frame. The comparison uses the unlocalized
             // string.
-            if (!string.Equals(_appliedReason, reason, System.StringComparison.Ordinal))
+            if (!string.Equals(_appliedReason, reason + code, System.StringComparison.Ordinal))
             {
-                _appliedReason = reason;
-                _body.text = LocalizationModule.T(reason);
+                _appliedReason = reason + code;
+                _body.text = LocalizationModule.T(reason) + code;
                 // The title is red for any hard lock. It is orange only while a non-blacklisted
                 // player is pairing.
                 _title.text = LocalizationModule.T(blacklisted || !canPair ? "ACCESS LOCKED"
