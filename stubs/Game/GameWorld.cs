@@ -17,14 +17,15 @@ namespace GameHost
     {
         public static RigManager LocalRig { get; private set; }
 
-        /// <summary>Builds the local player's rig (and the UI rig and ammo pouch) with its feet at the position; both outlive level loads.</summary>
+        /// <summary>Builds the local player's rig (with the view camera, and the UI rig and ammo pouch) with its feet at the position; the game does this in every level it loads.</summary>
         public static RigManager CreateLocalRig(Vector3 position)
         {
             LocalRig = CreateRig("[RigManager (Blank)]", position);
             LocalRig.health.isLocalPlayer = true;
             AmmoInventory.Instance = LocalRig.gameObject.AddComponent<AmmoInventory>();
-            UnityEngine.Object.DontDestroyOnLoad(LocalRig.gameObject);
-            UnityEngine.Object.DontDestroyOnLoad(CreateUIRig());
+            // The player's view camera sits on the headset.
+            LocalRig.openControllerRig.headset.gameObject.AddComponent<Camera>().gameObject.tag = "MainCamera";
+            CreateUIRig();
             return LocalRig;
         }
 
