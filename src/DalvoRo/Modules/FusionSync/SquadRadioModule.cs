@@ -585,7 +585,7 @@ namespace DalvoRo.Modules.FusionSync
         }
 
         private static bool CanHearMedical(MedicalState state)
-            => state == MedicalState.Healthy ||
+            => state == MedicalState.Alive ||
                state == MedicalState.Injured ||
                state == MedicalState.Critical;
 

@@ -29,9 +29,7 @@ namespace DalvoRo.Modules.Medical
     }
 
     /// <summary>
-    /// Sent by name in presence data. MedicalProfile moves only through Alive, Injured, Critical,
-    /// Incapacitated, Dead and Respawning; the later values are named by the squad radio and
-    /// Milsim deployment checks but are never entered.
+    /// Sent by name in presence data and compared by name with peers' states.
     /// </summary>
     internal enum MedicalState
     {
@@ -41,14 +39,6 @@ namespace DalvoRo.Modules.Medical
         Incapacitated,
         Dead,
         Respawning,
-        Healthy,
-        Downed,
-        BleedingOut,
-        Unconscious,
-        Recovering,
-        Waiting,
-        RespawnRequested,
-        OutOfLives,
     }
 
     /// <summary>

@@ -197,7 +197,7 @@ internal static partial class MilsimModule
     {
         ulong id = GetLocalId(); var team = GetTeam(id); string kit = GetLoadout(id);
         var medical = MedicalModule.LocalProfile.State;
-        bool down = medical is MedicalState.Downed or MedicalState.Dead or MedicalState.Respawning;
+        bool down = medical is MedicalState.Incapacitated or MedicalState.Dead or MedicalState.Respawning;
         bool pending = _hasLocalTeamIntent || _hasLocalLoadoutIntent || _hasLocalReadyIntent;
         bool deployable = GetSelectedDeploymentReadiness(out string readiness);
         // Every scheduling field uses a negative value or 0 for "nothing pending". Confirmed needs

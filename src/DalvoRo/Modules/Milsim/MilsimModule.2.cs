@@ -377,8 +377,7 @@ internal static partial class MilsimModule
             return;
         }
         var state = MedicalModule.LocalProfile.State;
-        if (state is MedicalState.BleedingOut or
-            MedicalState.Unconscious or MedicalState.Recovering)
+        if (state is MedicalState.Incapacitated)
         {
             CancelPendingLateJoinDeployment("Waiting for respawn or recovery");
             return;

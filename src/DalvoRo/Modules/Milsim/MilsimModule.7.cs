@@ -264,8 +264,7 @@ internal static partial class MilsimModule
         }
 
         MedicalState medicalState = MedicalModule.LocalProfile.State;
-        if (medicalState is MedicalState.Waiting or MedicalState.RespawnRequested
-            or MedicalState.OutOfLives)
+        if (medicalState is MedicalState.Dead or MedicalState.Respawning)
         {
             result = "Waiting for respawn or recovery";
             return false;
