@@ -18,7 +18,7 @@
 //   explode X Y Z [RADIUS]      an explosion
 //   fall SPEED                  the feet land at SPEED m/s
 //   menu PAGE/.../ELEMENT       press a BoneMenu element; "menu" alone lists the tree
-//   radial DIRECTION            press a radial quick-menu item (N, NE, E, ...)
+//   radial DIRECTION            press a radial quick-menu item (NORTH, NORTHEAST, ...)
 //   button NAME                 press the engine button (dashboard, ready room) named NAME
 //   host PORT | join CODE       host or join a multiplayer lobby on this machine
 //   quit
@@ -191,7 +191,7 @@ public static class Program
                 else Console.WriteLine($"[Host] menu {string.Join(' ', words.Skip(1))}: " + (Menu.Press(string.Join(' ', words.Skip(1))) ? "pressed" : "not found"));
                 break;
             case "radial":
-                Console.WriteLine($"[Host] radial {Arg(1)}: " + (GameWorld.PressRadialItem(Enum.Parse<PageItem.Directions>(Arg(1, "N"), true)) ? "pressed" : "no item"));
+                Console.WriteLine($"[Host] radial {Arg(1)}: " + (GameWorld.PressRadialItem(Enum.Parse<PageItem.Directions>(Arg(1, "NORTH"), true)) ? "pressed" : "no item"));
                 break;
             case "button":
             {
