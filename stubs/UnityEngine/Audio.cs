@@ -41,7 +41,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float dopplerLevel { get; set; } = 1f;
@@ -67,9 +66,7 @@ namespace UnityEngine
         public readonly Dictionary<AudioSourceCurveType, AnimationCurve> CustomCurves = new();
 
         public void Play() { _playing = clip != null; _started = Time.time; }
-        public void Play(ulong delay) => Play();
         public void Stop() { _playing = false; _offset = 0f; }
-        public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);
         public void PlayOneShot(AudioClip c, float volumeScale) => OneShots.Add((c, volumeScale));
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => CustomCurves[type] = curve;
     }
@@ -77,7 +74,6 @@ namespace UnityEngine
     public class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
     public class AudioReverbFilter : Behaviour { }

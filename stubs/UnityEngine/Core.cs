@@ -27,7 +27,7 @@ namespace UnityEngine
         // Host hook: ends the current frame and starts the next one, dt real seconds later.
         public static void AdvanceFrame(float dt)
         {
-            Object.ProcessPendingDestroys(time);
+            Object.ProcessPendingDestroys();
             unscaledDeltaTime = dt;
             unscaledTime += dt;
             deltaTime = dt * timeScale;
@@ -81,7 +81,7 @@ namespace UnityEngine
         public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
-    // Evaluates as a cubic Hermite spline through the keys with their tangents.
+    // Curves and gradients keep their keys; nothing in the mod evaluates them.
     public class AnimationCurve
     {
         readonly List<Keyframe> _keys = new();
@@ -92,24 +92,12 @@ namespace UnityEngine
             float s = t1 != t0 ? (v1 - v0) / (t1 - t0) : 0f;
             return new AnimationCurve(new Keyframe(t0, v0, 0f, s), new Keyframe(t1, v1, s, 0f));
         }
-        public int length => _keys.Count;
-        public Keyframe[] keys => _keys.ToArray();
         public int AddKey(float time, float value)
         {
             int i = _keys.FindIndex(k => k.time > time);
             if (i < 0) i = _keys.Count;
             _keys.Insert(i, new Keyframe(time, value));
             return i;
-        }
-        public float Evaluate(float t)
-        {
-            if (_keys.Count == 0) return 0f;
-            if (t <= _keys[0].time) return _keys[0].value;
-            if (t >= _keys[^1].time) return _keys[^1].value;
-            int i = _keys.FindIndex(k => k.time > t);
-            Keyframe a = _keys[i - 1], b = _keys[i];
-            float dt = b.time - a.time, u = (t - a.time) / dt, u2 = u * u, u3 = u2 * u;
-            return (2 * u3 - 3 * u2 + 1) * a.value + (u3 - 2 * u2 + u) * dt * a.outTangent + (-2 * u3 + 3 * u2) * b.value + (u3 - u2) * dt * b.inTangent;
         }
     }
 
@@ -123,19 +111,6 @@ namespace UnityEngine
         public void SetKeys(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<GradientColorKey> colors, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<GradientAlphaKey> alphas)
         {
             _colors = colors.OrderBy(k => k.time).ToArray(); _alphas = alphas.OrderBy(k => k.time).ToArray();
-        }
-        public Color Evaluate(float t)
-        {
-            Color c = Pick(_colors, k => k.time, (a, b, u) => Color.Lerp(a.color, b.color, u), t);
-            c.a = Pick(_alphas, k => k.time, (a, b, u) => Mathf.Lerp(a.alpha, b.alpha, u), t);
-            return c;
-        }
-        static R Pick<K, R>(K[] keys, Func<K, float> time, Func<K, K, float, R> lerp, float t)
-        {
-            if (t <= time(keys[0]) || keys.Length == 1) return lerp(keys[0], keys[0], 0f);
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= time(keys[i])) return lerp(keys[i - 1], keys[i], (t - time(keys[i - 1])) / MathF.Max(1e-6f, time(keys[i]) - time(keys[i - 1])));
-            return lerp(keys[^1], keys[^1], 0f);
         }
     }
 

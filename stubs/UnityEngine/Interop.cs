@@ -137,10 +137,6 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => _items.Count;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
-        public bool Contains(T item) => _items.Contains(item);
-        public void Insert(int index, T item) => _items.Insert(index, item);
-        public void RemoveAt(int index) => _items.RemoveAt(index);
         public void Clear() => _items.Clear();
         public System.Collections.Generic.IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();

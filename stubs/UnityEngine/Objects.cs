@@ -19,7 +19,7 @@ namespace UnityEngine
     {
         static int _nextId;
         static readonly List<Object> Registry = new();
-        static readonly List<(Object obj, float due)> Pending = new();
+        static readonly List<Object> Pending = new();
         static int _dead;
 
         int _id = Interlocked.Decrement(ref _nextId);
@@ -45,29 +45,22 @@ namespace UnityEngine
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t)
+        public static void Destroy(Object obj)
         {
-            if (!Alive(obj)) return;
-            lock (Pending) Pending.Add((obj, Time.time + MathF.Max(0f, t)));
+            if (Alive(obj)) lock (Pending) Pending.Add(obj);
         }
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
             if (Alive(go)) go.transform.root.gameObject.SceneHandle = SceneManager.DontDestroyOnLoadHandle;
         }
 
-        // Runs the Destroy calls that are due; called by Time.AdvanceFrame at the end of a frame.
-        internal static void ProcessPendingDestroys(float now)
+        // Runs the frame's Destroy calls; called by Time.AdvanceFrame at the end of a frame.
+        internal static void ProcessPendingDestroys()
         {
-            List<Object> due;
-            lock (Pending)
-            {
-                due = Pending.Where(p => p.due <= now).Select(p => p.obj).ToList();
-                Pending.RemoveAll(p => p.due <= now);
-            }
+            Object[] due;
+            lock (Pending) { due = Pending.ToArray(); Pending.Clear(); }
             foreach (var o in due) DestroyNow(o);
         }
 
@@ -105,23 +98,7 @@ namespace UnityEngine
             new(LiveObjects().Where(o => type.Managed.IsInstanceOfType(o) && InActiveScene(o)).ToArray());
 
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, true);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)CloneObject(original, parent, worldPositionStays);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var clone = (T)CloneObject(original, null, true);
-            var t = (clone as GameObject)?.transform ?? (clone as Component)?.transform;
-            t?.SetPositionAndRotation(position, rotation);
-            return clone;
-        }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var clone = (T)CloneObject(original, parent, true);
-            var t = (clone as GameObject)?.transform ?? (clone as Component)?.transform;
-            t?.SetPositionAndRotation(position, rotation);
-            return clone;
-        }
-
         static Object CloneObject(Object original, Transform parent, bool worldPositionStays)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
@@ -233,7 +210,6 @@ namespace UnityEngine
         }
 
         public Transform transform => components.Count > 0 ? (Transform)components[0] : null;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
@@ -272,7 +248,6 @@ namespace UnityEngine
         public T GetComponent<T>() => Components<T>(this).FirstOrDefault();
         public Component GetComponent(Il2CppSystem.Type type) => GetComponent(type.Managed);
         public Component GetComponent(System.Type type) => components.FirstOrDefault(c => !c.Destroyed && type.IsInstanceOfType(c));
-        public Component GetComponent(string type) => components.FirstOrDefault(c => !c.Destroyed && c.GetType().Name == type);
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => Components<T>(this).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -281,7 +256,6 @@ namespace UnityEngine
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => InChildren<T>(this, includeInactive).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => InParents<T>(this, includeInactive).FirstOrDefault();
-        public Il2CppArrayBase<T> GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) => InParents<T>(this, includeInactive).ToArray();
 
         internal static IEnumerable<T> Components<T>(GameObject go) =>
@@ -347,7 +321,6 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
         public override string name { get => _gameObject?.name ?? base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         public bool CompareTag(string t) => _gameObject.CompareTag(t);
         internal virtual bool NeedsRectTransform => false;
         internal virtual void OnAdded() { }
@@ -359,9 +332,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Il2CppSystem.Type type) => _gameObject.GetComponent(type);
-        public Component GetComponent(System.Type type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
@@ -369,8 +339,6 @@ namespace UnityEngine
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
-        public Il2CppArrayBase<T> GetComponentsInParent<T>() => _gameObject.GetComponentsInParent<T>(false);
-        public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) => _gameObject.GetComponentsInParent<T>(includeInactive);
 
         internal override void OnDestroyNow()
         {
@@ -499,7 +467,6 @@ namespace UnityEngine
             var v = _localPosition + _localRotation * Vector3.Scale(_localScale, p);
             return _parent != null ? _parent.TransformPoint(v) : v;
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var q = _parent != null ? _parent.InverseTransformPoint(p) : p;
@@ -515,14 +482,6 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void Translate(Vector3 t) => Translate(t, Space.Self);
-        public void Translate(Vector3 t, Space space) => position += space == Space.Self ? TransformDirection(t) : t;
-        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
-        public void Rotate(Vector3 euler, Space space)
-        {
-            var q = Quaternion.Euler(euler);
-            if (space == Space.Self) localRotation = _localRotation * q; else rotation = q * rotation;
-        }
         public void RotateAround(Vector3 point, Vector3 axis, float angle)
         {
             var q = Quaternion.AngleAxis(angle, axis);
@@ -538,8 +497,6 @@ namespace UnityEngine
         }
     }
 
-    public enum Space { World, Self }
-
     public static class Resources
     {
         public static Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Il2CppSystem.Type type) =>
@@ -551,7 +508,6 @@ namespace UnityEngine
     public class AsyncOperation
     {
         public bool isDone => true;
-        public float progress => 1f;
     }
 }
 

@@ -24,7 +24,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = curveMultiplier = constant; curve = null; }
             public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1f; curve = null; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { mode = ParticleSystemCurveMode.Curve; constantMin = constantMax = 0f; curveMultiplier = multiplier; this.curve = curve; }
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new(constant);
         }
 
@@ -36,7 +35,6 @@ namespace UnityEngine
             public MinMaxGradient(Color color) { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = color; gradient = null; }
             public MinMaxGradient(Color min, Color max) { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; gradient = null; }
             public MinMaxGradient(Gradient gradient) { mode = ParticleSystemGradientMode.Gradient; colorMin = colorMax = Color.white; this.gradient = gradient; }
-            public Color color { get => colorMax; set => colorMin = colorMax = value; }
             public static implicit operator MinMaxGradient(Color color) => new(color);
         }
 
@@ -74,15 +72,13 @@ namespace UnityEngine
 
         public class ShapeModule
         {
-            public bool enabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public float angle = 25f, radius = 1f;
-            public Vector3 position, rotation, scale = Vector3.one;
         }
 
         public class SizeOverLifetimeModule { public bool enabled; public MinMaxCurve size = 1f; }
         public class ColorOverLifetimeModule { public bool enabled; public MinMaxGradient color = Color.white; }
-        public class RotationOverLifetimeModule { public bool enabled; public MinMaxCurve x = 0f, y = 0f, z = 0f; }
+        public class RotationOverLifetimeModule { public bool enabled; public MinMaxCurve z = 0f; }
 
         public class NoiseModule
         {
@@ -103,20 +99,16 @@ namespace UnityEngine
 
         public bool isPlaying { get; private set; }
         public int particleCount { get; private set; }
-        public uint randomSeed { get; set; }
         public readonly List<EmitParams> Emitted = new();
 
         internal override void OnAdded() => gameObject.AddComponent<ParticleSystemRenderer>();
 
         public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (var p in Systems(withChildren)) p.isPlaying = true; }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior)
         {
             foreach (var p in Systems(withChildren)) { p.isPlaying = false; if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.ClearOwn(); }
         }
-        public void Clear() => Clear(true);
         public void Clear(bool withChildren) { foreach (var p in Systems(withChildren)) p.ClearOwn(); }
         void ClearOwn() { particleCount = 0; Emitted.Clear(); }
         public void Emit(int count) => particleCount = Math.Min(main.maxParticles, particleCount + Math.Max(0, count));

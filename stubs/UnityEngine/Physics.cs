@@ -21,7 +21,6 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public class PhysicMaterial : Object { }
@@ -155,9 +154,7 @@ namespace UnityEngine
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode) => Apply("Force", force, worldCenterOfMass, mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position) => AddForceAtPosition(force, position, ForceMode.Force);
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode) => Apply("ForceAtPosition", force, position, mode);
-        public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
         public void AddTorque(Vector3 torque, ForceMode mode)
         {
             AppliedForces.Add(("Torque", torque, Vector3.zero, mode));
@@ -165,12 +162,10 @@ namespace UnityEngine
             if (mode == ForceMode.Impulse) angularVelocity += torque / MathF.Max(mass, 1e-6f);
             else if (mode == ForceMode.VelocityChange) angularVelocity += torque;
         }
-        public void AddExplosionForce(float force, Vector3 at, float radius) => AddExplosionForce(force, at, radius, 0f, ForceMode.Force);
-        public void AddExplosionForce(float force, Vector3 at, float radius, float upwards, ForceMode mode)
+        public void AddExplosionForce(float force, Vector3 at, float radius)
         {
             var d = worldCenterOfMass - at;
-            float f = radius > 0 ? force * (1f - Mathf.Clamp01(d.magnitude / radius)) : force;
-            Apply("Explosion", (d.normalized + Vector3.up * upwards).normalized * f, at, mode);
+            Apply("Explosion", d.normalized * (radius > 0 ? force * (1f - Mathf.Clamp01(d.magnitude / radius)) : force), at, ForceMode.Force);
         }
 
         void Apply(string kind, Vector3 force, Vector3 point, ForceMode mode)
@@ -250,13 +245,11 @@ namespace UnityEngine
         static readonly HashSet<(Collider, Collider)> IgnoredPairs = new();
         static readonly HashSet<(int, int)> IgnoredLayers = new();
 
-        public static void IgnoreCollision(Collider a, Collider b) => IgnoreCollision(a, b, true);
         public static void IgnoreCollision(Collider a, Collider b, bool ignore)
         {
             if (ignore) { IgnoredPairs.Add((a, b)); IgnoredPairs.Add((b, a)); } else { IgnoredPairs.Remove((a, b)); IgnoredPairs.Remove((b, a)); }
         }
         public static bool GetIgnoreCollision(Collider a, Collider b) => IgnoredPairs.Contains((a, b));
-        public static void IgnoreLayerCollision(int a, int b) => IgnoreLayerCollision(a, b, true);
         public static void IgnoreLayerCollision(int a, int b, bool ignore)
         {
             if (ignore) { IgnoredLayers.Add((a, b)); IgnoredLayers.Add((b, a)); } else { IgnoredLayers.Remove((a, b)); IgnoredLayers.Remove((b, a)); }
@@ -279,21 +272,14 @@ namespace UnityEngine
             return hits;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction) => Raycast(origin, direction, float.PositiveInfinity);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, direction, 0f, maxDistance, layerMask, q).Count > 0;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var hits = Cast(origin, direction, 0f, maxDistance, layerMask, q);
             hitInfo = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
         public static Il2CppStructArray<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, direction, 0f, maxDistance, layerMask, q).ToArray();
-        public static Il2CppStructArray<RaycastHit> RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, Il2CppStructArray<RaycastHit> results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Fill(results, Cast(origin, direction, 0f, maxDistance, layerMask, q));
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>

@@ -147,7 +147,6 @@ namespace UnityEngine
         public void SetTriangles(Il2CppStructArray<int> t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); _triangles[submesh] = t.ToArray(); }
         public void SetTriangles(Il2CppStructArray<int> t, int submesh, bool calculateBounds) { SetTriangles(t, submesh); if (calculateBounds) RecalculateBounds(); }
         public Il2CppStructArray<int> GetTriangles(int submesh) => _triangles[submesh];
-        public void Clear() { _vertices = new Vector3[0]; _normals = new Vector3[0]; _uv = new Vector2[0]; _colors = new Color32[0]; _triangles.Clear(); _triangles.Add(new int[0]); }
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
@@ -196,13 +195,9 @@ namespace UnityEngine
         internal void Declare(string name, ShaderPropertyType type) { if (FindPropertyIndex(name) < 0) Properties.Add((name, type)); }
 
         public static readonly Dictionary<string, object> Globals = new();
-        public static void SetGlobalFloat(string name, float v) => Globals[name] = v;
         public static void SetGlobalFloat(int id, float v) => Globals[NameOf(id)] = v;
-        public static void SetGlobalVector(string name, Vector4 v) => Globals[name] = v;
         public static void SetGlobalVector(int id, Vector4 v) => Globals[NameOf(id)] = v;
-        public static void SetGlobalVectorArray(string name, Il2CppStructArray<Vector4> v) => Globals[name] = v.ToArray();
         public static void SetGlobalVectorArray(int id, Il2CppStructArray<Vector4> v) => Globals[NameOf(id)] = v.ToArray();
-        public static void SetGlobalTexture(string name, Texture t) => Globals[name] = t;
         public static void SetGlobalTexture(int id, Texture t) => Globals[NameOf(id)] = t;
     }
 
@@ -229,28 +224,17 @@ namespace UnityEngine
         public void SetShaderPassEnabled(string pass, bool enabled) => _passes[pass] = enabled;
         public bool GetShaderPassEnabled(string pass) => !_passes.TryGetValue(pass, out var e) || e;
         public bool HasProperty(string name) => true;
-        public bool HasProperty(int id) => true;
 
         void Set(string n, object v, ShaderPropertyType t) { _values[n] = v; shader?.Declare(n, t); }
         T Get<T>(string n, T fallback) => _values.TryGetValue(n, out var v) && v is T t ? t : fallback;
         public void SetColor(string n, Color c) => Set(n, c, ShaderPropertyType.Color);
-        public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
         public Color GetColor(string n) => Get(n, Color.white);
-        public Color GetColor(int id) => GetColor(Shader.NameOf(id));
         public void SetFloat(string n, float v) => Set(n, v, ShaderPropertyType.Float);
-        public void SetFloat(int id, float v) => SetFloat(Shader.NameOf(id), v);
         public float GetFloat(string n) => Get(n, 0f);
-        public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
         public void SetInt(string n, int v) => SetFloat(n, v);
-        public void SetInt(int id, int v) => SetFloat(id, v);
-        public void SetVector(string n, Vector4 v) => Set(n, v, ShaderPropertyType.Vector);
-        public void SetVector(int id, Vector4 v) => SetVector(Shader.NameOf(id), v);
         public void SetVectorArray(string n, Il2CppStructArray<Vector4> v) => Set(n, v.ToArray(), ShaderPropertyType.Vector);
-        public void SetVectorArray(int id, Il2CppStructArray<Vector4> v) => SetVectorArray(Shader.NameOf(id), v);
         public void SetTexture(string n, Texture t) => Set(n, t, ShaderPropertyType.Texture);
-        public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
         public Texture GetTexture(string n) => Get<Texture>(n, null);
-        public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
         public void SetTextureScale(string n, Vector2 s) => _values[n + "_ST.scale"] = s;
         public void SetTextureOffset(string n, Vector2 o) => _values[n + "_ST.offset"] = o;
         public void EnableKeyword(string k) => Keywords.Add(k);
@@ -259,21 +243,11 @@ namespace UnityEngine
 
     public class MaterialPropertyBlock
     {
-        readonly Dictionary<string, object> _values = new();
-        public bool isEmpty => _values.Count == 0;
-        public void Clear() => _values.Clear();
-        public void SetColor(string n, Color c) => _values[n] = c;
-        public void SetColor(int id, Color c) => _values[Shader.NameOf(id)] = c;
-        public void SetFloat(string n, float v) => _values[n] = v;
-        public void SetFloat(int id, float v) => _values[Shader.NameOf(id)] = v;
-        public void SetVector(string n, Vector4 v) => _values[n] = v;
-        public void SetVector(int id, Vector4 v) => _values[Shader.NameOf(id)] = v;
-        public void SetTexture(string n, Texture t) => _values[n] = t;
-        public void SetTexture(int id, Texture t) => _values[Shader.NameOf(id)] = t;
-        public void SetVectorArray(int id, Il2CppStructArray<Vector4> v) => _values[Shader.NameOf(id)] = v.ToArray();
-        public Color GetColor(string n) => _values.TryGetValue(n, out var v) && v is Color c ? c : default;
-        public float GetFloat(string n) => _values.TryGetValue(n, out var v) && v is float f ? f : 0f;
-        internal void CopyFrom(MaterialPropertyBlock b) { _values.Clear(); foreach (var p in b._values) _values[p.Key] = p.Value; }
+        public readonly Dictionary<string, object> Values = new();
+        public void SetFloat(int id, float v) => Values[Shader.NameOf(id)] = v;
+        public void SetVector(int id, Vector4 v) => Values[Shader.NameOf(id)] = v;
+        public void SetVectorArray(int id, Il2CppStructArray<Vector4> v) => Values[Shader.NameOf(id)] = v.ToArray();
+        internal void CopyFrom(MaterialPropertyBlock b) { Values.Clear(); foreach (var p in b.Values) Values[p.Key] = p.Value; }
     }
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -281,13 +255,11 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-        public static Camera current => main;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float aspect { get; set; } = 1f;
-        public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = Color.black;
@@ -316,9 +288,7 @@ namespace UnityEngine
     public static class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) => (dest ?? RenderTexture.active)?.CopyFrom(source);
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => (dest ?? RenderTexture.active)?.CopyFrom(source, scale, offset);
-        public static void CopyTexture(Texture src, Texture dst) => dst.CopyFrom(src);
         public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, Texture dst, int dstElement, int dstMip, int dstX, int dstY)
         {
             for (int y = 0; y < srcHeight; y++)

@@ -19,12 +19,11 @@ namespace Il2CppTMPro
     public class TMP_FontAsset : ScriptableObject
     {
         readonly HashSet<uint> _characters = new();
-        public Font sourceFontFile { get; private set; }
         public AtlasPopulationMode atlasPopulationMode { get; set; }
         public Material material { get; set; }
         public Il2CppSystem.Collections.Generic.List<TMP_FontAsset> fallbackFontAssetTable { get; set; }
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Texture2D> atlasTextures { get; } = new(new[] { new Texture2D(1024, 1024, TextureFormat.Alpha8, false) });
-        public static TMP_FontAsset CreateFontAsset(Font font) => font == null ? null : new TMP_FontAsset { name = font.name, sourceFontFile = font, atlasPopulationMode = AtlasPopulationMode.Dynamic, material = new Material(Shader.Find("TextMeshPro/Distance Field")) };
+        public static TMP_FontAsset CreateFontAsset(Font font) => font == null ? null : new TMP_FontAsset { name = font.name, atlasPopulationMode = AtlasPopulationMode.Dynamic, material = new Material(Shader.Find("TextMeshPro/Distance Field")) };
         public bool TryAddCharacters(string characters, bool includeFontFeatures)
         {
             if (atlasPopulationMode != AtlasPopulationMode.Dynamic) return false;
@@ -58,17 +57,13 @@ namespace Il2CppTMPro
         public float outlineWidth { get; set; }
         public bool isOverlay { get; set; }
         public Color32 outlineColor { get; set; } = new(0, 0, 0, 255);
-        public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         public int MeshUpdates { get; private set; }
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => MeshUpdates++;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
 
-    public class TextMeshPro : TMP_Text
-    {
-        public int sortingOrder { get; set; }
-    }
+    public class TextMeshPro : TMP_Text { }
 }
 
 namespace TMPro

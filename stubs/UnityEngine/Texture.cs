@@ -77,10 +77,6 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < W && y < H) Pixels[y * W + x] = c; }
         public Il2CppStructArray<Color> GetPixels() => (Color[])Pixels.Clone();
         public void SetPixels(Il2CppStructArray<Color> colors) { for (int i = 0; i < Pixels.Length && i < colors.Length; i++) Pixels[i] = colors[i]; }
-        public void SetPixels(int x, int y, int w, int h, Il2CppStructArray<Color> colors)
-        {
-            for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]);
-        }
         public Il2CppStructArray<Color32> GetPixels32() => Pixels.Select(c => (Color32)c).ToArray();
         public void SetPixels32(Il2CppStructArray<Color32> colors) { for (int i = 0; i < Pixels.Length && i < colors.Length; i++) Pixels[i] = colors[i]; }
         public void Apply() => Apply(true, false);

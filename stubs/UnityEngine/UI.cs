@@ -144,7 +144,6 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>(true);
         public void SetAllDirty() { }
     }
 
@@ -160,10 +159,7 @@ namespace UnityEngine.UI
         public Rect uvRect { get; set; } = new(0, 0, 1, 1);
     }
 
-    public class Text : MaskableGraphic
-    {
-        public string text { get; set; } = "";
-    }
+    public class Text : MaskableGraphic { }
 
     public struct ColorBlock
     {
