@@ -16,7 +16,7 @@
 //   fire [N]                    fire the held gun N times (a frame between shots)
 //   hit PART DAMAGE [TYPE]      an attack on a body part (HEAD, CHEST, LEFTLOWERLEG, ...)
 //   explode X Y Z [RADIUS]      an explosion
-//   fall SPEED                  the feet land at SPEED m/s
+//   fall SPEED                  the player falls freely until SPEED m/s and lands
 //   menu PAGE/.../ELEMENT       press a BoneMenu element; "menu" alone lists the tree
 //   radial DIRECTION            press a radial quick-menu item (N, NE, E, ...)
 //   button NAME                 press the engine button (dashboard, ready room) named NAME
@@ -180,12 +180,23 @@ public static class Program
                 Console.WriteLine("[Host] explosion");
                 break;
             case "fall":
-                rig.physicsRig.rbFeet.velocity = new Vector3(0f, -Num(1, 10f), 0f);
+            {
+                // The feet leave the ground and the body falls freely until it reaches SPEED, then lands.
+                float speed = Num(1, 10f);
+                PhysicsRig body = rig.physicsRig;
+                body.physG.isGrounded = false;
+                for (float v = 0f; v < speed; RunFrames(1))
+                {
+                    v = Mathf.Min(speed, v + 9.81f * FrameSeconds);
+                    body.wholeBodyVelocity = body.rbFeet.velocity = new Vector3(0f, -v, 0f);
+                }
+                body.physG.isGrounded = true;
                 RunFrames(1);
-                rig.physicsRig.rbFeet.velocity = Vector3.zero;
+                body.wholeBodyVelocity = body.rbFeet.velocity = Vector3.zero;
                 RunFrames(1);
-                Console.WriteLine($"[Host] landed at {Num(1, 10f)} m/s");
+                Console.WriteLine($"[Host] landed at {speed} m/s");
                 break;
+            }
             case "menu":
                 if (words.Length == 1) foreach (var entry in Menu.List()) Console.WriteLine(entry);
                 else Console.WriteLine($"[Host] menu {string.Join(' ', words.Skip(1))}: " + (Menu.Press(string.Join(' ', words.Skip(1))) ? "pressed" : "not found"));
