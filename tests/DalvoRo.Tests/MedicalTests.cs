@@ -23,11 +23,11 @@ public sealed class MedicalTests(HostFixture host)
         return output.ToString();
     }
 
-    /// <summary>Ends a test with a healthy profile and an idle lifecycle.</summary>
+    /// <summary>Ends a test with a healthy profile and an idle lifecycle, past any blast's guard window.</summary>
     internal static void ResetProfile()
     {
         MedicalModule.ResetLocalProfile("test end");
-        Host.Program.RunFrames(2);
+        Host.Program.RunFrames(45);
     }
 
     [Theory]
@@ -98,6 +98,8 @@ public sealed class MedicalTests(HostFixture host)
             Assert.StartsWith("Incapacitated: ", MedicalModule.GetTimerLine());
             Assert.False(MedicalModule.ApplyTreatment(MedicalTreatmentType.Bandage, MedicalBodyRegion.Abdomen, out string refusal));
             Assert.Equal("You are incapacitated and need a teammate to treat you", refusal);
+            Assert.False(MedicalTreatmentRunner.Start(MedicalTreatmentCatalog.Options[0], out string menuRefusal));
+            Assert.Equal(refusal, menuRefusal);
             // Blood loss reaches 100 about six seconds later and kills long before the 60 s timer.
             Host.Program.RunFrames(90 * 7);
             Assert.Equal(MedicalState.Dead, profile.State);
