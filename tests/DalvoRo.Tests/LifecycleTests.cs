@@ -1,5 +1,6 @@
 using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.PlayerLifecycle;
+using Il2CppSLZ.Marrow;
 using UnityEngine;
 using Xunit;
 
@@ -42,6 +43,29 @@ public sealed class LifecycleTests(HostFixture host)
             MedicalTests.Run("move 0 0 0");
             MedicalTests.ResetProfile();
         }
+    }
+
+    [Fact]
+    public void TheGamesOwnKillIsBlockedAndItsRespawnIsAdoptedByTheLifecycle()
+    {
+        HostFixture.BeginBehindTheLock();
+        Player_Health health = GameHost.GameWorld.LocalRig.health;
+        try
+        {
+            Assert.Equal(Health.HealthMode.Invincible, health.healthMode);
+            Assert.False(health.reloadLevelOnDeath);
+            health.ApplyKillDamage();
+            Assert.False(health.isDead);
+            MedicalTests.Run("hit HEAD 2", "frames 1");
+            int respawns = health.respawnCount;
+            health.Respawn();
+            Assert.Equal(respawns, health.respawnCount);
+            Assert.Equal(MedicalState.Respawning, MedicalModule.LocalState);
+            Host.Program.RunFrames(90 * 3);
+            Assert.Equal(MedicalState.Alive, MedicalModule.LocalState);
+            Assert.Equal(PlayerLifecyclePhase.Idle, PlayerLifecycleModule.Phase);
+        }
+        finally { MedicalTests.ResetProfile(); }
     }
 
     [Fact]

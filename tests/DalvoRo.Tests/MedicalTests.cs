@@ -75,6 +75,21 @@ public sealed class MedicalTests(HostFixture host)
     }
 
     [Fact]
+    public void ANativeHitWithinTheGuardWindowOfAModelledBlastIsVetoed()
+    {
+        HostFixture.BeginBehindTheLock();
+        try
+        {
+            int count = MedicalModule.RealDamageCount;
+            Run("explode 0 1.7 6 1", "hit CHEST 5 Explosive");
+            Assert.Equal(count, MedicalModule.RealDamageCount);
+            Run("frames 45", "hit CHEST 5 Explosive");
+            Assert.Equal(count + 1, MedicalModule.RealDamageCount);
+        }
+        finally { ResetProfile(); }
+    }
+
+    [Fact]
     public void BleedingDrainsBloodOverFramesThroughCriticalAndIncapacitatedToDeath()
     {
         HostFixture.BeginBehindTheLock();
