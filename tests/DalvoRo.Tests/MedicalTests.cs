@@ -90,6 +90,24 @@ public sealed class MedicalTests(HostFixture host)
     }
 
     [Fact]
+    public void LegWoundsSlowMovementAndArmWoundsHandlingUntilMorphine()
+    {
+        HostFixture.BeginBehindTheLock();
+        MedicalProfile profile = MedicalModule.LocalProfile;
+        try
+        {
+            Run("hit RIGHTHAND 20 Explosive", "hit LEFTLOWERLEG 40 Blunt", "frames 2");
+            Assert.Equal(0.777f, profile.MovementScalar, 3);
+            Assert.Equal(0.843f, profile.HandlingScalar, 3);
+            Assert.StartsWith("Arm-trauma handling scale L 1.00 / R 0.84", MedicalModule.GetHandlingControlLine());
+            Assert.True(MedicalModule.ApplyTreatment(MedicalTreatmentType.Morphine, null, out _));
+            Assert.Equal((1f, 1f), (profile.MovementScalar, profile.HandlingScalar));
+            Assert.Contains("| morphine 90s", MedicalModule.GetStatusLine());
+        }
+        finally { ResetProfile(); }
+    }
+
+    [Fact]
     public void BleedingDrainsBloodOverFramesThroughCriticalAndIncapacitatedToDeath()
     {
         HostFixture.BeginBehindTheLock();
