@@ -69,6 +69,28 @@ public sealed class LifecycleTests(HostFixture host)
     }
 
     [Fact]
+    public void AnIncapacitatedPlayerLiesDownCannotGetUpAndRisesWhenHealed()
+    {
+        HostFixture.BeginBehindTheLock();
+        var body = GameHost.GameWorld.LocalRig.physicsRig;
+        try
+        {
+            MedicalTests.Run("hit CHEST 10 Explosive", "frames 40", "hit CHEST 2 Explosive", "frames 2");
+            Assert.Equal(PlayerLifecyclePhase.Incapacitated, PlayerLifecycleModule.Phase);
+            Assert.True(body.ragdolled && body.shutdown && !body.ballLocoEnabled);
+            body.UnRagdollRig();
+            body.TurnOnRig();
+            Assert.True(body.ragdolled && body.shutdown);
+            MedicalModule.ResetLocalProfile("healed");
+            Host.Program.RunFrames(90);
+            Assert.Equal(PlayerLifecyclePhase.Idle, PlayerLifecycleModule.Phase);
+            Assert.False(body.ragdolled || body.shutdown);
+            Assert.False(PlayerRigLifecycleController.IsDown);
+        }
+        finally { MedicalTests.ResetProfile(); }
+    }
+
+    [Fact]
     public void AnExplosionKnocksThePlayerDownAndTheyGetUpAfterwards()
     {
         HostFixture.BeginBehindTheLock();

@@ -36,6 +36,36 @@ public sealed class MedicalTreatmentTests(HostFixture host)
     }
 
     [Theory]
+    [InlineData(0, false, true, false, 1, true)]
+    [InlineData(1, false, true, true, 1, true)]
+    [InlineData(1, false, true, false, 10, false)]
+    [InlineData(2, true, true, true, 1, true)]
+    [InlineData(3, false, true, false, 40, true)]
+    [InlineData(3, false, true, false, 10, false)]
+    public void EachDashboardBindingOpensTheMenuWithItsOwnGesture(int cycles, bool rightHand, bool lower, bool upper, int heldFrames, bool opens)
+    {
+        HostFixture.BeginBehindTheLock();
+        var rig = GameHost.GameWorld.LocalRig.openControllerRig;
+        var controller = rightHand ? rig.rightController : rig.leftController;
+        try
+        {
+            for (int i = 0; i < cycles; i++) MedicalQuickMenuBinding.CycleBinding();
+            controller._aButton = lower;
+            controller._bButton = upper;
+            Host.Program.RunFrames(heldFrames);
+            controller._aButton = controller._bButton = false;
+            Host.Program.RunFrames(60);
+            Assert.Equal(opens, MedicalQuickMenu.IsOpen);
+        }
+        finally
+        {
+            MedicalQuickMenu.Close("test end");
+            for (int i = cycles; i > 0 && i < 4; i++) MedicalQuickMenuBinding.CycleBinding();
+            Host.Program.RunFrames(45);
+        }
+    }
+
+    [Theory]
     [InlineData(1, "[Medical] Bandage applied to Left Leg")]
     [InlineData(2, "[Medical] Splint applied to Left Leg")]
     [InlineData(3, "[Medical] Medkit applied to Left Leg")]
