@@ -68,26 +68,33 @@ public sealed class LifecycleTests(HostFixture host)
         finally { MedicalTests.ResetProfile(); }
     }
 
-    [Fact]
-    public void AnIncapacitatedPlayerLiesDownCannotGetUpAndRisesWhenHealed()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void AnIncapacitatedPlayerLiesDownAndGetsUpOnlyWhenTheSettingAllowsIt(bool blockGetUp)
     {
         HostFixture.BeginBehindTheLock();
         var body = GameHost.GameWorld.LocalRig.physicsRig;
         try
         {
+            MedicalModule.BlockManualGetUp = blockGetUp;
             MedicalTests.Run("hit CHEST 10 Explosive", "frames 40", "hit CHEST 2 Explosive", "frames 2");
             Assert.Equal(PlayerLifecyclePhase.Incapacitated, PlayerLifecycleModule.Phase);
             Assert.True(body.ragdolled && body.shutdown && !body.ballLocoEnabled);
             body.UnRagdollRig();
-            body.TurnOnRig();
-            Assert.True(body.ragdolled && body.shutdown);
+            Host.Program.RunFrames(30);
+            Assert.Equal(blockGetUp, body.ragdolled && body.shutdown);
+            Assert.Equal(blockGetUp ? MedicalState.Incapacitated : MedicalState.Alive, MedicalModule.LocalState);
             MedicalModule.ResetLocalProfile("healed");
             Host.Program.RunFrames(90);
             Assert.Equal(PlayerLifecyclePhase.Idle, PlayerLifecycleModule.Phase);
-            Assert.False(body.ragdolled || body.shutdown);
-            Assert.False(PlayerRigLifecycleController.IsDown);
+            Assert.False(body.ragdolled || body.shutdown || PlayerRigLifecycleController.IsDown);
         }
-        finally { MedicalTests.ResetProfile(); }
+        finally
+        {
+            MedicalModule.BlockManualGetUp = true;
+            MedicalTests.ResetProfile();
+        }
     }
 
     [Fact]
