@@ -8,6 +8,7 @@ using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
 using Il2CppSLZ.Marrow.Data;
 using Il2CppSLZ.Marrow.Interaction;
+using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
 
@@ -182,10 +183,11 @@ namespace GameHost
             return cartridge;
         }
 
-        /// <summary>A gun: host, body, trigger grip, fire point, sound and a weapon slot of the kind.</summary>
+        /// <summary>A spawned gun: its Poolee, host, body, trigger grip, fire point, sound and a weapon slot of the kind.</summary>
         public static Gun BuildGun(string name, CartridgeData cartridge, SlotType slot)
         {
             var root = new GameObject(name);
+            root.AddComponent<Poolee>().IsInPool = false;
             var host = root.AddComponent<InteractableHost>();
             host._marrowBody = root.AddComponent<MarrowBody>();
             host._marrowBody.Validate(root.AddComponent<Rigidbody>(), host.marrowEntity = root.AddComponent<MarrowEntity>());
