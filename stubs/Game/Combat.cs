@@ -1,6 +1,7 @@
 // Stands in for the game's combat: guns and their sound, triggers, magazines and ammo, cartridges,
 // projectiles, attacks and the things that receive them, and the explosion force
-// (Il2CppSLZ.Marrow, .Data, .Combat, .AI, Il2CppSLZ.Bonelab). A shot runs Gun.Fire -> Gun.OnFire ->
+// (Il2CppSLZ.Marrow, .Data, .Combat, .AI, Il2CppSLZ.Bonelab). A gun dry-fires and its slide is
+// pulled (Gun.DryFire, Gun.SlidePull); an ejected magazine comes out empty. A shot runs Gun.Fire -> Gun.OnFire ->
 // GunSFX.GunShot and a Projectile (SetBulletObject, then Update each frame, then
 // ExecuteEventCallback on the receiver it hits).
 using System.Runtime.CompilerServices;
@@ -79,6 +80,7 @@ namespace Il2CppSLZ.Marrow
         public float muzzleVelocity = 400f;
         public bool isSilenced;
         public int shotsFired;
+        public int dryFires;
 
         /// <summary>Pulls the trigger: a chambered round fires, an empty chamber clicks.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -106,6 +108,22 @@ namespace Il2CppSLZ.Marrow
                     bullet.SetBulletObject(round.projectile, firePointTransform ? firePointTransform : transform, Vector3.zero, Quaternion.identity, body, proxy);
                 }
             }
+            chamberedCartridge = null;
+            if (magazine && magazine.magazineState != null && magazine.magazineState.AmmoCount > 0)
+            {
+                magazine.magazineState.SetCartridge(magazine.magazineState.AmmoCount - 1);
+                chamberedCartridge = magazine.magazineState.cartridgeData ? magazine.magazineState.cartridgeData : defaultCartridge;
+            }
+        }
+
+        /// <summary>The hammer falls on nothing: the empty click.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DryFire() => dryFires++;
+
+        /// <summary>Racks the action: the chambered round is thrown out and the next one is chambered.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SlidePull()
+        {
             chamberedCartridge = null;
             if (magazine && magazine.magazineState != null && magazine.magazineState.AmmoCount > 0)
             {
@@ -182,21 +200,17 @@ namespace Il2CppSLZ.Marrow
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Claim() => claimed = true;
 
-        /// <summary>Seated in a gun: an empty chamber takes the top round.</summary>
+        /// <summary>Seated in a gun; the slide is pulled to chamber its top round.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnInsert()
+        public void OnInsert() => CheckBulletArt();
+
+        /// <summary>Leaves the gun: its rounds go back to the player's pouch and it comes out empty.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnEject()
         {
-            Gun gun = GetComponentInParent<Gun>();
-            if (gun && !gun.chamberedCartridge && magazineState.AmmoCount > 0)
-            {
-                magazineState.SetCartridge(magazineState.AmmoCount - 1);
-                gun.chamberedCartridge = magazineState.cartridgeData ? magazineState.cartridgeData : gun.defaultCartridge;
-            }
+            magazineState.SetCartridge(0);
             CheckBulletArt();
         }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnEject() => CheckBulletArt();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnGrab(Hand hand) => claimed = hand;

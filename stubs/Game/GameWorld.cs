@@ -183,7 +183,7 @@ namespace GameHost
             return cartridge;
         }
 
-        /// <summary>A spawned gun: its Poolee, host, body, trigger grip, fire point, sound and a weapon slot of the kind.</summary>
+        /// <summary>A spawned gun: its Poolee, host, body, trigger grip, fire point, slide, sound and a weapon slot of the kind.</summary>
         public static Gun BuildGun(string name, CartridgeData cartridge, SlotType slot)
         {
             var root = new GameObject(name);
@@ -198,6 +198,7 @@ namespace GameHost
             gun.gunSFX._gunshotMap = root.AddComponent<Il2CppSLZ.Marrow.Audio.ManagedAudioPlayer>();
             gun.gunSFX._gunshotMap._clip = AudioClip.Create(name + " shot", 4410, 1, 44100, false);
             gun.firePointTransform = Child(root.transform, "firePoint", new Vector3(0f, 0.05f, 0.4f));
+            Child(root.transform, "Slide", new Vector3(0f, 0.06f, 0f));
             gun.triggerGrip = Child(root.transform, "TriggerGrip", Vector3.zero).gameObject.AddComponent<TargetGrip>();
             host.DecorateHostOnChildGrips(root.transform);
             Child(root.transform, "WeaponSlot", Vector3.zero).gameObject.AddComponent<WeaponSlot>().slotType = slot;

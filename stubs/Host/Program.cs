@@ -154,6 +154,7 @@ public static class Program
                 var cartridge = GameWorld.CreateCartridge("5.56mm", 900f, 1f);
                 Gun gun = GameWorld.BuildGun(Arg(1, "M4 Rifle"), cartridge, SlotType.SHOULDER);
                 GameWorld.InsertMagazine(gun, GameWorld.BuildMagazine(cartridge, 30));
+                gun.SlidePull();
                 rig.physicsRig.rightHand.AttachObject(gun.triggerGrip.gameObject);
                 Console.WriteLine($"[Host] holding {gun.name}");
                 break;

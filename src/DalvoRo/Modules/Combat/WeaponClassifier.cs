@@ -80,8 +80,9 @@ internal static class WeaponClassifier
 
         if (ContainsAny(text,
             "sniper", "marksman", "dmr", "anti materiel", "antimateriel", "lapua", "barrett",
-            "dragunov", "m82", "m107", "m24", "m40", "l96", "awm", "awp", "svd", "50 bmg",
-            "50bmg", "338"))
+            "dragunov", "m82", "m107", "m40", "l96", "awm", "awp", "svd", "50 bmg",
+            "50bmg", "338")
+            || ContainsToken(text, "m24"))
         {
             return GalriBexWeaponType.SniperRifle;
         }
