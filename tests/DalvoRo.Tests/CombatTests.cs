@@ -1,5 +1,7 @@
 using DalvoRo.Modules.Combat;
+using DalvoRo.Modules;
 using DalvoRo.Modules.Medical;
+using DalvoRo.Modules.Milsim;
 using GameHost;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
@@ -123,5 +125,64 @@ public sealed class CombatTests
             Assert.Equal(29, magazine.magazineState.AmmoCount);
         }
         finally { Drop(gun); }
+    }
+
+    static void Aim(bool raised)
+    {
+        Transform head = GalriBexPlayer.MainCamera.transform;
+        var hand = GameWorld.LocalRig.physicsRig.rightHand;
+        for (int i = 0; i < 90; i++)
+        {
+            if (raised) hand.transform.SetPositionAndRotation(head.position + head.forward * 0.3f - Vector3.up * 0.2f, head.rotation);
+            else hand.transform.SetPositionAndRotation(head.position - Vector3.up * 0.7f, Quaternion.LookRotation(Vector3.down));
+            Host.Program.RunFrames(1);
+        }
+    }
+
+    [Fact]
+    public void ArmsDrainWhileTheRifleIsRaisedAndRecoverWhenLowered()
+    {
+        HostFixture.BeginBehindTheLock();
+        ArmsStaminaModule.SetEnabled(true);
+        var ground = new GameObject("Ground");
+        ground.transform.position = new Vector3(0f, -0.5f, 0f);
+        ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
+        GameWorld.LocalRig.transform.position = Vector3.zero;
+        GameWorld.InstallCrate("Test.Rifle", "Test Rifle", () => GameWorld.BuildGun("Test Rifle",
+            GameWorld.CreateCartridge("5.56mm", 900f, 1f), SlotType.SHOULDER).gameObject);
+        Assert.True(MilsimLoadouts.StorePreset("Standard", MilsimTeam.Team1, new List<string> { "Test.Rifle" }));
+        Assert.True(MilsimModule.JoinTeam(MilsimTeam.Team1, out var result), result);
+        Assert.True(MilsimModule.SetOwnLoadout("Standard", out result), result);
+        Assert.True(MilsimModule.AddRespawnHere(MilsimTeam.Team1, out result), result);
+        Assert.True(MilsimModule.SetSessionActive(true, out result), result);
+        Host.Program.RunFrames(300);
+        Gun gun = HoldGun();
+        try
+        {
+            for (int second = 0; second < 9; second++) Aim(true);
+            Assert.Equal(ArmsStaminaModule.ArmsStaminaState.Fatigued, ArmsStaminaModule.State);
+            float raised = ArmsStaminaModule.ArmStamina01;
+            Assert.InRange(raised, 0.30f, 0.45f);
+            Assert.StartsWith("Rifle | ADS | Arms", ArmsStaminaModule.StatusLine);
+            Aim(false);
+            Assert.True(ArmsStaminaModule.ArmStamina01 > raised);
+            Assert.Equal(ArmsStaminaModule.ArmsStaminaState.WeaponLowered, ArmsStaminaModule.State);
+            gun.Fire(); // ends spawn protection
+            Host.Program.Run("hit CHEST 40");
+            Host.Program.RunFrames(2);
+            Assert.Contains("| hit ", ArmsStaminaModule.StatusLine);
+        }
+        finally
+        {
+            Drop(gun);
+            MilsimModule.SetSessionActive(false, out _);
+            foreach (var spawn in MilsimModule.Respawns.ToArray()) MilsimModule.RemoveRespawn(spawn, out _);
+            MilsimModule.LeaveTeam(out _);
+            MilsimLoadouts.StorePreset("Standard", MilsimTeam.Team1, new List<string>());
+            ArmsStaminaModule.SetEnabled(false);
+            MedicalModule.ResetLocalProfile("test end");
+            UnityEngine.Object.Destroy(ground);
+            Host.Program.RunFrames(2);
+        }
     }
 }
