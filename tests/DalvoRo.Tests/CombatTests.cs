@@ -4,6 +4,7 @@ using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.Milsim;
 using GameHost;
 using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Data;
 using UnityEngine;
 using Xunit;
 
@@ -183,6 +184,34 @@ public sealed class CombatTests
             MedicalModule.ResetLocalProfile("test end");
             UnityEngine.Object.Destroy(ground);
             Host.Program.RunFrames(2);
+        }
+    }
+
+    [Fact]
+    public void OneAmmoClassTakesItsStrongestRoundsFlightAndTheGunItsVelocity()
+    {
+        Gun gun = HoldGun();
+        AmmoInventory inventory = AmmoInventory.Instance;
+        try
+        {
+            CartridgeData strong = GameWorld.CreateCartridge("7.62mm", 700f, 1.5f);
+            strong.projectile.mass = 0.02f;
+            inventory.mediumAmmoGroup = ScriptableObject.CreateInstance<AmmoGroup>();
+            inventory.mediumAmmoGroup.cartridges = new[] { gun.defaultCartridge, strong };
+            WeaponNormalizerModule.OnSceneReady("test");
+            Host.Program.RunFrames(100);
+            Assert.Equal("2 cartridge(s) normalized across ammo classes", WeaponNormalizerModule.StatusLine);
+            ProjectileData round = gun.defaultCartridge.projectile;
+            Assert.Equal((700f, 0.02f, 1.5f), (round.startVelocity, round.mass, round.damageMultiplier));
+            gun.Fire();
+            Assert.Equal(700f, gun.muzzleVelocity);
+        }
+        finally
+        {
+            inventory.mediumAmmoGroup = null;
+            WeaponNormalizerModule.OnSceneReady("test");
+            Host.Program.RunFrames(100);
+            Drop(gun);
         }
     }
 }
