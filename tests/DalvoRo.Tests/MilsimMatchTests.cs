@@ -75,7 +75,7 @@ public abstract class MilsimTestBase : IDisposable
 }
 
 [Collection("host")]
-public sealed class MilsimMatchTests(HostFixture host) : MilsimTestBase
+public sealed class MilsimMatchTests(HostFixture _) : MilsimTestBase
 {
     [Fact]
     public void AMatchStartsWhenReadyDeploysTheKitAndEndsWhenASideRunsOutOfTickets()

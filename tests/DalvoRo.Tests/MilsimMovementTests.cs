@@ -7,7 +7,7 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class MilsimMovementTests(HostFixture host) : MilsimTestBase
+public sealed class MilsimMovementTests(HostFixture _) : MilsimTestBase
 {
     [Fact]
     public void TheSpeedSettingScalesTheNativeWalkAndADownedPlayerCannotJump()
