@@ -75,7 +75,7 @@ public abstract class MilsimTestBase : IDisposable
 }
 
 [Collection("host")]
-public sealed class MilsimMatchTests(HostFixture _) : MilsimTestBase
+public sealed class MilsimMatchTests : MilsimTestBase
 {
     [Fact]
     public void AMatchStartsWhenReadyDeploysTheKitAndEndsWhenASideRunsOutOfTickets()

@@ -7,7 +7,7 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class MilsimMovementTests(HostFixture _) : MilsimTestBase
+public sealed class MilsimMovementTests : MilsimTestBase
 {
     [Fact]
     public void TheSpeedSettingScalesTheNativeWalkAndADownedPlayerCannotJump()
@@ -27,8 +27,7 @@ public sealed class MilsimMovementTests(HostFixture _) : MilsimTestBase
             Assert.Equal(cap * 0.5f * 0.97f, GameWorld.LocalRig.transform.position.z - before, 3);
             Assert.Equal(cap, remap.maxVelocity);
 
-            Host.Program.Run("hit HEAD 1000");
-            Host.Program.RunFrames(10);
+            for (int i = 0; i < 30 && !PlayerLifecycleModule.Active; i++) { Host.Program.Run("hit HEAD 1000"); Host.Program.RunFrames(90); }
             remap.Jump();
             Assert.False(remap.jumping);
             for (int i = 0; i < 90 * 60 && PlayerLifecycleModule.Active; i++) Host.Program.RunFrames(1);

@@ -4,7 +4,7 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class MilsimRallyTests(HostFixture _) : MilsimTestBase
+public sealed class MilsimRallyTests : MilsimTestBase
 {
     [Fact]
     public void TheSquadLeaderPlacesARallyAheadRespawnsOnItAndABlastDestroysIt()

@@ -4,7 +4,7 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class MilsimRosterTests(HostFixture _) : MilsimTestBase
+public sealed class MilsimRosterTests : MilsimTestBase
 {
     static MilsimRosterEntry Me => MilsimModule.GetRoster()[0];
 

@@ -5,7 +5,7 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class MilsimRulesTests(HostFixture _)
+public sealed class MilsimRulesTests
 {
     [Theory]
     [InlineData("CaptureRadius", "CaptureRadius", 120.0, 50.0)]

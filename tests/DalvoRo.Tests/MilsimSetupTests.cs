@@ -6,7 +6,7 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class MilsimSetupTests(HostFixture _) : MilsimTestBase
+public sealed class MilsimSetupTests : MilsimTestBase
 {
     [Fact]
     public void MarkersAreTeamOnlyLimitedInRateClearedByTheirOwnerAndExpire()

@@ -4,7 +4,7 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class MilsimSpawnTests(HostFixture _) : MilsimTestBase
+public sealed class MilsimSpawnTests : MilsimTestBase
 {
     [Fact]
     public void SpawnsAreAddedMovedRenamedAndRemovedOnTheFloorOnly()
