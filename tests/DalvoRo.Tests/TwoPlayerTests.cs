@@ -1,6 +1,10 @@
 using System.Diagnostics;
 using DalvoRo.Modules.FusionSync;
 using LabFusion.Network;
+using LabFusion.Network.Serialization;
+using LabFusion.Player;
+using LabFusion.SDK.Modules;
+using UnityEngine;
 using Xunit;
 
 namespace DalvoRo.Tests;
@@ -66,6 +70,81 @@ public sealed class TwoPlayerTests
         }
     }
 
+    /// <summary>
+    /// A lobby member without the mod, in this test process: it speaks the stand-in lobby's
+    /// transport itself (length-prefixed frames, as LoopbackLobby writes them), joins the lobby this
+    /// process hosts, sends the mod's messages made with the mod's own data types, and keeps what
+    /// the host sends it.
+    /// </summary>
+    internal sealed class RawPeer : IDisposable
+    {
+        private readonly System.Net.Sockets.TcpClient _client;
+        private readonly Stream _stream;
+        private readonly ulong _platformId;
+        private readonly List<(NativeMessageTag Tag, byte[] Bytes)> _inbox = new();
+
+        public RawPeer(ulong platformId, string name)
+        {
+            _platformId = platformId;
+            _client = new System.Net.Sockets.TcpClient("127.0.0.1", LoopbackLobby.Port);
+            _stream = _client.GetStream();
+            new Thread(Read) { IsBackground = true }.Start();
+            Send(NativeMessageTag.ConnectionRequest, RelayType.None, NetWriter.Write(new ConnectionRequestData { PlatformID = platformId, Username = name }));
+            Assert.True(OtherPlayer.WaitFor(() => PlayerIDManager.PlayerIDs.Any(p => p.PlatformID == platformId)));
+            SmallId = PlayerIDManager.PlayerIDs.First(p => p.PlatformID == platformId).SmallID;
+        }
+
+        public byte SmallId { get; }
+
+        public void Send(NativeMessageTag tag, RelayType route, byte[] payload)
+        {
+            var w = new BinaryWriter(new MemoryStream());
+            w.Write((byte)tag); w.Write((byte)route); w.Write((byte)NetworkChannel.Reliable); w.Write((byte)0);
+            w.Write(false); w.Write((byte)0); w.Write(true); w.Write(_platformId); w.Write(payload);
+            byte[] frame = ((MemoryStream)w.BaseStream).ToArray();
+            lock (_stream) { _stream.Write(BitConverter.GetBytes(frame.Length)); _stream.Write(frame); }
+        }
+
+        public void SendModule<THandler, TData>(TData data, RelayType route = RelayType.ToServer) where TData : INetSerializable
+        {
+            byte[] payload = NetWriter.Write(data), bytes = new byte[8 + payload.Length];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(bytes, ModuleMessageManager.GetHandlerTagByType(typeof(THandler)).Value);
+            payload.CopyTo(bytes, 8);
+            Send(NativeMessageTag.Module, route, bytes);
+        }
+
+        public List<TData> Received<TData>(NativeMessageTag tag) where TData : INetSerializable, new()
+        {
+            lock (_inbox) return _inbox.Where(m => m.Tag == tag).Select(m => NetReader.Read<TData>(m.Bytes)).ToList();
+        }
+
+        public List<TData> ReceivedModule<THandler, TData>() where TData : INetSerializable, new()
+        {
+            long tag = ModuleMessageManager.GetHandlerTagByType(typeof(THandler)).Value;
+            lock (_inbox) return _inbox.Where(m => m.Tag == NativeMessageTag.Module && m.Bytes.Length >= 8 && System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(m.Bytes) == tag)
+                .Select(m => NetReader.Read<TData>(m.Bytes[8..])).ToList();
+        }
+
+        private void Read()
+        {
+            try
+            {
+                var r = new BinaryReader(_stream);
+                while (true)
+                {
+                    var f = new BinaryReader(new MemoryStream(r.ReadBytes(r.ReadInt32())));
+                    var tag = (NativeMessageTag)f.ReadByte();
+                    f.ReadBytes(2); f.ReadBytes(f.ReadByte()); f.ReadBytes(1 + 1 + 1 + 8);
+                    byte[] bytes = f.ReadBytes((int)(f.BaseStream.Length - f.BaseStream.Position));
+                    lock (_inbox) _inbox.Add((tag, bytes));
+                }
+            }
+            catch (Exception e) when (e is IOException or ObjectDisposedException or EndOfStreamException) { }
+        }
+
+        public void Dispose() => _client.Dispose();
+    }
+
     [Fact]
     public void TheHostChallengesAJoinedSecondStartAndVerifiesItsAnswer()
     {
@@ -87,6 +166,97 @@ public sealed class TwoPlayerTests
         var local = LabFusion.Player.PlayerIDManager.LocalID;
         Assert.True(OtherPlayer.WaitFor(() => GalriBexInstallModule.View.IsVerified(HostFixtureId, local.SmallID, local)));
         Assert.Contains("ADMISSION_PLAYER_VERIFIED", other.Finish());
+    }
+
+    [Fact]
+    public void WithTheRuleOnTheHostDropsAnUnverifiedPlayersPacketsAndKicksThemAfterTheDeadline()
+    {
+        HostFixture.BeginBehindTheLock();
+        LoopbackLobby.Host(0);
+        Assert.True(DalvoRo.Modules.Milsim.MilsimModule.SetRequireGalriBexInstalled(true, out string result), result);
+        try
+        {
+            using var peer = new RawPeer(42UL, "NoMod");
+            peer.Send(NativeMessageTag.PlayerMetadata, RelayType.ToServer, NetWriter.Write(new PlayerMetadataData { SmallId = 1, Key = "Nickname", Value = "Renamed" }));
+            OtherPlayer.WaitFor(() => false, 1);
+            Assert.True(MetadataHelper.TryGetDisplayName(PlayerIDManager.GetPlayerID(1), out string name) && name == "NoMod", name);
+            Assert.True(OtherPlayer.WaitFor(() => !PlayerIDManager.HasPlayerID(1), 20), GalriBexInstallModule.PlayerStatus());
+            Assert.True(OtherPlayer.WaitFor(() => peer.Received<DisconnectData>(NativeMessageTag.Disconnect).Any(d => d.Reason == "kicked"), 5));
+        }
+        finally
+        {
+            DalvoRo.Modules.Milsim.MilsimModule.SetRequireGalriBexInstalled(false, out _);
+            LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+        }
+    }
+
+    /// <summary>The other player's heartbeat, made by the mod's own presence data type.</summary>
+    private static GalriBexFusionPresenceData Heartbeat(string version, Vector3 position, string state = "Alive") =>
+        GalriBexFusionPresenceData.Create("Bob", version, "Test Range", state, OtherId, 1, false, state, 0f, 0f, 1f, 1f, "Clear", "",
+            position.x, position.y, position.z, true, "", 1, "", "", "", "", DateTime.UtcNow.Ticks);
+
+    [Fact]
+    public void HeartbeatsBuildEachSidesPeerListAndAnotherVersionIsReported()
+    {
+        HostFixture.BeginBehindTheLock();
+        LoopbackLobby.Host(0);
+        var log = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(log);
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            peer.SendModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>(Heartbeat("0.9.0", new Vector3(3f, 0f, 4f), "Injured"));
+            Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.Peers.Any(p => p.PlatformId == OtherId)));
+            var bob = FusionSyncModule.Peers.Single(p => p.PlatformId == OtherId);
+            Assert.Equal(("Bob", "Test Range", "Injured", 4f, false), (bob.DisplayName, bob.LevelName, bob.MedicalState, bob.PositionZ, bob.IsHost));
+            Assert.Contains("FUSION_PEER_VERSION_MISMATCH", log.ToString());
+            Assert.True(OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>().Any()));
+            var host = peer.ReceivedModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>()[0];
+            Assert.Equal((HostFixtureId, "Test Range", FusionSyncModule.ModuleVersion, true), (host.PlatformId, host.LevelName, host.ModVersion, host.IsHost));
+        }
+        finally
+        {
+            Console.SetOut(console);
+            LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+        }
+    }
+
+    [Theory]
+    [InlineData(0.5f, true, true, "applied Bandage")]
+    [InlineData(2.5f, true, false, "too far away")]
+    [InlineData(0.5f, false, false, "patient has respawned")]
+    public void ATeammatesTreatmentIsCheckedByThePatientAndTheResultGoesBack(float distance, bool currentLife, bool accepted, string expected)
+    {
+        HostFixture.BeginBehindTheLock();
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            Assert.True(OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>().Any()));
+            var patient = peer.ReceivedModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>()[0];
+            Host.Program.Run("hit LEFTLOWERLEG 30");
+            var at = new Vector3(patient.PositionX + distance, patient.PositionY, patient.PositionZ);
+            peer.SendModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>(Heartbeat(FusionSyncModule.ModuleVersion, at));
+            Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.Peers.Any(p => p.PlatformId == OtherId)));
+            var request = GalriBexMedicalTreatmentData.Create(DateTime.UtcNow.Ticks, "Bob", OtherId, peer.SmallId, patient.PlatformId, patient.SmallId,
+                patient.Username, "Bandage", "", DalvoRo.Modules.GalriBexClock.Now);
+            request.TargetLifeId = currentLife ? patient.MedicalLifeId : Guid.NewGuid().ToString("N");
+            peer.SendModule<GalriBexMedicalTreatmentHandler, GalriBexMedicalTreatmentData>(request);
+            Assert.True(OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexMedicalTreatmentHandler, GalriBexMedicalTreatmentData>().Any(r => r.IsResult)));
+            var result = peer.ReceivedModule<GalriBexMedicalTreatmentHandler, GalriBexMedicalTreatmentData>().Single(r => r.IsResult);
+            Assert.Equal(request.RequestId, result.RequestId);
+            Assert.True(result.ResultAccepted == accepted, result.ResultMessage);
+            Assert.Contains(expected, result.ResultMessage);
+        }
+        finally
+        {
+            DalvoRo.Modules.Medical.MedicalModule.ResetLocalProfile("test end");
+            LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+        }
     }
 
     internal const ulong HostFixtureId = 76561198000000001UL;
