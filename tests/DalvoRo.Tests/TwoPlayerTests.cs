@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using DalvoRo.Modules.Diagnostics;
 using DalvoRo.Modules.FusionSync;
+using DalvoRo.Modules.Medical;
+using DalvoRo.Modules.Milsim;
 using LabFusion.Network;
 using LabFusion.Network.Serialization;
 using LabFusion.Player;
@@ -192,9 +195,18 @@ public sealed class TwoPlayerTests
     }
 
     /// <summary>The other player's heartbeat, made by the mod's own presence data type.</summary>
-    private static GalriBexFusionPresenceData Heartbeat(string version, Vector3 position, string state = "Alive") =>
-        GalriBexFusionPresenceData.Create("Bob", version, "Test Range", state, OtherId, 1, false, state, 0f, 0f, 1f, 1f, "Clear", "",
+    private static GalriBexFusionPresenceData Heartbeat(string version, Vector3 position, string state = "Alive")
+    {
+        var data = GalriBexFusionPresenceData.Create("Bob", version, "Test Range", state, OtherId, 1, false, state, 0f, 0f, 1f, 1f, "Clear", "",
             position.x, position.y, position.z, true, "", 1, "", "", "", "", DateTime.UtcNow.Ticks);
+        data.MedicalLifeId = BobsLife;
+        return data;
+    }
+
+    private static readonly string BobsLife = Guid.NewGuid().ToString("N");
+
+    private static GalriBexMilsimRequestData Request(RawPeer peer, MilsimRequestKind kind, int value) =>
+        GalriBexMilsimRequestData.Create((int)kind, "Bob", OtherId, peer.SmallId, 0UL, "", value, 0, "");
 
     [Fact]
     public void HeartbeatsBuildEachSidesPeerListAndAnotherVersionIsReported()
@@ -254,6 +266,66 @@ public sealed class TwoPlayerTests
         finally
         {
             DalvoRo.Modules.Medical.MedicalModule.ResetLocalProfile("test end");
+            LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+        }
+    }
+
+    [Fact]
+    public void AClientsRequestsReachTheHostAndTheHostsStateWithItsNoticesReachesTheClient()
+    {
+        HostFixture.BeginBehindTheLock();
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(Request(peer, MilsimRequestKind.JoinTeam, 1));
+            peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(Request(peer, MilsimRequestKind.SetReady, 1));
+            Assert.True(OtherPlayer.WaitFor(() => MilsimModule.GetTeam(OtherId) == MilsimTeam.Team1));
+            string state = null;
+            Assert.True(OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexMilsimStateHandler, GalriBexMilsimStateData>()
+                .Any(c => MilsimStateTransport.TryAccept(c.HostPlatformId, c.Payload, out state, out _) && state.Contains("choose a valid loadout first"))));
+            Assert.Matches(OtherId + @"\W+Bob\W", state);
+        }
+        finally
+        {
+            LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+        }
+    }
+
+    [Fact]
+    public void InAMatchAVictimsKillConfirmationCountsAndARejectedTreatmentRefundsTheSupply()
+    {
+        HostFixture.BeginBehindTheLock();
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            Assert.True(MilsimModule.JoinTeam(MilsimTeam.Team1, out string result), result);
+            Assert.True(MilsimModule.SetSessionActive(true, out result), result);
+            int kills = GameplayStatisticsModule.Kills;
+            peer.SendModule<GalriBexKillConfirmedHandler, GalriBexKillConfirmedData>(new GalriBexKillConfirmedData
+                { Protocol = 30, EventId = Guid.NewGuid().ToString("N"), KillerPlatformId = HostFixtureId, VictimPlatformId = OtherId, VictimFactionId = "ru" });
+            Assert.True(OtherPlayer.WaitFor(() => GameplayStatisticsModule.Kills == kills + 1));
+
+            peer.SendModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>(Heartbeat(FusionSyncModule.ModuleVersion, Vector3.zero));
+            // Sends are held for 2 s after the roster changes.
+            Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.NetworkSendReady && FusionSyncModule.Peers.Any(p => p.PlatformId == OtherId)));
+            int bandages = MedicalSupplyInventory.GetRemaining(MedicalTreatmentType.Bandage);
+            Assert.True(FusionSyncModule.RequestTreatment(FusionSyncModule.Peers.Single(p => p.PlatformId == OtherId), MedicalTreatmentType.Bandage, null, out result), result);
+            Assert.Equal(bandages - 1, MedicalSupplyInventory.GetRemaining(MedicalTreatmentType.Bandage));
+            Assert.True(OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexMedicalTreatmentHandler, GalriBexMedicalTreatmentData>().Any()));
+            var request = peer.ReceivedModule<GalriBexMedicalTreatmentHandler, GalriBexMedicalTreatmentData>()[0];
+            Assert.Equal((BobsLife, OtherId, "Bandage"), (request.TargetLifeId, request.TargetPlatformId, request.Treatment));
+            peer.SendModule<GalriBexMedicalTreatmentHandler, GalriBexMedicalTreatmentData>(GalriBexMedicalTreatmentData.CreateResult(request, false, "not now"));
+            Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.LastTreatmentFeedback == "Bob: not now"), FusionSyncModule.LastTreatmentFeedback);
+            Assert.Equal(bandages, MedicalSupplyInventory.GetRemaining(MedicalTreatmentType.Bandage));
+        }
+        finally
+        {
+            MilsimModule.SetSessionActive(false, out _);
+            MilsimModule.LeaveTeam(out _);
             LoopbackLobby.Leave();
             Host.Program.RunFrames(2);
         }
