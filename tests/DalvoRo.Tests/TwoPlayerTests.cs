@@ -331,6 +331,40 @@ public sealed class TwoPlayerTests
         }
     }
 
+    [Fact]
+    public void ACoHostsObjectiveIsRefusedUntilTheHostGrantsAccessWhichTheClientHears()
+    {
+        HostFixture.BeginBehindTheLock();
+        LoopbackLobby.Host(0);
+        int points = MilsimModule.Points.Count;
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            var place = Request(peer, MilsimRequestKind.AddPoint, 0);
+            place.StringValue = "5\u001F0\u001F5\u001FTest Range";
+            peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(Request(peer, MilsimRequestKind.JoinTeam, 2));
+            peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(place);
+            Assert.True(OtherPlayer.WaitFor(() => MilsimModule.GetTeam(OtherId) == MilsimTeam.Team2));
+            Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.NetworkSendReady));
+            Assert.Equal(points, MilsimModule.Points.Count);
+
+            Assert.True(MilsimHostAccessModule.GrantHostAccess(MilsimModule.GetRoster().Single(p => p.PlatformId == OtherId), out string result), result);
+            Assert.True(OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexPermissionChangeHandler, GalriBexPermissionChangeData>()
+                .Any(c => c.TargetPlatformId == OtherId && c.PermissionLevel == (int)GalriBexPermissionLevel.CoHost && c.IssuerPlatformId == HostFixtureId)));
+            place.RequestId = FusionSyncModule.NextRequestSequence();
+            peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(place);
+            Assert.True(OtherPlayer.WaitFor(() => MilsimModule.Points.Count == points + 1));
+            Assert.Equal(new Vector3(5f, 0f, 5f), MilsimModule.Points[^1].Position);
+        }
+        finally
+        {
+            if (MilsimModule.Points.Count > points) MilsimModule.RemovePoint(MilsimModule.Points[^1], out _);
+            if (MilsimModule.GetRoster().FirstOrDefault(p => p.PlatformId == OtherId) is { } bob) MilsimHostAccessModule.RemoveHostAccess(bob, out _);
+            LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+        }
+    }
+
     internal const ulong HostFixtureId = 76561198000000001UL;
 
     internal static int FreePort()
