@@ -81,6 +81,7 @@ namespace GameHost
             Child(physics.m_pelvis, "SideRt", new Vector3(0.2f, 0f, 0f)).gameObject.AddComponent<InventorySlotReceiver>().slotType = SlotType.HIP | SlotType.BODY;
             Child(physics.m_chest, "BackRt", new Vector3(0.15f, 0.1f, -0.15f)).gameObject.AddComponent<InventorySlotReceiver>().slotType = SlotType.SHOULDER | SlotType.BODY;
             rig.avatar = Child(root.transform, "Avatar", Vector3.zero).gameObject.AddComponent<Il2CppSLZ.VRMK.Avatar>();
+            Child(rig.avatar.transform, "Body", Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = "Body" };
             return rig;
         }
 

@@ -365,6 +365,36 @@ public sealed class TwoPlayerTests
         }
     }
 
+    [Fact]
+    public void ARespawnBoundaryLeavesTheRemoteCorpseAndHidesTheAvatarUntilItsRespawnIsComplete()
+    {
+        HostFixture.BeginBehindTheLock();
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            peer.SendModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>(Heartbeat(FusionSyncModule.ModuleVersion, Vector3.zero, "Dead"));
+            Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.Peers.Any(p => p.PlatformId == OtherId)));
+            LabFusion.Entities.NetworkPlayerManager.TryGetPlayer(peer.SmallId, out var bob);
+            var body = bob.RigRefs.RigManager.GetComponentInChildren<SkinnedMeshRenderer>();
+            peer.SendModule<GalriBexRespawnBoundaryHandler, GalriBexRespawnBoundaryData>(new GalriBexRespawnBoundaryData { Protocol = 30, DeathSequence = 1 });
+            Assert.True(OtherPlayer.WaitFor(() => GameObject.Find("GalriBexCorpse_Bob") && body.forceRenderingOff));
+
+            var rig = bob.RigRefs.RigManager;
+            Vector3 head = new Vector3(3f, 0f, 3f) + (rig.physicsRig.m_head.position - rig.transform.position);
+            peer.Send(NativeMessageTag.PlayerRepTransform, RelayType.ToServer, NetWriter.Write(new LabFusion.Entities.PlayerRepTransformData { Position = new Vector3(3f, 0f, 3f), Rotation = Quaternion.identity }));
+            peer.SendModule<GalriBexRespawnPresentationHandler, GalriBexRespawnPresentationData>(new GalriBexRespawnPresentationData { Protocol = 30, DeathSequence = 1, Completed = true, X = head.x, Y = head.y, Z = head.z });
+            Assert.True(OtherPlayer.WaitFor(() => !body.forceRenderingOff, 5));
+            Assert.True(GameObject.Find("GalriBexCorpse_Bob"));
+        }
+        finally
+        {
+            DalvoRo.Modules.Corpses.CorpseModule.ClearAll();
+            LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+        }
+    }
+
     internal const ulong HostFixtureId = 76561198000000001UL;
 
     internal static int FreePort()
