@@ -98,6 +98,9 @@ app.MapPut(Api + "/statistics", async (HttpRequest r) =>
         return Results.Json(new { saved = true, revision = body?["revision"]?.GetValue<int>() ?? 0 });
     });
 });
+// The website's statistics page for an account.
+app.MapGet("/website/statistics/{account}", (string account) =>
+    state.Statistics.TryGetValue(account, out var stats) ? Results.Json(stats) : Error(404, "NO_STATISTICS", "No statistics uploaded"));
 // The website's statistics reset: starts a new epoch.
 app.MapPost("/admin/statistics/reset", () =>
 {
@@ -162,13 +165,14 @@ app.MapGet(Api + "/servers", () =>
 });
 
 // ---- join requests ----
-// The website's "join" button: queues a request for the server with this join code.
+// The website's "join" button: a signed-in account asks its paired game to join the listed server
+// with this join code.
 app.MapPost("/website/join_request", async (HttpRequest r) =>
 {
     var body = await ReadJson(r);
     var code = Str(body, "joinCode");
     if (!state.Servers.Values.Any(s => Str(s, "joinCode") == code)) return Error(404, "SERVER_UNKNOWN", "No server with that join code");
-    var request = new JoinRequest { Id = Interlocked.Increment(ref state.NextJoinId), JoinCode = code };
+    var request = new JoinRequest { Id = Interlocked.Increment(ref state.NextJoinId), JoinCode = code, Account = Str(body, "account") };
     state.JoinRequests[request.Id] = request;
     return Results.Json(new { requestId = request.Id });
 });
@@ -176,12 +180,11 @@ app.MapPost(Api + "/join_request/claim", (HttpRequest r) => Authed(r, a =>
 {
     lock (state)
     {
-        var servers = state.Servers.Values.Where(s => Str(s, "account") == a).ToList();
         var request = state.JoinRequests.Values.OrderBy(j => j.Id)
-            .FirstOrDefault(j => j.Resolution == null && j.ClaimToken == null && servers.Any(s => Str(s, "joinCode") == j.JoinCode));
+            .FirstOrDefault(j => j.Resolution == null && j.ClaimToken == null && j.Account == a);
         if (request == null) return Results.Json(new { pending = false });
         request.ClaimToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
-        var server = servers.First(s => Str(s, "joinCode") == request.JoinCode);
+        var server = state.Servers.Values.FirstOrDefault(s => Str(s, "joinCode") == request.JoinCode) ?? new JsonObject();
         return Results.Json(new { pending = true, requestId = request.Id, claimToken = request.ClaimToken, serverName = Str(server, "serverName"), joinCode = request.JoinCode });
     }
 }));
@@ -368,7 +371,7 @@ static Dictionary<string, string> ParseArgs(string[] args)
 record PackFile(string Path, JsonObject Info);
 
 sealed class Pairing { public string DeviceId, Account, Token; }
-sealed class JoinRequest { public long Id; public string JoinCode, ClaimToken, Resolution; public bool Dispatched; }
+sealed class JoinRequest { public long Id; public string JoinCode, Account, ClaimToken, Resolution; public bool Dispatched; }
 sealed class MatchRecord { public string Account, Id; public long Revision; public byte[] Record, Map; public bool Finished; public DateTime LastHeartbeat; }
 sealed class StoredProfile
 {

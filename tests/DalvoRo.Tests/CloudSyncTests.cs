@@ -1,0 +1,229 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using DalvoRo.Modules.Admin;
+using DalvoRo.Modules.CloudSync;
+using DalvoRo.Modules.Milsim;
+using MelonLoader.Utils;
+using Xunit;
+
+namespace DalvoRo.Tests;
+
+/// <summary>
+/// The cloud replacement (stubs/CloudService) on a free port with a temporary data folder, for the
+/// tests of this file. Its certificate comes from stubs/CloudService/make-cert.sh.
+/// </summary>
+public sealed class CloudReplacement : IDisposable
+{
+    public string Url { get; }
+    public string Data { get; } = Path.Combine(Path.GetTempPath(), "dalvoro-cloud-" + Guid.NewGuid().ToString("N"));
+    readonly Process _process;
+    readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    public CloudReplacement()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Url = "https://127.0.0.1:" + port;
+        string repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "DalvoRo.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+        string service = Path.Combine(repo, "stubs", "CloudService");
+        string dll = Directory.GetFiles(Path.Combine(service, "bin"), "CloudService.dll", SearchOption.AllDirectories).First();
+        Directory.CreateDirectory(Data);
+        _process = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { dll, "--port", port.ToString(), "--data", Data, "--cert", Path.Combine(service, ".cert", "cloud-service.pfx") },
+            RedirectStandardOutput = true, RedirectStandardError = true,
+        });
+        for (var until = DateTime.UtcNow.AddSeconds(20); ; Thread.Sleep(100))
+        {
+            try { if (Get("/api/galribex/milsim/statistics/state") != null) return; }
+            catch (HttpRequestException) when (DateTime.UtcNow < until && !_process.HasExited) { }
+        }
+    }
+
+    public JsonNode Get(string path, string token = null) => Send(HttpMethod.Get, path, null, token);
+
+    public JsonNode Send(HttpMethod method, string path, object body, string token = null)
+    {
+        using var request = new HttpRequestMessage(method, Url + path);
+        if (token != null) request.Headers.Authorization = new("Bearer", token);
+        if (body is Dictionary<string, string> form) request.Content = new FormUrlEncodedContent(form);
+        else if (body != null) request.Content = new StringContent(System.Text.Json.JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+        using var response = _http.Send(request);
+        string text = response.Content.ReadAsStringAsync().Result;
+        return response.IsSuccessStatusCode && text.StartsWith('{') ? JsonNode.Parse(text) : null;
+    }
+
+    public void Dispose()
+    {
+        try { _process.Kill(true); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
+        _process.Dispose();
+        try { Directory.Delete(Data, true); } catch (IOException) { }
+    }
+}
+
+[Collection("host")]
+public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposable
+{
+    readonly CloudReplacement _cloud;
+    readonly string _previousUrl = GalriBexCloudSyncModule.ServiceUrl;
+
+    public CloudSyncTests(HostFixture host, CloudReplacement cloud)
+    {
+        _cloud = cloud;
+        HostFixture.BeginBehindTheLock();
+        GalriBexCloudSyncModule.ServiceUrl = cloud.Url;
+        Host.Program.RunFrames(1);
+    }
+
+    public void Dispose()
+    {
+        if (GalriBexCloudSyncModule.IsPaired) GalriBexCloudSyncModule.Unpair();
+        AccessListTests.Apply("public");
+        GalriBexCloudSyncModule.ServiceUrl = _previousUrl;
+        Host.Program.RunFrames(2);
+    }
+
+    /// <summary>Runs frames in real time until the condition holds (the cloud calls finish on later frames).</summary>
+    static void Pump(Func<bool> done, double seconds = 10)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); !done(); Thread.Sleep(10))
+        {
+            Assert.True(DateTime.UtcNow < until, "timed out: " + GalriBexCloudSyncModule.GetLaunchPairingStatus() + " locked=" + DalvoRo.Modules.Admin.AccessControlModule.LocalBlocked + " " + DalvoRo.Modules.Admin.AccessControlModule.LocalDecisionCode + " personal=" + MilsimLoadouts.UsesPersonalProfileSync);
+            Host.Program.RunFrames(1);
+        }
+    }
+
+    /// <summary>The player's pairing: the code is shown, a person approves it on the website's pairing page.</summary>
+    string Pair(string account = "player")
+    {
+        // A paired device needs a signed account lease, which the replacement (a licence server)
+        // refuses; the test's own list names the signed-in player a developer instead.
+        AccessListTests.Apply("public", developer: Steamworks.SteamSignIn.Id);
+        Pump(() => !GalriBexCloudSyncModule.IsBusy);
+        GalriBexCloudSyncModule.BeginPairing();
+        Pump(() => GalriBexCloudSyncModule.PairingCode.Length > 0);
+        Assert.Contains(GalriBexCloudSyncModule.PairingCode, GalriBexCloudSyncModule.GetStatusLine());
+        _cloud.Send(HttpMethod.Post, "/milsim/pair", new Dictionary<string, string> { ["code"] = GalriBexCloudSyncModule.PairingCode, ["account"] = account });
+        GalriBexCloudSyncModule.CheckPairing();
+        Pump(() => GalriBexCloudSyncModule.IsPaired);
+        return GalriBexCloudSyncModule.DeviceToken;
+    }
+
+    static string Prefs() => File.ReadAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.json"));
+
+    [Fact]
+    public void PairingSavesTheTokenAndAccountAndUnpairingForgetsThem()
+    {
+        string token = Pair("alice");
+        Assert.Equal("alice", GalriBexCloudSyncModule.AccountName);
+        Assert.Contains(token, Prefs());
+
+        GalriBexCloudSyncModule.Unpair();
+        Assert.False(GalriBexCloudSyncModule.IsPaired);
+        Assert.DoesNotContain(token, Prefs());
+    }
+
+    static List<string> LocalPresets() => MilsimLoadouts.ExportCloudSnapshot().Presets.Select(p => p.Name).ToList();
+
+    /// <summary>Another device of the account saves a profile whose only preset is named "Website Pick".</summary>
+    void WebsiteSaves(string token)
+    {
+        var remote = _cloud.Get("/api/galribex/milsim/profile/sync", token);
+        var loadouts = JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(MilsimLoadouts.ExportCloudSnapshot()));
+        var presets = loadouts["presets"].AsArray();
+        while (presets.Count > 1) presets.RemoveAt(1);
+        presets[0]["name"] = "Website Pick";
+        var profile = new JsonObject { ["schemaVersion"] = 3, ["profileKind"] = "milsim-loadouts", ["exportedAtUtc"] = DateTime.UtcNow.ToString("O"), ["modVersion"] = "", ["loadouts"] = loadouts };
+        Assert.NotNull(_cloud.Send(HttpMethod.Put, "/api/galribex/milsim/profile/sync", new { profile, expectedRevision = remote["revision"].GetValue<long>(), mutationId = Guid.NewGuid().ToString("N") }, token));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void LocalEditsMeetingAWebsiteCopyKeepBothAndTheChosenOneWins(bool useLocal)
+    {
+        string packs = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Milsim", "Packs");
+        Assert.True(MilsimLoadouts.SaveDownloadedPack("Personal", File.ReadAllText(Path.Combine(packs, "system-galribex-base.json")), out string saved), saved);
+        Assert.True(MilsimLoadouts.SetActivePack("Personal", out string selected), selected);
+        try
+        {
+            var local = LocalPresets();
+            string token = Pair();
+            WebsiteSaves(token);
+            var conflicts = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "ProfileConflicts");
+            int before = Directory.Exists(conflicts) ? Directory.GetFiles(conflicts).Length : 0;
+
+            // A local edit is pushed after the debounce; with no base revision read yet the push
+            // pulls first, and the edited local copy meets the website's.
+            MilsimLoadouts.SaveFactionRegistry();
+            Pump(() => GalriBexCloudSyncModule.HasProfileConflict);
+            var written = Directory.GetFiles(conflicts).OrderBy(File.GetLastWriteTimeUtc).TakeLast(2).Select(Path.GetFileName).Order().ToList();
+            Assert.Equal(before + 2, Directory.GetFiles(conflicts).Length);
+            Assert.Equal(written[0].Replace(".local.json", ".server.json"), written[1]);
+
+            GalriBexCloudSyncModule.ResolveProfileConflict(useLocal);
+            Pump(() => !GalriBexCloudSyncModule.IsBusy);
+            if (!useLocal)
+            {
+                Assert.Contains("Website Pick", LocalPresets());
+                return;
+            }
+            var pushed = _cloud.Get("/api/galribex/milsim/profile/sync", token)["profile"]["loadouts"]["presets"].AsArray();
+            Assert.Equal(local, pushed.Select(p => p["name"].GetValue<string>()));
+
+            // A later change on the website is pulled and applied.
+            WebsiteSaves(token);
+            GalriBexCloudSyncModule.PullLoadouts(false);
+            Pump(() => LocalPresets().Contains("Website Pick"));
+        }
+        finally
+        {
+            MilsimLoadouts.SetActivePack("system-galribex-base", out _);
+            MilsimLoadouts.RemoveDownloadedPack("Personal", out _);
+        }
+    }
+}
+
+/// <summary>Behind the lock, in the test's own call: an applied list decides the local player's access.</summary>
+[Collection("host")]
+public sealed class AccessListTests(HostFixture host)
+{
+    internal static void Apply(string stage, ulong blacklisted = 0, ulong flagged = 0, ulong developer = 0)
+    {
+        static List<AccessControlModule.AccessEntry> Entry(ulong id) =>
+            id == 0 ? new() : new() { new AccessControlModule.AccessEntry { PlatformId = id.ToString(), Name = "Player", Reason = "Test entry" } };
+        Assert.True(AccessControlModule.ApplyList(new AccessControlModule.AccessList
+        {
+            Version = AccessControlModule.ListVersion + 1, Released = stage == "public", ReleaseStage = stage, UpdatedAt = DateTime.UtcNow.ToString("O"),
+            Blacklist = Entry(blacklisted), Flagged = Entry(flagged), DevWhitelist = Entry(developer),
+        }, "test", false), AccessControlModule.Status);
+        Host.Program.RunFrames(100);
+    }
+
+    [Theory]
+    [InlineData("public", false, false, false, "ACCESS_PUBLIC_ALLOWED")]
+    [InlineData("public", true, false, true, "ACCESS_STEAM_BLACKLISTED")]
+    [InlineData("public", false, true, false, "ACCESS_PUBLIC_ALLOWED")]
+    [InlineData("private", false, false, true, "ACCESS_PRIVATE_NOT_WHITELISTED")]
+    [InlineData("early_access", false, false, true, "ACCESS_PAIRING_REQUIRED")]
+    public void TheListsEntriesAndReleaseStageDecideTheLock(string stage, bool blacklisted, bool flagged, bool locked, string code)
+    {
+        HostFixture.BeginBehindTheLock();
+        ulong me = Steamworks.SteamSignIn.Id;
+        try
+        {
+            Apply(stage, blacklisted ? me : 0, flagged ? me : 0);
+            Assert.Equal(locked, AccessControlModule.LocalBlocked);
+            Assert.Equal(code, AccessControlModule.LocalDecisionCode);
+            Assert.Equal(flagged, AccessControlModule.IsFlagged(me));
+        }
+        finally { Apply("public"); }
+        Assert.False(AccessControlModule.LocalBlocked);
+    }
+}
