@@ -17,11 +17,14 @@ namespace GameHost
     {
         public static RigManager LocalRig { get; private set; }
 
-        /// <summary>Builds the local player's rig (and the UI rig and ammo pouch) with its feet at the position.</summary>
+        /// <summary>Builds the local player's rig (with the view camera, and the UI rig and ammo pouch) with its feet at the position; the game does this in every level it loads.</summary>
         public static RigManager CreateLocalRig(Vector3 position)
         {
             LocalRig = CreateRig("[RigManager (Blank)]", position);
+            LocalRig.health.isLocalPlayer = true;
             AmmoInventory.Instance = LocalRig.gameObject.AddComponent<AmmoInventory>();
+            // The player's view camera sits on the headset.
+            LocalRig.openControllerRig.headset.gameObject.AddComponent<Camera>().gameObject.tag = "MainCamera";
             CreateUIRig();
             return LocalRig;
         }
@@ -117,7 +120,7 @@ namespace GameHost
             return go.transform;
         }
 
-        static void CreateUIRig()
+        static GameObject CreateUIRig()
         {
             var root = new GameObject("UIRig");
             var ui = root.AddComponent<UIRig>();
@@ -141,6 +144,7 @@ namespace GameHost
             menu.cursorStart = Child(menu.transform, "CursorStart", Vector3.zero).gameObject;
             menu.cursorMid = Child(menu.transform, "CursorMid", Vector3.zero).gameObject;
             menu.cursorEnd = Child(menu.transform, "CursorEnd", Vector3.zero).gameObject;
+            return root;
         }
 
         /// <summary>Presses the radial menu item in the direction; false when there is none.</summary>
@@ -241,9 +245,11 @@ namespace GameHost
             return blast;
         }
 
-        /// <summary>The game's own per-frame work: projectiles in flight and vehicles. The host calls it once a frame.</summary>
+        /// <summary>The game's own per-frame work: held objects follow their hands, projectiles fly, vehicles drive. The host calls it once a frame.</summary>
         public static void Step()
         {
+            foreach (Hand hand in UnityEngine.Object.FindObjectsOfType<Hand>())
+                if (hand && hand.HasAttachedObject()) hand.FollowPalm();
             foreach (Projectile projectile in UnityEngine.Object.FindObjectsOfType<Projectile>())
                 if (projectile && !projectile.isFinished) projectile.Update();
             foreach (Atv atv in UnityEngine.Object.FindObjectsOfType<Atv>())
