@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using DalvoRo.Modules.Admin;
 using DalvoRo.Modules.CloudSync;
+using DalvoRo.Modules.Diagnostics;
 using DalvoRo.Modules.Milsim;
 using MelonLoader.Utils;
 using Xunit;
@@ -57,6 +58,25 @@ public sealed class CloudReplacement : IDisposable
         using var response = _http.Send(request);
         string text = response.Content.ReadAsStringAsync().Result;
         return response.IsSuccessStatusCode && text.StartsWith('{') ? JsonNode.Parse(text) : null;
+    }
+
+    /// <summary>Another game of an account, paired straight through the API.</summary>
+    public string PairDevice(string deviceId, string account)
+    {
+        string code = Send(HttpMethod.Post, "/api/galribex/milsim/pairing/start", new { deviceId })["pairingCode"].GetValue<string>();
+        Send(HttpMethod.Post, "/milsim/pair", new Dictionary<string, string> { ["code"] = code, ["account"] = account });
+        return Send(HttpMethod.Post, "/api/galribex/milsim/pairing/complete", new { deviceId, pairingCode = code })["deviceToken"].GetValue<string>();
+    }
+
+    /// <summary>A lobby hosted by another game (a listening port its code names), listed on the website.</summary>
+    public TcpListener OtherLobby(string serverName)
+    {
+        var lobby = new TcpListener(IPAddress.Loopback, 0);
+        lobby.Start();
+        string code = ((IPEndPoint)lobby.LocalEndpoint).Port.ToString();
+        Send(HttpMethod.Post, "/api/galribex/milsim/server/heartbeat", new { deviceId = "other-" + code, serverName, hostName = "Host", levelName = "Arena", playerCount = 3, gameStatus = "lobby", joinCode = code, factions = new[] { "Blue" } },
+            PairDevice("other-" + code, "host-" + code));
+        return lobby;
     }
 
     public void Dispose()
@@ -187,6 +207,72 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
             MilsimLoadouts.SetActivePack("system-galribex-base", out _);
             MilsimLoadouts.RemoveDownloadedPack("Personal", out _);
         }
+    }
+
+    [Fact]
+    public void AWebsiteStatisticsResetClearsLocalCountersAndMatchesAndTheNewTotalsAreUploaded()
+    {
+        int epoch = _cloud.Send(HttpMethod.Post, "/admin/statistics/reset", new { })["statisticsEpoch"].GetValue<int>();
+        var leftover = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Matches", "20260101-000000-abcdef");
+        Directory.CreateDirectory(leftover);
+        File.WriteAllText(Path.Combine(leftover, "match.json"), "{}");
+
+        Pair();
+        Pump(() => GameplayStatisticsModule.StatisticsEpoch == epoch);
+        Assert.False(Directory.Exists(Path.GetDirectoryName(leftover)));
+        Assert.Equal(0, GameplayStatisticsModule.ShotsFired + GameplayStatisticsModule.Deaths + GameplayStatisticsModule.Kills);
+
+        JsonNode uploaded = null;
+        Pump(() => (uploaded = _cloud.Get("/website/statistics/player")) != null);
+        Assert.Equal(epoch, uploaded["statisticsEpoch"].GetValue<int>());
+        Assert.Equal(GameplayStatisticsModule.Revision, uploaded["revision"].GetValue<int>());
+    }
+
+    static string Code(TcpListener lobby) => ((IPEndPoint)lobby.LocalEndpoint).Port.ToString();
+
+    [Fact]
+    public void AHostedLobbyIsListedByHeartbeatAndDelistedWhenLeftAndAListedServerIsJoinedByCode()
+    {
+        Pair();
+        Host.Program.Run("host 0");
+        string code = LabFusion.Network.LoopbackLobby.Code;
+        Pump(() => _cloud.Get("/api/galribex/milsim/servers")["servers"].AsArray().Any(s => s["joinCode"].GetValue<string>() == code));
+        GalriBexCloudSyncModule.RequestServerList();
+        Pump(() => GalriBexCloudSyncModule.ServerListing.Any(s => s.JoinCode == code && s.LevelName == "Test Range"));
+
+        LabFusion.Network.LoopbackLobby.Leave();
+        Pump(() => !_cloud.Get("/api/galribex/milsim/servers")["servers"].AsArray().Any(s => s["joinCode"].GetValue<string>() == code));
+
+        using var other = new Disposer(_cloud.OtherLobby("Other lobby"));
+        GalriBexCloudSyncModule.RequestServerList();
+        Pump(() => GalriBexCloudSyncModule.ServerListing.Any(s => s.ServerName == "Other lobby"));
+        Assert.True(GalriBexCloudSyncModule.JoinListedServer(GalriBexCloudSyncModule.ServerListing.First(s => s.ServerName == "Other lobby"), out string joined), joined);
+        Assert.Equal(Code(other.Lobby), LabFusion.Network.LoopbackLobby.Code);
+    }
+
+    [Theory]
+    [InlineData(true, "accepted")]
+    [InlineData(false, "declined")]
+    public void AWebsiteJoinRequestIsClaimedThenAcceptedOrDismissed(bool accept, string resolution)
+    {
+        Pair();
+        using var other = new Disposer(_cloud.OtherLobby("Requested lobby"));
+        long id = _cloud.Send(HttpMethod.Post, "/website/join_request", new { account = "player", joinCode = Code(other.Lobby) })["requestId"].GetValue<long>();
+        Pump(() => GalriBexCloudSyncModule.HasPendingJoin, 20);
+        Assert.Equal("Requested lobby", GalriBexCloudSyncModule.PendingJoinServerName);
+
+        if (accept) Assert.True(GalriBexCloudSyncModule.AcceptPendingJoin(out _));
+        else GalriBexCloudSyncModule.DismissPendingJoin();
+        Pump(() => _cloud.Get("/website/join_request/" + id)["resolution"]?.GetValue<string>() == resolution);
+        Assert.Equal(accept, _cloud.Get("/website/join_request/" + id)["dispatched"].GetValue<bool>());
+        Assert.Equal(accept ? Code(other.Lobby) : "", LabFusion.Network.LoopbackLobby.Code);
+    }
+
+    /// <summary>Closes the other lobby and leaves whatever lobby the test joined.</summary>
+    sealed class Disposer(TcpListener lobby) : IDisposable
+    {
+        public TcpListener Lobby => lobby;
+        public void Dispose() { LabFusion.Network.LoopbackLobby.Leave(); lobby.Stop(); Host.Program.RunFrames(2); }
     }
 }
 
