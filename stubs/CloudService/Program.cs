@@ -134,6 +134,9 @@ app.MapPut(Api + "/maps/{mapId}/overview", async (HttpRequest r, string mapId) =
     });
 });
 
+// The website's map list: discovered maps and whether each has an overview image.
+app.MapGet("/website/maps", () => Results.Json(new { maps = state.Maps.Keys.Select(id => new { mapId = id, name = Str(state.Maps[id], "name"), hasOverview = state.MapOverviews.ContainsKey(id) }) }));
+
 // ---- servers ----
 app.MapPost(Api + "/server/heartbeat", async (HttpRequest r) =>
 {

@@ -268,6 +268,63 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         Assert.Equal(accept ? Code(other.Lobby) : "", LabFusion.Network.LoopbackLobby.Code);
     }
 
+    [Fact]
+    public void WebsitePacksTheBasePackAndCloudMatchTemplatesAreFetchedAndSaved()
+    {
+        string packs = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Milsim", "Packs");
+        string loadouts = File.ReadAllText(Path.Combine(packs, "system-galribex-base.json"));
+        Directory.CreateDirectory(Path.Combine(_cloud.Data, "packs"));
+        File.WriteAllText(Path.Combine(_cloud.Data, "packs", "desert.json"), "{\"displayName\":\"Desert Pack\",\"loadouts\":" + loadouts + "}");
+        File.WriteAllText(Path.Combine(_cloud.Data, "base-pack.json"), "{\"packId\":7,\"slug\":\"galribex-base\",\"revision\":5,\"loadouts\":" + loadouts + "}");
+        File.WriteAllText(Path.Combine(_cloud.Data, "games.json"), "{\"version\":1,\"templates\":[{\"name\":\"Night Raid\",\"scene\":\"Test Range\"}]}");
+        try
+        {
+            Pair();
+            GalriBexCloudSyncModule.RequestPackList();
+            Pump(() => File.Exists(Path.Combine(packs, "website-1.json")) && !GalriBexCloudSyncModule.IsPackBusy);
+            Assert.Equal("Desert Pack", GalriBexCloudSyncModule.PackListing.Single().DisplayName);
+            Assert.Contains("\"revision\": 5", File.ReadAllText(Path.Combine(packs, "system-galribex-base.meta.json")));
+            Pump(() => MilsimModule.GetMatchTemplateSummaries().Any(t => t.Name == "Cloud - Night Raid"));
+        }
+        finally
+        {
+            MilsimLoadouts.RemoveDownloadedPack("website-1", out _);
+            MilsimModule.DeleteMatchTemplate("Cloud - Night Raid", out _);
+        }
+    }
+
+    [Fact]
+    public void TheLoadedLevelIsCapturedAndItsDiscoveryUploaded()
+    {
+        var floor = new UnityEngine.GameObject("Level Floor") { isStatic = true };
+        floor.AddComponent<UnityEngine.BoxCollider>().size = new UnityEngine.Vector3(80f, 1f, 60f);
+        try
+        {
+            Pair();
+            // The website's "Refresh Website Map" waits for the upload that pairing queued.
+            string result = "";
+            Pump(() => GalriBexCloudSyncModule.RefreshCurrentMap(out result) || !result.Contains("in progress"));
+            var folder = Directory.GetDirectories(Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Milsim", "MapPackages")).OrderBy(Directory.GetLastWriteTimeUtc).Last();
+            Assert.True(File.Exists(Path.Combine(folder, "overview.png")), result);
+            var package = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "package.json")));
+            Assert.Equal("Host.TestRange", package["mapId"].GetValue<string>());
+            JsonNode map = null;
+            Pump(() => (map = _cloud.Get("/website/maps")["maps"].AsArray().FirstOrDefault(m => m["mapId"].GetValue<string>() == "Host.TestRange")) != null);
+        }
+        finally { UnityEngine.Object.Destroy(floor); }
+    }
+
+    [Theory]
+    [InlineData(0, 1)]
+    [InlineData(1, 1)]
+    [InlineData(3, 4)]
+    [InlineData(5, 16)]
+    [InlineData(9, 30)]
+    public void MapUploadFailuresBackOffDoublingUpToHalfAnHour(int failures, double minutes)
+    {
+        Assert.Equal(minutes, GalriBexCloudSyncModule.MapDiscoveryBackoffMinutes(failures));
+    }
+
     /// <summary>Closes the other lobby and leaves whatever lobby the test joined.</summary>
     sealed class Disposer(TcpListener lobby) : IDisposable
     {
