@@ -325,6 +325,37 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         Assert.Equal(minutes, GalriBexCloudSyncModule.MapDiscoveryBackoffMinutes(failures));
     }
 
+    [Fact]
+    public void AMatchIsRecordedAutosavedEndedAndUploadedAndALeftoverIsClosedAsAbandoned()
+    {
+        string token = Pair();
+        Pump(() => GameplayStatisticsModule.StatisticsService == _cloud.Url);
+        Assert.True(MilsimModule.SetSessionActive(true, out string started), started);
+        string id = MatchRecordModule.CurrentMatchId, matches = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Matches");
+        string record = Path.Combine(matches, id, "match.json"), autosave;
+        try
+        {
+            Host.Program.RunFrames(90 * 25);
+            Pump(() => File.Exists(record));
+            autosave = File.ReadAllText(record);
+            Assert.Contains("\"outcome\":\"in_progress\"", autosave);
+        }
+        finally { Assert.True(MilsimModule.SetSessionActive(false, out string stopped), stopped); }
+        Assert.DoesNotContain("in_progress", File.ReadAllText(record));
+        Pump(() => File.Exists(Path.Combine(matches, id, ".cloud-record-uploaded")));
+
+        // A record a crash left in progress is closed as abandoned at the next start and uploaded.
+        string leftover = MatchRecordModule.NewMatchId();
+        Directory.CreateDirectory(Path.Combine(matches, leftover));
+        File.WriteAllText(Path.Combine(matches, leftover, "match.json"), autosave);
+        MatchRecordModule.Init();
+        Assert.Contains("\"outcome\":\"abandoned\"", File.ReadAllText(Path.Combine(matches, leftover, "match.json")));
+        Pump(() => File.Exists(Path.Combine(matches, leftover, ".cloud-record-uploaded")));
+        var items = _cloud.Get("/api/galribex/milsim/matches/inventory?limit=200", token)["items"].AsArray();
+        Assert.True(items.Single(i => i["matchId"].GetValue<string>() == id)["isFinished"].GetValue<bool>());
+        Assert.True(items.Single(i => i["matchId"].GetValue<string>() == leftover)["isFinished"].GetValue<bool>());
+    }
+
     /// <summary>Closes the other lobby and leaves whatever lobby the test joined.</summary>
     sealed class Disposer(TcpListener lobby) : IDisposable
     {
