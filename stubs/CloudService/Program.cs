@@ -281,7 +281,8 @@ app.MapGet(Api + "/flags/{code}", (string code) =>
 
 // ---- release manifest and files ----
 // release/release.json: {version, channel, notes, publicInSeconds, dll, assets, assetsVersion,
-// assetsMinModVersion, assetsHandheldDigest}; sizes and SHA-256 are computed from the files.
+// assetsMinModVersion, assetsHandheldDigest}; sizes and SHA-256 are computed from the files unless
+// the publisher stated a dllSha256/assetsSha256 there.
 app.MapGet(Api + "/release", (HttpRequest r) =>
 {
     var dir = Path.Combine(data, "release");
@@ -300,7 +301,7 @@ app.MapGet(Api + "/release", (HttpRequest r) =>
         if (name.Length == 0 || !File.Exists(Path.Combine(dir, name))) continue;
         var bytes = File.ReadAllBytes(Path.Combine(dir, name));
         manifest[prefix + "Url"] = root + Uri.EscapeDataString(name);
-        manifest[prefix + "Sha256"] = Sha256(bytes);
+        manifest[prefix + "Sha256"] = Str(release, prefix + "Sha256") is { Length: > 0 } stated ? stated : Sha256(bytes);
         manifest[prefix + "Size"] = bytes.LongLength;
     }
     manifest["assetsVersion"] = Str(release, "assetsVersion");

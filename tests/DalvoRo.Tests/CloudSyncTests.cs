@@ -356,6 +356,25 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         Assert.True(items.Single(i => i["matchId"].GetValue<string>() == leftover)["isFinished"].GetValue<bool>());
     }
 
+    [Fact]
+    public void AnUpdateWhoseHashDiffersFromTheManifestIsRefusedAndNotStaged()
+    {
+        string release = Path.Combine(_cloud.Data, "release"), live = typeof(Core).Assembly.Location;
+        Directory.CreateDirectory(release);
+        File.WriteAllBytes(Path.Combine(release, "GarsaNor.dll"), new byte[200_000]);
+        File.WriteAllText(Path.Combine(release, "release.json"), "{\"version\":\"99.0.0\",\"channel\":\"public\",\"dll\":\"GarsaNor.dll\",\"dllSha256\":\"" + new string('0', 64) + "\"}");
+        long liveSize = new FileInfo(live).Length;
+        try
+        {
+            ModAutoUpdateModule.RequestManualCheck();
+            Pump(() => ModAutoUpdateModule.StatusLine.Contains("checksum mismatch"));
+            Assert.False(ModAutoUpdateModule.UpdateReady);
+            Assert.Empty(Directory.GetFiles(Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Updates"), "*.staged"));
+            Assert.Equal(liveSize, new FileInfo(live).Length);
+        }
+        finally { File.Delete(Path.Combine(release, "release.json")); }
+    }
+
     /// <summary>Closes the other lobby and leaves whatever lobby the test joined.</summary>
     sealed class Disposer(TcpListener lobby) : IDisposable
     {
