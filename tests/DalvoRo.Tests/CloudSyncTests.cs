@@ -375,6 +375,59 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         finally { File.Delete(Path.Combine(release, "release.json")); }
     }
 
+    /// <summary>An asset pack: a flagpole bundle and one handheld file, with its assets.json manifest.</summary>
+    internal static byte[] AssetPack(out string handheldDigest)
+    {
+        static string Sha(byte[] b) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(b)).ToLowerInvariant();
+        var files = new Dictionary<string, byte[]> { ["userdata/galribex_flagpole.bundle"] = new byte[] { 1, 2, 3 }, ["content/GalriBex.HandheldFlags/flags.bundle"] = new byte[] { 4, 5, 6, 7 } };
+        handheldDigest = Sha(Encoding.UTF8.GetBytes("flags.bundle:" + Sha(files["content/GalriBex.HandheldFlags/flags.bundle"])));
+        var manifest = new { schema = 1, version = "1.0.0", minimumModVersion = "1.0.0", handheldDigest, files = files.Select(f => new { path = f.Key, size = f.Value.Length, sha256 = Sha(f.Value) }) };
+        using var buffer = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(buffer, System.IO.Compression.ZipArchiveMode.Create, true))
+        {
+            using (var w = zip.CreateEntry("assets.json").Open()) System.Text.Json.JsonSerializer.Serialize(w, manifest);
+            foreach (var f in files) using (var w = zip.CreateEntry(f.Key).Open()) w.Write(f.Value);
+        }
+        return buffer.ToArray();
+    }
+
+    [Fact]
+    public void AnAssetPackNotBuiltForTheEmbeddedHandheldDigestIsDownloadedAndRefused()
+    {
+        string release = Path.Combine(_cloud.Data, "release"), cache = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "AssetDownloads");
+        Directory.CreateDirectory(release);
+        File.WriteAllBytes(Path.Combine(release, "assets.zip"), AssetPack(out string digest));
+        File.WriteAllText(Path.Combine(release, "release.json"), "{\"version\":\"0.0.0\",\"channel\":\"assets\",\"assets\":\"assets.zip\",\"assetsVersion\":\"1.0.0\",\"assetsMinModVersion\":\"1.0.0\",\"assetsHandheldDigest\":\"e3b0c44298fc1c149afbf4c8996fb92427ae41e4649b934ca495991b7852b855\"}");
+        try
+        {
+            GalriBexAssetModule.RequestCheck();
+            Pump(() => File.Exists(Path.Combine(cache, "failure.json")));
+            Assert.Contains("invalid_package", File.ReadAllText(Path.Combine(cache, "failure.json")));
+            Assert.False(File.Exists(Path.Combine(cache, "pending.json")));
+            Assert.False(GalriBexAssetModule.RestartRequired);
+        }
+        finally { File.Delete(Path.Combine(release, "release.json")); File.Delete(Path.Combine(cache, "failure.json")); }
+    }
+
+    [Fact]
+    public void AValidAssetPackIsInstalledThroughStagingAndLeavesNoJournal()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "dalvoro-assets-" + Guid.NewGuid().ToString("N")), user = Path.Combine(root, "GalriBex"), content = Path.Combine(root, "Mods");
+        Directory.CreateDirectory(user);
+        Directory.CreateDirectory(content);
+        try
+        {
+            var pack = new MemoryStream(AssetPack(out string digest));
+            string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pack.ToArray())).ToLowerInvariant();
+            var manifest = AssetPackInstaller.Install(pack, hash, "1.0.0", digest, user, content);
+            Assert.True(AssetPackInstaller.Matches(manifest, user, content, out string mismatch), mismatch);
+            Assert.Equal(new byte[] { 4, 5, 6, 7 }, File.ReadAllBytes(Path.Combine(content, "GalriBex.HandheldFlags", "flags.bundle")));
+            Assert.Empty(Directory.GetFiles(root, "install-journal.json", SearchOption.AllDirectories));
+            Assert.Throws<InvalidDataException>(() => AssetPackInstaller.Validate(new MemoryStream(pack.ToArray()), hash, "1.0.0", new string('0', 64)));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
     /// <summary>Closes the other lobby and leaves whatever lobby the test joined.</summary>
     sealed class Disposer(TcpListener lobby) : IDisposable
     {
