@@ -138,6 +138,8 @@ namespace GameHost
             ui.popUpMenu = menu;
             menu.radialPageView = Child(menu.transform, "RadialPage", Vector3.zero).gameObject.AddComponent<PageView>();
             menu.preferencesPanelView = Child(menu.transform, "PreferencesPanel", Vector3.zero).gameObject.AddComponent<PreferencesPanelView>();
+            // The game's own home page item opens the preferences panel.
+            menu.radialPageView.m_HomePage.items.Add(new PageItem("Preferences", PageItem.Directions.EAST, (Il2CppSystem.Action)(System.Action)menu.BypassToPreferences));
             var pages = new GameObject[3];
             for (int i = 0; i < pages.Length; i++) pages[i] = Child(menu.preferencesPanelView.transform, "Page" + i, Vector3.zero).gameObject;
             menu.preferencesPanelView.pages = pages;

@@ -18,7 +18,7 @@
 //   explode X Y Z [RADIUS]      an explosion
 //   fall SPEED                  the feet land at SPEED m/s
 //   menu PAGE/.../ELEMENT       press a BoneMenu element; "menu" alone lists the tree
-//   radial DIRECTION            press a radial quick-menu item (N, NE, E, ...)
+//   radial DIRECTION            press a radial quick-menu item (NORTH, NORTHWEST, EAST, ...)
 //   button NAME                 press the engine button (dashboard, ready room) named NAME
 //   host PORT | join CODE       host or join a multiplayer lobby on this machine
 //   quit

@@ -358,6 +358,9 @@ namespace DalvoRo.Modules.GalriBexUI
             _settingsCategory = category;
             _settingsPage = 0;
             _slingPickerOpen = false;
+            // The cached category page shows the category and page it was built for.
+            if (_currentPage != PageId.SettingsCategory)
+                InvalidateCachedPage(PageId.SettingsCategory);
             ShowPage(PageId.SettingsCategory);
         }
         #endregion

@@ -1,0 +1,140 @@
+using System.Reflection;
+using DalvoRo.Modules.GalriBexUI;
+using DalvoRo.Modules.Milsim;
+using GalriBex.UI.Core;
+using Il2CppSLZ.Bonelab;
+using Il2CppTMPro;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace DalvoRo.Tests;
+
+/// <summary>The dashboard as a player reaches it: the quick menu's items, then its buttons by name.</summary>
+[Collection("host")]
+public sealed class DashboardTests(HostFixture host)
+{
+    internal static void PressRadial(string item)
+    {
+        var entry = UIRig.Instance.popUpMenu.radialPageView.m_HomePage.items.Find(i => i?.name == item);
+        Assert.NotNull(entry);
+        Host.Program.Run("radial " + entry.direction);
+        Host.Program.RunFrames(30);
+    }
+
+    internal static void Press(string name)
+    {
+        Assert.Contains(Object.FindObjectsOfType<Button>(), b => b.gameObject.activeInHierarchy && b.gameObject.name == name);
+        Host.Program.Run("button " + name);
+        Host.Program.RunFrames(30);
+    }
+
+    internal static string Text(string name) =>
+        Object.FindObjectsOfType<TMP_Text>().FirstOrDefault(t => t.gameObject.activeInHierarchy && t.gameObject.name == name)?.text;
+
+    /// <summary>Opens the dashboard from the quick menu and goes to its home page.</summary>
+    internal static void OpenHome()
+    {
+        HostFixture.BeginBehindTheLock();
+        PressRadial("GalriBex");
+        if (Text("HomeContinue_Title") == null) Press("FooterHome");
+        Assert.Equal("<b>Main Menu</b>", Text("PageTitle"));
+    }
+
+    [Fact]
+    public void TheMapItemOpensTheDashboardOnTheTacticalMap()
+    {
+        HostFixture.BeginBehindTheLock();
+        PressRadial("Map");
+        Assert.True(UIRig.Instance.popUpMenu.preferencesPanelView.gameObject.activeInHierarchy);
+        Assert.Equal("<b>Map</b>", Text("PageTitle"));
+    }
+
+    [Fact]
+    public void NavigationMovesBetweenWorkspacesAndBackAlongTheHistory()
+    {
+        OpenHome();
+        Press("Workspace_Host");
+        Press("SetupWorld");
+        Assert.Equal("Host > SETUP > World", Text("HostBreadcrumb"));
+        Press("Back");
+        Assert.Equal("Host > SETUP", Text("HostBreadcrumb"));
+        Press("Workspace_Player");
+        Assert.Equal("<b>Game</b>", Text("PageTitle"));
+    }
+
+    [Fact]
+    public void ATeamPickRunsOnTheSecondPressWithinTheConfirmWindow()
+    {
+        OpenHome();
+        Press("HomeContinue");
+        Press("GameTeam");
+        Press("TeamPick_Team1");
+        Host.Program.RunFrames(5 * 90);
+        Press("TeamPick_Team1");
+        Assert.Equal(MilsimTeam.Unassigned, MilsimModule.ReadyRoomTeam);
+        Press("TeamPick_Team1");
+        Assert.Equal(MilsimTeam.Team1, MilsimModule.ReadyRoomTeam);
+        Assert.Contains("You joined", Text("ActionFeedback"));
+        Press("TeamLeave");
+        Press("TeamLeave");
+        Assert.Equal(MilsimTeam.Unassigned, MilsimModule.ReadyRoomTeam);
+    }
+
+    [Theory]
+    [InlineData("SettingsAudio", "Toggle_AMBIENT WIND", "Toggle_AMBIENT WIND")]
+    [InlineData("SettingsAudio", "SetPlus_WIND VOLUME", "SetMinus_WIND VOLUME")]
+    [InlineData("SettingsEnvironment", "SetMinus_CRATER SIZE x", "SetPlus_CRATER SIZE x")]
+    [InlineData("SettingsGameplay", "Toggle_EXPLOSION EFFECTS", "Toggle_EXPLOSION EFFECTS")]
+    [InlineData("SettingsGeneral", "Toggle_VISUAL FEEDBACK", "Toggle_VISUAL FEEDBACK")]
+    [InlineData("SettingsVisual", "Toggle_Show Gun Slings", "Toggle_Show Gun Slings")]
+    public void EachSettingsCategoryRowChangesItsModulesSetting(string category, string row, string undo)
+    {
+        Func<object> read = row switch
+        {
+            "Toggle_AMBIENT WIND" => () => Modules.SoundFramework.AmbienceModule.Enabled,
+            "SetPlus_WIND VOLUME" => () => Modules.SoundFramework.AmbienceModule.Volume,
+            "SetMinus_CRATER SIZE x" => () => Modules.VisualFX.SnowTrails.BlastScale,
+            "Toggle_EXPLOSION EFFECTS" => () => Modules.Combat.ExplosionModule.Enabled,
+            "Toggle_VISUAL FEEDBACK" => () => Modules.VisualFX.VisualFXModule.Enabled,
+            _ => () => Modules.Slings.GunSlingModule.Enabled,
+        };
+        OpenHome();
+        Press("SettingsGear");
+        Press(category);
+        object before = read();
+        Press(row);
+        Assert.NotEqual(before, read());
+        Press(undo);
+        Assert.Equal(before, read());
+    }
+
+    [Fact]
+    public void ChoosingALanguageTranslatesTheDashboard()
+    {
+        OpenHome();
+        Press("LanguageGlobe");
+        Press("Language_DE");
+        try
+        {
+            Assert.Equal("DE", Text("LanguageGlobe_Code"));
+            Press("Back");
+            Assert.Equal("<b>Spiel</b>", Text("HomeContinue_Title"));
+        }
+        finally
+        {
+            Press("LanguageGlobe");
+            Press("Language_EN");
+        }
+        Assert.Equal("EN", Text("LanguageGlobe_Code"));
+    }
+
+    [Fact]
+    public void TheDashboardPageIdsMatchTheSharedPageIdsByNameAndValue()
+    {
+        var pageId = typeof(DashboardView).GetNestedType("PageId", BindingFlags.NonPublic);
+        Assert.Equal(Enum.GetNames(pageId), Enum.GetNames<UiPageId>());
+        foreach (var name in Enum.GetNames<UiPageId>())
+            Assert.Equal((int)Enum.Parse<UiPageId>(name), (int)Enum.Parse(pageId, name));
+    }
+}
