@@ -335,6 +335,14 @@ namespace DalvoRo.Modules.GalriBexUI
                     _nextStatusRefresh = 0f;
                     return deployed ? UiActionResult.Ok(message) : UiActionResult.Failed(message);
                 }
+                case UiActionId.AcceptCloudInvite:
+                {
+                    DalvoRo.Modules.CloudSync.GalriBexCloudSyncModule.AcceptPendingJoin(out var message);
+                    return UiActionResult.Route(UiPageId.Notifications, message);
+                }
+                case UiActionId.DeclineCloudInvite:
+                    DalvoRo.Modules.CloudSync.GalriBexCloudSyncModule.DismissPendingJoin();
+                    return UiActionResult.Route(UiPageId.Notifications, "Invite dismissed");
                 case UiActionId.ReturnToSpawn:
                 {
                     var message = string.Empty;

@@ -133,7 +133,6 @@ namespace GalriBex.UI.Core
         DenyVehicleRequest,
         SetSquadQueueFilter,
         SelectRosterPlayer,
-        DeployUnit,
         ToggleTeamLock,
         TogglePlayersFrozen,
         AutoAssignTeams,

@@ -549,7 +549,7 @@ namespace GalriBex.UI.Core
             bool immediate = identityComplete && s.Local.CanDeploy && !s.Local.LateJoinCountdownActive;
             // The lobby label names the toggle's target state, so a ready player sees "NOT READY".
             string primary = !live ? s.Local.Ready ? "NOT READY" : "READY" : redeploy ? "REDEPLOY" : dead ? "DEPLOY WHEN READY" : "DEPLOY";
-            UiAction primaryAction = UiAction.Of(live ? UiActionId.DeployUnit : UiActionId.ToggleReady);
+            UiAction primaryAction = UiAction.Of(live ? UiActionId.Deploy : UiActionId.ToggleReady);
             if (redeploy) primaryAction.Confirm("game_redeploy");
             b.ActionRow("GamePrimary", V(0f,-128f), V(548f,64f), primary,
                 live && !immediate ? s.Local.DeployBlockReason : "", "", primaryAction,

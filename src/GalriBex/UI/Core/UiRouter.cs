@@ -82,6 +82,12 @@ namespace GalriBex.UI.Core
                     return HostLanding(state);
                 case UiPageId.SetupWorld:
                     return UiPageId.HostWorld;
+                case UiPageId.TeamControl:
+                    return PlayerLanding(state);
+                case UiPageId.HostInitialVehicles:
+                    return UiPageId.InitialVehicles;
+                case UiPageId.HostLiveVehicles:
+                    return UiPageId.MilsimFactionVehicles;
                 default:
                     return page;
             }
