@@ -57,6 +57,9 @@ public sealed class DashboardTests(HostFixture host)
         Press("Workspace_Host");
         Press("SetupWorld");
         Assert.Equal("Host > SETUP > World", Text("HostBreadcrumb"));
+        Press("WorldVehicles");
+        Assert.Equal("<b>Initial vehicles</b>", Text("PageTitle"));
+        Press("Back");
         Press("Back");
         Assert.Equal("Host > SETUP", Text("HostBreadcrumb"));
         Press("Workspace_Player");
