@@ -183,6 +183,8 @@ namespace Il2CppSLZ.Marrow
             if (!m_CurrentAttachedGO) return;
             InteractableHost host = m_CurrentAttachedGO.GetComponentInParent<InteractableHost>();
             Transform held = host ? host.transform : m_CurrentAttachedGO.transform;
+            // A jointed part (a handwheel, a lever) stays on its joint; the hand follows it instead.
+            if (held.GetComponent<UnityEngine.Joint>()) return;
             Transform palm = palmPositionTransform ? palmPositionTransform : transform;
             held.SetPositionAndRotation(palm.position, palm.rotation);
         }

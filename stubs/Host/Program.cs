@@ -16,6 +16,10 @@
 //   fire [N]                    fire the held gun N times (a frame between shots)
 //   hit PART DAMAGE [TYPE]      an attack on a body part (HEAD, CHEST, LEFTLOWERLEG, ...)
 //   explode X Y Z [RADIUS]      an explosion
+//   floor [Y]                   lay level ground (a wide flat box) with its top at height Y
+//   grab NAME                   the right hand grips the object named NAME; "release" lets go
+//   turn DEGREES FRAMES NAME    the held hand turns the jointed object NAME about its hinge axis
+//   put TARGET NAME             carry the object NAME to the object TARGET and release it there
 //   fall SPEED                  the feet land at SPEED m/s
 //   menu PAGE/.../ELEMENT       press a BoneMenu element; "menu" alone lists the tree
 //   radial DIRECTION            press a radial quick-menu item (N, NE, E, ...)
@@ -179,6 +183,50 @@ public static class Program
                 GameWorld.Explode(new Vector3(Num(1), Num(2), Num(3)), Num(4, 5f), 100f, 1f);
                 Console.WriteLine("[Host] explosion");
                 break;
+            case "floor":
+            {
+                var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                floor.name = "Floor";
+                floor.transform.localScale = new Vector3(4000f, 1f, 4000f);
+                floor.transform.position = new Vector3(0f, Num(1) - 0.5f, 0f);
+                Console.WriteLine($"[Host] floor at {Num(1)}");
+                break;
+            }
+            case "grab":
+            {
+                var target = GameObject.Find(string.Join(' ', words.Skip(1)));
+                if (target) rig.physicsRig.rightHand.AttachObject(target);
+                Console.WriteLine($"[Host] grab {string.Join(' ', words.Skip(1))}: " + (target ? "held" : "not found"));
+                break;
+            }
+            case "release": rig.physicsRig.rightHand.DetachObject(); Console.WriteLine("[Host] released"); break;
+            case "turn":
+            {
+                var target = GameObject.Find(string.Join(' ', words.Skip(3)));
+                var hinge = target ? target.GetComponent<HingeJoint>() : null;
+                if (!hinge) { Console.WriteLine("[Host] turn: no jointed object"); break; }
+                int steps = Math.Max(1, (int)Num(2, 1));
+                for (int i = 0; i < steps; i++)
+                {
+                    target.transform.localRotation *= Quaternion.AngleAxis(Num(1) / steps, hinge.axis);
+                    RunFrames(1);
+                }
+                Console.WriteLine($"[Host] turned {target.name} by {Num(1)} degrees, hinge at {hinge.angle:0.#}");
+                break;
+            }
+            case "put":
+            {
+                var target = GameObject.Find(Arg(1, ""));
+                var item = GameObject.Find(string.Join(' ', words.Skip(2)));
+                if (target && item)
+                {
+                    item.transform.position = target.transform.position;
+                    var held = rig.physicsRig.rightHand.m_CurrentAttachedGO;
+                    if (held && held.transform.IsChildOf(item.transform)) rig.physicsRig.rightHand.DetachObject();
+                }
+                Console.WriteLine($"[Host] put {string.Join(' ', words.Skip(2))} at {Arg(1)}: " + (target && item ? "placed" : "not found"));
+                break;
+            }
             case "fall":
                 rig.physicsRig.rbFeet.velocity = new Vector3(0f, -Num(1, 10f), 0f);
                 RunFrames(1);

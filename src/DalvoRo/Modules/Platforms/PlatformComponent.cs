@@ -97,7 +97,7 @@ namespace DalvoRo.Modules.Platforms
     {
         private readonly Transform _marker;
         private float _next;
-        private readonly Collider[] _hits = new Collider[16];
+        private readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Collider> _hits = new(16);
         internal PlatformLoader(PlatformInstance p, PlatformComponentData d) : base(p, d) { p.Loader = d; _marker = p.Marker(d.marker); }
         public override void Tick(float dt)
         {
@@ -109,7 +109,7 @@ namespace DalvoRo.Modules.Platforms
             // per scan.
             for (var i = 0; i < count && !PlatformRegistry.TryLoadPhysical(Platform, _hits[i], _marker); i++) { }
             // The array is cleared so it keeps no references between scans.
-            System.Array.Clear(_hits, 0, count);
+            for (var i = 0; i < count; i++) _hits[i] = null;
         }
     }
 
@@ -117,7 +117,7 @@ namespace DalvoRo.Modules.Platforms
     {
         private readonly Transform _marker;
         private float _next;
-        private readonly Collider[] _hits = new Collider[8];
+        private readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Collider> _hits = new(8);
         internal PlatformAmmoStore(PlatformInstance p, PlatformComponentData d) : base(p, d) { p.AmmoStore = d; p.State.Stock = d.stock; _marker = p.Marker(d.marker); }
         public override void Tick(float dt)
         {
@@ -127,7 +127,7 @@ namespace DalvoRo.Modules.Platforms
             var count = Physics.OverlapSphereNonAlloc(_marker.position, Data.radius, _hits, -1, QueryTriggerInteraction.Collide);
             // At most one resupply happens per scan.
             for (var i = 0; i < count && !PlatformRegistry.TryResupply(Platform, _hits[i]); i++) { }
-            System.Array.Clear(_hits, 0, count);
+            for (var i = 0; i < count; i++) _hits[i] = null;
         }
     }
 

@@ -164,7 +164,7 @@ internal static class PlatformDebug
         var shell = Part(go.transform, "Shell", PrimitiveType.Capsule, Vector3.zero, new Vector3(.07f, .12f, .07f));
         var rb = shell.AddComponent<Rigidbody>(); rb.mass = 3; var body = shell.AddComponent<MarrowBody>(); body.Validate(rb, entity);
         Grip(shell, entity, body);
-        Child(go.transform, "SBP_Charge_0", Vector3.zero);
+        Child(shell.transform, "SBP_Charge_0", Vector3.zero);
         entity.Validate(); go.SetActive(true); entity.PreventDisableOnCull(true); shell.GetComponent<InteractableHost>().DecorateHostOnChildGrips(shell.transform);
         PlatformRegistry.DebugRound(shell, "galribex.debug.round82"); Rounds.Add(go);
         return "Round spawned; release it into the tube mouth";

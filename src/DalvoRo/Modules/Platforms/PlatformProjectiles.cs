@@ -6,7 +6,7 @@ namespace DalvoRo.Modules.Platforms;
 /// forgotten.
 /// </summary>
 internal static class PlatformProjectiles {
-    static readonly Flight[] Flights=new Flight[32];static readonly ulong[] Recent=new ulong[1024],Impacts=new ulong[1024];static readonly RaycastHit[] Hits=new RaycastHit[16];static int _recent,_impact;
+    static readonly Flight[] Flights=new Flight[32];static readonly ulong[] Recent=new ulong[1024],Impacts=new ulong[1024];static readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit> Hits=new(16);static int _recent,_impact;
     sealed class Flight{internal GameObject Visual;internal PlatformInstance Platform;internal PlatformMessage Launch;internal System.Numerics.Vector3 Position,Velocity;internal int Steps,Catchup;internal float Due;internal PlatformAmmo Ammo;}
     internal static bool HasCapacity{get{foreach(var f in Flights)if(f==null||f.Platform==null)return true;return false;}}
     internal static bool CanLaunch(PlatformInstance p) {int live=0;foreach(var f in Flights)if(f?.Platform==p)live++;return live<8&&HasCapacity;}
@@ -31,7 +31,7 @@ internal static class PlatformProjectiles {
     /// Hits on the firing platform's own colliders are skipped. Only 16 hits fit in the buffer, and
     /// the nearest of them wins.
     /// </summary>
-    static bool Contact(Flight f,System.Numerics.Vector3 previous,out Vector3 point){Vector3 start=new(previous.X,previous.Y,previous.Z),end=new(f.Position.X,f.Position.Y,f.Position.Z),delta=end-start;point=default;float distance=delta.magnitude;if(distance<.00001f)return false;int count=Physics.SphereCastNonAlloc(start,f.Ammo.diameter*.5f,delta/distance,Hits,distance,-1,QueryTriggerInteraction.Ignore);float nearest=float.MaxValue;for(int i=0;i<count;i++){var hit=Hits[i];if(!hit.collider||hit.collider.transform.IsChildOf(f.Platform.Root.transform)||hit.distance>=nearest)continue;nearest=hit.distance;point=hit.point;}Array.Clear(Hits,0,count);return nearest!=float.MaxValue;}
+    static bool Contact(Flight f,System.Numerics.Vector3 previous,out Vector3 point){Vector3 start=new(previous.X,previous.Y,previous.Z),end=new(f.Position.X,f.Position.Y,f.Position.Z),delta=end-start;point=default;float distance=delta.magnitude;if(distance<.00001f)return false;int count=Physics.SphereCastNonAlloc(start,f.Ammo.diameter*.5f,delta/distance,Hits,distance,-1,QueryTriggerInteraction.Ignore);float nearest=float.MaxValue;for(int i=0;i<count;i++){var hit=Hits[i];if(!hit.collider||hit.collider.transform.IsChildOf(f.Platform.Root.transform)||hit.distance>=nearest)continue;nearest=hit.distance;point=hit.point;}for(int i=0;i<count;i++)Hits[i]=default;return nearest!=float.MaxValue;}
     /// <summary>
     /// The flight is retired before the explosion. A repeated impact event is ignored.
     /// </summary>
