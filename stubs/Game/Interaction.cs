@@ -250,5 +250,19 @@ namespace Il2CppSLZ.Interaction
     public class InteractableIcon : MonoBehaviour
     {
         public Renderer iconRenderer;
+
+        /// <summary>Engine message on creation: finds the dot's renderer.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Awake()
+        {
+            if (!iconRenderer) iconRenderer = GetComponentInChildren<Renderer>(true);
+        }
+
+        /// <summary>Engine message each time the icon is enabled: the dot shows again.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnEnable()
+        {
+            if (iconRenderer) iconRenderer.enabled = true;
+        }
     }
 }

@@ -20,6 +20,15 @@ public sealed class AdminTests(HostFixture host)
     }
 
     [Fact]
+    public void TheLockPanelShownAtTheStartNamesItsSupportCodeAsLogged()
+    {
+        var texts = UnityEngine.Object.FindObjectsOfType<Il2CppTMPro.TMP_Text>(true)
+            .Where(t => t.transform.root.name == "GalriBexBlacklistScreen").Select(t => t.text).ToList();
+        Assert.Contains(texts, t => t.Contains("GalriBex access is currently locked."));
+        Assert.Contains(texts, t => System.Text.RegularExpressions.Regex.IsMatch(t, @"Support code: ACCESS_[A-Z_]+</size>$"));
+    }
+
+    [Fact]
     public void AnAdminsCommandFileAppliesItsMedicalSettingsAndThenItsAction()
     {
         HostFixture.BeginBehindTheLock();

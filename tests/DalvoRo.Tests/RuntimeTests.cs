@@ -13,6 +13,13 @@ public sealed class RuntimeTests(HostFixture host)
         MelonPreferences.CreateCategory("GalriBex_Runtime").CreateEntry(name, fallback);
 
     [Fact]
+    public void TheStartPrintsTheBannerAndPassesTheRuntimeCheck()
+    {
+        Assert.Matches(@"MILSIM SYSTEM  v\d+\.\d+\.\d+", host.StartOutput);
+        Assert.Contains("Runtime check passed: .NET " + Environment.Version, host.StartOutput);
+    }
+
+    [Fact]
     public void TheModSwitchStopsAndResumesGameplayAndSingleplayerTurnsMultiplayerOff()
     {
         HostFixture.BeginBehindTheLock();
