@@ -17,7 +17,7 @@ namespace GameHost
     {
         public static RigManager LocalRig { get; private set; }
 
-        /// <summary>Builds the local player's rig (with the view camera, and the UI rig and ammo pouch) with its feet at the position; the game does this in every level it loads.</summary>
+        /// <summary>Builds the local player's rig (with the view camera, and the UI rig with the game's UI font, and the ammo pouch) with its feet at the position; the game does this in every level it loads.</summary>
         public static RigManager CreateLocalRig(Vector3 position)
         {
             LocalRig = CreateRig("[RigManager (Blank)]", position);
@@ -120,8 +120,12 @@ namespace GameHost
             return go.transform;
         }
 
+        /// <summary>The game's own UI font, loaded with its menus; it draws Latin text only.</summary>
+        static Il2CppTMPro.TMP_FontAsset _uiFont;
+
         static GameObject CreateUIRig()
         {
+            _uiFont ??= Il2CppTMPro.TMP_FontAsset.CreateFontAsset(new Font("Game UI"));
             var root = new GameObject("UIRig");
             var ui = root.AddComponent<UIRig>();
             UIRig.Instance = ui;
