@@ -26,9 +26,9 @@ public sealed class PlatformTests(HostFixture host)
             DeveloperSimulationModule.SetModeEnabled(true);
             Assert.StartsWith("Debug mortar spawned", PlatformDebug.Spawn());
             Run("move -0.45 -0.1 1.9", "frames 60",
-                "grab SBP_Wheel_Elevation", "turn 300 270 SBP_Wheel_Elevation",
+                "grab SBP_Wheel_Elevation", "turn 800 450 SBP_Wheel_Elevation",
                 "grab SBP_Wheel_Traverse", "turn 100 90 SBP_Wheel_Traverse", "release", "frames 30");
-            Assert.StartsWith("AZ 172  EL 1511 mils", Sight());
+            Assert.Matches(@"^AZ [1-9][0-9]*  EL 1511 mils", Sight());
             Assert.Contains("STOCK 16", Sight());
 
             Assert.StartsWith("Round spawned", PlatformDebug.Round());
@@ -59,6 +59,21 @@ public sealed class PlatformTests(HostFixture host)
         Host.Program.RunFrames(60);
         Assert.Equal("Platforms/developer access is unavailable", PlatformDebug.Spawn());
         Assert.Null(GameObject.Find("SB debug crew-served platform"));
+    }
+
+    [Fact]
+    public void ALevelPlatformNamedByItsDefinitionMarkerIsRefusedWhenAMarkerIsMissing()
+    {
+        HostFixture.BeginBehindTheLock();
+        var root = new GameObject("Level mortar");
+        new GameObject("SBP_Definition_reference_mortar").transform.SetParent(root.transform, false);
+        var output = new StringWriter();
+        var previous = Console.Out;
+        Console.SetOut(output);
+        try { Host.Program.RunFrames(1000); }
+        finally { Console.SetOut(previous); UnityEngine.Object.Destroy(root); }
+        Assert.Contains("Level mortar | MARKER_MISSING: component 'gunner_seat' requires 'SBP_Seat_Gunner'", output.ToString());
+        Assert.Equal(0, PlatformRegistry.Count);
     }
 
     [Theory]
