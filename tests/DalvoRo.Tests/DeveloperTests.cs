@@ -35,6 +35,10 @@ public sealed class DeveloperTests(HostFixture host)
             Host.Program.RunFrames(2);
             Assert.StartsWith("LIVE  •  0/96 PATHS  •  0/256 LINES", DeveloperSimulationModule.GetStatusLine());
 
+            DeveloperSimulationModule.SetProjectilePathsEnabled(false);
+            foreach (var line in new[] { "fire 1", "frames 2" }) Host.Program.Run(line);
+            Assert.StartsWith("LIVE  •  0/96 PATHS", DeveloperSimulationModule.GetStatusLine());
+            DeveloperSimulationModule.SetProjectilePathsEnabled(true);
             foreach (var line in new[] { "fire 1", "frames 2" }) Host.Program.Run(line);
             DeveloperSimulationModule.ClearVisuals();
             Assert.StartsWith("LIVE  •  0/96 PATHS  •  0/256 LINES", DeveloperSimulationModule.GetStatusLine());
@@ -43,6 +47,7 @@ public sealed class DeveloperTests(HostFixture host)
         finally
         {
             GalriBexRuntime.SetCinematicMode(false);
+            DeveloperSimulationModule.SetProjectilePathsEnabled(true);
             while (DeveloperSimulationModule.PaletteId != palette) DeveloperSimulationModule.CyclePalette();
             while (DeveloperSimulationModule.RetentionSeconds != retention) DeveloperSimulationModule.CycleRetention();
             DeveloperSimulationModule.SetModeEnabled(false);

@@ -25,6 +25,9 @@ public sealed class PlatformTests(HostFixture host)
             Run("floor 0", "frames 60");
             DeveloperSimulationModule.SetModeEnabled(true);
             Assert.StartsWith("Debug mortar spawned", PlatformDebug.Spawn());
+            // Away from the gunner's seat the wheels turn nothing.
+            Run("grab SBP_Wheel_Traverse", "turn 100 90 SBP_Wheel_Traverse", "release", "frames 30");
+            Assert.StartsWith("AZ 0  EL 1067 mils", Sight());
             Run("move -0.45 -0.1 1.9", "frames 60",
                 "grab SBP_Wheel_Elevation", "turn 800 450 SBP_Wheel_Elevation",
                 "grab SBP_Wheel_Traverse", "turn 100 90 SBP_Wheel_Traverse", "release", "frames 30");
