@@ -52,7 +52,7 @@ public sealed class MilsimFactionTests : MilsimTestBase
         var data = Path.Combine(Path.GetTempPath(), "dalvoro-cloud-" + Environment.ProcessId);
         Directory.CreateDirectory(Path.Combine(data, "flags"));
         var image = new Texture2D(64, 32);
-        image.SetPixels(Enumerable.Repeat(Color.red, 64 * 32).ToArray());
+        image.SetPixels(Enumerable.Repeat(new Color(1f, 0f, 0f, 1f), 64 * 32).ToArray());
         File.WriteAllBytes(Path.Combine(data, "flags", code + ".png"), ImageConversion.EncodeToPNG(image).ToArray());
         File.WriteAllText(Path.Combine(data, "flags", code + ".txt"), "Test Banner");
         var service = StartService(data, out var url);
