@@ -19,7 +19,7 @@ namespace DalvoRo.Tests;
 /// handlers, answers the install handshake and handles the messages that reach it.
 /// </summary>
 [Collection("host")]
-public sealed class TwoPlayerTests
+public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
 {
     internal const ulong OtherId = 76561198000000022UL;
 
@@ -68,8 +68,7 @@ public sealed class TwoPlayerTests
         {
             if (!_process.HasExited) _process.Kill(true);
             _process.Dispose();
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            EndLobby();
         }
     }
 
@@ -99,10 +98,11 @@ public sealed class TwoPlayerTests
 
         public byte SmallId { get; }
 
-        public void Send(NativeMessageTag tag, RelayType route, byte[] payload)
+        public void Send(NativeMessageTag tag, RelayType route, byte[] payload, byte? target = null)
         {
             var w = new BinaryWriter(new MemoryStream());
-            w.Write((byte)tag); w.Write((byte)route); w.Write((byte)NetworkChannel.Reliable); w.Write((byte)0);
+            w.Write((byte)tag); w.Write((byte)route); w.Write((byte)NetworkChannel.Reliable);
+            w.Write((byte)(target.HasValue ? 1 : 0)); if (target.HasValue) w.Write(target.Value);
             w.Write(false); w.Write((byte)0); w.Write(true); w.Write(_platformId); w.Write(payload);
             byte[] frame = ((MemoryStream)w.BaseStream).ToArray();
             lock (_stream) { _stream.Write(BitConverter.GetBytes(frame.Length)); _stream.Write(frame); }
@@ -189,8 +189,7 @@ public sealed class TwoPlayerTests
         finally
         {
             DalvoRo.Modules.Milsim.MilsimModule.SetRequireGalriBexInstalled(false, out _);
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            EndLobby();
         }
     }
 
@@ -231,8 +230,7 @@ public sealed class TwoPlayerTests
         finally
         {
             Console.SetOut(console);
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            EndLobby();
         }
     }
 
@@ -266,8 +264,7 @@ public sealed class TwoPlayerTests
         finally
         {
             DalvoRo.Modules.Medical.MedicalModule.ResetLocalProfile("test end");
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            EndLobby();
         }
     }
 
@@ -286,11 +283,11 @@ public sealed class TwoPlayerTests
             Assert.True(OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexMilsimStateHandler, GalriBexMilsimStateData>()
                 .Any(c => MilsimStateTransport.TryAccept(c.HostPlatformId, c.Payload, out state, out _) && state.Contains("choose a valid loadout first"))));
             Assert.Matches(OtherId + @"\W+Bob\W", state);
+            LeaveTeam(peer);
         }
         finally
         {
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            EndLobby();
         }
     }
 
@@ -326,8 +323,7 @@ public sealed class TwoPlayerTests
         {
             MilsimModule.SetSessionActive(false, out _);
             MilsimModule.LeaveTeam(out _);
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            EndLobby();
         }
     }
 
@@ -355,13 +351,13 @@ public sealed class TwoPlayerTests
             peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(place);
             Assert.True(OtherPlayer.WaitFor(() => MilsimModule.Points.Count == points + 1));
             Assert.Equal(new Vector3(5f, 0f, 5f), MilsimModule.Points[^1].Position);
+            LeaveTeam(peer);
         }
         finally
         {
             if (MilsimModule.Points.Count > points) MilsimModule.RemovePoint(MilsimModule.Points[^1], out _);
             if (MilsimModule.GetRoster().FirstOrDefault(p => p.PlatformId == OtherId) is { } bob) MilsimHostAccessModule.RemoveHostAccess(bob, out _);
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            EndLobby();
         }
     }
 
@@ -390,9 +386,64 @@ public sealed class TwoPlayerTests
         finally
         {
             DalvoRo.Modules.Corpses.CorpseModule.ClearAll();
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            EndLobby();
         }
+    }
+
+    [Fact]
+    public void TheLocalVoiceReachesTheOtherPlayerOnlyWhileAlive()
+    {
+        HostFixture.BeginBehindTheLock();
+        LoopbackLobby.Host(0);
+        bool immunity = MilsimRules.PregameDamageImmunity;
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            LabFusion.Senders.PlayerSender.SendPlayerVoiceChat(new byte[] { 1, 2, 3, 4 });
+            Assert.True(OtherPlayer.WaitFor(() => peer.Received<PlayerVoiceChatData>(NativeMessageTag.PlayerVoiceChat).Count == 1, 3));
+            Assert.True(MilsimModule.SetPregameDamageImmunity(false, out string result), result);
+            Host.Program.Run("hit HEAD 500");
+            Host.Program.RunFrames(30);
+            Assert.True(FusionVoicePrivacyModule.IsSilencedState(MedicalModule.LocalProfile.State), MedicalModule.LocalProfile.State.ToString());
+            LabFusion.Senders.PlayerSender.SendPlayerVoiceChat(new byte[] { 1, 2, 3, 4 });
+            OtherPlayer.WaitFor(() => false, 1);
+            Assert.Single(peer.Received<PlayerVoiceChatData>(NativeMessageTag.PlayerVoiceChat));
+        }
+        finally
+        {
+            MilsimModule.SetPregameDamageImmunity(immunity, out _);
+            MedicalModule.ResetLocalProfile("test end");
+            EndLobby();
+        }
+    }
+
+    private static void EndLobby()
+    {
+        LoopbackLobby.Leave();
+        Host.Program.RunFrames(2);
+    }
+
+    /// <summary>
+    /// The host keeps the roster entries of players who left (for a rejoin); after these tests a
+    /// lobby hosted without them lets the host's roster sweep drop them again.
+    /// </summary>
+    public sealed class Cleanup : IDisposable
+    {
+        public void Dispose()
+        {
+            if (DalvoRo.Modules.Admin.AccessControlModule.LocalBlocked) return;
+            LoopbackLobby.Host(0);
+            // A departed player is dropped after 3 sweeps and 6 s of absence.
+            OtherPlayer.WaitFor(() => !MilsimModule.GetRoster().Any(r => r.PlatformId is OtherId or 42UL), 10);
+            EndLobby();
+        }
+    }
+
+    /// <summary>The other player leaves its team again, as the host keeps a departed player's entry.</summary>
+    private static void LeaveTeam(RawPeer peer)
+    {
+        peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(Request(peer, MilsimRequestKind.LeaveTeam, 0));
+        Assert.True(OtherPlayer.WaitFor(() => MilsimModule.GetTeam(OtherId) == MilsimTeam.Unassigned));
     }
 
     internal const ulong HostFixtureId = 76561198000000001UL;
