@@ -10,10 +10,10 @@ public sealed class MedicalTreatmentTests(HostFixture host)
 {
     readonly HostFixture _host = host;
 
-    static Il2CppSLZ.Marrow.BaseController Pointer => GameHost.GameWorld.LocalRig.openControllerRig.rightController;
+    internal static Il2CppSLZ.Marrow.BaseController Pointer => GameHost.GameWorld.LocalRig.openControllerRig.rightController;
 
     /// <summary>Aims the pointing controller at a menu element and pulls its trigger once.</summary>
-    static void Press(string element)
+    internal static void Press(string element)
     {
         var menu = GameObject.Find("GalriBexMedicalQuickMenu").transform;
         var rect = menu.GetComponentsInChildren<RectTransform>(true).First(r => r.gameObject.name == element);
@@ -25,7 +25,7 @@ public sealed class MedicalTreatmentTests(HostFixture host)
         Host.Program.RunFrames(30);
     }
 
-    static void OpenWithBinding()
+    internal static void OpenWithBinding()
     {
         var left = GameHost.GameWorld.LocalRig.openControllerRig.leftController;
         left._aButton = true;
