@@ -4,10 +4,8 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class FallDamageTests(HostFixture host)
+public sealed class FallDamageTests
 {
-    readonly HostFixture _host = host;
-
     [Theory]
     [InlineData(5f, 0f, 0f, "Alive")]
     [InlineData(12f, 36.68f, 0f, "Injured")]

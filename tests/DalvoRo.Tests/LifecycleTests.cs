@@ -7,10 +7,8 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class LifecycleTests(HostFixture host)
+public sealed class LifecycleTests
 {
-    readonly HostFixture _host = host;
-
     [Fact]
     public void DeathRunsThroughTheCorpseBarrierAndRecoveryToANewLifeAtTheCheckpoint()
     {

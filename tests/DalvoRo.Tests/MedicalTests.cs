@@ -8,10 +8,8 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class MedicalTests(HostFixture host)
+public sealed class MedicalTests
 {
-    readonly HostFixture _host = host;
-
     /// <summary>Runs script lines of the start and returns what the mod printed meanwhile.</summary>
     internal static string Run(params string[] lines)
     {

@@ -6,10 +6,8 @@ namespace DalvoRo.Tests;
 
 /// <summary>Self-treatment through the quick menu: its binding opens it, the other hand's laser picks a region tag and a supply.</summary>
 [Collection("host")]
-public sealed class MedicalTreatmentTests(HostFixture host)
+public sealed class MedicalTreatmentTests
 {
-    readonly HostFixture _host = host;
-
     internal static Il2CppSLZ.Marrow.BaseController Pointer => GameHost.GameWorld.LocalRig.openControllerRig.rightController;
 
     /// <summary>Aims the pointing controller at a menu element and pulls its trigger once.</summary>
