@@ -1,11 +1,14 @@
 using DalvoRo.Modules.Medical;
+using DalvoRo.Modules.PlayerLifecycle;
+using Il2CppSLZ.Marrow;
+using UnityEngine;
 using Xunit;
 
 namespace DalvoRo.Tests;
 
-/// <summary>In a running match the kit's supplies are counted and used up, and a fresh deployment is protected.</summary>
+/// <summary>Medical and lifecycle jobs inside a running match: spawn protection, the kit's supplies, death and redeployment.</summary>
 [Collection("host")]
-public sealed class MedicalSupplyTests : MilsimTestBase
+public sealed class MedicalMatchTests : MilsimTestBase
 {
     [Fact]
     public void InAMatchSpawnProtectionBlocksHitsAndEachTreatmentUsesOneOfTheKitsSupplies()
@@ -37,5 +40,25 @@ public sealed class MedicalSupplyTests : MilsimTestBase
             Assert.Equal("B1 | S1 | K0 | M0 | IV0", MedicalModule.GetSupplyStatusLine());
         }
         finally { MedicalQuickMenu.Close("test end"); }
+    }
+
+    [Fact]
+    public void DeathInAMatchRetiresTheKitsWeaponsAtTheCorpseBarrierAndTheRespawnRedeploysTheKit()
+    {
+        JoinWithKitAndSpawn();
+        Start();
+        Host.Program.RunFrames(90 * 12);
+        Gun rifle = GameHost.GameWorld.LocalRig.GetComponentInChildren<Gun>();
+        Assert.NotNull(rifle);
+        MedicalTests.Run("hit HEAD 2", "frames 2");
+        Assert.Equal(PlayerLifecyclePhase.DeadHold, PlayerLifecycleModule.Phase);
+        for (int i = 0; i < 600 && PlayerLifecycleModule.Phase is PlayerLifecyclePhase.DeadHold or PlayerLifecyclePhase.CorpseSnapshotBarrier; i++)
+            Host.Program.RunFrames(10);
+        Assert.False(rifle.gameObject.activeInHierarchy);
+        Host.Program.RunFrames(90 * 6);
+        Assert.Equal((PlayerLifecyclePhase.Idle, MedicalState.Alive), (PlayerLifecycleModule.Phase, MedicalModule.LocalState));
+        Assert.InRange(Vector3.Distance(GameHost.GameWorld.LocalRig.transform.position, Vector3.zero), 0f, 6f);
+        Gun redeployed = GameHost.GameWorld.LocalRig.GetComponentInChildren<Gun>();
+        Assert.True(redeployed && redeployed.gameObject.activeInHierarchy);
     }
 }
