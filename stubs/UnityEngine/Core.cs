@@ -2,7 +2,7 @@
 // RenderSettings, animation curves, gradients and the serialization attribute.
 //
 // Host hooks (public, called by the program that plays the game's part):
-//   Time.AdvanceFrame(float dt)      ends the current frame (runs due Destroy calls) and starts the
+//   Time.AdvanceFrame(float dt)      ends the current frame (runs its Destroy calls) and starts the
 //                                    next one, dt seconds later (scaled by Time.timeScale).
 //   LayerMask.DefineLayer(int, name) names a layer for NameToLayer / LayerToName.
 //   SceneManager.LoadScene(name)     replaces the loaded scene (see Objects.cs).
