@@ -18,7 +18,7 @@ namespace GameHost
     {
         public static RigManager LocalRig { get; private set; }
 
-        /// <summary>Builds the local player's rig (with the view camera, and the UI rig and ammo pouch) with its feet at the position; the game does this in every level it loads.</summary>
+        /// <summary>Builds the local player's rig (with the view camera, and the UI rig with the game's UI font, and the ammo pouch) with its feet at the position; the game does this in every level it loads.</summary>
         public static RigManager CreateLocalRig(Vector3 position)
         {
             LocalRig = CreateRig("[RigManager (Blank)]", position);
@@ -82,6 +82,7 @@ namespace GameHost
             Child(physics.m_pelvis, "SideRt", new Vector3(0.2f, 0f, 0f)).gameObject.AddComponent<InventorySlotReceiver>().slotType = SlotType.HIP | SlotType.BODY;
             Child(physics.m_chest, "BackRt", new Vector3(0.15f, 0.1f, -0.15f)).gameObject.AddComponent<InventorySlotReceiver>().slotType = SlotType.SHOULDER | SlotType.BODY;
             rig.avatar = Child(root.transform, "Avatar", Vector3.zero).gameObject.AddComponent<Il2CppSLZ.VRMK.Avatar>();
+            Child(rig.avatar.transform, "Body", Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = "Body" };
             return rig;
         }
 
@@ -121,8 +122,12 @@ namespace GameHost
             return go.transform;
         }
 
+        /// <summary>The game's own UI font, loaded with its menus; it draws Latin text only.</summary>
+        static Il2CppTMPro.TMP_FontAsset _uiFont;
+
         static GameObject CreateUIRig()
         {
+            _uiFont ??= Il2CppTMPro.TMP_FontAsset.CreateFontAsset(new Font("Game UI"));
             var root = new GameObject("UIRig");
             var ui = root.AddComponent<UIRig>();
             UIRig.Instance = ui;
@@ -139,6 +144,8 @@ namespace GameHost
             ui.popUpMenu = menu;
             menu.radialPageView = Child(menu.transform, "RadialPage", Vector3.zero).gameObject.AddComponent<PageView>();
             menu.preferencesPanelView = Child(menu.transform, "PreferencesPanel", Vector3.zero).gameObject.AddComponent<PreferencesPanelView>();
+            // The game's own home page item opens the preferences panel.
+            menu.radialPageView.m_HomePage.items.Add(new PageItem("Preferences", PageItem.Directions.EAST, (Il2CppSystem.Action)(System.Action)menu.BypassToPreferences));
             var pages = new GameObject[3];
             for (int i = 0; i < pages.Length; i++) pages[i] = Child(menu.preferencesPanelView.transform, "Page" + i, Vector3.zero).gameObject;
             menu.preferencesPanelView.pages = pages;
