@@ -9,14 +9,17 @@ namespace Il2CppSLZ.Marrow.Audio
 {
     public static class Audio3dManager
     {
-        public static AudioMixerGroup gunShot;
+        public static AudioMixerGroup gunShot = new() { name = "Gunshot" };
 
-        /// <summary>The clips played so far, newest last.</summary>
+        /// <summary>The clips played so far and their volumes, newest last.</summary>
         public static readonly List<AudioClip> Played = new();
+        public static readonly List<float> PlayedVolumes = new();
 
         public static void PlayAtPoint(AudioClip clip, Vector3 position, AudioMixerGroup mixerGroup, float volume, float pitch, Il2CppSystem.Nullable<float>? minDistance, Il2CppSystem.Nullable<float>? maxDistance, Il2CppSystem.Nullable<float>? spatialBlend)
         {
-            if (clip) Played.Add(clip);
+            if (!clip) return;
+            Played.Add(clip);
+            PlayedVolumes.Add(volume);
         }
     }
 

@@ -204,6 +204,10 @@ namespace GameHost
             gun.gunSFX = root.AddComponent<GunSFX>();
             gun.gunSFX._gunshotMap = root.AddComponent<Il2CppSLZ.Marrow.Audio.ManagedAudioPlayer>();
             gun.gunSFX._gunshotMap._clip = AudioClip.Create(name + " shot", 4410, 1, 44100, false);
+            // The report: a sharp crack that decays over the clip's tenth of a second.
+            var report = new float[4410];
+            for (int i = 0; i < report.Length; i++) report[i] = MathF.Sin(i * 0.37f) * MathF.Exp(-i / 600f);
+            gun.gunSFX._gunshotMap._clip.SetData(report, 0);
             gun.firePointTransform = Child(root.transform, "firePoint", new Vector3(0f, 0.05f, 0.4f));
             Child(root.transform, "Slide", new Vector3(0f, 0.06f, 0f));
             gun.triggerGrip = Child(root.transform, "TriggerGrip", Vector3.zero).gameObject.AddComponent<TargetGrip>();

@@ -39,9 +39,10 @@ public sealed class BallisticTests : IDisposable
     public void ExtraDropBendsTheFlightAndEveryFourthShotIsATracer()
     {
         Projectile first = Shoot();
+        Vector3 launch = first._direction * first.currentSpeed;
         Host.Program.RunFrames(10);
         // Half a g more than the game's own drop, for 10 frames of 1/90 s.
-        Assert.Equal(-9.81f * 0.5f * 10f / 90f, first._direction.y * first.currentSpeed, 2);
+        Assert.Equal(-9.81f * 0.5f * 10f / 90f, (first._direction * first.currentSpeed - launch).y, 2);
         var shots = new List<Projectile> { first };
         for (int i = 0; i < 3; i++) { shots.Add(Shoot()); Host.Program.RunFrames(1); }
         Assert.Single(shots, shot => shot.transform.Find("GalriBex_Tracer"));

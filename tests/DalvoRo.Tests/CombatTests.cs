@@ -158,6 +158,8 @@ public sealed class CombatTests
         Assert.True(MilsimModule.SetSessionActive(true, out result), result);
         Host.Program.RunFrames(300);
         Gun gun = HoldGun();
+        Transform hand = GameWorld.LocalRig.physicsRig.rightHand.transform;
+        (Vector3 handAt, Quaternion handTurn) = (hand.localPosition, hand.localRotation);
         try
         {
             for (int second = 0; second < 9; second++) Aim(true);
@@ -176,6 +178,8 @@ public sealed class CombatTests
         finally
         {
             Drop(gun);
+            hand.localPosition = handAt;
+            hand.localRotation = handTurn;
             MilsimModule.SetSessionActive(false, out _);
             foreach (var spawn in MilsimModule.Respawns.ToArray()) MilsimModule.RemoveRespawn(spawn, out _);
             MilsimModule.LeaveTeam(out _);
