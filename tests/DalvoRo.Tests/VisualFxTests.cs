@@ -1,0 +1,60 @@
+using DalvoRo.Modules.VisualFX;
+using Il2CppSLZ.Interaction;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.VFX;
+using UnityEngine;
+using Xunit;
+
+namespace DalvoRo.Tests;
+
+[Collection("host")]
+public sealed class VisualFxTests
+{
+    [Theory]
+    [InlineData("Blood_Splat_Decal", true, 0)]
+    [InlineData("Blood_Splat_Decal", false, 1)]
+    [InlineData("BulletHole_Concrete", true, 1)]
+    public void BloodDecalsAreSkippedWhileSplatterIsOff(string material, bool off, int applied)
+    {
+        HostFixture.BeginBehindTheLock();
+        WorldBloodModule.DisableBloodSplatter = off;
+        var decal = new GameObject("Decal").AddComponent<DecalProjector>();
+        decal.decalMaterial = new Material(Shader.Find("Standard")) { name = material + (off ? " A" : " B") };
+        try
+        {
+            decal.ApplyDecal();
+            Assert.Equal(applied, decal.decalsApplied);
+        }
+        finally
+        {
+            WorldBloodModule.DisableBloodSplatter = false;
+            UnityEngine.Object.Destroy(decal.gameObject);
+        }
+    }
+
+    [Fact]
+    public void HiddenGrabDotsStopRenderingAndComeBackWhenShown()
+    {
+        HostFixture.BeginBehindTheLock();
+        var item = new GameObject("Crate");
+        var dot = new GameObject("Dot");
+        dot.transform.SetParent(item.transform, false);
+        var renderer = dot.AddComponent<MeshRenderer>();
+        try
+        {
+            GrabDotVisibilityModule.SetHideGrabDots(true);
+            var icon = item.AddComponent<InteractableIcon>();
+            icon.Awake();
+            Host.Program.RunFrames(2);
+            Assert.True(renderer.forceRenderingOff);
+            GrabDotVisibilityModule.SetHideGrabDots(false);
+            Host.Program.RunFrames(2);
+            Assert.False(renderer.forceRenderingOff);
+        }
+        finally
+        {
+            GrabDotVisibilityModule.SetHideGrabDots(false);
+            UnityEngine.Object.Destroy(item);
+        }
+    }
+}
