@@ -266,9 +266,12 @@ namespace UnityEngine
         public RenderTexture targetTexture { get; set; }
         public bool allowMSAA { get; set; }
         public int RenderCount { get; private set; }
+        /// <summary>Whether the scene's fog was on for the last render.</summary>
+        public bool LastRenderFog { get; private set; }
         public void Render()
         {
             RenderCount++;
+            LastRenderFog = RenderSettings.fog;
             if (targetTexture != null && clearFlags == CameraClearFlags.SolidColor) Array.Fill(targetTexture.Pixels, backgroundColor);
         }
     }

@@ -57,4 +57,22 @@ public sealed class VisualFxTests
             UnityEngine.Object.Destroy(item);
         }
     }
+
+    [Fact]
+    public void AMapCaptureRendersWithoutFogAndLeavesTheFogOn()
+    {
+        var camera = new GameObject("Map Camera").AddComponent<Camera>();
+        bool fog = RenderSettings.fog;
+        RenderSettings.fog = true;
+        try
+        {
+            DalvoRo.Modules.Rendering.MapFogRendering.RenderWithoutFog(camera);
+            Assert.Equal((1, false, true), (camera.RenderCount, camera.LastRenderFog, RenderSettings.fog));
+        }
+        finally
+        {
+            RenderSettings.fog = fog;
+            UnityEngine.Object.Destroy(camera.gameObject);
+        }
+    }
 }
