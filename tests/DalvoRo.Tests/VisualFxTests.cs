@@ -75,4 +75,25 @@ public sealed class VisualFxTests
             UnityEngine.Object.Destroy(camera.gameObject);
         }
     }
+
+    [Fact]
+    public void AScopeCameraGetsItsOwnTargetShownOnItsLens()
+    {
+        HostFixture.BeginBehindTheLock();
+        var rifle = new GameObject("Scoped Rifle");
+        var target = new RenderTexture(256, 256, 16) { name = "ScopeRT" };
+        var camera = new GameObject("Scope Camera").AddComponent<Camera>();
+        camera.transform.SetParent(rifle.transform, false);
+        camera.targetTexture = target;
+        var lens = new GameObject("Lens").AddComponent<MeshRenderer>();
+        lens.transform.SetParent(rifle.transform, false);
+        lens.sharedMaterial = new Material(Shader.Find("Standard")) { mainTexture = target };
+        try
+        {
+            Host.Program.RunFrames(200);
+            Assert.NotSame(target, camera.targetTexture);
+            Assert.Same(camera.targetTexture, lens.sharedMaterial.mainTexture);
+        }
+        finally { UnityEngine.Object.Destroy(rifle); }
+    }
 }
