@@ -57,4 +57,42 @@ public sealed class SoundTests
     [InlineData("M4 Rifle", 350f, false)]
     public void EachWeaponClassIsHeardOutToItsOwnRange(string name, float metres, bool layered)
         => Assert.Equal(layered, ShootFrom(name, metres).Length > 0);
+
+    [Fact]
+    public void TheWindBedPlaysAroundThePlayer()
+    {
+        HostFixture.BeginBehindTheLock();
+        Host.Program.RunFrames(10);
+        var bed = GameObject.Find("GalriBex_Ambience").GetComponentsInChildren<AudioSource>()
+            .Single(source => source.clip && source.clip.name == "GalriBex_WindBed");
+        Assert.True(bed.isPlaying && bed.loop && bed.volume > 0f);
+    }
+
+    [Theory]
+    [InlineData("Magazine", "mag_insert", 1f, 0.15f)] // weapon foley is made 3D and short-ranged
+    [InlineData("ShellCasing", "casing_drop", 0f, 0f)] // spent casings are muted
+    public void WeaponSoundsAreLocalizedAndCasingsMuted(string part, string clip, float blend, float volume)
+    {
+        HostFixture.BeginBehindTheLock();
+        var cartridge = GameWorld.CreateCartridge("5.56mm", 900f, 1f);
+        Gun gun = GameWorld.BuildGun("Foley Rifle", cartridge, SlotType.SHOULDER);
+        var source = new GameObject(part).AddComponent<AudioSource>();
+        source.transform.SetParent(gun.transform, false);
+        source.clip = AudioClip.Create(clip, 44100, 1, 44100, false);
+        source.loop = true;
+        source.spatialBlend = 0f;
+        source.volume = 0.15f;
+        source.Play();
+        try
+        {
+            Host.Program.RunFrames(300);
+            Assert.Equal((blend, volume), (source.spatialBlend, source.volume));
+            if (blend > 0f) Assert.Equal(26f, source.maxDistance);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(gun.gameObject);
+            Host.Program.RunFrames(2);
+        }
+    }
 }
