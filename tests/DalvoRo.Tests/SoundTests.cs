@@ -95,4 +95,23 @@ public sealed class SoundTests
             Host.Program.RunFrames(2);
         }
     }
+
+    [Fact]
+    public void AGrenadeBounceIsHeardWhereItLandsAndMarksTheGround()
+    {
+        HostFixture.BeginBehindTheLock();
+        var player = new GameObject("AudioPlayer [7]").AddComponent<AudioSource>();
+        player.transform.position = new Vector3(40f, 0f, 40f);
+        player.clip = AudioClip.Create("grenade_collision_dirt_short_02", 44100 * 5, 1, 44100, false);
+        player.spatialBlend = 0f;
+        player.Play();
+        try
+        {
+            Host.Program.RunFrames(300);
+            Assert.Equal(1f, player.spatialBlend);
+            Assert.True(DalvoRo.Modules.Combat.GrenadeAudioFixModule.HasRecentGroundContact(new Vector3(45f, 0f, 40f)));
+            Assert.False(DalvoRo.Modules.Combat.GrenadeAudioFixModule.HasRecentGroundContact(new Vector3(70f, 0f, 40f)));
+        }
+        finally { UnityEngine.Object.Destroy(player.gameObject); }
+    }
 }
