@@ -218,4 +218,30 @@ public sealed class CombatTests
             Drop(gun);
         }
     }
+
+    [Fact]
+    public void AShotAndABlastPushTheGrassThroughTheShaderGlobals()
+    {
+        Gun gun = HoldGun();
+        try
+        {
+            Vector4[] Pulses() => ((Vector4[])Shader.Globals["_NmlHitInfo"]).Where(info => info.y > 0f).ToArray();
+            int before = Shader.Globals.ContainsKey("_NmlHitInfo") ? Pulses().Length : 0;
+            gun.Fire();
+            Host.Program.RunFrames(2);
+            Vector3 at = gun.firePointTransform.position + Vector3.forward * 10f;
+            Host.Program.Run(FormattableString.Invariant($"explode {at.x} {at.y} {at.z} 20"));
+            Host.Program.RunFrames(2);
+            Vector4[] pulses = Pulses();
+            Assert.Contains(new Vector4(2f, 0.6f, 1f, 0f), pulses); // the muzzle blast, once
+            Assert.Contains(pulses, info => info.x == 8f && info.z == 2f); // the explosion, its radius capped
+            Assert.Equal(Math.Min(16, before + 2), pulses.Length);
+        }
+        finally
+        {
+            Drop(gun);
+            MedicalModule.ResetLocalProfile("test end");
+            Host.Program.RunFrames(2);
+        }
+    }
 }
