@@ -96,4 +96,33 @@ public sealed class VisualFxTests
         }
         finally { UnityEngine.Object.Destroy(rifle); }
     }
+
+    [Fact]
+    public void OnASnowMapABlastLeavesACraterInTheSnow()
+    {
+        HostFixture.BeginBehindTheLock();
+        Host.Program.Run("level Snow Range");
+        var snow = new GameObject("NML_SnowLayer");
+        var ground = new GameObject("NML_Terrain");
+        ground.transform.position = new Vector3(0f, -0.5f, 0f);
+        ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+        try
+        {
+            Host.Program.RunFrames(90);
+            static int Tiles() => int.Parse(SnowTrails.Status.Split(' ')[2]);
+            Assert.StartsWith("active - ", SnowTrails.Status);
+            int prints = Tiles();
+            Host.Program.Run("explode 9 0.2 9 4");
+            Host.Program.RunFrames(30);
+            Assert.True(Tiles() > prints, SnowTrails.Status);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(snow);
+            UnityEngine.Object.Destroy(ground);
+            Host.Program.Run("level Test Range");
+            DalvoRo.Modules.Medical.MedicalModule.ResetLocalProfile("test end");
+            Host.Program.RunFrames(30);
+        }
+    }
 }
