@@ -1,0 +1,128 @@
+using DalvoRo.Modules.VisualFX;
+using Il2CppSLZ.Interaction;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.VFX;
+using UnityEngine;
+using Xunit;
+
+namespace DalvoRo.Tests;
+
+[Collection("host")]
+public sealed class VisualFxTests
+{
+    [Theory]
+    [InlineData("Blood_Splat_Decal", true, 0)]
+    [InlineData("Blood_Splat_Decal", false, 1)]
+    [InlineData("BulletHole_Concrete", true, 1)]
+    public void BloodDecalsAreSkippedWhileSplatterIsOff(string material, bool off, int applied)
+    {
+        HostFixture.BeginBehindTheLock();
+        WorldBloodModule.DisableBloodSplatter = off;
+        var decal = new GameObject("Decal").AddComponent<DecalProjector>();
+        decal.decalMaterial = new Material(Shader.Find("Standard")) { name = material + (off ? " A" : " B") };
+        try
+        {
+            decal.ApplyDecal();
+            Assert.Equal(applied, decal.decalsApplied);
+        }
+        finally
+        {
+            WorldBloodModule.DisableBloodSplatter = false;
+            UnityEngine.Object.Destroy(decal.gameObject);
+        }
+    }
+
+    [Fact]
+    public void HiddenGrabDotsStopRenderingAndComeBackWhenShown()
+    {
+        HostFixture.BeginBehindTheLock();
+        var item = new GameObject("Crate");
+        var dot = new GameObject("Dot");
+        dot.transform.SetParent(item.transform, false);
+        var renderer = dot.AddComponent<MeshRenderer>();
+        try
+        {
+            GrabDotVisibilityModule.SetHideGrabDots(true);
+            var icon = item.AddComponent<InteractableIcon>();
+            icon.Awake();
+            Host.Program.RunFrames(2);
+            Assert.True(renderer.forceRenderingOff);
+            GrabDotVisibilityModule.SetHideGrabDots(false);
+            Host.Program.RunFrames(2);
+            Assert.False(renderer.forceRenderingOff);
+        }
+        finally
+        {
+            GrabDotVisibilityModule.SetHideGrabDots(false);
+            UnityEngine.Object.Destroy(item);
+        }
+    }
+
+    [Fact]
+    public void AMapCaptureRendersWithoutFogAndLeavesTheFogOn()
+    {
+        var camera = new GameObject("Map Camera").AddComponent<Camera>();
+        bool fog = RenderSettings.fog;
+        RenderSettings.fog = true;
+        try
+        {
+            DalvoRo.Modules.Rendering.MapFogRendering.RenderWithoutFog(camera);
+            Assert.Equal((1, false, true), (camera.RenderCount, camera.LastRenderFog, RenderSettings.fog));
+        }
+        finally
+        {
+            RenderSettings.fog = fog;
+            UnityEngine.Object.Destroy(camera.gameObject);
+        }
+    }
+
+    [Fact]
+    public void AScopeCameraGetsItsOwnTargetShownOnItsLens()
+    {
+        HostFixture.BeginBehindTheLock();
+        var rifle = new GameObject("Scoped Rifle");
+        var target = new RenderTexture(256, 256, 16) { name = "ScopeRT" };
+        var camera = new GameObject("Scope Camera").AddComponent<Camera>();
+        camera.transform.SetParent(rifle.transform, false);
+        camera.targetTexture = target;
+        var lens = new GameObject("Lens").AddComponent<MeshRenderer>();
+        lens.transform.SetParent(rifle.transform, false);
+        lens.sharedMaterial = new Material(Shader.Find("Standard")) { mainTexture = target };
+        try
+        {
+            Host.Program.RunFrames(200);
+            Assert.NotSame(target, camera.targetTexture);
+            Assert.Same(camera.targetTexture, lens.sharedMaterial.mainTexture);
+        }
+        finally { UnityEngine.Object.Destroy(rifle); }
+    }
+
+    [Fact]
+    public void OnASnowMapABlastLeavesACraterInTheSnow()
+    {
+        HostFixture.BeginBehindTheLock();
+        Host.Program.Run("level Snow Range");
+        var snow = new GameObject("NML_SnowLayer");
+        var ground = new GameObject("NML_Terrain");
+        ground.transform.position = new Vector3(0f, -0.5f, 0f);
+        ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+        try
+        {
+            Host.Program.RunFrames(90);
+            static int Tiles() => int.Parse(SnowTrails.Status.Split(' ')[2]);
+            Assert.StartsWith("active - ", SnowTrails.Status);
+            int prints = Tiles();
+            Host.Program.Run("explode 9 0.2 9 4");
+            Host.Program.RunFrames(30);
+            Assert.True(Tiles() > prints, SnowTrails.Status);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(snow);
+            UnityEngine.Object.Destroy(ground);
+            Host.Program.Run("level Test Range");
+            DalvoRo.Modules.Medical.MedicalModule.ResetLocalProfile("test end");
+            Host.Program.RunFrames(30);
+        }
+    }
+}
