@@ -69,6 +69,7 @@ public abstract class MilsimTestBase : IDisposable
         MilsimModule.SetCaptureTicketsPerMinute(_income, out _);
         MilsimLoadouts.StorePreset("Standard", MilsimTeam.Team1, new List<string>());
         MedicalModule.ResetLocalProfile("test end");
+        foreach (var gun in UnityEngine.Object.FindObjectsOfType<Il2CppSLZ.Marrow.Gun>()) UnityEngine.Object.Destroy(gun.gameObject);
         UnityEngine.Object.Destroy(Ground);
         Host.Program.RunFrames(2);
     }
