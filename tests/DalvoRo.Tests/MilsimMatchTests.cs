@@ -116,11 +116,15 @@ public sealed class MilsimMatchTests : MilsimTestBase
         Assert.True(MilsimModule.SetCaptureTicketReward(7f, out result), result);
         Assert.True(MilsimModule.SetCaptureTicketsPerMinute(60f, out result), result);
         Start();
-        int tokens = MilsimModule.GetTeamTokens(MilsimTeam.Team1);
+        Assert.True(MilsimModule.SetPointOwner(point, MilsimTeam.Team1, out result), result);
         MoveTo(point.X + 3f, point.Y, point.Z);
         Host.Program.RunFrames(90 * 2);
-        Assert.True("CAPTURING" == MilsimModule.CaptureVerb, $"{MilsimModule.CaptureLabel} {MilsimModule.CaptureVerb} {MilsimModule.CaptureProgress01} rig {Rig.At} point {point.X},{point.Y},{point.Z} {point.LevelName} {MilsimModule.CurrentSceneName} dep {MilsimModule.IsLocalDeployed} {MilsimModule.SessionActive}");
-        Assert.Equal(MilsimTeam.Unassigned, point.Owner);
+        Assert.Equal(0f, MilsimModule.CaptureProgress01);
+        Assert.True(MilsimModule.SetPointOwner(point, MilsimTeam.Team2, out result), result);
+        Host.Program.RunFrames(90 * 2);
+        Assert.Equal("CAPTURING", MilsimModule.CaptureVerb);
+        Assert.Equal(MilsimTeam.Team2, point.Owner);
+        int tokens = MilsimModule.GetTeamTokens(MilsimTeam.Team1);
         Host.Program.RunFrames(90 * 4);
         Assert.Equal(MilsimTeam.Team1, point.Owner);
         Assert.InRange(MilsimModule.GetTeamTokens(MilsimTeam.Team1), tokens + 7, tokens + 8);
