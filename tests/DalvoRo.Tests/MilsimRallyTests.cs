@@ -30,6 +30,8 @@ public sealed class MilsimRallyTests : MilsimTestBase
 
         Host.Program.Run($"explode {rally.X} 0.5 {rally.Z + 1f} 4");
         Assert.Equal(RallyDamageState.Destroyed, rally.RallyState);
+        Assert.True(MilsimModule.TryDequeueLocalRequestNotice(out var notice));
+        Assert.Equal("Rally destroyed", notice);
         Host.Program.RunFrames(2);
         Assert.False(MilsimModule.PlaceRallyHere(false, out result));
     }
