@@ -25,7 +25,7 @@ public sealed class MilsimRallyTests : MilsimTestBase
         MoveTo(-40f, 0f, 0f);
         Host.Program.Run("hit HEAD 1000");
         Host.Program.RunFrames(90 * 40);
-        Assert.True((Rig.At - new UnityEngine.Vector3(rally.X, rally.Y, rally.Z)).magnitude < 6f, Rig.At.ToString());
+        Assert.True((RigAt - new UnityEngine.Vector3(rally.X, rally.Y, rally.Z)).magnitude < 6f, RigAt.ToString());
         Assert.Equal(before - 1, rally.RallySpawnsRemaining);
 
         Host.Program.Run($"explode {rally.X} 0.5 {rally.Z + 1f} 4");

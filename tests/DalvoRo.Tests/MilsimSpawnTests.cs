@@ -44,12 +44,12 @@ public sealed class MilsimSpawnTests : MilsimTestBase
         Assert.True(MilsimModule.DeploySelected(out result), result);
         Host.Program.RunFrames(90 * 15);
         Assert.True(MilsimModule.IsLocalDeployed);
-        Assert.True((Rig.At - new UnityEngine.Vector3(far.X, far.Y, far.Z)).magnitude < 8f, Rig.At.ToString());
+        Assert.True((RigAt - new UnityEngine.Vector3(far.X, far.Y, far.Z)).magnitude < 8f, RigAt.ToString());
         Assert.Contains(UnityEngine.Object.FindObjectsOfType<Il2CppSLZ.Marrow.Gun>(), gun => gun.name == "Test Rifle");
 
         MoveTo(80f, 0f, 0f);
         Assert.True(MilsimModule.ReturnToTeamSpawnWithLoadout(out result), result);
         Host.Program.RunFrames(90);
-        Assert.True((Rig.At - new UnityEngine.Vector3(far.X, far.Y, far.Z)).magnitude < 8f, Rig.At.ToString());
+        Assert.True((RigAt - new UnityEngine.Vector3(far.X, far.Y, far.Z)).magnitude < 8f, RigAt.ToString());
     }
 }
