@@ -49,7 +49,7 @@ public sealed class MilsimFactionTests : MilsimTestBase
     public void ACommunityFlagIsFetchedFromTheServiceCachedAndChosenAsThePlayersFlag()
     {
         const string code = "f0a1b2c3";
-        var data = Path.Combine(Path.GetTempPath(), "dalvoro-cloud-" + Environment.ProcessId);
+        var data = Path.Combine(Path.GetTempPath(), "dalvoro-flags-" + Environment.ProcessId);
         Directory.CreateDirectory(Path.Combine(data, "flags"));
         var image = new Texture2D(64, 32);
         image.SetPixels(Enumerable.Repeat(Color.red, 64 * 32).ToArray());
@@ -79,7 +79,9 @@ public sealed class MilsimFactionTests : MilsimTestBase
             PlayerFlags.SetLocalFlag(previous, out _);
             MilsimFlags.ConfigureCommunityService("https://127.0.0.1:9");
             service.Kill();
+            service.WaitForExit();
             service.Dispose();
+            Directory.Delete(data, true);
         }
     }
 
