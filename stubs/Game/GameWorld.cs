@@ -8,6 +8,7 @@ using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
 using Il2CppSLZ.Marrow.Data;
 using Il2CppSLZ.Marrow.Interaction;
+using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
 
@@ -17,7 +18,7 @@ namespace GameHost
     {
         public static RigManager LocalRig { get; private set; }
 
-        /// <summary>Builds the local player's rig (with the view camera, and the UI rig and ammo pouch) with its feet at the position; the game does this in every level it loads.</summary>
+        /// <summary>Builds the local player's rig (with the view camera, and the UI rig with the game's UI font, and the ammo pouch) with its feet at the position; the game does this in every level it loads.</summary>
         public static RigManager CreateLocalRig(Vector3 position)
         {
             LocalRig = CreateRig("[RigManager (Blank)]", position);
@@ -81,6 +82,7 @@ namespace GameHost
             Child(physics.m_pelvis, "SideRt", new Vector3(0.2f, 0f, 0f)).gameObject.AddComponent<InventorySlotReceiver>().slotType = SlotType.HIP | SlotType.BODY;
             Child(physics.m_chest, "BackRt", new Vector3(0.15f, 0.1f, -0.15f)).gameObject.AddComponent<InventorySlotReceiver>().slotType = SlotType.SHOULDER | SlotType.BODY;
             rig.avatar = Child(root.transform, "Avatar", Vector3.zero).gameObject.AddComponent<Il2CppSLZ.VRMK.Avatar>();
+            Child(rig.avatar.transform, "Body", Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = "Body" };
             return rig;
         }
 
@@ -120,8 +122,12 @@ namespace GameHost
             return go.transform;
         }
 
+        /// <summary>The game's own UI font, loaded with its menus; it draws Latin text only.</summary>
+        static Il2CppTMPro.TMP_FontAsset _uiFont;
+
         static GameObject CreateUIRig()
         {
+            _uiFont ??= Il2CppTMPro.TMP_FontAsset.CreateFontAsset(new Font("Game UI"));
             var root = new GameObject("UIRig");
             var ui = root.AddComponent<UIRig>();
             UIRig.Instance = ui;
@@ -138,6 +144,8 @@ namespace GameHost
             ui.popUpMenu = menu;
             menu.radialPageView = Child(menu.transform, "RadialPage", Vector3.zero).gameObject.AddComponent<PageView>();
             menu.preferencesPanelView = Child(menu.transform, "PreferencesPanel", Vector3.zero).gameObject.AddComponent<PreferencesPanelView>();
+            // The game's own home page item opens the preferences panel.
+            menu.radialPageView.m_HomePage.items.Add(new PageItem("Preferences", PageItem.Directions.EAST, (Il2CppSystem.Action)(System.Action)menu.BypassToPreferences));
             var pages = new GameObject[3];
             for (int i = 0; i < pages.Length; i++) pages[i] = Child(menu.preferencesPanelView.transform, "Page" + i, Vector3.zero).gameObject;
             menu.preferencesPanelView.pages = pages;
@@ -182,10 +190,11 @@ namespace GameHost
             return cartridge;
         }
 
-        /// <summary>A gun: host, body, trigger grip, fire point, sound and a weapon slot of the kind.</summary>
+        /// <summary>A spawned gun: its Poolee, host, body, trigger grip, fire point, slide, sound and a weapon slot of the kind.</summary>
         public static Gun BuildGun(string name, CartridgeData cartridge, SlotType slot)
         {
             var root = new GameObject(name);
+            root.AddComponent<Poolee>().IsInPool = false;
             var host = root.AddComponent<InteractableHost>();
             host._marrowBody = root.AddComponent<MarrowBody>();
             host._marrowBody.Validate(root.AddComponent<Rigidbody>(), host.marrowEntity = root.AddComponent<MarrowEntity>());
@@ -196,6 +205,7 @@ namespace GameHost
             gun.gunSFX._gunshotMap = root.AddComponent<Il2CppSLZ.Marrow.Audio.ManagedAudioPlayer>();
             gun.gunSFX._gunshotMap._clip = AudioClip.Create(name + " shot", 4410, 1, 44100, false);
             gun.firePointTransform = Child(root.transform, "firePoint", new Vector3(0f, 0.05f, 0.4f));
+            Child(root.transform, "Slide", new Vector3(0f, 0.06f, 0f));
             gun.triggerGrip = Child(root.transform, "TriggerGrip", Vector3.zero).gameObject.AddComponent<TargetGrip>();
             host.DecorateHostOnChildGrips(root.transform);
             Child(root.transform, "WeaponSlot", Vector3.zero).gameObject.AddComponent<WeaponSlot>().slotType = slot;

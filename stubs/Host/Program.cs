@@ -16,7 +16,11 @@
 //   fire [N]                    fire the held gun N times (a frame between shots)
 //   hit PART DAMAGE [TYPE]      an attack on a body part (HEAD, CHEST, LEFTLOWERLEG, ...)
 //   explode X Y Z [RADIUS]      an explosion
-//   fall SPEED                  the feet land at SPEED m/s
+//   floor [Y]                   lay level ground (a wide flat box) with its top at height Y
+//   grab NAME                   the right hand grips the object named NAME; "release" lets go
+//   turn DEGREES FRAMES NAME    the held hand turns the jointed object NAME about its hinge axis
+//   put TARGET NAME             carry the object NAME to the object TARGET and release it there
+//   fall SPEED                  the player falls freely until SPEED m/s and lands
 //   menu PAGE/.../ELEMENT       press a BoneMenu element; "menu" alone lists the tree
 //   radial DIRECTION            press a radial quick-menu item (NORTH, NORTHEAST, ...)
 //   button NAME                 press the engine button (dashboard, ready room) named NAME
@@ -154,6 +158,7 @@ public static class Program
                 var cartridge = GameWorld.CreateCartridge("5.56mm", 900f, 1f);
                 Gun gun = GameWorld.BuildGun(Arg(1, "M4 Rifle"), cartridge, SlotType.SHOULDER);
                 GameWorld.InsertMagazine(gun, GameWorld.BuildMagazine(cartridge, 30));
+                gun.SlidePull();
                 rig.physicsRig.rightHand.AttachObject(gun.triggerGrip.gameObject);
                 Console.WriteLine($"[Host] holding {gun.name}");
                 break;
@@ -179,13 +184,68 @@ public static class Program
                 GameWorld.Explode(new Vector3(Num(1), Num(2), Num(3)), Num(4, 5f), 100f, 1f);
                 Console.WriteLine("[Host] explosion");
                 break;
-            case "fall":
-                rig.physicsRig.rbFeet.velocity = new Vector3(0f, -Num(1, 10f), 0f);
-                RunFrames(1);
-                rig.physicsRig.rbFeet.velocity = Vector3.zero;
-                RunFrames(1);
-                Console.WriteLine($"[Host] landed at {Num(1, 10f)} m/s");
+            case "floor":
+            {
+                var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                floor.name = "Floor";
+                floor.transform.localScale = new Vector3(4000f, 1f, 4000f);
+                floor.transform.position = new Vector3(0f, Num(1) - 0.5f, 0f);
+                Console.WriteLine($"[Host] floor at {Num(1)}");
                 break;
+            }
+            case "grab":
+            {
+                var target = GameObject.Find(string.Join(' ', words.Skip(1)));
+                if (target) rig.physicsRig.rightHand.AttachObject(target);
+                Console.WriteLine($"[Host] grab {string.Join(' ', words.Skip(1))}: " + (target ? "held" : "not found"));
+                break;
+            }
+            case "release": rig.physicsRig.rightHand.DetachObject(); Console.WriteLine("[Host] released"); break;
+            case "turn":
+            {
+                var target = GameObject.Find(string.Join(' ', words.Skip(3)));
+                var hinge = target ? target.GetComponent<HingeJoint>() : null;
+                if (!hinge) { Console.WriteLine("[Host] turn: no jointed object"); break; }
+                int steps = Math.Max(1, (int)Num(2, 1));
+                for (int i = 0; i < steps; i++)
+                {
+                    target.transform.localRotation *= Quaternion.AngleAxis(Num(1) / steps, hinge.axis);
+                    RunFrames(1);
+                }
+                Console.WriteLine($"[Host] turned {target.name} by {Num(1)} degrees, hinge at {hinge.angle:0.#}");
+                break;
+            }
+            case "put":
+            {
+                var target = GameObject.Find(Arg(1, ""));
+                var item = GameObject.Find(string.Join(' ', words.Skip(2)));
+                if (target && item)
+                {
+                    item.transform.position = target.transform.position;
+                    var held = rig.physicsRig.rightHand.m_CurrentAttachedGO;
+                    if (held && held.transform.IsChildOf(item.transform)) rig.physicsRig.rightHand.DetachObject();
+                }
+                Console.WriteLine($"[Host] put {string.Join(' ', words.Skip(2))} at {Arg(1)}: " + (target && item ? "placed" : "not found"));
+                break;
+            }
+            case "fall":
+            {
+                // The feet leave the ground and the body falls freely until it reaches SPEED, then lands.
+                float speed = Num(1, 10f);
+                PhysicsRig body = rig.physicsRig;
+                body.physG.isGrounded = false;
+                for (float v = 0f; v < speed; RunFrames(1))
+                {
+                    v = Mathf.Min(speed, v + 9.81f * FrameSeconds);
+                    body.wholeBodyVelocity = body.rbFeet.velocity = new Vector3(0f, -v, 0f);
+                }
+                body.physG.isGrounded = true;
+                RunFrames(1);
+                body.wholeBodyVelocity = body.rbFeet.velocity = Vector3.zero;
+                RunFrames(1);
+                Console.WriteLine($"[Host] landed at {speed} m/s");
+                break;
+            }
             case "menu":
                 if (words.Length == 1) foreach (var entry in Menu.List()) Console.WriteLine(entry);
                 else Console.WriteLine($"[Host] menu {string.Join(' ', words.Skip(1))}: " + (Menu.Press(string.Join(' ', words.Skip(1))) ? "pressed" : "not found"));
