@@ -21,6 +21,9 @@ public abstract class MilsimTestBase : IDisposable
     protected MilsimTestBase()
     {
         HostFixture.BeginBehindTheLock();
+        // Players other tests left on the roster are moved off their teams, as the host would.
+        foreach (var entry in MilsimModule.GetRoster().Skip(1).Where(e => e.Team != MilsimTeam.Unassigned))
+            Assert.True(MilsimModule.SetTeam(entry, MilsimTeam.Unassigned, out var moved), moved);
         Ground = new GameObject("Ground");
         Ground.transform.position = new Vector3(0f, -0.5f, 0f);
         Ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
