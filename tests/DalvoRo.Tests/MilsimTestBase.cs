@@ -17,6 +17,8 @@ public abstract class MilsimTestBase : IDisposable
     readonly bool _tokensOn = MilsimRules.RespawnTokensEnabled;
     readonly int _tokens = MilsimRules.RespawnTokensPerTeam;
     readonly int _reward = MilsimRules.CaptureTicketReward, _income = MilsimRules.CaptureTicketsPerMinute;
+    readonly List<string> _standardKit = new(((dynamic)typeof(MilsimLoadouts).GetMethod("FindPreset", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+        .Invoke(null, new object[] { "Standard", MilsimTeam.Team1 })!).Items);
 
     protected MilsimTestBase()
     {
@@ -69,7 +71,7 @@ public abstract class MilsimTestBase : IDisposable
         MilsimModule.SetRespawnTokens(_tokens, out _);
         MilsimModule.SetCaptureTicketReward(_reward, out _);
         MilsimModule.SetCaptureTicketsPerMinute(_income, out _);
-        MilsimLoadouts.StorePreset("Standard", MilsimTeam.Team1, new List<string>());
+        MilsimLoadouts.StorePreset("Standard", MilsimTeam.Team1, _standardKit);
         MedicalModule.ResetLocalProfile("test end");
         foreach (var gun in UnityEngine.Object.FindObjectsOfType<Il2CppSLZ.Marrow.Gun>()) UnityEngine.Object.Destroy(gun.gameObject);
         UnityEngine.Object.Destroy(Ground);
