@@ -77,7 +77,7 @@ public sealed class MilsimFactionTests : MilsimTestBase
         finally
         {
             PlayerFlags.SetLocalFlag(previous, out _);
-            MilsimFlags.ConfigureCommunityService("https://127.0.0.1:9");
+            MilsimFlags.ConfigureCommunityService(DalvoRo.Modules.CloudSync.GalriBexCloudSyncModule.ServiceUrl);
             service.Kill();
             service.WaitForExit();
             service.Dispose();

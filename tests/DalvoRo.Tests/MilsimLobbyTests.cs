@@ -14,6 +14,8 @@ namespace DalvoRo.Tests;
 [Collection("host")]
 public sealed class MilsimLobbyTests : MilsimTestBase
 {
+    readonly bool _menuPolicy = MilsimBoneMenuPolicy.Enabled, _pregameImmunity = MilsimRules.PregameDamageImmunity;
+
     public MilsimLobbyTests()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -29,8 +31,8 @@ public sealed class MilsimLobbyTests : MilsimTestBase
     public override void Dispose()
     {
         MilsimModule.SetPlayersFrozen(false, out _);
-        MilsimBoneMenuPolicy.SetEnabled(false, out _);
-        MilsimModule.SetPregameDamageImmunity(true, out _);
+        MilsimBoneMenuPolicy.SetEnabled(_menuPolicy, out _);
+        MilsimModule.SetPregameDamageImmunity(_pregameImmunity, out _);
         base.Dispose();
         LoopbackLobby.Leave();
         Host.Program.RunFrames(90);
