@@ -1,0 +1,76 @@
+using DalvoRo.Modules.Milsim;
+using GameHost;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Data;
+using Il2CppSLZ.Marrow.Pool;
+using Il2CppSLZ.Marrow.Warehouse;
+using UnityEngine;
+using Xunit;
+
+namespace DalvoRo.Tests;
+
+/// <summary>Preset editing and kit issue on a scratch pack; the pack selected before is selected again at the end.</summary>
+[Collection("host")]
+public sealed class LoadoutTests : IDisposable
+{
+    readonly string _previous = MilsimLoadouts.GetLocalPackChoice().StorageKey;
+    readonly CartridgeData _cartridge = GameWorld.CreateCartridge("5.56mm", 900f, 1f);
+
+    public LoadoutTests()
+    {
+        HostFixture.BeginBehindTheLock();
+        GameWorld.InstallCrate("Test.KitRifle", "Kit Rifle", () => GameWorld.BuildGun("Kit Rifle", _cartridge, SlotType.SHOULDER).gameObject);
+        Assert.True(MilsimLoadouts.SaveDownloadedPack("Preset Test", "{\"presets\":[]}", out var result), result);
+        Assert.True(MilsimLoadouts.SetActivePack("Preset Test", out result), result);
+    }
+
+    static GameObject SpawnRifle()
+    {
+        GameObject spawned = null;
+        var spawnable = new Spawnable { crateRef = new SpawnableCrateReference("Test.KitRifle") };
+        AssetSpawner.Register(spawnable);
+        AssetSpawner.Spawn(spawnable, Vector3.up, Quaternion.identity, null, null, true, null, (Il2CppSystem.Action<GameObject>)(go => spawned = go), null);
+        return spawned;
+    }
+
+    [Fact]
+    public void HeldGearIsSavedAsAPresetRenamedGivenAmmoAndIssuedHolsteredWithThatAmmo()
+    {
+        var hand = GameWorld.LocalRig.physicsRig.rightHand;
+        var rifle = SpawnRifle();
+        hand.AttachObject(rifle.GetComponent<Gun>().triggerGrip.gameObject);
+        Assert.True(MilsimLoadouts.SaveHeldItemsAsPreset("Rifleman", MilsimTeam.Team1, out var result), result);
+        Assert.StartsWith("Saved 1 item(s) as ", result);
+        hand.DetachObject();
+        UnityEngine.Object.Destroy(rifle);
+
+        Assert.True(MilsimLoadouts.RenamePreset("Rifleman", "Marksman", MilsimTeam.Team1, out result), result);
+        Assert.True(MilsimLoadouts.SetPresetAmmo("Marksman", MilsimTeam.Team1, 60, -5, 12000, out result), result);
+        Assert.Equal("Marksman: ammo set to L60 / M0 / H9999", result);
+        Assert.True(MilsimLoadouts.SetPresetPlayerLimit("Marksman", MilsimTeam.Team1, 99, out result), result);
+        Assert.Equal(64, MilsimLoadouts.GetPresetPlayerLimit("Marksman", MilsimTeam.Team1));
+
+        var light = ScriptableObject.CreateInstance<AmmoGroup>();
+        light.cartridges = new[] { _cartridge };
+        AmmoInventory.Instance.lightAmmoGroup = light;
+        Assert.True(MilsimModule.JoinTeam(MilsimTeam.Team1, out result), result);
+        Assert.True(MilsimModule.SetOwnLoadout("Marksman", out result), result);
+        Assert.True(MilsimLoadouts.EquipLocal(out result), result);
+        Host.Program.RunFrames(180);
+        Assert.Equal(60, AmmoInventory.Instance.GetCartridgeCount(_cartridge));
+        var issued = UnityEngine.Object.FindObjectsOfType<Gun>().Single(g => g.name == "Kit Rifle" && g.gameObject.activeInHierarchy);
+        Assert.Contains(GameWorld.LocalRig.GetComponentsInChildren<InventorySlotReceiver>(), slot => slot._slottedWeapon && slot._slottedWeapon.GetComponentInParent<Gun>() == issued);
+    }
+
+    public void Dispose()
+    {
+        MilsimModule.LeaveTeam(out _);
+        foreach (var gun in UnityEngine.Object.FindObjectsOfType<Gun>().Where(g => g.name == "Kit Rifle")) UnityEngine.Object.Destroy(gun.gameObject);
+        AmmoInventory.Instance.lightAmmoGroup = null;
+        AmmoInventory.Instance.ClearAmmo();
+        MilsimLoadouts.SetActivePack(_previous, out _);
+        File.Delete(Path.Combine(HostFixture.Root, "UserData", "GalriBex", "Milsim", "Packs", "Preset Test.json"));
+        File.Delete(Path.Combine(HostFixture.Root, "UserData", "GalriBex", "Milsim", "Packs", "Preset Test.meta.json"));
+        Host.Program.RunFrames(2);
+    }
+}
