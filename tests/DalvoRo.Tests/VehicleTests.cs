@@ -1,0 +1,103 @@
+using DalvoRo.Modules.Milsim;
+using GameHost;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Combat;
+using Il2CppSLZ.Marrow.Data;
+using Il2CppSLZ.Marrow.Pool;
+using Il2CppSLZ.Marrow.Warehouse;
+using UnityEngine;
+using Xunit;
+
+namespace DalvoRo.Tests;
+
+/// <summary>Faction vehicles and drones spawned through the game stand-in's warehouse.</summary>
+[Collection("host")]
+public sealed class VehicleTests : IDisposable
+{
+    readonly string _previous = MilsimLoadouts.GetLocalPackChoice().StorageKey;
+    readonly GameObject _ground;
+
+    public VehicleTests()
+    {
+        HostFixture.BeginBehindTheLock();
+        _ground = new GameObject("Ground");
+        _ground.transform.position = new Vector3(0f, -0.5f, 0f);
+        _ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
+        GameWorld.LocalRig.transform.position = Vector3.zero;
+    }
+
+    static GameObject Spawn(string barcode, Vector3 at)
+    {
+        GameObject spawned = null;
+        var spawnable = new Spawnable { crateRef = new SpawnableCrateReference(barcode) };
+        AssetSpawner.Register(spawnable);
+        AssetSpawner.Spawn(spawnable, at, Quaternion.identity, null, null, true, null, (Il2CppSystem.Action<GameObject>)(go => spawned = go), null);
+        return spawned;
+    }
+
+    static GameObject Body(string name, Vector3 size)
+    {
+        var root = new GameObject(name);
+        root.AddComponent<Rigidbody>();
+        root.AddComponent<BoxCollider>().size = size;
+        root.AddComponent<ObjectDestructible>();
+        return root;
+    }
+
+    [Fact]
+    public void AFactionVehicleSpawnsWithinItsFieldCapAndBlastsWreckItUntilTheWreckIsCleared()
+    {
+        GameWorld.InstallCrate("Test.Truck", "Test Truck", () => Body("Test Truck", new Vector3(2f, 2f, 4f)));
+        string pack = "{\"schemaVersion\":3,\"factionRegistry\":{\"pool\":{\"ua\":{\"id\":\"ua\",\"name\":\"Ukraine\",\"vehicles\":[" +
+            "{\"name\":\"Test Truck\",\"barcode\":\"Test.Truck\",\"class\":\"Truck\",\"maxSpawns\":1,\"ticketCost\":0,\"hullHealth\":100}]}," +
+            "\"ru\":{\"id\":\"ru\",\"name\":\"Russia\"}},\"active\":[\"ua\",\"ru\"],\"sideOneCount\":1},\"presets\":[]}";
+        Assert.True(MilsimLoadouts.SaveDownloadedPack("Vehicle Test", pack, out var result), result);
+        Assert.True(MilsimLoadouts.SetActivePack("Vehicle Test", out result), result);
+        var truck = MilsimLoadouts.GetFactionVehicles(MilsimTeam.Team1).Single();
+
+        Assert.True(MilsimLoadouts.SpawnFactionVehicleForRequester(MilsimTeam.Team1, truck, MilsimModule.GetLocalPlatformId(), out result), result);
+        Assert.StartsWith("Spawned Test Truck for ", result);
+        Host.Program.RunFrames(5);
+        Assert.Equal(1, VehicleDamageModule.CountLiveVehicles(MilsimTeam.Team1, "Test.Truck"));
+        Assert.False(MilsimLoadouts.SpawnFactionVehicleForRequester(MilsimTeam.Team1, truck, MilsimModule.GetLocalPlatformId(), out result));
+        Assert.Contains("1/1 Test Truck on the field", result);
+
+        var spawned = UnityEngine.Object.FindObjectsOfType<Poolee>().Single(p => p.SpawnableCrate?.Barcode?.ID == "Test.Truck" && p.gameObject.activeInHierarchy);
+        for (int i = 0; i < 12 && VehicleDamageModule.CountLiveVehicles(MilsimTeam.Team1, "Test.Truck") > 0; i++)
+        {
+            GameWorld.Explode(spawned.transform.position + Vector3.up, 4f, 2500f, 50f);
+            Host.Program.RunFrames(90);
+        }
+        Assert.Equal(0, VehicleDamageModule.CountLiveVehicles(MilsimTeam.Team1, "Test.Truck"));
+        Assert.True(VehicleDamageModule.ClearAllWrecks(out result), result);
+        Assert.Equal("Cleared 1 vehicle wreck(s)", result);
+    }
+
+    [Fact]
+    public void ADroneAbsorbsTwoHitsAndTheThirdDestroysIt()
+    {
+        GameWorld.InstallCrate("Test.Drones.FpvDrone", "FPV Drone", () => Body("FPV Drone", new Vector3(0.4f, 0.1f, 0.4f)));
+        var drone = Spawn("Test.Drones.FpvDrone", new Vector3(3f, 1f, 3f)).GetComponent<ObjectDestructible>();
+        Assert.NotNull(drone.transform.root.GetComponentsInChildren<Collider>().FirstOrDefault(c => c.gameObject.name == "GalriBex_DroneHitbox"));
+        for (int hit = 1; hit <= 3; hit++)
+        {
+            Assert.False(drone.destroyed);
+            drone.ReceiveAttack(new Attack { damage = 500f, attackType = AttackType.Piercing });
+            Host.Program.RunFrames(45);
+        }
+        Assert.True(drone.destroyed);
+    }
+
+    public void Dispose()
+    {
+        VehicleDamageModule.ClearAllWrecks(out _);
+        foreach (var poolee in UnityEngine.Object.FindObjectsOfType<Poolee>().Where(p => p.SpawnableCrate?.Barcode?.ID?.StartsWith("Test.") == true && p.GetComponent<Rigidbody>()))
+            UnityEngine.Object.Destroy(poolee.gameObject);
+        MilsimLoadouts.SetActivePack(_previous, out _);
+        string packs = Path.Combine(HostFixture.Root, "UserData", "GalriBex", "Milsim", "Packs");
+        File.Delete(Path.Combine(packs, "Vehicle Test.json"));
+        File.Delete(Path.Combine(packs, "Vehicle Test.meta.json"));
+        UnityEngine.Object.Destroy(_ground);
+        Host.Program.RunFrames(2);
+    }
+}
