@@ -23,6 +23,14 @@ namespace Il2CppSLZ.Marrow
         public Vector3 checkpointPosition;
 
         public ControllerRig ControllerRig => openControllerRig;
+
+        /// <summary>Changes the worn avatar to the crate with the barcode (the warehouse's crate when installed).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SwapAvatarCrate(string barcode)
+        {
+            avatarID = barcode ?? "";
+            AvatarCrate = CrateFilterer.HasCrate<AvatarCrate>(new Barcode(avatarID));
+        }
     }
 
     /// <summary>Bones shared by the rigs; the physics rig is read through it as <c>(Rig)physicsRig</c>.</summary>
