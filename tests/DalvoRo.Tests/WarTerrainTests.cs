@@ -1,0 +1,51 @@
+using DalvoRo.Modules.Milsim;
+using GameHost;
+using UnityEngine;
+using Xunit;
+
+namespace DalvoRo.Tests;
+
+/// <summary>Level-authored war terrain, bound the way the level-loaded step binds it.</summary>
+[Collection("host")]
+public sealed class WarTerrainTests
+{
+    public WarTerrainTests() => HostFixture.BeginBehindTheLock();
+
+    static GameObject Part(string name, Transform parent, Vector3 at, Vector3 size)
+    {
+        var part = new GameObject(name);
+        if (parent) part.transform.SetParent(parent, false);
+        part.transform.localPosition = at;
+        part.AddComponent<BoxCollider>().size = size;
+        return part;
+    }
+
+    [Fact]
+    public void BlastsNextToAnAuthoredTreeSnapItsBranchAndFellIt()
+    {
+        var tree = new GameObject("NML_Tree_Pine");
+        tree.transform.position = new Vector3(30f, 0f, 30f);
+        Part("Trunk", tree.transform, new Vector3(0f, 4f, 0f), new Vector3(0.4f, 8f, 0.4f));
+        var branch = Part("Branch_1", tree.transform, new Vector3(0.8f, 5f, 0f), new Vector3(1.2f, 0.1f, 0.1f));
+        try
+        {
+            WarTerrainTrees.OnLevelLoaded();
+            Host.Program.RunFrames(2);
+            for (int i = 0; i < 2; i++)
+            {
+                GameWorld.Explode(new Vector3(31f, 5f, 30f), 5f, 2000f, 50f);
+                Host.Program.RunFrames(30);
+            }
+            Host.Program.RunFrames(90 * 3);
+            Assert.NotSame(tree.transform, branch.transform.parent);
+            Assert.True(Vector3.Angle(tree.transform.up, Vector3.up) > 60f, tree.transform.up.ToString());
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(tree);
+            UnityEngine.Object.Destroy(branch);
+            Host.Program.RunFrames(1);
+            WarTerrainTrees.OnLevelLoaded();
+        }
+    }
+}
