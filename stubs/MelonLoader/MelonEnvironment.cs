@@ -1,6 +1,6 @@
 // Stand-in for the loader's MelonEnvironment: the folders the loader gives a mod.
 // Host hook: MelonEnvironment.SetRoot(folder) before the mod starts; the game root is that folder,
-// UserData and Mods lie under it. Without a call the root is the current directory.
+// UserData, Mods and the loader's MelonLoader folder lie under it. Without a call the root is the current directory.
 namespace MelonLoader.Utils;
 
 public static class MelonEnvironment
@@ -13,6 +13,7 @@ public static class MelonEnvironment
         _root = Path.GetFullPath(folder);
         Directory.CreateDirectory(UserDataDirectory);
         Directory.CreateDirectory(ModsDirectory);
+        Directory.CreateDirectory(Path.Combine(_root, "MelonLoader"));
     }
 
     public static string GameRootDirectory => _root;

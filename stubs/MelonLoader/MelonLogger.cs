@@ -1,5 +1,6 @@
-// Stand-in for the loader's MelonLogger: every line goes to standard output with a time stamp.
-// Colours are accepted and not shown.
+// Stand-in for the loader's MelonLogger: every line goes to standard output with a time stamp, and
+// to the loader's log file (MelonLoader/Latest.log under the game root). Colours are accepted and
+// not shown.
 namespace MelonLoader;
 
 public class MelonLogger
@@ -10,7 +11,12 @@ public class MelonLogger
         if (!string.IsNullOrEmpty(name)) prefix += " [" + name + "]";
         if (level != null) prefix += " [" + level + "]";
         Console.Out.WriteLine(prefix + " " + text);
+        lock (LogFile)
+            try { File.AppendAllText(Path.Combine(Utils.MelonEnvironment.GameRootDirectory, "MelonLoader", "Latest.log"), prefix + " " + text + Environment.NewLine); }
+            catch (IOException) { }
     }
+
+    private static readonly object LogFile = new();
 
     public static void Msg(string text) => Write(null, null, text);
     public static void Warning(string text) => Write(null, "WARNING", text);
