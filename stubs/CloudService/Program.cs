@@ -60,6 +60,14 @@ app.MapPost("/milsim/pair", async (HttpRequest r) =>
     return Results.Content("Approved for " + p.Account, "text/plain");
 });
 
+// The website's "revoke this device": every token of the account stops working.
+app.MapPost("/website/devices/revoke", async (HttpRequest r) =>
+{
+    var account = Str(await ReadJson(r), "account");
+    foreach (var token in state.Tokens.Where(t => t.Value == account).Select(t => t.Key).ToList()) state.Tokens.TryRemove(token, out _);
+    return Results.Json(new { account });
+});
+
 // ---- access (licence server): always refuses ----
 app.MapMethods(Api + "/access", new[] { "GET" }, () => Error(403, "ACCESS_REFUSED", "Access is not granted by this service"));
 app.MapPost(Api + "/access/lease", () => Error(403, "ACCESS_REFUSED", "Access is not granted by this service"));

@@ -428,6 +428,40 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         finally { Directory.Delete(root, true); }
     }
 
+    [Fact]
+    public void ADeviceRevokedOnTheWebsiteIsUnpairedAtItsNextCall()
+    {
+        Pair("revoked");
+        _cloud.Send(HttpMethod.Post, "/website/devices/revoke", new { account = "revoked" });
+        GalriBexCloudSyncModule.RequestPackList(false);
+        Pump(() => !GalriBexCloudSyncModule.IsPaired);
+        Assert.Contains("pair this device again", GalriBexCloudSyncModule.GetLaunchPairingStatus());
+        Assert.DoesNotContain("revoked", File.ReadAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.json")));
+    }
+
+    [Theory]
+    [InlineData(401, "AUTH_TOKEN_INVALID", true)]
+    [InlineData(401, "AUTH_TOKEN_MISSING", false)]
+    [InlineData(403, "DEVICE_REVOKED", true)]
+    [InlineData(403, "ACCESS_REFUSED", false)]
+    [InlineData(500, "", false)]
+    public void OnlyARejectedOrRevokedTokenClearsThePairing(int status, string code, bool clears)
+    {
+        Assert.Equal(clears, CloudErrorPolicy.ClearsPairing(status, code));
+    }
+
+    [Theory]
+    [InlineData(false, false, false, true, false, false, false)]
+    [InlineData(true, false, false, false, false, false, true)]
+    [InlineData(true, true, false, false, false, false, false)]
+    [InlineData(true, true, true, false, false, false, true)]
+    [InlineData(true, true, false, true, true, false, true)]
+    [InlineData(true, false, false, false, true, true, false)]
+    public void AMatchRecordIsSentWhenUnsentChangedOrFinishingAnUnfinishedWebsiteCopy(bool hasRecord, bool marker, bool changed, bool finished, bool remoteKnown, bool remoteFinished, bool sent)
+    {
+        Assert.Equal(sent, MatchUploadPolicy.NeedsRecord(hasRecord, marker, changed, finished, remoteKnown, remoteFinished));
+    }
+
     /// <summary>Closes the other lobby and leaves whatever lobby the test joined.</summary>
     sealed class Disposer(TcpListener lobby) : IDisposable
     {

@@ -83,4 +83,30 @@ public sealed class DiagnosticsTests
         Pump(() => Events().Contains("test_incident"));
         Assert.Contains(HarmonyLib.Harmony.GetPatchInfo(typeof(LabFusion.RPC.NetworkAssetSpawner).GetMethod("Spawn")).Prefixes, p => p.owner == "GalriBex.Diagnostics.WeaponVisibility");
     }
+
+    [Fact]
+    public void ShotsFiredInAMatchOnATeamAreCountedAndSaved()
+    {
+        Assert.True(DalvoRo.Modules.Milsim.MilsimModule.SetSessionActive(true, out string started), started);
+        try
+        {
+            int before = GameplayStatisticsModule.ShotsFired;
+            Host.Program.Run("gun");
+            Host.Program.Run("fire 2");
+            Assert.Equal(before, GameplayStatisticsModule.ShotsFired);
+
+            var team = DalvoRo.Modules.Milsim.MilsimFactions.ActiveTeams.First();
+            Assert.True(DalvoRo.Modules.Milsim.MilsimModule.JoinTeam(team, out string joined), joined);
+            Host.Program.Run("fire 3");
+            Assert.Equal(before + 3, GameplayStatisticsModule.ShotsFired);
+            // The totals are saved on the 30-second interval and at shutdown.
+            GameplayStatisticsModule.Shutdown();
+            Assert.Contains("\"ShotsFired\": " + (before + 3), File.ReadAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.json")));
+        }
+        finally
+        {
+            DalvoRo.Modules.Milsim.MilsimModule.SetSessionActive(false, out _);
+            DalvoRo.Modules.Milsim.MilsimModule.LeaveTeam(out _);
+        }
+    }
 }
