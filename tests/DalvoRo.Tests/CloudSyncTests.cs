@@ -357,6 +357,17 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
     }
 
     [Fact]
+    public void BuildsRetiredOrLeftStagedByTheLastLaunchAreSweptAtTheNextStart()
+    {
+        string updates = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Updates");
+        Directory.CreateDirectory(updates);
+        foreach (var name in new[] { "GarsaNor.dll.1.0.1.20260101000000.old", "GarsaNor.dll.1.0.2.staged", "GarsaNor.dll.1.0.2.staged.part" })
+            File.WriteAllText(Path.Combine(updates, name), "x");
+        ModAutoUpdateModule.Init();
+        Assert.Empty(Directory.GetFiles(updates));
+    }
+
+    [Fact]
     public void AnUpdateWhoseHashDiffersFromTheManifestIsRefusedAndNotStaged()
     {
         string release = Path.Combine(_cloud.Data, "release"), live = typeof(Core).Assembly.Location;
