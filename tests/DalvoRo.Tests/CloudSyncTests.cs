@@ -330,6 +330,7 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
     {
         string token = Pair();
         Pump(() => GameplayStatisticsModule.StatisticsService == _cloud.Url);
+        MilsimModule.LeaveTeam(out _);
         Assert.True(MilsimModule.SetSessionActive(true, out string started), started);
         string id = MatchRecordModule.CurrentMatchId, matches = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Matches");
         string record = Path.Combine(matches, id, "match.json"), autosave;
@@ -407,12 +408,15 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
     {
         string release = Path.Combine(_cloud.Data, "release"), cache = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "AssetDownloads");
         Directory.CreateDirectory(release);
-        File.WriteAllBytes(Path.Combine(release, "assets.zip"), AssetPack(out string digest));
+        byte[] pack = AssetPack(out _);
+        string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pack)).ToLowerInvariant();
+        File.WriteAllBytes(Path.Combine(release, "assets.zip"), pack);
+        File.Delete(Path.Combine(cache, "failure.json"));
         File.WriteAllText(Path.Combine(release, "release.json"), "{\"version\":\"0.0.0\",\"channel\":\"assets\",\"assets\":\"assets.zip\",\"assetsVersion\":\"1.0.0\",\"assetsMinModVersion\":\"1.0.0\",\"assetsHandheldDigest\":\"e3b0c44298fc1c149afbf4c8996fb92427ae41e4649b934ca495991b7852b855\"}");
         try
         {
             GalriBexAssetModule.RequestCheck();
-            Pump(() => File.Exists(Path.Combine(cache, "failure.json")));
+            Pump(() => File.Exists(Path.Combine(cache, "failure.json")) && File.ReadAllText(Path.Combine(cache, "failure.json")).Contains(hash));
             Assert.Contains("invalid_package", File.ReadAllText(Path.Combine(cache, "failure.json")));
             Assert.False(File.Exists(Path.Combine(cache, "pending.json")));
             Assert.False(GalriBexAssetModule.RestartRequired);

@@ -87,6 +87,7 @@ public sealed class DiagnosticsTests
     [Fact]
     public void ShotsFiredInAMatchOnATeamAreCountedAndSaved()
     {
+        DalvoRo.Modules.Milsim.MilsimModule.LeaveTeam(out _);
         Assert.True(DalvoRo.Modules.Milsim.MilsimModule.SetSessionActive(true, out string started), started);
         try
         {
