@@ -92,4 +92,63 @@ public sealed class UiTests(HostFixture host)
         }
         Assert.Empty(Texts("GalriBex_LocalReadyRoom"));
     }
+
+    [Fact]
+    public void AnObjectivePlacedFromTheWorldPagesShowsTheCaptureOverlayToAPlayerStandingInIt()
+    {
+        DashboardTests.OpenHome();
+        DashboardTests.Press("Workspace_Host");
+        DashboardTests.Press("SetupWorld");
+        DashboardTests.Press("WorldObjectives");
+        DashboardTests.Press("Button_ADD POINT HERE");
+        Assert.Equal("<b>Point A</b>", DashboardTests.Text("PointName_0"));
+        try
+        {
+            DashboardTests.Press("Back");
+            DashboardTests.Press("Back");
+            DashboardTests.Press("SetupPreflight");
+            DashboardTests.Press("PreflightStart");
+            Assert.True(MilsimModule.SessionActive);
+            DashboardTests.Press("Back");
+            DashboardTests.Press("Workspace_Player");
+            DashboardTests.Press("GameTeam");
+            DashboardTests.Press("TeamPick_Team1");
+            DashboardTests.Press("TeamPick_Team1");
+            Host.Program.RunFrames(60);
+            string[] shown = Texts("GalriBexCaptureOverlay");
+            Assert.Contains("Point A", shown);
+            Assert.Contains("CONTESTED", shown);
+        }
+        finally
+        {
+            MilsimModule.SetSessionActive(false, out _);
+            MilsimModule.LeaveTeam(out _);
+            DashboardTests.OpenHome();
+            DashboardTests.Press("Workspace_Host");
+            DashboardTests.Press("SetupWorld");
+            DashboardTests.Press("WorldObjectives");
+            DashboardTests.Press("Row_Point_0");
+            DashboardTests.Press("RemoveObjective");
+            DashboardTests.Press("RemoveObjective");
+        }
+        Assert.Equal("Point A removed", DashboardTests.Text("ActionFeedback"));
+        Assert.Empty(Texts("GalriBexCaptureOverlay"));
+    }
+
+    [Fact]
+    public void PreflightRefusesToStartWhileATeamWithPlayersHasNoSpawn()
+    {
+        DashboardTests.OpenHome();
+        try
+        {
+            Assert.True(MilsimModule.SelectNextTeam(MilsimTeam.Team1, out _));
+            Host.Program.RunFrames(30);
+            DashboardTests.Press("Workspace_Host");
+            DashboardTests.Press("SetupPreflight");
+            DashboardTests.Press("PreflightStart");
+            Assert.False(MilsimModule.SessionActive);
+            Assert.StartsWith("Cannot start: Ukraine has no spawn", DashboardTests.Text("ActionFeedback"));
+        }
+        finally { MilsimModule.LeaveTeam(out _); }
+    }
 }
