@@ -12,8 +12,11 @@ namespace DalvoRo.Tests;
 
 /// <summary>The dashboard as a player reaches it: the quick menu's items, then its buttons by name.</summary>
 [Collection("host")]
-public sealed class DashboardTests(HostFixture host)
+public sealed class DashboardTests : IDisposable
 {
+    /// <summary>Closes the game's menu, as the player would, so no test leaves the dashboard open.</summary>
+    public void Dispose() { Il2CppSLZ.Bonelab.UIRig.Instance.popUpMenu.Deactivate(); Host.Program.RunFrames(5); }
+
     internal static void PressRadial(string item)
     {
         var entry = UIRig.Instance.popUpMenu.radialPageView.m_HomePage.items.Find(i => i?.name == item);

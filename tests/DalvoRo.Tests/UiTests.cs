@@ -10,8 +10,11 @@ namespace DalvoRo.Tests;
 
 /// <summary>The mod's own world-space surfaces: the lock screen, the HUD overlays and the ready room.</summary>
 [Collection("host")]
-public sealed class UiTests(HostFixture host)
+public sealed class UiTests : IDisposable
 {
+    /// <summary>Closes the game's menu, as the player would, so no test leaves the dashboard open.</summary>
+    public void Dispose() { Il2CppSLZ.Bonelab.UIRig.Instance.popUpMenu.Deactivate(); Host.Program.RunFrames(5); }
+
     static string[] Texts(string root)
     {
         var go = GameObject.Find(root);
