@@ -87,6 +87,22 @@ public sealed class DashboardTests : IDisposable
         Assert.Equal(MilsimTeam.Unassigned, MilsimModule.ReadyRoomTeam);
     }
 
+    [Fact]
+    public void ASetupNamedOnTheKeyboardIsSavedAndListed()
+    {
+        OpenHome();
+        Press("Workspace_Host");
+        Press("SetupTemplates");
+        Press("SaveNamedSetup");
+        foreach (var key in new[] { "Key_A", "Key_B", "KeyboardBackspace", "Key_C", "KeyboardSpace", "Key_1" }) Press(key);
+        Assert.Equal("AC 1", Text("KeyboardValue"));
+        Press("KeyboardSave");
+        int row = Enumerable.Range(0, 3).First(i => Text("TemplateName_" + i) == "<b>AC 1</b>");
+        Press("DeleteTemplate_" + row);
+        Press("DeleteTemplate_" + row);
+        Assert.Equal("Deleted match setup: AC 1", Text("ActionFeedback"));
+    }
+
     [Theory]
     [InlineData("SettingsAudio", "Toggle_AMBIENT WIND", "Toggle_AMBIENT WIND")]
     [InlineData("SettingsAudio", "SetPlus_WIND VOLUME", "SetMinus_WIND VOLUME")]

@@ -253,8 +253,10 @@ internal static partial class DashboardView
                 bool saved = MilsimModule.SaveMatchTemplate(value, out _feedback);
                 if (saved)
                 {
-                    // After a successful save the list returns to the first page.
+                    // After a successful save the list returns to the first page, built anew so
+                    // it lists the saved setup.
                     _matchTemplatePage = 0;
+                    InvalidateCachedPage(PageId.SetupTemplates);
                 }
                 return saved;
             }));
