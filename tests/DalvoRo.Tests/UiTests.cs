@@ -1,4 +1,5 @@
 using DalvoRo.Modules.Admin;
+using DalvoRo.Modules.CloudSync;
 using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.Milsim;
 using Il2CppTMPro;
@@ -23,17 +24,11 @@ public sealed class UiTests : IDisposable
             : [];
     }
 
-    static void ApplyList(bool released) => AccessControlModule.ApplyList(new AccessControlModule.AccessList
-    {
-        Version = AccessControlModule.ListVersion + 1, Released = released, ReleaseStage = released ? "public" : "private",
-        UpdatedAt = DateTime.UtcNow.ToString("O"),
-    }, "test", false);
-
     [Fact]
     public void TheLockScreenOffersPairingOnceAnAccessListIsLoadedAndHidesWhenUnlocked()
     {
         HostFixture.BeginBehindTheLock();
-        ApplyList(false);
+        AccessListTests.Apply("private");
         try
         {
             Host.Program.RunFrames(60);
@@ -45,7 +40,7 @@ public sealed class UiTests : IDisposable
             Host.Program.RunFrames(60);
             Assert.True(AccessControlModule.LocalBlocked);
         }
-        finally { ApplyList(true); Host.Program.RunFrames(60); }
+        finally { AccessListTests.Apply("public"); }
         Assert.False(AccessControlModule.LocalBlocked);
         Assert.Empty(Texts("GalriBexBlacklistScreen"));
     }
@@ -153,5 +148,64 @@ public sealed class UiTests : IDisposable
             Assert.StartsWith("Cannot start: Ukraine has no spawn", DashboardTests.Text("ActionFeedback"));
         }
         finally { MilsimModule.LeaveTeam(out _); }
+    }
+}
+
+/// <summary>The dashboard's account and inbox pages against the cloud replacement.</summary>
+[Collection("host")]
+public sealed class UiCloudTests : IClassFixture<CloudReplacement>, IDisposable
+{
+    readonly CloudReplacement _cloud;
+    readonly string _previousUrl = GalriBexCloudSyncModule.ServiceUrl;
+
+    public UiCloudTests(CloudReplacement cloud)
+    {
+        _cloud = cloud;
+        HostFixture.BeginBehindTheLock();
+        GalriBexCloudSyncModule.ServiceUrl = cloud.Url;
+    }
+
+    public void Dispose()
+    {
+        if (GalriBexCloudSyncModule.IsPaired) GalriBexCloudSyncModule.Unpair();
+        AccessListTests.Apply("public");
+        GalriBexCloudSyncModule.ServiceUrl = _previousUrl;
+        Il2CppSLZ.Bonelab.UIRig.Instance.popUpMenu.Deactivate();
+        Host.Program.RunFrames(5);
+    }
+
+    static void Pump(Func<bool> done)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(20); !done(); Thread.Sleep(10))
+        {
+            Assert.True(DateTime.UtcNow < until, GalriBexCloudSyncModule.GetLaunchPairingStatus());
+            Host.Program.RunFrames(1);
+        }
+    }
+
+    [Fact]
+    public void TheAccountPagePairsAndTheInboxDeclinesAWebsiteInvite()
+    {
+        // A paired device needs a signed lease, which the replacement refuses; the test's list names the player a developer.
+        AccessListTests.Apply("public", developer: Steamworks.SteamSignIn.Id);
+        Pump(() => !GalriBexCloudSyncModule.IsBusy);
+        DashboardTests.OpenHome();
+        DashboardTests.Press("HomeAccount");
+        DashboardTests.Press("PairAccount");
+        Pump(() => GalriBexCloudSyncModule.PairingCode.Length > 0);
+        _cloud.Send(HttpMethod.Post, "/milsim/pair", new Dictionary<string, string> { ["code"] = GalriBexCloudSyncModule.PairingCode, ["account"] = "player" });
+        DashboardTests.Press("CheckPairing");
+        Pump(() => GalriBexCloudSyncModule.IsPaired);
+
+        var lobby = _cloud.OtherLobby("Requested lobby");
+        string code = ((System.Net.IPEndPoint)lobby.LocalEndpoint).Port.ToString();
+        long id = _cloud.Send(HttpMethod.Post, "/website/join_request", new { account = "player", joinCode = code })["requestId"].GetValue<long>();
+        Pump(() => GalriBexCloudSyncModule.HasPendingJoin);
+        Host.Program.RunFrames(30);
+        DashboardTests.Press("NotificationBell");
+        DashboardTests.Press("InboxDecline");
+        Assert.Equal("Invite dismissed", DashboardTests.Text("ActionFeedback"));
+        Pump(() => _cloud.Get("/website/join_request/" + id)["resolution"]?.GetValue<string>() == "declined");
+        lobby.Stop();
     }
 }
