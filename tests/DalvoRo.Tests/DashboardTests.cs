@@ -103,6 +103,37 @@ public sealed class DashboardTests : IDisposable
         Assert.Equal("Deleted match setup: AC 1", Text("ActionFeedback"));
     }
 
+    [Fact]
+    public void TheHostRenamesAFactionOnTheKeyboard()
+    {
+        OpenHome();
+        Press("Workspace_Host");
+        Press("SetupTeams");
+        Press("RefinedContentTeams");
+        Press("FactionEdit_NAME");
+        Assert.Equal("Ukraine", Text("KeyboardValue"));
+        foreach (var key in new[] { "KeyboardClear", "Key_B", "Key_L", "Key_U", "Key_E", "KeyboardSave" }) Press(key);
+        try
+        {
+            Assert.Equal("BLUE", MilsimTeam.Team1.DisplayName());
+            Assert.Equal("<b>BLUE</b>", Text("FactionCardName_Team1"));
+        }
+        finally { MilsimFactions.RenameFaction(MilsimTeam.Team1, "Ukraine", out _); }
+    }
+
+    [Fact]
+    public void APlayerFlagPickedFromTheGameplaySettingsBecomesTheLocalFlag()
+    {
+        OpenHome();
+        Press("SettingsGear");
+        Press("SettingsGameplay");
+        Press("ActBtn_YOUR PLAYER FLAG");
+        Press("FlagPick_ua_1");
+        try { Assert.Equal("ua", PlayerFlags.LocalFlagCode); }
+        finally { Press("FlagPick__0"); }
+        Assert.Equal("", PlayerFlags.LocalFlagCode);
+    }
+
     [Theory]
     [InlineData("SettingsAudio", "Toggle_AMBIENT WIND", "Toggle_AMBIENT WIND")]
     [InlineData("SettingsAudio", "SetPlus_WIND VOLUME", "SetMinus_WIND VOLUME")]
