@@ -16,7 +16,7 @@ public sealed class UiTests : IDisposable
     /// <summary>Closes the game's menu, as the player would, so no test leaves the dashboard open.</summary>
     public void Dispose() { Il2CppSLZ.Bonelab.UIRig.Instance.popUpMenu.Deactivate(); Host.Program.RunFrames(5); }
 
-    static string[] Texts(string root)
+    internal static string[] Texts(string root)
     {
         var go = GameObject.Find(root);
         return go && go.activeInHierarchy
@@ -60,35 +60,6 @@ public sealed class UiTests : IDisposable
         }
         finally { MedicalModule.ResetLocalProfile("test"); Host.Program.RunFrames(60); }
         Assert.Empty(Texts("GalriBexDownTimer"));
-    }
-
-    [Fact]
-    public void TheReadyRoomOfANetworkMatchStepsFromTeamToKit()
-    {
-        DashboardTests.OpenHome();
-        LoopbackLobby.Host(7793);
-        try
-        {
-            Host.Program.RunFrames(30);
-            DashboardTests.Press("Workspace_Host");
-            DashboardTests.Press("SetupPreflight");
-            DashboardTests.Press("PreflightStart");
-            Assert.True(MilsimModule.SessionActive);
-            Assert.Contains("Choose a team", Texts("GalriBex_LocalReadyRoom"));
-            Assert.True(MilsimModule.SelectNextTeam(MilsimTeam.Team1, out _));
-            Host.Program.RunFrames(30);
-            string[] shown = Texts("GalriBex_LocalReadyRoom");
-            Assert.Contains("Choose a loadout", shown);
-            Assert.Contains(shown, t => t.StartsWith("Standard"));
-        }
-        finally
-        {
-            MilsimModule.SetSessionActive(false, out _);
-            MilsimModule.LeaveTeam(out _);
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(30);
-        }
-        Assert.Empty(Texts("GalriBex_LocalReadyRoom"));
     }
 
     [Fact]
@@ -207,5 +178,57 @@ public sealed class UiCloudTests : IClassFixture<CloudReplacement>, IDisposable
         Assert.Equal("Invite dismissed", DashboardTests.Text("ActionFeedback"));
         Pump(() => _cloud.Get("/website/join_request/" + id)["resolution"]?.GetValue<string>() == "declined");
         lobby.Stop();
+    }
+}
+
+/// <summary>The overlays of a running match, on the match set-up the Milsim tests use.</summary>
+[Collection("host")]
+public sealed class UiMatchTests : MilsimTestBase
+{
+    [Fact]
+    public void TheGameOverOverlayShowsDefeatToTheSideThatRanOutOfTickets()
+    {
+        JoinWithKitAndSpawn();
+        Assert.True(MilsimModule.SetRespawnTokensEnabled(true, out var result), result);
+        Assert.True(MilsimModule.SetRespawnTokens(1, out result), result);
+        Start();
+        Host.Program.RunFrames(90 * 16);
+        Host.Program.Run("hit HEAD 1000");
+        for (int i = 0; i < 90 * 60 && !MilsimModule.GameOverActive; i++) Host.Program.RunFrames(1);
+        Host.Program.RunFrames(30);
+        Assert.Contains(UiTests.Texts("GalriBexGameOver"), t => t.Contains("DEFEAT"));
+        Host.Program.RunFrames(90 * 7);
+        Assert.Empty(UiTests.Texts("GalriBexGameOver"));
+    }
+
+    [Fact]
+    public void TheReadyRoomOfANetworkMatchStepsThroughTeamKitAndDeploy()
+    {
+        LoopbackLobby.Host(7794);
+        try
+        {
+            Host.Program.RunFrames(30);
+            Assert.True(MilsimModule.JoinTeam(MilsimTeam.Team1, out var result), result);
+            Assert.True(MilsimModule.AddRespawnHere(MilsimTeam.Team1, out result), result);
+            Assert.True(MilsimModule.LeaveTeam(out result), result);
+            Assert.True(MilsimModule.SetSessionActive(true, out result), result);
+            Host.Program.RunFrames(60);
+            Assert.Contains("Choose a team", UiTests.Texts("GalriBex_LocalReadyRoom"));
+            Assert.True(MilsimModule.SelectNextTeam(MilsimTeam.Team1, out result), result);
+            Host.Program.RunFrames(60);
+            Assert.Contains("Choose a loadout", UiTests.Texts("GalriBex_LocalReadyRoom"));
+            Assert.True(MilsimModule.SelectNextLoadout("Standard", out result), result);
+            Host.Program.RunFrames(60);
+            string[] shown = UiTests.Texts("GalriBex_LocalReadyRoom");
+            Assert.Contains("Ready to deploy", shown);
+            Assert.Contains("DEPLOY", shown);
+            Assert.Contains("Automatic spawn", shown);
+            Assert.True(MilsimModule.SetLocalReady(true, out result), result);
+            for (int i = 0; i < 90 * 30 && !MilsimModule.IsLocalDeployed; i++) Host.Program.RunFrames(1);
+            Assert.True(MilsimModule.IsLocalDeployed);
+            for (int i = 0; i < 90 * 10 && UiTests.Texts("GalriBex_LocalReadyRoom").Length > 0; i++) Host.Program.RunFrames(1);
+            Assert.Empty(UiTests.Texts("GalriBex_LocalReadyRoom"));
+        }
+        finally { LoopbackLobby.Leave(); }
     }
 }
