@@ -185,6 +185,8 @@ public sealed class UiCloudTests : IClassFixture<CloudReplacement>, IDisposable
 [Collection("host")]
 public sealed class UiMatchTests : MilsimTestBase
 {
+    public override void Dispose() { Il2CppSLZ.Bonelab.UIRig.Instance.popUpMenu.Deactivate(); base.Dispose(); }
+
     [Fact]
     public void TheGameOverOverlayShowsDefeatToTheSideThatRanOutOfTickets()
     {
@@ -230,5 +232,21 @@ public sealed class UiMatchTests : MilsimTestBase
             Assert.Empty(UiTests.Texts("GalriBex_LocalReadyRoom"));
         }
         finally { LoopbackLobby.Leave(); }
+    }
+
+    [Fact]
+    public void TheGamePagesRedeployButtonRedeploysOnTheSecondPress()
+    {
+        JoinWithKitAndSpawn();
+        Start();
+        MoveTo(40f, 0f, 40f);
+        DashboardTests.OpenHome();
+        DashboardTests.Press("HomeContinue");
+        Assert.Equal("<b>REDEPLOY</b>", DashboardTests.Text("GamePrimary_Title"));
+        DashboardTests.Press("GamePrimary");
+        DashboardTests.Press("GamePrimary");
+        Assert.Equal("Deployment countdown started", DashboardTests.Text("ActionFeedback"));
+        for (int i = 0; i < 90 * 30 && Rig.At.magnitude > 8f; i++) Host.Program.RunFrames(1);
+        Assert.True(Rig.At.magnitude < 8f, Rig.At.ToString());
     }
 }
