@@ -249,4 +249,15 @@ public sealed class UiMatchTests : MilsimTestBase
         for (int i = 0; i < 90 * 30 && Rig.At.magnitude > 8f; i++) Host.Program.RunFrames(1);
         Assert.True(Rig.At.magnitude < 8f, Rig.At.ToString());
     }
+
+    [Fact]
+    public void ARunningMatchNoticesAPlayerWithoutATeamToChooseOne()
+    {
+        Assert.True(MilsimModule.SetSessionActive(true, out var result), result);
+        Host.Program.RunFrames(60);
+        Assert.Contains(UiTests.Texts("GalriBexRuntimeNotice"), t => t.Contains("Choose a Team First"));
+        MilsimModule.SetSessionActive(false, out _);
+        Host.Program.RunFrames(60);
+        Assert.Empty(UiTests.Texts("GalriBexRuntimeNotice"));
+    }
 }
