@@ -122,6 +122,31 @@ public sealed class DashboardTests : IDisposable
     }
 
     [Fact]
+    public void TheRulesBoardTurnsTicketsOnAndSetsTheirNumberOnTheNumericKeyboard()
+    {
+        bool wasOn = MilsimRules.RespawnTokensEnabled;
+        int tickets = MilsimRules.RespawnTokensPerTeam;
+        OpenHome();
+        Press("Workspace_Host");
+        Press("SetupRules");
+        Press("HostRuleTab_MATCH");
+        try
+        {
+            if (wasOn) Press("RuleLives_Toggle");
+            Press("RuleLives_Toggle");
+            Assert.True(MilsimRules.RespawnTokensEnabled);
+            Press("RuleTickets_Value");
+            foreach (var key in new[] { "KeyboardClear", "Key_1", "Key_2", "KeyboardSave" }) Press(key);
+            Assert.Equal(12, MilsimRules.RespawnTokensPerTeam);
+        }
+        finally
+        {
+            MilsimModule.SetRespawnTokensEnabled(wasOn, out _);
+            MilsimModule.SetRespawnTokens(tickets, out _);
+        }
+    }
+
+    [Fact]
     public void APlayerFlagPickedFromTheGameplaySettingsBecomesTheLocalFlag()
     {
         OpenHome();
