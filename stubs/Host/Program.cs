@@ -18,7 +18,7 @@
 //   explode X Y Z [RADIUS]      an explosion
 //   floor [Y]                   lay level ground (a wide flat box) with its top at height Y
 //   grab NAME                   the right hand grips the object named NAME; "release" lets go
-//   turn DEGREES FRAMES NAME    the held hand turns the jointed object NAME about its hinge axis
+//   turn DEGREES FRAMES NAME    turn the jointed object NAME about its hinge axis over FRAMES frames
 //   put TARGET NAME             carry the object NAME to the object TARGET and release it there
 //   fall SPEED                  the feet land at SPEED m/s
 //   menu PAGE/.../ELEMENT       press a BoneMenu element; "menu" alone lists the tree
