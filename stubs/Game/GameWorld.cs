@@ -23,8 +23,9 @@ namespace GameHost
             LocalRig = CreateRig("[RigManager (Blank)]", position);
             LocalRig.health.isLocalPlayer = true;
             AmmoInventory.Instance = LocalRig.gameObject.AddComponent<AmmoInventory>();
-            // The player's view camera sits on the headset.
+            // The player's view camera, with its render-pipeline data, sits on the headset.
             LocalRig.openControllerRig.headset.gameObject.AddComponent<Camera>().gameObject.tag = "MainCamera";
+            LocalRig.openControllerRig.headset.gameObject.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
             CreateUIRig();
             return LocalRig;
         }
