@@ -20,7 +20,7 @@
 //   grab NAME                   the right hand grips the object named NAME; "release" lets go
 //   turn DEGREES FRAMES NAME    turn the jointed object NAME about its hinge axis over FRAMES frames
 //   put TARGET NAME             carry the object NAME to the object TARGET and release it there
-//   fall SPEED                  the feet land at SPEED m/s
+//   fall SPEED                  the player falls freely until SPEED m/s and lands
 //   menu PAGE/.../ELEMENT       press a BoneMenu element; "menu" alone lists the tree
 //   radial DIRECTION            press a radial quick-menu item (NORTH, NORTHEAST, ...)
 //   button NAME                 press the engine button (dashboard, ready room) named NAME
@@ -158,6 +158,7 @@ public static class Program
                 var cartridge = GameWorld.CreateCartridge("5.56mm", 900f, 1f);
                 Gun gun = GameWorld.BuildGun(Arg(1, "M4 Rifle"), cartridge, SlotType.SHOULDER);
                 GameWorld.InsertMagazine(gun, GameWorld.BuildMagazine(cartridge, 30));
+                gun.SlidePull();
                 rig.physicsRig.rightHand.AttachObject(gun.triggerGrip.gameObject);
                 Console.WriteLine($"[Host] holding {gun.name}");
                 break;
@@ -228,12 +229,23 @@ public static class Program
                 break;
             }
             case "fall":
-                rig.physicsRig.rbFeet.velocity = new Vector3(0f, -Num(1, 10f), 0f);
+            {
+                // The feet leave the ground and the body falls freely until it reaches SPEED, then lands.
+                float speed = Num(1, 10f);
+                PhysicsRig body = rig.physicsRig;
+                body.physG.isGrounded = false;
+                for (float v = 0f; v < speed; RunFrames(1))
+                {
+                    v = Mathf.Min(speed, v + 9.81f * FrameSeconds);
+                    body.wholeBodyVelocity = body.rbFeet.velocity = new Vector3(0f, -v, 0f);
+                }
+                body.physG.isGrounded = true;
                 RunFrames(1);
-                rig.physicsRig.rbFeet.velocity = Vector3.zero;
+                body.wholeBodyVelocity = body.rbFeet.velocity = Vector3.zero;
                 RunFrames(1);
-                Console.WriteLine($"[Host] landed at {Num(1, 10f)} m/s");
+                Console.WriteLine($"[Host] landed at {speed} m/s");
                 break;
+            }
             case "menu":
                 if (words.Length == 1) foreach (var entry in Menu.List()) Console.WriteLine(entry);
                 else Console.WriteLine($"[Host] menu {string.Join(' ', words.Skip(1))}: " + (Menu.Press(string.Join(' ', words.Skip(1))) ? "pressed" : "not found"));
