@@ -20,12 +20,24 @@ public sealed class AdminTests(HostFixture host)
     }
 
     [Fact]
-    public void TheLockPanelShownAtTheStartNamesItsSupportCodeAsLogged()
+    public void TheLockPanelShownWhenThePlayerSignsOutNamesItsSupportCodeAsLogged()
     {
-        var texts = UnityEngine.Object.FindObjectsOfType<Il2CppTMPro.TMP_Text>(true)
-            .Where(t => t.transform.root.name == "GalriBexBlacklistScreen").Select(t => t.text).ToList();
-        Assert.Contains(texts, t => t.Contains("GalriBex access is currently locked."));
-        Assert.Contains(texts, t => System.Text.RegularExpressions.Regex.IsMatch(t, @"Support code: ACCESS_[A-Z_]+</size>$"));
+        HostFixture.BeginBehindTheLock();
+        try
+        {
+            Steamworks.SteamSignIn.Id = 0UL;
+            Host.Program.RunFrames(120);
+            Assert.True(AccessControlModule.LocalBlocked);
+            var texts = UnityEngine.Object.FindObjectsOfType<Il2CppTMPro.TMP_Text>()
+                .Where(t => t.transform.root.name == "GalriBexBlacklistScreen").Select(t => t.text).ToList();
+            Assert.Contains(texts, t => t.Contains("pairing does not grant access"));
+            Assert.Contains(texts, t => t.EndsWith("Support code: " + AccessControlModule.LocalDecisionCode + "</size>"));
+        }
+        finally
+        {
+            Steamworks.SteamSignIn.Id = 76561198000000001UL;
+            Host.Program.RunFrames(120);
+        }
     }
 
     [Fact]
