@@ -246,8 +246,8 @@ public sealed class UiMatchTests : MilsimTestBase
         DashboardTests.Press("GamePrimary");
         DashboardTests.Press("GamePrimary");
         Assert.Equal("Deployment countdown started", DashboardTests.Text("ActionFeedback"));
-        for (int i = 0; i < 90 * 30 && Rig.At.magnitude > 8f; i++) Host.Program.RunFrames(1);
-        Assert.True(Rig.At.magnitude < 8f, Rig.At.ToString());
+        for (int i = 0; i < 90 * 30 && RigAt.magnitude > 8f; i++) Host.Program.RunFrames(1);
+        Assert.True(RigAt.magnitude < 8f, RigAt.ToString());
     }
 
     [Fact]
