@@ -1,4 +1,5 @@
 using DalvoRo.Modules.Admin;
+using DalvoRo.Modules.CloudSync;
 using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.Milsim;
 using Il2CppTMPro;
@@ -10,9 +11,12 @@ namespace DalvoRo.Tests;
 
 /// <summary>The mod's own world-space surfaces: the lock screen, the HUD overlays and the ready room.</summary>
 [Collection("host")]
-public sealed class UiTests(HostFixture host)
+public sealed class UiTests : IDisposable
 {
-    static string[] Texts(string root)
+    /// <summary>Closes the game's menu, as the player would, so no test leaves the dashboard open.</summary>
+    public void Dispose() { Il2CppSLZ.Bonelab.UIRig.Instance.popUpMenu.Deactivate(); Host.Program.RunFrames(5); }
+
+    internal static string[] Texts(string root)
     {
         var go = GameObject.Find(root);
         return go && go.activeInHierarchy
@@ -20,17 +24,11 @@ public sealed class UiTests(HostFixture host)
             : [];
     }
 
-    static void ApplyList(bool released) => AccessControlModule.ApplyList(new AccessControlModule.AccessList
-    {
-        Version = AccessControlModule.ListVersion + 1, Released = released, ReleaseStage = released ? "public" : "private",
-        UpdatedAt = DateTime.UtcNow.ToString("O"),
-    }, "test", false);
-
     [Fact]
     public void TheLockScreenOffersPairingOnceAnAccessListIsLoadedAndHidesWhenUnlocked()
     {
         HostFixture.BeginBehindTheLock();
-        ApplyList(false);
+        AccessListTests.Apply("private");
         try
         {
             Host.Program.RunFrames(60);
@@ -42,7 +40,7 @@ public sealed class UiTests(HostFixture host)
             Host.Program.RunFrames(60);
             Assert.True(AccessControlModule.LocalBlocked);
         }
-        finally { ApplyList(true); Host.Program.RunFrames(60); }
+        finally { AccessListTests.Apply("public"); }
         Assert.False(AccessControlModule.LocalBlocked);
         Assert.Empty(Texts("GalriBexBlacklistScreen"));
     }
@@ -65,31 +63,201 @@ public sealed class UiTests(HostFixture host)
     }
 
     [Fact]
-    public void TheReadyRoomOfANetworkMatchStepsFromTeamToKit()
+    public void AnObjectivePlacedFromTheWorldPagesShowsTheCaptureOverlayToAPlayerStandingInIt()
     {
         DashboardTests.OpenHome();
-        LoopbackLobby.Host(7793);
+        DashboardTests.Press("Workspace_Host");
+        DashboardTests.Press("SetupWorld");
+        DashboardTests.Press("WorldObjectives");
+        DashboardTests.Press("Button_ADD POINT HERE");
+        Assert.Equal("<b>Point A</b>", DashboardTests.Text("PointName_0"));
         try
         {
-            Host.Program.RunFrames(30);
-            DashboardTests.Press("Workspace_Host");
+            DashboardTests.Press("Back");
+            DashboardTests.Press("Back");
             DashboardTests.Press("SetupPreflight");
             DashboardTests.Press("PreflightStart");
             Assert.True(MilsimModule.SessionActive);
-            Assert.Contains("Choose a team", Texts("GalriBex_LocalReadyRoom"));
-            Assert.True(MilsimModule.SelectNextTeam(MilsimTeam.Team1, out _));
-            Host.Program.RunFrames(30);
-            string[] shown = Texts("GalriBex_LocalReadyRoom");
-            Assert.Contains("Choose a loadout", shown);
-            Assert.Contains(shown, t => t.StartsWith("Standard"));
+            DashboardTests.Press("Back");
+            DashboardTests.Press("Workspace_Player");
+            DashboardTests.Press("GameTeam");
+            DashboardTests.Press("TeamPick_Team1");
+            DashboardTests.Press("TeamPick_Team1");
+            Host.Program.RunFrames(60);
+            string[] shown = Texts("GalriBexCaptureOverlay");
+            Assert.Contains("Point A", shown);
+            Assert.Contains("CONTESTED", shown);
         }
         finally
         {
             MilsimModule.SetSessionActive(false, out _);
             MilsimModule.LeaveTeam(out _);
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(30);
+            DashboardTests.OpenHome();
+            DashboardTests.Press("Workspace_Host");
+            DashboardTests.Press("SetupWorld");
+            DashboardTests.Press("WorldObjectives");
+            DashboardTests.Press("Row_Point_0");
+            DashboardTests.Press("RemoveObjective");
+            DashboardTests.Press("RemoveObjective");
         }
-        Assert.Empty(Texts("GalriBex_LocalReadyRoom"));
+        Assert.Equal("Point A removed", DashboardTests.Text("ActionFeedback"));
+        Assert.Empty(Texts("GalriBexCaptureOverlay"));
+    }
+
+    [Fact]
+    public void PreflightRefusesToStartWhileATeamWithPlayersHasNoSpawn()
+    {
+        DashboardTests.OpenHome();
+        try
+        {
+            Assert.True(MilsimModule.SelectNextTeam(MilsimTeam.Team1, out _));
+            Host.Program.RunFrames(30);
+            DashboardTests.Press("Workspace_Host");
+            DashboardTests.Press("SetupPreflight");
+            DashboardTests.Press("PreflightStart");
+            Assert.False(MilsimModule.SessionActive);
+            Assert.StartsWith("Cannot start: Ukraine has no spawn", DashboardTests.Text("ActionFeedback"));
+        }
+        finally { MilsimModule.LeaveTeam(out _); }
+    }
+}
+
+/// <summary>The dashboard's account and inbox pages against the cloud replacement.</summary>
+[Collection("host")]
+public sealed class UiCloudTests : IClassFixture<CloudReplacement>, IDisposable
+{
+    readonly CloudReplacement _cloud;
+    readonly string _previousUrl = GalriBexCloudSyncModule.ServiceUrl;
+
+    public UiCloudTests(CloudReplacement cloud)
+    {
+        _cloud = cloud;
+        HostFixture.BeginBehindTheLock();
+        GalriBexCloudSyncModule.ServiceUrl = cloud.Url;
+    }
+
+    public void Dispose()
+    {
+        if (GalriBexCloudSyncModule.IsPaired) GalriBexCloudSyncModule.Unpair();
+        AccessListTests.Apply("public");
+        GalriBexCloudSyncModule.ServiceUrl = _previousUrl;
+        Il2CppSLZ.Bonelab.UIRig.Instance.popUpMenu.Deactivate();
+        Host.Program.RunFrames(5);
+    }
+
+    static void Pump(Func<bool> done)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(20); !done(); Thread.Sleep(10))
+        {
+            Assert.True(DateTime.UtcNow < until, GalriBexCloudSyncModule.GetLaunchPairingStatus());
+            Host.Program.RunFrames(1);
+        }
+    }
+
+    [Fact]
+    public void TheAccountPagePairsAndTheInboxDeclinesAWebsiteInvite()
+    {
+        // A paired device needs a signed lease, which the replacement refuses; the test's list names the player a developer.
+        AccessListTests.Apply("public", developer: Steamworks.SteamSignIn.Id);
+        Pump(() => !GalriBexCloudSyncModule.IsBusy);
+        DashboardTests.OpenHome();
+        DashboardTests.Press("HomeAccount");
+        DashboardTests.Press("PairAccount");
+        Pump(() => GalriBexCloudSyncModule.PairingCode.Length > 0);
+        _cloud.Send(HttpMethod.Post, "/milsim/pair", new Dictionary<string, string> { ["code"] = GalriBexCloudSyncModule.PairingCode, ["account"] = "player" });
+        DashboardTests.Press("CheckPairing");
+        Pump(() => GalriBexCloudSyncModule.IsPaired);
+
+        var lobby = _cloud.OtherLobby("Requested lobby");
+        string code = ((System.Net.IPEndPoint)lobby.LocalEndpoint).Port.ToString();
+        long id = _cloud.Send(HttpMethod.Post, "/website/join_request", new { account = "player", joinCode = code })["requestId"].GetValue<long>();
+        Pump(() => GalriBexCloudSyncModule.HasPendingJoin);
+        Host.Program.RunFrames(30);
+        DashboardTests.Press("NotificationBell");
+        DashboardTests.Press("InboxDecline");
+        Assert.Equal("Invite dismissed", DashboardTests.Text("ActionFeedback"));
+        Pump(() => _cloud.Get("/website/join_request/" + id)["resolution"]?.GetValue<string>() == "declined");
+        lobby.Stop();
+    }
+}
+
+/// <summary>The overlays of a running match, on the match set-up the Milsim tests use.</summary>
+[Collection("host")]
+public sealed class UiMatchTests : MilsimTestBase
+{
+    public override void Dispose() { Il2CppSLZ.Bonelab.UIRig.Instance.popUpMenu.Deactivate(); base.Dispose(); }
+
+    [Fact]
+    public void TheGameOverOverlayShowsDefeatToTheSideThatRanOutOfTickets()
+    {
+        JoinWithKitAndSpawn();
+        Assert.True(MilsimModule.SetRespawnTokensEnabled(true, out var result), result);
+        Assert.True(MilsimModule.SetRespawnTokens(1, out result), result);
+        Start();
+        Host.Program.RunFrames(90 * 16);
+        Host.Program.Run("hit HEAD 1000");
+        for (int i = 0; i < 90 * 60 && !MilsimModule.GameOverActive; i++) Host.Program.RunFrames(1);
+        Host.Program.RunFrames(30);
+        Assert.Contains(UiTests.Texts("GalriBexGameOver"), t => t.Contains("DEFEAT"));
+        Host.Program.RunFrames(90 * 7);
+        Assert.Empty(UiTests.Texts("GalriBexGameOver"));
+    }
+
+    [Fact]
+    public void TheReadyRoomOfANetworkMatchStepsThroughTeamKitAndDeploy()
+    {
+        LoopbackLobby.Host(7794);
+        try
+        {
+            Host.Program.RunFrames(30);
+            Assert.True(MilsimModule.JoinTeam(MilsimTeam.Team1, out var result), result);
+            Assert.True(MilsimModule.AddRespawnHere(MilsimTeam.Team1, out result), result);
+            Assert.True(MilsimModule.LeaveTeam(out result), result);
+            Assert.True(MilsimModule.SetSessionActive(true, out result), result);
+            Host.Program.RunFrames(60);
+            Assert.Contains("Choose a team", UiTests.Texts("GalriBex_LocalReadyRoom"));
+            Assert.True(MilsimModule.SelectNextTeam(MilsimTeam.Team1, out result), result);
+            Host.Program.RunFrames(60);
+            Assert.Contains("Choose a loadout", UiTests.Texts("GalriBex_LocalReadyRoom"));
+            Assert.True(MilsimModule.SelectNextLoadout("Standard", out result), result);
+            Host.Program.RunFrames(60);
+            string[] shown = UiTests.Texts("GalriBex_LocalReadyRoom");
+            Assert.Contains("Ready to deploy", shown);
+            Assert.Contains("DEPLOY", shown);
+            Assert.Contains("Automatic spawn", shown);
+            Assert.True(MilsimModule.SetLocalReady(true, out result), result);
+            for (int i = 0; i < 90 * 30 && !MilsimModule.IsLocalDeployed; i++) Host.Program.RunFrames(1);
+            Assert.True(MilsimModule.IsLocalDeployed);
+            for (int i = 0; i < 90 * 10 && UiTests.Texts("GalriBex_LocalReadyRoom").Length > 0; i++) Host.Program.RunFrames(1);
+            Assert.Empty(UiTests.Texts("GalriBex_LocalReadyRoom"));
+        }
+        finally { LoopbackLobby.Leave(); }
+    }
+
+    [Fact]
+    public void TheGamePagesRedeployButtonRedeploysOnTheSecondPress()
+    {
+        JoinWithKitAndSpawn();
+        Start();
+        MoveTo(40f, 0f, 40f);
+        DashboardTests.OpenHome();
+        DashboardTests.Press("HomeContinue");
+        Assert.Equal("<b>REDEPLOY</b>", DashboardTests.Text("GamePrimary_Title"));
+        DashboardTests.Press("GamePrimary");
+        DashboardTests.Press("GamePrimary");
+        Assert.Equal("Deployment countdown started", DashboardTests.Text("ActionFeedback"));
+        for (int i = 0; i < 90 * 30 && RigAt.magnitude > 8f; i++) Host.Program.RunFrames(1);
+        Assert.True(RigAt.magnitude < 8f, RigAt.ToString());
+    }
+
+    [Fact]
+    public void ARunningMatchNoticesAPlayerWithoutATeamToChooseOne()
+    {
+        Assert.True(MilsimModule.SetSessionActive(true, out var result), result);
+        Host.Program.RunFrames(60);
+        Assert.Contains(UiTests.Texts("GalriBexRuntimeNotice"), t => t.Contains("Choose a Team First"));
+        MilsimModule.SetSessionActive(false, out _);
+        Host.Program.RunFrames(60);
+        Assert.Empty(UiTests.Texts("GalriBexRuntimeNotice"));
     }
 }
