@@ -196,11 +196,14 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
     /// <summary>The other player's heartbeat, made by the mod's own presence data type.</summary>
     private static GalriBexFusionPresenceData Heartbeat(string version, Vector3 position, string state = "Alive")
     {
-        var data = GalriBexFusionPresenceData.Create("Bob", version, "Test Range", state, OtherId, 1, false, state, 0f, 0f, 1f, 1f, "Clear", "",
+        var data = GalriBexFusionPresenceData.Create("Bob", version, Level, state, OtherId, 1, false, state, 0f, 0f, 1f, 1f, "Clear", "",
             position.x, position.y, position.z, true, "", 1, "", "", "", "", DateTime.UtcNow.Ticks);
         data.MedicalLifeId = BobsLife;
         return data;
     }
+
+    /// <summary>The level both players are in: the one loaded last.</summary>
+    private static string Level => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
 
     private static readonly string BobsLife = Guid.NewGuid().ToString("N");
 
@@ -221,11 +224,11 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
             peer.SendModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>(Heartbeat("0.9.0", new Vector3(3f, 0f, 4f), "Injured"));
             Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.Peers.Any(p => p.PlatformId == OtherId)));
             var bob = FusionSyncModule.Peers.Single(p => p.PlatformId == OtherId);
-            Assert.Equal(("Bob", "Test Range", "Injured", 4f, false), (bob.DisplayName, bob.LevelName, bob.MedicalState, bob.PositionZ, bob.IsHost));
+            Assert.Equal(("Bob", Level, "Injured", 4f, false), (bob.DisplayName, bob.LevelName, bob.MedicalState, bob.PositionZ, bob.IsHost));
             Assert.Contains("FUSION_PEER_VERSION_MISMATCH", log.ToString());
             Assert.True(OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>().Any()));
             var host = peer.ReceivedModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>()[0];
-            Assert.Equal((HostFixtureId, "Test Range", FusionSyncModule.ModuleVersion, true), (host.PlatformId, host.LevelName, host.ModVersion, host.IsHost));
+            Assert.Equal((HostFixtureId, Level, FusionSyncModule.ModuleVersion, true), (host.PlatformId, host.LevelName, host.ModVersion, host.IsHost));
         }
         finally
         {
@@ -337,7 +340,7 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
         {
             using var peer = new RawPeer(OtherId, "Bob");
             var place = Request(peer, MilsimRequestKind.AddPoint, 0);
-            place.StringValue = "5\u001F0\u001F5\u001FTest Range";
+            place.StringValue = "5\u001F0\u001F5\u001F" + Level;
             peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(Request(peer, MilsimRequestKind.JoinTeam, 2));
             peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(place);
             Assert.True(OtherPlayer.WaitFor(() => MilsimModule.GetTeam(OtherId) == MilsimTeam.Team2));
@@ -413,6 +416,25 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
         {
             MilsimModule.SetPregameDamageImmunity(immunity, out _);
             MedicalModule.ResetLocalProfile("test end");
+            EndLobby();
+        }
+    }
+
+    [Fact]
+    public void OnlyTheHostMaySpawnTheHandheldFlagAnotherPlayersSpawnsGoThrough()
+    {
+        HostFixture.BeginBehindTheLock();
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            foreach (string barcode in new[] { "GalriBex.HandheldFlags.Spawnable.FactionCloth.v1", "Host.Crate.Box" })
+                peer.Send(NativeMessageTag.SpawnRequest, RelayType.ToServer, NetWriter.Write(new LabFusion.Marrow.Serialization.SerializedSpawnData { Barcode = barcode, TrackerID = 7 }));
+            Assert.True(OtherPlayer.WaitFor(() => peer.Received<LabFusion.Network.SpawnResponseData>(NativeMessageTag.SpawnResponse).Any(r => r.SpawnData.Barcode == "Host.Crate.Box"), 5));
+            Assert.Single(peer.Received<LabFusion.Network.SpawnResponseData>(NativeMessageTag.SpawnResponse));
+        }
+        finally
+        {
             EndLobby();
         }
     }
