@@ -10,7 +10,7 @@
 // Script lines (one game action each; '#' starts a comment):
 //   frames N                    run N frames
 //   wait SECONDS                run frames in real time (for two copies sharing a lobby)
-//   level TITLE [BARCODE]       load a level (scene loaded/initialized, level loading/loaded)
+//   level TITLE                 load a level (scene loaded/initialized, level loading/loaded)
 //   move X Y Z                  move the local player's rig
 //   gun [NAME]                  put a gun with a loaded magazine in the right hand
 //   fire [N]                    fire the held gun N times (a frame between shots)
@@ -75,7 +75,7 @@ public static class Program
         _core.Register("GalriBex", typeof(DalvoRo.Core).Assembly.GetName().Version?.ToString());
         new Harmony("DalvoRo").PatchAll(typeof(DalvoRo.Core).Assembly);
         _core.OnInitializeMelon();
-        LoadLevel(level, "Host." + level.Replace(" ", ""));
+        Run("level " + level);
         return _core;
     }
 
@@ -148,7 +148,12 @@ public static class Program
             case "wait":
                 for (var until = DateTime.UtcNow.AddSeconds(Num(1, 1f)); DateTime.UtcNow < until; Thread.Sleep((int)(FrameSeconds * 1000f))) RunFrames(1);
                 break;
-            case "level": LoadLevel(Arg(1, "Test Range"), Arg(2, "Host." + Arg(1, "TestRange"))); break;
+            case "level":
+            {
+                string title = words.Length > 1 ? string.Join(' ', words.Skip(1)) : "Test Range";
+                LoadLevel(title, "Host." + title.Replace(" ", ""));
+                break;
+            }
             case "move":
                 rig.transform.position = new Vector3(Num(1), Num(2), Num(3));
                 Console.WriteLine($"[Host] player at {rig.transform.position}");

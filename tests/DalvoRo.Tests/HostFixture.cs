@@ -41,7 +41,7 @@ public sealed class HostFixture
         Steamworks.SteamSignIn.Id = 76561198000000001UL;
         AccessControlModule.ApplyList(new AccessControlModule.AccessList
         {
-            Version = 1, Released = true, ReleaseStage = "public", UpdatedAt = DateTime.UtcNow.ToString("O"),
+            Version = AccessControlModule.ListVersion + 1, Released = true, ReleaseStage = "public", UpdatedAt = DateTime.UtcNow.ToString("O"),
         }, "test", false);
         Host.Program.RunFrames(120);
         Assert.False(AccessControlModule.LocalBlocked, AccessControlModule.LocalDecisionCode);
