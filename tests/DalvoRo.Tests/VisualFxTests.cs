@@ -101,7 +101,7 @@ public sealed class VisualFxTests
     public void OnASnowMapABlastLeavesACraterInTheSnow()
     {
         HostFixture.BeginBehindTheLock();
-        Host.Program.Run("level Snow Range");
+        Host.Program.LoadLevel("Snow Range", "Host.SnowRange");
         var snow = new GameObject("NML_SnowLayer");
         var ground = new GameObject("NML_Terrain");
         ground.transform.position = new Vector3(0f, -0.5f, 0f);
@@ -120,7 +120,7 @@ public sealed class VisualFxTests
         {
             UnityEngine.Object.Destroy(snow);
             UnityEngine.Object.Destroy(ground);
-            Host.Program.Run("level Test Range");
+            Host.Program.LoadLevel("Test Range", "Host.TestRange");
             DalvoRo.Modules.Medical.MedicalModule.ResetLocalProfile("test end");
             Host.Program.RunFrames(30);
         }
