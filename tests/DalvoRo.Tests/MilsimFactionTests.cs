@@ -49,7 +49,7 @@ public sealed class MilsimFactionTests : MilsimTestBase
     public void ACommunityFlagIsFetchedFromTheServiceCachedAndChosenAsThePlayersFlag()
     {
         const string code = "f0a1b2c3";
-        var data = Path.Combine(Path.GetTempPath(), "dalvoro-cloud-" + Environment.ProcessId);
+        var data = Path.Combine(Path.GetTempPath(), "dalvoro-flags-" + Environment.ProcessId);
         Directory.CreateDirectory(Path.Combine(data, "flags"));
         var image = new Texture2D(64, 32);
         image.SetPixels(Enumerable.Repeat(new Color(1f, 0f, 0f, 1f), 64 * 32).ToArray());
@@ -77,9 +77,11 @@ public sealed class MilsimFactionTests : MilsimTestBase
         finally
         {
             PlayerFlags.SetLocalFlag(previous, out _);
-            MilsimFlags.ConfigureCommunityService("https://127.0.0.1:9");
+            MilsimFlags.ConfigureCommunityService(DalvoRo.Modules.CloudSync.GalriBexCloudSyncModule.ServiceUrl);
             service.Kill();
+            service.WaitForExit();
             service.Dispose();
+            Directory.Delete(data, true);
         }
     }
 
