@@ -244,4 +244,26 @@ public sealed class CombatTests
             Host.Program.RunFrames(2);
         }
     }
+
+    [Theory]
+    [InlineData(true, RecoilDynamicsModule.RecoilModelVersion, true)]
+    [InlineData(true, RecoilDynamicsModule.RecoilModelVersion - 1, false)] // a host on another model
+    [InlineData(false, RecoilDynamicsModule.RecoilModelVersion, false)]
+    public void TheHostsRecoilRuleDecidesWhetherTheGunKicks(bool enabled, int modelVersion, bool kicks)
+    {
+        Gun gun = HoldGun();
+        try
+        {
+            RecoilDynamicsModule.ApplySessionRule(enabled, 1f, modelVersion);
+            var body = gun.GetComponent<Rigidbody>();
+            gun.Fire();
+            Host.Program.RunFrames(6);
+            Assert.Equal(kicks, body.velocity.sqrMagnitude > 0.0001f);
+        }
+        finally
+        {
+            RecoilDynamicsModule.RestoreLocalRule();
+            Drop(gun);
+        }
+    }
 }
