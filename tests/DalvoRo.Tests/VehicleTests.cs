@@ -55,6 +55,15 @@ public sealed class VehicleTests : IDisposable
         Assert.True(MilsimLoadouts.SetActivePack("Vehicle Test", out result), result);
         var truck = MilsimLoadouts.GetFactionVehicles(MilsimTeam.Team1).Single();
 
+        GameWorld.InstallCrate("Test.Jeep", "Test Jeep", () => Body("Test Jeep", new Vector3(2f, 2f, 3f)));
+        var hand = GameWorld.LocalRig.physicsRig.rightHand;
+        hand.AttachObject(Spawn("Test.Jeep", new Vector3(-6f, 1f, 0f)));
+        Assert.True(MilsimLoadouts.SaveGrabbedVehicle(MilsimTeam.Team1, out result), result);
+        hand.DetachObject();
+        Assert.StartsWith("Saved Test Jeep to ", result);
+        Assert.EndsWith(" (unlimited, free)", result);
+        Assert.Equal(2, MilsimLoadouts.GetFactionVehicles(MilsimTeam.Team1).Count);
+
         Assert.True(MilsimLoadouts.SpawnFactionVehicleForRequester(MilsimTeam.Team1, truck, MilsimModule.GetLocalPlatformId(), out result), result);
         Assert.StartsWith("Spawned Test Truck for ", result);
         Host.Program.RunFrames(5);
