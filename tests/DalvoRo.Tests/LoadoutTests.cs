@@ -19,7 +19,13 @@ public sealed class LoadoutTests : IDisposable
     public LoadoutTests()
     {
         HostFixture.BeginBehindTheLock();
-        GameWorld.InstallCrate("Test.KitRifle", "Kit Rifle", () => GameWorld.BuildGun("Kit Rifle", _cartridge, SlotType.SHOULDER).gameObject);
+        GameWorld.InstallCrate("Test.KitRifle", "Kit Rifle", () =>
+        {
+            var gun = GameWorld.BuildGun("Kit Rifle", _cartridge, SlotType.SHOULDER).gameObject;
+            gun.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Kit Rifle" };
+            gun.AddComponent<MeshRenderer>();
+            return gun;
+        });
         Assert.True(MilsimLoadouts.SaveDownloadedPack("Preset Test", "{\"presets\":[]}", out var result), result);
         Assert.True(MilsimLoadouts.SetActivePack("Preset Test", out result), result);
     }
@@ -59,7 +65,8 @@ public sealed class LoadoutTests : IDisposable
         Host.Program.RunFrames(180);
         Assert.Equal(60, AmmoInventory.Instance.GetCartridgeCount(_cartridge));
         var issued = UnityEngine.Object.FindObjectsOfType<Gun>().Single(g => g.name == "Kit Rifle" && g.gameObject.activeInHierarchy);
-        Assert.Contains(GameWorld.LocalRig.GetComponentsInChildren<InventorySlotReceiver>(), slot => slot._slottedWeapon && slot._slottedWeapon.GetComponentInParent<Gun>() == issued);
+        var holster = GameWorld.LocalRig.GetComponentsInChildren<InventorySlotReceiver>().Single(slot => slot._slottedWeapon && slot._slottedWeapon.GetComponentInParent<Gun>() == issued);
+        Assert.NotNull(holster.transform.Find("GalriBex_StaticWeapon"));
     }
 
     public void Dispose()
