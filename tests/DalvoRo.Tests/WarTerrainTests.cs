@@ -48,4 +48,49 @@ public sealed class WarTerrainTests
             WarTerrainTrees.OnLevelLoaded();
         }
     }
+
+    [Fact]
+    public void ABlastAtOneCellOfAnAuthoredWallBreaksThatCellAndLeavesTheOther()
+    {
+        var wall = new GameObject("DW_Brick_Test");
+        wall.transform.position = new Vector3(-30f, 0f, 30f);
+        var intact = new GameObject("Intact");
+        intact.transform.SetParent(wall.transform, false);
+        var mesh = new Mesh { name = "Wall" };
+        mesh.vertices = new[]
+        {
+            new Vector3(-1f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 2f, 0f), new Vector3(-1f, 2f, 0f),
+            new Vector3(0f, 0f, 0f), new Vector3(1f, 0f, 0f), new Vector3(1f, 2f, 0f), new Vector3(0f, 2f, 0f),
+        };
+        mesh.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 6, 5, 4, 7, 6 };
+        mesh.RecalculateBounds();
+        intact.AddComponent<MeshFilter>().sharedMesh = mesh;
+        intact.AddComponent<MeshRenderer>();
+        var chunks = new GameObject("Chunks");
+        chunks.transform.SetParent(wall.transform, false);
+        chunks.AddComponent<MeshFilter>().sharedMesh = mesh;
+        chunks.AddComponent<MeshRenderer>();
+        var cells = new GameObject("Cells");
+        cells.transform.SetParent(wall.transform, false);
+        var left = cells.AddComponent<BoxCollider>();
+        left.center = new Vector3(-0.5f, 1f, 0f);
+        left.size = new Vector3(1f, 2f, 0.3f);
+        var right = cells.AddComponent<BoxCollider>();
+        right.center = new Vector3(0.5f, 1f, 0f);
+        right.size = new Vector3(1f, 2f, 0.3f);
+        try
+        {
+            WarTerrainWalls.OnLevelLoaded();
+            GameWorld.Explode(new Vector3(-31.2f, 1f, 30f), 1f, 300f, 10f);
+            Host.Program.RunFrames(10);
+            Assert.False(left.enabled);
+            Assert.True(right.enabled);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(wall);
+            Host.Program.RunFrames(1);
+            WarTerrainWalls.OnLevelLoaded();
+        }
+    }
 }
