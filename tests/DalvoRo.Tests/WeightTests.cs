@@ -40,4 +40,35 @@ public sealed class WeightTests : MilsimTestBase
             UnityEngine.Object.Destroy(right.gameObject);
         }
     }
+
+    [Fact]
+    public void ARaisedRifleIsAimingAndSlowsTheWalkAndALoweredOneIsReadyAtFullSpeed()
+    {
+        var rig = GameWorld.LocalRig.physicsRig;
+        var rifle = GameWorld.BuildGun("M4 Rifle", GameWorld.CreateCartridge("5.56mm", 900f, 1f), SlotType.SHOULDER);
+        rig.rightHand.AttachObject(rifle.triggerGrip.gameObject);
+        try
+        {
+            UnityEngine.Transform head = BoneLib.Player.Head;
+            for (int i = 0; i < 90; i++)
+            {
+                rig.rightHand.transform.SetPositionAndRotation(head.position + head.forward * 0.3f - UnityEngine.Vector3.up * 0.2f, head.rotation);
+                Host.Program.RunFrames(1);
+            }
+            Assert.Equal(WeaponStance.Stance.Aiming, WeaponStance.Current);
+            Assert.Equal(0.65f, WeaponStance.SpeedFactor, 0.01f);
+            for (int i = 0; i < 90; i++)
+            {
+                rig.rightHand.transform.SetPositionAndRotation(head.position - UnityEngine.Vector3.up * 0.7f, UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.down));
+                Host.Program.RunFrames(1);
+            }
+            Assert.Equal(WeaponStance.Stance.Ready, WeaponStance.Current);
+            Assert.Equal(1f, WeaponStance.SpeedFactor, 0.02f);
+        }
+        finally
+        {
+            rig.rightHand.DetachObject();
+            UnityEngine.Object.Destroy(rifle.gameObject);
+        }
+    }
 }
