@@ -42,3 +42,22 @@ public sealed class HandheldTests
         }
     }
 }
+
+[Collection("host")]
+public sealed class HandheldWorldFlagTests : MilsimTestBase
+{
+    [Fact]
+    public void ACapturePointGetsAFlagPoleWhileTheMatchRunsAndLosesItWhenItEnds()
+    {
+        JoinWithKitAndSpawn();
+        MoveTo(20f, 0f, 20f);
+        Assert.True(MilsimModule.AddPointHere(out var result), result);
+        string pole = "GalriBexFlagPole_" + MilsimModule.Points[^1].Id;
+        Assert.Null(GameObject.Find(pole));
+        Start();
+        Assert.NotNull(GameObject.Find(pole));
+        Assert.True(MilsimModule.SetSessionActive(false, out result), result);
+        Host.Program.RunFrames(5);
+        Assert.Null(GameObject.Find(pole));
+    }
+}
