@@ -93,4 +93,39 @@ public sealed class WarTerrainTests
             WarTerrainWalls.OnLevelLoaded();
         }
     }
+
+    [Fact]
+    public void ABlastInsideTheLevelsAuthoredEffectAreaRaisesSmokeAndGroundDust()
+    {
+        var root = new GameObject("NML_VfxSystem");
+        root.transform.position = new Vector3(-50f, -10f, -50f);
+        var manifest = new GameObject("Manifest");
+        manifest.transform.SetParent(root.transform, false);
+        var chunk = new GameObject("0000");
+        chunk.transform.SetParent(manifest.transform, false);
+        chunk.AddComponent<TextMesh>().text = "{\"schema\":1,\"seed\":1,\"columns\":1,\"rows\":1,\"map\":\"test\"," +
+            "\"min\":{\"x\":0,\"y\":0,\"z\":0},\"size\":{\"x\":100,\"y\":40,\"z\":100},\"wind\":{\"x\":0,\"y\":0,\"z\":0}," +
+            "\"intensity\":1,\"wet\":0,\"surfaces\":[1],\"trenches\":[]}";
+        var channels = new GameObject("Channels");
+        channels.transform.SetParent(root.transform, false);
+        var systems = new[] { "BlastDust", "Smoke", "DirtClods", "TrenchDust", "ImpactDust", "MovementDust", "AmbientDust", "BushBits", "BushSnow" }
+            .Select(name => { var go = new GameObject(name); go.transform.SetParent(channels.transform, false); return go.AddComponent<ParticleSystem>(); }).ToArray();
+        var ground = Part("Ground", null, new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f));
+        try
+        {
+            WarTerrainVfx.OnLevelLoaded();
+            Host.Program.RunFrames(5);
+            GameWorld.Explode(new Vector3(20f, 0.2f, 20f), 4f, 1500f, 10f);
+            Host.Program.RunFrames(5);
+            Assert.NotEmpty(systems[1].Emitted);
+            Assert.NotEmpty(systems[0].Emitted);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(root);
+            UnityEngine.Object.Destroy(ground);
+            Host.Program.RunFrames(1);
+            WarTerrainVfx.OnLevelLoaded();
+        }
+    }
 }
