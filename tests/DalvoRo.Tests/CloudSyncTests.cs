@@ -330,6 +330,7 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
     {
         string token = Pair();
         Pump(() => GameplayStatisticsModule.StatisticsService == _cloud.Url);
+        MilsimModule.LeaveTeam(out _);
         Assert.True(MilsimModule.SetSessionActive(true, out string started), started);
         string id = MatchRecordModule.CurrentMatchId, matches = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Matches");
         string record = Path.Combine(matches, id, "match.json"), autosave;
@@ -354,6 +355,17 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         var items = _cloud.Get("/api/galribex/milsim/matches/inventory?limit=200", token)["items"].AsArray();
         Assert.True(items.Single(i => i["matchId"].GetValue<string>() == id)["isFinished"].GetValue<bool>());
         Assert.True(items.Single(i => i["matchId"].GetValue<string>() == leftover)["isFinished"].GetValue<bool>());
+    }
+
+    [Fact]
+    public void BuildsRetiredOrLeftStagedByTheLastLaunchAreSweptAtTheNextStart()
+    {
+        string updates = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Updates");
+        Directory.CreateDirectory(updates);
+        foreach (var name in new[] { "GarsaNor.dll.1.0.1.20260101000000.old", "GarsaNor.dll.1.0.2.staged", "GarsaNor.dll.1.0.2.staged.part" })
+            File.WriteAllText(Path.Combine(updates, name), "x");
+        ModAutoUpdateModule.Init();
+        Assert.Empty(Directory.GetFiles(updates));
     }
 
     [Fact]
@@ -396,12 +408,15 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
     {
         string release = Path.Combine(_cloud.Data, "release"), cache = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "AssetDownloads");
         Directory.CreateDirectory(release);
-        File.WriteAllBytes(Path.Combine(release, "assets.zip"), AssetPack(out string digest));
+        byte[] pack = AssetPack(out _);
+        string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pack)).ToLowerInvariant();
+        File.WriteAllBytes(Path.Combine(release, "assets.zip"), pack);
+        File.Delete(Path.Combine(cache, "failure.json"));
         File.WriteAllText(Path.Combine(release, "release.json"), "{\"version\":\"0.0.0\",\"channel\":\"assets\",\"assets\":\"assets.zip\",\"assetsVersion\":\"1.0.0\",\"assetsMinModVersion\":\"1.0.0\",\"assetsHandheldDigest\":\"e3b0c44298fc1c149afbf4c8996fb92427ae41e4649b934ca495991b7852b855\"}");
         try
         {
             GalriBexAssetModule.RequestCheck();
-            Pump(() => File.Exists(Path.Combine(cache, "failure.json")));
+            Pump(() => File.Exists(Path.Combine(cache, "failure.json")) && File.ReadAllText(Path.Combine(cache, "failure.json")).Contains(hash));
             Assert.Contains("invalid_package", File.ReadAllText(Path.Combine(cache, "failure.json")));
             Assert.False(File.Exists(Path.Combine(cache, "pending.json")));
             Assert.False(GalriBexAssetModule.RestartRequired);
@@ -426,6 +441,40 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
             Assert.Throws<InvalidDataException>(() => AssetPackInstaller.Validate(new MemoryStream(pack.ToArray()), hash, "1.0.0", new string('0', 64)));
         }
         finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public void ADeviceRevokedOnTheWebsiteIsUnpairedAtItsNextCall()
+    {
+        Pair("revoked");
+        _cloud.Send(HttpMethod.Post, "/website/devices/revoke", new { account = "revoked" });
+        GalriBexCloudSyncModule.RequestPackList(false);
+        Pump(() => !GalriBexCloudSyncModule.IsPaired);
+        Assert.Contains("pair this device again", GalriBexCloudSyncModule.GetLaunchPairingStatus());
+        Assert.DoesNotContain("revoked", File.ReadAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.json")));
+    }
+
+    [Theory]
+    [InlineData(401, "AUTH_TOKEN_INVALID", true)]
+    [InlineData(401, "AUTH_TOKEN_MISSING", false)]
+    [InlineData(403, "DEVICE_REVOKED", true)]
+    [InlineData(403, "ACCESS_REFUSED", false)]
+    [InlineData(500, "", false)]
+    public void OnlyARejectedOrRevokedTokenClearsThePairing(int status, string code, bool clears)
+    {
+        Assert.Equal(clears, CloudErrorPolicy.ClearsPairing(status, code));
+    }
+
+    [Theory]
+    [InlineData(false, false, false, true, false, false, false)]
+    [InlineData(true, false, false, false, false, false, true)]
+    [InlineData(true, true, false, false, false, false, false)]
+    [InlineData(true, true, true, false, false, false, true)]
+    [InlineData(true, true, false, true, true, false, true)]
+    [InlineData(true, false, false, false, true, true, false)]
+    public void AMatchRecordIsSentWhenUnsentChangedOrFinishingAnUnfinishedWebsiteCopy(bool hasRecord, bool marker, bool changed, bool finished, bool remoteKnown, bool remoteFinished, bool sent)
+    {
+        Assert.Equal(sent, MatchUploadPolicy.NeedsRecord(hasRecord, marker, changed, finished, remoteKnown, remoteFinished));
     }
 
     /// <summary>Closes the other lobby and leaves whatever lobby the test joined.</summary>

@@ -12,8 +12,11 @@ namespace DalvoRo.Tests;
 
 /// <summary>The dashboard as a player reaches it: the quick menu's items, then its buttons by name.</summary>
 [Collection("host")]
-public sealed class DashboardTests(HostFixture host)
+public sealed class DashboardTests : IDisposable
 {
+    /// <summary>Closes the game's menu, as the player would, so no test leaves the dashboard open.</summary>
+    public void Dispose() { Il2CppSLZ.Bonelab.UIRig.Instance.popUpMenu.Deactivate(); Host.Program.RunFrames(5); }
+
     internal static void PressRadial(string item)
     {
         var entry = UIRig.Instance.popUpMenu.radialPageView.m_HomePage.items.Find(i => i?.name == item);
@@ -82,6 +85,78 @@ public sealed class DashboardTests(HostFixture host)
         Press("TeamLeave");
         Press("TeamLeave");
         Assert.Equal(MilsimTeam.Unassigned, MilsimModule.ReadyRoomTeam);
+    }
+
+    [Fact]
+    public void ASetupNamedOnTheKeyboardIsSavedAndListed()
+    {
+        OpenHome();
+        Press("Workspace_Host");
+        Press("SetupTemplates");
+        Press("SaveNamedSetup");
+        foreach (var key in new[] { "Key_A", "Key_B", "KeyboardBackspace", "Key_C", "KeyboardSpace", "Key_1" }) Press(key);
+        Assert.Equal("AC 1", Text("KeyboardValue"));
+        Press("KeyboardSave");
+        int row = Enumerable.Range(0, 3).First(i => Text("TemplateName_" + i) == "<b>AC 1</b>");
+        Press("DeleteTemplate_" + row);
+        Press("DeleteTemplate_" + row);
+        Assert.Equal("Deleted match setup: AC 1", Text("ActionFeedback"));
+    }
+
+    [Fact]
+    public void TheHostRenamesAFactionOnTheKeyboard()
+    {
+        OpenHome();
+        Press("Workspace_Host");
+        Press("SetupTeams");
+        Press("RefinedContentTeams");
+        Press("FactionEdit_NAME");
+        Assert.Equal("Ukraine", Text("KeyboardValue"));
+        foreach (var key in new[] { "KeyboardClear", "Key_B", "Key_L", "Key_U", "Key_E", "KeyboardSave" }) Press(key);
+        try
+        {
+            Assert.Equal("BLUE", MilsimTeam.Team1.DisplayName());
+            Assert.Equal("<b>BLUE</b>", Text("FactionCardName_Team1"));
+        }
+        finally { MilsimFactions.RenameFaction(MilsimTeam.Team1, "Ukraine", out _); }
+    }
+
+    [Fact]
+    public void TheRulesBoardTurnsTicketsOnAndSetsTheirNumberOnTheNumericKeyboard()
+    {
+        bool wasOn = MilsimRules.RespawnTokensEnabled;
+        int tickets = MilsimRules.RespawnTokensPerTeam;
+        OpenHome();
+        Press("Workspace_Host");
+        Press("SetupRules");
+        Press("HostRuleTab_MATCH");
+        try
+        {
+            if (wasOn) Press("RuleLives_Toggle");
+            Press("RuleLives_Toggle");
+            Assert.True(MilsimRules.RespawnTokensEnabled);
+            Press("RuleTickets_Value");
+            foreach (var key in new[] { "KeyboardClear", "Key_1", "Key_2", "KeyboardSave" }) Press(key);
+            Assert.Equal(12, MilsimRules.RespawnTokensPerTeam);
+        }
+        finally
+        {
+            MilsimModule.SetRespawnTokensEnabled(wasOn, out _);
+            MilsimModule.SetRespawnTokens(tickets, out _);
+        }
+    }
+
+    [Fact]
+    public void APlayerFlagPickedFromTheGameplaySettingsBecomesTheLocalFlag()
+    {
+        OpenHome();
+        Press("SettingsGear");
+        Press("SettingsGameplay");
+        Press("ActBtn_YOUR PLAYER FLAG");
+        Press("FlagPick_ua_1");
+        try { Assert.Equal("ua", PlayerFlags.LocalFlagCode); }
+        finally { Press("FlagPick__0"); }
+        Assert.Equal("", PlayerFlags.LocalFlagCode);
     }
 
     [Theory]
