@@ -128,4 +128,39 @@ public sealed class WarTerrainTests
             WarTerrainVfx.OnLevelLoaded();
         }
     }
+
+    [Fact]
+    public void ABulletStrikingAnAuthoredCurtainPunchesAHoleButOneBesideItDoesNot()
+    {
+        var curtain = new GameObject("Curtain");
+        curtain.transform.position = new Vector3(0f, 1f, -40f);
+        var mesh = new Mesh { name = "Curtain" };
+        mesh.vertices = new[] { new Vector3(-1f, -1f, 0f), new Vector3(1f, -1f, 0f), new Vector3(1f, 1f, 0f), new Vector3(-1f, 1f, 0f) };
+        mesh.triangles = new[] { 0, 2, 1, 0, 3, 2 };
+        mesh.RecalculateBounds();
+        curtain.AddComponent<MeshFilter>().sharedMesh = mesh;
+        curtain.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("GalriBex/Curtain"));
+        var surface = Part("Wall", null, new Vector3(0f, 1f, -40.5f), new Vector3(6f, 3f, 0.2f)).AddComponent<Il2CppSLZ.Marrow.ImpactProperties>();
+        try
+        {
+            WarTerrainCloth.OnLevelLoaded();
+            Host.Program.RunFrames(2);
+            int before = GalriBex.Milsim.CurtainDriver.BulletHoleWrites;
+            surface.ReceiveAttack(new Il2CppSLZ.Marrow.Combat.Attack { attackType = Il2CppSLZ.Marrow.Data.AttackType.Piercing, damage = 1f,
+                origin = new Vector3(2.5f, 1f, -40f), direction = Vector3.back });
+            Host.Program.RunFrames(1);
+            Assert.Equal(before, GalriBex.Milsim.CurtainDriver.BulletHoleWrites);
+            surface.ReceiveAttack(new Il2CppSLZ.Marrow.Combat.Attack { attackType = Il2CppSLZ.Marrow.Data.AttackType.Piercing, damage = 1f,
+                origin = new Vector3(0.2f, 1.1f, -40f), direction = Vector3.back });
+            Host.Program.RunFrames(1);
+            Assert.Equal(before + 1, GalriBex.Milsim.CurtainDriver.BulletHoleWrites);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(curtain);
+            UnityEngine.Object.Destroy(surface.gameObject);
+            Host.Program.RunFrames(1);
+            WarTerrainCloth.OnLevelLoaded();
+        }
+    }
 }
