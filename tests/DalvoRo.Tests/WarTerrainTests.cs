@@ -9,7 +9,11 @@ namespace DalvoRo.Tests;
 [Collection("host")]
 public sealed class WarTerrainTests
 {
-    public WarTerrainTests() => HostFixture.BeginBehindTheLock();
+    public WarTerrainTests()
+    {
+        HostFixture.BeginBehindTheLock();
+        GameWorld.LocalRig.transform.position = Vector3.zero;
+    }
 
     static GameObject Part(string name, Transform parent, Vector3 at, Vector3 size)
     {
