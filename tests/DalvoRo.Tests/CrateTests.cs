@@ -1,5 +1,9 @@
 using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.Milsim;
+using GameHost;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Data;
+using UnityEngine;
 using Xunit;
 
 namespace DalvoRo.Tests;
@@ -21,5 +25,33 @@ public sealed class CrateTests : MilsimTestBase
         Host.Program.Run("hit CHEST 40");
         Host.Program.RunFrames(2);
         Assert.NotEqual(MedicalState.Alive, MedicalModule.LocalProfile.State);
+    }
+
+    [Fact]
+    public void TheLeftHandHeldAtTheOwnSpawnsResupplyCrateForTenSecondsRefillsTheKitsAmmo()
+    {
+        var cartridge = GameWorld.CreateCartridge("5.56mm", 900f, 1f);
+        var light = ScriptableObject.CreateInstance<AmmoGroup>();
+        light.cartridges = new[] { cartridge };
+        AmmoInventory.Instance.lightAmmoGroup = light;
+        Assert.True(MilsimLoadouts.SetPresetAmmo("Standard", MilsimTeam.Team1, 90, -1, -1, out var result), result);
+        try
+        {
+            JoinWithKitAndSpawn();
+            Start();
+            var crate = UnityEngine.Object.FindObjectsOfType<BoxCollider>().First(c => c.gameObject.activeInHierarchy && c.name == "Supplied ammo resupply crate");
+            AmmoInventory.Instance.ClearAmmo();
+            var hand = GameWorld.LocalRig.physicsRig.leftHand.transform;
+            for (int frame = 0; frame < 90 * 9; frame++) { hand.position = crate.bounds.center; Host.Program.RunFrames(1); }
+            Assert.Equal(0, AmmoInventory.Instance.GetCartridgeCount(cartridge));
+            for (int frame = 0; frame < 90 * 2; frame++) { hand.position = crate.bounds.center; Host.Program.RunFrames(1); }
+            Assert.Equal(90, AmmoInventory.Instance.GetCartridgeCount(cartridge));
+        }
+        finally
+        {
+            MilsimLoadouts.SetPresetAmmo("Standard", MilsimTeam.Team1, -1, -1, -1, out _);
+            AmmoInventory.Instance.lightAmmoGroup = null;
+            AmmoInventory.Instance.ClearAmmo();
+        }
     }
 }
