@@ -54,4 +54,34 @@ public sealed class MilsimRallyTests : MilsimTestBase
         Host.Program.RunFrames(90 * 181);
         Assert.True(MilsimModule.PlaceRallyHere(false, out result), result);
     }
+
+    [Fact]
+    public void ARallyShotWithTheHeldGunIsWrecked()
+    {
+        JoinWithKitAndSpawn();
+        Start();
+        MoveTo(0f, 0f, 0f);
+        Assert.True(MilsimModule.PlaceRallyHere(false, out var result), result);
+        var rally = Assert.Single(MilsimModule.Respawns, spawn => spawn.IsRally);
+        MoveTo(0f, 0f, -6f);
+        Host.Program.Run("gun");
+        var hand = GameHost.GameWorld.LocalRig.physicsRig.rightHand;
+        var gun = hand.m_CurrentAttachedGO.GetComponentInParent<Il2CppSLZ.Marrow.Gun>();
+        var target = new UnityEngine.Vector3(rally.X, rally.Y + 0.2f, rally.Z);
+        try
+        {
+            for (int shot = 0; shot < 3 && rally.RallyState != RallyDamageState.Destroyed; shot++)
+            {
+                gun.firePointTransform.rotation = UnityEngine.Quaternion.LookRotation(target - gun.firePointTransform.position);
+                gun.Fire();
+                Host.Program.RunFrames(30);
+            }
+            Assert.Equal(RallyDamageState.Destroyed, rally.RallyState);
+        }
+        finally
+        {
+            hand.DetachObject();
+            UnityEngine.Object.Destroy(gun.gameObject);
+        }
+    }
 }
