@@ -181,8 +181,8 @@ public static class Program
                 var part = Enum.Parse<PlayerDamageReceiver.BodyPart>(Arg(1, "CHEST"), true);
                 var receiver = rig.GetComponentsInChildren<PlayerDamageReceiver>().FirstOrDefault(r => r.bodyPart == part);
                 var attack = new Attack { damage = Num(2, 1f), attackType = Enum.Parse<AttackType>(Arg(3, "Piercing"), true), origin = rig.transform.position + Vector3.forward * 10f, direction = Vector3.back };
-                receiver?.ReceiveAttack(attack);
                 Console.WriteLine($"[Host] hit {part} for {attack.damage}" + (receiver ? "" : " (no receiver)"));
+                receiver?.ReceiveAttack(attack);
                 break;
             }
             case "explode":
