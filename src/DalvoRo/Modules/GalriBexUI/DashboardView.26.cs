@@ -232,7 +232,7 @@ namespace DalvoRo.Modules.GalriBexUI
             if (!string.IsNullOrEmpty(action.ConfirmKey)) ClearConfirm();
             UiActionResult result;
             try { result = ExecuteUiAction(action); }
-            catch (Exception ex) { MelonLogger.Error($"[GalriBexUI] Shared action {action.Id} failed: {ex}"); _feedback = "That action failed â€” see the log"; UpdateFeedbackText(); return; }
+            catch (Exception ex) { MelonLogger.Error($"[GalriBexUI] Shared action {action.Id} failed: {ex}"); _feedback = "That action failed — see the log"; UpdateFeedbackText(); return; }
             if (result == null) return;
             if (!string.IsNullOrWhiteSpace(result.Message)) _feedback = result.Message;
             // Pushes the snapshot's build time back so the next BuildUiSnapshot rebuilds and shows
