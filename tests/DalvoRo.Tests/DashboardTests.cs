@@ -147,6 +147,23 @@ public sealed class DashboardTests : IDisposable
     }
 
     [Fact]
+    public void TheGeneralSettingsCycleTheMedicalMenuBindingRoundToWhereItStarted()
+    {
+        OpenHome();
+        Press("SettingsGear");
+        Press("SettingsGeneral");
+        string first = Modules.Medical.MedicalQuickMenuBinding.DescribeBinding();
+        var seen = new List<string> { first };
+        for (int i = 0; i < 4; i++)
+        {
+            Press("SetCycle_MEDICAL MENU BUTTON");
+            seen.Add(Modules.Medical.MedicalQuickMenuBinding.DescribeBinding());
+        }
+        Assert.Equal(4, seen.Take(4).Distinct().Count());
+        Assert.Equal(first, seen[4]);
+    }
+
+    [Fact]
     public void APlayerFlagPickedFromTheGameplaySettingsBecomesTheLocalFlag()
     {
         OpenHome();
