@@ -23,7 +23,7 @@
 //   fall SPEED                  the player falls freely until SPEED m/s and lands
 //   menu PAGE/.../ELEMENT       press a BoneMenu element; "menu" alone lists the tree
 //   radial DIRECTION            press a radial quick-menu item (NORTH, NORTHEAST, ...)
-//   button NAME                 press the engine button (dashboard, ready room) named NAME
+//   button NAME                 press the engine button (dashboard, lock screen) named NAME
 //   host PORT | join CODE       host or join a multiplayer lobby on this machine
 //   quit
 using BoneLib;
