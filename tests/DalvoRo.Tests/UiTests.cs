@@ -251,11 +251,16 @@ public sealed class UiMatchTests : MilsimTestBase
     }
 
     [Fact]
-    public void ARunningMatchNoticesAPlayerWithoutATeamToChooseOne()
+    public void InARunningMatchAPlayerWithoutATeamIsNoticedAndTheWorldPageOpensTeamVehicles()
     {
         Assert.True(MilsimModule.SetSessionActive(true, out var result), result);
         Host.Program.RunFrames(60);
         Assert.Contains(UiTests.Texts("GalriBexRuntimeNotice"), t => t.Contains("Choose a Team First"));
+        DashboardTests.OpenHome();
+        DashboardTests.Press("Workspace_Host");
+        DashboardTests.Press("Section_WORLD");
+        DashboardTests.Press("WorldVehicles");
+        Assert.Equal("<b>Team Vehicles</b>", DashboardTests.Text("PageTitle"));
         MilsimModule.SetSessionActive(false, out _);
         Host.Program.RunFrames(60);
         Assert.Empty(UiTests.Texts("GalriBexRuntimeNotice"));
