@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using DalvoRo.Modules.Milsim;
 using MelonLoader.Utils;
 using UnityEngine;
@@ -49,17 +46,17 @@ public sealed class MilsimFactionTests : MilsimTestBase
     public void ACommunityFlagIsFetchedFromTheServiceCachedAndChosenAsThePlayersFlag()
     {
         const string code = "f0a1b2c3";
-        var data = Path.Combine(Path.GetTempPath(), "dalvoro-flags-" + Environment.ProcessId);
+        using var cloud = new CloudReplacement();
+        var data = cloud.Data;
         Directory.CreateDirectory(Path.Combine(data, "flags"));
         var image = new Texture2D(64, 32);
         image.SetPixels(Enumerable.Repeat(new Color(1f, 0f, 0f, 1f), 64 * 32).ToArray());
         File.WriteAllBytes(Path.Combine(data, "flags", code + ".png"), ImageConversion.EncodeToPNG(image).ToArray());
         File.WriteAllText(Path.Combine(data, "flags", code + ".txt"), "Test Banner");
-        var service = StartService(data, out var url);
         string previous = PlayerFlags.LocalFlagCode;
         try
         {
-            MilsimFlags.ConfigureCommunityService(url);
+            MilsimFlags.ConfigureCommunityService(cloud.Url);
             for (int i = 0; i < 400 && MilsimFlags.GetFlagName(code) != "Test Banner"; i++) { Thread.Sleep(25); Host.Program.RunFrames(1); }
             Assert.Equal("Test Banner", MilsimFlags.GetFlagName(code));
             Assert.Null(MilsimFlags.GetTexture(code));
@@ -78,31 +75,6 @@ public sealed class MilsimFactionTests : MilsimTestBase
         {
             PlayerFlags.SetLocalFlag(previous, out _);
             MilsimFlags.ConfigureCommunityService(DalvoRo.Modules.CloudSync.GalriBexCloudSyncModule.ServiceUrl);
-            service.Kill();
-            service.WaitForExit();
-            service.Dispose();
-            Directory.Delete(data, true);
         }
-    }
-
-    static Process StartService(string data, out string url)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "DalvoRo.sln"))) root = Path.GetDirectoryName(root)!;
-        var stubs = Path.Combine(root, "stubs", "CloudService");
-        var service = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(stubs, "bin", "Debug", "net10.0", "CloudService.dll")}\" --port {port} --data \"{data}\" --cert \"{Path.Combine(stubs, ".cert", "cloud-service.pfx")}\"")
-            { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        url = "https://127.0.0.1:" + port;
-        for (int i = 0; i < 200; i++)
-        {
-            try { using var client = new TcpClient("127.0.0.1", port); return service; }
-            catch (SocketException) { Thread.Sleep(50); }
-        }
-        service.Kill();
-        throw new TimeoutException("cloud service did not start");
     }
 }
