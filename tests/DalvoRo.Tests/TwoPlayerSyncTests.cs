@@ -1,0 +1,169 @@
+using DalvoRo.Modules.FusionSync;
+using DalvoRo.Modules.Milsim;
+using DalvoRo.Modules.Slings;
+using GameHost;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Pool;
+using LabFusion.Network;
+using LabFusion.Network.Serialization;
+using LabFusion.Player;
+using UnityEngine;
+using Xunit;
+using Peer = DalvoRo.Tests.TwoPlayerTests.RawPeer;
+
+namespace DalvoRo.Tests;
+
+/// <summary>What the host and a second player (a raw lobby member) share: vehicle damage, slings, left guns.</summary>
+[Collection("host")]
+public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayerTests.Cleanup>
+{
+    static bool WaitFor(Func<bool> condition, double seconds = 20) => TwoPlayerTests.OtherPlayer.WaitFor(condition, seconds);
+
+    static GameObject Body(string name, Vector3 size)
+    {
+        var root = new GameObject(name);
+        root.AddComponent<Rigidbody>();
+        root.AddComponent<BoxCollider>().size = size;
+        root.AddComponent<ObjectDestructible>();
+        return root;
+    }
+
+    [Fact]
+    public void TheHostsVehicleDamageReachesTheOtherPlayerStageByStageAndTheWreckGoesForBoth()
+    {
+        string previous = MilsimLoadouts.GetLocalPackChoice().StorageKey;
+        GameWorld.InstallCrate("Test.Truck", "Test Truck", () => Body("Test Truck", new Vector3(2f, 2f, 4f)));
+        string pack = "{\"schemaVersion\":3,\"factionRegistry\":{\"pool\":{\"ua\":{\"id\":\"ua\",\"name\":\"Ukraine\",\"vehicles\":[" +
+            "{\"name\":\"Test Truck\",\"barcode\":\"Test.Truck\",\"class\":\"Truck\",\"maxSpawns\":1,\"ticketCost\":0,\"hullHealth\":100,\"explodesOnDestroy\":true}]}," +
+            "\"ru\":{\"id\":\"ru\",\"name\":\"Russia\"}},\"active\":[\"ua\",\"ru\"],\"sideOneCount\":1},\"presets\":[]}";
+        Assert.True(MilsimLoadouts.SaveDownloadedPack("Vehicle Sync Test", pack, out var result), result);
+        Assert.True(MilsimLoadouts.SetActivePack("Vehicle Sync Test", out result), result);
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new Peer(TwoPlayerTests.OtherId, "Bob");
+            Assert.True(WaitFor(() => FusionSyncModule.NetworkSendReady));
+            var truck = MilsimLoadouts.GetFactionVehicles(MilsimTeam.Team1).Single();
+            Assert.True(MilsimLoadouts.SpawnFactionVehicleForRequester(MilsimTeam.Team1, truck, MilsimModule.GetLocalPlatformId(), out result), result);
+            var states = () => peer.ReceivedModule<GalriBexVehicleDamageHandler, GalriBexVehicleDamageData>();
+            Assert.True(WaitFor(() => states().Any()));
+            var spawned = peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse).Single(s => s.SpawnData.Barcode == "Test.Truck");
+            var first = states()[0];
+            Assert.Equal((spawned.EntityID, "Test.Truck", "Test Truck", 0, 100f, 100f), (first.EntityId, first.Barcode, first.DisplayName, first.Stage, first.Health, first.MaxHealth));
+
+            var poolee = UnityEngine.Object.FindObjectsOfType<Poolee>().Single(p => p.SpawnableCrate?.Barcode?.ID == "Test.Truck" && p.gameObject.activeInHierarchy);
+            for (int i = 0; i < 12 && !states().Any(s => s.Stage == 3); i++)
+            {
+                GameWorld.Explode(poolee.transform.position + Vector3.up, 4f, 2500f, 50f);
+                WaitFor(() => false, 1);
+            }
+            var seen = states();
+            Assert.Equal(3, seen[^1].Stage);
+            Assert.Single(seen, s => s.TriggerDestructionEffects);
+            Assert.True(seen.Zip(seen.Skip(1)).All(p => p.Second.Sequence >= p.First.Sequence && p.Second.Health <= p.First.Health));
+
+            Assert.True(VehicleDamageModule.ClearAllWrecks(out result), result);
+            Assert.True(WaitFor(() => peer.Received<DespawnResponseData>(NativeMessageTag.DespawnResponse).Any(d => d.Entity.ID == spawned.EntityID)));
+        }
+        finally
+        {
+            VehicleDamageModule.ClearAllWrecks(out _);
+            LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+            foreach (var p in UnityEngine.Object.FindObjectsOfType<Poolee>().Where(p => p.SpawnableCrate?.Barcode?.ID == "Test.Truck"))
+                UnityEngine.Object.Destroy(p.gameObject);
+            MilsimLoadouts.SetActivePack(previous, out _);
+            string packs = Path.Combine(HostFixture.Root, "UserData", "GalriBex", "Milsim", "Packs");
+            File.Delete(Path.Combine(packs, "Vehicle Sync Test.json"));
+            File.Delete(Path.Combine(packs, "Vehicle Sync Test.meta.json"));
+        }
+    }
+
+    static Gun NetworkGun(Vector3 at)
+    {
+        GameObject spawned = null;
+        Assert.True(FusionSyncCompat.NetworkSpawn("Test.SlingRifle", at, Quaternion.identity, go => spawned = go));
+        Assert.True(WaitFor(() => spawned));
+        return spawned.GetComponent<Gun>();
+    }
+
+    static string Press(Gun gun, bool add)
+    {
+        GameWorld.LocalRig.physicsRig.rightHand.AttachObject(gun.triggerGrip.gameObject);
+        Host.Program.RunFrames(30); // presses closer than a quarter second apart are ignored
+        GunSlingModule.HeldAction(add);
+        return GunSlingModule.Status;
+    }
+
+    [Fact]
+    public void EachPlayersSlingsReachTheOtherThroughTheirPlayerMetadata()
+    {
+        GameWorld.InstallCrate("Test.SlingRifle", "Sling Rifle", () => GameWorld.BuildGun("Sling Rifle",
+            GameWorld.CreateCartridge("5.56mm", 900f, 1f), SlotType.SHOULDER).gameObject);
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new Peer(TwoPlayerTests.OtherId, "Bob");
+            Assert.True(WaitFor(() => FusionSyncModule.NetworkSendReady));
+            Gun mine = NetworkGun(new Vector3(1f, 1f, 0f)), bobs = NetworkGun(new Vector3(-1f, 1f, 0f));
+            Assert.Equal("Sling added", Press(mine, true));
+            Assert.True(SlingSyncFusion.TryKey(mine, out string key));
+            string published = $"{key}:{GunSlingModule.Colour}:{GunSlingModule.Length}";
+            Assert.True(WaitFor(() => peer.Received<PlayerMetadataData>(NativeMessageTag.PlayerMetadata)
+                .Any(m => m.SmallId == 0 && m.Key == SlingSyncFusion.Key && m.Value == published)));
+
+            Assert.True(SlingSyncFusion.TryKey(bobs, out key));
+            peer.Send(NativeMessageTag.PlayerMetadata, RelayType.ToServer, NetWriter.Write(new PlayerMetadataData { SmallId = peer.SmallId, Key = SlingSyncFusion.Key, Value = key + ":3:2" }));
+            WaitFor(() => false, 1.5);
+            Assert.Equal("Another player already slung this gun", Press(bobs, true));
+            Assert.Equal("That sling belongs to another player", Press(bobs, false));
+            peer.Send(NativeMessageTag.PlayerMetadata, RelayType.ToServer, NetWriter.Write(new PlayerMetadataData { SmallId = peer.SmallId, Key = SlingSyncFusion.Key, Remove = true }));
+            WaitFor(() => false, 1.5);
+            Assert.Equal("This gun has no sling", Press(bobs, false));
+        }
+        finally
+        {
+            GunSlingModule.ClearLocal();
+            GameWorld.LocalRig.physicsRig.rightHand.DetachObject();
+            LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+        }
+    }
+
+    [Fact]
+    public void TheHostRemovesAPackGunLeftFarFromEveryoneButNotOneBesideTheOtherPlayer()
+    {
+        LoopbackLobby.Host(0);
+        int minutes = MilsimRules.AbandonedWeaponMinutes;
+        try
+        {
+            using var peer = new Peer(TwoPlayerTests.OtherId, "Bob");
+            var bob = new Vector3(10f, 0f, 10f);
+            peer.SendModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>(TwoPlayerTests.Heartbeat(FusionSyncModule.ModuleVersion, bob));
+            Assert.True(WaitFor(() => FusionSyncModule.NetworkSendReady && FusionSyncModule.Peers.Any(p => p.PlatformId == TwoPlayerTests.OtherId)));
+            Assert.True(MilsimModule.SetAbandonedWeaponMinutes(2, out string result), result);
+            Assert.True(MilsimModule.SetSessionActive(true, out result), result);
+            var spawns = peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse);
+            foreach (var at in new[] { bob + new Vector3(1f, 0.5f, 0f), new Vector3(-10f, 0.5f, -10f) })
+                Assert.True(FusionSyncCompat.NetworkSpawn("Test.Rifle", at, Quaternion.identity));
+            Assert.True(WaitFor(() => peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse).Count(s => s.SpawnData.Barcode == "Test.Rifle") == 2));
+            var rifles = peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse).Where(s => s.SpawnData.Barcode == "Test.Rifle").ToList();
+            for (int second = 0; second < 130; second += 10)
+            {
+                peer.SendModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>(TwoPlayerTests.Heartbeat(FusionSyncModule.ModuleVersion, bob));
+                WaitFor(() => false, 0.2);
+                Host.Program.RunFrames(900);
+            }
+            Assert.True(WaitFor(() => peer.Received<DespawnResponseData>(NativeMessageTag.DespawnResponse).Any(), 3));
+            Assert.Equal(new[] { rifles[1].EntityID }, peer.Received<DespawnResponseData>(NativeMessageTag.DespawnResponse).Select(d => d.Entity.ID));
+            Assert.Equal(1, MilsimAbandonedWeaponSweep.DespawnedThisSession);
+        }
+        finally
+        {
+            MilsimModule.SetAbandonedWeaponMinutes(minutes, out _);
+            MilsimModule.SetSessionActive(false, out _);
+            LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+        }
+    }
+}
