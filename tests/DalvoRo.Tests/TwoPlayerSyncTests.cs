@@ -31,13 +31,7 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
     [Fact]
     public void TheHostsVehicleDamageReachesTheOtherPlayerStageByStageAndTheWreckGoesForBoth()
     {
-        string previous = MilsimLoadouts.GetLocalPackChoice().StorageKey;
-        GameWorld.InstallCrate("Test.Truck", "Test Truck", () => Body("Test Truck", new Vector3(2f, 2f, 4f)));
-        string pack = "{\"schemaVersion\":3,\"factionRegistry\":{\"pool\":{\"ua\":{\"id\":\"ua\",\"name\":\"Ukraine\",\"vehicles\":[" +
-            "{\"name\":\"Test Truck\",\"barcode\":\"Test.Truck\",\"class\":\"Truck\",\"maxSpawns\":1,\"ticketCost\":0,\"hullHealth\":100,\"explodesOnDestroy\":true}]}," +
-            "\"ru\":{\"id\":\"ru\",\"name\":\"Russia\"}},\"active\":[\"ua\",\"ru\"],\"sideOneCount\":1},\"presets\":[]}";
-        Assert.True(MilsimLoadouts.SaveDownloadedPack("Vehicle Sync Test", pack, out var result), result);
-        Assert.True(MilsimLoadouts.SetActivePack("Vehicle Sync Test", out result), result);
+        string previous = UseTruckPack(), result;
         LoopbackLobby.Host(0);
         try
         {
@@ -68,14 +62,107 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
         finally
         {
             VehicleDamageModule.ClearAllWrecks(out _);
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
-            foreach (var p in UnityEngine.Object.FindObjectsOfType<Poolee>().Where(p => p.SpawnableCrate?.Barcode?.ID == "Test.Truck"))
-                UnityEngine.Object.Destroy(p.gameObject);
-            MilsimLoadouts.SetActivePack(previous, out _);
-            string packs = Path.Combine(HostFixture.Root, "UserData", "GalriBex", "Milsim", "Packs");
-            File.Delete(Path.Combine(packs, "Vehicle Sync Test.json"));
-            File.Delete(Path.Combine(packs, "Vehicle Sync Test.meta.json"));
+            DropTruckPack(previous);
+        }
+    }
+
+    /// <summary>A pack whose Ukraine side fields one 100 HP truck that explodes when destroyed.</summary>
+    static string UseTruckPack()
+    {
+        string previous = MilsimLoadouts.GetLocalPackChoice().StorageKey;
+        GameWorld.InstallCrate("Test.Truck", "Test Truck", () => Body("Test Truck", new Vector3(2f, 2f, 4f)));
+        string pack = "{\"schemaVersion\":3,\"factionRegistry\":{\"pool\":{\"ua\":{\"id\":\"ua\",\"name\":\"Ukraine\",\"vehicles\":[" +
+            "{\"name\":\"Test Truck\",\"barcode\":\"Test.Truck\",\"class\":\"Truck\",\"maxSpawns\":1,\"ticketCost\":0,\"hullHealth\":100,\"explodesOnDestroy\":true}]}," +
+            "\"ru\":{\"id\":\"ru\",\"name\":\"Russia\"}},\"active\":[\"ua\",\"ru\"],\"sideOneCount\":1},\"presets\":[]}";
+        Assert.True(MilsimLoadouts.SaveDownloadedPack("Vehicle Sync Test", pack, out var result), result);
+        Assert.True(MilsimLoadouts.SetActivePack("Vehicle Sync Test", out result), result);
+        return previous;
+    }
+
+    static void DropTruckPack(string previous)
+    {
+        LoopbackLobby.Leave();
+        Host.Program.RunFrames(2);
+        foreach (var p in UnityEngine.Object.FindObjectsOfType<Poolee>().Where(p => p.SpawnableCrate?.Barcode?.ID == "Test.Truck"))
+            UnityEngine.Object.Destroy(p.gameObject);
+        MilsimLoadouts.SetActivePack(previous, out _);
+        string packs = Path.Combine(HostFixture.Root, "UserData", "GalriBex", "Milsim", "Packs");
+        File.Delete(Path.Combine(packs, "Vehicle Sync Test.json"));
+        File.Delete(Path.Combine(packs, "Vehicle Sync Test.meta.json"));
+        Host.Program.RunFrames(2);
+    }
+
+    /// <summary>
+    /// A lobby host without the mod, in this test process: it takes this process's join as player 1
+    /// beside itself (player 0) and Bob (player 2), and sends the lobby's frames (as LoopbackLobby
+    /// writes them) stamped with either sender.
+    /// </summary>
+    sealed class RawHost : IDisposable
+    {
+        static readonly ulong[] Ids = { 76561198000000033UL, TwoPlayerTests.HostFixtureId, TwoPlayerTests.OtherId };
+        readonly System.Net.Sockets.TcpListener _listener = new(System.Net.IPAddress.Loopback, 0);
+        readonly System.Net.Sockets.TcpClient _client;
+
+        public RawHost()
+        {
+            _listener.Start();
+            var accepted = _listener.AcceptTcpClientAsync();
+            LoopbackLobby.Join(((System.Net.IPEndPoint)_listener.LocalEndpoint).Port.ToString());
+            _client = accepted.Result;
+            new Thread(() => { try { _client.GetStream().CopyTo(Stream.Null); } catch (IOException) { } }) { IsBackground = true }.Start();
+            var rows = new[] { "Hal", "Me", "Bob" }.Select((name, i) => PlayerRow.Of(new PlayerID((byte)i, Ids[i], i == 0, name))).ToArray();
+            Send(0, NativeMessageTag.ConnectionResponse, NetWriter.Write(new ConnectionResponseData { Accepted = true, YourId = 1, LobbyName = "Hal's lobby", Level = "", Players = rows }));
+            Assert.True(WaitFor(() => FusionSyncModule.NetworkActive && !MilsimModule.CanManage));
+        }
+
+        public void Send(byte sender, NativeMessageTag tag, byte[] payload)
+        {
+            var w = new BinaryWriter(new MemoryStream());
+            w.Write((byte)tag); w.Write((byte)RelayType.ToClients); w.Write((byte)NetworkChannel.Reliable); w.Write((byte)0);
+            w.Write(true); w.Write(sender); w.Write(true); w.Write(Ids[sender]); w.Write(payload);
+            byte[] frame = ((MemoryStream)w.BaseStream).ToArray();
+            _client.GetStream().Write(BitConverter.GetBytes(frame.Length)); _client.GetStream().Write(frame);
+        }
+
+        public void SendModule<THandler, TData>(byte sender, TData data) where TData : INetSerializable
+        {
+            byte[] payload = NetWriter.Write(data), bytes = new byte[8 + payload.Length];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(bytes, LabFusion.SDK.Modules.ModuleMessageManager.GetHandlerTagByType(typeof(THandler)).Value);
+            payload.CopyTo(bytes, 8);
+            Send(sender, NativeMessageTag.Module, bytes);
+        }
+
+        public void Dispose() { _client.Dispose(); _listener.Stop(); }
+    }
+
+    [Fact]
+    public void AClientTakesVehicleStatesFromTheHostAloneNewestFirstAndItsOwnBlastsDamageNothing()
+    {
+        string previous = UseTruckPack();
+        try
+        {
+            using var host = new RawHost();
+            host.Send(0, NativeMessageTag.SpawnResponse, NetWriter.Write(new SpawnResponseData { EntityID = 1000,
+                SpawnData = new LabFusion.Marrow.Serialization.SerializedSpawnData { Barcode = "Test.Truck", SerializedTransform = new LabFusion.Data.SerializedTransform(new Vector3(0f, 1f, 8f), Quaternion.identity) } }));
+            Assert.True(WaitFor(() => VehicleDamageModule.CountLiveVehicles(MilsimTeam.Team1, "Test.Truck") == 1));
+            var truck = UnityEngine.Object.FindObjectsOfType<Poolee>().Single(p => p.SpawnableCrate?.Barcode?.ID == "Test.Truck").gameObject;
+            int Stage() => VehicleDamageModule.TryGetPlatformStage(truck, out int stage) ? stage : -1;
+            GameWorld.Explode(truck.transform.position + Vector3.up, 4f, 2500f, 50f);
+            Host.Program.RunFrames(90);
+            Assert.Equal(0, Stage());
+
+            foreach (var (sender, stage, sequence, expected) in new[] { (0, 2, 5, 2), (0, 1, 4, 2), (2, 3, 9, 2), (0, 3, 6, 3) })
+            {
+                host.SendModule<GalriBexVehicleDamageHandler, GalriBexVehicleDamageData>((byte)sender, new GalriBexVehicleDamageData { Protocol = 30, Operation = 2, EntityId = 1000,
+                    Sequence = sequence, Barcode = "Test.Truck", DisplayName = "Test Truck", Profile = "Transport", Health = 100f - 33f * stage, MaxHealth = 100f, Stage = stage, WreckLifetime = 60f });
+                WaitFor(() => false, 0.5);
+                Assert.Equal(expected, Stage());
+            }
+            Assert.Equal(0, VehicleDamageModule.CountLiveVehicles(MilsimTeam.Team1, "Test.Truck"));
+        }
+        finally
+        {
+            DropTruckPack(previous);
         }
     }
 
