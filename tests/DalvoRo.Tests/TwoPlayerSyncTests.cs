@@ -151,9 +151,10 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
             Host.Program.RunFrames(90);
             Assert.Equal(0, Stage());
 
-            foreach (var (sender, stage, sequence, expected) in new[] { (0, 2, 5, 2), (0, 1, 4, 2), (2, 3, 9, 2), (0, 3, 6, 3) })
+            // The host's state, an older one, Bob's, another protocol's, another operation's, the host's newer one.
+            foreach (var (sender, protocol, operation, stage, sequence, expected) in new[] { (0, 30, 2, 2, 5, 2), (0, 30, 2, 1, 4, 2), (2, 30, 2, 3, 9, 2), (0, 29, 2, 3, 9, 2), (0, 30, 1, 3, 9, 2), (0, 30, 2, 3, 6, 3) })
             {
-                host.SendModule<GalriBexVehicleDamageHandler, GalriBexVehicleDamageData>((byte)sender, new GalriBexVehicleDamageData { Protocol = 30, Operation = 2, EntityId = 1000,
+                host.SendModule<GalriBexVehicleDamageHandler, GalriBexVehicleDamageData>((byte)sender, new GalriBexVehicleDamageData { Protocol = protocol, Operation = operation, EntityId = 1000,
                     Sequence = sequence, Barcode = "Test.Truck", DisplayName = "Test Truck", Profile = "Transport", Health = 100f - 33f * stage, MaxHealth = 100f, Stage = stage, WreckLifetime = 60f });
                 WaitFor(() => false, 0.5);
                 Assert.Equal(expected, Stage());
@@ -192,16 +193,23 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
         {
             using var peer = new Peer(TwoPlayerTests.OtherId, "Bob");
             Assert.True(WaitFor(() => FusionSyncModule.NetworkSendReady));
-            Gun mine = NetworkGun(new Vector3(1f, 1f, 0f)), bobs = NetworkGun(new Vector3(-1f, 1f, 0f));
+            Gun mine = NetworkGun(new Vector3(1f, 1f, 0f)), bobs = NetworkGun(new Vector3(-1f, 1f, 0f)), other = NetworkGun(new Vector3(-2f, 1f, 0f));
             Assert.Equal("Sling added", Press(mine, true));
             Assert.True(SlingSyncFusion.TryKey(mine, out string key));
             string published = $"{key}:{GunSlingModule.Colour}:{GunSlingModule.Length}";
             Assert.True(WaitFor(() => peer.Received<PlayerMetadataData>(NativeMessageTag.PlayerMetadata)
                 .Any(m => m.SmallId == 0 && m.Key == SlingSyncFusion.Key && m.Value == published)));
 
-            Assert.True(SlingSyncFusion.TryKey(bobs, out key));
-            peer.Send(NativeMessageTag.PlayerMetadata, RelayType.ToServer, NetWriter.Write(new PlayerMetadataData { SmallId = peer.SmallId, Key = SlingSyncFusion.Key, Value = key + ":3:2" }));
+            // Rows: full, with the default colour and length, malformed, an unknown entity, and a fifth (only four are read).
+            Assert.True(SlingSyncFusion.TryKey(bobs, out string bobsKey));
+            Assert.True(SlingSyncFusion.TryKey(other, out string otherKey));
+            string value = $"{bobsKey}:3:2;{otherKey};x:0;999:0;{key}:1:0";
+            peer.Send(NativeMessageTag.PlayerMetadata, RelayType.ToServer, NetWriter.Write(new PlayerMetadataData { SmallId = peer.SmallId, Key = SlingSyncFusion.Key, Value = value }));
             WaitFor(() => false, 1.5);
+            var remote = new List<GunSlingModule.Remote>();
+            SlingSyncFusion.Collect(remote);
+            Assert.Equal(new[] { (bobs, 3, 2), (other, 0, 1) }, remote.Select(r => (r.Gun, r.Colour, r.Length)));
+            Assert.All(remote, r => Assert.Equal(peer.SmallId, r.Owner));
             Assert.Equal("Another player already slung this gun", Press(bobs, true));
             Assert.Equal("That sling belongs to another player", Press(bobs, false));
             peer.Send(NativeMessageTag.PlayerMetadata, RelayType.ToServer, NetWriter.Write(new PlayerMetadataData { SmallId = peer.SmallId, Key = SlingSyncFusion.Key, Remove = true }));
@@ -252,5 +260,23 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
             LoopbackLobby.Leave();
             Host.Program.RunFrames(2);
         }
+    }
+
+    [Theory]
+    [InlineData(0f, true, "180,190,200")]   // left alone: three removal attempts ten seconds apart
+    [InlineData(0.4f, true, "180,190,200")] // nudged less than half a metre at 100 s
+    [InlineData(0.6f, true, "280,290,300")] // moved at 100 s: the idle clock starts again
+    [InlineData(0f, false, "282,292,302")]  // near a player at 100 s: forgotten, then seen anew
+    public void ALeftGunIsDueAfterItsIdleTimeThenRetriedTwiceUnlessMovedOrApproached(float moveAt100, bool candidateAt100, string due)
+    {
+        var tracker = new AbandonedWeaponTracker();
+        var times = new List<float>();
+        for (float t = 0f; t <= 320f; t += 2f)
+        {
+            float x = t >= 100f ? moveAt100 : 0f;
+            var seen = new AbandonedWeaponTracker.Observation(7, "Test.Rifle", candidateAt100 || t != 100f, x, 0f, 0f);
+            times.AddRange(tracker.Sweep(new[] { seen }, t).Select(d => t));
+        }
+        Assert.Equal(due, string.Join(",", times));
     }
 }
