@@ -55,6 +55,11 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
             Assert.Equal(3, seen[^1].Stage);
             Assert.Single(seen, s => s.TriggerDestructionEffects);
             Assert.True(seen.Zip(seen.Skip(1)).All(p => p.Second.Sequence >= p.First.Sequence && p.Second.Health <= p.First.Health));
+            // A player joining later hears of the wreck from the host's repeat, without its one-shot blast.
+            using var late = new Peer(42UL, "Late");
+            Assert.True(WaitFor(() => late.ReceivedModule<GalriBexVehicleDamageHandler, GalriBexVehicleDamageData>().Any(), 8));
+            var repeat = late.ReceivedModule<GalriBexVehicleDamageHandler, GalriBexVehicleDamageData>()[0];
+            Assert.Equal((spawned.EntityID, 3, seen[^1].Sequence, false), (repeat.EntityId, repeat.Stage, repeat.Sequence, repeat.TriggerDestructionEffects));
 
             Assert.True(VehicleDamageModule.ClearAllWrecks(out result), result);
             Assert.True(WaitFor(() => peer.Received<DespawnResponseData>(NativeMessageTag.DespawnResponse).Any(d => d.Entity.ID == spawned.EntityID)));
@@ -160,6 +165,7 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
                 Assert.Equal(expected, Stage());
             }
             Assert.Equal(0, VehicleDamageModule.CountLiveVehicles(MilsimTeam.Team1, "Test.Truck"));
+            Assert.Contains(truck.GetComponentsInChildren<Transform>(true), t => t.name == "GalriBex_VehicleDamageFX");
         }
         finally
         {
