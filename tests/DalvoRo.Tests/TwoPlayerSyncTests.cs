@@ -244,7 +244,6 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
             Assert.True(WaitFor(() => FusionSyncModule.NetworkSendReady && FusionSyncModule.Peers.Any(p => p.PlatformId == TwoPlayerTests.OtherId)));
             Assert.True(MilsimModule.SetAbandonedWeaponMinutes(2, out string result), result);
             Assert.True(MilsimModule.SetSessionActive(true, out result), result);
-            var spawns = peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse);
             foreach (var at in new[] { bob + new Vector3(1f, 0.5f, 0f), new Vector3(-10f, 0.5f, -10f) })
                 Assert.True(FusionSyncCompat.NetworkSpawn("Test.Rifle", at, Quaternion.identity));
             Assert.True(WaitFor(() => peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse).Count(s => s.SpawnData.Barcode == "Test.Rifle") == 2));
