@@ -148,7 +148,12 @@ namespace GameHost
             // The game's own home page item opens the preferences panel.
             menu.radialPageView.m_HomePage.items.Add(new PageItem("Preferences", PageItem.Directions.EAST, (Il2CppSystem.Action)(System.Action)menu.BypassToPreferences));
             var pages = new GameObject[3];
-            for (int i = 0; i < pages.Length; i++) pages[i] = Child(menu.preferencesPanelView.transform, "Page" + i, Vector3.zero).gameObject;
+            // The panel's pages are UI rectangles of the panel's size.
+            for (int i = 0; i < pages.Length; i++)
+            {
+                pages[i] = Child(menu.preferencesPanelView.transform, "Page" + i, Vector3.zero).gameObject;
+                pages[i].AddComponent<RectTransform>().sizeDelta = new Vector2(560f, 720f);
+            }
             menu.preferencesPanelView.pages = pages;
             menu.cursorStart = Child(menu.transform, "CursorStart", Vector3.zero).gameObject;
             menu.cursorMid = Child(menu.transform, "CursorMid", Vector3.zero).gameObject;
@@ -269,6 +274,7 @@ namespace GameHost
                 if (projectile && !projectile.isFinished) projectile.Update();
             foreach (Atv atv in UnityEngine.Object.FindObjectsOfType<Atv>())
                 if (atv && atv.isActiveAndEnabled) atv.Update();
+            if (UIRig.Instance && UIRig.Instance.popUpMenu) UIRig.Instance.popUpMenu.Update();
         }
     }
 }

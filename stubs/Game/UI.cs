@@ -104,6 +104,16 @@ namespace Il2CppSLZ.Bonelab
             if (preferencesPanelView) preferencesPanelView.gameObject.SetActive(false);
         }
 
+        /// <summary>The menu's per-frame work: the cursor rail follows the right hand's UI pointer, a metre long.</summary>
+        public void Update()
+        {
+            Transform pointer = UIRig.Instance && UIRig.Instance.rightUIController ? UIRig.Instance.rightUIController.CursorTarget : null;
+            if (!m_IsActivated || !pointer) return;
+            if (cursorStart) cursorStart.transform.position = pointer.position;
+            if (cursorMid) cursorMid.transform.position = pointer.position + pointer.forward * 0.5f;
+            if (cursorEnd) cursorEnd.transform.position = pointer.position + pointer.forward;
+        }
+
         /// <summary>Opens the preferences panel straight on its default page.</summary>
         public void BypassToPreferences()
         {

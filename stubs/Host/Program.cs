@@ -24,6 +24,8 @@
 //   menu PAGE/.../ELEMENT       press a BoneMenu element; "menu" alone lists the tree
 //   radial DIRECTION            press a radial quick-menu item (NORTH, NORTHEAST, ...)
 //   button NAME                 press the engine button (dashboard, lock screen) named NAME
+//   tap NAME                    point the right controller at the shown UI element named NAME (or the
+//                               button whose label starts with NAME) and pull and let go its trigger
 //   host PORT | join CODE       host or join a multiplayer lobby on this machine
 //   quit
 using BoneLib;
@@ -264,6 +266,27 @@ public static class Program
                 var button = UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b && b.gameObject.activeInHierarchy && b.gameObject.name == name);
                 button?.onClick.Invoke();
                 Console.WriteLine($"[Host] button {name}: " + (button ? "pressed" : "not found"));
+                break;
+            }
+            case "tap":
+            {
+                string name = string.Join(' ', words.Skip(1));
+                RectTransform Shown() =>
+                    UnityEngine.Object.FindObjectsOfType<RectTransform>().FirstOrDefault(r => r && r.gameObject.activeInHierarchy && r.gameObject.name == name)
+                    ?? UnityEngine.Object.FindObjectsOfType<Button>().Where(b => b && b.gameObject.activeInHierarchy)
+                        .FirstOrDefault(b => b.GetComponentsInChildren<Il2CppTMPro.TMP_Text>().Any(t => t.text.StartsWith(name)))?.GetComponent<RectTransform>();
+                BaseController hand = rig.ControllerRig.rightController;
+                bool Aim() { var at = Shown(); if (at) hand.transform.rotation = Quaternion.LookRotation(at.position - hand.transform.position); return at; }
+                if (!Aim()) { Console.WriteLine($"[Host] tap {name}: not found"); break; }
+                RunFrames(30);
+                Aim();
+                hand._primaryInteractionButton = hand._primaryInteractionButtonDown = true;
+                RunFrames(1);
+                hand._primaryInteractionButtonDown = false;
+                RunFrames(5);
+                hand._primaryInteractionButton = false;
+                RunFrames(30);
+                Console.WriteLine($"[Host] tap {name}: pointed and pulled");
                 break;
             }
             case "host": LoopbackLobby.Host(int.Parse(Arg(1, "7777"))); Console.WriteLine($"[Host] hosting on {Arg(1, "7777")}"); break;

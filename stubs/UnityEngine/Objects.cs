@@ -383,6 +383,7 @@ namespace UnityEngine
             _localPosition = old._localPosition; _localRotation = old._localRotation; _localScale = old._localScale;
             _parent = old._parent;
             if (_parent != null) _parent.Children[_parent.Children.IndexOf(old)] = this;
+            localPosition = old._localPosition;
             foreach (var c in old.Children) { c._parent = this; Children.Add(c); }
             old.Children.Clear();
             old._parent = null;
@@ -440,15 +441,15 @@ namespace UnityEngine
         public IEnumerator<Transform> GetEnumerator() => Children.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
-        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
+        public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value.normalized; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
         public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
-            get => _parent != null ? _parent.TransformPoint(_localPosition) : _localPosition;
-            set => _localPosition = _parent != null ? _parent.InverseTransformPoint(value) : value;
+            get => _parent != null ? _parent.TransformPoint(localPosition) : localPosition;
+            set => localPosition = _parent != null ? _parent.InverseTransformPoint(value) : value;
         }
         public Quaternion rotation
         {
@@ -464,13 +465,13 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p)
         {
-            var v = _localPosition + _localRotation * Vector3.Scale(_localScale, p);
+            var v = localPosition + _localRotation * Vector3.Scale(_localScale, p);
             return _parent != null ? _parent.TransformPoint(v) : v;
         }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var q = _parent != null ? _parent.InverseTransformPoint(p) : p;
-            var v = Quaternion.Inverse(_localRotation) * (q - _localPosition);
+            var v = Quaternion.Inverse(_localRotation) * (q - localPosition);
             return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
         }
         public Vector3 TransformVector(Vector3 p)

@@ -1,7 +1,8 @@
 // Stand-in for the engine's UI: RectTransform, Canvas, CanvasGroup, fonts, sprites, TextMesh,
 // UnityEngine.UI (Graphic, Image, RawImage, Text, Button),
-// UnityEngine.Events (UnityEvent) and UnityEngine.EventSystems. Plain: nothing is laid out or drawn;
-// the components keep what is set on them. Button.onClick.Invoke() runs the listeners, which is how
+// UnityEngine.Events (UnityEvent) and UnityEngine.EventSystems. A RectTransform is laid out from its
+// anchors in its parent's rect (so points and rays land on it where it is shown); nothing is drawn
+// and the other components keep what is set on them. Button.onClick.Invoke() runs the listeners, which is how
 // a press is simulated.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -35,6 +36,22 @@ namespace UnityEngine
                 var size = sizeDelta + Vector2.Scale(parentSize, anchorMax - anchorMin);
                 return new Rect(-Vector2.Scale(size, pivot), size);
             }
+        }
+        // The pivot sits at anchoredPosition from the anchor reference point: the anchors' rectangle
+        // in the parent's rect, taken at the pivot's fraction.
+        Vector2 AnchorReference
+        {
+            get
+            {
+                if (parent is not RectTransform p) return Vector2.zero;
+                var r = p.rect;
+                return new Vector2(r.xMin, r.yMin) + Vector2.Scale(r.size, anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot));
+            }
+        }
+        public override Vector3 localPosition
+        {
+            get { var at = AnchorReference + anchoredPosition; return new Vector3(at.x, at.y, base.localPosition.z); }
+            set { base.localPosition = value; anchoredPosition = new Vector2(value.x, value.y) - AnchorReference; }
         }
     }
 

@@ -573,6 +573,8 @@ internal static partial class DashboardView
         // 484 is 22 squared, so only spawns within 22 local units of the tap can be picked. Each
         // closer or equally close hit replaces the last, so the nearest one wins.
         float bestDistanceSquared = 484f;
+        // The tap is on the scaled panel; spawns are compared on the unscaled authoring plane.
+        local /= Mathf.Max(_scale, 0.0001f);
         MilsimRespawnPoint selected = null;
         string currentLevel = FusionSyncModule.LocalPeer?.LevelName ?? "";
 
