@@ -1,7 +1,7 @@
 // Host hook of the game stand-in (not part of the game's own surface): the program that plays the
 // game's part builds the local player rig and the UI rig, installs spawnable crates, builds guns
-// and magazines, and advances the game's own per-frame work (projectiles in flight, vehicles)
-// through this class. Game actions themselves are the game types' own methods
+// and magazines, and advances the game's own per-frame work (projectiles in flight, vehicles, the
+// menu cursor) through this class. Game actions themselves are the game types' own methods
 // (Gun.Fire, Hand.AttachObject, InventorySlotReceiver.OnHandDrop, Poolee.Despawn, ...).
 using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;

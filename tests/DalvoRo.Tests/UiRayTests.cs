@@ -1,4 +1,7 @@
+using DalvoRo.Modules.GalriBexUI;
 using DalvoRo.Modules.Milsim;
+using GalriBex.UI.Core;
+using UnityEngine;
 using LabFusion.Network;
 using Xunit;
 
@@ -48,5 +51,44 @@ public sealed class UiRayTests : MilsimTestBase
         DashboardTests.PressRadial("Map");
         Host.Program.Run("tap MapSpawnBody_" + far.Id);
         Assert.Equal(far.Id, MilsimModule.SelectedLocalSpawnId);
+    }
+
+    /// <summary>Frames of the right trigger: "R" held, then the control under the pointer ("-" none); "g" a new layout, "x" input off.</summary>
+    [Theory]
+    [InlineData("0 R0 0", "0")]
+    [InlineData("0 R0 R1 1", "")]
+    [InlineData("R0 0", "")]
+    [InlineData("0 R0 R0g 0", "")]
+    [InlineData("0 R0 0x", "")]
+    [InlineData("- R- -", "")]
+    [InlineData("0 R0 0 R1 1", "01")]
+    public void APanelPressCountsOnlyWhenReleasedOverTheControlItBeganOn(string frames, string clicks)
+    {
+        var capture = new PanelPressCapture();
+        string got = "";
+        int generation = 0;
+        foreach (string frame in frames.Split(' '))
+        {
+            if (frame.Contains('g')) generation++;
+            char target = frame.TrimStart('R')[0];
+            int hit = capture.Update(false, frame[0] == 'R', -1, target == '-' ? -1 : target - '0', generation, !frame.Contains('x'));
+            if (hit >= 0) got += hit;
+        }
+        Assert.Equal(clicks, got);
+    }
+
+    [Theory]
+    [InlineData(0.01f, false)]
+    [InlineData(1.2f, true)]
+    [InlineData(3.4f, true)]
+    [InlineData(3.6f, false)]
+    public void AControllerRayReachesAPanelFromTwoCentimetresToThreeAndAHalfMetres(float metres, bool hits)
+    {
+        Transform hand = GameHost.GameWorld.LocalRig.ControllerRig.rightController.transform;
+        hand.rotation = Quaternion.identity;
+        var panel = new GameObject("RayPanel").AddComponent<RectTransform>();
+        panel.position = hand.position + hand.forward * metres;
+        try { Assert.Equal(hits, DashboardView.TryControllerPanelHit(panel, true, out _)); }
+        finally { UnityEngine.Object.Destroy(panel.gameObject); }
     }
 }

@@ -1,5 +1,7 @@
+using System.Reflection;
 using DalvoRo.Modules.Admin;
 using DalvoRo.Modules.CloudSync;
+using DalvoRo.Modules.GalriBexUI;
 using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.Milsim;
 using Il2CppTMPro;
@@ -102,6 +104,30 @@ public sealed class UiTests : IDisposable
         }
         Assert.Equal("Point A removed", DashboardTests.Text("ActionFeedback"));
         Assert.Empty(Texts("GalriBexCaptureOverlay"));
+    }
+
+    /// <summary>No control opens the medical page; the dashboard's own OpenMedical action routes to it.</summary>
+    [Fact]
+    public void TheMedicalPageShowsAWoundedLegAndSelectsTheRegionTappedOnTheBodyDiagram()
+    {
+        DashboardTests.OpenHome();
+        MedicalBodyRegion before = MedicalTargeting.SelectedRegion;
+        MedicalTargeting.SelectRegion(MedicalBodyRegion.Head);
+        try
+        {
+            Host.Program.Run("hit LEFTLOWERLEG 0.3");
+            typeof(DashboardView).GetMethod("DispatchSharedAction", BindingFlags.NonPublic | BindingFlags.Static)!
+                .Invoke(null, [GalriBex.UI.Core.UiAction.Of(GalriBex.UI.Core.UiActionId.OpenMedical)]);
+            Host.Program.RunFrames(60);
+            Assert.Equal("<b>Medical</b>", DashboardTests.Text("PageTitle"));
+            Assert.InRange(int.Parse(DashboardTests.Text("TagVal_LeftLeg").TrimEnd('*', '%')), 1, 99);
+            Assert.Equal("100%", DashboardTests.Text("TagVal_Head"));
+            Host.Program.Run("tap MedTag_LeftLeg");
+            Assert.Equal(MedicalBodyRegion.LeftLeg, MedicalTargeting.SelectedRegion);
+            DashboardTests.Press("Back");
+            Assert.Equal("<b>Main Menu</b>", DashboardTests.Text("PageTitle"));
+        }
+        finally { MedicalModule.ResetLocalProfile("test"); MedicalTargeting.SelectRegion(before); }
     }
 
     [Fact]
