@@ -18,6 +18,8 @@
 //   explode X Y Z [RADIUS]      an explosion
 //   floor [Y]                   lay level ground (a wide flat box) with its top at height Y
 //   grab NAME                   the right hand grips the object named NAME; "release" lets go
+//   reach LEFT|RIGHT X Y Z      the hand moves to X right, Y up, Z forward of the headset (metres)
+//   trigger LEFT|RIGHT AXIS     that hand's controller trigger is held at AXIS (0 lets go)
 //   turn DEGREES FRAMES NAME    turn the jointed object NAME about its hinge axis over FRAMES frames
 //   put TARGET NAME             carry the object NAME to the object TARGET and release it there
 //   fall SPEED                  the player falls freely until SPEED m/s and lands
@@ -203,6 +205,21 @@ public static class Program
                 var target = GameObject.Find(string.Join(' ', words.Skip(1)));
                 if (target) rig.physicsRig.rightHand.AttachObject(target);
                 Console.WriteLine($"[Host] grab {string.Join(' ', words.Skip(1))}: " + (target ? "held" : "not found"));
+                break;
+            }
+            case "reach":
+            {
+                Transform head = rig.openControllerRig.headset;
+                Hand hand = Arg(1) == "LEFT" ? rig.physicsRig.leftHand : rig.physicsRig.rightHand;
+                hand.transform.position = head.position + head.right * Num(2) + head.up * Num(3) + head.forward * Num(4);
+                Console.WriteLine($"[Host] {Arg(1)} hand at {hand.transform.position}");
+                break;
+            }
+            case "trigger":
+            {
+                BaseController controller = Arg(1) == "LEFT" ? rig.openControllerRig.leftController : rig.openControllerRig.rightController;
+                controller._primaryInteractionButtonAxis = Num(2);
+                Console.WriteLine($"[Host] {Arg(1)} trigger at {Num(2)}");
                 break;
             }
             case "release": rig.physicsRig.rightHand.DetachObject(); Console.WriteLine("[Host] released"); break;
