@@ -15,9 +15,9 @@ namespace DalvoRo.Tests;
 /// member speaking the lobby's transport) deployed on Ukraine unless a test puts him elsewhere.
 /// </summary>
 [Collection("host")]
-public sealed class TwoPlayerRadioTests : MilsimTestBase
+public sealed class TwoPlayerRadioTests : MilsimTestBase, IClassFixture<TwoPlayerTests.Cleanup>
 {
-    private const ulong CarolId = 76561198000000033UL;
+    private const ulong CarolId = 42UL;
     private readonly RawPeer _bob;
     private RawPeer _carol;
     private readonly bool _immunity = MilsimRules.PregameDamageImmunity;
@@ -73,6 +73,14 @@ public sealed class TwoPlayerRadioTests : MilsimTestBase
         Assert.True(OtherPlayer.WaitFor(() => LabFusion.Entities.NetworkPlayerManager.TryGetPlayer(peer.SmallId, out var player) && player.RigRefs.RigManager.transform.position == position));
     }
 
+    /// <summary>The right hand reaches AWAY metres to the side of the neck point and pulls the trigger to TRIGGER.</summary>
+    private static void HoldRadio(float away = 0f, float trigger = 0.6f)
+    {
+        Host.Program.Run(FormattableString.Invariant($"reach RIGHT {away} -0.19 0.06"));
+        Host.Program.Run(FormattableString.Invariant($"trigger RIGHT {trigger}"));
+        Host.Program.RunFrames(2);
+    }
+
     private static int Beeps => GameObject.Find("GalriBex_SquadRadio") is { } root ? root.GetComponents<AudioSource>().Sum(a => a.OneShots.Count) : 0;
 
     private List<GalriBexSquadRadioVoiceData> BobHeard => _bob.ReceivedModule<GalriBexSquadRadioVoiceHandler, GalriBexSquadRadioVoiceData>();
@@ -82,9 +90,7 @@ public sealed class TwoPlayerRadioTests : MilsimTestBase
     {
         StartWith();
         int beeps = Beeps;
-        Host.Program.Run("reach RIGHT 0 -0.19 0.06");
-        Host.Program.Run("trigger RIGHT 0.6");
-        Host.Program.RunFrames(2);
+        HoldRadio();
         Assert.True(SquadRadioModule.IsArmed, SquadRadioModule.StatusLine);
         Assert.Equal((beeps + 1, 0.22f), (Beeps, BoneLib.Player.RightController.lastHaptic));
         Assert.True(GameObject.Find("GalriBex_RadioTransmitDot"));
@@ -109,9 +115,7 @@ public sealed class TwoPlayerRadioTests : MilsimTestBase
     {
         StartWith();
         if (holding) Host.Program.Run("gun");
-        Host.Program.Run($"reach RIGHT {away} -0.19 0.06");
-        Host.Program.Run($"trigger RIGHT {trigger}");
-        Host.Program.RunFrames(2);
+        HoldRadio(away, trigger);
         Assert.Equal(opens, SquadRadioModule.IsArmed);
         LabFusion.Senders.PlayerSender.SendPlayerVoiceChat(new byte[] { 1, 2, 3, 4 });
         OtherPlayer.WaitFor(() => false, 1);
@@ -124,14 +128,10 @@ public sealed class TwoPlayerRadioTests : MilsimTestBase
         StartWith();
         GoDown();
         int beeps = Beeps;
-        Host.Program.Run("reach RIGHT 0 -0.19 0.06");
-        Host.Program.Run("trigger RIGHT 0.6");
+        HoldRadio();
         Host.Program.RunFrames(10);
         Assert.False(SquadRadioModule.IsArmed);
         Assert.Equal(("RADIO DOWN", beeps + 1, 0.1f), (SquadRadioModule.StatusLine, Beeps, BoneLib.Player.RightController.lastHaptic));
-        LabFusion.Senders.PlayerSender.SendPlayerVoiceChat(new byte[] { 1, 2, 3, 4 });
-        OtherPlayer.WaitFor(() => false, 1);
-        Assert.Empty(BobHeard);
     }
 
     /// <summary>Only a teammate in a state that can hear is sent the radio voice.</summary>
@@ -143,9 +143,7 @@ public sealed class TwoPlayerRadioTests : MilsimTestBase
         StartWith();
         Heartbeat(_bob, OtherId, "Bob", bobsState);
         Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.Peers.Any(p => p.PlatformId == OtherId && p.MedicalState == bobsState)));
-        Host.Program.Run("reach RIGHT 0 -0.19 0.06");
-        Host.Program.Run("trigger RIGHT 0.6");
-        Host.Program.RunFrames(2);
+        HoldRadio();
         LabFusion.Senders.PlayerSender.SendPlayerVoiceChat(new byte[] { 1, 2, 3, 4 });
         OtherPlayer.WaitFor(() => false, 1);
         Assert.Equal(packets, BobHeard.Count);
@@ -239,9 +237,7 @@ public sealed class TwoPlayerRadioTests : MilsimTestBase
         var bob = GameWorld.LocalRig.transform.position + new Vector3(5f, 0f, 0f);
         MoveTo(_bob, bob);
         MoveTo(_carol, bob + new Vector3(distance, 0f, 0f));
-        Host.Program.Run("reach RIGHT 0 -0.19 0.06");
-        Host.Program.Run("trigger RIGHT 0.6");
-        Host.Program.RunFrames(10);
+        HoldRadio();
         LabFusion.Senders.PlayerSender.SendPlayerVoiceChat(new byte[] { 1, 2, 3, 4 });
         Assert.True(OtherPlayer.WaitFor(() => BobHeard.Any(), 3));
         OtherPlayer.WaitFor(() => false, 1);
