@@ -26,9 +26,10 @@ public sealed class CombatLauncherTests : MilsimTestBase
             return tube.gameObject;
         });
         Assert.True(MilsimLoadouts.StorePreset("Standard", MilsimTeam.Team1, new List<string> { "Test.Rifle", barcode }));
+        var earlier = UnityEngine.Object.FindObjectsOfType<Gun>().ToHashSet();
         JoinWithKitAndSpawn();
         Start();
-        static Poolee Issued(string name) => UnityEngine.Object.FindObjectsOfType<Gun>().Single(g => g.name == name && g.gameObject.activeInHierarchy).GetComponent<Poolee>();
+        Poolee Issued(string name) => UnityEngine.Object.FindObjectsOfType<Gun>().Single(g => g.name == name && !earlier.Contains(g)).GetComponent<Poolee>();
         Poolee rifle = Issued("Test Rifle"), tube = Issued("Missile Tube");
         int rifleSpawns = rifle.spawnCount, tubeSpawns = tube.spawnCount;
         GameWorld.LocalRig.physicsRig.rightHand.AttachObject(tube.GetComponent<Gun>().triggerGrip.gameObject);
