@@ -1,6 +1,11 @@
 using BoneLib.BoneMenu;
 using DalvoRo.Modules.Milsim;
 using GameHost;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Data;
+using Il2CppSLZ.Marrow.Interaction;
+using Il2CppSLZ.Marrow.Pool;
+using Il2CppSLZ.Marrow.Warehouse;
 using LabFusion.Network;
 using UnityEngine;
 using Xunit;
@@ -38,6 +43,84 @@ public sealed class HandheldTests
         {
             MilsimHandheldFlags.SetSpawnScale(scale);
             LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+        }
+    }
+
+    /// <summary>
+    /// A blank stand-in for the flag pallet's authored cloth, whose art is not here: the layout the
+    /// mod binds (two corners with a body and a grip each, two skin pins, a 17 x 25 cloth).
+    /// </summary>
+    static GameObject BuildBlankFlag()
+    {
+        var root = new GameObject("Faction Cloth");
+        root.AddComponent<MarrowEntity>();
+        var pins = new Transform[2];
+        for (int i = 0; i < 2; i++)
+        {
+            string side = i == 0 ? "Left" : "Right";
+            var corner = new GameObject(side + "Corner");
+            corner.transform.SetParent(root.transform, false);
+            corner.transform.localPosition = new Vector3(i - 0.5f, 0f, 0f);
+            corner.AddComponent<Rigidbody>();
+            corner.AddComponent<BoxCollider>().size = Vector3.one * 0.05f;
+            var grip = new GameObject("Grip");
+            grip.transform.SetParent(corner.transform, false);
+            grip.AddComponent<Grip>();
+            pins[i] = new GameObject("Cloth" + side + "Pin").transform;
+            pins[i].SetParent(root.transform, false);
+        }
+        var fabric = new GameObject("Fabric");
+        fabric.transform.SetParent(root.transform, false);
+        var vertices = new Vector3[17 * 25];
+        for (int v = 0; v < vertices.Length; v++) vertices[v] = new Vector3(v % 25 / 24f - 0.5f, -(v / 25) * 0.04f, 0f);
+        var skin = fabric.AddComponent<SkinnedMeshRenderer>();
+        skin.sharedMesh = new Mesh { name = "Faction Cloth", vertices = vertices };
+        skin.bones = pins;
+        skin.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+        fabric.AddComponent<Cloth>().vertices = vertices;
+        return root;
+    }
+
+    static Poolee[] Flags(bool active) => UnityEngine.Object.FindObjectsOfType<Poolee>(!active)
+        .Where(p => p.SpawnableCrate?.Barcode?.ID == MilsimHandheldFlags.Barcode && p.gameObject.activeInHierarchy == active).ToArray();
+
+    [Fact]
+    public void InALobbyThePageSpawnsTheAuthoredClothAtTheChosenSizeTheGuardRefusesAStraySpawnAndThePageDeletesIt()
+    {
+        float scale = MilsimHandheldFlags.SpawnScale;
+        foreach (var pooled in Flags(false)) UnityEngine.Object.Destroy(pooled.gameObject);
+        GameWorld.InstallCrate(MilsimHandheldFlags.Barcode, "Faction Cloth", BuildBlankFlag);
+        try
+        {
+            MilsimHandheldFlags.SetSpawnScale(1.5f);
+            LoopbackLobby.Host(0);
+            Host.Program.RunFrames(30);
+            Assert.True(Menu.Press("GalriBex/Milsim/Handheld Flag/Spawn Your Flag"));
+            Host.Program.RunFrames(90);
+            Assert.Equal("Present", MilsimHandheldFlags.Snapshot().Phase);
+            var flag = Assert.Single(Flags(true)).gameObject;
+            Assert.Equal(Vector3.one * 1.5f, flag.transform.localScale);
+            Assert.Equal(384, flag.GetComponentInChildren<SkinnedMeshRenderer>().sharedMaterial.GetTexture("_BaseMap").width);
+
+            var stray = new Spawnable { crateRef = new SpawnableCrateReference(MilsimHandheldFlags.Barcode) };
+            LabFusion.RPC.NetworkAssetSpawner.Spawn(new LabFusion.RPC.NetworkAssetSpawner.SpawnRequestInfo { Spawnable = stray, Position = Vector3.up });
+            Host.Program.RunFrames(30);
+            Assert.Single(Flags(true));
+
+            // The page's labels follow the flag on the module's quarter-second sweep.
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => Menu.List().Any(line => line.EndsWith("- Delete Flag")), 3));
+            Assert.True(Menu.Press("GalriBex/Milsim/Handheld Flag/Delete Flag"));
+            Host.Program.RunFrames(90);
+            Assert.Equal("Absent", MilsimHandheldFlags.Snapshot().Phase);
+            Assert.False(flag.activeInHierarchy);
+        }
+        finally
+        {
+            MilsimHandheldFlags.SetSpawnScale(scale);
+            HandheldBoneMenu.Refresh();
+            LoopbackLobby.Leave();
+            foreach (var pooled in Flags(false)) UnityEngine.Object.Destroy(pooled.gameObject);
             Host.Program.RunFrames(2);
         }
     }

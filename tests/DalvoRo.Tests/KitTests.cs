@@ -1,0 +1,72 @@
+using DalvoRo.Modules.Milsim;
+using DalvoRo.Modules.PlayerLifecycle;
+using GameHost;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Data;
+using Il2CppSLZ.Marrow.Pool;
+using Il2CppSLZ.Marrow.Warehouse;
+using UnityEngine;
+using Xunit;
+
+namespace DalvoRo.Tests;
+
+/// <summary>Carried gear in a match: a teleport takes it along, a death retires the issued weapons.</summary>
+[Collection("host")]
+public sealed class KitTests : MilsimTestBase
+{
+    static GameObject SpawnSidearm(Vector3 at)
+    {
+        GameWorld.InstallCrate("Test.Sidearm", "Test Sidearm", () => GameWorld.BuildGun("Test Sidearm", GameWorld.CreateCartridge("9mm", 400f, 1f), SlotType.HIP).gameObject);
+        GameObject spawned = null;
+        var spawnable = new Spawnable { crateRef = new SpawnableCrateReference("Test.Sidearm") };
+        AssetSpawner.Register(spawnable);
+        AssetSpawner.Spawn(spawnable, at, Quaternion.identity, null, null, true, null, (Il2CppSystem.Action<GameObject>)(go => spawned = go), null);
+        return spawned;
+    }
+
+    [Fact]
+    public void AHeldSidearmIsLeftInHandOnATeleportOutsideAMatchAndHolsteredAtTheDeploymentSpotInOne()
+    {
+        MoveTo(-30f, 0f, 30f);
+        Assert.True(MilsimModule.AddRespawnHere(MilsimTeam.Team1, out var result), result);
+        var far = MilsimModule.Respawns[^1];
+        MoveTo(60f, 0f, 60f);
+        var hand = GameWorld.LocalRig.physicsRig.rightHand;
+        var sidearm = SpawnSidearm(RigAt + Vector3.up);
+        hand.AttachObject(sidearm.GetComponent<Gun>().triggerGrip.gameObject);
+        LabFusion.Extensions.RigManagerExtensions.TeleportToPosition(GameWorld.LocalRig, new Vector3(80f, 0f, 60f));
+        Assert.True(hand.m_CurrentAttachedGO);
+
+        Assert.True(MilsimModule.SetSessionActive(true, out result), result);
+        Host.Program.RunFrames(30);
+        Assert.True(MilsimModule.JoinTeam(MilsimTeam.Team1, out result), result);
+        Assert.True(MilsimModule.SetOwnLoadout("Standard", out result), result);
+        Assert.True(MilsimModule.SelectRespawn(far, out result), result);
+        Assert.True(MilsimModule.DeploySelected(out result), result);
+        Host.Program.RunFrames(90 * 15);
+        Assert.True((RigAt - new Vector3(far.X, far.Y, far.Z)).magnitude < 8f, RigAt.ToString());
+        Assert.False(hand.m_CurrentAttachedGO);
+        Assert.Contains(GameWorld.LocalRig.GetComponentsInChildren<InventorySlotReceiver>(), slot => slot._slottedWeapon && slot._slottedWeapon.GetComponentInParent<Gun>().gameObject == sidearm);
+    }
+
+    [Fact]
+    public void ADeathRetiresTheIssuedRifleLeftOnTheGroundButNotAPickupLyingBesideIt()
+    {
+        JoinWithKitAndSpawn();
+        Start();
+        Host.Program.RunFrames(90 * 12);
+        Gun rifle = GameWorld.LocalRig.GetComponentInChildren<Gun>();
+        GameWorld.LocalRig.GetComponentsInChildren<InventorySlotReceiver>().Single(slot => slot._slottedWeapon && slot._slottedWeapon.GetComponentInParent<Gun>() == rifle).DropWeapon();
+        rifle.transform.position = new Vector3(4f, 0.2f, 4f);
+        var pickup = SpawnSidearm(new Vector3(-4f, 0.2f, 4f));
+        // Past the 3 s in which the rig's recent weapons are still counted as its own.
+        Host.Program.RunFrames(90 * 4);
+
+        MedicalTests.Run("hit HEAD 2", "frames 2");
+        for (int i = 0; i < 600 && PlayerLifecycleModule.Phase is PlayerLifecyclePhase.DeadHold or PlayerLifecyclePhase.CorpseSnapshotBarrier; i++)
+            Host.Program.RunFrames(10);
+        Assert.False(rifle.gameObject.activeInHierarchy);
+        Assert.True(pickup.activeInHierarchy);
+        Host.Program.RunFrames(90 * 6);
+    }
+}
