@@ -86,7 +86,7 @@ public sealed class HandheldTests
         .Where(p => p.SpawnableCrate?.Barcode?.ID == MilsimHandheldFlags.Barcode && p.gameObject.activeInHierarchy == active).ToArray();
 
     [Fact]
-    public void InALobbyThePageSpawnsTheAuthoredClothAtTheChosenSizeTheGuardRefusesAStraySpawnAndThePageDeletesIt()
+    public void TheGuardsRefuseStrayFlagSpawnsAndInALobbyThePageSpawnsTheAuthoredClothAtTheChosenSizeAndDeletesIt()
     {
         float scale = MilsimHandheldFlags.SpawnScale;
         foreach (var pooled in Flags(false)) UnityEngine.Object.Destroy(pooled.gameObject);
@@ -94,6 +94,13 @@ public sealed class HandheldTests
         try
         {
             MilsimHandheldFlags.SetSpawnScale(1.5f);
+            var stray = new Spawnable { crateRef = new SpawnableCrateReference(MilsimHandheldFlags.Barcode) };
+            AssetSpawner.Register(stray);
+            GameObject offline = null;
+            AssetSpawner.Spawn(stray, Vector3.up, Quaternion.identity, null, null, false, null, (Il2CppSystem.Action<GameObject>)(go => offline = go), null);
+            Host.Program.RunFrames(2);
+            Assert.False(offline.activeInHierarchy);
+
             LoopbackLobby.Host(0);
             Host.Program.RunFrames(30);
             Assert.True(Menu.Press("GalriBex/Milsim/Handheld Flag/Spawn Your Flag"));
@@ -103,7 +110,6 @@ public sealed class HandheldTests
             Assert.Equal(Vector3.one * 1.5f, flag.transform.localScale);
             Assert.Equal(384, flag.GetComponentInChildren<SkinnedMeshRenderer>().sharedMaterial.GetTexture("_BaseMap").width);
 
-            var stray = new Spawnable { crateRef = new SpawnableCrateReference(MilsimHandheldFlags.Barcode) };
             LabFusion.RPC.NetworkAssetSpawner.Spawn(new LabFusion.RPC.NetworkAssetSpawner.SpawnRequestInfo { Spawnable = stray, Position = Vector3.up });
             Host.Program.RunFrames(30);
             Assert.Single(Flags(true));

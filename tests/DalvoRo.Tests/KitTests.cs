@@ -50,7 +50,7 @@ public sealed class KitTests : MilsimTestBase
     }
 
     [Fact]
-    public void ADeathRetiresTheIssuedRifleLeftOnTheGroundButNotAPickupLyingBesideIt()
+    public void ADeathRetiresTheIssuedRifleLeftOnTheGroundAndAGunDroppedJustBeforeButNotAPickupNeverHeld()
     {
         JoinWithKitAndSpawn();
         Start();
@@ -61,11 +61,19 @@ public sealed class KitTests : MilsimTestBase
         var pickup = SpawnSidearm(new Vector3(-4f, 0.2f, 4f));
         // Past the 3 s in which the rig's recent weapons are still counted as its own.
         Host.Program.RunFrames(90 * 4);
+        var dropped = SpawnSidearm(RigAt + Vector3.up);
+        var hand = GameWorld.LocalRig.physicsRig.rightHand;
+        hand.AttachObject(dropped.GetComponent<Gun>().triggerGrip.gameObject);
+        Host.Program.RunFrames(45);
+        hand.DetachObject();
+        dropped.transform.position = new Vector3(0f, 0.2f, -4f);
+        Host.Program.RunFrames(90);
 
         MedicalTests.Run("hit HEAD 2", "frames 2");
         for (int i = 0; i < 600 && PlayerLifecycleModule.Phase is PlayerLifecyclePhase.DeadHold or PlayerLifecyclePhase.CorpseSnapshotBarrier; i++)
             Host.Program.RunFrames(10);
         Assert.False(rifle.gameObject.activeInHierarchy);
+        Assert.False(dropped.activeInHierarchy);
         Assert.True(pickup.activeInHierarchy);
         Host.Program.RunFrames(90 * 6);
     }
