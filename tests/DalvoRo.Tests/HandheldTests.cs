@@ -51,7 +51,7 @@ public sealed class HandheldTests
     /// A blank stand-in for the flag pallet's authored cloth, whose art is not here: the layout the
     /// mod binds (two corners with a body and a grip each, two skin pins, a 17 x 25 cloth).
     /// </summary>
-    static GameObject BuildBlankFlag()
+    internal static GameObject BuildBlankFlag()
     {
         var root = new GameObject("Faction Cloth");
         root.AddComponent<MarrowEntity>();

@@ -75,6 +75,7 @@ public sealed class KitTests : MilsimTestBase
         Assert.False(rifle.gameObject.activeInHierarchy);
         Assert.False(dropped.activeInHierarchy);
         Assert.True(pickup.activeInHierarchy);
+        // The respawn ends before the match is undone.
         Host.Program.RunFrames(90 * 6);
     }
 }
