@@ -132,6 +132,51 @@ public sealed class HandheldTests
     }
 }
 
+/// <summary>The flag registry's answer to each way a spawn can end, on its own clock.</summary>
+[Collection("host")]
+public sealed class FlagRegistryTests
+{
+    sealed class Entity : GalriBex.Handheld.IFlagEntity
+    {
+        public int? NetworkId => 1;
+        public uint NativeToken => 1;
+        public bool Usable { get; init; } = true;
+        public bool Alive => Despawns == 0;
+        public int Despawns;
+        public void Despawn() => Despawns++;
+    }
+
+    sealed class Spawner : GalriBex.Handheld.IFlagSpawner
+    {
+        public string Denial = "";
+        public Action<GalriBex.Handheld.IFlagEntity> Completed;
+        public string Check(ulong creator, GalriBex.Handheld.FlagDesign design) => Denial;
+        public void Spawn(GalriBex.Handheld.FlagState reservation, Action<GalriBex.Handheld.IFlagEntity> completed) => Completed = completed;
+    }
+
+    [Theory]
+    [InlineData("denied", "Absent", "Not here")]
+    [InlineData("failed", "Absent", "Flag could not be spawned")]
+    [InlineData("unusable", "Deleting", "Flag native components are unavailable")]
+    [InlineData("late", "Absent", "Spawn timed out; late results will be retired")]
+    [InlineData("spawned", "Present", "")]
+    public void EachSpawnOutcomeSettlesTheCreatorsSlot(string outcome, string phase, string reason)
+    {
+        double now = 0;
+        var spawner = new Spawner { Denial = outcome == "denied" ? "Not here" : "" };
+        var registry = new GalriBex.Handheld.FlagRegistry(5, "Level", spawner, () => now);
+        registry.Spawn(7, 1, 5, new GalriBex.Handheld.FlagDesign());
+        var entity = new Entity { Usable = outcome != "unusable" };
+        if (outcome == "late") { now = 31; registry.Tick(); }
+        if (outcome != "denied") spawner.Completed(outcome == "failed" ? null : entity);
+        // A repeated request starts nothing.
+        registry.Spawn(7, 1, 5, new GalriBex.Handheld.FlagDesign());
+        var state = registry.Get(7);
+        Assert.Equal((phase, reason), (state.Phase.ToString(), state.Reason));
+        Assert.Equal(outcome is "unusable" or "late" ? 1 : 0, entity.Despawns);
+    }
+}
+
 [Collection("host")]
 public sealed class HandheldWorldFlagTests : MilsimTestBase
 {
