@@ -176,13 +176,14 @@ namespace LabFusion.Player
 
         public static void SetFullHealth() => RigData.Refs?.Health?.SetFullHealth();
 
-        /// <summary>A hit another player dealt to the local player: goes to the body part it struck.</summary>
+        /// <summary>
+        /// A hit another player dealt to the local player: goes to the local health for the body
+        /// part it struck (not through the body part's receiver, which takes the game's own hits),
+        /// then to the listeners, who learn the attacker.
+        /// </summary>
         internal static void ReceiveAttack(Attack attack, PlayerDamageReceiver.BodyPart part, PlayerID attacker)
         {
-            var rig = RigData.Refs?.RigManager;
-            var receiver = rig ? rig.GetComponentsInChildren<PlayerDamageReceiver>(true).FirstOrDefault(r => r.bodyPart == part) : null;
-            if (receiver) receiver.ReceiveAttack(attack);
-            else RigData.Refs?.Health?.OnReceivedDamage(attack, part);
+            RigData.Refs?.Health?.OnReceivedDamage(attack, part);
             OnAttackedByPlayer?.Invoke(attack, part, attacker);
         }
 

@@ -194,7 +194,7 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
     }
 
     /// <summary>The other player's heartbeat, made by the mod's own presence data type.</summary>
-    private static GalriBexFusionPresenceData Heartbeat(string version, Vector3 position, string state = "Alive")
+    internal static GalriBexFusionPresenceData Heartbeat(string version, Vector3 position, string state = "Alive")
     {
         var data = GalriBexFusionPresenceData.Create("Bob", version, Level, state, OtherId, 1, false, state, 0f, 0f, 1f, 1f, "Clear", "",
             position.x, position.y, position.z, true, "", 1, "", "", "", "", DateTime.UtcNow.Ticks);
@@ -203,11 +203,11 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
     }
 
     /// <summary>The level both players are in: the one loaded last.</summary>
-    private static string Level => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+    internal static string Level => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
 
     private static readonly string BobsLife = Guid.NewGuid().ToString("N");
 
-    private static GalriBexMilsimRequestData Request(RawPeer peer, MilsimRequestKind kind, int value) =>
+    internal static GalriBexMilsimRequestData Request(RawPeer peer, MilsimRequestKind kind, int value) =>
         GalriBexMilsimRequestData.Create((int)kind, "Bob", OtherId, peer.SmallId, 0UL, "", value, 0, "");
 
     [Fact]
@@ -439,7 +439,7 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
         }
     }
 
-    private static void EndLobby()
+    internal static void EndLobby()
     {
         LoopbackLobby.Leave();
         Host.Program.RunFrames(2);
@@ -462,7 +462,7 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
     }
 
     /// <summary>The other player leaves its team again, as the host keeps a departed player's entry.</summary>
-    private static void LeaveTeam(RawPeer peer)
+    internal static void LeaveTeam(RawPeer peer)
     {
         peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(Request(peer, MilsimRequestKind.LeaveTeam, 0));
         Assert.True(OtherPlayer.WaitFor(() => MilsimModule.GetTeam(OtherId) == MilsimTeam.Unassigned));
