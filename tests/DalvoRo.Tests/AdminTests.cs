@@ -66,6 +66,28 @@ public sealed class AdminTests(HostFixture host)
     }
 
     [Fact]
+    public void AnAdminsReviveCommandBringsTheDownedPlayerBackIntoCriticalCondition()
+    {
+        HostFixture.BeginBehindTheLock();
+        Steamworks.SteamSignIn.Id = PlatformTests.CodedDeveloperId;
+        try
+        {
+            MedicalModule.SetBleedoutScale(0f);
+            MedicalTests.Run("frames 60", "hit CHEST 10 Explosive", "frames 40", "hit CHEST 2 Explosive");
+            Assert.Equal(MedicalState.Incapacitated, MedicalModule.LocalState);
+            Command("{\"CommandId\":\"revive-" + _writes + "\",\"Action\":\"revive\"}");
+            Assert.Equal(MedicalState.Critical, MedicalModule.LocalState);
+        }
+        finally
+        {
+            MedicalModule.SetBleedoutScale(1f);
+            MedicalTests.ResetProfile();
+            Steamworks.SteamSignIn.Id = 76561198000000001UL;
+            Host.Program.RunFrames(60);
+        }
+    }
+
+    [Fact]
     public void APlayersCommandIsIgnoredAndNotReplayedOnceTheyAreAdmin()
     {
         HostFixture.BeginBehindTheLock();

@@ -116,7 +116,7 @@ namespace DalvoRo.Modules.Admin
             if (action == "reset") MedicalModule.ResetLocalProfile("Diagnostics admin reset");
             else if (action == "bandage") MedicalModule.ApplyTreatment(MedicalTreatmentType.Bandage, null, out _);
             else if (action == "medkit") MedicalModule.ApplyTreatment(MedicalTreatmentType.Medkit, null, out _);
-            else if (action == "revive") MedicalModule.ApplyTreatment(MedicalTreatmentType.Revive, null, out _);
+            else if (action == "revive") MedicalModule.ApplyTreatmentFromRemote("Admin", LocalPlatformId, 0, MedicalTreatmentType.Revive, null, out _);
             else if (action == "simulate" && Enum.TryParse(regionName?.Replace(" ", ""), true, out MedicalBodyRegion region)) MedicalModule.ApplyTrainingShot(region);
         }
     }
