@@ -1,6 +1,5 @@
 using DalvoRo.Modules.Ballistics;
 using DalvoRo.Modules.Developer;
-using DalvoRo.Modules.FusionSync;
 using DalvoRo.Modules.Platforms;
 using LabFusion.Network;
 using LabFusion.Network.Serialization;
@@ -49,7 +48,7 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
             Assert.NotNull(mortar);
             Assert.Equal(0UL, mortar.State.Seats[0]);
 
-            // Bob stands at the gunner's seat, claims it and turns the mortar 20 degrees.
+            // Bob stands at the gunner's seat, claims it and aims at 20 degrees; each accepted aim turns 1 degree.
             LabFusion.Entities.NetworkPlayerManager.TryGetPlayer(bob.SmallId, out var rep);
             var rig = rep.RigRefs.RigManager;
             Vector3 at = mortar.RoleMarker(0).position - (rig.physicsRig.m_head.position - rig.transform.position);
@@ -81,6 +80,59 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
             UnityEngine.Object.Destroy(GameObject.Find("Floor"));
             LoopbackLobby.Leave();
             Steamworks.SteamSignIn.Id = TwoPlayerTests.HostFixtureId;
+            Host.Program.RunFrames(2);
+        }
+    }
+
+    /// <summary>A gun the other player spawns: a seat at its root and a traverse axis, defined by its own SBP_Data.</summary>
+    const string Gun = "{\"id\":\"test_gun\",\"crewRoles\":[\"gunner\"],\"components\":[{\"id\":\"seat\",\"type\":\"seat\",\"marker\":\"SBP_Seat_Gunner\",\"role\":\"gunner\",\"radius\":0.9},"
+        + "{\"id\":\"traverse\",\"type\":\"axis\",\"marker\":\"SBP_Axis_Traverse\",\"role\":\"gunner\",\"min\":-45,\"max\":45}]}";
+
+    static GameObject BuildGun()
+    {
+        var root = new GameObject("Test Gun");
+        var data = new GameObject("SBP_Data"); data.transform.SetParent(root.transform, false);
+        var chunk = new GameObject("0000"); chunk.transform.SetParent(data.transform, false);
+        chunk.AddComponent<TextMesh>().text = Gun;
+        data.SetActive(false);
+        new GameObject("SBP_Seat_Gunner").transform.SetParent(root.transform, false);
+        new GameObject("SBP_Axis_Traverse").transform.SetParent(root.transform, false);
+        return root;
+    }
+
+    [Fact]
+    public void TheHostsSeatRequestGoesOnToTheOtherPlayersGunAndTheirStateComesBackToTheHost()
+    {
+        HostFixture.BeginBehindTheLock();
+        GameHost.GameWorld.InstallCrate("Test.Platform.Gun", "Test Gun", BuildGun);
+        try
+        {
+            LoopbackLobby.Host(0);
+            using var bob = new TwoPlayerTests.RawPeer(TwoPlayerTests.OtherId, "Bob");
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => PlatformNetwork.Ready && PlatformNetwork.Epoch.Length == 32));
+            Send(bob, new PlatformMessage { Op = PlatformOp.Hello, Nonce = Guid.NewGuid().ToString("N") });
+            // Bob spawns his gun where the host stands, so the host sits in its seat.
+            var head = BoneLib.Player.RigManager.physicsRig.m_head.position;
+            bob.Send(NativeMessageTag.SpawnRequest, RelayType.ToServer, NetWriter.Write(new LabFusion.Marrow.Serialization.SerializedSpawnData
+                { Barcode = "Test.Platform.Gun", TrackerID = 9, SerializedTransform = new LabFusion.Data.SerializedTransform(head, Quaternion.identity) }));
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => Heard(bob).Any(h => h.Route == 2 && h.Message.Op == PlatformOp.SeatClaim), 5));
+            var claim = Heard(bob).First(h => h.Route == 2 && h.Message.Op == PlatformOp.SeatClaim).Message;
+            Assert.Equal((TwoPlayerTests.HostFixtureId, 0), (claim.Actor, claim.Index));
+            var gun = PlatformRegistry.Find(claim.Id);
+            Assert.Equal(0UL, gun.State.Seats[0]);
+
+            // Bob's gun grants the seat and turns; his state reaches the host's copy.
+            var state = new PlatformMessage { Op = PlatformOp.Snapshot, Epoch = PlatformNetwork.Epoch, Id = claim.Id, Definition = claim.Definition, Azimuth = 10f };
+            state.Seats[0] = TwoPlayerTests.HostFixtureId;
+            Send(bob, state, 1);
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => gun.State.Seats[0] == TwoPlayerTests.HostFixtureId, 5));
+            Assert.Equal(10f, gun.State.Azimuth);
+        }
+        finally
+        {
+            LoopbackLobby.Leave();
+            Host.Program.RunFrames(2);
+            UnityEngine.Object.Destroy(GameObject.Find("Test Gun"));
             Host.Program.RunFrames(2);
         }
     }
