@@ -136,4 +136,121 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
             Host.Program.RunFrames(2);
         }
     }
+
+    /// <summary>
+    /// A lobby host without the mod: it accepts this process's join on the stand-in lobby's
+    /// transport (as LoopbackLobby frames it), names itself the host, sends platform messages as
+    /// the host and keeps the ones it gets.
+    /// </summary>
+    sealed class RawHost : IDisposable
+    {
+        readonly System.Net.Sockets.TcpListener _listener = new(System.Net.IPAddress.Loopback, 0);
+        readonly long _tag = LabFusion.SDK.Modules.ModuleMessageManager.GetHandlerTagByType(typeof(GalriBexPlatformHandler)).Value;
+        readonly List<PlatformMessage> _inbox = new();
+        readonly string _level = LabFusion.Scene.FusionSceneManager.Barcode;
+        Stream _stream;
+        long _sequence;
+
+        public RawHost() { _listener.Start(); new Thread(Serve) { IsBackground = true }.Start(); }
+
+        public int Port => ((System.Net.IPEndPoint)_listener.LocalEndpoint).Port;
+
+        public List<PlatformMessage> Heard() { lock (_inbox) return _inbox.ToList(); }
+
+        public void Send(PlatformMessage m, string epoch)
+        {
+            m.Epoch = epoch; m.Actor = TwoPlayerTests.OtherId; m.Sequence = ++_sequence;
+            byte[] payload = NetWriter.Write(new GalriBexPlatformData { Version = 1, Route = 3, Payload = PlatformWire.Encode(m) }), bytes = new byte[8 + payload.Length];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(bytes, _tag);
+            payload.CopyTo(bytes, 8);
+            Send(NativeMessageTag.Module, bytes);
+        }
+
+        void Send(NativeMessageTag tag, byte[] payload)
+        {
+            var w = new BinaryWriter(new MemoryStream());
+            w.Write((byte)tag); w.Write((byte)RelayType.ToClients); w.Write((byte)NetworkChannel.Reliable); w.Write((byte)0);
+            w.Write(true); w.Write((byte)0); w.Write(true); w.Write(TwoPlayerTests.OtherId); w.Write(payload);
+            byte[] frame = ((MemoryStream)w.BaseStream).ToArray();
+            lock (_listener) { _stream.Write(BitConverter.GetBytes(frame.Length)); _stream.Write(frame); }
+        }
+
+        void Serve()
+        {
+            try
+            {
+                _stream = _listener.AcceptTcpClient().GetStream();
+                var r = new BinaryReader(_stream);
+                while (true)
+                {
+                    var f = new BinaryReader(new MemoryStream(r.ReadBytes(r.ReadInt32())));
+                    var tag = (NativeMessageTag)f.ReadByte();
+                    f.ReadBytes(2); f.ReadBytes(f.ReadByte()); f.ReadBytes(1 + 1 + 1 + 8);
+                    byte[] bytes = f.ReadBytes((int)(f.BaseStream.Length - f.BaseStream.Position));
+                    if (tag == NativeMessageTag.ConnectionRequest)
+                        Send(NativeMessageTag.ConnectionResponse, NetWriter.Write(new ConnectionResponseData { Accepted = true, YourId = 1, LobbyName = "Bob's lobby", Level = _level, Players = new[]
+                        {
+                            new PlayerRow { SmallId = 0, PlatformId = TwoPlayerTests.OtherId, IsHost = true, Keys = [], Values = [] },
+                            new PlayerRow { SmallId = 1, PlatformId = PlatformTests.CodedDeveloperId, Keys = [], Values = [] },
+                        } }));
+                    else if (tag == NativeMessageTag.Module && System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(bytes) == _tag
+                        && PlatformWire.TryDecode(NetReader.Read<GalriBexPlatformData>(bytes[8..]).Payload, out var m))
+                        lock (_inbox) _inbox.Add(m);
+                }
+            }
+            catch (Exception e) when (e is IOException or ObjectDisposedException or EndOfStreamException or System.Net.Sockets.SocketException) { }
+        }
+
+        public void Dispose() { _listener.Stop(); _stream?.Dispose(); }
+    }
+
+    [Fact]
+    public void AsAClientTheHostsMortarIsBuiltTurnedAndFiredHereAndTheLocalSeatClaimGoesToTheHost()
+    {
+        HostFixture.BeginBehindTheLock();
+        Steamworks.SteamSignIn.Id = PlatformTests.CodedDeveloperId;
+        try
+        {
+            Host.Program.RunFrames(60);
+            DeveloperSimulationModule.SetModeEnabled(true);
+            DeveloperSimulationModule.ClearVisuals();
+            using var bob = new RawHost();
+            LoopbackLobby.Join(bob.Port.ToString());
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => bob.Heard().Any(m => m.Op == PlatformOp.Hello)));
+            string epoch = Guid.NewGuid().ToString("N"), id = "d:" + Guid.NewGuid().ToString("N");
+            bob.Send(new PlatformMessage { Op = PlatformOp.Welcome, Nonce = bob.Heard().Last(m => m.Op == PlatformOp.Hello).Nonce }, epoch);
+            bob.Send(new PlatformMessage { Op = PlatformOp.DebugSpawn, Id = id, Z = 2f }, epoch);
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => PlatformRegistry.Find(id) != null, 5));
+            var mortar = PlatformRegistry.Find(id);
+            Assert.False(mortar.IsAuthority);
+
+            bob.Send(new PlatformMessage { Op = PlatformOp.Snapshot, Id = id, Definition = mortar.Fingerprint, Azimuth = 12f, Elevation = 70f, Stock = 15 }, epoch);
+            TwoPlayerTests.OtherPlayer.WaitFor(() => false, 0.5);
+            Assert.StartsWith("AZ 213  EL 1244 mils", GameObject.Find("SBP_Sight_0").GetComponent<TextMesh>().text);
+            Assert.Contains("STOCK 15", GameObject.Find("SBP_Sight_0").GetComponent<TextMesh>().text);
+
+            // The host's shot flies here too, and its impact explodes here.
+            ulong shot = DeterministicTrajectory.EventId(epoch + id, 1);
+            var muzzle = mortar.Muzzle.position;
+            bob.Send(new PlatformMessage { Op = PlatformOp.Fire, Id = id, Definition = mortar.Fingerprint, Shot = 1, Charge = 1, Event = shot, Seed = (uint)(shot ^ (shot >> 32)),
+                Azimuth = 12f, Elevation = 70f, X = muzzle.x, Y = muzzle.y, Z = muzzle.z }, epoch);
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => mortar.State.Shot == 1, 5));
+            bob.Send(new PlatformMessage { Op = PlatformOp.Impact, Id = id, Definition = mortar.Fingerprint, Shot = 1, Event = shot, X = 30f, Z = 40f }, epoch);
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => DeveloperSimulationModule.GetLastEventLine().Contains("EXPLOSION  REFERENCE 82MM MORTAR"), 5));
+
+            // Standing at the gunner's seat here sends the claim to the host.
+            var rig = BoneLib.Player.RigManager;
+            var at = mortar.RoleMarker(0).position - (rig.physicsRig.m_head.position - rig.transform.position);
+            Host.Program.Run($"move {at.x} {at.y} {at.z}");
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => bob.Heard().Any(m => m.Op == PlatformOp.SeatClaim && m.Id == id && m.Epoch == epoch), 5));
+        }
+        finally
+        {
+            Host.Program.Run("move 0 0 0");
+            DeveloperSimulationModule.SetModeEnabled(false);
+            LoopbackLobby.Leave();
+            Steamworks.SteamSignIn.Id = TwoPlayerTests.HostFixtureId;
+            Host.Program.RunFrames(2);
+        }
+    }
 }
