@@ -43,9 +43,19 @@ public sealed class DeveloperTests(HostFixture host)
             DeveloperSimulationModule.ClearVisuals();
             Assert.StartsWith("LIVE  •  0/96 PATHS  •  0/256 LINES", DeveloperSimulationModule.GetStatusLine());
             Assert.Equal("Visualization cleared", DeveloperSimulationModule.GetLastEventLine());
+
+            // Frozen, a shot draws no path; thawed, it does again.
+            DeveloperSimulationModule.SetFrozen(true);
+            foreach (var line in new[] { "fire 1", "frames 2" }) Host.Program.Run(line);
+            Assert.StartsWith("FROZEN  •  0/96 PATHS", DeveloperSimulationModule.GetStatusLine());
+            DeveloperSimulationModule.SetFrozen(false);
+            foreach (var line in new[] { "fire 1", "frames 2" }) Host.Program.Run(line);
+            Assert.StartsWith("LIVE  •  1/96 PATHS", DeveloperSimulationModule.GetStatusLine());
         }
         finally
         {
+            DeveloperSimulationModule.SetFrozen(false);
+            DeveloperSimulationModule.ClearVisuals();
             GalriBexRuntime.SetCinematicMode(false);
             DeveloperSimulationModule.SetProjectilePathsEnabled(true);
             while (DeveloperSimulationModule.PaletteId != palette) DeveloperSimulationModule.CyclePalette();
