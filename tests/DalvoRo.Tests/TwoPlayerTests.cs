@@ -194,7 +194,7 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
     }
 
     /// <summary>The other player's heartbeat, made by the mod's own presence data type.</summary>
-    private static GalriBexFusionPresenceData Heartbeat(string version, Vector3 position, string state = "Alive")
+    internal static GalriBexFusionPresenceData Heartbeat(string version, Vector3 position, string state = "Alive")
     {
         var data = GalriBexFusionPresenceData.Create("Bob", version, Level, state, OtherId, 1, false, state, 0f, 0f, 1f, 1f, "Clear", "",
             position.x, position.y, position.z, true, "", 1, "", "", "", "", DateTime.UtcNow.Ticks);
