@@ -26,6 +26,8 @@ public sealed class DeveloperTests(HostFixture host)
             DeveloperSimulationModule.CyclePalette();
             DeveloperSimulationModule.CycleRetention();
             Assert.Equal(DeveloperPalettes.Next(palette), DeveloperSimulationModule.PaletteId);
+            Assert.Equal((int)DeveloperSimulationModule.PaletteId, System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(HostFixture.Root, "UserData", "MelonPreferences.json")))!
+                ["GalriBex_DeveloperSimulation"]!["Palette"]!.GetValue<int>());
             Assert.Equal(retention == 6 ? 15 : retention == 15 ? 30 : 6, DeveloperSimulationModule.RetentionSeconds);
 
             GalriBexRuntime.SetCinematicMode(true);
