@@ -72,6 +72,8 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
             var shot = Heard(bob).Single(h => h.Message.Op == PlatformOp.Fire).Message;
             Assert.Equal((mortar.Id, 1L, 3f), (shot.Id, shot.Shot, shot.Azimuth));
             Assert.Equal(DeterministicTrajectory.EventId(PlatformNetwork.Epoch + mortar.Id, 1), shot.Event);
+            Assert.Equal("Debug platforms removed", PlatformDebug.RemoveAll());
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => Heard(bob).Any(h => h.Route == 3 && h.Message.Op == PlatformOp.DebugRemove && h.Message.Id == mortar.Id), 5));
         }
         finally
         {
@@ -243,6 +245,11 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
             var at = mortar.RoleMarker(0).position - (rig.physicsRig.m_head.position - rig.transform.position);
             Host.Program.Run($"move {at.x} {at.y} {at.z}");
             Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => bob.Heard().Any(m => m.Op == PlatformOp.SeatClaim && m.Id == id && m.Epoch == epoch), 5));
+
+            // Only the host spawns and removes debug platforms; its removal reaches here.
+            Assert.Equal(("The Fusion host spawns debug platforms", "Only the host removes debug platforms"), (PlatformDebug.Spawn(), PlatformDebug.RemoveAll()));
+            bob.Send(new PlatformMessage { Op = PlatformOp.DebugRemove, Id = id }, epoch);
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => PlatformRegistry.Find(id) == null && !GameObject.Find("SB debug crew-served platform"), 5));
         }
         finally
         {
