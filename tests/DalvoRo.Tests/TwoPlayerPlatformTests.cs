@@ -129,6 +129,13 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
             Send(bob, state, 1);
             Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => gun.State.Seats[0] == TwoPlayerTests.HostFixtureId, 5));
             Assert.Equal(10f, gun.State.Azimuth);
+
+            // A player joining later is told of the gun with its spawn's own tracker, so the
+            // gun's network identity is the same on their side.
+            using var carol = new TwoPlayerTests.RawPeer(42UL, "Carol");
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => carol.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse).Any(r => r.SpawnData.Barcode == "Test.Platform.Gun"), 5));
+            var told = carol.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse).Single(r => r.SpawnData.Barcode == "Test.Platform.Gun");
+            Assert.Equal(claim.Id, $"n:{told.EntityID}:{told.OwnerID}:{told.SpawnData.TrackerID}");
         }
         finally
         {
