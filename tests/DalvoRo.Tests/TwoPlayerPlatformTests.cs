@@ -166,9 +166,26 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
 
         public List<PlatformMessage> Heard() { lock (_inbox) return _inbox.ToList(); }
 
+        /// <summary>This process joins; its hello is welcomed and the host's debug mortar is built here.</summary>
+        public PlatformInstance Welcome(out string epoch)
+        {
+            LoopbackLobby.Join(Port.ToString());
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => Heard().Any(m => m.Op == PlatformOp.Hello)));
+            string id = "d:" + Guid.NewGuid().ToString("N");
+            epoch = Guid.NewGuid().ToString("N");
+            Send(new PlatformMessage { Op = PlatformOp.Welcome, Nonce = Heard().Last(m => m.Op == PlatformOp.Hello).Nonce }, epoch);
+            Send(new PlatformMessage { Op = PlatformOp.DebugSpawn, Id = id, Z = 2f }, epoch);
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => PlatformRegistry.Find(id) != null, 5));
+            Assert.False(PlatformRegistry.Find(id).IsAuthority);
+            return PlatformRegistry.Find(id);
+        }
+
+        /// <summary>Sends as the host on route 3; the actor and sequence are the host's unless given.</summary>
         public void Send(PlatformMessage m, string epoch)
         {
-            m.Epoch = epoch; m.Actor = TwoPlayerTests.OtherId; m.Sequence = ++_sequence;
+            m.Epoch = epoch;
+            if (m.Actor == 0) m.Actor = TwoPlayerTests.OtherId;
+            if (m.Sequence == 0) m.Sequence = ++_sequence;
             byte[] payload = NetWriter.Write(new GalriBexPlatformData { Version = 1, Route = 3, Payload = PlatformWire.Encode(m) }), bytes = new byte[8 + payload.Length];
             System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(bytes, _tag);
             payload.CopyTo(bytes, 8);
@@ -224,14 +241,8 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
             DeveloperSimulationModule.SetModeEnabled(true);
             DeveloperSimulationModule.ClearVisuals();
             using var bob = new RawHost();
-            LoopbackLobby.Join(bob.Port.ToString());
-            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => bob.Heard().Any(m => m.Op == PlatformOp.Hello)));
-            string epoch = Guid.NewGuid().ToString("N"), id = "d:" + Guid.NewGuid().ToString("N");
-            bob.Send(new PlatformMessage { Op = PlatformOp.Welcome, Nonce = bob.Heard().Last(m => m.Op == PlatformOp.Hello).Nonce }, epoch);
-            bob.Send(new PlatformMessage { Op = PlatformOp.DebugSpawn, Id = id, Z = 2f }, epoch);
-            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => PlatformRegistry.Find(id) != null, 5));
-            var mortar = PlatformRegistry.Find(id);
-            Assert.False(mortar.IsAuthority);
+            var mortar = bob.Welcome(out string epoch);
+            string id = mortar.Id;
 
             bob.Send(new PlatformMessage { Op = PlatformOp.Snapshot, Id = id, Definition = mortar.Fingerprint, Azimuth = 12f, Elevation = 70f, Stock = 15 }, epoch);
             TwoPlayerTests.OtherPlayer.WaitFor(() => false, 0.5);
@@ -264,6 +275,41 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
             DeveloperSimulationModule.SetModeEnabled(false);
             LoopbackLobby.Leave();
             Steamworks.SteamSignIn.Id = TwoPlayerTests.HostFixtureId;
+            Host.Program.RunFrames(2);
+        }
+    }
+
+    [Theory]
+    [InlineData("another epoch")]
+    [InlineData("a sequence already seen")]
+    [InlineData("another actor")]
+    [InlineData("a shot whose event id does not recompute")]
+    public void AsAClientTheHostsStateIsDroppedWith(string fault)
+    {
+        HostFixture.BeginBehindTheLock();
+        try
+        {
+            using var bob = new RawHost();
+            var mortar = bob.Welcome(out string epoch);
+            var state = new PlatformMessage { Op = PlatformOp.Snapshot, Id = mortar.Id, Definition = mortar.Fingerprint, Azimuth = 12f, Elevation = 70f };
+            bob.Send(state, epoch);
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => mortar.State.Azimuth == 12f, 5));
+
+            var bad = new PlatformMessage { Op = PlatformOp.Snapshot, Id = mortar.Id, Definition = mortar.Fingerprint, Azimuth = 30f, Elevation = 70f };
+            if (fault == "a sequence already seen") bad.Sequence = state.Sequence;
+            if (fault == "another actor") bad.Actor = 42UL;
+            if (fault == "a shot whose event id does not recompute")
+            {
+                ulong shot = DeterministicTrajectory.EventId(epoch + mortar.Id, 1) + 1;
+                (bad.Op, bad.Shot, bad.Event, bad.Seed, bad.Y) = (PlatformOp.Fire, 1, shot, (uint)shot, 1f);
+            }
+            bob.Send(bad, fault == "another epoch" ? Guid.NewGuid().ToString("N") : epoch);
+            TwoPlayerTests.OtherPlayer.WaitFor(() => false, 0.5);
+            Assert.Equal((12f, 0L), (mortar.State.Azimuth, mortar.State.Shot));
+        }
+        finally
+        {
+            LoopbackLobby.Leave();
             Host.Program.RunFrames(2);
         }
     }
