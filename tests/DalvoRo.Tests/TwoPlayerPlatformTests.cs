@@ -64,6 +64,10 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
             Assert.Equal(3f, mortar.State.Azimuth, 0.01f);
             Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => Heard(bob).Any(h => h.Route == 3 && h.Message.Op == PlatformOp.Aim && h.Message.Azimuth == 3f
                 && h.Message.Seats[0] == TwoPlayerTests.OtherId), 5));
+            // The mortar is the host's: a state Bob publishes for it is not taken.
+            Send(bob, new PlatformMessage { Op = PlatformOp.Snapshot, Epoch = PlatformNetwork.Epoch, Id = mortar.Id, Definition = mortar.Fingerprint, Azimuth = 30f, Elevation = 60f, Stock = 16 }, 1);
+            TwoPlayerTests.OtherPlayer.WaitFor(() => false, 0.5);
+            Assert.Equal(3f, mortar.State.Azimuth, 0.01f);
 
             // The host loads a round; the mortar fires by itself and the shot reaches Bob.
             Assert.StartsWith("Round spawned", PlatformDebug.Round());
