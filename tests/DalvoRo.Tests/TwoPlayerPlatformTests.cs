@@ -9,8 +9,10 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 /// <summary>
-/// A crew-served platform shared through the host: this test process hosts the lobby and the
-/// platform, the other player (TwoPlayerTests.RawPeer) speaks the platform relay's own messages.
+/// A crew-served platform shared through the host, between this test process and another player
+/// speaking the platform relay's own messages: as a lobby member (TwoPlayerTests.RawPeer) while
+/// this process hosts, or as the host of a lobby this process joins (RawHost, below), since the
+/// second start stays locked and runs no platform update.
 /// </summary>
 [Collection("host")]
 public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<TwoPlayerTests.Cleanup>
