@@ -213,7 +213,9 @@ namespace GameHost
             Child(root.transform, "Slide", new Vector3(0f, 0.06f, 0f));
             gun.triggerGrip = Child(root.transform, "TriggerGrip", Vector3.zero).gameObject.AddComponent<TargetGrip>();
             host.DecorateHostOnChildGrips(root.transform);
-            Child(root.transform, "WeaponSlot", Vector3.zero).gameObject.AddComponent<WeaponSlot>().slotType = slot;
+            var weaponSlot = Child(root.transform, "WeaponSlot", Vector3.zero).gameObject.AddComponent<WeaponSlot>();
+            weaponSlot.slotType = slot;
+            weaponSlot.interactableHost = host;
             return gun;
         }
 

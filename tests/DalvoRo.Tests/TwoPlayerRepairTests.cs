@@ -1,0 +1,287 @@
+using DalvoRo.Modules.FusionSync;
+using GameHost;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Interaction;
+using LabFusion.Entities;
+using LabFusion.Marrow.Extenders;
+using LabFusion.Marrow.Messages;
+using LabFusion.Marrow.Serialization;
+using LabFusion.Network;
+using LabFusion.Network.Serialization;
+using UnityEngine;
+using Xunit;
+using static DalvoRo.Tests.TwoPlayerTests;
+
+namespace DalvoRo.Tests;
+
+/// <summary>
+/// The mod's repairs of the multiplayer library's native messages and its shared war effects and
+/// walls, with a second player in the lobby: inserts and grabs waiting for their weapon, remote
+/// magazines kept visible, the flying gun's no-clip switch only from its owner, spawns completed
+/// through their tracker, and the host's blasts and wall breaks reaching the other player.
+/// </summary>
+[Collection("host")]
+public sealed class TwoPlayerRepairTests : IClassFixture<TwoPlayerTests.Cleanup>
+{
+    const string Sidearm = "Test.Repair.Sidearm", Mag = "Test.Repair.Magazine", Nimbus = "Test.Repair.Nimbus";
+
+    public TwoPlayerRepairTests()
+    {
+        HostFixture.BeginBehindTheLock();
+        var cartridge = GameWorld.CreateCartridge("9mm", 350f, 1f);
+        GameWorld.InstallCrate(Sidearm, "Sidearm", () => GameWorld.BuildGun("Sidearm", cartridge, SlotType.HIP).gameObject);
+        GameWorld.InstallCrate(Mag, "Magazine", () =>
+        {
+            var magazine = GameWorld.BuildMagazine(cartridge, 2);
+            magazine.gameObject.AddComponent<MeshRenderer>();
+            magazine.firstCartridgeTarget = new GameObject("Round");
+            magazine.firstCartridgeTarget.transform.SetParent(magazine.transform, false);
+            magazine.firstCartridgeTarget.AddComponent<MeshRenderer>();
+            return magazine.gameObject;
+        });
+        GameWorld.InstallCrate(Nimbus, "Nimbus", () =>
+        {
+            var gun = new GameObject("Nimbus").AddComponent<FlyingGun>();
+            gun.sfx = gun.gameObject.AddComponent<FlyingGunSFX>();
+            gun.triggerGrip = gun.gameObject.AddComponent<Grip>();
+            return gun.gameObject;
+        });
+    }
+
+    /// <summary>The other player asks the host to spawn a crate; the entity id the host gave it.</summary>
+    static ushort SpawnFor(RawPeer peer, string barcode)
+    {
+        int before = peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse).Count;
+        peer.Send(NativeMessageTag.SpawnRequest, RelayType.ToServer, NetWriter.Write(new SerializedSpawnData { Barcode = barcode, TrackerID = 9 }));
+        Assert.True(OtherPlayer.WaitFor(() => peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse).Count > before, 5));
+        return peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse)[before].EntityID;
+    }
+
+    /// <summary>The host spawns a crate of its own through the mod (sends are held 2 s after the roster changes).</summary>
+    static ushort SpawnOwn(string barcode)
+    {
+        Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.NetworkSendReady));
+        GameObject spawned = null;
+        Assert.True(FusionSyncCompat.NetworkSpawn(barcode, Vector3.zero, Quaternion.identity, go => spawned = go, null));
+        Assert.True(spawned);
+        return NetworkEntityManager.IDManager.RegisteredEntities.IDEntityLookup.Values.Single(e => e.GetExtender<PooleeExtender>()?.Component.gameObject == spawned).ID;
+    }
+
+    static T Spawned<T>(ushort entity) where T : Component =>
+        NetworkEntityManager.IDManager.RegisteredEntities.GetEntity(entity).GetExtender<PooleeExtender>().Component.GetComponentInChildren<T>(true);
+
+    static void EndLobby()
+    {
+        foreach (var entity in NetworkEntityManager.IDManager.RegisteredEntities.IDEntityLookup.Values.ToList())
+            if (entity.GetExtender<PooleeExtender>()?.Component is { } poolee && poolee) UnityEngine.Object.Destroy(poolee.gameObject);
+        LoopbackLobby.Leave();
+        Host.Program.RunFrames(2);
+    }
+
+    [Theory]
+    [InlineData(false, 0)]
+    [InlineData(true, 0)]
+    [InlineData(false, 12.5f)]
+    public void AnInsertOrGrabArrivingBeforeItsWeaponWaitsAndIsAppliedIfTheWeaponIsSpawnedWithin12Seconds(bool grab, float delay)
+    {
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            ushort weapon = (ushort)(SpawnFor(peer, Sidearm) + 1);
+            var body = NetworkEntityManager.IDManager.RegisteredEntities.GetEntity((ushort)(peer.SmallId + 1));
+            var holster = body.GetExtender<InventorySlotReceiverExtender>().Components[0];
+            var hand = body.GetExtender<NetworkPlayer>().RigRefs.RigManager.physicsRig.rightHand;
+            if (grab) peer.Send(NativeMessageTag.PlayerRepGrab, RelayType.ToServer, NetWriter.Write(new PlayerRepGrabData { Handedness = Handedness.RIGHT,
+                Group = LabFusion.Grabbables.GrabGroup.PRIMARY, SerializedGrab = new SerializedEntityGrab { IsGrabbed = true, id = weapon, index = 0 } }));
+            else peer.Send(NativeMessageTag.InventorySlotInsert, RelayType.ToServer, NetWriter.Write(new InventorySlotInsertData { SlotEntityID = body.ID, SlotIndex = 0, WeaponID = weapon }));
+            Assert.True(OtherPlayer.WaitFor(() => FusionInventoryReadinessModule.PendingCount == 1, 5));
+            Host.Program.RunFrames((int)(delay * 90));
+            Assert.Equal(weapon, SpawnFor(peer, Sidearm));
+            Assert.True(OtherPlayer.WaitFor(() => FusionInventoryReadinessModule.PendingCount == 0, 5));
+            Host.Program.RunFrames(2);
+            if (grab) Assert.Same(Spawned<Grip>(weapon).gameObject, hand.m_CurrentAttachedGO);
+            else Assert.Equal(delay < 12f ? Spawned<WeaponSlot>(weapon) : null, holster._slottedWeapon);
+        }
+        finally { EndLobby(); }
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ARemoteMagazinesHiddenBodyIsShownAgainButNotItsRoundsNorALocalOne(bool remote)
+    {
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            var magazine = Spawned<Magazine>(remote ? SpawnFor(peer, Mag) : SpawnOwn(Mag));
+            var body = magazine.GetComponent<MeshRenderer>();
+            var round = magazine.firstCartridgeTarget.GetComponent<MeshRenderer>();
+            body.enabled = round.enabled = false;
+            Host.Program.RunFrames(45);
+            Assert.Equal((remote, false), (body.enabled, round.enabled));
+        }
+        finally { EndLobby(); }
+    }
+
+    [Theory]
+    [InlineData(true, true)]
+    [InlineData(false, false)]
+    public void TheFlyingGunsNoClipFollowsOnlyItsOwnersMessage(bool bobsGun, bool applied)
+    {
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            ushort id = bobsGun ? SpawnFor(peer, Nimbus) : SpawnOwn(Nimbus);
+            var gun = Spawned<FlyingGun>(id);
+            peer.Send(NativeMessageTag.NimbusGunNoClip, RelayType.ToServer, NetWriter.Write(new NimbusGunNoClipData { NimbusGunID = id, NoClip = true }));
+            OtherPlayer.WaitFor(() => gun.noClip, 2);
+            Assert.Equal((applied, applied ? 1 : 0), (gun.noClip, gun.sfx.releases));
+        }
+        finally { EndLobby(); }
+    }
+
+    [Fact]
+    public void ASpawnAskedOfAnotherPlayersLobbyReachesItsCallerOrItsFailureWhenTheCrateIsMissing()
+    {
+        int port = FreePort();
+        using var other = new OtherPlayer("host " + port, "wait 12");
+        try
+        {
+            Assert.True(OtherPlayer.WaitFor(() => { if (!NetworkInfo.HasServer) LoopbackLobby.Join(port.ToString()); return NetworkInfo.HasServer; }));
+            Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.NetworkSendReady));
+            GameObject spawned = null;
+            string failure = null;
+            int calls = 0;
+            Assert.True(FusionSyncCompat.NetworkSpawn(Sidearm, new Vector3(1f, 0f, 2f), Quaternion.identity, go => { spawned = go; calls++; }, m => failure = m));
+            Assert.Null(spawned);
+            Assert.True(OtherPlayer.WaitFor(() => spawned, 5), failure);
+            // The library's own callback and the finish of the bound tracker both arrive; one counts.
+            Host.Program.RunFrames(5);
+            Assert.Equal((new Vector3(1f, 0f, 2f), 1), (spawned.transform.position, calls));
+            Assert.True(FusionSyncCompat.NetworkSpawn("Test.Repair.NotInstalled", Vector3.zero, Quaternion.identity, go => spawned = go, m => failure = m));
+            Assert.True(OtherPlayer.WaitFor(() => failure != null, 5));
+            Assert.Contains("Test.Repair.NotInstalled", failure);
+        }
+        finally { EndLobby(); }
+    }
+
+    /// <summary>A level's authored effect area (as WarTerrainTests lays it out) over a wide floor.</summary>
+    static GameObject[] EffectArea()
+    {
+        var root = new GameObject("NML_VfxSystem");
+        root.transform.position = new Vector3(-50f, -10f, -50f);
+        var manifest = new GameObject("Manifest");
+        manifest.transform.SetParent(root.transform, false);
+        var chunk = new GameObject("0000");
+        chunk.transform.SetParent(manifest.transform, false);
+        chunk.AddComponent<TextMesh>().text = "{\"schema\":1,\"seed\":1,\"columns\":1,\"rows\":1,\"map\":\"test\"," +
+            "\"min\":{\"x\":0,\"y\":0,\"z\":0},\"size\":{\"x\":100,\"y\":40,\"z\":100},\"wind\":{\"x\":0,\"y\":0,\"z\":0}," +
+            "\"intensity\":1,\"wet\":0,\"surfaces\":[1],\"trenches\":[]}";
+        var channels = new GameObject("Channels");
+        channels.transform.SetParent(root.transform, false);
+        foreach (var name in new[] { "BlastDust", "Smoke", "DirtClods", "TrenchDust", "ImpactDust", "MovementDust", "AmbientDust", "BushBits", "BushSnow" })
+            new GameObject(name).AddComponent<ParticleSystem>().transform.SetParent(channels.transform, false);
+        var ground = new GameObject("Ground");
+        ground.transform.position = new Vector3(0f, -0.5f, 0f);
+        ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+        return new[] { root, ground };
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void TheHostsBlastReachesAPlayerWhoseHelloNamedTheHostsLevel(bool sameLevel)
+    {
+        var area = EffectArea();
+        DalvoRo.Modules.Milsim.WarTerrainVfx.OnLevelLoaded();
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.NetworkSendReady));
+            string level = LabFusion.Scene.FusionSceneManager.Barcode + "|" + DalvoRo.Modules.Milsim.MilsimModule.SessionMatchId;
+            string nonce = Guid.NewGuid().ToString("N");
+            peer.SendModule<GalriBexWarVfxHandler, GalriBexWarVfxData>(new GalriBexWarVfxData { Version = 1, Operation = 0, Nonce = nonce, Level = sameLevel ? level : "Elsewhere|", Epoch = "", Payload = "" });
+            bool welcomed = OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexWarVfxHandler, GalriBexWarVfxData>().Any(d => d.Operation == 1 && d.Nonce == nonce), 3);
+            GameWorld.Explode(new Vector3(20f, 0.2f, 20f), 4f, 1500f, 10f);
+            OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexWarVfxHandler, GalriBexWarVfxData>().Any(d => d.Operation == 2), 3);
+            var events = peer.ReceivedModule<GalriBexWarVfxHandler, GalriBexWarVfxData>().Where(d => d.Operation == 2).ToList();
+            Assert.Equal((sameLevel, sameLevel ? 1 : 0), (welcomed, events.Count));
+            if (!sameLevel) return;
+            Assert.True(DalvoRo.Modules.Milsim.WarVfxSharedEvent.TryDecode(events[0].Payload, out var blast));
+            Assert.Equal((DalvoRo.Modules.Milsim.WarVfxEventKind.Explosion, 20f, 20f), (blast.Kind, blast.X, blast.Z));
+        }
+        finally
+        {
+            EndLobby();
+            foreach (var go in area) UnityEngine.Object.Destroy(go);
+            Host.Program.RunFrames(1);
+            DalvoRo.Modules.Milsim.WarTerrainVfx.OnLevelLoaded();
+        }
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void WallsHoldUntilThePlayerHasShakenHandsWithTheSameWallsThenTheHostsBreakReachesIt(bool sameWalls)
+    {
+        var wall = new GameObject("DW_Brick_Repair");
+        wall.transform.position = new Vector3(-30f, 0f, -30f);
+        var mesh = new Mesh { name = "Wall" };
+        mesh.vertices = new[]
+        {
+            new Vector3(-1f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 2f, 0f), new Vector3(-1f, 2f, 0f),
+            new Vector3(0f, 0f, 0f), new Vector3(1f, 0f, 0f), new Vector3(1f, 2f, 0f), new Vector3(0f, 2f, 0f),
+        };
+        mesh.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 6, 5, 4, 7, 6 };
+        mesh.RecalculateBounds();
+        foreach (var part in new[] { "Intact", "Chunks" })
+        {
+            var go = new GameObject(part);
+            go.transform.SetParent(wall.transform, false);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>();
+        }
+        var cells = new GameObject("Cells");
+        cells.transform.SetParent(wall.transform, false);
+        var left = cells.AddComponent<BoxCollider>();
+        left.center = new Vector3(-0.5f, 1f, 0f);
+        left.size = new Vector3(1f, 2f, 0.3f);
+        var right = cells.AddComponent<BoxCollider>();
+        right.center = new Vector3(0.5f, 1f, 0f);
+        right.size = new Vector3(1f, 2f, 0.3f);
+        DalvoRo.Modules.Milsim.WarTerrainWalls.OnLevelLoaded();
+        LoopbackLobby.Host(0);
+        try
+        {
+            using var peer = new RawPeer(OtherId, "Bob");
+            Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.NetworkSendReady));
+            GameWorld.Explode(new Vector3(-31.2f, 1.6f, -30f), 1f, 300f, 10f);
+            Host.Program.RunFrames(10);
+            Assert.True(left.enabled);
+
+            string nonce = Guid.NewGuid().ToString("N");
+            peer.SendModule<GalriBexWallStateHandler, GalriBexWallStateData>(new GalriBexWallStateData { Version = 1, Operation = 0, Nonce = nonce,
+                Level = LabFusion.Scene.FusionSceneManager.Barcode, Layout = sameWalls ? GalriBex.Milsim.WarWallFxDriver.LayoutKey : new string('0', 64), Cells = GalriBex.Milsim.WarWallFxDriver.CellCount, Epoch = "", Payload = "" });
+            Assert.Equal(sameWalls, OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexWallStateHandler, GalriBexWallStateData>().Any(d => d.Operation == 1 && d.Nonce == nonce), 3));
+            Host.Program.RunFrames(2);
+            GameWorld.Explode(new Vector3(-31.2f, 1f, -30f), 1f, 300f, 10f);
+            Host.Program.RunFrames(10);
+            Assert.Equal((!sameWalls, true), (left.enabled, right.enabled));
+            if (!sameWalls) return;
+            Assert.True(OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexWallStateHandler, GalriBexWallStateData>().Any(d => d.Operation == 2), 3));
+            var update = peer.ReceivedModule<GalriBexWallStateHandler, GalriBexWallStateData>().Last(d => d.Operation == 2);
+            Assert.Equal(1, System.Numerics.BitOperations.PopCount(Convert.FromBase64String(update.Payload)[0]));
+        }
+        finally
+        {
+            EndLobby();
+            UnityEngine.Object.Destroy(wall);
+            Host.Program.RunFrames(1);
+            DalvoRo.Modules.Milsim.WarTerrainWalls.OnLevelLoaded();
+        }
+    }
+}
