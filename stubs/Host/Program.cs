@@ -74,6 +74,7 @@ public static class Program
     public static DalvoRo.Core Start(string root, string level)
     {
         MelonEnvironment.SetRoot(root);
+        Application.persistentDataPath = Path.Combine(Path.GetFullPath(root), "persistent");
         Menu.Initialize();
         _core = new DalvoRo.Core();
         _core.Register("GalriBex", typeof(DalvoRo.Core).Assembly.GetName().Version?.ToString());

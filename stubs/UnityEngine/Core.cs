@@ -60,7 +60,8 @@ namespace UnityEngine
         public static string version => "1.0";
         public static string unityVersion => "2022.3";
         public static RuntimePlatform platform => OperatingSystem.IsAndroid() ? RuntimePlatform.Android : RuntimePlatform.WindowsPlayer;
-        public static string persistentDataPath => Path.Combine(Path.GetTempPath(), "persistent");
+        // Host hook: the start puts the game's data folder under its own root.
+        public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "persistent");
     }
 
     public static class QualitySettings

@@ -387,12 +387,24 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         finally { File.Delete(Path.Combine(release, "release.json")); }
     }
 
-    /// <summary>An asset pack: a flagpole bundle and one handheld file, with its assets.json manifest.</summary>
-    internal static byte[] AssetPack(out string handheldDigest)
+    /// <summary>The mod's embedded handheld asset list (the flag pallet's files and their digest).</summary>
+    static System.Text.Json.JsonDocument HandheldList() => System.Text.Json.JsonDocument.Parse(typeof(Core).Assembly.GetManifestResourceStream("DalvoRo.Resources.handheld-assets.json"));
+
+    /// <summary>
+    /// An asset pack: a flagpole bundle and the handheld files, with its assets.json manifest. The
+    /// handheld files are the embedded list's blank placeholders, or another build's file.
+    /// </summary>
+    internal static byte[] AssetPack(bool embedded)
     {
         static string Sha(byte[] b) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(b)).ToLowerInvariant();
-        var files = new Dictionary<string, byte[]> { ["userdata/galribex_flagpole.bundle"] = new byte[] { 1, 2, 3 }, ["content/GalriBex.HandheldFlags/flags.bundle"] = new byte[] { 4, 5, 6, 7 } };
-        handheldDigest = Sha(Encoding.UTF8.GetBytes("flags.bundle:" + Sha(files["content/GalriBex.HandheldFlags/flags.bundle"])));
+        var handheld = new Dictionary<string, byte[]>();
+        using (var list = HandheldList())
+            foreach (var file in list.RootElement.GetProperty("files").EnumerateArray())
+                handheld[file.GetProperty("path").GetString()] = new byte[file.GetProperty("bytes").GetInt32()];
+        if (!embedded) handheld = new() { ["flags.bundle"] = new byte[] { 4, 5, 6, 7 } };
+        string handheldDigest = Sha(Encoding.UTF8.GetBytes(string.Join("\n", handheld.Select(f => f.Key + ":" + Sha(f.Value)))));
+        var files = handheld.ToDictionary(f => "content/GalriBex.HandheldFlags/" + f.Key, f => f.Value);
+        files["userdata/galribex_flagpole.bundle"] = new byte[3];
         var manifest = new { schema = 1, version = "1.0.0", minimumModVersion = "1.0.0", handheldDigest, files = files.Select(f => new { path = f.Key, size = f.Value.Length, sha256 = Sha(f.Value) }) };
         using var buffer = new MemoryStream();
         using (var zip = new System.IO.Compression.ZipArchive(buffer, System.IO.Compression.ZipArchiveMode.Create, true))
@@ -403,44 +415,58 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         return buffer.ToArray();
     }
 
-    [Fact]
-    public void AnAssetPackNotBuiltForTheEmbeddedHandheldDigestIsDownloadedAndRefused()
+    /// <summary>
+    /// A release naming the embedded handheld digest: its pack is downloaded and, when built for the
+    /// embedded list, staged and installed through staging at the next start, after which the
+    /// required assets verify; a pack built for other handheld files is refused.
+    /// </summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void AnAssetPackIsDownloadedAndInstalledAtTheNextStartOnlyWhenBuiltForTheEmbeddedHandheldList(bool embedded)
     {
-        string release = Path.Combine(_cloud.Data, "release"), cache = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "AssetDownloads");
+        string release = Path.Combine(_cloud.Data, "release"), user = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex"), cache = Path.Combine(user, "AssetDownloads");
+        string pallet = Path.Combine(GalriBexAssetModule.ContentModsDirectory, MilsimHandheldFlags.Pallet), digest;
+        using (var list = HandheldList()) digest = list.RootElement.GetProperty("assetDigest").GetString();
         Directory.CreateDirectory(release);
-        byte[] pack = AssetPack(out _);
+        byte[] pack = AssetPack(embedded);
         string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pack)).ToLowerInvariant();
         File.WriteAllBytes(Path.Combine(release, "assets.zip"), pack);
         File.Delete(Path.Combine(cache, "failure.json"));
-        File.WriteAllText(Path.Combine(release, "release.json"), "{\"version\":\"0.0.0\",\"channel\":\"assets\",\"assets\":\"assets.zip\",\"assetsVersion\":\"1.0.0\",\"assetsMinModVersion\":\"1.0.0\",\"assetsHandheldDigest\":\"e3b0c44298fc1c149afbf4c8996fb92427ae41e4649b934ca495991b7852b855\"}");
+        File.WriteAllText(Path.Combine(release, "release.json"), "{\"version\":\"0.0.0\",\"channel\":\"assets\",\"assets\":\"assets.zip\",\"assetsVersion\":\"1.0.0\",\"assetsMinModVersion\":\"1.0.0\",\"assetsHandheldDigest\":\"" + digest + "\"}");
         try
         {
-            GalriBexAssetModule.RequestCheck();
-            Pump(() => File.Exists(Path.Combine(cache, "failure.json")) && File.ReadAllText(Path.Combine(cache, "failure.json")).Contains(hash));
-            Assert.Contains("invalid_package", File.ReadAllText(Path.Combine(cache, "failure.json")));
-            Assert.False(File.Exists(Path.Combine(cache, "pending.json")));
-            Assert.False(GalriBexAssetModule.RestartRequired);
-        }
-        finally { File.Delete(Path.Combine(release, "release.json")); File.Delete(Path.Combine(cache, "failure.json")); }
-    }
+            // An automatic check still running when the player asks puts the asked one off; the player asks again.
+            static bool Ask() { GalriBexAssetModule.RequestCheck(); return false; }
+            if (!embedded)
+            {
+                Pump(() => File.Exists(Path.Combine(cache, "failure.json")) && File.ReadAllText(Path.Combine(cache, "failure.json")).Contains(hash) || Ask());
+                Assert.Contains("invalid_package", File.ReadAllText(Path.Combine(cache, "failure.json")));
+                Assert.False(File.Exists(Path.Combine(cache, "pending.json")));
+                Assert.False(GalriBexAssetModule.RestartRequired);
+                return;
+            }
+            Pump(() => GalriBexAssetModule.RestartRequired || Ask());
+            Assert.Contains("restart", GalriBexAssetModule.StatusLine);
+            Assert.True(File.Exists(Path.Combine(cache, "pending.json")));
 
-    [Fact]
-    public void AValidAssetPackIsInstalledThroughStagingAndLeavesNoJournal()
-    {
-        string root = Path.Combine(Path.GetTempPath(), "dalvoro-assets-" + Guid.NewGuid().ToString("N")), user = Path.Combine(root, "GalriBex"), content = Path.Combine(root, "Mods");
-        Directory.CreateDirectory(user);
-        Directory.CreateDirectory(content);
-        try
-        {
-            var pack = new MemoryStream(AssetPack(out string digest));
-            string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pack.ToArray())).ToLowerInvariant();
-            var manifest = AssetPackInstaller.Install(pack, hash, "1.0.0", digest, user, content);
-            Assert.True(AssetPackInstaller.Matches(manifest, user, content, out string mismatch), mismatch);
-            Assert.Equal(new byte[] { 4, 5, 6, 7 }, File.ReadAllBytes(Path.Combine(content, "GalriBex.HandheldFlags", "flags.bundle")));
-            Assert.Empty(Directory.GetFiles(root, "install-journal.json", SearchOption.AllDirectories));
-            Assert.Throws<InvalidDataException>(() => AssetPackInstaller.Validate(new MemoryStream(pack.ToArray()), hash, "1.0.0", new string('0', 64)));
+            // The next start installs the staged pack before the game loads content.
+            GalriBexAssetModule.Init();
+            Assert.Equal("GalriBex assets ready (1.0.0)", GalriBexAssetModule.StatusLine);
+            Assert.True(File.Exists(Path.Combine(cache, "installed.json")));
+            Assert.False(File.Exists(Path.Combine(cache, "pending.json")));
+            Assert.Empty(Directory.GetFiles(user, "install-journal.json", SearchOption.AllDirectories));
+            Assert.True((bool)typeof(GalriBexAssetModule).GetMethod("RequiredPresent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, null));
+            Assert.Equal(digest, HandheldAssetVerifier.Verify(pallet, typeof(Core).Assembly.GetManifestResourceStream("DalvoRo.Resources.handheld-assets.json")));
         }
-        finally { Directory.Delete(root, true); }
+        finally
+        {
+            File.Delete(Path.Combine(release, "release.json"));
+            foreach (string name in new[] { "failure.json", "pending.json", "installed.json", hash + ".zip" }) File.Delete(Path.Combine(cache, name));
+            foreach (string installed in new[] { pallet, Path.Combine(user, "Assets") }) if (Directory.Exists(installed)) Directory.Delete(installed, true);
+            // A start begins with no restart pending.
+            typeof(GalriBexAssetModule).GetProperty("RestartRequired", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+        }
     }
 
     [Fact]

@@ -13,9 +13,32 @@ using Xunit;
 namespace DalvoRo.Tests;
 
 [Collection("host")]
-public sealed class HandheldTests
+public sealed class HandheldTests : IDisposable
 {
-    public HandheldTests() => HostFixture.BeginBehindTheLock();
+    public HandheldTests()
+    {
+        HostFixture.BeginBehindTheLock();
+        FlagPallet(true);
+    }
+
+    public void Dispose() => FlagPallet(false);
+
+    /// <summary>
+    /// Puts the flag pallet's blank placeholder files (the embedded handheld list) where an asset
+    /// install puts them, or removes them, and runs the flag page's check of them as the mod's start does.
+    /// </summary>
+    internal static void FlagPallet(bool present)
+    {
+        using var list = System.Text.Json.JsonDocument.Parse(typeof(Core).Assembly.GetManifestResourceStream("DalvoRo.Resources.handheld-assets.json"));
+        foreach (var file in list.RootElement.GetProperty("files").EnumerateArray())
+        {
+            string path = Path.Combine(DalvoRo.Modules.CloudSync.GalriBexAssetModule.ContentModsDirectory, MilsimHandheldFlags.Pallet, file.GetProperty("path").GetString());
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            if (present) File.WriteAllBytes(path, new byte[file.GetProperty("bytes").GetInt32()]);
+            else File.Delete(path);
+        }
+        typeof(MilsimHandheldFlags).GetMethod("VerifyInstallation", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, null);
+    }
 
     [Fact]
     public void TheFlagPageCyclesTheSizeRefusesOutsideALobbyAndDespawnsAFlagThatIsNotTheAuthoredCloth()
