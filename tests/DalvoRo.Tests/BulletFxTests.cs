@@ -15,6 +15,17 @@ public sealed class BulletFxTests
         .Where(source => source.gameObject.name == "GalriBex_SoundEnhancer_Voice" && source.isPlaying)
         .Select(source => source.clip.name).ToArray();
 
+    /// <summary>A 5.56 mm rifle with a full magazine and a round chambered, placed and aimed.</summary>
+    internal static Gun LoadedRifle(string name, Vector3 at, Quaternion aim)
+    {
+        var cartridge = GameWorld.CreateCartridge("5.56mm", 900f, 1f);
+        Gun gun = GameWorld.BuildGun(name, cartridge, SlotType.SHOULDER);
+        GameWorld.InsertMagazine(gun, GameWorld.BuildMagazine(cartridge, 30));
+        gun.SlidePull();
+        gun.transform.SetPositionAndRotation(at, aim);
+        return gun;
+    }
+
     [Fact]
     public void ARemoteShotPastTheHeadWhizzesAndItsImpactBesideThePlayerSuppresses()
     {
@@ -25,11 +36,7 @@ public sealed class BulletFxTests
         wall.transform.position = head + Vector3.back * 1.5f;
         wall.AddComponent<BoxCollider>().size = new Vector3(10f, 10f, 0.2f);
         wall.AddComponent<ImpactProperties>();
-        var cartridge = GameWorld.CreateCartridge("5.56mm", 900f, 1f);
-        Gun gun = GameWorld.BuildGun("Remote Rifle", cartridge, SlotType.SHOULDER);
-        GameWorld.InsertMagazine(gun, GameWorld.BuildMagazine(cartridge, 30));
-        gun.SlidePull();
-        gun.transform.SetPositionAndRotation(head + new Vector3(-0.8f, -0.05f, 30.4f), Quaternion.LookRotation(Vector3.back));
+        Gun gun = LoadedRifle("Remote Rifle", head + new Vector3(-0.8f, -0.05f, 30.4f), Quaternion.LookRotation(Vector3.back));
         var output = new StringWriter();
         var previous = Console.Out;
         Console.SetOut(output);

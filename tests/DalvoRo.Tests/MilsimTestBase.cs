@@ -17,8 +17,11 @@ public abstract class MilsimTestBase : IDisposable
     readonly bool _tokensOn = MilsimRules.RespawnTokensEnabled;
     readonly int _tokens = MilsimRules.RespawnTokensPerTeam;
     readonly int _reward = MilsimRules.CaptureTicketReward, _income = MilsimRules.CaptureTicketsPerMinute;
-    readonly List<string> _standardKit = new(((dynamic)typeof(MilsimLoadouts).GetMethod("FindPreset", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
-        .Invoke(null, new object[] { "Standard", MilsimTeam.Team1 })!).Items);
+    readonly List<string> _standardKit = StandardKit(MilsimTeam.Team1);
+
+    /// <summary>The items of the side's "Standard" preset now, to store again at the end.</summary>
+    private protected static List<string> StandardKit(MilsimTeam team) => new(((dynamic)typeof(MilsimLoadouts).GetMethod("FindPreset",
+        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, new object[] { "Standard", team })!).Items);
 
     protected MilsimTestBase()
     {

@@ -16,11 +16,7 @@ public sealed class SoundTests
     {
         HostFixture.BeginBehindTheLock();
         Vector3 head = GalriBexPlayer.MainCamera.transform.position;
-        var cartridge = GameWorld.CreateCartridge("5.56mm", 900f, 1f);
-        Gun gun = GameWorld.BuildGun(name, cartridge, SlotType.SHOULDER);
-        GameWorld.InsertMagazine(gun, GameWorld.BuildMagazine(cartridge, 30));
-        gun.SlidePull();
-        gun.transform.SetPositionAndRotation(head + Vector3.forward * metres, Quaternion.LookRotation(Vector3.up));
+        Gun gun = BulletFxTests.LoadedRifle(name, head + Vector3.forward * metres, Quaternion.LookRotation(Vector3.up));
         try
         {
             int before = Audio3dManager.Played.Count + 1; // the gun's own report comes first

@@ -19,8 +19,7 @@ namespace DalvoRo.Tests;
 public sealed class TwoPlayerMilsimTests : MilsimTestBase, IClassFixture<TwoPlayerTests.Cleanup>
 {
     private static readonly Vector3 RussiaSpawn = new(-40f, 0f, 0f), Far = new(100f, 0f, 100f);
-    private readonly List<string> _russianKit = new(((dynamic)typeof(MilsimLoadouts).GetMethod("FindPreset", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
-        .Invoke(null, new object[] { "Standard", MilsimTeam.Team2 })!).Items);
+    private readonly List<string> _russianKit = StandardKit(MilsimTeam.Team2);
     private readonly bool _friendlyFire = MilsimRules.FriendlyFireEnabled;
     private readonly float _grace = MilsimRules.SpawnTrespassGraceSeconds;
     private RawPeer _bob;

@@ -11,7 +11,7 @@ namespace DalvoRo.Tests;
 /// <summary>
 /// A crew-served platform shared through the host, between this test process and another player
 /// speaking the platform relay's own messages: as a lobby member (TwoPlayerTests.RawPeer) while
-/// this process hosts, or as the host of a lobby this process joins (RawHost, below), since the
+/// this process hosts, or as the host of a lobby this process joins (TwoPlayerTests.RawHost), since the
 /// second start stays locked and runs no platform update.
 /// </summary>
 [Collection("host")]
@@ -19,13 +19,16 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
 {
     static long _sequence;
 
-    static void Send(TwoPlayerTests.RawPeer bob, PlatformMessage m, byte route = 0)
+    static void Send(TwoPlayerTests.RawPeer bob, PlatformMessage m, byte route = 0) => bob.SendModule<GalriBexPlatformHandler, GalriBexPlatformData>(Data(m, route));
+
+    static GalriBexPlatformData Data(PlatformMessage m, byte route)
     {
-        m.Actor = TwoPlayerTests.OtherId; m.Sequence = ++_sequence;
-        bob.SendModule<GalriBexPlatformHandler, GalriBexPlatformData>(new GalriBexPlatformData { Version = 1, Route = route, Payload = PlatformWire.Encode(m) });
+        if (m.Actor == 0) m.Actor = TwoPlayerTests.OtherId;
+        if (m.Sequence == 0) m.Sequence = ++_sequence;
+        return new GalriBexPlatformData { Version = 1, Route = route, Payload = PlatformWire.Encode(m) };
     }
 
-    static List<(byte Route, PlatformMessage Message)> Heard(TwoPlayerTests.RawPeer bob) =>
+    static List<(byte Route, PlatformMessage Message)> Heard(TwoPlayerTests.RawLink bob) =>
         bob.ReceivedModule<GalriBexPlatformHandler, GalriBexPlatformData>()
             .Select(d => (d.Route, PlatformWire.TryDecode(d.Payload, out var m) ? m : null)).ToList();
 
@@ -145,95 +148,33 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
         }
         finally
         {
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            TwoPlayerTests.EndLobby();
             UnityEngine.Object.Destroy(GameObject.Find("Test Gun"));
             Host.Program.RunFrames(2);
         }
     }
 
-    /// <summary>
-    /// A lobby host without the mod: it accepts this process's join on the stand-in lobby's
-    /// transport (as LoopbackLobby frames it), names itself the host, sends platform messages as
-    /// the host and keeps the ones it gets.
-    /// </summary>
-    sealed class RawHost : IDisposable
+    /// <summary>Bob hosts a lobby this process joins as player 1.</summary>
+    static TwoPlayerTests.RawHost BobHosts() => new((TwoPlayerTests.OtherId, "Bob"), (PlatformTests.CodedDeveloperId, "Me"));
+
+    /// <summary>This side's hello is welcomed and the host's debug mortar is built here.</summary>
+    static PlatformInstance Welcome(TwoPlayerTests.RawHost bob, out string epoch)
     {
-        readonly System.Net.Sockets.TcpListener _listener = new(System.Net.IPAddress.Loopback, 0);
-        readonly long _tag = LabFusion.SDK.Modules.ModuleMessageManager.GetHandlerTagByType(typeof(GalriBexPlatformHandler)).Value;
-        readonly List<PlatformMessage> _inbox = new();
-        readonly string _level = LabFusion.Scene.FusionSceneManager.Barcode;
-        Stream _stream;
-        long _sequence;
+        Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => Heard(bob).Any(h => h.Message.Op == PlatformOp.Hello)));
+        string id = "d:" + Guid.NewGuid().ToString("N");
+        epoch = Guid.NewGuid().ToString("N");
+        Send(bob, new PlatformMessage { Op = PlatformOp.Welcome, Nonce = Heard(bob).Last(h => h.Message.Op == PlatformOp.Hello).Message.Nonce }, epoch);
+        Send(bob, new PlatformMessage { Op = PlatformOp.DebugSpawn, Id = id, Z = 2f }, epoch);
+        Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => PlatformRegistry.Find(id) != null, 5));
+        Assert.False(PlatformRegistry.Find(id).IsAuthority);
+        return PlatformRegistry.Find(id);
+    }
 
-        public RawHost() { _listener.Start(); new Thread(Serve) { IsBackground = true }.Start(); }
-
-        public int Port => ((System.Net.IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public List<PlatformMessage> Heard() { lock (_inbox) return _inbox.ToList(); }
-
-        /// <summary>This process joins; its hello is welcomed and the host's debug mortar is built here.</summary>
-        public PlatformInstance Welcome(out string epoch)
-        {
-            LoopbackLobby.Join(Port.ToString());
-            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => Heard().Any(m => m.Op == PlatformOp.Hello)));
-            string id = "d:" + Guid.NewGuid().ToString("N");
-            epoch = Guid.NewGuid().ToString("N");
-            Send(new PlatformMessage { Op = PlatformOp.Welcome, Nonce = Heard().Last(m => m.Op == PlatformOp.Hello).Nonce }, epoch);
-            Send(new PlatformMessage { Op = PlatformOp.DebugSpawn, Id = id, Z = 2f }, epoch);
-            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => PlatformRegistry.Find(id) != null, 5));
-            Assert.False(PlatformRegistry.Find(id).IsAuthority);
-            return PlatformRegistry.Find(id);
-        }
-
-        /// <summary>Sends as the host on route 3; the actor and sequence are the host's unless given.</summary>
-        public void Send(PlatformMessage m, string epoch)
-        {
-            m.Epoch = epoch;
-            if (m.Actor == 0) m.Actor = TwoPlayerTests.OtherId;
-            if (m.Sequence == 0) m.Sequence = ++_sequence;
-            byte[] payload = NetWriter.Write(new GalriBexPlatformData { Version = 1, Route = 3, Payload = PlatformWire.Encode(m) }), bytes = new byte[8 + payload.Length];
-            System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(bytes, _tag);
-            payload.CopyTo(bytes, 8);
-            Send(NativeMessageTag.Module, bytes);
-        }
-
-        void Send(NativeMessageTag tag, byte[] payload)
-        {
-            var w = new BinaryWriter(new MemoryStream());
-            w.Write((byte)tag); w.Write((byte)RelayType.ToClients); w.Write((byte)NetworkChannel.Reliable); w.Write((byte)0);
-            w.Write(true); w.Write((byte)0); w.Write(true); w.Write(TwoPlayerTests.OtherId); w.Write(payload);
-            byte[] frame = ((MemoryStream)w.BaseStream).ToArray();
-            lock (_listener) { _stream.Write(BitConverter.GetBytes(frame.Length)); _stream.Write(frame); }
-        }
-
-        void Serve()
-        {
-            try
-            {
-                _stream = _listener.AcceptTcpClient().GetStream();
-                var r = new BinaryReader(_stream);
-                while (true)
-                {
-                    var f = new BinaryReader(new MemoryStream(r.ReadBytes(r.ReadInt32())));
-                    var tag = (NativeMessageTag)f.ReadByte();
-                    f.ReadBytes(2); f.ReadBytes(f.ReadByte()); f.ReadBytes(1 + 1 + 1 + 8);
-                    byte[] bytes = f.ReadBytes((int)(f.BaseStream.Length - f.BaseStream.Position));
-                    if (tag == NativeMessageTag.ConnectionRequest)
-                        Send(NativeMessageTag.ConnectionResponse, NetWriter.Write(new ConnectionResponseData { Accepted = true, YourId = 1, LobbyName = "Bob's lobby", Level = _level, Players = new[]
-                        {
-                            new PlayerRow { SmallId = 0, PlatformId = TwoPlayerTests.OtherId, IsHost = true, Keys = [], Values = [] },
-                            new PlayerRow { SmallId = 1, PlatformId = PlatformTests.CodedDeveloperId, Keys = [], Values = [] },
-                        } }));
-                    else if (tag == NativeMessageTag.Module && System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(bytes) == _tag
-                        && PlatformWire.TryDecode(NetReader.Read<GalriBexPlatformData>(bytes[8..]).Payload, out var m))
-                        lock (_inbox) _inbox.Add(m);
-                }
-            }
-            catch (Exception e) when (e is IOException or ObjectDisposedException or EndOfStreamException or System.Net.Sockets.SocketException) { }
-        }
-
-        public void Dispose() { _listener.Stop(); _stream?.Dispose(); }
+    /// <summary>Sends as the host on route 3; the actor and sequence are the host's unless given.</summary>
+    static void Send(TwoPlayerTests.RawHost bob, PlatformMessage m, string epoch)
+    {
+        m.Epoch = epoch;
+        bob.SendModule<GalriBexPlatformHandler, GalriBexPlatformData>(0, Data(m, 3));
     }
 
     [Fact]
@@ -246,11 +187,11 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
             Host.Program.RunFrames(60);
             DeveloperSimulationModule.SetModeEnabled(true);
             DeveloperSimulationModule.ClearVisuals();
-            using var bob = new RawHost();
-            var mortar = bob.Welcome(out string epoch);
+            using var bob = BobHosts();
+            var mortar = Welcome(bob, out string epoch);
             string id = mortar.Id;
 
-            bob.Send(new PlatformMessage { Op = PlatformOp.Snapshot, Id = id, Definition = mortar.Fingerprint, Azimuth = 12f, Elevation = 70f, Stock = 15 }, epoch);
+            Send(bob, new PlatformMessage { Op = PlatformOp.Snapshot, Id = id, Definition = mortar.Fingerprint, Azimuth = 12f, Elevation = 70f, Stock = 15 }, epoch);
             TwoPlayerTests.OtherPlayer.WaitFor(() => false, 0.5);
             Assert.StartsWith("AZ 213  EL 1244 mils", GameObject.Find("SBP_Sight_0").GetComponent<TextMesh>().text);
             Assert.Contains("STOCK 15", GameObject.Find("SBP_Sight_0").GetComponent<TextMesh>().text);
@@ -258,21 +199,21 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
             // The host's shot flies here too, and its impact explodes here.
             ulong shot = DeterministicTrajectory.EventId(epoch + id, 1);
             var muzzle = mortar.Muzzle.position;
-            bob.Send(new PlatformMessage { Op = PlatformOp.Fire, Id = id, Definition = mortar.Fingerprint, Shot = 1, Charge = 1, Event = shot, Seed = (uint)(shot ^ (shot >> 32)),
+            Send(bob, new PlatformMessage { Op = PlatformOp.Fire, Id = id, Definition = mortar.Fingerprint, Shot = 1, Charge = 1, Event = shot, Seed = (uint)(shot ^ (shot >> 32)),
                 Azimuth = 12f, Elevation = 70f, X = muzzle.x, Y = muzzle.y, Z = muzzle.z }, epoch);
             Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => mortar.State.Shot == 1, 5));
-            bob.Send(new PlatformMessage { Op = PlatformOp.Impact, Id = id, Definition = mortar.Fingerprint, Shot = 1, Event = shot, X = 30f, Z = 40f }, epoch);
+            Send(bob, new PlatformMessage { Op = PlatformOp.Impact, Id = id, Definition = mortar.Fingerprint, Shot = 1, Event = shot, X = 30f, Z = 40f }, epoch);
             Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => DeveloperSimulationModule.GetLastEventLine().Contains("EXPLOSION  REFERENCE 82MM MORTAR"), 5));
 
             // Standing at the gunner's seat here sends the claim to the host.
             var rig = BoneLib.Player.RigManager;
             var at = mortar.RoleMarker(0).position - (rig.physicsRig.m_head.position - rig.transform.position);
             Host.Program.Run($"move {at.x} {at.y} {at.z}");
-            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => bob.Heard().Any(m => m.Op == PlatformOp.SeatClaim && m.Id == id && m.Epoch == epoch), 5));
+            Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => Heard(bob).Any(h => h.Message.Op == PlatformOp.SeatClaim && h.Message.Id == id && h.Message.Epoch == epoch), 5));
 
             // Only the host spawns and removes debug platforms; its removal reaches here.
             Assert.Equal(("The Fusion host spawns debug platforms", "Only the host removes debug platforms"), (PlatformDebug.Spawn(), PlatformDebug.RemoveAll()));
-            bob.Send(new PlatformMessage { Op = PlatformOp.DebugRemove, Id = id }, epoch);
+            Send(bob, new PlatformMessage { Op = PlatformOp.DebugRemove, Id = id }, epoch);
             Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => PlatformRegistry.Find(id) == null && !GameObject.Find("SB debug crew-served platform"), 5));
         }
         finally
@@ -295,10 +236,10 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
         HostFixture.BeginBehindTheLock();
         try
         {
-            using var bob = new RawHost();
-            var mortar = bob.Welcome(out string epoch);
+            using var bob = BobHosts();
+            var mortar = Welcome(bob, out string epoch);
             var state = new PlatformMessage { Op = PlatformOp.Snapshot, Id = mortar.Id, Definition = mortar.Fingerprint, Azimuth = 12f, Elevation = 70f };
-            bob.Send(state, epoch);
+            Send(bob, state, epoch);
             Assert.True(TwoPlayerTests.OtherPlayer.WaitFor(() => mortar.State.Azimuth == 12f, 5));
 
             var bad = new PlatformMessage { Op = PlatformOp.Snapshot, Id = mortar.Id, Definition = mortar.Fingerprint, Azimuth = 30f, Elevation = 70f };
@@ -309,14 +250,13 @@ public sealed class TwoPlayerPlatformTests(HostFixture host) : IClassFixture<Two
                 ulong shot = DeterministicTrajectory.EventId(epoch + mortar.Id, 1) + 1;
                 (bad.Op, bad.Shot, bad.Event, bad.Seed, bad.Y) = (PlatformOp.Fire, 1, shot, (uint)shot, 1f);
             }
-            bob.Send(bad, fault == "another epoch" ? Guid.NewGuid().ToString("N") : epoch);
+            Send(bob, bad, fault == "another epoch" ? Guid.NewGuid().ToString("N") : epoch);
             TwoPlayerTests.OtherPlayer.WaitFor(() => false, 0.5);
             Assert.Equal((12f, 0L), (mortar.State.Azimuth, mortar.State.Shot));
         }
         finally
         {
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            TwoPlayerTests.EndLobby();
         }
     }
 }

@@ -21,8 +21,7 @@ public sealed class TwoPlayerRadioTests : MilsimTestBase, IClassFixture<TwoPlaye
     private readonly RawPeer _bob;
     private RawPeer _carol;
     private readonly bool _immunity = MilsimRules.PregameDamageImmunity;
-    private readonly List<string> _russianKit = new(((dynamic)typeof(MilsimLoadouts).GetMethod("FindPreset", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
-        .Invoke(null, new object[] { "Standard", MilsimTeam.Team2 })!).Items);
+    private readonly List<string> _russianKit = StandardKit(MilsimTeam.Team2);
 
     public TwoPlayerRadioTests()
     {
@@ -261,7 +260,6 @@ public sealed class TwoPlayerRadioTests : MilsimTestBase, IClassFixture<TwoPlaye
         var held = GameWorld.LocalRig.physicsRig.rightHand;
         if (held.m_CurrentAttachedGO) held.DetachObject();
         base.Dispose();
-        LoopbackLobby.Leave();
-        Host.Program.RunFrames(2);
+        EndLobby();
     }
 }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using DalvoRo.Modules.FusionSync;
 using GameHost;
 using Il2CppSLZ.Marrow;
@@ -10,7 +8,6 @@ using LabFusion.Marrow.Messages;
 using LabFusion.Marrow.Serialization;
 using LabFusion.Network;
 using LabFusion.Network.Serialization;
-using LabFusion.SDK.Modules;
 using UnityEngine;
 using Xunit;
 using static DalvoRo.Tests.TwoPlayerTests;
@@ -299,83 +296,12 @@ public sealed class TwoPlayerRepairTests : IClassFixture<TwoPlayerTests.Cleanup>
         }
     }
 
-    /// <summary>
-    /// A lobby host without the mod, in this test process, for the mod's client side: it listens on
-    /// a free port, speaks the stand-in lobby's transport (length-prefixed frames, as LoopbackLobby
-    /// writes them), admits this process as player 1 beside itself (player 0, the other player's
-    /// id), keeps the module messages it gets and sends the mod's own messages as the host.
-    /// </summary>
-    sealed class RawHost : IDisposable
+    /// <summary>The other player hosts a lobby this process joins as player 1; it waits until the mod may send.</summary>
+    static RawHost BobHosts()
     {
-        readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        readonly List<byte[]> _inbox = new();
-        NetworkStream _stream;
-
-        public RawHost()
-        {
-            _listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-            LoopbackLobby.Join(((IPEndPoint)_listener.LocalEndpoint).Port.ToString());
-            Assert.True(OtherPlayer.WaitFor(() => NetworkInfo.HasServer && FusionSyncModule.NetworkSendReady));
-        }
-
-        void Serve()
-        {
-            try
-            {
-                using var client = _listener.AcceptTcpClient();
-                _stream = client.GetStream();
-                var r = new BinaryReader(_stream);
-                while (true)
-                {
-                    var f = new BinaryReader(new MemoryStream(r.ReadBytes(r.ReadInt32())));
-                    var tag = (NativeMessageTag)f.ReadByte();
-                    f.ReadBytes(2); f.ReadBytes(f.ReadByte()); f.ReadBytes(1 + 1 + 1 + 8);
-                    byte[] bytes = f.ReadBytes((int)(f.BaseStream.Length - f.BaseStream.Position));
-                    if (tag == NativeMessageTag.ConnectionRequest)
-                        Send(NativeMessageTag.ConnectionResponse, NetWriter.Write(new ConnectionResponseData { Accepted = true, YourId = 1, LobbyName = "Bob's lobby", Players = new[]
-                        {
-                            new PlayerRow { SmallId = 0, PlatformId = OtherId, IsHost = true, Keys = Array.Empty<string>(), Values = Array.Empty<string>() },
-                            new PlayerRow { SmallId = 1, PlatformId = NetReader.Read<ConnectionRequestData>(bytes).PlatformID, Keys = Array.Empty<string>(), Values = Array.Empty<string>() },
-                        } }));
-                    else if (tag == NativeMessageTag.Module) lock (_inbox) _inbox.Add(bytes);
-                }
-            }
-            catch (Exception e) when (e is IOException or ObjectDisposedException or EndOfStreamException or SocketException) { }
-        }
-
-        void Send(NativeMessageTag tag, byte[] payload)
-        {
-            var w = new BinaryWriter(new MemoryStream());
-            w.Write((byte)tag); w.Write((byte)RelayType.ToTarget); w.Write((byte)NetworkChannel.Reliable); w.Write((byte)1); w.Write((byte)1);
-            w.Write(true); w.Write((byte)0); w.Write(true); w.Write(OtherId); w.Write(payload);
-            byte[] frame = ((MemoryStream)w.BaseStream).ToArray();
-            lock (_inbox) { _stream.Write(BitConverter.GetBytes(frame.Length)); _stream.Write(frame); }
-        }
-
-        public void SendModule<THandler, TData>(TData data) where TData : INetSerializable
-        {
-            byte[] payload = NetWriter.Write(data), bytes = new byte[8 + payload.Length];
-            System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(bytes, ModuleMessageManager.GetHandlerTagByType(typeof(THandler)).Value);
-            payload.CopyTo(bytes, 8);
-            Send(NativeMessageTag.Module, bytes);
-        }
-
-        /// <summary>Waits for the first module message of the handler's kind that matches.</summary>
-        public TData Await<THandler, TData>(Func<TData, bool> match) where TData : INetSerializable, new()
-        {
-            long tag = ModuleMessageManager.GetHandlerTagByType(typeof(THandler)).Value;
-            TData found = default;
-            Assert.True(OtherPlayer.WaitFor(() =>
-            {
-                lock (_inbox) foreach (var m in _inbox)
-                    if (System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(m) == tag && NetReader.Read<TData>(m[8..]) is var d && match(d)) { found = d; return true; }
-                return false;
-            }, 10));
-            return found;
-        }
-
-        public void Dispose() { _listener.Stop(); _stream?.Dispose(); }
+        var host = new RawHost((OtherId, "Bob"), (HostFixtureId, "Me"));
+        Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.NetworkSendReady));
+        return host;
     }
 
     [Fact]
@@ -386,16 +312,17 @@ public sealed class TwoPlayerRepairTests : IClassFixture<TwoPlayerTests.Cleanup>
         DalvoRo.Modules.Milsim.WarTerrainVfx.OnLevelLoaded();
         try
         {
-            using var host = new RawHost();
-            var hello = host.Await<GalriBexWarVfxHandler, GalriBexWarVfxData>(d => d.Operation == 0);
+            using var host = BobHosts();
+            Assert.True(OtherPlayer.WaitFor(() => host.ReceivedModule<GalriBexWarVfxHandler, GalriBexWarVfxData>().Any(d => d.Operation == 0), 10));
+            var hello = host.ReceivedModule<GalriBexWarVfxHandler, GalriBexWarVfxData>().First(d => d.Operation == 0);
             string epoch = Guid.NewGuid().ToString("N");
-            host.SendModule<GalriBexWarVfxHandler, GalriBexWarVfxData>(new GalriBexWarVfxData { Version = 1, Operation = 1, Epoch = epoch, Nonce = hello.Nonce, Level = hello.Level, Payload = "" });
+            host.SendModule<GalriBexWarVfxHandler, GalriBexWarVfxData>(0, new GalriBexWarVfxData { Version = 1, Operation = 1, Epoch = epoch, Nonce = hello.Nonce, Level = hello.Level, Payload = "" });
             Assert.True(OtherPlayer.WaitFor(() => WarVfxNetwork.Shared, 5));
             GameWorld.Explode(new Vector3(20f, 0.2f, 20f), 4f, 1500f, 10f);
             Host.Program.RunFrames(5);
             Assert.Empty(smoke.Emitted);
             var blast = new DalvoRo.Modules.Milsim.WarVfxSharedEvent { Kind = DalvoRo.Modules.Milsim.WarVfxEventKind.Explosion, Sequence = 1, X = 30f, Y = 0.2f, Z = 30f, Strength = 4f, Surface = 255 };
-            host.SendModule<GalriBexWarVfxHandler, GalriBexWarVfxData>(new GalriBexWarVfxData { Version = 1, Operation = 2, Epoch = epoch, Nonce = "", Level = hello.Level, Payload = blast.Encode() });
+            host.SendModule<GalriBexWarVfxHandler, GalriBexWarVfxData>(0, new GalriBexWarVfxData { Version = 1, Operation = 2, Epoch = epoch, Nonce = "", Level = hello.Level, Payload = blast.Encode() });
             Assert.True(OtherPlayer.WaitFor(() => smoke.Emitted.Count > 0, 5));
         }
         finally
@@ -413,12 +340,13 @@ public sealed class TwoPlayerRepairTests : IClassFixture<TwoPlayerTests.Cleanup>
         var (wall, left, right) = Wall();
         try
         {
-            using var host = new RawHost();
-            var hello = host.Await<GalriBexWallStateHandler, GalriBexWallStateData>(d => d.Operation == 0);
+            using var host = BobHosts();
+            Assert.True(OtherPlayer.WaitFor(() => host.ReceivedModule<GalriBexWallStateHandler, GalriBexWallStateData>().Any(d => d.Operation == 0), 10));
+            var hello = host.ReceivedModule<GalriBexWallStateHandler, GalriBexWallStateData>().First(d => d.Operation == 0);
             GameWorld.Explode(new Vector3(-31.2f, 1f, -30f), 1f, 300f, 10f);
             Host.Program.RunFrames(10);
             Assert.True(left.enabled);
-            host.SendModule<GalriBexWallStateHandler, GalriBexWallStateData>(new GalriBexWallStateData { Version = 1, Operation = 1, Epoch = Guid.NewGuid().ToString("N"),
+            host.SendModule<GalriBexWallStateHandler, GalriBexWallStateData>(0, new GalriBexWallStateData { Version = 1, Operation = 1, Epoch = Guid.NewGuid().ToString("N"),
                 Nonce = hello.Nonce, Revision = 1, Level = hello.Level, Layout = hello.Layout, Cells = hello.Cells, Payload = Convert.ToBase64String(new byte[] { 1 }) });
             Assert.True(OtherPlayer.WaitFor(() => !left.enabled, 5));
             Assert.True(right.enabled);

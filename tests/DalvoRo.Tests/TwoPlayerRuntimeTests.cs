@@ -35,8 +35,7 @@ public sealed class TwoPlayerRuntimeTests(HostFixture host) : IClassFixture<TwoP
         finally
         {
             GalriBexRuntime.SetSessionMode(GalriBexSessionMode.Multiplayer);
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            TwoPlayerTests.EndLobby();
         }
     }
 }

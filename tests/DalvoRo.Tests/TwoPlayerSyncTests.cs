@@ -19,15 +19,6 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
 {
     static bool WaitFor(Func<bool> condition, double seconds = 20) => TwoPlayerTests.OtherPlayer.WaitFor(condition, seconds);
 
-    static GameObject Body(string name, Vector3 size)
-    {
-        var root = new GameObject(name);
-        root.AddComponent<Rigidbody>();
-        root.AddComponent<BoxCollider>().size = size;
-        root.AddComponent<ObjectDestructible>();
-        return root;
-    }
-
     [Fact]
     public void TheHostsVehicleDamageReachesTheOtherPlayerStageByStageAndTheWreckGoesForBoth()
     {
@@ -75,69 +66,18 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
     static string UseTruckPack()
     {
         string previous = MilsimLoadouts.GetLocalPackChoice().StorageKey;
-        GameWorld.InstallCrate("Test.Truck", "Test Truck", () => Body("Test Truck", new Vector3(2f, 2f, 4f)));
-        string pack = "{\"schemaVersion\":3,\"factionRegistry\":{\"pool\":{\"ua\":{\"id\":\"ua\",\"name\":\"Ukraine\",\"vehicles\":[" +
-            "{\"name\":\"Test Truck\",\"barcode\":\"Test.Truck\",\"class\":\"Truck\",\"maxSpawns\":1,\"ticketCost\":0,\"hullHealth\":100,\"explodesOnDestroy\":true}]}," +
-            "\"ru\":{\"id\":\"ru\",\"name\":\"Russia\"}},\"active\":[\"ua\",\"ru\"],\"sideOneCount\":1},\"presets\":[]}";
-        Assert.True(MilsimLoadouts.SaveDownloadedPack("Vehicle Sync Test", pack, out var result), result);
-        Assert.True(MilsimLoadouts.SetActivePack("Vehicle Sync Test", out result), result);
+        GameWorld.InstallCrate("Test.Truck", "Test Truck", () => VehicleTests.Body("Test Truck", new Vector3(2f, 2f, 4f)));
+        VehicleTests.UseVehiclePack("Test.Truck", "Test Truck", "Truck", 100, explodes: true);
         return previous;
     }
 
     static void DropTruckPack(string previous)
     {
-        LoopbackLobby.Leave();
-        Host.Program.RunFrames(2);
+        TwoPlayerTests.EndLobby();
         foreach (var p in UnityEngine.Object.FindObjectsOfType<Poolee>().Where(p => p.SpawnableCrate?.Barcode?.ID == "Test.Truck"))
             UnityEngine.Object.Destroy(p.gameObject);
-        MilsimLoadouts.SetActivePack(previous, out _);
-        string packs = Path.Combine(HostFixture.Root, "UserData", "GalriBex", "Milsim", "Packs");
-        File.Delete(Path.Combine(packs, "Vehicle Sync Test.json"));
-        File.Delete(Path.Combine(packs, "Vehicle Sync Test.meta.json"));
+        VehicleTests.DropVehiclePack(previous);
         Host.Program.RunFrames(2);
-    }
-
-    /// <summary>
-    /// A lobby host without the mod, in this test process: it takes this process's join as player 1
-    /// beside itself (player 0) and Bob (player 2), and sends the lobby's frames (as LoopbackLobby
-    /// writes them) stamped with either sender.
-    /// </summary>
-    sealed class RawHost : IDisposable
-    {
-        static readonly ulong[] Ids = { 76561198000000033UL, TwoPlayerTests.HostFixtureId, TwoPlayerTests.OtherId };
-        readonly System.Net.Sockets.TcpListener _listener = new(System.Net.IPAddress.Loopback, 0);
-        readonly System.Net.Sockets.TcpClient _client;
-
-        public RawHost()
-        {
-            _listener.Start();
-            var accepted = _listener.AcceptTcpClientAsync();
-            LoopbackLobby.Join(((System.Net.IPEndPoint)_listener.LocalEndpoint).Port.ToString());
-            _client = accepted.Result;
-            new Thread(() => { try { _client.GetStream().CopyTo(Stream.Null); } catch (IOException) { } }) { IsBackground = true }.Start();
-            var rows = new[] { "Hal", "Me", "Bob" }.Select((name, i) => PlayerRow.Of(new PlayerID((byte)i, Ids[i], i == 0, name))).ToArray();
-            Send(0, NativeMessageTag.ConnectionResponse, NetWriter.Write(new ConnectionResponseData { Accepted = true, YourId = 1, LobbyName = "Hal's lobby", Level = "", Players = rows }));
-            Assert.True(WaitFor(() => FusionSyncModule.NetworkActive && !MilsimModule.CanManage));
-        }
-
-        public void Send(byte sender, NativeMessageTag tag, byte[] payload)
-        {
-            var w = new BinaryWriter(new MemoryStream());
-            w.Write((byte)tag); w.Write((byte)RelayType.ToClients); w.Write((byte)NetworkChannel.Reliable); w.Write((byte)0);
-            w.Write(true); w.Write(sender); w.Write(true); w.Write(Ids[sender]); w.Write(payload);
-            byte[] frame = ((MemoryStream)w.BaseStream).ToArray();
-            _client.GetStream().Write(BitConverter.GetBytes(frame.Length)); _client.GetStream().Write(frame);
-        }
-
-        public void SendModule<THandler, TData>(byte sender, TData data) where TData : INetSerializable
-        {
-            byte[] payload = NetWriter.Write(data), bytes = new byte[8 + payload.Length];
-            System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(bytes, LabFusion.SDK.Modules.ModuleMessageManager.GetHandlerTagByType(typeof(THandler)).Value);
-            payload.CopyTo(bytes, 8);
-            Send(sender, NativeMessageTag.Module, bytes);
-        }
-
-        public void Dispose() { _client.Dispose(); _listener.Stop(); }
     }
 
     [Fact]
@@ -146,7 +86,9 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
         string previous = UseTruckPack();
         try
         {
-            using var host = new RawHost();
+            // Hal hosts; this process is player 1 beside him and Bob (player 2).
+            using var host = new TwoPlayerTests.RawHost((76561198000000033UL, "Hal"), (TwoPlayerTests.HostFixtureId, "Me"), (TwoPlayerTests.OtherId, "Bob"));
+            Assert.True(WaitFor(() => FusionSyncModule.NetworkActive && !MilsimModule.CanManage));
             host.Send(0, NativeMessageTag.SpawnResponse, NetWriter.Write(new SpawnResponseData { EntityID = 1000,
                 SpawnData = new LabFusion.Marrow.Serialization.SerializedSpawnData { Barcode = "Test.Truck", SerializedTransform = new LabFusion.Data.SerializedTransform(new Vector3(0f, 1f, 8f), Quaternion.identity) } }));
             Assert.True(WaitFor(() => VehicleDamageModule.CountLiveVehicles(MilsimTeam.Team1, "Test.Truck") == 1));
@@ -226,8 +168,7 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
         {
             GunSlingModule.ClearLocal();
             GameWorld.LocalRig.physicsRig.rightHand.DetachObject();
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            TwoPlayerTests.EndLobby();
         }
     }
 
@@ -262,8 +203,7 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
         {
             MilsimModule.SetAbandonedWeaponMinutes(minutes, out _);
             MilsimModule.SetSessionActive(false, out _);
-            LoopbackLobby.Leave();
-            Host.Program.RunFrames(2);
+            TwoPlayerTests.EndLobby();
         }
     }
 

@@ -73,47 +73,33 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
     }
 
     /// <summary>
-    /// A lobby member without the mod, in this test process: it speaks the stand-in lobby's
-    /// transport itself (length-prefixed frames, as LoopbackLobby writes them), joins the lobby this
-    /// process hosts, sends the mod's messages made with the mod's own data types, and keeps what
-    /// the host sends it.
+    /// One end of a lobby connection without the mod, in this test process: it speaks the stand-in
+    /// lobby's transport itself (length-prefixed frames, as LoopbackLobby writes them), sends the
+    /// mod's messages made with the mod's own data types, and keeps what it gets.
     /// </summary>
-    internal sealed class RawPeer : IDisposable
+    internal abstract class RawLink : IDisposable
     {
-        private readonly System.Net.Sockets.TcpClient _client;
-        private readonly Stream _stream;
-        private readonly ulong _platformId;
         private readonly List<(NativeMessageTag Tag, byte[] Bytes)> _inbox = new();
+        protected System.Net.Sockets.TcpClient Client;
 
-        public RawPeer(ulong platformId, string name)
-        {
-            _platformId = platformId;
-            _client = new System.Net.Sockets.TcpClient("127.0.0.1", LoopbackLobby.Port);
-            _stream = _client.GetStream();
-            new Thread(Read) { IsBackground = true }.Start();
-            Send(NativeMessageTag.ConnectionRequest, RelayType.None, NetWriter.Write(new ConnectionRequestData { PlatformID = platformId, Username = name }));
-            Assert.True(OtherPlayer.WaitFor(() => PlayerIDManager.PlayerIDs.Any(p => p.PlatformID == platformId)));
-            SmallId = PlayerIDManager.PlayerIDs.First(p => p.PlatformID == platformId).SmallID;
-        }
-
-        public byte SmallId { get; }
-
-        public void Send(NativeMessageTag tag, RelayType route, byte[] payload, byte? target = null)
+        protected void Write(NativeMessageTag tag, RelayType route, byte? target, byte? sender, ulong platformId, byte[] payload)
         {
             var w = new BinaryWriter(new MemoryStream());
             w.Write((byte)tag); w.Write((byte)route); w.Write((byte)NetworkChannel.Reliable);
             w.Write((byte)(target.HasValue ? 1 : 0)); if (target.HasValue) w.Write(target.Value);
-            w.Write(false); w.Write((byte)0); w.Write(true); w.Write(_platformId); w.Write(payload);
+            w.Write(sender.HasValue); w.Write(sender ?? 0); w.Write(true); w.Write(platformId); w.Write(payload);
             byte[] frame = ((MemoryStream)w.BaseStream).ToArray();
-            lock (_stream) { _stream.Write(BitConverter.GetBytes(frame.Length)); _stream.Write(frame); }
+            var stream = Client.GetStream();
+            lock (_inbox) { stream.Write(BitConverter.GetBytes(frame.Length)); stream.Write(frame); }
         }
 
-        public void SendModule<THandler, TData>(TData data, RelayType route = RelayType.ToServer) where TData : INetSerializable
+        /// <summary>A module message's payload: the handler's tag, then the data.</summary>
+        protected static byte[] Module<THandler, TData>(TData data) where TData : INetSerializable
         {
             byte[] payload = NetWriter.Write(data), bytes = new byte[8 + payload.Length];
             System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(bytes, ModuleMessageManager.GetHandlerTagByType(typeof(THandler)).Value);
             payload.CopyTo(bytes, 8);
-            Send(NativeMessageTag.Module, route, bytes);
+            return bytes;
         }
 
         public List<TData> Received<TData>(NativeMessageTag tag) where TData : INetSerializable, new()
@@ -128,24 +114,86 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
                 .Select(m => NetReader.Read<TData>(m.Bytes[8..])).ToList();
         }
 
-        private void Read()
+        /// <summary>Called for each frame as it arrives, before it is kept.</summary>
+        protected virtual void Heard(NativeMessageTag tag) { }
+
+        protected void Read()
         {
             try
             {
-                var r = new BinaryReader(_stream);
+                var r = new BinaryReader(Client.GetStream());
                 while (true)
                 {
                     var f = new BinaryReader(new MemoryStream(r.ReadBytes(r.ReadInt32())));
                     var tag = (NativeMessageTag)f.ReadByte();
                     f.ReadBytes(2); f.ReadBytes(f.ReadByte()); f.ReadBytes(1 + 1 + 1 + 8);
                     byte[] bytes = f.ReadBytes((int)(f.BaseStream.Length - f.BaseStream.Position));
+                    Heard(tag);
                     lock (_inbox) _inbox.Add((tag, bytes));
                 }
             }
-            catch (Exception e) when (e is IOException or ObjectDisposedException or EndOfStreamException) { }
+            catch (Exception e) when (e is IOException or ObjectDisposedException or EndOfStreamException or InvalidOperationException) { }
         }
 
-        public void Dispose() => _client.Dispose();
+        public void Dispose() => Client.Dispose();
+    }
+
+    /// <summary>A lobby member without the mod: it joins the lobby this process hosts.</summary>
+    internal sealed class RawPeer : RawLink
+    {
+        private readonly ulong _platformId;
+
+        public RawPeer(ulong platformId, string name)
+        {
+            _platformId = platformId;
+            Client = new System.Net.Sockets.TcpClient("127.0.0.1", LoopbackLobby.Port);
+            new Thread(Read) { IsBackground = true }.Start();
+            Send(NativeMessageTag.ConnectionRequest, RelayType.None, NetWriter.Write(new ConnectionRequestData { PlatformID = platformId, Username = name }));
+            Assert.True(OtherPlayer.WaitFor(() => PlayerIDManager.PlayerIDs.Any(p => p.PlatformID == platformId)));
+            SmallId = PlayerIDManager.PlayerIDs.First(p => p.PlatformID == platformId).SmallID;
+        }
+
+        public byte SmallId { get; }
+
+        public void Send(NativeMessageTag tag, RelayType route, byte[] payload, byte? target = null) => Write(tag, route, target, null, _platformId, payload);
+
+        public void SendModule<THandler, TData>(TData data, RelayType route = RelayType.ToServer) where TData : INetSerializable =>
+            Send(NativeMessageTag.Module, route, Module<THandler, TData>(data));
+    }
+
+    /// <summary>
+    /// A lobby host without the mod: this process joins its lobby as player 1 of the players given
+    /// (player 0 hosts); it sends frames stamped as from any of them.
+    /// </summary>
+    internal sealed class RawHost : RawLink
+    {
+        private readonly (ulong Id, string Name)[] _players;
+
+        public RawHost(params (ulong Id, string Name)[] players)
+        {
+            _players = players;
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var accepted = listener.AcceptTcpClientAsync();
+            LoopbackLobby.Join(((System.Net.IPEndPoint)listener.LocalEndpoint).Port.ToString());
+            Client = accepted.Result;
+            listener.Stop();
+            new Thread(Read) { IsBackground = true }.Start();
+            Assert.True(OtherPlayer.WaitFor(() => NetworkInfo.HasServer));
+        }
+
+        public void Send(byte sender, NativeMessageTag tag, byte[] payload) => Write(tag, RelayType.ToClients, null, sender, _players[sender].Id, payload);
+
+        public void SendModule<THandler, TData>(byte sender, TData data) where TData : INetSerializable =>
+            Send(sender, NativeMessageTag.Module, Module<THandler, TData>(data));
+
+        protected override void Heard(NativeMessageTag tag)
+        {
+            if (tag != NativeMessageTag.ConnectionRequest) return;
+            var rows = _players.Select((p, i) => PlayerRow.Of(new PlayerID((byte)i, p.Id, i == 0, p.Name))).ToArray();
+            Send(0, NativeMessageTag.ConnectionResponse, NetWriter.Write(new ConnectionResponseData
+                { Accepted = true, YourId = 1, LobbyName = _players[0].Name + "'s lobby", Level = LabFusion.Scene.FusionSceneManager.Barcode, Players = rows }));
+        }
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using DalvoRo.Modules.CloudSync;
 using DalvoRo.Modules.GalriBexUI;
 using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.Milsim;
+using GalriBex.UI.Core;
 using Il2CppTMPro;
 using LabFusion.Network;
 using UnityEngine;
@@ -207,7 +208,7 @@ public sealed class UiCloudTests : IClassFixture<CloudReplacement>, IDisposable
     }
 }
 
-/// <summary>The overlays of a running match, on the match set-up the Milsim tests use.</summary>
+/// <summary>The overlays and panels of a running match (by module calls or a controller ray), on the match set-up the Milsim tests use.</summary>
 [Collection("host")]
 public sealed class UiMatchTests : MilsimTestBase
 {
@@ -229,20 +230,27 @@ public sealed class UiMatchTests : MilsimTestBase
         Assert.Empty(UiTests.Texts("GalriBexGameOver"));
     }
 
+    /// <summary>Hosts a lobby and starts its match with a Ukraine spawn and the local player on no team.</summary>
+    static void HostAMatchAtTheReadyRoom()
+    {
+        LoopbackLobby.Host(0);
+        // Sends wait two seconds after joining a lobby; the panel's buttons wait for them.
+        Host.Program.RunFrames(90 * 3);
+        Assert.True(MilsimModule.JoinTeam(MilsimTeam.Team1, out var result), result);
+        Assert.True(MilsimModule.AddRespawnHere(MilsimTeam.Team1, out result), result);
+        Assert.True(MilsimModule.LeaveTeam(out result), result);
+        Assert.True(MilsimModule.SetSessionActive(true, out result), result);
+        Host.Program.RunFrames(60);
+        Assert.Contains("Choose a team", UiTests.Texts("GalriBex_LocalReadyRoom"));
+    }
+
     [Fact]
     public void TheReadyRoomOfANetworkMatchStepsThroughTeamKitAndDeploy()
     {
-        LoopbackLobby.Host(7794);
         try
         {
-            Host.Program.RunFrames(30);
-            Assert.True(MilsimModule.JoinTeam(MilsimTeam.Team1, out var result), result);
-            Assert.True(MilsimModule.AddRespawnHere(MilsimTeam.Team1, out result), result);
-            Assert.True(MilsimModule.LeaveTeam(out result), result);
-            Assert.True(MilsimModule.SetSessionActive(true, out result), result);
-            Host.Program.RunFrames(60);
-            Assert.Contains("Choose a team", UiTests.Texts("GalriBex_LocalReadyRoom"));
-            Assert.True(MilsimModule.SelectNextTeam(MilsimTeam.Team1, out result), result);
+            HostAMatchAtTheReadyRoom();
+            Assert.True(MilsimModule.SelectNextTeam(MilsimTeam.Team1, out var result), result);
             Host.Program.RunFrames(60);
             Assert.Contains("Choose a loadout", UiTests.Texts("GalriBex_LocalReadyRoom"));
             Assert.True(MilsimModule.SelectNextLoadout("Standard", out result), result);
@@ -258,6 +266,77 @@ public sealed class UiMatchTests : MilsimTestBase
             Assert.Empty(UiTests.Texts("GalriBex_LocalReadyRoom"));
         }
         finally { LoopbackLobby.Leave(); }
+    }
+
+    [Fact]
+    public void TheReadyRoomsTeamKitAndDeployStepsAreTappedWithTheController()
+    {
+        try
+        {
+            HostAMatchAtTheReadyRoom();
+            Host.Program.Run("tap Ukraine");
+            Assert.Equal(MilsimTeam.Team1, MilsimModule.ReadyRoomTeam);
+            Assert.Contains("Choose a loadout", UiTests.Texts("GalriBex_LocalReadyRoom"));
+            Host.Program.Run("tap Standard");
+            Assert.Contains("Ready to deploy", UiTests.Texts("GalriBex_LocalReadyRoom"));
+            Host.Program.Run("tap READY");
+            for (int i = 0; i < 90 * 30 && !MilsimModule.IsLocalDeployed; i++) Host.Program.RunFrames(1);
+            Assert.True(MilsimModule.IsLocalDeployed);
+        }
+        finally { LoopbackLobby.Leave(); }
+    }
+
+    [Fact]
+    public void ASpawnTappedOnTheTacticalMapBecomesTheChosenSpawn()
+    {
+        JoinWithKitAndSpawn();
+        MoveTo(14f, 0f, -12f);
+        Assert.True(MilsimModule.AddRespawnHere(MilsimTeam.Team1, out var result), result);
+        MilsimRespawnPoint far = MilsimModule.Respawns[^1];
+        MoveTo(0f, 0f, 0f);
+        Start();
+        DashboardTests.PressRadial("Map");
+        Host.Program.Run("tap MapSpawnBody_" + far.Id);
+        Assert.Equal(far.Id, MilsimModule.SelectedLocalSpawnId);
+    }
+
+    /// <summary>Frames of the right trigger: "R" held, then the control under the pointer ("-" none); "g" a new layout, "x" input off.</summary>
+    [Theory]
+    [InlineData("0 R0 0", "0")]
+    [InlineData("0 R0 R1 1", "")]
+    [InlineData("R0 0", "")]
+    [InlineData("0 R0 R0g 0", "")]
+    [InlineData("0 R0 0x", "")]
+    [InlineData("- R- -", "")]
+    [InlineData("0 R0 0 R1 1", "01")]
+    public void APanelPressCountsOnlyWhenReleasedOverTheControlItBeganOn(string frames, string clicks)
+    {
+        var capture = new PanelPressCapture();
+        string got = "";
+        int generation = 0;
+        foreach (string frame in frames.Split(' '))
+        {
+            if (frame.Contains('g')) generation++;
+            char target = frame.TrimStart('R')[0];
+            int hit = capture.Update(false, frame[0] == 'R', -1, target == '-' ? -1 : target - '0', generation, !frame.Contains('x'));
+            if (hit >= 0) got += hit;
+        }
+        Assert.Equal(clicks, got);
+    }
+
+    [Theory]
+    [InlineData(0.01f, false)]
+    [InlineData(1.2f, true)]
+    [InlineData(3.4f, true)]
+    [InlineData(3.6f, false)]
+    public void AControllerRayReachesAPanelFromTwoCentimetresToThreeAndAHalfMetres(float metres, bool hits)
+    {
+        Transform hand = GameHost.GameWorld.LocalRig.ControllerRig.rightController.transform;
+        hand.rotation = Quaternion.identity;
+        var panel = new GameObject("RayPanel").AddComponent<RectTransform>();
+        panel.position = hand.position + hand.forward * metres;
+        try { Assert.Equal(hits, DashboardView.TryControllerPanelHit(panel, true, out _)); }
+        finally { UnityEngine.Object.Destroy(panel.gameObject); }
     }
 
     [Fact]

@@ -1,3 +1,6 @@
+using DalvoRo.Modules.BulletFX;
+using DalvoRo.Modules.Combat;
+using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.Milsim;
 using GameHost;
 using Il2CppSLZ.Marrow;
@@ -5,6 +8,7 @@ using Il2CppSLZ.Marrow.Combat;
 using Il2CppSLZ.Marrow.Data;
 using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
+using Il2CppSLZ.Vehicle;
 using UnityEngine;
 using Xunit;
 
@@ -16,6 +20,7 @@ public sealed class VehicleTests : IDisposable
 {
     readonly string _previous = MilsimLoadouts.GetLocalPackChoice().StorageKey;
     readonly GameObject _ground;
+    Seat _seat;
 
     public VehicleTests()
     {
@@ -35,7 +40,7 @@ public sealed class VehicleTests : IDisposable
         return spawned;
     }
 
-    static GameObject Body(string name, Vector3 size)
+    internal static GameObject Body(string name, Vector3 size)
     {
         var root = new GameObject(name);
         root.AddComponent<Rigidbody>();
@@ -44,21 +49,36 @@ public sealed class VehicleTests : IDisposable
         return root;
     }
 
+    /// <summary>Saves and selects a pack whose Ukraine side fields one free vehicle, one at a time on the field; returns it.</summary>
+    internal static MilsimLoadouts.VehicleDefinition UseVehiclePack(string barcode, string name, string vehicleClass, int hull, bool explodes = false)
+    {
+        string pack = "{\"schemaVersion\":3,\"factionRegistry\":{\"pool\":{\"ua\":{\"id\":\"ua\",\"name\":\"Ukraine\",\"vehicles\":[" +
+            $"{{\"name\":\"{name}\",\"barcode\":\"{barcode}\",\"class\":\"{vehicleClass}\",\"maxSpawns\":1,\"ticketCost\":0,\"hullHealth\":{hull}" + (explodes ? ",\"explodesOnDestroy\":true" : "") + "}]}," +
+            "\"ru\":{\"id\":\"ru\",\"name\":\"Russia\"}},\"active\":[\"ua\",\"ru\"],\"sideOneCount\":1},\"presets\":[]}";
+        Assert.True(MilsimLoadouts.SaveDownloadedPack("Vehicle Test", pack, out var result), result);
+        Assert.True(MilsimLoadouts.SetActivePack("Vehicle Test", out result), result);
+        return MilsimLoadouts.GetFactionVehicles(MilsimTeam.Team1).Single();
+    }
+
+    /// <summary>Selects the pack chosen before again and deletes the one UseVehiclePack saved.</summary>
+    internal static void DropVehiclePack(string previous)
+    {
+        MilsimLoadouts.SetActivePack(previous, out _);
+        string packs = Path.Combine(HostFixture.Root, "UserData", "GalriBex", "Milsim", "Packs");
+        File.Delete(Path.Combine(packs, "Vehicle Test.json"));
+        File.Delete(Path.Combine(packs, "Vehicle Test.meta.json"));
+    }
+
     [Fact]
     public void AFactionVehicleSpawnsWithinItsFieldCapAndBlastsWreckItUntilTheWreckIsCleared()
     {
         GameWorld.InstallCrate("Test.Truck", "Test Truck", () => Body("Test Truck", new Vector3(2f, 2f, 4f)));
-        string pack = "{\"schemaVersion\":3,\"factionRegistry\":{\"pool\":{\"ua\":{\"id\":\"ua\",\"name\":\"Ukraine\",\"vehicles\":[" +
-            "{\"name\":\"Test Truck\",\"barcode\":\"Test.Truck\",\"class\":\"Truck\",\"maxSpawns\":1,\"ticketCost\":0,\"hullHealth\":100}]}," +
-            "\"ru\":{\"id\":\"ru\",\"name\":\"Russia\"}},\"active\":[\"ua\",\"ru\"],\"sideOneCount\":1},\"presets\":[]}";
-        Assert.True(MilsimLoadouts.SaveDownloadedPack("Vehicle Test", pack, out var result), result);
-        Assert.True(MilsimLoadouts.SetActivePack("Vehicle Test", out result), result);
-        var truck = MilsimLoadouts.GetFactionVehicles(MilsimTeam.Team1).Single();
+        var truck = UseVehiclePack("Test.Truck", "Test Truck", "Truck", 100);
 
         GameWorld.InstallCrate("Test.Jeep", "Test Jeep", () => Body("Test Jeep", new Vector3(2f, 2f, 3f)));
         var hand = GameWorld.LocalRig.physicsRig.rightHand;
         hand.AttachObject(Spawn("Test.Jeep", new Vector3(-6f, 1f, 0f)));
-        Assert.True(MilsimLoadouts.SaveGrabbedVehicle(MilsimTeam.Team1, out result), result);
+        Assert.True(MilsimLoadouts.SaveGrabbedVehicle(MilsimTeam.Team1, out var result), result);
         hand.DetachObject();
         Assert.StartsWith("Saved Test Jeep to ", result);
         Assert.EndsWith(" (unlimited, free)", result);
@@ -97,16 +117,51 @@ public sealed class VehicleTests : IDisposable
         Assert.True(drone.destroyed);
     }
 
+    [Fact]
+    public void ASeatedOccupantTakesOneHullSpallWoundInsteadOfTheBlastsFragmentsOrKnockdown()
+    {
+        GameWorld.InstallCrate("Test.Apc", "Test APC", () =>
+        {
+            var root = Body("Test APC", new Vector3(2f, 2f, 4f));
+            new GameObject("Seat").AddComponent<Seat>().transform.SetParent(root.transform, false);
+            return root;
+        });
+        var apc = UseVehiclePack("Test.Apc", "Test APC", "Apc", 5000);
+        Assert.True(MilsimLoadouts.SpawnFactionVehicleForRequester(MilsimTeam.Team1, apc, MilsimModule.GetLocalPlatformId(), out var result), result);
+        Host.Program.RunFrames(5);
+        _seat = UnityEngine.Object.FindObjectsOfType<Seat>().Single(s => s.GetComponentInParent<Poolee>()?.SpawnableCrate?.Barcode?.ID == "Test.Apc");
+        GameWorld.LocalRig.transform.position = _seat.transform.position;
+        _seat.IngressRig(GameWorld.LocalRig);
+
+        var output = new StringWriter();
+        var previous = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            Vector3 at = _seat.transform.position + Vector3.right * 3f;
+            Host.Program.Run(FormattableString.Invariant($"explode {at.x} {at.y + 1f} {at.z} 6"));
+            Host.Program.RunFrames(3);
+            Host.Program.Run("hit CHEST 30"); // within the hull's 0.4 s guard: the game's own hit is vetoed
+        }
+        finally { Console.SetOut(previous); }
+        var medical = output.ToString().Split('\n').Where(line => line.Contains("[Medical]")).ToList();
+        Assert.Equal("vehicle hull absorbed the blast", BlastCover.GetStatusLine());
+        Assert.Contains("Vehicle hull spall", Assert.Single(medical, line => line.Contains(" old from ")));
+        Assert.DoesNotContain(medical, line => line.Contains("Real damage intake"));
+        Assert.False(ExplosionModule.KnockdownActive);
+    }
+
     public void Dispose()
     {
+        _seat?.EgressRig(true);
         VehicleDamageModule.ClearAllWrecks(out _);
         foreach (var poolee in UnityEngine.Object.FindObjectsOfType<Poolee>().Where(p => p.SpawnableCrate?.Barcode?.ID?.StartsWith("Test.") == true && p.GetComponent<Rigidbody>()))
             UnityEngine.Object.Destroy(poolee.gameObject);
-        MilsimLoadouts.SetActivePack(_previous, out _);
-        string packs = Path.Combine(HostFixture.Root, "UserData", "GalriBex", "Milsim", "Packs");
-        File.Delete(Path.Combine(packs, "Vehicle Test.json"));
-        File.Delete(Path.Combine(packs, "Vehicle Test.meta.json"));
+        DropVehiclePack(_previous);
         UnityEngine.Object.Destroy(_ground);
+        Host.Program.RunFrames(9 * 90); // a blast's deafening fades
+        SuppressionFX.Reset();
+        MedicalModule.ResetLocalProfile("test end");
         Host.Program.RunFrames(2);
     }
 }

@@ -97,8 +97,10 @@ public sealed class VisualFxTests
         finally { UnityEngine.Object.Destroy(rifle); }
     }
 
-    [Fact]
-    public void OnASnowMapABlastLeavesACraterInTheSnow()
+    [Theory]
+    [InlineData(false)] // a blast leaves a crater
+    [InlineData(true)]  // a bullet leaves a print where it strikes the ground
+    public void OnASnowMapABlastOrABulletMarksTheSnow(bool shot)
     {
         HostFixture.BeginBehindTheLock();
         Host.Program.LoadLevel("Snow Range", "Host.SnowRange");
@@ -106,18 +108,22 @@ public sealed class VisualFxTests
         var ground = new GameObject("NML_Terrain");
         ground.transform.position = new Vector3(0f, -0.5f, 0f);
         ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+        if (shot) ground.AddComponent<ImpactProperties>();
+        Gun gun = shot ? BulletFxTests.LoadedRifle("Snow Rifle", new Vector3(6f, 1.5f, 6f), Quaternion.LookRotation(Vector3.down)) : null;
         try
         {
             Host.Program.RunFrames(90);
             static int Tiles() => int.Parse(SnowTrails.Status.Split(' ')[2]);
             Assert.StartsWith("active - ", SnowTrails.Status);
             int prints = Tiles();
-            Host.Program.Run("explode 9 0.2 9 4");
+            if (shot) gun.Fire();
+            else Host.Program.Run("explode 9 0.2 9 4");
             Host.Program.RunFrames(30);
             Assert.True(Tiles() > prints, SnowTrails.Status);
         }
         finally
         {
+            if (gun) UnityEngine.Object.Destroy(gun.gameObject);
             UnityEngine.Object.Destroy(snow);
             UnityEngine.Object.Destroy(ground);
             Host.Program.LoadLevel("Test Range", "Host.TestRange");
