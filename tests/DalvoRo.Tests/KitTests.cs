@@ -2,9 +2,6 @@ using DalvoRo.Modules.Milsim;
 using DalvoRo.Modules.PlayerLifecycle;
 using GameHost;
 using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.Data;
-using Il2CppSLZ.Marrow.Pool;
-using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
 using Xunit;
 
@@ -17,11 +14,7 @@ public sealed class KitTests : MilsimTestBase
     static GameObject SpawnSidearm(Vector3 at)
     {
         GameWorld.InstallCrate("Test.Sidearm", "Test Sidearm", () => GameWorld.BuildGun("Test Sidearm", GameWorld.CreateCartridge("9mm", 400f, 1f), SlotType.HIP).gameObject);
-        GameObject spawned = null;
-        var spawnable = new Spawnable { crateRef = new SpawnableCrateReference("Test.Sidearm") };
-        AssetSpawner.Register(spawnable);
-        AssetSpawner.Spawn(spawnable, at, Quaternion.identity, null, null, true, null, (Il2CppSystem.Action<GameObject>)(go => spawned = go), null);
-        return spawned;
+        return VehicleTests.Spawn("Test.Sidearm", at);
     }
 
     [Fact]

@@ -2,8 +2,6 @@ using DalvoRo.Modules.Milsim;
 using GameHost;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Data;
-using Il2CppSLZ.Marrow.Pool;
-using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
 using Xunit;
 
@@ -30,14 +28,7 @@ public sealed class LoadoutTests : IDisposable
         Assert.True(MilsimLoadouts.SetActivePack("Preset Test", out result), result);
     }
 
-    static GameObject SpawnRifle()
-    {
-        GameObject spawned = null;
-        var spawnable = new Spawnable { crateRef = new SpawnableCrateReference("Test.KitRifle") };
-        AssetSpawner.Register(spawnable);
-        AssetSpawner.Spawn(spawnable, Vector3.up, Quaternion.identity, null, null, true, null, (Il2CppSystem.Action<GameObject>)(go => spawned = go), null);
-        return spawned;
-    }
+    static GameObject SpawnRifle() => VehicleTests.Spawn("Test.KitRifle", Vector3.up);
 
     [Fact]
     public void HeldGearIsSavedAsAPresetRenamedGivenAmmoAndIssuedHolsteredWithThatAmmo()

@@ -172,34 +172,12 @@ public sealed class TwoPlayerRepairTests : IClassFixture<TwoPlayerTests.Cleanup>
         finally { EndLobby(); }
     }
 
-    /// <summary>A level's authored effect area (as WarTerrainTests lays it out) over a wide floor.</summary>
-    static GameObject[] EffectArea()
-    {
-        var root = new GameObject("NML_VfxSystem");
-        root.transform.position = new Vector3(-50f, -10f, -50f);
-        var manifest = new GameObject("Manifest");
-        manifest.transform.SetParent(root.transform, false);
-        var chunk = new GameObject("0000");
-        chunk.transform.SetParent(manifest.transform, false);
-        chunk.AddComponent<TextMesh>().text = "{\"schema\":1,\"seed\":1,\"columns\":1,\"rows\":1,\"map\":\"test\"," +
-            "\"min\":{\"x\":0,\"y\":0,\"z\":0},\"size\":{\"x\":100,\"y\":40,\"z\":100},\"wind\":{\"x\":0,\"y\":0,\"z\":0}," +
-            "\"intensity\":1,\"wet\":0,\"surfaces\":[1],\"trenches\":[]}";
-        var channels = new GameObject("Channels");
-        channels.transform.SetParent(root.transform, false);
-        foreach (var name in new[] { "BlastDust", "Smoke", "DirtClods", "TrenchDust", "ImpactDust", "MovementDust", "AmbientDust", "BushBits", "BushSnow" })
-            new GameObject(name).AddComponent<ParticleSystem>().transform.SetParent(channels.transform, false);
-        var ground = new GameObject("Ground");
-        ground.transform.position = new Vector3(0f, -0.5f, 0f);
-        ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
-        return new[] { root, ground };
-    }
-
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
     public void TheHostsBlastReachesAPlayerWhoseHelloNamedTheHostsLevel(bool sameLevel)
     {
-        var area = EffectArea();
+        var area = WarTerrainTests.EffectArea();
         DalvoRo.Modules.Milsim.WarTerrainVfx.OnLevelLoaded();
         LoopbackLobby.Host(0);
         try
@@ -227,44 +205,13 @@ public sealed class TwoPlayerRepairTests : IClassFixture<TwoPlayerTests.Cleanup>
         }
     }
 
-    /// <summary>An authored wall of two cells (as WarTerrainTests lays it out), bound the way the level-loaded step binds it.</summary>
-    static (GameObject, BoxCollider, BoxCollider) Wall()
-    {
-        var wall = new GameObject("DW_Brick_Repair");
-        wall.transform.position = new Vector3(-30f, 0f, -30f);
-        var mesh = new Mesh { name = "Wall" };
-        mesh.vertices = new[]
-        {
-            new Vector3(-1f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 2f, 0f), new Vector3(-1f, 2f, 0f),
-            new Vector3(0f, 0f, 0f), new Vector3(1f, 0f, 0f), new Vector3(1f, 2f, 0f), new Vector3(0f, 2f, 0f),
-        };
-        mesh.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 6, 5, 4, 7, 6 };
-        mesh.RecalculateBounds();
-        foreach (var part in new[] { "Intact", "Chunks" })
-        {
-            var go = new GameObject(part);
-            go.transform.SetParent(wall.transform, false);
-            go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>();
-        }
-        var cells = new GameObject("Cells");
-        cells.transform.SetParent(wall.transform, false);
-        var left = cells.AddComponent<BoxCollider>();
-        left.center = new Vector3(-0.5f, 1f, 0f);
-        left.size = new Vector3(1f, 2f, 0.3f);
-        var right = cells.AddComponent<BoxCollider>();
-        right.center = new Vector3(0.5f, 1f, 0f);
-        right.size = new Vector3(1f, 2f, 0.3f);
-        DalvoRo.Modules.Milsim.WarTerrainWalls.OnLevelLoaded();
-        return (wall, left, right);
-    }
-
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
     public void WallsHoldUntilThePlayerHasShakenHandsWithTheSameWallsThenTheHostsBreakReachesIt(bool sameWalls)
     {
-        var (wall, left, right) = Wall();
+        var (wall, left, right) = WarTerrainTests.Wall(new Vector3(-30f, 0f, -30f));
+        DalvoRo.Modules.Milsim.WarTerrainWalls.OnLevelLoaded();
         LoopbackLobby.Host(0);
         try
         {
@@ -307,7 +254,7 @@ public sealed class TwoPlayerRepairTests : IClassFixture<TwoPlayerTests.Cleanup>
     [Fact]
     public void AsAClientTheHostsSharedBlastShowsAndTheClientsOwnBlastLeavesItToTheHost()
     {
-        var area = EffectArea();
+        var area = WarTerrainTests.EffectArea();
         var smoke = area[0].GetComponentsInChildren<ParticleSystem>()[1];
         DalvoRo.Modules.Milsim.WarTerrainVfx.OnLevelLoaded();
         try
@@ -337,7 +284,8 @@ public sealed class TwoPlayerRepairTests : IClassFixture<TwoPlayerTests.Cleanup>
     [Fact]
     public void AsAClientTheHostsWallStateBreaksTheCellAndTheClientsOwnBlastDoesNot()
     {
-        var (wall, left, right) = Wall();
+        var (wall, left, right) = WarTerrainTests.Wall(new Vector3(-30f, 0f, -30f));
+        DalvoRo.Modules.Milsim.WarTerrainWalls.OnLevelLoaded();
         try
         {
             using var host = BobHosts();

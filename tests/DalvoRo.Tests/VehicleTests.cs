@@ -31,7 +31,8 @@ public sealed class VehicleTests : IDisposable
         GameWorld.LocalRig.transform.position = Vector3.zero;
     }
 
-    static GameObject Spawn(string barcode, Vector3 at)
+    /// <summary>Spawns the crate through the game's warehouse, as the game spawns one; the object made.</summary>
+    internal static GameObject Spawn(string barcode, Vector3 at)
     {
         GameObject spawned = null;
         var spawnable = new Spawnable { crateRef = new SpawnableCrateReference(barcode) };

@@ -24,6 +24,56 @@ public sealed class WarTerrainTests
         return part;
     }
 
+    /// <summary>An authored wall of two cells there: intact and chunk meshes, and a collider for each cell.</summary>
+    internal static (GameObject Wall, BoxCollider Left, BoxCollider Right) Wall(Vector3 at)
+    {
+        var wall = new GameObject("DW_Brick_Test");
+        wall.transform.position = at;
+        var mesh = new Mesh { name = "Wall" };
+        mesh.vertices = new[]
+        {
+            new Vector3(-1f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 2f, 0f), new Vector3(-1f, 2f, 0f),
+            new Vector3(0f, 0f, 0f), new Vector3(1f, 0f, 0f), new Vector3(1f, 2f, 0f), new Vector3(0f, 2f, 0f),
+        };
+        mesh.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 6, 5, 4, 7, 6 };
+        mesh.RecalculateBounds();
+        foreach (var part in new[] { "Intact", "Chunks" })
+        {
+            var go = new GameObject(part);
+            go.transform.SetParent(wall.transform, false);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>();
+        }
+        var cells = new GameObject("Cells");
+        cells.transform.SetParent(wall.transform, false);
+        var left = cells.AddComponent<BoxCollider>();
+        left.center = new Vector3(-0.5f, 1f, 0f);
+        left.size = new Vector3(1f, 2f, 0.3f);
+        var right = cells.AddComponent<BoxCollider>();
+        right.center = new Vector3(0.5f, 1f, 0f);
+        right.size = new Vector3(1f, 2f, 0.3f);
+        return (wall, left, right);
+    }
+
+    /// <summary>A level's authored effect area (manifest and particle channels) and a wide floor below it.</summary>
+    internal static GameObject[] EffectArea()
+    {
+        var root = new GameObject("NML_VfxSystem");
+        root.transform.position = new Vector3(-50f, -10f, -50f);
+        var manifest = new GameObject("Manifest");
+        manifest.transform.SetParent(root.transform, false);
+        var chunk = new GameObject("0000");
+        chunk.transform.SetParent(manifest.transform, false);
+        chunk.AddComponent<TextMesh>().text = "{\"schema\":1,\"seed\":1,\"columns\":1,\"rows\":1,\"map\":\"test\"," +
+            "\"min\":{\"x\":0,\"y\":0,\"z\":0},\"size\":{\"x\":100,\"y\":40,\"z\":100},\"wind\":{\"x\":0,\"y\":0,\"z\":0}," +
+            "\"intensity\":1,\"wet\":0,\"surfaces\":[1],\"trenches\":[]}";
+        var channels = new GameObject("Channels");
+        channels.transform.SetParent(root.transform, false);
+        foreach (var name in new[] { "BlastDust", "Smoke", "DirtClods", "TrenchDust", "ImpactDust", "MovementDust", "AmbientDust", "BushBits", "BushSnow" })
+            new GameObject(name).AddComponent<ParticleSystem>().transform.SetParent(channels.transform, false);
+        return new[] { root, Part("Ground", null, new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f)) };
+    }
+
     [Fact]
     public void BlastsNextToAnAuthoredTreeSnapItsBranchAndFellIt()
     {
@@ -56,32 +106,7 @@ public sealed class WarTerrainTests
     [Fact]
     public void ABlastAtOneCellOfAnAuthoredWallBreaksThatCellAndLeavesTheOther()
     {
-        var wall = new GameObject("DW_Brick_Test");
-        wall.transform.position = new Vector3(-30f, 0f, 30f);
-        var intact = new GameObject("Intact");
-        intact.transform.SetParent(wall.transform, false);
-        var mesh = new Mesh { name = "Wall" };
-        mesh.vertices = new[]
-        {
-            new Vector3(-1f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 2f, 0f), new Vector3(-1f, 2f, 0f),
-            new Vector3(0f, 0f, 0f), new Vector3(1f, 0f, 0f), new Vector3(1f, 2f, 0f), new Vector3(0f, 2f, 0f),
-        };
-        mesh.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 6, 5, 4, 7, 6 };
-        mesh.RecalculateBounds();
-        intact.AddComponent<MeshFilter>().sharedMesh = mesh;
-        intact.AddComponent<MeshRenderer>();
-        var chunks = new GameObject("Chunks");
-        chunks.transform.SetParent(wall.transform, false);
-        chunks.AddComponent<MeshFilter>().sharedMesh = mesh;
-        chunks.AddComponent<MeshRenderer>();
-        var cells = new GameObject("Cells");
-        cells.transform.SetParent(wall.transform, false);
-        var left = cells.AddComponent<BoxCollider>();
-        left.center = new Vector3(-0.5f, 1f, 0f);
-        left.size = new Vector3(1f, 2f, 0.3f);
-        var right = cells.AddComponent<BoxCollider>();
-        right.center = new Vector3(0.5f, 1f, 0f);
-        right.size = new Vector3(1f, 2f, 0.3f);
+        var (wall, left, right) = Wall(new Vector3(-30f, 0f, 30f));
         try
         {
             WarTerrainWalls.OnLevelLoaded();
@@ -101,20 +126,8 @@ public sealed class WarTerrainTests
     [Fact]
     public void ABlastInsideTheLevelsAuthoredEffectAreaRaisesSmokeAndGroundDust()
     {
-        var root = new GameObject("NML_VfxSystem");
-        root.transform.position = new Vector3(-50f, -10f, -50f);
-        var manifest = new GameObject("Manifest");
-        manifest.transform.SetParent(root.transform, false);
-        var chunk = new GameObject("0000");
-        chunk.transform.SetParent(manifest.transform, false);
-        chunk.AddComponent<TextMesh>().text = "{\"schema\":1,\"seed\":1,\"columns\":1,\"rows\":1,\"map\":\"test\"," +
-            "\"min\":{\"x\":0,\"y\":0,\"z\":0},\"size\":{\"x\":100,\"y\":40,\"z\":100},\"wind\":{\"x\":0,\"y\":0,\"z\":0}," +
-            "\"intensity\":1,\"wet\":0,\"surfaces\":[1],\"trenches\":[]}";
-        var channels = new GameObject("Channels");
-        channels.transform.SetParent(root.transform, false);
-        var systems = new[] { "BlastDust", "Smoke", "DirtClods", "TrenchDust", "ImpactDust", "MovementDust", "AmbientDust", "BushBits", "BushSnow" }
-            .Select(name => { var go = new GameObject(name); go.transform.SetParent(channels.transform, false); return go.AddComponent<ParticleSystem>(); }).ToArray();
-        var ground = Part("Ground", null, new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f));
+        var area = EffectArea();
+        var systems = area[0].GetComponentsInChildren<ParticleSystem>();
         try
         {
             WarTerrainVfx.OnLevelLoaded();
@@ -126,8 +139,7 @@ public sealed class WarTerrainTests
         }
         finally
         {
-            UnityEngine.Object.Destroy(root);
-            UnityEngine.Object.Destroy(ground);
+            foreach (var go in area) UnityEngine.Object.Destroy(go);
             Host.Program.RunFrames(1);
             WarTerrainVfx.OnLevelLoaded();
         }
