@@ -1,8 +1,11 @@
+using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.VisualFX;
 using Il2CppSLZ.Interaction;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.VFX;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using Xunit;
 
 namespace DalvoRo.Tests;
@@ -97,8 +100,10 @@ public sealed class VisualFxTests
         finally { UnityEngine.Object.Destroy(rifle); }
     }
 
-    [Fact]
-    public void OnASnowMapABlastLeavesACraterInTheSnow()
+    [Theory]
+    [InlineData(false)] // a blast leaves a crater
+    [InlineData(true)]  // a bullet leaves a print where it strikes the ground
+    public void OnASnowMapABlastOrABulletMarksTheSnow(bool shot)
     {
         HostFixture.BeginBehindTheLock();
         Host.Program.LoadLevel("Snow Range", "Host.SnowRange");
@@ -106,23 +111,55 @@ public sealed class VisualFxTests
         var ground = new GameObject("NML_Terrain");
         ground.transform.position = new Vector3(0f, -0.5f, 0f);
         ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+        if (shot) ground.AddComponent<ImpactProperties>();
+        Gun gun = shot ? BulletFxTests.LoadedRifle("Snow Rifle", new Vector3(6f, 1.5f, 6f), Quaternion.LookRotation(Vector3.down)) : null;
         try
         {
             Host.Program.RunFrames(90);
             static int Tiles() => int.Parse(SnowTrails.Status.Split(' ')[2]);
             Assert.StartsWith("active - ", SnowTrails.Status);
             int prints = Tiles();
-            Host.Program.Run("explode 9 0.2 9 4");
+            if (shot) gun.Fire();
+            else Host.Program.Run("explode 9 0.2 9 4");
             Host.Program.RunFrames(30);
             Assert.True(Tiles() > prints, SnowTrails.Status);
         }
         finally
         {
+            if (gun) UnityEngine.Object.Destroy(gun.gameObject);
             UnityEngine.Object.Destroy(snow);
             UnityEngine.Object.Destroy(ground);
             Host.Program.LoadLevel("Test Range", "Host.TestRange");
-            DalvoRo.Modules.Medical.MedicalModule.ResetLocalProfile("test end");
+            MedicalModule.ResetLocalProfile("test end");
             Host.Program.RunFrames(30);
+        }
+    }
+
+    [Fact]
+    public void AHitTintsTheScreenRedWithAColourFringeThatFadesWithinASecond()
+    {
+        HostFixture.BeginBehindTheLock();
+        MedicalModule.ResetLocalProfile("test start");
+        Host.Program.RunFrames(6 * 90); // effects of earlier tests fade
+        try
+        {
+            Host.Program.Run("hit CHEST 30");
+            Host.Program.RunFrames(9);
+            Assert.Equal("URP post-process", VisualFXModule.ActiveBackendName);
+            var profile = GameObject.Find("GalriBex_VisualFX_Volume").GetComponent<Volume>().sharedProfile;
+            var colour = profile.components.OfType<ColorAdjustments>().Single();
+            var fringe = profile.components.OfType<ChromaticAberration>().Single();
+            Color filter = colour.colorFilter.value;
+            Assert.True(colour.active && filter.r == 1f && filter.g < 0.9f && filter.b == filter.g, filter.ToString());
+            Assert.True(fringe.active && fringe.intensity.value > 0.4f, fringe.intensity.value.ToString());
+            Host.Program.RunFrames(90);
+            Assert.False(colour.active);
+            Assert.False(fringe.active);
+        }
+        finally
+        {
+            MedicalModule.ResetLocalProfile("test end");
+            Host.Program.RunFrames(2);
         }
     }
 }
