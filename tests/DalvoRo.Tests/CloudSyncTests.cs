@@ -415,6 +415,54 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         return buffer.ToArray();
     }
 
+    /// <summary>The cloud's release of an asset pack built for the given handheld digest.</summary>
+    static void Publish(string release, byte[] pack, string digest)
+    {
+        File.WriteAllBytes(Path.Combine(release, "assets.zip"), pack);
+        File.WriteAllText(Path.Combine(release, "release.json"), "{\"version\":\"0.0.0\",\"channel\":\"assets\",\"assets\":\"assets.zip\",\"assetsVersion\":\"1.0.0\",\"assetsMinModVersion\":\"1.0.0\",\"assetsHandheldDigest\":\"" + digest + "\"}");
+    }
+
+    /// <summary>
+    /// A start missing the handheld flag assets checks for them at once and stages the released
+    /// pack; the next start installs it, and the flag page's check of it at that start passes.
+    /// </summary>
+    [Fact]
+    public void AStartMissingTheHandheldAssetsDownloadsThePackAndTheNextStartInstallsIt()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "dalvoro-assets-" + Guid.NewGuid().ToString("N")), release = Path.Combine(_cloud.Data, "release"), digest;
+        string cache = Path.Combine(root, "UserData", "GalriBex", "AssetDownloads");
+        using (var list = HandheldList()) digest = list.RootElement.GetProperty("assetDigest").GetString();
+        Directory.CreateDirectory(release);
+        Publish(release, AssetPack(true), digest);
+        Host.Program.SetPreference(root, "GalriBex_CloudSync", "ServiceUrl", _cloud.Url);
+        File.WriteAllLines(Path.Combine(root, "script.txt"), new[] { "wait 8", "quit" });
+        string Start()
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--root", root, "--frames", "10", "--script", Path.Combine(root, "script.txt") })
+                start.ArgumentList.Add(arg);
+            using var process = Process.Start(start);
+            var output = process.StandardOutput.ReadToEndAsync();
+            process.StandardError.ReadToEndAsync();
+            if (!process.WaitForExit(60000)) { process.Kill(true); Assert.Fail("the start did not end in time"); }
+            return output.Result;
+        }
+        try
+        {
+            Assert.Contains("Flag asset verification failed", Start());
+            Assert.True(File.Exists(Path.Combine(cache, "pending.json")));
+            string next = Start();
+            Assert.Contains("ASSET_INSTALL_COMPLETE", next);
+            Assert.DoesNotContain("Flag asset verification failed", next);
+            Assert.True(File.Exists(Path.Combine(cache, "installed.json")));
+        }
+        finally
+        {
+            File.Delete(Path.Combine(release, "release.json"));
+            Directory.Delete(root, true);
+        }
+    }
+
     /// <summary>
     /// A release naming the embedded handheld digest: its pack is downloaded and, when built for the
     /// embedded list, staged and installed through staging at the next start, after which the
@@ -431,9 +479,8 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         Directory.CreateDirectory(release);
         byte[] pack = AssetPack(embedded);
         string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pack)).ToLowerInvariant();
-        File.WriteAllBytes(Path.Combine(release, "assets.zip"), pack);
         File.Delete(Path.Combine(cache, "failure.json"));
-        File.WriteAllText(Path.Combine(release, "release.json"), "{\"version\":\"0.0.0\",\"channel\":\"assets\",\"assets\":\"assets.zip\",\"assetsVersion\":\"1.0.0\",\"assetsMinModVersion\":\"1.0.0\",\"assetsHandheldDigest\":\"" + digest + "\"}");
+        Publish(release, pack, digest);
         try
         {
             // An automatic check still running when the player asks puts the asked one off; the player asks again.

@@ -526,6 +526,10 @@ internal static class GalriBexAssetModule
                 : await UpdateManifestClient.FetchAsync(force, true, context).ConfigureAwait(false);
             if (!context.IsCurrent)
             {
+                // A check dropped because the service, token or cloud generation changed runs
+                // again at once under the current one.
+                _manual |= force;
+                _nextCheck = DateTime.UtcNow;
                 return;
             }
             if (release == null)
@@ -615,6 +619,8 @@ internal static class GalriBexAssetModule
                     if (!context.IsCurrent)
                     {
                         response.Dispose();
+                        _manual |= force;
+                        _nextCheck = DateTime.UtcNow;
                         return;
                     }
                     // When a paired session's download is refused, the rejection is reported and
