@@ -14,12 +14,18 @@
 //   move X Y Z                  move the local player's rig
 //   gun [NAME]                  put a gun with a loaded magazine in the right hand
 //   fire [N]                    fire the held gun N times (a frame between shots)
+//   eject | insert              the held gun's magazine comes out / a loose magazine is seated in it
+//   rack                        pull the held gun's slide
 //   hit PART DAMAGE [TYPE]      an attack on a body part (HEAD, CHEST, LEFTLOWERLEG, ...)
 //   explode X Y Z [RADIUS]      an explosion
 //   floor [Y]                   lay level ground (a wide flat box) with its top at height Y
 //   grab NAME                   the right hand grips the object named NAME; "release" lets go
 //   reach LEFT|RIGHT X Y Z      the hand moves to X right, Y up, Z forward of the headset (metres)
 //   trigger LEFT|RIGHT AXIS     that hand's controller trigger is held at AXIS (0 lets go)
+//   press LEFT|RIGHT KEYS [N]   that hand's face buttons are held for N frames (KEYS: A or X the lower,
+//                               B or Y the upper, both as AB or XY)
+//   walk X Y [N]                the left thumbstick is held at X right, Y forward for N frames: the rig walks
+//   jump                        the rig jumps from the ground and lands
 //   turn DEGREES FRAMES NAME    turn the jointed object NAME about its hinge axis over FRAMES frames
 //   put TARGET NAME             carry the object NAME to the object TARGET and release it there
 //   fall SPEED                  the player falls freely until SPEED m/s and lands
@@ -181,6 +187,21 @@ public static class Program
                 Console.WriteLine($"[Host] fired {gun.name}, {gun.magazine?.magazineState.AmmoCount} left");
                 break;
             }
+            case "eject":
+            case "insert":
+            case "rack":
+            {
+                Gun gun = rig.physicsRig.rightHand.m_CurrentAttachedGO ? rig.physicsRig.rightHand.m_CurrentAttachedGO.GetComponentInParent<Gun>() : null;
+                if (!gun) { Console.WriteLine("[Host] no gun in hand"); break; }
+                Magazine magazine = gun.magazine;
+                if (words[0] == "eject") magazine = GameWorld.EjectMagazine(gun);
+                else if (words[0] == "insert" && (magazine = UnityEngine.Object.FindObjectsOfType<Magazine>().Where(m => m && !m.transform.parent)
+                    .OrderBy(m => (m.transform.position - gun.transform.position).sqrMagnitude).FirstOrDefault())) GameWorld.InsertMagazine(gun, magazine);
+                else if (words[0] == "rack") gun.SlidePull();
+                Console.WriteLine($"[Host] {words[0]} {gun.name}: magazine " + (magazine ? $"with {magazine.magazineState.AmmoCount} rounds " : "none ")
+                    + (gun.magazine ? "in" : "out") + ", round " + (gun.chamberedCartridge ? "chambered" : "not chambered"));
+                break;
+            }
             case "hit":
             {
                 var part = Enum.Parse<PlayerDamageReceiver.BodyPart>(Arg(1, "CHEST"), true);
@@ -225,6 +246,37 @@ public static class Program
                 Console.WriteLine($"[Host] {Arg(1)} trigger at {Num(2)}");
                 break;
             }
+            case "press":
+            {
+                BaseController controller = Arg(1) == "LEFT" ? rig.openControllerRig.leftController : rig.openControllerRig.rightController;
+                string keys = Arg(2, "A");
+                controller._aButton = keys.IndexOfAny(['A', 'X']) >= 0;
+                controller._bButton = keys.IndexOfAny(['B', 'Y']) >= 0;
+                RunFrames((int)Num(3, 1));
+                controller._aButton = controller._bButton = false;
+                Console.WriteLine($"[Host] {Arg(1)} {keys} held for {(int)Num(3, 1)} frames");
+                break;
+            }
+            case "walk":
+            {
+                // The game's locomotion walks the rig by the left thumbstick once a frame; the stick is let go at the end.
+                BaseController stick = rig.openControllerRig.leftController;
+                Vector3 from = rig.transform.position;
+                int frames = (int)Num(3, 1);
+                for (int i = 0; i <= frames; i++)
+                {
+                    stick._thumbstickAxis = i < frames ? new Vector2(Num(1), Num(2)) : Vector2.zero;
+                    rig.remapHeptaRig.ApplyMovement(stick._thumbstickAxis, i < frames, FrameSeconds);
+                    RunFrames(1);
+                }
+                Console.WriteLine($"[Host] walked {Vector3.Distance(from, rig.transform.position):0.00} m in {frames} frames");
+                break;
+            }
+            case "jump":
+                rig.remapHeptaRig.Jump();
+                Console.WriteLine("[Host] jump: " + (rig.remapHeptaRig.jumping ? "jumped and landed" : "stayed on the ground"));
+                rig.remapHeptaRig.jumping = false;
+                break;
             case "release": rig.physicsRig.rightHand.DetachObject(); Console.WriteLine("[Host] released"); break;
             case "turn":
             {

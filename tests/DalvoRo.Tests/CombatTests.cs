@@ -96,19 +96,9 @@ public sealed class CombatTests
         try
         {
             WeaponJammingModule.ForceNextMajorJam = true;
-            gun.Fire();
-            Host.Program.RunFrames(2);
-            gun.SlidePull(); // with the magazine still in: ignored
-            Host.Program.RunFrames(20);
-            gun.Fire();
+            MedicalTests.Run("fire", "frames 2", "rack", "frames 20", "fire"); // the rack with the magazine still in is ignored
             Assert.Equal((0, 2), (gun.shotsFired, gun.dryFires));
-            Magazine magazine = GameWorld.EjectMagazine(gun);
-            Host.Program.RunFrames(2);
-            gun.SlidePull();
-            GameWorld.InsertMagazine(gun, magazine);
-            Host.Program.RunFrames(2);
-            gun.SlidePull();
-            gun.Fire();
+            MedicalTests.Run("eject", "frames 2", "rack", "insert", "frames 2", "rack", "fire");
             Assert.Equal(1, gun.shotsFired);
         }
         finally { Drop(gun); }
@@ -120,10 +110,8 @@ public sealed class CombatTests
         Gun gun = HoldGun();
         try
         {
-            Magazine magazine = GameWorld.EjectMagazine(gun);
-            Assert.Equal(29, magazine.magazineState.AmmoCount);
-            GameWorld.InsertMagazine(gun, magazine);
-            Assert.Equal(29, magazine.magazineState.AmmoCount);
+            Assert.Contains("magazine with 29 rounds out", MedicalTests.Run("eject"));
+            Assert.Contains("magazine with 29 rounds in", MedicalTests.Run("insert"));
         }
         finally { Drop(gun); }
     }

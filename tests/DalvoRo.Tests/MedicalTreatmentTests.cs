@@ -25,11 +25,7 @@ public sealed class MedicalTreatmentTests
 
     internal static void OpenWithBinding()
     {
-        var left = GameHost.GameWorld.LocalRig.openControllerRig.leftController;
-        left._aButton = true;
-        Host.Program.RunFrames(1);
-        left._aButton = false;
-        Host.Program.RunFrames(60);
+        MedicalTests.Run("press LEFT X", "frames 60");
         Assert.True(MedicalQuickMenu.IsOpen);
     }
 
@@ -43,16 +39,10 @@ public sealed class MedicalTreatmentTests
     public void EachDashboardBindingOpensTheMenuWithItsOwnGesture(int cycles, bool rightHand, bool lower, bool upper, int heldFrames, bool opens)
     {
         HostFixture.BeginBehindTheLock();
-        var rig = GameHost.GameWorld.LocalRig.openControllerRig;
-        var controller = rightHand ? rig.rightController : rig.leftController;
         try
         {
             for (int i = 0; i < cycles; i++) MedicalQuickMenuBinding.CycleBinding();
-            controller._aButton = lower;
-            controller._bButton = upper;
-            Host.Program.RunFrames(heldFrames);
-            controller._aButton = controller._bButton = false;
-            Host.Program.RunFrames(60);
+            MedicalTests.Run($"press {(rightHand ? "RIGHT" : "LEFT")} {(lower ? "A" : "")}{(upper ? "B" : "")} {heldFrames}", "frames 60");
             Assert.Equal(opens, MedicalQuickMenu.IsOpen);
         }
         finally

@@ -44,31 +44,18 @@ public sealed class WeightTests : MilsimTestBase
     [Fact]
     public void ARaisedRifleIsAimingAndSlowsTheWalkAndALoweredOneIsReadyAtFullSpeed()
     {
-        var rig = GameWorld.LocalRig.physicsRig;
-        var rifle = GameWorld.BuildGun("M4 Rifle", GameWorld.CreateCartridge("5.56mm", 900f, 1f), SlotType.SHOULDER);
-        rig.rightHand.AttachObject(rifle.triggerGrip.gameObject);
+        float Walk() { float z = RigAt.z; MedicalTests.Run("walk 0 1 90"); return RigAt.z - z; }
         try
         {
-            UnityEngine.Transform head = BoneLib.Player.Head;
-            for (int i = 0; i < 90; i++)
-            {
-                rig.rightHand.transform.SetPositionAndRotation(head.position + head.forward * 0.3f - UnityEngine.Vector3.up * 0.2f, head.rotation);
-                Host.Program.RunFrames(1);
-            }
+            MedicalTests.Run("gun", "reach RIGHT 0 -0.2 0.3", "frames 90");
             Assert.Equal(WeaponStance.Stance.Aiming, WeaponStance.Current);
             Assert.Equal(0.65f, WeaponStance.SpeedFactor, 0.01f);
-            for (int i = 0; i < 90; i++)
-            {
-                rig.rightHand.transform.SetPositionAndRotation(head.position - UnityEngine.Vector3.up * 0.7f, UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.down));
-                Host.Program.RunFrames(1);
-            }
+            float aiming = Walk();
+            MedicalTests.Run("reach RIGHT 0 -0.7 0", "frames 90");
             Assert.Equal(WeaponStance.Stance.Ready, WeaponStance.Current);
             Assert.Equal(1f, WeaponStance.SpeedFactor, 0.02f);
+            Assert.Equal(0.65f, aiming / Walk(), 0.02f);
         }
-        finally
-        {
-            rig.rightHand.DetachObject();
-            UnityEngine.Object.Destroy(rifle.gameObject);
-        }
+        finally { MedicalTests.Run("release"); }
     }
 }
