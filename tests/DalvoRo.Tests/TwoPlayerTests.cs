@@ -330,10 +330,12 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
             peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(Request(peer, MilsimRequestKind.JoinTeam, 1));
             peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(Request(peer, MilsimRequestKind.SetReady, 1));
             Assert.True(OtherPlayer.WaitFor(() => MilsimModule.GetTeam(OtherId) == MilsimTeam.Team1));
-            string state = null;
-            Assert.True(OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexMilsimStateHandler, GalriBexMilsimStateData>()
-                .Any(c => MilsimStateTransport.TryAccept(c.HostPlatformId, c.Payload, out state, out _) && state.Contains("choose a valid loadout first"))));
-            Assert.Matches(OtherId + @"\W+Bob\W", state);
+            // A roster change while the refusal's notice lives reaches the client in a snapshot its own check takes.
+            peer.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(Request(peer, MilsimRequestKind.JoinTeam, 2));
+            SnapshotWire wire = null;
+            Assert.True(OtherPlayer.WaitFor(() => peer.ReceivedModule<GalriBexMilsimStateHandler, GalriBexMilsimStateData>().Any(c => MilsimStateTransport.TryAccept(c.HostPlatformId,
+                c.Payload, out string state, out _) && SnapshotWire.TryParse(state, out wire, out _) && wire.Sections[1].Contains(OtherId + "\u001fBob\u001f2"))));
+            Assert.Contains("choose a valid loadout first", wire.Sections[13]);
             LeaveTeam(peer);
         }
         finally
