@@ -173,7 +173,7 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
     }
 
     [Fact]
-    public void TheHostRemovesAPackGunLeftFarFromEveryoneButNotOneBesideTheOtherPlayer()
+    public void TheHostRemovesAPackGunLeftFarFromEveryoneButNotOneBesideTheOtherPlayerOrSlungByHim()
     {
         LoopbackLobby.Host(0);
         int minutes = MilsimRules.AbandonedWeaponMinutes;
@@ -185,10 +185,12 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
             Assert.True(WaitFor(() => FusionSyncModule.NetworkSendReady && FusionSyncModule.Peers.Any(p => p.PlatformId == TwoPlayerTests.OtherId)));
             Assert.True(MilsimModule.SetAbandonedWeaponMinutes(2, out string result), result);
             Assert.True(MilsimModule.SetSessionActive(true, out result), result);
-            foreach (var at in new[] { bob + new Vector3(1f, 0.5f, 0f), new Vector3(-10f, 0.5f, -10f) })
+            foreach (var at in new[] { bob + new Vector3(1f, 0.5f, 0f), new Vector3(-10f, 0.5f, -10f), new Vector3(-10f, 0.5f, 10f) })
                 Assert.True(FusionSyncCompat.NetworkSpawn("Test.Rifle", at, Quaternion.identity));
-            Assert.True(WaitFor(() => peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse).Count(s => s.SpawnData.Barcode == "Test.Rifle") == 2));
+            Assert.True(WaitFor(() => peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse).Count(s => s.SpawnData.Barcode == "Test.Rifle") == 3));
             var rifles = peer.Received<SpawnResponseData>(NativeMessageTag.SpawnResponse).Where(s => s.SpawnData.Barcode == "Test.Rifle").ToList();
+            // Bob slings the third, left far from everyone.
+            peer.Send(NativeMessageTag.PlayerMetadata, RelayType.ToServer, NetWriter.Write(new PlayerMetadataData { SmallId = peer.SmallId, Key = SlingSyncFusion.Key, Value = rifles[2].EntityID + ":0" }));
             for (int second = 0; second < 130; second += 10)
             {
                 peer.SendModule<GalriBexFusionPresenceHandler, GalriBexFusionPresenceData>(TwoPlayerTests.Heartbeat(FusionSyncModule.ModuleVersion, bob));

@@ -854,6 +854,22 @@ namespace DalvoRo.Modules.Slings
 
         internal static bool SlungByOtherPlayer(UnityEngine.GameObject item)
         {
+            if (!item)
+            {
+                return false;
+            }
+
+            foreach (Entry entry in Entries)
+            {
+                // A remote sling matches as in ReleaseItem: the gun inside the item or the item
+                // inside the gun.
+                if (!entry.Local && entry.Gun && (entry.Gun.transform.IsChildOf(item.transform)
+                    || item.transform.IsChildOf(entry.Gun.transform)))
+                {
+                    return true;
+                }
+            }
+
             return false;
         }
 
