@@ -104,6 +104,41 @@ public sealed class WarTerrainTests
     }
 
     [Fact]
+    public void FiveRifleHitsSnapAThinBranchOfAnAuthoredTreeAtEveryRange()
+    {
+        Host.Program.Run("gun");
+        var hand = GameWorld.LocalRig.physicsRig.rightHand;
+        var gun = hand.m_CurrentAttachedGO.GetComponentInParent<Il2CppSLZ.Marrow.Gun>();
+        var ranges = new[] { 5.5f, 8.5f, 10.5f, 12.5f, 14.5f, 19.5f };
+        var snapped = new List<float>();
+        try
+        {
+            foreach (float range in ranges)
+            {
+                var tree = new GameObject("NML_Tree_Birch");
+                tree.transform.position = gun.firePointTransform.position + gun.firePointTransform.forward * range;
+                Part("Trunk", tree.transform, new Vector3(1f, 0f, 0.5f), new Vector3(0.3f, 8f, 0.3f));
+                var branch = Part("Branch_1", tree.transform, Vector3.zero, new Vector3(1.2f, 0.1f, 0.1f));
+                WarTerrainTrees.OnLevelLoaded();
+                Host.Program.Run("fire 5");
+                Host.Program.RunFrames(10);
+                if (branch.transform.parent != tree.transform) snapped.Add(range);
+                UnityEngine.Object.Destroy(tree);
+                UnityEngine.Object.Destroy(branch);
+                Host.Program.RunFrames(1);
+            }
+            Assert.Equal(ranges, snapped);
+        }
+        finally
+        {
+            hand.DetachObject();
+            UnityEngine.Object.Destroy(gun.gameObject);
+            Host.Program.RunFrames(1);
+            WarTerrainTrees.OnLevelLoaded();
+        }
+    }
+
+    [Fact]
     public void ABlastAtOneCellOfAnAuthoredWallBreaksThatCellAndLeavesTheOther()
     {
         var (wall, left, right) = Wall(new Vector3(-30f, 0f, 30f));

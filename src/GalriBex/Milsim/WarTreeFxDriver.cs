@@ -213,7 +213,11 @@ namespace GalriBex.Milsim
                 float t;
                 foreach (Branch branch in tree.branches)
                 {
-                    if (branch.broken || !Segment(a, b, branch.bounds, out t)) continue;
+                    // A scored segment ends on the branch surface, so the box gets the curtain's
+                    // round tolerance at the edges.
+                    Bounds box = branch.bounds;
+                    box.Expand(0.12f);
+                    if (branch.broken || !Segment(a, b, box, out t)) continue;
                     Vector3 hit = a + (b - a) * t;
                     Splinter(hit, back, strength);
                     branch.hp -= strength;
