@@ -16,7 +16,12 @@
 //   fire [N]                    fire the held gun N times (a frame between shots)
 //   hit PART DAMAGE [TYPE]      an attack on a body part (HEAD, CHEST, LEFTLOWERLEG, ...)
 //   explode X Y Z [RADIUS]      an explosion
-//   floor [Y]                   lay level ground (a wide flat box) with its top at height Y
+//   floor [Y] [SIZE]            lay level ground (a flat box SIZE metres wide, 4000 if not given) with its top at height Y
+//   box PATH X Y Z [SX SY SZ] [SHADER|particles|text TEXT]
+//                               place a box named by the last part of PATH (a/b/c: under a/b, made as empty
+//                               objects where missing) at X Y Z in its parent's frame, SX SY SZ metres in size
+//                               (without a size, an empty object); SHADER (a name with '/') gives it a material
+//                               of that shader, "particles" a particle system, "text" a text mesh with TEXT
 //   grab NAME                   the right hand grips the object named NAME; "release" lets go
 //   reach LEFT|RIGHT X Y Z      the hand moves to X right, Y up, Z forward of the headset (metres)
 //   trigger LEFT|RIGHT AXIS     that hand's controller trigger is held at AXIS (0 lets go)
@@ -198,9 +203,34 @@ public static class Program
             {
                 var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 floor.name = "Floor";
-                floor.transform.localScale = new Vector3(4000f, 1f, 4000f);
+                floor.transform.localScale = new Vector3(Num(2, 4000f), 1f, Num(2, 4000f));
                 floor.transform.position = new Vector3(0f, Num(1) - 0.5f, 0f);
-                Console.WriteLine($"[Host] floor at {Num(1)}");
+                Console.WriteLine($"[Host] floor at {Num(1)}, {Num(2, 4000f)} m wide");
+                break;
+            }
+            case "box":
+            {
+                string[] path = Arg(1, "Box").Split('/');
+                Transform parent = null;
+                foreach (string name in path[..^1])
+                {
+                    Transform next = parent ? parent.Find(name) : UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => !t.parent && t.name == name);
+                    if (!next) { next = new GameObject(name).transform; next.SetParent(parent, false); }
+                    parent = next;
+                }
+                // The box is sized by its mesh and collider, not by its scale, so children under it keep theirs.
+                bool sized = words.Length > 7 && float.TryParse(words[5], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _);
+                var size = sized ? new Vector3(Num(5), Num(6), Num(7)) : Vector3.zero;
+                GameObject box = sized ? GameObject.CreatePrimitive(PrimitiveType.Cube) : new GameObject();
+                box.name = path[^1];
+                box.transform.SetParent(parent, false);
+                box.transform.localPosition = new Vector3(Num(2), Num(3), Num(4));
+                if (sized) { box.GetComponent<MeshFilter>().sharedMesh.bounds = new Bounds(Vector3.zero, size); box.GetComponent<BoxCollider>().size = size; }
+                string extra = Arg(sized ? 8 : 5, "");
+                if (extra == "particles") box.AddComponent<ParticleSystem>();
+                else if (extra == "text") box.AddComponent<TextMesh>().text = string.Join(' ', words.Skip(sized ? 9 : 6));
+                else if (extra.Contains('/') && sized) box.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find(extra));
+                Console.WriteLine($"[Host] box {Arg(1)} at {box.transform.position}" + (sized ? $", {size}" : "") + (extra.Length > 0 ? ", " + extra : ""));
                 break;
             }
             case "grab":
