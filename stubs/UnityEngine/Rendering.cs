@@ -1,6 +1,11 @@
 // Stand-in for the engine's rendering types: renderers, meshes, materials, shaders, textures,
 // cameras, lights, Graphics, SystemInfo and UnityEngine.Rendering enums. Plain: they keep what is
-// set on them and record calls; nothing is drawn. Texture2D keeps its pixels (see Texture.cs).
+// set on them and record calls. Texture2D keeps its pixels (see Texture.cs). The one drawing is a
+// plain stand-in, not a renderer: Camera.Render clears a solid-colour camera's target, and an
+// orthographic camera with a target then fills, for each enabled, active renderer on a layer in
+// its culling mask, the rectangle its bounds cover in the view, farthest first, in its material's
+// colour (opaque) or, without a material, in a grey by height (the lowest top drawn black, the
+// highest white). No lighting, no meshes, no textures, no perspective drawing.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.Rendering;
 
@@ -272,7 +277,43 @@ namespace UnityEngine
         {
             RenderCount++;
             LastRenderFog = RenderSettings.fog;
-            if (targetTexture != null && clearFlags == CameraClearFlags.SolidColor) Array.Fill(targetTexture.Pixels, backgroundColor);
+            var target = targetTexture;
+            if (target == null) return;
+            if (clearFlags == CameraClearFlags.SolidColor) target.Fill(0, 0, target.W, target.H, backgroundColor);
+            if (orthographic) DrawBounds(target);
+        }
+
+        // Each renderer's bounds, projected into the orthographic view, as a filled rectangle of
+        // the pixels whose centres it covers, farthest first (by its nearest point).
+        void DrawBounds(Texture target)
+        {
+            Quaternion toView = Quaternion.Inverse(transform.rotation);
+            float halfHeight = orthographicSize, halfWidth = orthographicSize * aspect;
+            var boxes = new List<(int X0, int Y0, int X1, int Y1, float Near, float Top, Material Material)>();
+            foreach (var r in Object.FindObjectsOfType<Renderer>())
+            {
+                if (!r.isVisible || r.forceRenderingOff || (cullingMask & (1 << r.gameObject.layer)) == 0) continue;
+                Bounds b = r.bounds;
+                Vector3 min = Vector3.one * float.MaxValue, max = Vector3.one * float.MinValue;
+                for (int i = 0; i < 8; i++)
+                {
+                    Vector3 v = toView * (b.center + Vector3.Scale(b.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1)) - transform.position);
+                    min = Vector3.Min(min, v); max = Vector3.Max(max, v);
+                }
+                if (max.z < nearClipPlane || min.z > farClipPlane) continue;
+                int Px(float x, float half, int size) => Math.Clamp((int)MathF.Ceiling((x / half + 1f) * 0.5f * size - 0.5f), 0, size);
+                int x0 = Px(min.x, halfWidth, target.W), y0 = Px(min.y, halfHeight, target.H), x1 = Px(max.x, halfWidth, target.W), y1 = Px(max.y, halfHeight, target.H);
+                if (x0 < x1 && y0 < y1) boxes.Add((x0, y0, x1, y1, min.z, b.max.y, r.sharedMaterial));
+            }
+            var plain = boxes.Where(b => !b.Material).Select(b => b.Top).DefaultIfEmpty().ToArray();
+            float low = plain.Min(), range = plain.Max() - low;
+            foreach (var b in boxes.OrderByDescending(b => b.Near))
+            {
+                float grey = range > 0f ? (b.Top - low) / range : 0f;
+                Color c = b.Material ? b.Material.color : new Color(grey, grey, grey);
+                c.a = 1f;
+                target.Fill(b.X0, b.Y0, b.X1, b.Y1, c);
+            }
         }
     }
 
@@ -299,7 +340,7 @@ namespace UnityEngine
                 {
                     int sx = srcX + x, sy = srcY + y, dx = dstX + x, dy = dstY + y;
                     if (sx < src.W && sy < src.H && dx < dst.W && dy < dst.H && sx >= 0 && sy >= 0 && dx >= 0 && dy >= 0)
-                        dst.Pixels[dy * dst.W + dx] = src.Pixels[sy * src.W + sx];
+                        dst.Set(dy * dst.W + dx, src.Get(sy * src.W + sx));
                 }
         }
     }

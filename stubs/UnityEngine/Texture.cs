@@ -1,9 +1,10 @@
 // Stand-in for the engine's textures: Texture, Texture2D, RenderTexture and ImageConversion.
-// Textures keep their pixels (row 0 is the bottom row, as in the engine). Graphics.Blit copies
-// pixels between textures (resampled, the material is not run); ReadPixels reads the active
-// render texture; Camera.Render only clears its target to the background colour (solid-colour
-// cameras). ImageConversion reads and writes real PNG files
-// (8-bit grey, grey+alpha, RGB, RGBA and palette images, not interlaced).
+// Textures keep their pixels (row 0 is the bottom row, as in the engine): 8-bit colours for the
+// 8-bit four-channel formats (RGBA32 and ARGB32 textures, ARGB32 and Default render textures),
+// float colours for the others. Graphics.Blit copies pixels between textures (resampled, the
+// material is not run); ReadPixels reads the active render texture; Camera.Render clears its
+// target and draws plainly into it (see Rendering.cs). ImageConversion reads and writes real PNG
+// files (8-bit grey, grey+alpha, RGB, RGBA and palette images, not interlaced).
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -17,7 +18,9 @@ namespace UnityEngine
 
     public class Texture : Object
     {
+        // One of the two holds the pixels: Pixels32 for the 8-bit formats (EightBit), Pixels otherwise.
         internal Color[] Pixels = new Color[0];
+        internal Color32[] Pixels32;
         internal int W, H;
         public virtual int width { get => W; set => Resize(value, H); }
         public virtual int height { get => H; set => Resize(W, value); }
@@ -25,17 +28,39 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public int anisoLevel { get; set; } = 1;
         public virtual bool isReadable => true;
+        internal virtual bool EightBit => false;
+        // A destroyed texture lets its pixels go (destroyed objects stay listed until they are many).
+        internal override void OnDestroyNow() { Pixels = new Color[0]; Pixels32 = null; W = H = 0; }
+        internal Color Get(int i) => Pixels32 != null ? Pixels32[i] : Pixels[i];
+        internal void Set(int i, Color c) { if (Pixels32 != null) Pixels32[i] = c; else Pixels[i] = c; }
         internal void Resize(int w, int h)
         {
-            var n = new Color[Math.Max(0, w) * Math.Max(0, h)];
-            for (int y = 0; y < Math.Min(h, H); y++) Array.Copy(Pixels, y * W, n, y * w, Math.Min(w, W));
-            Pixels = n; W = w; H = h;
+            Color[] pixels = Pixels; Color32[] pixels32 = Pixels32; int oldW = W, oldH = H, n = Math.Max(0, w) * Math.Max(0, h);
+            Pixels = EightBit ? new Color[0] : new Color[n];
+            Pixels32 = EightBit ? new Color32[n] : null;
+            W = w; H = h;
+            for (int y = 0; y < Math.Min(h, oldH); y++)
+                for (int x = 0; x < Math.Min(w, oldW); x++) Set(y * w + x, pixels32 != null ? pixels32[y * oldW + x] : pixels[y * oldW + x]);
+        }
+        /// <summary>Copies count pixels of src from index from to this texture at index to.</summary>
+        internal void CopyRow(Texture src, int from, int to, int count)
+        {
+            if (src.Pixels32 != null && Pixels32 != null) Array.Copy(src.Pixels32, from, Pixels32, to, count);
+            else if (src.Pixels32 == null && Pixels32 == null) Array.Copy(src.Pixels, from, Pixels, to, count);
+            else for (int i = 0; i < count; i++) Set(to + i, src.Get(from + i));
+        }
+        /// <summary>Fills the pixels x0..x1-1 of the rows y0..y1-1 with the colour.</summary>
+        internal void Fill(int x0, int y0, int x1, int y1, Color c)
+        {
+            for (int y = y0; y < y1; y++)
+                if (Pixels32 != null) Pixels32.AsSpan(y * W + x0, x1 - x0).Fill(c);
+                else Pixels.AsSpan(y * W + x0, x1 - x0).Fill(c);
         }
         internal Color Sample(float u, float v)
         {
             if (W == 0 || H == 0) return Color.clear;
             int x = Math.Clamp((int)(u * W), 0, W - 1), y = Math.Clamp((int)(v * H), 0, H - 1);
-            return Pixels[y * W + x];
+            return Get(y * W + x);
         }
         // Each pixel takes the source at its UV times scale plus offset (nearest pixel).
         internal void CopyFrom(Texture src) => CopyFrom(src, Vector2.one, Vector2.zero);
@@ -43,7 +68,7 @@ namespace UnityEngine
         {
             for (int y = 0; y < H; y++)
                 for (int x = 0; x < W; x++)
-                    Pixels[y * W + x] = src.Sample((x + 0.5f) / W * scale.x + offset.x, (y + 0.5f) / H * scale.y + offset.y);
+                    Set(y * W + x, src.Sample((x + 0.5f) / W * scale.x + offset.x, (y + 0.5f) / H * scale.y + offset.y));
         }
     }
 
@@ -51,22 +76,23 @@ namespace UnityEngine
     {
         static Texture2D _white;
         public static Texture2D whiteTexture => _white ??= Filled(Color.white);
-        static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); Array.Fill(t.Pixels, c); return t; }
+        static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); t.Fill(0, 0, 4, 4, c); return t; }
 
         bool _readable = true;
         public TextureFormat format { get; private set; }
         public override bool isReadable => _readable;
+        internal override bool EightBit => format is TextureFormat.RGBA32 or TextureFormat.ARGB32;
         public int ApplyCount { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
         {
-            Resize(width, height);
             this.format = format;
+            Resize(width, height);
         }
 
-        public Color GetPixel(int x, int y) => Pixels[Wrap(y, H) * W + Wrap(x, W)];
+        public Color GetPixel(int x, int y) => Get(Wrap(y, H) * W + Wrap(x, W));
         int Wrap(int v, int n) => wrapMode == TextureWrapMode.Repeat ? ((v % n) + n) % n : Math.Clamp(v, 0, n - 1);
         public Color GetPixelBilinear(float u, float v)
         {
@@ -74,11 +100,11 @@ namespace UnityEngine
             int x = (int)MathF.Floor(fx), y = (int)MathF.Floor(fy); float tx = fx - x, ty = fy - y;
             return Color.Lerp(Color.Lerp(GetPixel(x, y), GetPixel(x + 1, y), tx), Color.Lerp(GetPixel(x, y + 1), GetPixel(x + 1, y + 1), tx), ty);
         }
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < W && y < H) Pixels[y * W + x] = c; }
-        public Il2CppStructArray<Color> GetPixels() => (Color[])Pixels.Clone();
-        public void SetPixels(Il2CppStructArray<Color> colors) { for (int i = 0; i < Pixels.Length && i < colors.Length; i++) Pixels[i] = colors[i]; }
-        public Il2CppStructArray<Color32> GetPixels32() => Pixels.Select(c => (Color32)c).ToArray();
-        public void SetPixels32(Il2CppStructArray<Color32> colors) { for (int i = 0; i < Pixels.Length && i < colors.Length; i++) Pixels[i] = colors[i]; }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < W && y < H) Set(y * W + x, c); }
+        public Il2CppStructArray<Color> GetPixels() => Pixels32?.Select(c => (Color)c).ToArray() ?? Pixels;
+        public void SetPixels(Il2CppStructArray<Color> colors) { for (int i = 0; i < W * H && i < colors.Length; i++) Set(i, colors[i]); }
+        public Il2CppStructArray<Color32> GetPixels32() => Pixels32 ?? Pixels.Select(c => (Color32)c).ToArray();
+        public void SetPixels32(Il2CppStructArray<Color32> colors) { for (int i = 0; i < W * H && i < colors.Length; i++) Set(i, colors[i]); }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { ApplyCount++; if (makeNoLongerReadable) _readable = false; }
@@ -88,12 +114,12 @@ namespace UnityEngine
         {
             var src = RenderTexture.active;
             if (src == null) return;
-            for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++)
-                {
-                    int sx = (int)source.x + x, sy = (int)source.y + y;
-                    if (sx >= 0 && sy >= 0 && sx < src.W && sy < src.H) SetPixel(destX + x, destY + y, src.Pixels[sy * src.W + sx]);
-                }
+            int sx = (int)source.x, x0 = Math.Max(0, Math.Max(-sx, -destX)), x1 = Math.Min((int)source.width, Math.Min(src.W - sx, W - destX));
+            for (int y = 0; y < (int)source.height && x1 > x0; y++)
+            {
+                int sy = (int)source.y + y, dy = destY + y;
+                if (sy >= 0 && sy < src.H && dy >= 0 && dy < H) CopyRow(src, sy * src.W + sx + x0, dy * W + destX + x0, x1 - x0);
+            }
         }
 
         public void LoadRawTextureData(IntPtr data, int size)
@@ -106,11 +132,11 @@ namespace UnityEngine
         {
             var b = data.ToArray();
             int stride = format switch { TextureFormat.Alpha8 => 1, TextureFormat.RGB24 => 3, TextureFormat.RFloat => 4, TextureFormat.RGBAHalf => 8, TextureFormat.RGBAFloat => 16, _ => 4 };
-            if (b.Length < Pixels.Length * stride) throw new ArgumentException("Not enough data provided (" + b.Length + " bytes)");
-            for (int i = 0; i < Pixels.Length; i++)
+            if (b.Length < W * H * stride) throw new ArgumentException("Not enough data provided (" + b.Length + " bytes)");
+            for (int i = 0; i < W * H; i++)
             {
                 int o = i * stride;
-                Pixels[i] = format switch
+                Set(i, format switch
                 {
                     TextureFormat.Alpha8 => new Color(1, 1, 1, b[o] / 255f),
                     TextureFormat.RGB24 => new Color32(b[o], b[o + 1], b[o + 2], 255),
@@ -119,13 +145,13 @@ namespace UnityEngine
                     TextureFormat.RGBAHalf => new Color((float)BitConverter.ToHalf(b, o), (float)BitConverter.ToHalf(b, o + 2), (float)BitConverter.ToHalf(b, o + 4), (float)BitConverter.ToHalf(b, o + 6)),
                     TextureFormat.RGBAFloat => new Color(BitConverter.ToSingle(b, o), BitConverter.ToSingle(b, o + 4), BitConverter.ToSingle(b, o + 8), BitConverter.ToSingle(b, o + 12)),
                     _ => new Color32(b[o], b[o + 1], b[o + 2], b[o + 3]),
-                };
+                });
             }
         }
 
         internal void SetDecoded(int w, int h, Color32[] pixels)
         {
-            W = w; H = h; Pixels = pixels.Select(p => (Color)p).ToArray();
+            W = w; H = h; Pixels = new Color[0]; Pixels32 = pixels;
             format = TextureFormat.RGBA32;
         }
     }
@@ -140,7 +166,8 @@ namespace UnityEngine
         public bool autoGenerateMips { get; set; } = true;
         public bool Created { get; private set; }
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { Resize(width, height); this.depth = depth; this.format = format; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.format = format; Resize(width, height); this.depth = depth; }
+        internal override bool EightBit => format is RenderTextureFormat.ARGB32 or RenderTextureFormat.Default;
         public RenderTexture(RenderTexture source) : this(source.width, source.height, source.depth, source.format) { antiAliasing = source.antiAliasing; }
         public bool Create() => Created = true;
         public void Release() => Created = false;
@@ -150,7 +177,7 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        public static Il2CppStructArray<byte> EncodeToPNG(Texture2D tex) => Png.Encode(tex.W, tex.H, tex.Pixels);
+        public static Il2CppStructArray<byte> EncodeToPNG(Texture2D tex) => Png.Encode(tex);
         public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data) => LoadImage(tex, data, false);
         public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable)
         {
@@ -188,18 +215,22 @@ namespace UnityEngine
             System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(n, Crc(t, data)); s.Write(n);
         }
 
-        internal static byte[] Encode(int w, int h, Color[] pixels)
+        internal static byte[] Encode(Texture tex)
         {
+            int w = tex.W, h = tex.H;
             var ihdr = new byte[13];
             System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr, w);
             System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), h);
             ihdr[8] = 8; ihdr[9] = 6;
             var raw = new MemoryStream();
+            // Each row (filter byte 0, then RGBA bytes) goes to the deflate stream whole.
+            var line = new byte[1 + w * 4];
             using (var z = new ZLibStream(raw, CompressionLevel.Optimal, true))
                 for (int row = h - 1; row >= 0; row--)
                 {
-                    z.WriteByte(0);
-                    for (int x = 0; x < w; x++) { Color32 c = pixels[row * w + x]; z.WriteByte(c.r); z.WriteByte(c.g); z.WriteByte(c.b); z.WriteByte(c.a); }
+                    if (tex.Pixels32 != null) MemoryMarshal.AsBytes(tex.Pixels32.AsSpan(row * w, w)).CopyTo(line.AsSpan(1));
+                    else for (int x = 0; x < w; x++) MemoryMarshal.Write(line.AsSpan(1 + x * 4), (Color32)tex.Pixels[row * w + x]);
+                    z.Write(line);
                 }
             var png = new MemoryStream();
             png.Write(Signature);

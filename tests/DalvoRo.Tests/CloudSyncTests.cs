@@ -293,11 +293,15 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         }
     }
 
+    /// <summary>Lays ground and two walls on it through the start's lines.</summary>
+    static void LayWalls(string floor) { foreach (var line in new[] { floor, "box Wall_East 10 3 10 2 6 20", "box Wall_West -15 2 -5 2 4 16" }) Host.Program.Run(line); }
+
+    static void ClearWalls() { foreach (var name in new[] { "Floor", "Wall_East", "Wall_West" }) UnityEngine.Object.Destroy(UnityEngine.GameObject.Find(name)); }
+
     [Fact]
-    public void TheLoadedLevelIsCapturedAndItsDiscoveryUploaded()
+    public void TheLoadedLevelIsCapturedAndItsDiscoveryAndOverviewUploaded()
     {
-        var floor = new UnityEngine.GameObject("Level Floor") { isStatic = true };
-        floor.AddComponent<UnityEngine.BoxCollider>().size = new UnityEngine.Vector3(80f, 1f, 60f);
+        LayWalls("floor 0 100");
         try
         {
             Pair();
@@ -308,10 +312,9 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
             Assert.True(File.Exists(Path.Combine(folder, "overview.png")), result);
             var package = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "package.json")));
             Assert.Equal("Host.TestRange", package["mapId"].GetValue<string>());
-            JsonNode map = null;
-            Pump(() => (map = _cloud.Get("/website/maps")["maps"].AsArray().FirstOrDefault(m => m["mapId"].GetValue<string>() == "Host.TestRange")) != null);
+            Pump(() => _cloud.Get("/website/maps")["maps"].AsArray().Any(m => m["mapId"].GetValue<string>() == "Host.TestRange" && m["hasOverview"].GetValue<bool>()));
         }
-        finally { UnityEngine.Object.Destroy(floor); }
+        finally { ClearWalls(); }
     }
 
     [Theory]
@@ -326,11 +329,12 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
     }
 
     [Fact]
-    public void AMatchIsRecordedAutosavedEndedAndUploadedAndALeftoverIsClosedAsAbandoned()
+    public void AMatchOnGroundWithWallsIsRecordedWithItsMapAutosavedEndedAndUploadedAndALeftoverIsClosedAsAbandoned()
     {
         string token = Pair();
         Pump(() => GameplayStatisticsModule.StatisticsService == _cloud.Url);
         MilsimModule.LeaveTeam(out _);
+        LayWalls("floor");
         Assert.True(MilsimModule.SetSessionActive(true, out string started), started);
         string id = MatchRecordModule.CurrentMatchId, matches = Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Matches");
         string record = Path.Combine(matches, id, "match.json"), autosave;
@@ -341,8 +345,13 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
             autosave = File.ReadAllText(record);
             Assert.Contains("\"outcome\":\"in_progress\"", autosave);
         }
-        finally { Assert.True(MilsimModule.SetSessionActive(false, out string stopped), stopped); }
+        finally
+        {
+            Assert.True(MilsimModule.SetSessionActive(false, out string stopped), stopped);
+            ClearWalls();
+        }
         Assert.DoesNotContain("in_progress", File.ReadAllText(record));
+        Assert.True(File.Exists(Path.Combine(matches, id, "map.png")));
         Pump(() => File.Exists(Path.Combine(matches, id, ".cloud-record-uploaded")));
 
         // A record a crash left in progress is closed as abandoned at the next start and uploaded.
@@ -353,7 +362,8 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         Assert.Contains("\"outcome\":\"abandoned\"", File.ReadAllText(Path.Combine(matches, leftover, "match.json")));
         Pump(() => File.Exists(Path.Combine(matches, leftover, ".cloud-record-uploaded")));
         var items = _cloud.Get("/api/galribex/milsim/matches/inventory?limit=200", token)["items"].AsArray();
-        Assert.True(items.Single(i => i["matchId"].GetValue<string>() == id)["isFinished"].GetValue<bool>());
+        var item = items.Single(i => i["matchId"].GetValue<string>() == id);
+        Assert.True(item["isFinished"].GetValue<bool>() && item["hasMap"].GetValue<bool>(), item.ToJsonString());
         Assert.True(items.Single(i => i["matchId"].GetValue<string>() == leftover)["isFinished"].GetValue<bool>());
     }
 
