@@ -1,5 +1,7 @@
 using DalvoRo.Modules.Medical;
+using DalvoRo.Modules.Milsim;
 using DalvoRo.Modules.PlayerLifecycle;
+using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
 using Xunit;
@@ -40,6 +42,20 @@ public sealed class MedicalMatchTests : MilsimTestBase
             Assert.Equal("B1 | S1 | K0 | M0 | IV0", MedicalModule.GetSupplyStatusLine());
         }
         finally { MedicalQuickMenu.Close("test end"); }
+    }
+
+    [Fact]
+    public void APlayerWhoPicksATeamOnTheDashboardAfterTheStartIsIssuedTheKitsSupplies()
+    {
+        Assert.True(MilsimModule.AddRespawnHere(MilsimTeam.Team1, out var result), result);
+        Assert.True(MilsimModule.SetSessionActive(true, out result), result);
+        DashboardTests.OpenHome();
+        try
+        {
+            foreach (var name in new[] { "HomeContinue", "GameTeam", "TeamPick_Team1", "TeamPick_Team1", "Back", "GameSupplies" }) DashboardTests.Press(name);
+            Assert.Equal("B2 | S1 | K0 | M1 | IV0", DashboardTests.Text("KitMedical_Detail"));
+        }
+        finally { UIRig.Instance.popUpMenu.Deactivate(); }
     }
 
     [Fact]

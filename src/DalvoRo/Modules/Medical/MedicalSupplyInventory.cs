@@ -19,7 +19,8 @@ namespace DalvoRo.Modules.Medical
         /// <summary>
         /// _initialized is set before issuing so the FormatSummary call below, which reads counts
         /// back through EnsureInitialized, does not re-enter this method. With a session but no
-        /// team, the map stays empty and every count reads 0.
+        /// team, the map stays empty and the kit is left unissued, so the first read with a team
+        /// issues it.
         /// </summary>
         internal static void ResetForDeployment()
         {
@@ -28,6 +29,7 @@ namespace DalvoRo.Modules.Medical
 
             if (!MilsimModule.SessionActive || MilsimModule.GetLocalTeam() == MilsimTeam.None)
             {
+                _initialized = false;
                 return;
             }
 
