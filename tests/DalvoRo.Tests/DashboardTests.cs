@@ -147,6 +147,23 @@ public sealed class DashboardTests : IDisposable
     }
 
     [Fact]
+    public void BackAfterTheKeyboardSavesOrCancelsLeavesThePageItReturnedTo()
+    {
+        OpenHome();
+        Press("Workspace_Host");
+        Press("SetupRules");
+        foreach (var close in new[] { "KeyboardSave", "Button_CANCEL" })
+        {
+            Press("HostRuleTab_MATCH");
+            Press("RuleHold_Value");
+            Press(close);
+            Press("Back");
+            Assert.Equal("<b>SETUP</b>", Text("PageTitle"));
+            Press("SetupRules");
+        }
+    }
+
+    [Fact]
     public void TheGeneralSettingsCycleTheMedicalMenuBindingRoundToWhereItStarted()
     {
         OpenHome();

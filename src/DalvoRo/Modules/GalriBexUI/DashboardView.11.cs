@@ -278,6 +278,7 @@ internal static partial class DashboardView
                     return;
                 }
                 MilsimFactions.SetFactionFlag(slot, entry.Code, out _feedback);
+                StepBackInHistory();
                 ShowPagePreservingFeedback(_flagPickerReturnPage);
             });
             TintButton(tile, active ? DashboardTheme.Orange : DashboardTheme.ButtonBrown, active ? 0.3f : 0.72f);

@@ -696,6 +696,16 @@ internal static partial class DashboardView
         UpdateFeedbackText();
     }
 
+    /// <summary>
+    /// Leaves a page opened on top of another (the keyboard, the flag picker) as Back does, so the
+    /// history does not record it as a step; the caller then shows the page it returns to.
+    /// </summary>
+    private static void StepBackInHistory()
+    {
+        _nextTransitionDirection = -1;
+        _navigationHistory.Back(BuildUiSnapshot());
+    }
+
     private static PageId GetParentPage(PageId page)
     {
         return FromUiPage(UiRouter.ParentPage(BuildUiSnapshot(), ToUiPage(page)));

@@ -357,6 +357,7 @@ internal static partial class DashboardView
         {
             // Dropping the callback means a cancelled edit can never be applied later.
             _keyboardSubmit = null;
+            StepBackInHistory();
             ShowPage(_keyboardReturnPage);
         });
         TintButton(CreateButton("KeyboardSave", new Vector2(135f, actionY), new Vector2(240f, 64f), _keyboardNumeric ? "SAVE VALUE" : "SAVE NAME", 20f, () =>
@@ -384,6 +385,7 @@ internal static partial class DashboardView
             // Same save-and-restore of _feedback as on the list page, so the callback's message
             // survives the page change.
             string message = _feedback;
+            StepBackInHistory();
             ShowPage(_keyboardReturnPage);
             _feedback = message;
             UpdateFeedbackText();
