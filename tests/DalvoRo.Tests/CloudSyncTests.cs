@@ -149,6 +149,20 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         Assert.DoesNotContain(token, Prefs());
     }
 
+    [Fact]
+    public void TheLockPanelLinksToTheServicesPairingPageWithTheCode()
+    {
+        AccessListTests.Apply("private");
+        Pump(() => !GalriBexCloudSyncModule.IsBusy);
+        GalriBexCloudSyncModule.BeginPairing();
+        Pump(() => GalriBexCloudSyncModule.PairingCode.Length > 0);
+        Host.Program.RunFrames(60);
+        string link = "Open " + _cloud.Url + "/milsim/pair?code=" + GalriBexCloudSyncModule.PairingCode + " on your phone";
+        string[] shown = UiTests.Texts("GalriBexBlacklistScreen");
+        GalriBexCloudSyncModule.Unpair();
+        Assert.Contains(shown, t => t.Contains(link));
+    }
+
     static List<string> LocalPresets() => MilsimLoadouts.ExportCloudSnapshot().Presets.Select(p => p.Name).ToList();
 
     /// <summary>Another device of the account saves a profile whose only preset is named "Website Pick".</summary>

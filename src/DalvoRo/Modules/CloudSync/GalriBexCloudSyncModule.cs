@@ -3679,8 +3679,9 @@ namespace DalvoRo.Modules.CloudSync
         }
 
         /// <summary>
-        /// An absolute pairing URL is used as given. A relative one is resolved against the service
-        /// root. No URL at all gives the default pairing page.
+        /// An absolute web (http or https) pairing URL is used as given. A relative one is resolved
+        /// against the service root, also where a path beginning with "/" parses as a file address.
+        /// No URL at all gives the default pairing page.
         /// </summary>
         private static string ResolvePairingUrl()
         {
@@ -3688,7 +3689,8 @@ namespace DalvoRo.Modules.CloudSync
                 return BuildUri("/milsim/pair").AbsoluteUri;
 
             Uri absoluteUri;
-            if (Uri.TryCreate(_pairingUrl.Trim(), UriKind.Absolute, out absoluteUri))
+            if (Uri.TryCreate(_pairingUrl.Trim(), UriKind.Absolute, out absoluteUri) &&
+                (absoluteUri.Scheme == Uri.UriSchemeHttp || absoluteUri.Scheme == Uri.UriSchemeHttps))
                 return absoluteUri.AbsoluteUri;
 
             return BuildUri(_pairingUrl.Trim()).AbsoluteUri;
