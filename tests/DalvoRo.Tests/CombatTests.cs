@@ -13,10 +13,10 @@ namespace DalvoRo.Tests;
 [Collection("host")]
 public sealed class CombatTests
 {
-    static Gun HoldGun()
+    static Gun HoldGun(string name = "")
     {
         HostFixture.BeginBehindTheLock();
-        Host.Program.Run("gun");
+        Host.Program.Run("gun " + name);
         Host.Program.RunFrames(10);
         return GameWorld.LocalRig.physicsRig.rightHand.m_CurrentAttachedGO.GetComponentInParent<Gun>();
     }
@@ -43,6 +43,19 @@ public sealed class CombatTests
             Assert.True(RecoilDynamicsModule.StatusLine.StartsWith("M4 Rifle | Rifle/Medium ammo"), RecoilDynamicsModule.StatusLine);
             Assert.Contains("heat 0.00", RecoilDynamicsModule.StatusLine);
             Assert.True(body.velocity.z < 0f, body.velocity.ToString());
+        }
+        finally { Drop(gun); }
+    }
+
+    [Fact]
+    public void AnM249FiringRifleRoundsIsAMachineGunOnMediumAmmo()
+    {
+        Gun gun = HoldGun("M249");
+        try
+        {
+            Host.Program.Run("fire");
+            Host.Program.RunFrames(6);
+            Assert.Equal((GalriBexWeaponType.MachineGun, GalriBexAmmoClass.Medium), (RecoilDynamicsModule.LastWeaponType, RecoilDynamicsModule.LastAmmoClass));
         }
         finally { Drop(gun); }
     }

@@ -173,7 +173,8 @@ internal static class RecoilProfileResolver
     {
         // Order matters because keys are plain substrings. "m4" sits inside "m40" and "556" inside
         // "sg550", so the heavy list must run before the medium one, and medium before light. A
-        // key added to a later list never wins over an earlier one.
+        // key added to a later list never wins over an earlier one. "m24" is matched as a whole
+        // word, as in WeaponClassifier, so "m249" and "m240" do not hit it.
         if (ContainsAny(
             text,
             "50 bmg", "50bmg", "12 7", "12 7x99", "338", "lapua", "barrett", "m82", "m107",
@@ -183,7 +184,8 @@ internal static class RecoilProfileResolver
             "m72", "javelin", "bazooka", "recoilless", "smaw", "nlaw", "maaws", "anti tank",
             "antitank", "7 62x51", "762x51", "7 62 nato", "308", "scar h", "scarh",
             "g3", "fal", "m14", "battle rifle", "battlerifle", "dmr", "marksman",
-            "sniper", "dragunov", "svd", "m24", "m40", "l96", "awm", "awp"))
+            "sniper", "dragunov", "svd", "m40", "l96", "awm", "awp")
+            || WeaponClassifier.ContainsToken(text, "m24"))
         {
             return GalriBexAmmoClass.Heavy;
         }

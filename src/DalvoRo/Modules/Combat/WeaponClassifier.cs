@@ -208,7 +208,7 @@ internal static class WeaponClassifier
     /// matches "law", while "lawn" and "mg42" do not match "law" and "mg". After a rejected hit the
     /// scan resumes past it.
     /// </summary>
-    private static bool ContainsToken(string text, string token)
+    internal static bool ContainsToken(string text, string token)
     {
         int index = 0;
         while ((index = text.IndexOf(token, index, System.StringComparison.Ordinal)) >= 0)
