@@ -290,7 +290,7 @@ internal static partial class DashboardView
         }
         CreatePager("FlagPicker", _flagPickerPage, flags.Length, PickerPageSize, -160f, page => { _flagPickerPage = page; ShowPage(PageId.MilsimFlagPicker); });
         // Back goes to the stored return page for the player and to the factions page for a team.
-        CreateButton("FlagPickerBack", new Vector2(0f, -214f), new Vector2(220f, 38f), "BACK", 12f, () => ShowPage(player ? _flagPickerReturnPage : PageId.MilsimFactionsPage));
+        CreateButton("FlagPickerBack", new Vector2(0f, -214f), new Vector2(220f, 38f), "BACK", 12f, () => { StepBackInHistory(); ShowPage(player ? _flagPickerReturnPage : PageId.MilsimFactionsPage); });
         CreateText("FlagHint", new Vector2(0f, -258f), new Vector2(540f, 24f), 10.5f, TextAlignmentOptions.Center, player ? "Picture for your grabbable flag and roster. Changes apply to the next flag you spawn." : "Country and community flags download once and stay cached. Upload community flags on flaghub.example.", DashboardTheme.TextDim);
         CreateFeedbackBar(-330f);
     }
