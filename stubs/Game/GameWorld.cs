@@ -1,7 +1,8 @@
 // Host hook of the game stand-in (not part of the game's own surface): the program that plays the
 // game's part builds the local player rig and the UI rig, installs spawnable crates, builds guns
-// and magazines, and advances the game's own per-frame work (projectiles in flight, vehicles, the
-// menu cursor) through this class. Game actions themselves are the game types' own methods
+// and magazines, holds the game's own content (its crates and ammo groups), and advances the game's
+// own per-frame work (projectiles in flight, vehicles, the menu cursor) through this class. Game
+// actions themselves are the game types' own methods
 // (Gun.Fire, Hand.AttachObject, InventorySlotReceiver.OnHandDrop, Poolee.Despawn, ...).
 using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;
@@ -18,12 +19,66 @@ namespace GameHost
     {
         public static RigManager LocalRig { get; private set; }
 
-        /// <summary>Builds the local player's rig (with the view camera, and the UI rig with the game's UI font, and the ammo pouch) with its feet at the position; the game does this in every level it loads.</summary>
+        /// <summary>The game's own ammo: the pouch's light, medium and heavy groups, and the launcher's rocket.</summary>
+        static readonly CartridgeData Light = CreateCartridge("9x19mm", 380f, 1f), Medium = CreateCartridge("5.56x45mm", 900f, 1f),
+            Heavy = CreateCartridge("7.62x51mm", 830f, 1.4f), Rocket = CreateCartridge("84mm rocket", 250f, 1f);
+        static readonly AmmoGroup[] AmmoGroups = { Group("Light", Light), Group("Medium", Medium), Group("Heavy", Heavy) };
+
+        /// <summary>The game's own content, installed before its first level: guns, a vehicle with a seat, an FPV drone and two avatars.</summary>
+        static GameWorld()
+        {
+            InstallCrate("Game.Rifle", "Rifle", () => LoadedGun("Rifle", Medium, SlotType.SHOULDER, 30));
+            InstallCrate("Game.Handgun", "Handgun", () => LoadedGun("Handgun", Light, SlotType.HIP, 15));
+            InstallCrate("Game.Launcher", "Rocket Launcher", () => LoadedGun("Rocket Launcher", Rocket, SlotType.SHOULDER, 1));
+            InstallCrate("Game.Truck", "Truck", () =>
+            {
+                GameObject truck = Body("Truck", new Vector3(2f, 2f, 4f));
+                Child(truck.transform, "Seat", new Vector3(-0.5f, 0.5f, 0f)).gameObject.AddComponent<Seat>();
+                return truck;
+            });
+            InstallCrate("Game.FpvDrone", "FPV Drone", () => Body("FPV Drone", new Vector3(0.4f, 0.1f, 0.4f)));
+            foreach (string title in new[] { "Soldier", "Civilian" })
+            {
+                var avatar = ScriptableObject.CreateInstance<AvatarCrate>();
+                avatar.name = avatar.Title = title;
+                avatar.Barcode = new Barcode("Game.Avatars." + title);
+                AssetWarehouse.Instance.AddCrate(avatar);
+            }
+        }
+
+        static AmmoGroup Group(string name, CartridgeData cartridge)
+        {
+            var group = ScriptableObject.CreateInstance<AmmoGroup>();
+            group.name = name;
+            group.cartridges = new[] { cartridge };
+            return group;
+        }
+
+        static GameObject LoadedGun(string name, CartridgeData cartridge, SlotType slot, int rounds)
+        {
+            Gun gun = BuildGun(name, cartridge, slot);
+            InsertMagazine(gun, BuildMagazine(cartridge, rounds));
+            gun.SlidePull();
+            return gun.gameObject;
+        }
+
+        /// <summary>A breakable rigid body with a box collider of the size.</summary>
+        static GameObject Body(string name, Vector3 size)
+        {
+            var root = new GameObject(name);
+            root.AddComponent<Rigidbody>();
+            root.AddComponent<BoxCollider>().size = size;
+            root.AddComponent<ObjectDestructible>();
+            return root;
+        }
+
+        /// <summary>Builds the local player's rig (with the view camera, and the UI rig with the game's UI font, and the ammo pouch with the game's ammo groups) with its feet at the position; the game does this in every level it loads.</summary>
         public static RigManager CreateLocalRig(Vector3 position)
         {
             LocalRig = CreateRig("[RigManager (Blank)]", position);
             LocalRig.health.isLocalPlayer = true;
             AmmoInventory.Instance = LocalRig.gameObject.AddComponent<AmmoInventory>();
+            (AmmoInventory.Instance.lightAmmoGroup, AmmoInventory.Instance.mediumAmmoGroup, AmmoInventory.Instance.heavyAmmoGroup) = (AmmoGroups[0], AmmoGroups[1], AmmoGroups[2]);
             // The player's view camera, with its render-pipeline data, sits on the headset.
             LocalRig.openControllerRig.headset.gameObject.AddComponent<Camera>().gameObject.tag = "MainCamera";
             LocalRig.openControllerRig.headset.gameObject.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();

@@ -1,7 +1,8 @@
 // Stands in for the game's spawning and pooling: Spawnable, AssetSpawner, the Poolee on every
 // spawned object, and the spawn gun (Il2CppSLZ.Marrow.Data, .Pool, Il2CppSLZ.Bonelab). A spawn runs
 // AssetSpawner.Spawn -> Poolee.OnSpawn -> Poolee.OnSpawnEvent -> the spawn callback; a despawn runs
-// Poolee.Despawn -> Poolee.OnDespawnEvent.
+// Poolee.Despawn -> Poolee.OnDespawnEvent; a copy taken from the pool again comes out with its guns
+// loaded as its crate made it.
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppSLZ.Marrow.Data;
@@ -36,9 +37,18 @@ namespace Il2CppSLZ.Marrow.Pool
             OnSpawnEvent();
         }
 
+        /// <summary>The guns' loads as the crate made them: a copy taken from the pool again comes out so loaded.</summary>
+        (Gun Gun, CartridgeData Chambered, int Rounds)[] _made;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnSpawnEvent()
         {
+            _made ??= GetComponentsInChildren<Gun>(true).Select(g => (g, g.chamberedCartridge, g.magazine ? g.magazine.magazineState.AmmoCount : 0)).ToArray();
+            foreach (var (gun, chambered, rounds) in _made)
+            {
+                gun.chamberedCartridge = chambered;
+                if (gun.magazine) gun.magazine.magazineState.SetCartridge(rounds);
+            }
             foreach (Magazine magazine in GetComponentsInChildren<Magazine>(true)) magazine.OnPoolInitialize();
         }
 

@@ -13,6 +13,8 @@
 //   level TITLE                 load a level (scene loaded/initialized, level loading/loaded)
 //   move X Y Z                  move the local player's rig
 //   gun [NAME]                  put a gun with a loaded magazine in the right hand
+//   spawn BARCODE [hand]        the spawn gun spawns the game's crate a metre in front of the right hand
+//                               ("hand": into the right hand); an avatar crate is put on instead
 //   fire [N]                    fire the held gun N times (a frame between shots)
 //   hit PART DAMAGE [TYPE]      an attack on a body part (HEAD, CHEST, LEFTLOWERLEG, ...)
 //   explode X Y Z [RADIUS]      an explosion
@@ -171,6 +173,28 @@ public static class Program
                 gun.SlidePull();
                 rig.physicsRig.rightHand.AttachObject(gun.triggerGrip.gameObject);
                 Console.WriteLine($"[Host] holding {gun.name}");
+                break;
+            }
+            case "spawn":
+            {
+                Transform head = rig.openControllerRig.headset;
+                var barcode = new Il2CppSLZ.Marrow.Warehouse.Barcode(Arg(1, ""));
+                if (Il2CppSLZ.Marrow.Warehouse.CrateFilterer.HasCrate<Il2CppSLZ.Marrow.Warehouse.AvatarCrate>(barcode) is { } avatar)
+                {
+                    rig.SwapAvatarCrate(avatar.Barcode.ID);
+                    Console.WriteLine($"[Host] wearing {avatar.Title} ({rig.avatarID})");
+                    break;
+                }
+                var spawnGun = new GameObject("Spawn Gun").AddComponent<SpawnGun>();
+                spawnGun.transform.SetPositionAndRotation(rig.physicsRig.rightHand.transform.position, Quaternion.LookRotation(head.forward));
+                spawnGun._selectedCrate = Il2CppSLZ.Marrow.Warehouse.CrateFilterer.HasCrate<Il2CppSLZ.Marrow.Warehouse.SpawnableCrate>(barcode);
+                spawnGun.SpawnCrate();
+                GameObject spawned = spawnGun.lastSpawned;
+                UnityEngine.Object.Destroy(spawnGun.gameObject);
+                if (!spawned) { Console.WriteLine($"[Host] spawn {Arg(1)}: not installed"); break; }
+                Gun held = spawned.GetComponent<Gun>();
+                if (Arg(2) == "hand") rig.physicsRig.rightHand.AttachObject(held ? held.triggerGrip.gameObject : spawned);
+                Console.WriteLine($"[Host] spawned {spawned.name} ({Arg(1)}) " + (Arg(2) == "hand" ? "in the right hand" : $"at {spawned.transform.position}"));
                 break;
             }
             case "fire":

@@ -196,6 +196,7 @@ public sealed class CombatTests
     {
         Gun gun = HoldGun();
         AmmoInventory inventory = AmmoInventory.Instance;
+        AmmoGroup medium = inventory.mediumAmmoGroup;
         try
         {
             CartridgeData strong = GameWorld.CreateCartridge("7.62mm", 700f, 1.5f);
@@ -204,7 +205,7 @@ public sealed class CombatTests
             inventory.mediumAmmoGroup.cartridges = new[] { gun.defaultCartridge, strong };
             WeaponNormalizerModule.OnSceneReady("test");
             Host.Program.RunFrames(100);
-            Assert.Equal("2 cartridge(s) normalized across ammo classes", WeaponNormalizerModule.StatusLine);
+            Assert.Equal("4 cartridge(s) normalized across ammo classes", WeaponNormalizerModule.StatusLine); // with the pouch's light and heavy rounds
             ProjectileData round = gun.defaultCartridge.projectile;
             Assert.Equal((700f, 0.02f, 1.5f), (round.startVelocity, round.mass, round.damageMultiplier));
             gun.Fire();
@@ -212,7 +213,7 @@ public sealed class CombatTests
         }
         finally
         {
-            inventory.mediumAmmoGroup = null;
+            inventory.mediumAmmoGroup = medium;
             WeaponNormalizerModule.OnSceneReady("test");
             Host.Program.RunFrames(100);
             Drop(gun);

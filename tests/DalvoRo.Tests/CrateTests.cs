@@ -30,10 +30,7 @@ public sealed class CrateTests : MilsimTestBase
     [Fact]
     public void TheLeftHandHeldAtTheOwnSpawnsResupplyCrateForTenSecondsRefillsTheKitsAmmo()
     {
-        var cartridge = GameWorld.CreateCartridge("5.56mm", 900f, 1f);
-        var light = ScriptableObject.CreateInstance<AmmoGroup>();
-        light.cartridges = new[] { cartridge };
-        AmmoInventory.Instance.lightAmmoGroup = light;
+        var cartridge = AmmoInventory.Instance.lightAmmoGroup.cartridges[0];
         Assert.True(MilsimLoadouts.SetPresetAmmo("Standard", MilsimTeam.Team1, 90, -1, -1, out var result), result);
         try
         {
@@ -50,7 +47,6 @@ public sealed class CrateTests : MilsimTestBase
         finally
         {
             MilsimLoadouts.SetPresetAmmo("Standard", MilsimTeam.Team1, -1, -1, -1, out _);
-            AmmoInventory.Instance.lightAmmoGroup = null;
             AmmoInventory.Instance.ClearAmmo();
         }
     }

@@ -47,14 +47,11 @@ public sealed class LoadoutTests : IDisposable
         Assert.True(MilsimLoadouts.SetPresetPlayerLimit("Marksman", MilsimTeam.Team1, 99, out result), result);
         Assert.Equal(64, MilsimLoadouts.GetPresetPlayerLimit("Marksman", MilsimTeam.Team1));
 
-        var light = ScriptableObject.CreateInstance<AmmoGroup>();
-        light.cartridges = new[] { _cartridge };
-        AmmoInventory.Instance.lightAmmoGroup = light;
         Assert.True(MilsimModule.JoinTeam(MilsimTeam.Team1, out result), result);
         Assert.True(MilsimModule.SetOwnLoadout("Marksman", out result), result);
         Assert.True(MilsimLoadouts.EquipLocal(out result), result);
         Host.Program.RunFrames(180);
-        Assert.Equal(60, AmmoInventory.Instance.GetCartridgeCount(_cartridge));
+        Assert.Equal(60, AmmoInventory.Instance.GetCartridgeCount(AmmoInventory.Instance.lightAmmoGroup.cartridges[0]));
         var issued = UnityEngine.Object.FindObjectsOfType<Gun>().Single(g => g.name == "Kit Rifle" && g.gameObject.activeInHierarchy);
         var holster = GameWorld.LocalRig.GetComponentsInChildren<InventorySlotReceiver>().Single(slot => slot._slottedWeapon && slot._slottedWeapon.GetComponentInParent<Gun>() == issued);
         Assert.NotNull(holster.transform.Find("GalriBex_StaticWeapon"));
@@ -64,7 +61,6 @@ public sealed class LoadoutTests : IDisposable
     {
         MilsimModule.LeaveTeam(out _);
         foreach (var gun in UnityEngine.Object.FindObjectsOfType<Gun>().Where(g => g.name == "Kit Rifle")) UnityEngine.Object.Destroy(gun.gameObject);
-        AmmoInventory.Instance.lightAmmoGroup = null;
         AmmoInventory.Instance.ClearAmmo();
         MilsimLoadouts.SetActivePack(_previous, out _);
         File.Delete(Path.Combine(HostFixture.Root, "UserData", "GalriBex", "Milsim", "Packs", "Preset Test.json"));
