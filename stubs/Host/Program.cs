@@ -160,6 +160,7 @@ public static class Program
         string Arg(int i, string fallback = null) => words.Length > i ? words[i] : fallback;
         float Num(int i, float fallback = 0f) => words.Length > i ? float.Parse(words[i], System.Globalization.CultureInfo.InvariantCulture) : fallback;
         RigManager rig = GameWorld.LocalRig;
+        Gun HeldGun() => rig.physicsRig.rightHand.m_CurrentAttachedGO ? rig.physicsRig.rightHand.m_CurrentAttachedGO.GetComponentInParent<Gun>() : null;
         switch (words[0])
         {
             case "frames": RunFrames((int)Num(1, 1)); break;
@@ -210,7 +211,7 @@ public static class Program
             }
             case "fire":
             {
-                Gun gun = rig.physicsRig.rightHand.m_CurrentAttachedGO ? rig.physicsRig.rightHand.m_CurrentAttachedGO.GetComponentInParent<Gun>() : null;
+                Gun gun = HeldGun();
                 if (!gun) { Console.WriteLine("[Host] no gun in hand"); break; }
                 for (int i = 0; i < (int)Num(1, 1); i++) { gun.Fire(); RunFrames(1); }
                 Console.WriteLine($"[Host] fired {gun.name}, {gun.magazine?.magazineState.AmmoCount} left");
@@ -220,7 +221,7 @@ public static class Program
             case "insert":
             case "rack":
             {
-                Gun gun = rig.physicsRig.rightHand.m_CurrentAttachedGO ? rig.physicsRig.rightHand.m_CurrentAttachedGO.GetComponentInParent<Gun>() : null;
+                Gun gun = HeldGun();
                 if (!gun) { Console.WriteLine("[Host] no gun in hand"); break; }
                 Magazine magazine = gun.magazine;
                 if (words[0] == "eject") magazine = GameWorld.EjectMagazine(gun);
