@@ -318,17 +318,37 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
         LayWalls("floor 0 100");
         try
         {
-            Pair();
-            // The website's "Refresh Website Map" waits for the upload that pairing queued.
-            string result = "";
-            Pump(() => GalriBexCloudSyncModule.RefreshCurrentMap(out result) || !result.Contains("in progress"));
-            var folder = Directory.GetDirectories(Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Milsim", "MapPackages")).OrderBy(Directory.GetLastWriteTimeUtc).Last();
-            Assert.True(File.Exists(Path.Combine(folder, "overview.png")), result);
-            var package = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "package.json")));
+            var package = RefreshWebsiteMap();
             Assert.Equal("Host.TestRange", package["mapId"].GetValue<string>());
             Pump(() => _cloud.Get("/website/maps")["maps"].AsArray().Any(m => m["mapId"].GetValue<string>() == "Host.TestRange" && m["hasOverview"].GetValue<bool>()));
         }
         finally { ClearWalls(); }
+    }
+
+    [Fact]
+    public void TheOverviewFramesTheBuildingsBeyondTheLevelsWalls()
+    {
+        foreach (var line in new[] { "floor 0 400", "box Level/WallNorth 0 5 120 200 10 4", "box Level/BuildingA -100 15 -60 40 30 30",
+            "box Level/BuildingB 110 4 -110 20 8 50", "box Level/WallWest -150 2.5 20 4 5 120", "box Level/BuildingC 60 10 20 20 20 20" })
+            Host.Program.Run(line);
+        try
+        {
+            var bounds = RefreshWebsiteMap()["boundsWorld"];
+            Assert.Equal("-152 120 -135 122", string.Join(" ", new[] { "minX", "maxX", "minZ", "maxZ" }.Select(k => Math.Round(bounds[k].GetValue<float>()))));
+        }
+        finally { foreach (var name in new[] { "Floor", "Level" }) UnityEngine.Object.Destroy(UnityEngine.GameObject.Find(name)); }
+    }
+
+    /// <summary>Pairs, presses MAP > Refresh Website Map and reads the overview package it captured.</summary>
+    JsonNode RefreshWebsiteMap()
+    {
+        Pair();
+        // The website's "Refresh Website Map" waits for the upload that pairing queued.
+        string result = "";
+        Pump(() => GalriBexCloudSyncModule.RefreshCurrentMap(out result) || !result.Contains("in progress"));
+        var folder = Directory.GetDirectories(Path.Combine(MelonEnvironment.UserDataDirectory, "GalriBex", "Milsim", "MapPackages")).OrderBy(Directory.GetLastWriteTimeUtc).Last();
+        Assert.True(File.Exists(Path.Combine(folder, "overview.png")), result);
+        return JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "package.json")));
     }
 
     [Theory]

@@ -592,9 +592,10 @@ internal static class MapAtlasCaptureModule
             if (go == null || !(bool)go) return false;
             string name = go.name?.ToLowerInvariant() ?? "";
             // Exclusions are checked before inclusions, so a name that matches both is rejected.
+            // The "ui" inside "building" is not a UI object.
             if (name.Contains("player") || name.Contains("avatar") || name.Contains("npc") ||
                 name.Contains("weapon") || name.Contains("gun") || name.Contains("magazine") ||
-                name.Contains("canvas") || name.Contains("ui") || name.Contains("particle") ||
+                name.Contains("canvas") || name.Replace("building", "").Contains("ui") || name.Contains("particle") ||
                 name.Contains("sky") || name.Contains("background"))
                 return false;
             // Anything under a Rigidbody can move, so it is not used to define the level extent.
