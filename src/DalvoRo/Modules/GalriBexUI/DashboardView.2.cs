@@ -697,13 +697,15 @@ internal static partial class DashboardView
     }
 
     /// <summary>
-    /// Leaves a page opened on top of another (the keyboard, the flag picker) as Back does, so the
-    /// history does not record it as a step; the caller then shows the page it returns to.
+    /// The Back step: the backward direction is set before the page changes, and the history is
+    /// given a fresh snapshot to choose the page it returns to. A page opened on top of another
+    /// (the keyboard, the flag picker) takes it too when it closes, so the history does not record
+    /// it as a step; its caller then shows the page it returns to.
     /// </summary>
-    private static void StepBackInHistory()
+    private static UiPageId StepBackInHistory()
     {
         _nextTransitionDirection = -1;
-        _navigationHistory.Back(BuildUiSnapshot());
+        return _navigationHistory.Back(BuildUiSnapshot());
     }
 
     private static PageId GetParentPage(PageId page)

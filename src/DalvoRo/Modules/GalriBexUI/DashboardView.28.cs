@@ -245,9 +245,7 @@ namespace DalvoRo.Modules.GalriBexUI
                 case UiActionId.Navigate:
                     return UiActionResult.Route(action.Page);
                 case UiActionId.Back:
-                    _nextTransitionDirection = -1;
-                    // The history is given a fresh snapshot to choose the page it returns to.
-                    return UiActionResult.Route(_navigationHistory.Back(BuildUiSnapshot()));
+                    return UiActionResult.Route(StepBackInHistory());
                 case UiActionId.GoHome:
                     _nextTransitionDirection = -1;
                     return UiActionResult.Route(UiPageId.Home);

@@ -108,11 +108,7 @@ namespace DalvoRo.Modules.GalriBexUI
                 18f,
                 delegate
                 {
-                    // The direction is set before ShowPage, so it is in place when the page
-                    // changes.
-                    _nextTransitionDirection = -1;
-                    // The current UI snapshot goes to the history together with the back step.
-                    ShowPage(FromUiPage(_navigationHistory.Back(BuildUiSnapshot())));
+                    ShowPage(FromUiPage(StepBackInHistory()));
                 }).GetComponentInChildren<TextMeshProUGUI>(true);
             // The button may have no TextMeshPro label. The tint is applied only when one is
             // found.
