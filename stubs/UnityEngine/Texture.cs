@@ -101,9 +101,9 @@ namespace UnityEngine
             return Color.Lerp(Color.Lerp(GetPixel(x, y), GetPixel(x + 1, y), tx), Color.Lerp(GetPixel(x, y + 1), GetPixel(x + 1, y + 1), tx), ty);
         }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < W && y < H) Set(y * W + x, c); }
-        public Il2CppStructArray<Color> GetPixels() => Pixels32?.Select(c => (Color)c).ToArray() ?? Pixels;
+        public Il2CppStructArray<Color> GetPixels() => Pixels32?.Select(c => (Color)c).ToArray() ?? (Color[])Pixels.Clone();
         public void SetPixels(Il2CppStructArray<Color> colors) { for (int i = 0; i < W * H && i < colors.Length; i++) Set(i, colors[i]); }
-        public Il2CppStructArray<Color32> GetPixels32() => Pixels32 ?? Pixels.Select(c => (Color32)c).ToArray();
+        public Il2CppStructArray<Color32> GetPixels32() => (Color32[])Pixels32?.Clone() ?? Pixels.Select(c => (Color32)c).ToArray();
         public void SetPixels32(Il2CppStructArray<Color32> colors) { for (int i = 0; i < W * H && i < colors.Length; i++) Set(i, colors[i]); }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
