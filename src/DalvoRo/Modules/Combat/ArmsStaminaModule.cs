@@ -1522,7 +1522,7 @@ internal static class ArmsStaminaModule
     private static bool SupportsPreciseClosestPoint(Collider collider)
     {
         if (collider == null || !collider) return false;
-        if (collider is BoxCollider || collider is SphereCollider || collider is CapsuleCollider) return true;
+        if (collider.TryCast<BoxCollider>() != null || collider.TryCast<SphereCollider>() != null || collider.TryCast<CapsuleCollider>() != null) return true;
         MeshCollider? mesh = collider.TryCast<MeshCollider>();
         return mesh != null && mesh && mesh.convex;
     }
