@@ -651,6 +651,7 @@ namespace DalvoRo.Modules.Diagnostics
                         // The timeout grows as 100 ms × (attempt + 1), for example up to 400 ms on
                         // the fourth try, with a 2 s cap. It ends early whenever the signal is
                         // set.
+                        WriteSignal.Reset();
                         WriteSignal.WaitOne(Math.Min(2000, 100 * (pending.Attempts + 1)));
                     }
 
