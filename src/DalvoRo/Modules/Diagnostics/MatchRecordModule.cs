@@ -1381,7 +1381,7 @@ namespace DalvoRo.Modules.Diagnostics
                 AppendString(json, "mapFingerprint", _snapshot.MapFingerprint, false);
                 if (!string.IsNullOrWhiteSpace(_snapshot.PackageJson))
                     json.Append(",\"package\":").Append(_snapshot.PackageJson);
-                json.Append(",\"projection\":\"u=(x-centreX)/(2*orthoSize)+0.5; v=0.5-(z-centreZ)/(2*orthoSize)\"");
+                json.Append(",\"projection\":\"u=(x-centreX)/(2*orthoSize*pixelWidth/pixelHeight)+0.5; v=0.5-(z-centreZ)/(2*orthoSize)\"");
                 json.Append('}');
             }
 
