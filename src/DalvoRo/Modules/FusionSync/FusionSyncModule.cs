@@ -233,7 +233,7 @@ namespace DalvoRo.Modules.FusionSync
             // In singleplayer, remote state is torn down once and then kept clear on each update.
             if (GalriBexRuntime.IsSingleplayerMode)
             {
-                if (_wasNetworkActive || _peers.Count > 0)
+                if (_wasNetworkActive || Peers.Count > 0)
                 {
                     ClearRemotePeers();
                     MilsimStateTransport.Reset();
