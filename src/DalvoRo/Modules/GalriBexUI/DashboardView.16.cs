@@ -73,7 +73,7 @@ namespace DalvoRo.Modules.GalriBexUI
                 0.1f, 0f, 1f, "0.0");
             AddStepperRow("WHIZ RADIUS (M)", () => BulletFXModule.WhizRadius,
                 v => { BulletFXModule.WhizRadius = v; BulletFXModule.SavePrefs(); },
-                SnapshotMaxAgeSeconds, SnapshotMaxAgeSeconds, 5f, "0.00");
+                0.25f, 0.25f, 5f, "0.00");
             AddHeaderRow("SUPPRESSION & HEARING");
             AddToggleRow("SUPPRESSION MUFFLE", () => BulletFXModule.SuppressionEnabled,
                 v =>
