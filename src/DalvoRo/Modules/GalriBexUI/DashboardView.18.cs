@@ -266,7 +266,7 @@ internal static partial class DashboardView
 
         if (!string.IsNullOrWhiteSpace(metadata))
         {
-            CreateText(name + "_Meta", new Vector2(pos.x + size.x * SnapshotMaxAgeSeconds, pos.y), new Vector2(size.x * 0.42f, size.y - 12f),
+            CreateText(name + "_Meta", new Vector2(pos.x + size.x * 0.22f, pos.y), new Vector2(size.x * 0.42f, size.y - 12f),
                 size.x < 120f ? 9f : 11f, TextAlignmentOptions.Center,
                 metadata, selected ? DashboardTheme.TextWhite : DashboardTheme.TextDim);
         }
@@ -474,7 +474,7 @@ internal static partial class DashboardView
 
         CreateButton("OpenVehicleRequests", new Vector2(-116f, -248f), new Vector2(214f, 44f), "VEHICLE SPAWN", 11f,
             () => OpenWorkflowEditor(PageId.MilsimFactionVehicles, PageId.PlayerTeamsLoadout));
-        TintButton(CreateDynamicButton("TeamsLoadoutReady", new Vector2(PickerStepY, -248f), new Vector2(214f, 44f), 11f,
+        TintButton(CreateDynamicButton("TeamsLoadoutReady", new Vector2(116f, -248f), new Vector2(214f, 44f), 11f,
             () => MilsimModule.SessionActive ? "MATCH LIVE"
                 : MilsimModule.IsLocalReady() ? "READY  •  TAP TO UNREADY" : "3. READY UP",
             () =>
