@@ -182,6 +182,12 @@ internal static partial class DashboardView
 
     private static void BuildPage(PreferencesPanelView panelView, GameObject template)
     {
+        // Roots built under an earlier page are dropped, so no cached page outlives its host.
+        foreach (PageId cachedPage in new List<PageId>(_pageCache.Keys))
+            InvalidateCachedPage(cachedPage);
+        if (_activePageRoot != null)
+            DestroyActivePage(_currentPage);
+        _activePageRoot = null;
         // A fresh page invalidates every earlier handler, so the list starts empty.
         _handlers.Clear();
         _page = new GameObject("GalriBexHubPage");
