@@ -137,7 +137,7 @@ namespace DalvoRo.Modules.GalriBexUI
                 case UiPanel panel when parent == null: CreatePanel(panel.Id, position + parentOffset, size, UiTypeBridge.ToUnity(panel.Color), panel.Alpha); break;
                 case UiPanel panel: CreateColorRect(panel.Id, position, size, UiTypeBridge.ToUnity(panel.Color), panel.Alpha, 0f, parent); break;
                 case UiDivider divider: CreateDivider(position + parentOffset, size, UiTypeBridge.ToUnity(divider.Color), divider.Alpha); break;
-                case UiRectangle rectangle when rectangle.Sharp: CreateColorRectSharp(rectangle.Id, position, size, UiTypeBridge.ToUnity(rectangle.Color), rectangle.Alpha, parent ?? _content); break;
+                case UiRectangle rectangle when rectangle.Sharp: CreateColorRectSharp(rectangle.Id, parent == null ? position + parentOffset : position, size, UiTypeBridge.ToUnity(rectangle.Color), rectangle.Alpha, parent ?? _content); break;
                 case UiRectangle rectangle: CreateColorRect(rectangle.Id, parent == null ? position + parentOffset : position, size, UiTypeBridge.ToUnity(rectangle.Color), rectangle.Alpha, rectangle.Rotation, parent); break;
                 case UiText text:
                     var label = CreateText(text.Id, parent == null ? position + parentOffset : position, size, text.FontSize, UiTypeBridge.ToTmp(text.Alignment), text.Text, UiTypeBridge.ToUnity(text.Color), parent);
