@@ -365,7 +365,7 @@ internal static partial class DashboardView
         // camera) points the canvas forward away from the viewer, which keeps a world-space canvas
         // readable rather than mirrored. The offset uses camera up, so the banner stays 0.34 m
         // below the line of sight when the head tilts.
-        _runtimeNoticeCanvas.transform.position = t.position + t.forward * MapPlayableFramePadding + t.up * -0.34f;
+        _runtimeNoticeCanvas.transform.position = t.position + t.forward * 1.35f + t.up * -0.34f;
         _runtimeNoticeCanvas.transform.rotation = Quaternion.LookRotation(
             _runtimeNoticeCanvas.transform.position - t.position,
             t.up);
