@@ -38,9 +38,14 @@ namespace DalvoRo.Modules.Localization
 
             try
             {
+                bool wasPending = _retryPending;
                 LocalizationFont.Prepare(text.font);
                 // Cleared as soon as a fallback exists. Otherwise Update keeps retrying.
                 _retryPending = !LocalizationFont.Available;
+                if (wasPending && !_retryPending)
+                {
+                    RefreshAll();
+                }
             }
             catch (Exception e)
             {
