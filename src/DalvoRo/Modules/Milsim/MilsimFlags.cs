@@ -828,7 +828,8 @@ namespace DalvoRo.Modules.Milsim
             // The token is attached only when the URL starts with the configured service URL. Both
             // the Bearer header and X-Device-Token carry the same value.
             if (!string.IsNullOrWhiteSpace(url) &&
-                url.StartsWith(_communityServiceUrl, StringComparison.OrdinalIgnoreCase))
+                (string.Equals(url, _communityServiceUrl, StringComparison.OrdinalIgnoreCase) ||
+                 url.StartsWith(_communityServiceUrl + "/", StringComparison.OrdinalIgnoreCase)))
             {
                 string token = (GalriBexCloudSyncModule.DeviceToken ?? "").Trim();
                 // Only requests to the community service carry the device token; it is never
