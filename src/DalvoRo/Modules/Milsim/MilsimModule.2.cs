@@ -206,7 +206,7 @@ internal static partial class MilsimModule
         // Pending admissions reserve tokens before any are spent. With 3 team tokens and 3
         // admissions still open, a fourth player is refused.
         if (MilsimRules.RespawnTokensEnabled &&
-            GetTeamTokens(entry.Team) <= Admissions.Values.Count(pending => pending.Team == entry.Team))
+            GetTeamTokens(entry.Team) <= Admissions.Values.Count(pending => pending.Team == entry.Team && !pending.Consumed))
             return;
         var spawn = GetRespawn(selected);
         // Unassigned spawns accept only squad leaders. Otherwise the first spawn of the player's
