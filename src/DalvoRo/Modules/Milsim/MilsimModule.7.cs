@@ -533,6 +533,7 @@ internal static partial class MilsimModule
             if (!haveDigit)
                 break;
             parts.Add(current);
+            haveDigit = false;
             break;
         }
         if (haveDigit)
