@@ -227,7 +227,7 @@ namespace DalvoRo.Modules.Milsim
                     handReady = false;
                     continue;
                 }
-                grip.gripOptions |= InteractionOptions.DisableForcePull;
+                grip.gripOptions &= ~InteractionOptions.DisableForcePull;
                 ForcePullGrip pull = grip.GetComponent<ForcePullGrip>();
                 if (!pull)
                 {
