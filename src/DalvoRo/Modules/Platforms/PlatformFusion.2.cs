@@ -231,11 +231,19 @@ internal static class PlatformFusion
     private static bool Member(ulong actor)
         => actor == Local || (Members.TryGetValue(actor, out var m) && GalriBexClock.Unscaled - m.Seen < 10f);
 
+    private static void PruneMembers()
+    {
+        var stale = new List<ulong>();
+        foreach (var pair in Members) if (!Member(pair.Key)) stale.Add(pair.Key);
+        foreach (var key in stale) Members.Remove(key);
+    }
+
     private static void ReceiveHost(ulong sender, byte small, byte route, PlatformMessage m)
     {
         if (!NetworkInfo.IsHost) return;
         if (route == 0 && m.Op == PlatformOp.Hello && m.Nonce.Length == 32)
         {
+            if (Members.Count >= 64 && !Members.ContainsKey(sender)) PruneMembers();
             if (Members.Count >= 64 && !Members.ContainsKey(sender)) return;
             // This is worked out before Seen is refreshed. Only a new member, or one whose
             // membership lapsed, triggers a full snapshot.
