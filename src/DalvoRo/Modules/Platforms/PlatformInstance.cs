@@ -80,7 +80,7 @@ internal sealed class PlatformInstance : IDisposable {
     /// then filled at most 128 entries per call from the shared budget. Range reads 0 until the
     /// table reaches the rounded elevation, for example 44.6 becomes index 45.
     /// </summary>
-    internal void RefreshRange(){if(Weapon==null)return;int ammo=Math.Max(0,State.Loaded),charge=State.Charge;if(_rangeAmmo!=ammo||_rangeCharge!=charge){var a=Weapon.ammo[ammo];_rangeAmmo=ammo;_rangeCharge=charge;_rangeTable=new DeterministicRangeTable(a.charges[charge],a.drag);}if(PlatformRegistry.RangeBudget>0)PlatformRegistry.RangeBudget-=_rangeTable.Advance(Math.Min(128,PlatformRegistry.RangeBudget));int elevation=Mathf.Clamp(Mathf.RoundToInt(State.Elevation),0,90);Range=elevation<_rangeTable.Complete?_rangeTable.Values[elevation]:0;}
+    internal void RefreshRange(){if(Weapon==null)return;int ammo=Math.Max(0,State.Loaded),charge=State.Loaded<0?Math.Min(State.Charge,Weapon.ammo[0].charges.Length-1):State.Charge;if(_rangeAmmo!=ammo||_rangeCharge!=charge){var a=Weapon.ammo[ammo];_rangeAmmo=ammo;_rangeCharge=charge;_rangeTable=new DeterministicRangeTable(a.charges[charge],a.drag);}if(PlatformRegistry.RangeBudget>0)PlatformRegistry.RangeBudget-=_rangeTable.Advance(Math.Min(128,PlatformRegistry.RangeBudget));int elevation=Mathf.Clamp(Mathf.RoundToInt(State.Elevation),0,90);Range=elevation<_rangeTable.Complete?_rangeTable.Values[elevation]:0;}
     /// <summary>
     /// Repeat calls do nothing. Flights go first, then components in reverse build order. A failing
     /// component is logged so the rest still dispose.
