@@ -93,7 +93,8 @@ internal static class PlayerHealthLifecycleController
         {
             health.SetFullHealth();
             bool sent = FusionSyncCompat.TrySetLocalFullHealth();
-            ApplyNativeHold(health);
+            if (ControlActive && _controlledHealth == health)
+                ApplyNativeHold(health);
             result = sent ? "Native and LabFusion health restored" : "Native health restored";
             DiagnosticsTelemetry.Event("lifecycle", "health_recovered", "info", result);
             return true;
