@@ -168,6 +168,16 @@ namespace DalvoRo.Modules.PlayerLifecycle
             if (!TryGetRig(out var rig, out var physicsRig, out result)) return false;
             try
             {
+                // Steps that a started recovery has already undone no longer count as applied, so
+                // death goes through a fresh entry and applies them again.
+                if (_recoveryStartedByLifecycle && IsOwnedRig(rig, physicsRig))
+                {
+                    if (_recoveryTurnOnDone) _rigShutdownByLifecycle = false;
+                    if (_recoveryRagdollReleaseDone) { _nativeRagdollByLifecycle = false; _fusionRagdollByLifecycle = false; }
+                    if (_recoveryBallLocoDone) _ballLocoDisabledByLifecycle = false;
+                    _downPresentationEstablished = false;
+                }
+
                 // Death on the same owned rig with an established down presentation takes over the
                 // existing ragdoll instead of ragdolling again. It only adds a shutdown if the rig
                 // is not shut down yet.
@@ -659,10 +669,14 @@ namespace DalvoRo.Modules.PlayerLifecycle
 
         private static void CaptureOwnership(RigManager rig, PhysicsRig physicsRig, Ownership ownership)
         {
-            // A different rig, or no current ownership, discards the old step flags. Otherwise
-            // progress recorded against a previous rig could skip steps on this one.
+            // A different rig, or no current ownership, discards the old applied and step flags.
+            // Otherwise state recorded against a previous rig could skip steps on this one.
             if (!IsOwnedRig(rig, physicsRig))
             {
+                _nativeRagdollByLifecycle = false;
+                _fusionRagdollByLifecycle = false;
+                _ballLocoDisabledByLifecycle = false;
+                _rigShutdownByLifecycle = false;
                 ResetRecoveryProgress();
             }
 
