@@ -76,8 +76,9 @@ internal static class AmbienceModule
 
   internal static void OnSceneReady()
   {
-    // Only forgets references; nothing is stopped or destroyed here. The next Update builds a
+    // Stops the beds and destroys the root, then forgets references. The next Update builds a
     // fresh root and sources and plays them. Generated clips are kept.
+    StopAll();
     _go = null;
     _windSource = null;
     _rainSource = null;
