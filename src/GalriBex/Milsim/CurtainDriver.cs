@@ -618,6 +618,7 @@ namespace GalriBex.Milsim
             float scorchR = 1.6f * Mathf.Sqrt(st);
             foreach (var c in cloths)
             {
+                if (!c.r || !c.r.gameObject.activeInHierarchy) continue;
                 float dist = Mathf.Sqrt(c.b.SqrDistance(p));
                 if (dist >= Mathf.Max(reach, ringR)) continue;
                 // Only panels within reach mark the explosion as near. A curtain between reach and
@@ -698,8 +699,8 @@ namespace GalriBex.Milsim
             foreach (var c in cloths)
             {
                 // A null holes array means the panel was never holed, so panels with no holes and
-                // no scorch are left alone.
-                if (c.holes == null && c.scorch.w <= 0f) continue;
+                // no scorch are left alone, as are panels whose renderer is gone.
+                if (!c.r || (c.holes == null && c.scorch.w <= 0f)) continue;
                 if (c.holes != null) System.Array.Clear(c.holes, 0, MaxHoles);
                 c.holeCount = 0;
                 c.holeNext = 0;
