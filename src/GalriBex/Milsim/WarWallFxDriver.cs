@@ -361,13 +361,13 @@ namespace GalriBex.Milsim
 
         private static Kind ParseKind(string name)
         {
-            // Kind comes from the first name segment after the prefix that parses as an enum
+            // Kind comes from the first name segment after the prefix that names an enum
             // value, so DW_Concrete_3 gives Concrete. Otherwise it is Brick.
             string[] parts = name.Split('_');
             for (int i = 1; i < parts.Length; i++)
             {
                 Kind k;
-                if (Enum.TryParse(parts[i], out k)) return k;
+                if (Enum.IsDefined(typeof(Kind), parts[i]) && Enum.TryParse(parts[i], out k)) return k;
             }
             return Kind.Brick;
         }
