@@ -126,6 +126,31 @@ public sealed class TwoPlayerMilsimTests : MilsimTestBase, IClassFixture<TwoPlay
     }
 
     [Fact]
+    public void AnUnconfirmedDeploymentSpendsItsTokenOnceAndTheNextDeploymentIsAdmitted()
+    {
+        Assert.True(MilsimModule.SetRespawnTokensEnabled(true, out var result), result);
+        Assert.True(MilsimModule.SetRespawnTokens(2, out result), result);
+        StartWithBob(MilsimTeam.Team2);
+        int tokens = MilsimModule.GetTeamTokens(MilsimTeam.Team2);
+        void Deploy(int token)
+        {
+            var deploy = Request(_bob, MilsimRequestKind.Deploy, token);
+            deploy.StringValue = $"{MilsimModule.SessionMatchId}|{(int)MilsimTeam.Team2}|Standard";
+            _bob.SendModule<GalriBexMilsimRequestHandler, GalriBexMilsimRequestData>(deploy);
+        }
+        // Bob's roster row in the host's state: id, name, team, leader, loadout, ready, deploy token, spawn.
+        bool Admitted(int token) => MilsimModule.Encode().Split('\u001d')[1].Split('\u001e')
+            .Any(row => row.StartsWith(OtherId + "\u001f") && row.Split('\u001f')[6] == token.ToString());
+        Deploy(5);
+        Assert.True(OtherPlayer.WaitFor(() => Admitted(5)));
+        // Bob never confirms: after 30 s the host closes the admission and spends one token.
+        Hold(RussiaSpawn, 31);
+        Assert.Equal(tokens - 1, MilsimModule.GetTeamTokens(MilsimTeam.Team2));
+        Deploy(6);
+        Assert.True(OtherPlayer.WaitFor(() => Admitted(6)));
+    }
+
+    [Fact]
     public void TheHostSendsAnEnemyLingeringInItsSpawnZoneBackToHisOwnSpawnAfterTheWarning()
     {
         StartWithBob(MilsimTeam.Team2);
