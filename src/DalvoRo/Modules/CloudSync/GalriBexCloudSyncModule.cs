@@ -326,7 +326,7 @@ namespace DalvoRo.Modules.CloudSync
         /// "public" when unpaired. Different tokens give different identities, and the token itself
         /// does not appear in the string.
         /// </summary>
-        internal static string UpdateAuthIdentity { get { return (ServiceUrl ?? "").TrimEnd('/') + "|" + (IsPaired ? milsimHash(DeviceToken) : "public"); } }
+        internal static string UpdateAuthIdentity { get { return (ServiceUrl ?? "").TrimEnd('/') + "|" + (IsPaired ? ShortSha256Hex(DeviceToken) : "public"); } }
         internal static string PairingCode { get { return _pairingCode; } }
         internal static string PairingUrl { get { return _pairingUrl; } }
         internal static bool HasPendingJoin { get { return _pendingJoin != null; } }
@@ -2481,7 +2481,7 @@ namespace DalvoRo.Modules.CloudSync
         /// <summary>
         /// Uppercase hex SHA-256 of the UTF-8 text, cut to 16 characters (64 bits).
         /// </summary>
-        private static string milsimHash(string value)
+        private static string ShortSha256Hex(string value)
         {
             using (var hash = SHA256.Create()) return BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(value ?? ""))).Replace("-", "").Substring(0, 16);
         }
