@@ -415,10 +415,10 @@ namespace DalvoRo.Modules.Diagnostics
         private static void ReportOffender(GameObject owner, string field, Vector3 value, string medicalState)
         {
             string path = BuildHierarchyPath(owner);
-            string foundationKey = path + "|" + field;
+            string reportKey = path + "|" + field;
             // Each path and field pair is reported once per episode. Repeats do not count toward
             // the cap.
-            if (!_episodeReported.Add(foundationKey)) return;
+            if (!_episodeReported.Add(reportKey)) return;
 
             _episodeOffenders++;
             // Time since the episode began. It is 0 if no episode start was recorded.
