@@ -242,7 +242,7 @@ namespace DalvoRo.Modules.Medical
             // Built last so it draws above every other child of the menu canvas. Its 20 units are
             // 1 cm in world space.
             _reticle = CreateImage("Reticle", root, Vector2.zero, new Vector2(20f, 20f),
-                MedicalQuickMenuArt.GetDisc(), new Color(1f, 1f, 1f, OuterFrac), 0f);
+                MedicalQuickMenuArt.GetDisc(), new Color(1f, 1f, 1f, 0.95f), 0f);
             _reticle.gameObject.SetActive(false);
 
             // The canvas is built hidden; BeginMenuOpenMotion activates it.
@@ -579,7 +579,7 @@ namespace DalvoRo.Modules.Medical
             RectTransform rect = image.rectTransform;
             rect.sizeDelta = size;
             rect.anchoredPosition = position;
-            if (Mathf.Abs(rotation) > BeamShortenMeters)
+            if (Mathf.Abs(rotation) > 0.01f)
             {
                 rect.localRotation = Quaternion.Euler(0f, 0f, rotation);
             }
@@ -609,7 +609,7 @@ namespace DalvoRo.Modules.Medical
             RectTransform rect = label.rectTransform;
             rect.sizeDelta = size;
             rect.anchoredPosition = position;
-            if (Mathf.Abs(rotation) > BeamShortenMeters)
+            if (Mathf.Abs(rotation) > 0.01f)
             {
                 rect.localRotation = Quaternion.Euler(0f, 0f, rotation);
             }
@@ -1868,7 +1868,7 @@ namespace DalvoRo.Modules.Medical
                 // The reticle is a child of the menu canvas, so the local hit point places it
                 // directly.
                 _reticle.rectTransform.anchoredPosition = point;
-                _reticle.color = new Color(1f, 1f, 1f, OuterFrac);
+                _reticle.color = new Color(1f, 1f, 1f, 0.95f);
             }
         }
 
