@@ -421,7 +421,7 @@ namespace DalvoRo.Modules.Localization
             {
                 MelonLogger.Warning("[Localization] Font file \"" + fontNameOrPath + "\" unusable: " + e.Message);
             }
-            return Font.CreateDynamicFontFromOSFont(fontNameOrPath, MaxOsFontProbes);
+            return Font.CreateDynamicFontFromOSFont(fontNameOrPath, 48);
         }
 
         private static void Destroy(TMP_FontAsset asset)
