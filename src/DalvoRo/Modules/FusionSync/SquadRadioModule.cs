@@ -466,7 +466,7 @@ namespace DalvoRo.Modules.FusionSync
                 {
                     _deniedLatched = true;
                     PlayFeedback(opening: false);
-                    PulseHaptics(rightHand, EnterRadius);
+                    PulseHaptics(rightHand, 0.10f);
                     DiagnosticsTelemetry.Event(
                         "fusion",
                         "squad_radio_denied",
@@ -1040,9 +1040,7 @@ namespace DalvoRo.Modules.FusionSync
                 alpha * (state.HighPass + input - state.HighPassLastInput);
             state.HighPass = highPass;
             state.HighPassLastInput = input;
-            // The low-pass coefficient reuses TransmitCarrierVolume (0.34), so changing that
-            // constant also changes the radio voice tone.
-            state.LowPass += TransmitCarrierVolume * (highPass - state.LowPass);
+            state.LowPass += 0.34f * (highPass - state.LowPass);
 
             float radio = state.LowPass;
             // Add mild saturation for the radio voice character.
@@ -1287,7 +1285,7 @@ namespace DalvoRo.Modules.FusionSync
                 PlayFeedback(opening: false, release: true);
             // _armedRightHand still names the arming hand here, so the close pulse goes to that
             // hand.
-            PulseHaptics(_armedRightHand, ZoneGraceSeconds);
+            PulseHaptics(_armedRightHand, 0.12f);
             DiagnosticsTelemetry.Event("fusion", "squad_radio_close",
                 "info", reason ?? "");
         }
