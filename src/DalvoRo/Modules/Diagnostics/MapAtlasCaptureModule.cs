@@ -633,7 +633,7 @@ internal static class MapAtlasCaptureModule
             // The medians are taken over all candidates, strong and weak. The distance median has
             // a floor of 25 m so that tightly clustered candidates do not reject everything
             // nearby.
-            float medianDistance = Math.Max(MinimumHalfExtent, Median(_candidates.Select(c => Vector2.Distance(new Vector2(c.Bounds.center.x, c.Bounds.center.z), new Vector2(medianX, medianZ)))));
+            float medianDistance = Math.Max(25f, Median(_candidates.Select(c => Vector2.Distance(new Vector2(c.Bounds.center.x, c.Bounds.center.z), new Vector2(medianX, medianZ)))));
 
             Bounds? combined = null;
             int accepted = 0;
