@@ -137,7 +137,7 @@ internal static class FusionInventoryReadinessModule
         try
         {
             // Grab payloads longer than 512 bytes are not inspected or deferred.
-            if (__0.Bytes == null || __0.Bytes.Length > MaxPending) return true;
+            if (__0.Bytes == null || __0.Bytes.Length > 512) return true;
             var data = __0.ReadData<PlayerRepGrabData>(); if (data.Handedness is not (Handedness.LEFT or Handedness.RIGHT)) return true;
             // A newer grab message from the same sender and hand supersedes the pending one,
             // whatever kind of grab it carries.
