@@ -9,7 +9,6 @@ using DalvoRo.Modules.Diagnostics;
 using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.Milsim;
 using DalvoRo.Modules.SoundFramework;
-using LookTransform = UnityEngine.Transform;
 
 namespace DalvoRo.Modules.FusionSync
 {
@@ -801,7 +800,7 @@ namespace DalvoRo.Modules.FusionSync
             if (!cam)
                 return false;
 
-            LookTransform head = cam.transform;
+            Transform head = cam.transform;
             // Gesture zone at the neck, below and slightly in front of the headset.
             Vector3 neck = head.position
                 - head.up * NeckDropMeters
