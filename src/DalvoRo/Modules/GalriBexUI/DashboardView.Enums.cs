@@ -25,7 +25,7 @@ namespace DalvoRo.Modules.GalriBexUI
     {
         /// <summary>
         /// Same names in the same order as GalriBex.UI.Core.UiPageId: the two are cast into each
-        /// other (DashboardView.26.cs), so a page is added to both at the same place.
+        /// other (DashboardView.SharedPages.cs), so a page is added to both at the same place.
         /// </summary>
         private enum PageId
         {
