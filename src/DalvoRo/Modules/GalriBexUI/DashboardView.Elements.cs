@@ -260,7 +260,7 @@ namespace DalvoRo.Modules.GalriBexUI
             // workspace navigation.
             if (IsMilsimPage(page) && !ShouldShowWorkspaceNavigation(page))
             {
-                TextMeshProUGUI workspaceText = CreateTransparentButton("FooterWorkspace", new Vector2(-162f, -348f), new Vector2(PickerTileW, 38f), _activeWorkspace.ToString().ToUpperInvariant(),
+                TextMeshProUGUI workspaceText = CreateTransparentButton("FooterWorkspace", new Vector2(-162f, -348f), new Vector2(100f, 38f), _activeWorkspace.ToString().ToUpperInvariant(),
                     10.5f, delegate { ShowPage(GetWorkspaceLandingPage(_activeWorkspace)); })
                     .GetComponentInChildren<TextMeshProUGUI>(true);
                 if (workspaceText != null) workspaceText.color = DashboardTheme.Orange;

@@ -323,7 +323,7 @@ namespace DalvoRo.Modules.GalriBexUI
                 var item = (GalriBex.UI.Core.UiButton)element; button.Action = item.Action; button.Enabled = item.Enabled;
                 var button_ = created.GetComponent<Button>(); if ((bool)button_) button_.interactable = item.Enabled;
                 // Transparent buttons keep their existing colours and are never tinted.
-                if (!item.Transparent) TintButton(created, UiTypeBridge.ToUnity(item.Tint), item.Enabled ? item.TintAlpha : SnapshotMaxAgeSeconds);
+                if (!item.Transparent) TintButton(created, UiTypeBridge.ToUnity(item.Tint), item.Enabled ? item.TintAlpha : 0.25f);
                 if ((bool)label)
                 {
                     label.fontSize = item.FontSize * DashboardView._scale; label.text = LocalizationModule.T(item.Text);

@@ -373,7 +373,7 @@ namespace DalvoRo.Modules.GalriBexUI
             CreateGalriBexMark(new Vector2(0, 250f), 58f);
 
             CreateIconTile(new Vector2(0, -138f), new Vector2(232f, 202f), "GAME", DashIcon.Home,
-                () => ShowPage(PageId.Game), PickerStepY);
+                () => ShowPage(PageId.Game), 116f);
 
             // One honest line about your body, taken from Medical's own vocabulary. Live.
             DescribeCondition(MedicalModule.LocalProfile, out _, out Color conditionColor);
@@ -501,15 +501,15 @@ namespace DalvoRo.Modules.GalriBexUI
                         UpdateFeedbackText();
                     }
                 });
-            CreateToggleSized(new Vector2(-184f, -214f), new Vector2(PickerTop, 48f), 10.5f, "MOD ENABLED", () => GalriBexRuntime.ModEnabled, (v) => GalriBexRuntime.SetModEnabled(v));
-            TintButton(CreateButton("SessionModeSwitch", new Vector2(0f, -214f), new Vector2(PickerTop, 48f), GalriBexRuntime.IsMultiplayerMode ? "SESSION MODE\nMULTIPLAYER" : "SESSION MODE\nSINGLEPLAYER", 9.5f, () =>
+            CreateToggleSized(new Vector2(-184f, -214f), new Vector2(168f, 48f), 10.5f, "MOD ENABLED", () => GalriBexRuntime.ModEnabled, (v) => GalriBexRuntime.SetModEnabled(v));
+            TintButton(CreateButton("SessionModeSwitch", new Vector2(0f, -214f), new Vector2(168f, 48f), GalriBexRuntime.IsMultiplayerMode ? "SESSION MODE\nMULTIPLAYER" : "SESSION MODE\nSINGLEPLAYER", 9.5f, () =>
             {
                 GalriBexRuntime.ToggleSessionMode();
                 // Rebuilds the page so the switch label and hint reflect the new mode, while
                 // keeping any feedback line.
                 ShowPagePreservingFeedback(PageId.Settings);
             }), GalriBexRuntime.IsMultiplayerMode ? DashboardTheme.HealthGood : DashboardTheme.HealthWarn, 0.34f);
-            CreateToggleSized(new Vector2(184f, -214f), new Vector2(PickerTop, 48f), 10.5f, "CINEMATIC MODE", () => GalriBexRuntime.CinematicMode, GalriBexRuntime.SetCinematicMode);
+            CreateToggleSized(new Vector2(184f, -214f), new Vector2(168f, 48f), 10.5f, "CINEMATIC MODE", () => GalriBexRuntime.CinematicMode, GalriBexRuntime.SetCinematicMode);
             CreateText("SessionModeHint", new Vector2(0f, -256f), new Vector2(510f, 28f), 10.5f, TextAlignmentOptions.Center, GalriBexRuntime.IsMultiplayerMode ? "Full GalriBex Milsim with Fusion, player management and network sync." : "Solo-friendly mode: multiplayer setup, player management and network-only systems are disabled.", DashboardTheme.TextDim);
             CreateFeedbackBar(-292f);
         }
@@ -578,7 +578,7 @@ namespace DalvoRo.Modules.GalriBexUI
         }
 
         // Each row lives in a horizontal lane: label on the left, control on the right.
-        // Sharing SectionLabelWidth between both keeps them in one column.
+        // Sharing the x of 180 between both keeps them in one column.
         static void AddToggleRow(string label, Func<bool> get, Action<bool> set)
         {
             // Rows are stored as deferred builders and only create their UI when the page that
@@ -605,7 +605,7 @@ namespace DalvoRo.Modules.GalriBexUI
                 CreatePanel("ActRow_" + label, new Vector2(0f, y), new Vector2(540f, 40f), DashboardTheme.PanelDark, 0.22f);
                 CreateText("ActLabel_" + label, new Vector2(-125f, y), new Vector2(280f, 30f), 14f,
                     TextAlignmentOptions.Left, label, DashboardTheme.TextWhite);
-                CreateButton("ActBtn_" + label, new Vector2(SectionLabelWidth, y), new Vector2(164f, 32f),
+                CreateButton("ActBtn_" + label, new Vector2(180f, y), new Vector2(164f, 32f),
                     button, 12f, () => onClick());
             });
         }

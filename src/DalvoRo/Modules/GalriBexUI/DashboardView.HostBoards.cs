@@ -19,7 +19,7 @@ internal static partial class DashboardView
     {
         CreatePanel(name, new Vector2(0f, y), new Vector2(404f, 38f),
             alternate ? DashboardTheme.ButtonBrown : DashboardTheme.ButtonBrownHot, alternate ? 0.72f : 0.54f);
-        CreateText(name + "_Label", new Vector2(-104f, y), new Vector2(SectionLabelWidth, 26f), 10.5f,
+        CreateText(name + "_Label", new Vector2(-104f, y), new Vector2(180f, 26f), 10.5f,
             TextAlignmentOptions.Left, label, DashboardTheme.TextWhite);
         CreateText(name + "_Value", new Vector2(119f, y), new Vector2(150f, 26f), 10.5f,
             TextAlignmentOptions.Right, ShortLabel(value, 18), DashboardTheme.TextDim);
@@ -123,8 +123,8 @@ internal static partial class DashboardView
                 "Tickets left: <b>" + tickets + "</b>", DashboardTheme.Orange);
         }
         // With two or fewer teams, only two ticket rows are drawn, and the objective block sits at
-        // PickerStepY. With three or four teams it moves down to 74 to clear the extra rows.
-        float objectiveY = teams.Length <= 2 ? PickerStepY : 74f;
+        // 116. With three or four teams it moves down to 74 to clear the extra rows.
+        float objectiveY = teams.Length <= 2 ? 116f : 74f;
         CreatePanel("OverviewObjectiveWell", new Vector2(0f, objectiveY - 82f), new Vector2(520f, 178f), DashboardTheme.Coffee, 0.96f);
         CreateText("OverviewObjectivesHeader", new Vector2(-160f, objectiveY), new Vector2(SectionLabelWidth, 28f), 13f,
             TextAlignmentOptions.Left, "<u>Objectives</u>", DashboardTheme.Orange);
@@ -187,12 +187,12 @@ internal static partial class DashboardView
             CreateColorRect("VictoryRight", new Vector2(250f - rightWidth * .5f, progressY - 62f),
                 new Vector2(rightWidth, 18f), right.TeamColor(), .95f);
             CreateText("VictoryLeftLabel", new Vector2(-170f, progressY - 62f), new Vector2(160f, 18f), 8f,
-                TextAlignmentOptions.Center, ShortLabel(MilsimFactions.GetSideDisplayName(1, true), 16) + " " + (leftShare * PickerTileW).ToString("0") + "%",
+                TextAlignmentOptions.Center, ShortLabel(MilsimFactions.GetSideDisplayName(1, true), 16) + " " + (leftShare * 100f).ToString("0") + "%",
                 DashboardTheme.TextWhite);
             // The right label uses the complement of leftShare, so the two figures always add up
             // to the same scale.
             CreateText("VictoryRightLabel", new Vector2(170f, progressY - 62f), new Vector2(160f, 18f), 8f,
-                TextAlignmentOptions.Center, ShortLabel(MilsimFactions.GetSideDisplayName(2, true), 16) + " " + ((1f - leftShare) * PickerTileW).ToString("0") + "%",
+                TextAlignmentOptions.Center, ShortLabel(MilsimFactions.GetSideDisplayName(2, true), 16) + " " + ((1f - leftShare) * 100f).ToString("0") + "%",
                 DashboardTheme.TextWhite);
         }
         else
@@ -225,9 +225,9 @@ internal static partial class DashboardView
         }
         if (!GalriBexCloudSyncModule.IsPaired)
         {
-            CreatePanel("PairingIntroPanel", new Vector2(0f, PickerTop), new Vector2(500f, PickerStepY),
+            CreatePanel("PairingIntroPanel", new Vector2(0f, 168f), new Vector2(500f, 116f),
                 DashboardTheme.Coffee, 0.52f);
-            CreateDivider(new Vector2(-244f, PickerTop), new Vector2(4f, 90f), DashboardTheme.HealthCrit, 0.9f);
+            CreateDivider(new Vector2(-244f, 168f), new Vector2(4f, 90f), DashboardTheme.HealthCrit, 0.9f);
             CreateText("PairingState", new Vector2(-202f, 190f), new Vector2(76f, 30f), 13f,
                 TextAlignmentOptions.Left, "<b>OFFLINE</b>", DashboardTheme.HealthCrit);
             CreateText("PairingSteps", new Vector2(40f, 164f), new Vector2(380f, 76f), 11f,
@@ -266,7 +266,7 @@ internal static partial class DashboardView
         }
         else
         {
-            CreatePanel("PairedAccountPanel", new Vector2(0f, 166f), new Vector2(500f, PickerStepY),
+            CreatePanel("PairedAccountPanel", new Vector2(0f, 166f), new Vector2(500f, 116f),
                 DashboardTheme.Coffee, 0.52f);
             CreateDivider(new Vector2(-244f, 166f), new Vector2(4f, 90f), DashboardTheme.HealthGood, 0.9f);
             CreateText("PairedState", new Vector2(-202f, 190f), new Vector2(78f, 30f), 13f,

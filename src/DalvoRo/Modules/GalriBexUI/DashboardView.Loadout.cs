@@ -121,11 +121,11 @@ namespace DalvoRo.Modules.GalriBexUI
                     CreatePanel($"DesignerRow_{i}", new Vector2(0f, y), new Vector2(510f, 34f),
                         selected ? DashboardTheme.Orange : DashboardTheme.PanelDark,
                         selected ? 0.46f : 0.24f);
-                    CreateText($"DesignerKit_{i}", new Vector2(-146f, y), new Vector2(PickerTop, 26f), 12f,
+                    CreateText($"DesignerKit_{i}", new Vector2(-146f, y), new Vector2(168f, 26f), 12f,
                         Il2CppTMPro.TextAlignmentOptions.Left,
                         $"{(selected ? "✓ " : "")}{ShortLabel(preset, 10)} · {itemCount}",
                         DashboardTheme.TextWhite);
-                    CreateText($"DesignerPreview_{i}", new Vector2(-146f, y - 11f), new Vector2(PickerTop, 14f), 8.5f,
+                    CreateText($"DesignerPreview_{i}", new Vector2(-146f, y - 11f), new Vector2(168f, 14f), 8.5f,
                         Il2CppTMPro.TextAlignmentOptions.Left,
                         ShortLabel(preview, 24),
                         DashboardTheme.TextDim);

@@ -37,7 +37,7 @@ namespace DalvoRo.Modules.GalriBexUI
 
             // Cards narrow as teams are added. With two teams each card is 238 wide and centres
             // sit 248 apart.
-            float cardWidth = editableTeams.Count <= 2 ? 238f : editableTeams.Count == 3 ? 158f : PickerStepY;
+            float cardWidth = editableTeams.Count <= 2 ? 238f : editableTeams.Count == 3 ? 158f : 116f;
             float[] xs = SpreadPositions(editableTeams.Count, cardWidth + 10f);
             for (int i = 0; i < editableTeams.Count; i++)
             {

@@ -693,7 +693,7 @@ internal static partial class DashboardView
 
         CreateButton(name + "_Previous", new Vector2(-86f, y), new Vector2(54f, 36f), "<", 20f,
             delegate() { setPage(Mathf.Max(0, capturedPage - 1)); });
-        CreateText(name + "_Page", new Vector2(0f, y), new Vector2(PickerTileW, 30f), 14f,
+        CreateText(name + "_Page", new Vector2(0f, y), new Vector2(100f, 30f), 14f,
             Il2CppTMPro.TextAlignmentOptions.Center, (capturedPage + 1) + " / " + pages, DashboardTheme.TextDim, null);
         CreateButton(name + "_Next", new Vector2(86f, y), new Vector2(54f, 36f), ">", 20f,
             delegate() { setPage(Mathf.Min(pages - 1, capturedPage + 1)); });

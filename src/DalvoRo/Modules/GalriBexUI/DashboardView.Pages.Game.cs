@@ -29,11 +29,11 @@ internal static partial class DashboardView
             $"Using <b>{ShortLabel(MilsimModule.ActiveMatchTemplateName, 24)}</b>. Change only what you need.",
             DashboardTheme.TextDim);
 
-        CreateButton("SavedGame", new Vector2(0f, PickerTop), new Vector2(420f, 40f), "LOAD OR SAVE A SETUP",
+        CreateButton("SavedGame", new Vector2(0f, 168f), new Vector2(420f, 40f), "LOAD OR SAVE A SETUP",
             13f, () => OpenSetupTemplates(PageId.Game));
 
         CreateSetupStep(1, 108f, "TEAMS & LOADOUTS",
-            $"{MilsimFactions.ActiveTeams.Count} TEAMS  •  {ShortLabel(MilsimLoadouts.ActivePackName, PickerPageSize)}", DashboardTheme.Orange, PageId.SetupContent);
+            $"{MilsimFactions.ActiveTeams.Count} TEAMS  •  {ShortLabel(MilsimLoadouts.ActivePackName, 15)}", DashboardTheme.Orange, PageId.SetupContent);
         CreateSetupStep(2, 48f, "MAP SETUP",
             $"{MilsimModule.Points.Count} CAPTURE POINTS  •  {MilsimModule.Respawns.Count} TEAM SPAWNS", DashboardTheme.Orange, PageId.SetupWorld);
         CreateSetupStep(3, -12f, "GAME RULES",
@@ -125,17 +125,17 @@ internal static partial class DashboardView
         var roster = MilsimModule.GetRoster();
         CreateMetricChip(new Vector2(-180f, 198f), "PLAYERS", roster.Count.ToString(), DashboardTheme.Orange);
         CreateMetricChip(new Vector2(0f, 198f), "POINTS", MilsimModule.Points.Count.ToString(), DashboardTheme.HealthGood);
-        CreateMetricChip(new Vector2(SectionLabelWidth, 198f), "SPAWNS", MilsimModule.Respawns.Count.ToString(), DashboardTheme.TextWhite);
+        CreateMetricChip(new Vector2(180f, 198f), "SPAWNS", MilsimModule.Respawns.Count.ToString(), DashboardTheme.TextWhite);
 
         CreateFeatureCard(new Vector2(0f, 108f), new Vector2(540f, 88f), "GAME", "capture points, teams and progress", DashIcon.Overview,
             () => OpenWorkflowEditor(PageId.MilsimOverview, PageId.Game), emphasized: true);
-        CreateFeatureCard(new Vector2(-137f, 2f), new Vector2(258f, PickerTileW), "PLAYERS", "teams and squad leaders", DashIcon.Teams,
+        CreateFeatureCard(new Vector2(-137f, 2f), new Vector2(258f, 100f), "PLAYERS", "teams and squad leaders", DashIcon.Teams,
             () => OpenWorkflowEditor(PageId.MilsimTeams, PageId.Game));
-        CreateFeatureCard(new Vector2(137f, 2f), new Vector2(258f, PickerTileW), "MAP", "points and team spawns", DashIcon.Objective,
+        CreateFeatureCard(new Vector2(137f, 2f), new Vector2(258f, 100f), "MAP", "points and team spawns", DashIcon.Objective,
             () => OpenWorkflowEditor(PageId.SetupWorld, PageId.Game));
-        CreateFeatureCard(new Vector2(-137f, -110f), new Vector2(258f, PickerTileW), "RULES", "live match settings", DashIcon.Settings,
+        CreateFeatureCard(new Vector2(-137f, -110f), new Vector2(258f, 100f), "RULES", "live match settings", DashIcon.Settings,
             () => OpenWorkflowEditor(PageId.HostSettings, PageId.Game));
-        CreateConfirmButton("StopLiveMatch", new Vector2(137f, -110f), new Vector2(258f, PickerTileW),
+        CreateConfirmButton("StopLiveMatch", new Vector2(137f, -110f), new Vector2(258f, 100f),
             "STOP GAME", 17f, "stop_live_match", () => { MilsimModule.SetSessionActive(false, out _feedback); ShowPagePreservingFeedback(PageId.Game); });
 
         CreateSmallButton(new Vector2(-135f, -196f), "MY LOADOUT", () => OpenLoadoutSelector(PageId.Game));
@@ -155,11 +155,11 @@ internal static partial class DashboardView
 
         CreateMetricChip(new Vector2(-180f, 198f), "TEAM", team == MilsimTeam.Unassigned ? "NONE" : ShortLabel(team.Tag(), 10), team.TeamColor());
         CreateMetricChip(new Vector2(0f, 198f), "LIVES", lives, DashboardTheme.HealthGood);
-        CreateMetricChip(new Vector2(SectionLabelWidth, 198f), "LOADOUT", ShortLabel(string.IsNullOrWhiteSpace(loadout) ? "AUTO" : loadout, 12), DashboardTheme.Orange);
+        CreateMetricChip(new Vector2(180f, 198f), "LOADOUT", ShortLabel(string.IsNullOrWhiteSpace(loadout) ? "AUTO" : loadout, 12), DashboardTheme.Orange);
 
-        CreateFeatureCard(new Vector2(-137f, 2f), new Vector2(258f, PickerTileW), "MAP & SCORE", "capture points and teams", DashIcon.Overview,
+        CreateFeatureCard(new Vector2(-137f, 2f), new Vector2(258f, 100f), "MAP & SCORE", "capture points and teams", DashIcon.Overview,
             () => OpenWorkflowEditor(PageId.MilsimOverview, PageId.Game));
-        CreateFeatureCard(new Vector2(137f, 2f), new Vector2(258f, PickerTileW), "MY LOADOUT", "change kit during the game", DashIcon.Loadout,
+        CreateFeatureCard(new Vector2(137f, 2f), new Vector2(258f, 100f), "MY LOADOUT", "change kit during the game", DashIcon.Loadout,
             () => OpenLoadoutSelector(PageId.Game));
         TintButton(CreateButton("LiveGoToSpawn", new Vector2(0f, -110f), new Vector2(420f, 60f),
             "<b>RETURN TO TEAM SPAWN</b>", 19f, () =>

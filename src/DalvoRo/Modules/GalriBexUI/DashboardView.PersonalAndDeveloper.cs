@@ -370,8 +370,8 @@ internal static partial class DashboardView
         CreateText("PageError", new Vector2(0f, 90f), new Vector2(520f, 90f), 20f,
             TextAlignmentOptions.Center, "Couldn't load this page. Try again.", DashboardTheme.TextWhite);
         CreateButton("RetryPage", new Vector2(0f, -10f), new Vector2(420f, 58f), "RETRY",
-            MapCameraPadding, () => { _snapshotBuiltAt = -1f; ShowPage(page); });
-        CreateButton("ErrorHome", new Vector2(0f, -90f), new Vector2(420f, 58f), "HOME", MapCameraPadding,
+            18f, () => { _snapshotBuiltAt = -1f; ShowPage(page); });
+        CreateButton("ErrorHome", new Vector2(0f, -90f), new Vector2(420f, 58f), "HOME", 18f,
             () => ShowPage(PageId.Home));
     }
 }

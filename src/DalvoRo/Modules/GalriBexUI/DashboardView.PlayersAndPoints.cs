@@ -200,7 +200,7 @@ internal static partial class DashboardView
             CreateText(
                 "PlayerTeamReadOnly",
                 new Vector2(64f, 118f),
-                new Vector2(SectionLabelWidth, 34f),
+                new Vector2(180f, 34f),
                 15f,
                 TextAlignmentOptions.Left,
                 $"<b>{entry.Team.Tag()} TEAM</b>",

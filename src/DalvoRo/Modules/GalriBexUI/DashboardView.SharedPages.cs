@@ -107,7 +107,7 @@ namespace DalvoRo.Modules.GalriBexUI
             if (UiPageCatalog.IsSharedWithBonelabRenderer(ToUiPage(page)) || page == PageId.MilsimMap || !_feedbackText) return;
             // minY starts at 0, so only elements whose bottom edge sits below zero can lower it.
             var minY = 0f;
-            var inner = SectionLabelWidth * _scale;
+            var inner = 180f * _scale;
             for (var i = 0; i < _content.childCount; i++) { if (IsStatusStrip(_content.GetChild(i))) continue; var rect = _content.GetChild(i).GetComponent<RectTransform>(); if (rect && rect.anchoredPosition.y < inner) minY = Mathf.Min(minY, rect.anchoredPosition.y - rect.sizeDelta.y * .5f); }
             // Returns without change while the body ends above -230 * _scale.
             if (minY >= -230f * _scale) return;

@@ -436,7 +436,7 @@ internal static partial class DashboardView
         float y = SettingsRowY(row);
         CreatePanel("SetRow_" + label, new Vector2(0f, y), new Vector2(540f, 40f), DashboardTheme.PanelDark, 0.22f);
         CreateText("SetLabel_" + label, new Vector2(-125f, y), new Vector2(280f, 30f), 14f, Il2CppTMPro.TextAlignmentOptions.Left, label, DashboardTheme.TextWhite);
-        CreateText("SetValue_" + label, new Vector2(SectionLabelWidth, y), new Vector2(68f, 30f), 15f, Il2CppTMPro.TextAlignmentOptions.Center,
+        CreateText("SetValue_" + label, new Vector2(180f, y), new Vector2(68f, 30f), 15f, Il2CppTMPro.TextAlignmentOptions.Center,
             "<b>" + get().ToString(format, CultureInfo.InvariantCulture) + "</b>", DashboardTheme.Orange);
         // The step result is clamped to min..max and the page is rebuilt to show it. With step 0.5
         // and min 0, a value of 0.2 goes to 0.
@@ -453,7 +453,7 @@ internal static partial class DashboardView
         CreateText("SetLabel_" + label, new Vector2(-125f, y), new Vector2(280f, 30f), 14f, Il2CppTMPro.TextAlignmentOptions.Left, label, DashboardTheme.TextWhite);
         // The label is read once at build time, so the page is rebuilt after each cycle to show
         // the new value.
-        CreateButton("SetCycle_" + label, new Vector2(SectionLabelWidth, y), new Vector2(164f, 32f), getValue(), 13f,
+        CreateButton("SetCycle_" + label, new Vector2(180f, y), new Vector2(164f, 32f), getValue(), 13f,
             () => { cycle(); ShowPage(page); });
     }
 }

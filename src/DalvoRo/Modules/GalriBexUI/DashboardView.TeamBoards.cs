@@ -50,7 +50,7 @@ namespace DalvoRo.Modules.GalriBexUI
                         "UNASSIGNED");
                 });
             }
-            CreateText("HostTeamFlagHint", new Vector2(0f, PickerStepY), new Vector2(500f, 24f), 10f, TextAlignmentOptions.Center,
+            CreateText("HostTeamFlagHint", new Vector2(0f, 116f), new Vector2(500f, 24f), 10f, TextAlignmentOptions.Center,
                 "PRESS A FLAG TO EDIT ALL LOADOUTS FOR THAT TEAM", DashboardTheme.TextDim);
 
             CreateSectionLabel(new Vector2(-282f, 78f), "CONTENT CONTROL");
@@ -79,7 +79,7 @@ namespace DalvoRo.Modules.GalriBexUI
                 _teamBrowserFilter = teams[0];
             var roster = MilsimModule.GetRoster();
 
-            var flagWidth = teams.Length <= 4 ? 124f : PickerTileW;
+            var flagWidth = teams.Length <= 4 ? 124f : 100f;
             var flagStep = flagWidth + 8f;
             var flagPositions = SpreadPositions(teams.Length, flagStep);
             for (var index = 0; index < teams.Length; index++)

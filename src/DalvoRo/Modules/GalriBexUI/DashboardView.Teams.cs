@@ -42,7 +42,7 @@ internal static partial class DashboardView
             DashboardTheme.TextWhite
         );
         CreateText("TeamHeaderKit", new(94f, 136f), new(110f, 26f), 16f, TextAlignmentOptions.Center, "LOADOUT", DashboardTheme.TextDim);
-        CreateText("TeamHeaderStatus", new(216f, 136f), new(PickerTileW, 26f), 16f, TextAlignmentOptions.Center, "STATUS", DashboardTheme.TextDim);
+        CreateText("TeamHeaderStatus", new(216f, 136f), new(100f, 26f), 16f, TextAlignmentOptions.Center, "STATUS", DashboardTheme.TextDim);
 
         // OrderByDescending on a bool puts squad leaders (true) ahead of everyone else, then sorts
         // by name within each group.
@@ -120,14 +120,14 @@ internal static partial class DashboardView
             ShowPage(PageId.MilsimTeams);
         });
 
-        CreateButton("AutoAssignTeams", new(-220f, -252f), new(PickerTileW, 58f), "AUTO ASSIGN", 12f, () =>
+        CreateButton("AutoAssignTeams", new(-220f, -252f), new(100f, 58f), "AUTO ASSIGN", 12f, () =>
         {
             if (!ConfirmAdministration("auto_assign_teams")) return;
             MilsimModule.AutoAssignTeams(out _feedback);
             _nextStatusRefresh = 0f;
         });
 
-        CreateButton("RenameTeam", new(-110f, -252f), new(PickerTileW, 58f), "RENAME", 12f, () =>
+        CreateButton("RenameTeam", new(-110f, -252f), new(100f, 58f), "RENAME", 12f, () =>
         {
             // The team is read at click time, so the keyboard callback renames that team even if
             // the filter changes before input is confirmed.
@@ -143,7 +143,7 @@ internal static partial class DashboardView
                 MilsimModule.SetTeamName(team, value, out _feedback));
         });
 
-        CreateButton("TeamAvatars", new(0f, -252f), new(PickerTileW, 58f), "AVATARS", 12f, () =>
+        CreateButton("TeamAvatars", new(0f, -252f), new(100f, 58f), "AVATARS", 12f, () =>
         {
             // NONE is not carried over because the avatar page only lists active teams.
             if (_teamBrowserFilter != MilsimTeam.NONE)
@@ -151,12 +151,12 @@ internal static partial class DashboardView
             ShowPage(PageId.MilsimTeamAvatars);
         });
 
-        CreateButton("TeamLoadouts", new(110f, -252f), new(PickerTileW, 58f), "LOADOUTS", 12f, () =>
+        CreateButton("TeamLoadouts", new(110f, -252f), new(100f, 58f), "LOADOUTS", 12f, () =>
         {
             ShowPage(PageId.MilsimLoadout);
         });
 
-        CreateButton("FactionVehicles", new(220f, -252f), new(PickerTileW, 58f), "VEHICLES", 12f, () =>
+        CreateButton("FactionVehicles", new(220f, -252f), new(100f, 58f), "VEHICLES", 12f, () =>
         {
             if (_teamBrowserFilter != MilsimTeam.NONE)
                 _vehicleTeamFilter = _teamBrowserFilter;
@@ -192,7 +192,7 @@ internal static partial class DashboardView
         var preview = MilsimLoadouts.GetTeamAvatarWhitelistPreview(team, 5);
         var current = MilsimAvatarWhitelist.GetCurrentAvatarLabel();
         CreateFlagChip(new(-236f, 108f), new(52f, 34f), team);
-        SetStatusArea(new(20f, 94f), new(492f, PickerTileW),
+        SetStatusArea(new(20f, 94f), new(492f, 100f),
             () => $"<b>{team.Tag()}</b> allows <b>{count}</b> {Plural(count, "avatar", null)}\n" +
                   $"{preview}\n" +
                   $"Current: <b>{current}</b>", 15f);

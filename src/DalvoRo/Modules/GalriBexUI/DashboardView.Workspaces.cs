@@ -444,7 +444,7 @@ internal static partial class DashboardView
             CreateText(
                 "WorkspaceSingle",
                 new Vector2(0f, 277f),
-                new Vector2(SectionLabelWidth, 28f),
+                new Vector2(180f, 28f),
                 10.5f,
                 TextAlignmentOptions.Center,
                 "PLAYER",
