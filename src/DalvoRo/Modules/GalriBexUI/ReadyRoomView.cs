@@ -271,7 +271,7 @@ namespace DalvoRo.Modules.GalriBexUI
             _title = Text(_root.transform, new Vector2(-170, 262), new Vector2(580, 50), 32, TextAlignmentOptions.Left);
             _title.fontStyle = FontStyles.Bold;
             _summary = Text(_root.transform, new Vector2(290, 262), new Vector2(340, 50), 18, TextAlignmentOptions.Right); _summary.color = DashboardTheme.TextDim;
-            _status = Text(_root.transform, new Vector2(0, 208), new Vector2(920, DeployButtonHeight), 19, TextAlignmentOptions.Left); _status.color = DashboardTheme.TextDim;
+            _status = Text(_root.transform, new Vector2(0, 208), new Vector2(920, 52), 19, TextAlignmentOptions.Left); _status.color = DashboardTheme.TextDim;
             Image(_root.transform, "Rule", new Vector2(0, 172), new Vector2(920, 2), DashboardTheme.OutlineGray);
             for (var index = 0; index < 4; index++)
             {
@@ -680,7 +680,7 @@ namespace DalvoRo.Modules.GalriBexUI
             for (var slot = 0; slot < Spawns.Length; slot++)
             {
                 var index = slot;
-                Spawns[slot] = Button(new Vector2(0, 38 - slot * 60), new Vector2(920, NavigationButtonHeight),
+                Spawns[slot] = Button(new Vector2(0, 38 - slot * 60), new Vector2(920, 56),
                     "", () => ChooseSpawn(index));
                 Spawns[slot].Label.alignment = TextAlignmentOptions.Left; Size(Spawns[slot].Label, 18);
             }
