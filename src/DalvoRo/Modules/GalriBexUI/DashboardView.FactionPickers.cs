@@ -120,12 +120,12 @@ internal static partial class DashboardView
             string id = faction.Id;
             // Match state is read when the page is built and captured by the tap handler. Each tap
             // rebuilds the page, so the next tap sees the new state.
-            bool active2 = activeIds.Any(a => string.Equals(a, id, StringComparison.OrdinalIgnoreCase));
-            // Side 0 for factions outside the match; it is only displayed when active2 is true.
-            int sideOfFaction = active2 ? MilsimFactions.GetSide(MilsimFactions.GetTeam(id)) : 0;
+            bool inMatch = activeIds.Any(a => string.Equals(a, id, StringComparison.OrdinalIgnoreCase));
+            // Side 0 for factions outside the match; it is only displayed when inMatch is true.
+            int sideOfFaction = inMatch ? MilsimFactions.GetSide(MilsimFactions.GetTeam(id)) : 0;
             GameObject tile = CreateButton($"FactionPool_{index}", pos, new Vector2(PickerTileW, 108f), "", 10f, () =>
             {
-                if (active2)
+                if (inMatch)
                     MilsimFactions.RemoveFactionFromMatch(id, out _feedback);
                 else
                     MilsimFactions.AddFactionToMatch(id, _factionPoolSide, out _feedback);
@@ -133,15 +133,15 @@ internal static partial class DashboardView
             });
             // When the pool is full, inactive tiles are only dimmed. They stay tappable, and
             // AddFactionToMatch reports the outcome through _feedback.
-            TintButton(tile, active2 ? DashboardTheme.Orange : DashboardTheme.ButtonBrown, active2 ? 0.38f : poolFull ? 0.3f : 0.72f);
-            SetOutline(tile, active2);
+            TintButton(tile, inMatch ? DashboardTheme.Orange : DashboardTheme.ButtonBrown, inMatch ? 0.38f : poolFull ? 0.3f : 0.72f);
+            SetOutline(tile, inMatch);
             Color sideColor = HexColor(faction.ColorHex, DashboardTheme.OutlineGray);
             CreateFlagChipRaw(pos + new Vector2(0f, 20f), new Vector2(72f, 46f), faction.FlagCode,
                 string.IsNullOrWhiteSpace(faction.Tag) ? "?" : faction.Tag, sideColor);
             CreateText($"FactionPoolName_{index}", new Vector2(0f, -22f), new Vector2(94f, 22f), 10f, TextAlignmentOptions.Center,
-                "<b>" + ShortLabel(faction.Name, 14) + "</b>", active2 || !poolFull ? DashboardTheme.TextWhite : DashboardTheme.TextDim, tile.transform);
+                "<b>" + ShortLabel(faction.Name, 14) + "</b>", inMatch || !poolFull ? DashboardTheme.TextWhite : DashboardTheme.TextDim, tile.transform);
             CreateText($"FactionPoolState_{index}", new Vector2(0f, -40f), new Vector2(94f, 16f), 8.5f, TextAlignmentOptions.Center,
-                active2 ? $"<b>SIDE {sideOfFaction}</b>" : poolFull ? "FULL" : "TAP TO ADD", active2 ? DashboardTheme.TextWhite : DashboardTheme.TextDim, tile.transform);
+                inMatch ? $"<b>SIDE {sideOfFaction}</b>" : poolFull ? "FULL" : "TAP TO ADD", inMatch ? DashboardTheme.TextWhite : DashboardTheme.TextDim, tile.transform);
         }
         CreatePager("FactionPool", _factionPoolPage, total, PickerPageSize, -160f,
             page => { _factionPoolPage = page; ShowPage(PageId.MilsimFactionsPage); });

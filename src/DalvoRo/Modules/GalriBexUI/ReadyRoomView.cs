@@ -382,12 +382,12 @@ namespace DalvoRo.Modules.GalriBexUI
                 for (var i = 0; i < 4; i++) LayoutTeam(i, tallTeams);
                 SurfaceChanged();
             }
-            var index2 = 0;
+            var visibleIndex = 0;
             for (var index = 0; index < 4; index++)
             {
                 var candidate = (MilsimTeam)(index + 1); var show = MilsimFactions.IsActive(candidate) && _step == ReadyRoomStep.Team;
                 Teams[index].Rect.gameObject.SetActive(show); if (!show) continue;
-                var visualSlot = index2++;
+                var visualSlot = visibleIndex++;
                 // A lone visible team is centred. Otherwise cards fill the left and right columns
                 // in order, skipping inactive factions.
                 var pos = new Vector2(visibleTeams == 1 ? 0 : visualSlot % 2 == 0 ? -234 : 234,
