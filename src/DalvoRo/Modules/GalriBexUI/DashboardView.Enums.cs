@@ -154,7 +154,7 @@ namespace DalvoRo.Modules.GalriBexUI
         /// Remembers a confirm button's original look so it can switch between its armed and normal
         /// appearance on every refresh.
         /// </summary>
-        private sealed class eh
+        private sealed class ConfirmButtonLook
         {
             public Il2CppTMPro.TextMeshProUGUI text;
             public string key;
@@ -173,9 +173,9 @@ namespace DalvoRo.Modules.GalriBexUI
             /// <summary>
             /// Matches a binding by reference to this label, not by its text content.
             /// </summary>
-            internal bool ctf(DashboardView.DynamicLabelBinding binding) => binding.Text == text;
+            internal bool IsBoundTo(DashboardView.DynamicLabelBinding binding) => binding.Text == text;
 
-            internal string ctg()
+            internal string RefreshText()
             {
                 // When not armed, the saved colours are put back, so the warning tint from an
                 // earlier armed frame does not linger.
@@ -198,86 +198,86 @@ namespace DalvoRo.Modules.GalriBexUI
             }
         }
 
-        private sealed partial class ce
+        private sealed partial class SettingAccessors
         {
             /// <summary>
             /// Every setter here saves prefs right away, so a change persists without a separate
             /// save step.
             /// </summary>
-            internal void bzx(bool v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracersEnabled = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
-            internal float bzy() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerInterval;
+            internal void SetTracersEnabled(bool v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracersEnabled = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
+            internal float GetTracerInterval() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerInterval;
             /// <summary>
             /// The slider gives a float, but the interval is stored as a whole number, so 2.6 is
             /// saved as 3.
             /// </summary>
-            internal void bzz(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerInterval = Mathf.RoundToInt(v); DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
-            internal string caa() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerTint.ToString().ToUpperInvariant();
+            internal void SetTracerInterval(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerInterval = Mathf.RoundToInt(v); DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
+            internal string GetTracerTintLabel() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerTint.ToString().ToUpperInvariant();
             /// <summary>
             /// Advances the tint to the next enum value and wraps to the first after the last. This
             /// relies on the enum values running from 0 without gaps.
             /// </summary>
-            internal void cab() { DalvoRo.Modules.Ballistics.BallisticsModule.TracerTint = (DalvoRo.Modules.Ballistics.BallisticsModule.TracerColor)(((int)DalvoRo.Modules.Ballistics.BallisticsModule.TracerTint + 1) % Enum.GetValues(typeof(DalvoRo.Modules.Ballistics.BallisticsModule.TracerColor)).Length); DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
-            internal float cac() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerSize;
-            internal void cad(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerSize = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
-            internal float cae() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerWidth;
-            internal void caf(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerWidth = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
-            internal float cag() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerLength;
-            internal void cah(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerLength = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
-            internal float cai() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerBrightness;
-            internal void caj(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerBrightness = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
-            internal bool cak() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerLightEnabled;
-            internal void cal(bool v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerLightEnabled = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
-            internal bool can() => DalvoRo.Modules.Ballistics.BallisticsModule.RicochetEnabled;
-            internal void cao(bool v) { DalvoRo.Modules.Ballistics.BallisticsModule.RicochetEnabled = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
-            internal float cap() => DalvoRo.Modules.Ballistics.BallisticsModule.EmberLifetime;
-            internal void caq(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.EmberLifetime = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
-            internal bool car() => DalvoRo.Modules.Combat.RecoilDynamicsModule.Enabled;
-            internal float cas() => DalvoRo.Modules.Combat.RecoilDynamicsModule.Strength;
-            internal string cat() => DalvoRo.Modules.Combat.RecoilDynamicsModule.StatusLine;
-            internal bool cau() => DalvoRo.Modules.Combat.WeaponJammingModule.Enabled;
-            internal void cav(bool v) { DalvoRo.Modules.Combat.WeaponJammingModule.Enabled = v; DalvoRo.Modules.Combat.WeaponJammingModule.SavePrefs(); }
-            internal bool caw() => DalvoRo.Modules.Combat.ArmsStaminaModule.Enabled;
-            internal float cax() => DalvoRo.Modules.Combat.ArmsStaminaModule.Strength;
-            internal bool cay() => DalvoRo.Modules.Milsim.DroneHitboxModule.Enabled;
-            internal void caz(bool v) { DalvoRo.Modules.Milsim.DroneHitboxModule.Enabled = v; DalvoRo.Modules.Milsim.DroneHitboxModule.SavePrefs(); }
-            internal float cba() => DalvoRo.Modules.Milsim.DroneHitboxModule.HitboxScale;
-            internal void cbb(float v) { DalvoRo.Modules.Milsim.DroneHitboxModule.HitboxScale = v; DalvoRo.Modules.Milsim.DroneHitboxModule.SavePrefs(); }
-            internal bool cbc() => LoadoutWeightModule.Enabled;
-            internal void cbd(bool v) { LoadoutWeightModule.Enabled = v; LoadoutWeightModule.SavePrefs(); }
-            internal bool cbe() => LoadoutWeightModule.UsePhysicalMass;
-            internal void cbf(bool v) { LoadoutWeightModule.UsePhysicalMass = v; LoadoutWeightModule.SavePrefs(); }
-            internal float cbg() => MovementController.Settings.SpeedMultiplier;
+            internal void CycleTracerTint() { DalvoRo.Modules.Ballistics.BallisticsModule.TracerTint = (DalvoRo.Modules.Ballistics.BallisticsModule.TracerColor)(((int)DalvoRo.Modules.Ballistics.BallisticsModule.TracerTint + 1) % Enum.GetValues(typeof(DalvoRo.Modules.Ballistics.BallisticsModule.TracerColor)).Length); DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
+            internal float GetTracerSize() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerSize;
+            internal void SetTracerSize(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerSize = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
+            internal float GetTracerWidth() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerWidth;
+            internal void SetTracerWidth(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerWidth = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
+            internal float GetTracerLength() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerLength;
+            internal void SetTracerLength(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerLength = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
+            internal float GetTracerBrightness() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerBrightness;
+            internal void SetTracerBrightness(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerBrightness = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
+            internal bool GetTracerLightEnabled() => DalvoRo.Modules.Ballistics.BallisticsModule.TracerLightEnabled;
+            internal void SetTracerLightEnabled(bool v) { DalvoRo.Modules.Ballistics.BallisticsModule.TracerLightEnabled = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
+            internal bool GetRicochetEnabled() => DalvoRo.Modules.Ballistics.BallisticsModule.RicochetEnabled;
+            internal void SetRicochetEnabled(bool v) { DalvoRo.Modules.Ballistics.BallisticsModule.RicochetEnabled = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
+            internal float GetEmberLifetime() => DalvoRo.Modules.Ballistics.BallisticsModule.EmberLifetime;
+            internal void SetEmberLifetime(float v) { DalvoRo.Modules.Ballistics.BallisticsModule.EmberLifetime = v; DalvoRo.Modules.Ballistics.BallisticsModule.SavePrefs(); }
+            internal bool GetRecoilEnabled() => DalvoRo.Modules.Combat.RecoilDynamicsModule.Enabled;
+            internal float GetRecoilStrength() => DalvoRo.Modules.Combat.RecoilDynamicsModule.Strength;
+            internal string GetRecoilStatus() => DalvoRo.Modules.Combat.RecoilDynamicsModule.StatusLine;
+            internal bool GetJammingEnabled() => DalvoRo.Modules.Combat.WeaponJammingModule.Enabled;
+            internal void SetJammingEnabled(bool v) { DalvoRo.Modules.Combat.WeaponJammingModule.Enabled = v; DalvoRo.Modules.Combat.WeaponJammingModule.SavePrefs(); }
+            internal bool GetArmsStaminaEnabled() => DalvoRo.Modules.Combat.ArmsStaminaModule.Enabled;
+            internal float GetArmsStaminaStrength() => DalvoRo.Modules.Combat.ArmsStaminaModule.Strength;
+            internal bool GetDroneHitboxEnabled() => DalvoRo.Modules.Milsim.DroneHitboxModule.Enabled;
+            internal void SetDroneHitboxEnabled(bool v) { DalvoRo.Modules.Milsim.DroneHitboxModule.Enabled = v; DalvoRo.Modules.Milsim.DroneHitboxModule.SavePrefs(); }
+            internal float GetDroneHitboxScale() => DalvoRo.Modules.Milsim.DroneHitboxModule.HitboxScale;
+            internal void SetDroneHitboxScale(float v) { DalvoRo.Modules.Milsim.DroneHitboxModule.HitboxScale = v; DalvoRo.Modules.Milsim.DroneHitboxModule.SavePrefs(); }
+            internal bool GetLoadoutWeightEnabled() => LoadoutWeightModule.Enabled;
+            internal void SetLoadoutWeightEnabled(bool v) { LoadoutWeightModule.Enabled = v; LoadoutWeightModule.SavePrefs(); }
+            internal bool GetUsePhysicalMass() => LoadoutWeightModule.UsePhysicalMass;
+            internal void SetUsePhysicalMass(bool v) { LoadoutWeightModule.UsePhysicalMass = v; LoadoutWeightModule.SavePrefs(); }
+            internal float GetLocomotionSpeed() => MovementController.Settings.SpeedMultiplier;
             /// <summary>
             /// Locomotion values are routed through the rule setter instead of being written to the
             /// settings directly. Any message from the setter lands in the dashboard feedback.
             /// </summary>
-            internal void cbh(float v) => MilsimModule.SetLocomotionRule("locomotion_speed", v, out DashboardView._feedback);
-            internal bool cbi() => MovementController.Settings.WeaponStanceEnabled;
+            internal void SetLocomotionSpeed(float v) => MilsimModule.SetLocomotionRule("locomotion_speed", v, out DashboardView._feedback);
+            internal bool GetWeaponStanceEnabled() => MovementController.Settings.WeaponStanceEnabled;
             /// <summary>
             /// Boolean rules are sent as 1 or 0 because the rule setter takes a float.
             /// </summary>
-            internal void cbj(bool v) => MilsimModule.SetLocomotionRule("locomotion_weapon_stance", v ? 1f : 0f, out DashboardView._feedback);
-            internal bool cbk() => MovementController.Settings.StandingGripEnabled;
-            internal void cbl(bool v) => MilsimModule.SetLocomotionRule("locomotion_standing_grip", v ? 1f : 0f, out DashboardView._feedback);
-            internal bool cbm() => MovementController.DiagnosticsEnabled;
-            internal string cbn() => MovementController.StatusLine;
-            internal bool cbo() => DalvoRo.Modules.Medical.FallDamageModule.Enabled;
-            internal void cbp(bool v) { DalvoRo.Modules.Medical.FallDamageModule.Enabled = v; DalvoRo.Modules.Medical.FallDamageModule.SavePrefs(); }
-            internal bool cbq() => DalvoRo.Modules.Medical.FallDamageModule.MatchOnly;
-            internal void cbr(bool v) { DalvoRo.Modules.Medical.FallDamageModule.MatchOnly = v; DalvoRo.Modules.Medical.FallDamageModule.SavePrefs(); }
-            internal float cbs() => DalvoRo.Modules.Medical.FallDamageModule.Severity;
-            internal void cbt(float v) { DalvoRo.Modules.Medical.FallDamageModule.Severity = v; DalvoRo.Modules.Medical.FallDamageModule.SavePrefs(); }
+            internal void SetWeaponStanceEnabled(bool v) => MilsimModule.SetLocomotionRule("locomotion_weapon_stance", v ? 1f : 0f, out DashboardView._feedback);
+            internal bool GetStandingGripEnabled() => MovementController.Settings.StandingGripEnabled;
+            internal void SetStandingGripEnabled(bool v) => MilsimModule.SetLocomotionRule("locomotion_standing_grip", v ? 1f : 0f, out DashboardView._feedback);
+            internal bool GetMovementDiagnosticsEnabled() => MovementController.DiagnosticsEnabled;
+            internal string GetMovementStatus() => MovementController.StatusLine;
+            internal bool GetFallDamageEnabled() => DalvoRo.Modules.Medical.FallDamageModule.Enabled;
+            internal void SetFallDamageEnabled(bool v) { DalvoRo.Modules.Medical.FallDamageModule.Enabled = v; DalvoRo.Modules.Medical.FallDamageModule.SavePrefs(); }
+            internal bool GetFallDamageMatchOnly() => DalvoRo.Modules.Medical.FallDamageModule.MatchOnly;
+            internal void SetFallDamageMatchOnly(bool v) { DalvoRo.Modules.Medical.FallDamageModule.MatchOnly = v; DalvoRo.Modules.Medical.FallDamageModule.SavePrefs(); }
+            internal float GetFallDamageSeverity() => DalvoRo.Modules.Medical.FallDamageModule.Severity;
+            internal void SetFallDamageSeverity(float v) { DalvoRo.Modules.Medical.FallDamageModule.Severity = v; DalvoRo.Modules.Medical.FallDamageModule.SavePrefs(); }
 
             /// <summary>
             /// True for any entry that has been placed on a team.
             /// </summary>
-            internal bool cqa(MilsimRosterEntry entry) => entry.Team != MilsimTeam.Unassigned;
+            internal bool IsOnTeam(MilsimRosterEntry entry) => entry.Team != MilsimTeam.Unassigned;
         }
 
         /// <summary>
         /// Ammo stepper over a get/set pair, so one instance can drive any single ammo value.
         /// </summary>
-        private sealed class cs
+        private sealed class AmmoStepper
         {
             public Func<int> @get; public Action<int> @set;
             /// <summary>
@@ -287,24 +287,24 @@ namespace DalvoRo.Modules.GalriBexUI
             /// gives 0), so reaching -1 takes one more press. Otherwise the count is clamped to
             /// 0..9999, so 9995 + 50 gives 9999. The ammo page is redrawn after every change.
             /// </summary>
-            internal void cqx(int delta) { var current = get(); var next = current < 0 ? Mathf.Max(delta, 0) : current + delta; @set(next <= 0 && delta < 0 && current <= 0 ? -1 : Mathf.Clamp(next, 0, 9999)); ShowPage(PageId.MilsimLoadoutAmmo); }
-            internal void cqy() => cqx(-50);
-            internal void cqz() => cqx(-10);
-            internal void cra() => cqx(10);
-            internal void crb() => cqx(50);
+            internal void Step(int delta) { var current = get(); var next = current < 0 ? Mathf.Max(delta, 0) : current + delta; @set(next <= 0 && delta < 0 && current <= 0 ? -1 : Mathf.Clamp(next, 0, 9999)); ShowPage(PageId.MilsimLoadoutAmmo); }
+            internal void StepDown50() => Step(-50);
+            internal void StepDown10() => Step(-10);
+            internal void StepUp10() => Step(10);
+            internal void StepUp50() => Step(50);
             /// <summary>
             /// Jumps straight to the -1 sentinel without stepping through 0.
             /// </summary>
-            internal void crc() { set(-1); ShowPage(PageId.MilsimLoadoutAmmo); }
+            internal void SetOff() { set(-1); ShowPage(PageId.MilsimLoadoutAmmo); }
         }
 
-        private sealed class he
+        private sealed class ToggleReader
         {
-            public GalriBex.UI.Core.UiToggle cxu;
-            internal bool cxv() => cxu.On;
+            public GalriBex.UI.Core.UiToggle toggle;
+            internal bool IsOn() => toggle.On;
         }
 
-        private sealed class hh
+        private sealed class SharedButtonBinding
         {
             public GalriBex.UI.Core.UiButton button;
             public GameObject created;
@@ -313,15 +313,15 @@ namespace DalvoRo.Modules.GalriBexUI
             /// Clicks on a disabled button are dropped even if the Unity button still receives
             /// them.
             /// </summary>
-            internal void cxy() { if (button.Enabled) DispatchSharedAction(button.Action); }
-            internal void cxz() { if (button.Enabled) DispatchSharedAction(button.Action); }
+            internal void OnTransparentClick() { if (button.Enabled) DispatchSharedAction(button.Action); }
+            internal void OnClick() { if (button.Enabled) DispatchSharedAction(button.Action); }
 
-            internal void cya(GalriBex.UI.Core.UiElement element)
+            internal void Refresh(GalriBex.UI.Core.UiElement element)
             {
                 // Copies the incoming action and enabled state into the stored button, so later
                 // clicks dispatch the latest action and not the one captured at creation.
                 var item = (GalriBex.UI.Core.UiButton)element; button.Action = item.Action; button.Enabled = item.Enabled;
-                var button_ = created.GetComponent<Button>(); if ((bool)button_) button_.interactable = item.Enabled;
+                var buttonComponent = created.GetComponent<Button>(); if ((bool)buttonComponent) buttonComponent.interactable = item.Enabled;
                 // Transparent buttons keep their existing colours and are never tinted.
                 if (!item.Transparent) TintButton(created, UiTypeBridge.ToUnity(item.Tint), item.Enabled ? item.TintAlpha : 0.25f);
                 if ((bool)label)
@@ -334,74 +334,74 @@ namespace DalvoRo.Modules.GalriBexUI
             }
         }
 
-        private sealed class hj
+        private sealed class SpawnListFilter
         {
             public List<MilsimRespawnPoint> eligibleSpawns;
-            public Func<MilsimRespawnPoint, bool> cyc;
+            public Func<MilsimRespawnPoint, bool> filter;
             /// <summary>
             /// A spawn is listed only if it is in the current scene and is either visible as a
             /// tactical spawn or present in the eligible list. The eligible list is matched by Id,
             /// not by reference.
             /// </summary>
-            internal bool cyd(MilsimRespawnPoint s) => s.LevelName == MilsimModule.CurrentSceneName && (MilsimModule.CanViewTacticalSpawn(s) || eligibleSpawns.Any(choice => choice.Id == s.Id));
+            internal bool IsListed(MilsimRespawnPoint s) => s.LevelName == MilsimModule.CurrentSceneName && (MilsimModule.CanViewTacticalSpawn(s) || eligibleSpawns.Any(choice => choice.Id == s.Id));
         }
 
-        private sealed class hk
+        private sealed class TeamCapture
         {
             public MilsimTeam team;
         }
 
-        private sealed class hl
+        private sealed class VehiclePlanMatch
         {
-            public MilsimLoadouts.VehicleDefinition vehicle; public hk cye;
+            public MilsimLoadouts.VehicleDefinition vehicle; public TeamCapture teamCapture;
             /// <summary>
             /// The team is compared as an int because the plan stores it that way. A plan needs
             /// both the team and the barcode to match.
             /// </summary>
-            internal bool cyf(MilsimModule.InitialVehiclePlan p) => p.Team == (int)cye.team && p.Barcode == vehicle.Barcode;
+            internal bool Matches(MilsimModule.InitialVehiclePlan p) => p.Team == (int)teamCapture.team && p.Barcode == vehicle.Barcode;
         }
 
-        private sealed class hn
+        private sealed class SpawnIdMatch
         {
             public MilsimRespawnPoint spawn;
-            internal bool cyh(MilsimRespawnPoint s) => s.Id == spawn.Id;
+            internal bool Matches(MilsimRespawnPoint s) => s.Id == spawn.Id;
         }
 
-        private sealed class ho
+        private sealed class ActionCapture
         {
             public GalriBex.UI.Core.UiAction action;
             /// <summary>
             /// The vehicle name is compared to the action text ignoring case.
             /// </summary>
-            internal bool cyi(MilsimLoadouts.VehicleDefinition candidate) => string.Equals(candidate.Name, action.Text, StringComparison.OrdinalIgnoreCase);
+            internal bool NameMatches(MilsimLoadouts.VehicleDefinition candidate) => string.Equals(candidate.Name, action.Text, StringComparison.OrdinalIgnoreCase);
         }
 
-        private sealed class hq
+        private sealed class TeamVehiclePlanMatch
         {
-            public MilsimTeam team; public MilsimModule.InitialVehiclePlan plan; public ho cyj;
+            public MilsimTeam team; public MilsimModule.InitialVehiclePlan plan; public ActionCapture actionCapture;
             /// <summary>
             /// Here the action text is compared with a barcode, not a vehicle name.
             /// </summary>
-            internal bool cyk(MilsimModule.InitialVehiclePlan p) => p.Team == (int)team && p.Barcode == cyj.action.Text;
+            internal bool PlanMatches(MilsimModule.InitialVehiclePlan p) => p.Team == (int)team && p.Barcode == actionCapture.action.Text;
             /// <summary>
             /// Rally points are excluded. Spawns that belong to the team or are unassigned both
             /// qualify, but only in the current scene.
             /// </summary>
-            internal bool cyl(MilsimRespawnPoint s) => !s.IsRally && s.LevelName == MilsimModule.CurrentSceneName && (s.Team == team || s.Team == MilsimTeam.Unassigned);
+            internal bool IsTeamSpawn(MilsimRespawnPoint s) => !s.IsRally && s.LevelName == MilsimModule.CurrentSceneName && (s.Team == team || s.Team == MilsimTeam.Unassigned);
             /// <summary>
             /// The plan may be null, and the null-conditional keeps this check from throwing.
             /// </summary>
-            internal bool cym(MilsimRespawnPoint s) => s.Id == plan?.SpawnId;
+            internal bool IsPlanSpawn(MilsimRespawnPoint s) => s.Id == plan?.SpawnId;
         }
 
-        private sealed class hr
+        private sealed class RosterPlayerMatch
         {
-            public ulong playerId; public ho cyn;
+            public ulong playerId; public ActionCapture actionCapture;
             /// <summary>
             /// When the action flag is set, only the local entry matches. Otherwise the platform id
             /// must match, and an id of 0 never matches anything.
             /// </summary>
-            internal bool cyo(MilsimRosterEntry candidate) => cyn.action.Flag ? candidate.IsLocal : playerId != 0 && candidate.PlatformId == playerId;
+            internal bool Matches(MilsimRosterEntry candidate) => actionCapture.action.Flag ? candidate.IsLocal : playerId != 0 && candidate.PlatformId == playerId;
         }
     }
 }
