@@ -413,7 +413,7 @@ internal static partial class DashboardView
     {
         // Five columns, 108 apart, centred on zero. Index 7 gives x = 0 on the second row; index 0
         // gives x = -216.
-        return new Vector2((indexOnPage % 5 - 2) * 108f, PickerTop - (indexOnPage / 5) * PickerStepY);
+        return new Vector2((indexOnPage % PickerColumns - 2) * PickerStepX, PickerTop - (indexOnPage / PickerColumns) * PickerStepY);
     }
 
     private static void BuildMilsimFactionsPage()

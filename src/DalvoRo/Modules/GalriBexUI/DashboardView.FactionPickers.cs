@@ -111,7 +111,7 @@ internal static partial class DashboardView
             // below is never read out of range.
             if (index == entries.Count)
             {
-                TintButton(CreateButton("FactionPoolNew", pos, new Vector2(PickerTileW, 108f), "+\nNEW\nFACTION", 11f,
+                TintButton(CreateButton("FactionPoolNew", pos, new Vector2(PickerTileW, PickerTileH), "+\nNEW\nFACTION", 11f,
                     () => OpenKeyboard("New faction name", "", PageId.MilsimFactionsPage, 24,
                         value => MilsimFactions.AddFaction(value, out _feedback))), DashboardTheme.ButtonBrown, 0.45f);
                 continue;
@@ -123,7 +123,7 @@ internal static partial class DashboardView
             bool inMatch = activeIds.Any(a => string.Equals(a, id, StringComparison.OrdinalIgnoreCase));
             // Side 0 for factions outside the match; it is only displayed when inMatch is true.
             int sideOfFaction = inMatch ? MilsimFactions.GetSide(MilsimFactions.GetTeam(id)) : 0;
-            GameObject tile = CreateButton($"FactionPool_{index}", pos, new Vector2(PickerTileW, 108f), "", 10f, () =>
+            GameObject tile = CreateButton($"FactionPool_{index}", pos, new Vector2(PickerTileW, PickerTileH), "", 10f, () =>
             {
                 if (inMatch)
                     MilsimFactions.RemoveFactionFromMatch(id, out _feedback);
@@ -172,7 +172,7 @@ internal static partial class DashboardView
             int index = start + slot2;
             if (index == entries.Count)
             {
-                TintButton(CreateButton("FactionPickerNew", pos, new Vector2(PickerTileW, 108f), "+\nNEW\nFACTION", 11f,
+                TintButton(CreateButton("FactionPickerNew", pos, new Vector2(PickerTileW, PickerTileH), "+\nNEW\nFACTION", 11f,
                     () => OpenKeyboard("New faction name", "", PageId.MilsimFactionsPage, 24,
                         value => MilsimFactions.AddFaction(value, out _feedback))), DashboardTheme.ButtonBrown, 0.45f);
                 continue;
@@ -182,7 +182,7 @@ internal static partial class DashboardView
             // The slot's own faction is also in activeIds. Excluding it here gives it the CURRENT
             // state instead of IN MATCH.
             bool inMatch = !isCurrent && activeIds.Any(id => string.Equals(id, faction.Id, StringComparison.OrdinalIgnoreCase));
-            GameObject tile = CreateButton($"FactionPick_{index}", pos, new Vector2(PickerTileW, 108f), "", 10f, () =>
+            GameObject tile = CreateButton($"FactionPick_{index}", pos, new Vector2(PickerTileW, PickerTileH), "", 10f, () =>
             {
                 // Picking the faction already in this slot just closes the picker and changes
                 // nothing.
@@ -267,7 +267,7 @@ internal static partial class DashboardView
             Vector2 pos = PickerTilePos(slotIndex);
             bool active = string.Equals(current, entry.Code, StringComparison.OrdinalIgnoreCase);
             // The index is in the name so duplicate codes still give unique object names.
-            GameObject tile = CreateButton($"FlagPick_{entry.Code}_{i}", pos, new Vector2(PickerTileW, 108f), "", 10f, () =>
+            GameObject tile = CreateButton($"FlagPick_{entry.Code}_{i}", pos, new Vector2(PickerTileW, PickerTileH), "", 10f, () =>
             {
                 if (player)
                 {

@@ -555,13 +555,13 @@ namespace DalvoRo.Modules.GalriBexUI
             // Clamped after collecting because the row count can change between builds, with 8
             // rows per page. For example, 19 rows give pages 0–2 and page 2 shows 3 rows starting
             // at row 16.
-            _settingsPage = ClampPage(_settingsPage, _settingRows.Count, 8);
-            int start = _settingsPage * 8;
+            _settingsPage = ClampPage(_settingsPage, _settingRows.Count, SettingsPageSize);
+            int start = _settingsPage * SettingsPageSize;
             int count = Mathf.Min(8, _settingRows.Count - start);
             for (int i = 0; i < count; i++)
                 _settingRows[start + i](i);
 
-            CreatePager("SettingsPager", _settingsPage, _settingRows.Count, 8, -226f,
+            CreatePager("SettingsPager", _settingsPage, _settingRows.Count, SettingsPageSize, -226f,
                 p => { _settingsPage = p; ShowPage(PageId.SettingsCategory); });
             CreateFeedbackBar(-286f);
         }

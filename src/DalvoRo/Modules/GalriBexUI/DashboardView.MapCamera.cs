@@ -371,7 +371,7 @@ namespace DalvoRo.Modules.GalriBexUI
 
             if (force || refreshSnapshot || panChanged || GalriBexClock.Now >= _nextMapMarkerRefreshAt)
             {
-                _nextMapMarkerRefreshAt = GalriBexClock.Now + 0.10f;
+                _nextMapMarkerRefreshAt = GalriBexClock.Now + MapMarkerRefreshSeconds;
                 RebuildMapMarkers(units);
             }
         }
@@ -528,7 +528,7 @@ namespace DalvoRo.Modules.GalriBexUI
             // The camera sits at least 120 above the centre, or 2.2 times the half-size. For
             // example, half-size 100 gives height 220. The far plane then reaches 250 below the
             // centre altitude: 220 + 250 = 470.
-            float height = Mathf.Max(120f, _mapOrthoSize * 2.2f);
+            float height = Mathf.Max(MapCameraMinHeight, _mapOrthoSize * 2.2f);
             _mapCamera.transform.position = new Vector3(_mapCenter.x, _mapCenter.y + height, _mapCenter.z);
             // Pitch 90 points the camera straight down, with +Z at the top of the image.
             _mapCamera.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
@@ -642,8 +642,8 @@ namespace DalvoRo.Modules.GalriBexUI
             float textureScale = marker / Mathf.Max(_mapOrthoSize, 1f);
             float target = (world.x - _mapCenter.x) * textureScale;
             float forward = (world.z - _mapCenter.z) * textureScale;
-            float x = Mathf.Clamp(target, -marker + 10f, marker - 10f);
-            float y = Mathf.Clamp(forward, -marker + 10f, marker - 10f);
+            float x = Mathf.Clamp(target, -marker + MapEdgeInset, marker - MapEdgeInset);
+            float y = Mathf.Clamp(forward, -marker + MapEdgeInset, marker - MapEdgeInset);
             clamped = Mathf.Abs(target - x) > 0.1f || Mathf.Abs(forward - y) > 0.1f;
             return new Vector2(x, y);
         }

@@ -175,7 +175,7 @@ internal static partial class DashboardView
     {
         CreatePageTitle("Map");
         EnsureMapCamera();
-        Vector2 mapCentre = new Vector2(0f, 6f);
+        Vector2 mapCentre = new Vector2(0f, MapSurfaceY);
         CreatePanel("MapBed", mapCentre, new Vector2(MapPanelSize, MapPanelSize), DashboardTheme.PanelDark, 0.96f);
         GameObject snapshotObject = new GameObject("MapSnapshot") { layer = _page.layer };
         snapshotObject.transform.SetParent(_content, false);
@@ -424,7 +424,7 @@ internal static partial class DashboardView
         float oldZoom = _mapZoom;
         // Zoom is kept within 0.10 to 3.00. Larger values show more ground, which is why "-"
         // multiplies by 1.25.
-        _mapZoom = Mathf.Clamp(_mapZoom * factor, 0.10f, 3.00f);
+        _mapZoom = Mathf.Clamp(_mapZoom * factor, MapMinZoom, MapMaxZoom);
         // The zoom is stored under the scene key even when the clamp leaves it unchanged. The
         // early return below only skips the redraw.
         MapZoomByLevel[MapZoomLevel] = _mapZoom;
