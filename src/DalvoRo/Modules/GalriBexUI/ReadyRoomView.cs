@@ -271,7 +271,7 @@ namespace DalvoRo.Modules.GalriBexUI
             _title = Text(_root.transform, new Vector2(-170, 262), new Vector2(580, 50), 32, TextAlignmentOptions.Left);
             _title.fontStyle = FontStyles.Bold;
             _summary = Text(_root.transform, new Vector2(290, 262), new Vector2(340, 50), 18, TextAlignmentOptions.Right); _summary.color = DashboardTheme.TextDim;
-            _status = Text(_root.transform, new Vector2(0, 208), new Vector2(920, DeployButtonHeight), 19, TextAlignmentOptions.Left); _status.color = DashboardTheme.TextDim;
+            _status = Text(_root.transform, new Vector2(0, 208), new Vector2(920, 52), 19, TextAlignmentOptions.Left); _status.color = DashboardTheme.TextDim;
             Image(_root.transform, "Rule", new Vector2(0, 172), new Vector2(920, 2), DashboardTheme.OutlineGray);
             for (var index = 0; index < 4; index++)
             {
@@ -382,12 +382,12 @@ namespace DalvoRo.Modules.GalriBexUI
                 for (var i = 0; i < 4; i++) LayoutTeam(i, tallTeams);
                 SurfaceChanged();
             }
-            var index2 = 0;
+            var visibleIndex = 0;
             for (var index = 0; index < 4; index++)
             {
                 var candidate = (MilsimTeam)(index + 1); var show = MilsimFactions.IsActive(candidate) && _step == ReadyRoomStep.Team;
                 Teams[index].Rect.gameObject.SetActive(show); if (!show) continue;
-                var visualSlot = index2++;
+                var visualSlot = visibleIndex++;
                 // A lone visible team is centred. Otherwise cards fill the left and right columns
                 // in order, skipping inactive factions.
                 var pos = new Vector2(visibleTeams == 1 ? 0 : visualSlot % 2 == 0 ? -234 : 234,
@@ -680,7 +680,7 @@ namespace DalvoRo.Modules.GalriBexUI
             for (var slot = 0; slot < Spawns.Length; slot++)
             {
                 var index = slot;
-                Spawns[slot] = Button(new Vector2(0, 38 - slot * 60), new Vector2(920, NavigationButtonHeight),
+                Spawns[slot] = Button(new Vector2(0, 38 - slot * 60), new Vector2(920, 56),
                     "", () => ChooseSpawn(index));
                 Spawns[slot].Label.alignment = TextAlignmentOptions.Left; Size(Spawns[slot].Label, 18);
             }

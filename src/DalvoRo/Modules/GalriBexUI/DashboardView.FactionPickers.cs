@@ -111,7 +111,7 @@ internal static partial class DashboardView
             // below is never read out of range.
             if (index == entries.Count)
             {
-                TintButton(CreateButton("FactionPoolNew", pos, new Vector2(PickerTileW, 108f), "+\nNEW\nFACTION", 11f,
+                TintButton(CreateButton("FactionPoolNew", pos, new Vector2(PickerTileW, PickerTileH), "+\nNEW\nFACTION", 11f,
                     () => OpenKeyboard("New faction name", "", PageId.MilsimFactionsPage, 24,
                         value => MilsimFactions.AddFaction(value, out _feedback))), DashboardTheme.ButtonBrown, 0.45f);
                 continue;
@@ -120,12 +120,12 @@ internal static partial class DashboardView
             string id = faction.Id;
             // Match state is read when the page is built and captured by the tap handler. Each tap
             // rebuilds the page, so the next tap sees the new state.
-            bool active2 = activeIds.Any(a => string.Equals(a, id, StringComparison.OrdinalIgnoreCase));
-            // Side 0 for factions outside the match; it is only displayed when active2 is true.
-            int sideOfFaction = active2 ? MilsimFactions.GetSide(MilsimFactions.GetTeam(id)) : 0;
-            GameObject tile = CreateButton($"FactionPool_{index}", pos, new Vector2(PickerTileW, 108f), "", 10f, () =>
+            bool inMatch = activeIds.Any(a => string.Equals(a, id, StringComparison.OrdinalIgnoreCase));
+            // Side 0 for factions outside the match; it is only displayed when inMatch is true.
+            int sideOfFaction = inMatch ? MilsimFactions.GetSide(MilsimFactions.GetTeam(id)) : 0;
+            GameObject tile = CreateButton($"FactionPool_{index}", pos, new Vector2(PickerTileW, PickerTileH), "", 10f, () =>
             {
-                if (active2)
+                if (inMatch)
                     MilsimFactions.RemoveFactionFromMatch(id, out _feedback);
                 else
                     MilsimFactions.AddFactionToMatch(id, _factionPoolSide, out _feedback);
@@ -133,15 +133,15 @@ internal static partial class DashboardView
             });
             // When the pool is full, inactive tiles are only dimmed. They stay tappable, and
             // AddFactionToMatch reports the outcome through _feedback.
-            TintButton(tile, active2 ? DashboardTheme.Orange : DashboardTheme.ButtonBrown, active2 ? 0.38f : poolFull ? 0.3f : 0.72f);
-            SetOutline(tile, active2);
+            TintButton(tile, inMatch ? DashboardTheme.Orange : DashboardTheme.ButtonBrown, inMatch ? 0.38f : poolFull ? 0.3f : 0.72f);
+            SetOutline(tile, inMatch);
             Color sideColor = HexColor(faction.ColorHex, DashboardTheme.OutlineGray);
             CreateFlagChipRaw(pos + new Vector2(0f, 20f), new Vector2(72f, 46f), faction.FlagCode,
                 string.IsNullOrWhiteSpace(faction.Tag) ? "?" : faction.Tag, sideColor);
             CreateText($"FactionPoolName_{index}", new Vector2(0f, -22f), new Vector2(94f, 22f), 10f, TextAlignmentOptions.Center,
-                "<b>" + ShortLabel(faction.Name, 14) + "</b>", active2 || !poolFull ? DashboardTheme.TextWhite : DashboardTheme.TextDim, tile.transform);
+                "<b>" + ShortLabel(faction.Name, 14) + "</b>", inMatch || !poolFull ? DashboardTheme.TextWhite : DashboardTheme.TextDim, tile.transform);
             CreateText($"FactionPoolState_{index}", new Vector2(0f, -40f), new Vector2(94f, 16f), 8.5f, TextAlignmentOptions.Center,
-                active2 ? $"<b>SIDE {sideOfFaction}</b>" : poolFull ? "FULL" : "TAP TO ADD", active2 ? DashboardTheme.TextWhite : DashboardTheme.TextDim, tile.transform);
+                inMatch ? $"<b>SIDE {sideOfFaction}</b>" : poolFull ? "FULL" : "TAP TO ADD", inMatch ? DashboardTheme.TextWhite : DashboardTheme.TextDim, tile.transform);
         }
         CreatePager("FactionPool", _factionPoolPage, total, PickerPageSize, -160f,
             page => { _factionPoolPage = page; ShowPage(PageId.MilsimFactionsPage); });
@@ -172,7 +172,7 @@ internal static partial class DashboardView
             int index = start + slot2;
             if (index == entries.Count)
             {
-                TintButton(CreateButton("FactionPickerNew", pos, new Vector2(PickerTileW, 108f), "+\nNEW\nFACTION", 11f,
+                TintButton(CreateButton("FactionPickerNew", pos, new Vector2(PickerTileW, PickerTileH), "+\nNEW\nFACTION", 11f,
                     () => OpenKeyboard("New faction name", "", PageId.MilsimFactionsPage, 24,
                         value => MilsimFactions.AddFaction(value, out _feedback))), DashboardTheme.ButtonBrown, 0.45f);
                 continue;
@@ -182,7 +182,7 @@ internal static partial class DashboardView
             // The slot's own faction is also in activeIds. Excluding it here gives it the CURRENT
             // state instead of IN MATCH.
             bool inMatch = !isCurrent && activeIds.Any(id => string.Equals(id, faction.Id, StringComparison.OrdinalIgnoreCase));
-            GameObject tile = CreateButton($"FactionPick_{index}", pos, new Vector2(PickerTileW, 108f), "", 10f, () =>
+            GameObject tile = CreateButton($"FactionPick_{index}", pos, new Vector2(PickerTileW, PickerTileH), "", 10f, () =>
             {
                 // Picking the faction already in this slot just closes the picker and changes
                 // nothing.
@@ -267,7 +267,7 @@ internal static partial class DashboardView
             Vector2 pos = PickerTilePos(slotIndex);
             bool active = string.Equals(current, entry.Code, StringComparison.OrdinalIgnoreCase);
             // The index is in the name so duplicate codes still give unique object names.
-            GameObject tile = CreateButton($"FlagPick_{entry.Code}_{i}", pos, new Vector2(PickerTileW, 108f), "", 10f, () =>
+            GameObject tile = CreateButton($"FlagPick_{entry.Code}_{i}", pos, new Vector2(PickerTileW, PickerTileH), "", 10f, () =>
             {
                 if (player)
                 {
