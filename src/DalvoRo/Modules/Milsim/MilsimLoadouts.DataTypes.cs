@@ -17,7 +17,6 @@ using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.PlayerLifecycle;
 using UnityEngine;
 
-using MarrowPhys = Il2CppSLZ.Marrow.RigManager;
 namespace DalvoRo.Modules.Milsim;
 
 internal static partial class MilsimLoadouts

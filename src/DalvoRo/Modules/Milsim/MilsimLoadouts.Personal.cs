@@ -19,7 +19,6 @@ using DalvoRo.Modules.Medical;
 using DalvoRo.Modules.PlayerLifecycle;
 using UnityEngine;
 
-using MarrowPhys = Il2CppSLZ.Marrow.RigManager;
 namespace DalvoRo.Modules.Milsim;
 
 internal static partial class MilsimLoadouts
@@ -294,7 +293,7 @@ internal static partial class MilsimLoadouts
     /// dead, respawning or incapacitated. Items are keyed by pool root, so hand and holster
     /// references to one object become a single entry.
     /// </summary>
-    internal static CarriedTeleport? CaptureCarriedTeleport(MarrowPhys rig)
+    internal static CarriedTeleport? CaptureCarriedTeleport(RigManager rig)
     {
         if (!GalriBexRuntime.ModEnabled || !MilsimModule.SessionActive ||
             rig != BoneLib.Player.RigManager ||
