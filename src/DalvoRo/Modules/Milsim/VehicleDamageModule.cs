@@ -2186,7 +2186,7 @@ internal static class VehicleDamageModule
     private static bool ApplyExplosiveHit(TrackedVehicle vehicle, float radius, float power, float distance)
     {
         float effectiveRadius = Mathf.Clamp(
-            radius > 0.5f ? radius : Mathf.Sqrt(Mathf.Abs(power)) * MobilityEnforcementInterval,
+            radius > 0.5f ? radius : Mathf.Sqrt(Mathf.Abs(power)) * 0.1f,
             2f,
             30f);
         // At 99% of the effective radius or beyond, proximity is ≤ 0.01 and the hit is ignored.
@@ -2298,7 +2298,7 @@ internal static class VehicleDamageModule
 
         // Text matching no keyword gets this profile: LightArmor with 700 HP, which is two
         // anti-tank hits.
-        return MakeProfile("Light transport", VehicleArmorClass.LightArmor, 700f, 0.36f, LightSmokeHealthFraction);
+        return MakeProfile("Light transport", VehicleArmorClass.LightArmor, 700f, 0.36f, 0.85f);
     }
 
     private static VehicleProfile MakeProfile(
@@ -2690,7 +2690,7 @@ internal static class VehicleDamageModule
         main.simulationSpace = ParticleSystemSimulationSpace.World;
         main.startLifetime = new ParticleSystem.MinMaxCurve(2.0f, 3.6f);
         main.startSpeed = new ParticleSystem.MinMaxCurve(1.0f, 1.9f);
-        main.startSize = new ParticleSystem.MinMaxCurve(0.45f, LightSmokeHealthFraction);
+        main.startSize = new ParticleSystem.MinMaxCurve(0.45f, 0.85f);
         main.startRotation = new ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2f);
         main.startColor = new ParticleSystem.MinMaxGradient(
             new Color(0.10f, 0.10f, 0.095f, 0.80f),
@@ -2709,7 +2709,7 @@ internal static class VehicleDamageModule
 
         TrySizeOverLifetime(system, 0.55f, 1.15f, 1.70f);
         TryColorOverLifetime(system,
-            new Color(LightSmokeHealthFraction, 0.82f, 0.78f),
+            new Color(0.85f, 0.82f, 0.78f),
             new Color(0.55f, 0.520f, 0.50f),
             1f);
         TryRotationOverLifetime(system, -0.5f, 0.5f);
@@ -2747,7 +2747,7 @@ internal static class VehicleDamageModule
         TryColorOverLifetime(system,
             new Color(0.78f, 0.73f, 0.68f),
             new Color(0.62f, 0.60f, 0.58f),
-            LightSmokeHealthFraction);
+            0.85f);
         TryRotationOverLifetime(system, -0.35f, 0.35f);
         TryNoise(system, 0.42f, 0.32f, 0.18f);
     }
@@ -2883,7 +2883,7 @@ internal static class VehicleDamageModule
         {
             AnimationCurve curve = new AnimationCurve();
             curve.AddKey(0f, start);
-            curve.AddKey(HeavySmokeHealthFraction, middle);
+            curve.AddKey(0.40f, middle);
             curve.AddKey(1f, end);
 
             var sizeOverLifetime = system.sizeOverLifetime;
@@ -3199,8 +3199,8 @@ internal static class VehicleDamageModule
         // A seated occupant is caught by a blast within 45% of its radius, clamped to 2.5–6 m.
         // Examples: radius 10 gives 4.5 m, and radius 20 gives 6 m.
         float seatedRadius = Mathf.Clamp(
-            radius > 0.5f ? radius * 0.45f : MinVehicleBoundsSize,
-            MinVehicleBoundsSize,
+            radius > 0.5f ? radius * 0.45f : 2.5f,
+            2.5f,
             6f);
 
         foreach (TrackedVehicle vehicle in VehiclesByRoot.Values)
@@ -3518,7 +3518,7 @@ internal static class VehicleDamageModule
                                                             (y + 17.3f) * 0.11f)
                                 + 0.15f * Mathf.PerlinNoise((x + 17.3f) * 0.23f,
                                                             (y + 17.3f) * 0.23f);
-                fractal = Mathf.Clamp01(0.45f + fractal * LightSmokeHealthFraction);
+                fractal = Mathf.Clamp01(0.45f + fractal * 0.85f);
 
                 float alpha = Mathf.Clamp01(radial * fractal);
                 // Squaring alpha thins the fringes further than the center.
