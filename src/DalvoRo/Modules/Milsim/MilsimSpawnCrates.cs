@@ -233,7 +233,7 @@ internal static class MilsimSpawnCrates
     {
         var go = new GameObject("Rally electrical fault");
         go.transform.SetParent(root.transform, false);
-        var position = new Vector3(0f, ResupplyReach, -.12f);
+        var position = new Vector3(0f, 0.22f, -.12f);
         BoxCollider clearest = null;
         float clearestVolume = 0f;
         // Sparks attach to the front of the largest solid box collider. Trigger colliders are
@@ -709,7 +709,7 @@ internal static class MilsimSpawnCrates
             var direction = new Vector2(Mathf.Cos(angle * Mathf.Deg2Rad),
                                         Mathf.Sin(angle * Mathf.Deg2Rad)) * (184f * .5f);
             var segment = AddRadialImage($"Ammo progress {i}", root.transform,
-                direction, new Vector2(segmentLength + 2f, ResupplySeconds),
+                direction, new Vector2(segmentLength + 2f, 10f),
                 Texture2D.whiteTexture, DashboardTheme.HealthGood);
             segment.rectTransform.localEulerAngles = new Vector3(
                 0f, 0f, angle + 90f);
@@ -781,10 +781,9 @@ internal static class MilsimSpawnCrates
         var camera = GalriBexPlayer.MainCamera;
         // hand is non-null here, because a nearby marker is only found when the hand exists.
         var handPos = hand.transform.position;
-        // Sits 0.13 m above the hand and 0.035 m further from the camera. CrateGroundSink is
-        // reused here as that push distance.
+        // Sits 0.13 m above the hand and 0.035 m further from the camera.
         _resupplyRadial.transform.position = handPos + Vector3.up * .13f +
-            (camera ? (handPos - camera.transform.position).normalized * CrateGroundSink : Vector3.zero);
+            (camera ? (handPos - camera.transform.position).normalized * 0.035f : Vector3.zero);
         if (camera)
             _resupplyRadial.transform.rotation =
                 Quaternion.LookRotation(_resupplyRadial.transform.position - camera.transform.position, Vector3.up);
