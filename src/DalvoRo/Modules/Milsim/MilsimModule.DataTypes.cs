@@ -246,9 +246,9 @@ internal static partial class MilsimModule
                 && float.TryParse(f[9], System.Globalization.NumberStyles.Float, inv, out float bleedout)
                 && SessionActive)
             {
-                // Headers shorter than MaxRequestNotices default to allowing treatment of anyone.
+                // Headers shorter than 12 fields default to allowing treatment of anyone.
                 // Otherwise field 11 decides.
-                bool allowTreatAnyone = f.Length < MaxRequestNotices || f[11] == "1";
+                bool allowTreatAnyone = f.Length < 12 || f[11] == "1";
                 float treatmentRange = MedicalModule.TreatmentRangeMeters;
                 float moveCancel = MedicalModule.TreatmentMoveCancelMeters;
                 // A field that is present but fails to parse leaves 0, not the current
@@ -266,7 +266,7 @@ internal static partial class MilsimModule
                     _effects.Add(() => WeaponNormalizerModule.ApplySessionRule(true));
                 }
                 // Field 38 is the on/off flag and field 39 is the strength.
-                if (f.Length >= 41 && float.TryParse(f[39], System.Globalization.NumberStyles.Float, inv, out float rs) && InvariantInt(f[PayloadVersion], out int recoilModelVersion))
+                if (f.Length >= 41 && float.TryParse(f[39], System.Globalization.NumberStyles.Float, inv, out float rs) && InvariantInt(f[40], out int recoilModelVersion))
                     _effects.Add(() => RecoilDynamicsModule.ApplySessionRule(f[38] == "1", rs, recoilModelVersion));
                 if (f.Length >= 43 && float.TryParse(f[42], System.Globalization.NumberStyles.Float, inv, out float ass))
                 {
@@ -319,11 +319,11 @@ internal static partial class MilsimModule
             if (f.Length >= 33)
             {
                 if (float.TryParse(f[30], System.Globalization.NumberStyles.Float, inv, out float sp))
-                    Rules.SpawnProtectionSeconds = Mathf.Clamp(sp, 0f, MapMarkerLifetime);
+                    Rules.SpawnProtectionSeconds = Mathf.Clamp(sp, 0f, 300f);
                 if (float.TryParse(f[31], System.Globalization.NumberStyles.Float, inv, out float sx))
                     Rules.SpawnExclusionRadius = Mathf.Clamp(sx, 0f, 200f);
                 if (float.TryParse(f[32], System.Globalization.NumberStyles.Float, inv, out float sg))
-                    Rules.SpawnTrespassGraceSeconds = Mathf.Clamp(sg, 0f, VehicleRequestLifetime);
+                    Rules.SpawnTrespassGraceSeconds = Mathf.Clamp(sg, 0f, 60f);
             }
             // Absent fields fall back to the same defaults as MatchRuleTemplate. Friendly fire,
             // balancing, pregame immunity, radio, the code-mod gate and static visuals default on.
@@ -358,7 +358,7 @@ internal static partial class MilsimModule
             _points.Clear(); foreach (string row in MilsimModule.SplitRecords(p[2])) { string[] e = row.Split('\u001F'); if (e.Length >= 8 && int.TryParse(e[0], System.Globalization.NumberStyles.Integer, inv, out int id) && float.TryParse(e[3], System.Globalization.NumberStyles.Float, inv, out float x) && float.TryParse(e[4], System.Globalization.NumberStyles.Float, inv, out float y) && float.TryParse(e[5], System.Globalization.NumberStyles.Float, inv, out float z)) _points.Add(new MilsimPoint { Id = id, Name = e[1], Owner = MilsimModule.ParseTeam(e[2]), X = x, Y = y, Z = z, LevelName = e[6], CapturedBy = e[7] }); }
             // Yaw wraps into 0 to 360, so -90 becomes 270. Rally uses are clamped to 0 to 10, and
             // the damage state is clamped to 0 to 2 before the enum cast.
-            _respawns.Clear(); foreach (string row in MilsimModule.SplitRecords(p[3])) { string[] e = row.Split('\u001F'); if (e.Length >= 7 && int.TryParse(e[0], System.Globalization.NumberStyles.Integer, inv, out int id) && float.TryParse(e[3], System.Globalization.NumberStyles.Float, inv, out float x) && float.TryParse(e[4], System.Globalization.NumberStyles.Float, inv, out float y) && float.TryParse(e[5], System.Globalization.NumberStyles.Float, inv, out float z)) _respawns.Add(new MilsimRespawnPoint { Id = id, Name = e[1], Yaw = e.Length > 7 && float.TryParse(e[7], System.Globalization.NumberStyles.Float, inv, out float yaw) && float.IsFinite(yaw) ? Mathf.Repeat(yaw, 360f) : 0f, IsRally = e.Length > 8 && e[8] == "1", RallySpawnsRemaining = e.Length > 9 && int.TryParse(e[9], out int uses) ? Mathf.Clamp(uses, 0, 10) : 0, RallyReservations = MilsimModule.DecodeRallyReservations(e.Length > 10 ? e[10] : ""), RallyState = (RallyDamageState)(e.Length > 11 && int.TryParse(e[11], out int damageState) ? Math.Clamp(damageState, 0, 2) : 0), EnemiesNearby = e.Length > MaxRequestNotices && e[MaxRequestNotices] == "1", Team = MilsimModule.ParseTeam(e[2]), X = x, Y = y, Z = z, LevelName = e[6] }); }
+            _respawns.Clear(); foreach (string row in MilsimModule.SplitRecords(p[3])) { string[] e = row.Split('\u001F'); if (e.Length >= 7 && int.TryParse(e[0], System.Globalization.NumberStyles.Integer, inv, out int id) && float.TryParse(e[3], System.Globalization.NumberStyles.Float, inv, out float x) && float.TryParse(e[4], System.Globalization.NumberStyles.Float, inv, out float y) && float.TryParse(e[5], System.Globalization.NumberStyles.Float, inv, out float z)) _respawns.Add(new MilsimRespawnPoint { Id = id, Name = e[1], Yaw = e.Length > 7 && float.TryParse(e[7], System.Globalization.NumberStyles.Float, inv, out float yaw) && float.IsFinite(yaw) ? Mathf.Repeat(yaw, 360f) : 0f, IsRally = e.Length > 8 && e[8] == "1", RallySpawnsRemaining = e.Length > 9 && int.TryParse(e[9], out int uses) ? Mathf.Clamp(uses, 0, 10) : 0, RallyReservations = MilsimModule.DecodeRallyReservations(e.Length > 10 ? e[10] : ""), RallyState = (RallyDamageState)(e.Length > 11 && int.TryParse(e[11], out int damageState) ? Math.Clamp(damageState, 0, 2) : 0), EnemiesNearby = e.Length > 12 && e[12] == "1", Team = MilsimModule.ParseTeam(e[2]), X = x, Y = y, Z = z, LevelName = e[6] }); }
             // Parsing happens now; applying the result is deferred to the effect queue.
             if (p.Length >= 6) { var parsed = MilsimLoadouts.ParseSyncedSections(p[4], p[5], '\u001E', '\u001F'); _effects.Add(() => MilsimLoadouts.ApplyParsedSyncedSections(parsed)); }
             // Factions come from wire.Factions, not from p[6]; the section count only gates
@@ -371,10 +371,10 @@ internal static partial class MilsimModule
             _lockedTeams.Clear(); if (p.Length >= 10) foreach (string row in MilsimModule.SplitRecords(p[9])) { var t = MilsimModule.ParseTeam(row); if (t != MilsimTeam.Unassigned && (int)t <= wire.Factions.GetProperty("active").GetArrayLength()) _lockedTeams.Add(t); }
             _teamJoinRequests.Clear(); if (p.Length >= 11) foreach (string row in MilsimModule.SplitRecords(p[10])) { string[] e = row.Split('\u001F'); if (e.Length >= 4 && int.TryParse(e[0], System.Globalization.NumberStyles.Integer, inv, out int id) && ulong.TryParse(e[1], System.Globalization.NumberStyles.Integer, inv, out ulong uid)) _teamJoinRequests.Add(new MilsimTeamJoinRequest { Id = id, RequesterPlatformId = uid, RequesterName = e[2], Team = MilsimModule.ParseTeam(e[3]) }); }
             // Section 11 is a list of bare platform ids. Zero ids are ignored.
-            _hostLateJoiners.Clear(); if (p.Length >= MaxRequestNotices) foreach (string row in MilsimModule.SplitRecords(p[11])) if (ulong.TryParse(row, System.Globalization.NumberStyles.Integer, inv, out ulong uid) && uid != 0UL) _hostLateJoiners.Add(uid);
+            _hostLateJoiners.Clear(); if (p.Length >= 12) foreach (string row in MilsimModule.SplitRecords(p[11])) if (ulong.TryParse(row, System.Globalization.NumberStyles.Integer, inv, out ulong uid) && uid != 0UL) _hostLateJoiners.Add(uid);
             // The effect reads the shared buffer when it runs, not as it is now. Another Parse
             // before then would clear and refill what it applies.
-            _liveVehicleCountBuffer.Clear(); if (p.Length >= 13) foreach (string row in MilsimModule.SplitRecords(p[MaxRequestNotices])) { var e = row.Split('\u001F'); if (e.Length >= 2 && !string.IsNullOrWhiteSpace(e[0]) && int.TryParse(e[1], System.Globalization.NumberStyles.Integer, inv, out int c) && c > 0) _liveVehicleCountBuffer[e[0]] = c; }
+            _liveVehicleCountBuffer.Clear(); if (p.Length >= 13) foreach (string row in MilsimModule.SplitRecords(p[12])) { var e = row.Split('\u001F'); if (e.Length >= 2 && !string.IsNullOrWhiteSpace(e[0]) && int.TryParse(e[1], System.Globalization.NumberStyles.Integer, inv, out int c) && c > 0) _liveVehicleCountBuffer[e[0]] = c; }
             _effects.Add(() => MilsimLoadouts.ApplySyncedVehicleCounts(_liveVehicleCountBuffer));
             // Players who can manage keep their own notices and markers. CreatedAt is the local
             // receive time, and unknown kinds become Status.

@@ -120,7 +120,7 @@ internal static partial class MilsimModule
     {
         if (_placedFinishToken > 0 && GalriBexClock.Now >= _nextPlacedFinishAt)
         {
-            _nextPlacedFinishAt = GalriBexClock.Now + LocalReadyRetrySeconds;
+            _nextPlacedFinishAt = GalriBexClock.Now + 0.75f;
             // The placed finish is bound to the team and loadout it was made with. After a change
             // it is dropped rather than confirmed.
             if (_placedFinishIdentity != DeploymentIdentity()) _placedFinishToken = 0;
@@ -141,7 +141,7 @@ internal static partial class MilsimModule
         }
         if (_finishToken > 0 && GalriBexClock.Now >= _nextFinishAt)
         {
-            _nextFinishAt = GalriBexClock.Now + LocalReadyRetrySeconds;
+            _nextFinishAt = GalriBexClock.Now + 0.75f;
             // Only unused finishes expire, 15 s after they were requested.
             if (GalriBexClock.Now >= _finishDeadline && !_finishUsed) _finishToken = 0;
             else if (CanManage)
@@ -254,11 +254,11 @@ internal static partial class MilsimModule
         }
         if (!_teams.TryGetValue(GetLocalId(), out var localEntry)) return false;
         // Until the host's roster echoes our token, the admit request is resent at most once per
-        // LocalReadyRetrySeconds.
+        // 0.75 s.
         if (localEntry.DeployToken != _deployToken)
         {
             if (GalriBexClock.Now < _nextLateJoinDeployRequestAt) return false;
-            _nextLateJoinDeployRequestAt = GalriBexClock.Now + LocalReadyRetrySeconds;
+            _nextLateJoinDeployRequestAt = GalriBexClock.Now + 0.75f;
             if (CanManage) AdmitDeployment(GetLocalId(), _deployToken,
                 _selectedLocalSpawnId, _deployIdentity);
             else FusionSyncCompat.SendMilsimRequest(34,
@@ -316,7 +316,7 @@ internal static partial class MilsimModule
         RallyPlacementPending = true;
         if (GalriBexClock.Now >= _nextLifecycleAdmissionAt)
         {
-            _nextLifecycleAdmissionAt = GalriBexClock.Now + LocalReadyRetrySeconds;
+            _nextLifecycleAdmissionAt = GalriBexClock.Now + 0.75f;
             if (CanManage) AdmitDeployment(GetLocalId(), _lifecycleAdmissionToken,
                 _selectedLocalSpawnId, identity);
             else FusionSyncCompat.SendMilsimRequest(34,
@@ -409,12 +409,12 @@ internal static partial class MilsimModule
                     "late_join_deploy_failed", "warning", reason);
                 return;
             }
-            // Transient failures retry every LocalSpawnZoneCheckInterval until the deadline.
+            // Transient failures retry every 0.1 s until the deadline.
             // Permanent ones cancel right away.
             if (GalriBexClock.Now < _lateJoinDeployDeadline)
             {
                 _lateJoinDeployAt = GalriBexClock.Now
-                    + LocalSpawnZoneCheckInterval;
+                    + 0.1f;
                 return;
             }
             _lateJoinDeployAt = -1f;

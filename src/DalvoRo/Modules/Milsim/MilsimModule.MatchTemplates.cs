@@ -529,7 +529,7 @@ internal static partial class MilsimModule
         // Never recall from a prior scene. A new level may reuse or omit the same
         // barcode, leaving the old capture ball on its former world coordinates.
         _hasMapReturnPosition = false;
-        _mapReturnCaptureDeadline = GalriBexClock.Now + BroadcastInterval;
+        _mapReturnCaptureDeadline = GalriBexClock.Now + 10f;
         _nextCaptureUpdateAt = 0f;
         _lastCaptureUpdateAt = 0f;
         _lastCaptureSyncAt = -1f;

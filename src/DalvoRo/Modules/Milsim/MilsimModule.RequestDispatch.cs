@@ -36,7 +36,7 @@ internal static partial class MilsimModule
     /// <summary>
     /// Polled each update. A negative due time means nothing is pending. Once the deadline passes
     /// or the session ends, the request is dropped. A non-permanent teleport failure retries after
-    /// LocalSpawnZoneCheckInterval.
+    /// 0.1 s.
     /// </summary>
     private static void UpdateMatchDeployment() {
         if (_pendingMatchDeploymentAt < 0 || GalriBexClock.Now < _pendingMatchDeploymentAt) return;
@@ -51,7 +51,7 @@ internal static partial class MilsimModule
                 _pendingMatchDeploymentAt = -1;
                 Diagnostics.DiagnosticsTelemetry.Event("milsim", "game_start_deploy_failed", "warning", message);
             }
-            else _pendingMatchDeploymentAt = GalriBexClock.Now + LocalSpawnZoneCheckInterval;
+            else _pendingMatchDeploymentAt = GalriBexClock.Now + 0.1f;
             return;
         }
         // The pending marker is cleared before any side effect, so if a later step throws, the

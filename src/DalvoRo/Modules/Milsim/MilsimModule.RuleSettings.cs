@@ -238,8 +238,8 @@ internal static partial class MilsimModule
             TryForwardCoHostRule("respawn_wave", "Respawn wave", value, out result))
             return true;
         if (!CanSetNumericRule(value, out result)) return false;
-        // The upper bound is MapMarkerLifetime, and 0 turns waves off.
-        MilsimRules.RespawnWaveSeconds = Mathf.Clamp(value, 0f, MapMarkerLifetime);
+        // The upper bound is 300 s, and 0 turns waves off.
+        MilsimRules.RespawnWaveSeconds = Mathf.Clamp(value, 0f, 300f);
         result = MilsimRules.RespawnWaveSeconds <= 0f
             ? "Respawn waves disabled"
             : $"Respawn wave: every {MilsimRules.RespawnWaveSeconds:0.##}s";
@@ -283,7 +283,7 @@ internal static partial class MilsimModule
             TryForwardCoHostRule("spawn_protection", "Spawn protection", value, out result))
             return true;
         if (!CanSetNumericRule(value, out result)) return false;
-        MilsimRules.SpawnProtectionSeconds = Mathf.Clamp(value, 0f, MapMarkerLifetime);
+        MilsimRules.SpawnProtectionSeconds = Mathf.Clamp(value, 0f, 300f);
         result = MilsimRules.SpawnProtectionSeconds <= 0f
             ? "Spawn damage protection disabled"
             : $"Spawn damage protection: {MilsimRules.SpawnProtectionSeconds:0.##}s";
@@ -311,8 +311,8 @@ internal static partial class MilsimModule
             TryForwardCoHostRule("spawn_trespass_grace", "Spawn-zone warning time", value, out result))
             return true;
         if (!CanSetNumericRule(value, out result)) return false;
-        // The upper bound is VehicleRequestLifetime.
-        MilsimRules.SpawnTrespassGraceSeconds = Mathf.Clamp(value, 0f, VehicleRequestLifetime);
+        // The upper bound is 60 s.
+        MilsimRules.SpawnTrespassGraceSeconds = Mathf.Clamp(value, 0f, 60f);
         result = MilsimRules.SpawnTrespassGraceSeconds <= 0f
             ? "Spawn-zone trespassers are returned immediately"
             : $"Spawn-zone warning time: {MilsimRules.SpawnTrespassGraceSeconds:0.##}s";

@@ -748,7 +748,7 @@ namespace DalvoRo.Modules.Milsim
 
             // Capture time is kept between 1 s and the map marker lifetime; an input of 0 becomes
             // 1 s.
-            MilsimRules.CaptureHoldSeconds = Mathf.Clamp(value, 1f, MapMarkerLifetime);
+            MilsimRules.CaptureHoldSeconds = Mathf.Clamp(value, 1f, 300f);
             result = $"Capture time: {MilsimRules.CaptureHoldSeconds:0.##}s";
             MarkDirty();
             return true;
@@ -778,7 +778,7 @@ namespace DalvoRo.Modules.Milsim
                 return false;
 
             // Respawn delay may be 0 but never exceeds the map marker lifetime.
-            MilsimRules.RespawnDelaySeconds = Mathf.Clamp(value, 0f, MapMarkerLifetime);
+            MilsimRules.RespawnDelaySeconds = Mathf.Clamp(value, 0f, 300f);
             result = $"Respawn delay: {MilsimRules.RespawnDelaySeconds:0.##}s";
             MarkDirty();
             return true;

@@ -72,13 +72,13 @@ namespace DalvoRo.Modules.Milsim
         /// <summary>
         /// The counter grows on every block; only the log is throttled. The throttle timestamp is
         /// shared with RecordSpawnZoneDamageBlocked, so a log from one suppresses the other for
-        /// LocalReadyRetrySeconds.
+        /// 0.75 s.
         /// </summary>
         internal static void RecordSpawnProtectedDamage(string source)
         {
             _blockedSpawnDamageCount++;
             if (GalriBexClock.Now < _nextBlockedDamageLogAt) return;
-            _nextBlockedDamageLogAt = GalriBexClock.Now + LocalReadyRetrySeconds;
+            _nextBlockedDamageLogAt = GalriBexClock.Now + 0.75f;
             // Falls back to lobby immunity whenever neither spawn protection nor staging is
             // active.
             string reason = LocalSpawnProtectionActive
@@ -92,7 +92,7 @@ namespace DalvoRo.Modules.Milsim
         internal static void RecordSpawnZoneDamageBlocked(string source)
         {
             if (GalriBexClock.Now < _nextBlockedDamageLogAt) return;
-            _nextBlockedDamageLogAt = GalriBexClock.Now + LocalReadyRetrySeconds;
+            _nextBlockedDamageLogAt = GalriBexClock.Now + 0.75f;
             // The event name comes from the text itself. When the reason from
             // ShouldBlockFusionPlayerDamage is passed in, its "friendly fire" wording decides the
             // name, so rewording it would relabel these events.
@@ -106,7 +106,7 @@ namespace DalvoRo.Modules.Milsim
         {
             // Uses its own throttle, independent of the spawn-damage logs.
             if (GalriBexClock.Now < _nextFriendlyFireLogAt) return;
-            _nextFriendlyFireLogAt = GalriBexClock.Now + LocalReadyRetrySeconds;
+            _nextFriendlyFireLogAt = GalriBexClock.Now + 0.75f;
             DiagnosticsTelemetry.Event("milsim", "friendly_fire_blocked", "warning", source);
         }
 
@@ -298,9 +298,9 @@ namespace DalvoRo.Modules.Milsim
                 violation.SpawnTeam = enemyZone.Team;
             }
 
-            // Grace is clamped to 0..VehicleRequestLifetime. For example, a grace of 5 with
+            // Grace is clamped to 0..60. For example, a grace of 5 with
             // EnteredAt 100 allows the first relocation once now reaches 105.
-            float grace = Mathf.Clamp(MilsimRules.SpawnTrespassGraceSeconds, 0f, VehicleRequestLifetime);
+            float grace = Mathf.Clamp(MilsimRules.SpawnTrespassGraceSeconds, 0f, 60f);
             if (now - violation.EnteredAt < grace) return;
             // Back off while a queued or reliably sent request is still plausibly
             // in flight.

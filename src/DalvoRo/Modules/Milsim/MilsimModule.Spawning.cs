@@ -194,7 +194,7 @@ namespace DalvoRo.Modules.Milsim
             // still near it. The slot is filled in even when this returns false.
             if (!_hasLastDeploymentDestination ||
                 (playerPosition - _lastDeploymentDestination).sqrMagnitude >
-                    OnboardingPromptSeconds)
+                    25f)
             {
                 return false;
             }
@@ -619,7 +619,7 @@ namespace DalvoRo.Modules.Milsim
                     _respawnLoadoutAvatar = avatarId;
                     _respawnLoadoutRig = rigId;
                     _pendingLoadoutAt = GalriBexClock.Now +
-                        LocalReadyRetrySeconds;
+                        0.75f;
                     return;
                 }
                 // This is cleared before the late-join check so that a suppressed restore is
@@ -656,7 +656,7 @@ namespace DalvoRo.Modules.Milsim
             _hasLastDeploymentDestination = false;
             // The deadline is always 5 s after the scheduled start, whichever settle delay is
             // used.
-            var settle = afterCleanup ? LocalReadyRetrySeconds : LocalSpawnZoneCheckInterval;
+            var settle = afterCleanup ? 0.75f : 0.1f;
             _pendingMatchDeploymentAt = GalriBexClock.Now + settle;
             _pendingMatchDeploymentDeadline =
                 GalriBexClock.Now + 5f + settle;

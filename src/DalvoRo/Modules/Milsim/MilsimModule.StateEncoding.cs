@@ -629,7 +629,7 @@ internal static partial class MilsimModule
 		// A disabled rally has its disable window pushed out. Any other state removes the rally.
 		if (rally.RallyState == RallyDamageState.Disabled)
 		{
-			rally.DisabledUntil = GalriBexClock.Now + VehicleRequestLifetime;
+			rally.DisabledUntil = GalriBexClock.Now + 60f;
 		}
 		else
 		{
