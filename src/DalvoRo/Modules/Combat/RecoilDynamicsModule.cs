@@ -569,8 +569,8 @@ namespace DalvoRo.Modules.Combat
             {
                 // At the cap of eight tracked guns, a forced prune runs before a new state is
                 // created.
-                if (States.Count >= 8) PruneStates(force: true);
-                if (States.Count >= 8) return null;
+                if (States.Count >= MaxTrackedWeapons) PruneStates(force: true);
+                if (States.Count >= MaxTrackedWeapons) return null;
                 state = new WeaponRecoilState
                 {
                     Id = key,
@@ -618,7 +618,7 @@ namespace DalvoRo.Modules.Combat
                     }
 
                     StepState(state, dt);
-                    if (!state.Active && now - state.LastActivityAt > 1.5f) StatePruneBuffer.Add(pair.Key);
+                    if (!state.Active && now - state.LastActivityAt > StateIdleSeconds) StatePruneBuffer.Add(pair.Key);
                 }
                 catch
                 {
@@ -634,21 +634,21 @@ namespace DalvoRo.Modules.Combat
         private static void StepState(WeaponRecoilState state, float dt)
         {
             Rigidbody body = state.Body;
-            if (!IsFinite(body.mass) || body.mass < 0.05f || body.mass > 40f) return;
+            if (!IsFinite(body.mass) || body.mass < MinBodyMass || body.mass > MaxBodyMass) return;
 
             // Heat falls linearly at HeatDecay per second. At 1.2 per second and dt 0.02 that is
             // 0.024 per step, so heat of 0.6 clears in 0.5 s.
             state.Heat = Mathf.Clamp01(state.Heat - Mathf.Clamp(state.HeatDecay, 0.2f, 6f) * dt);
 
             // Climb recovery toward neutral on a 0.08 to 0.9s time constant.
-            float recoveryDecay = Mathf.Exp(-dt / Mathf.Clamp(state.RecoverySeconds, 0.08f, 0.9f));
-            state.ClimbPitch = Mathf.Clamp(state.ClimbPitch * recoveryDecay, 0f, 24f);
-            state.ClimbYaw = Mathf.Clamp(state.ClimbYaw * recoveryDecay, -12f, 12f);
+            float recoveryDecay = Mathf.Exp(-dt / Mathf.Clamp(state.RecoverySeconds, MinRecoverySeconds, MaxRecoverySeconds));
+            state.ClimbPitch = Mathf.Clamp(state.ClimbPitch * recoveryDecay, 0f, MaxClimbPitchDegrees);
+            state.ClimbYaw = Mathf.Clamp(state.ClimbYaw * recoveryDecay, -MaxClimbYawDegrees, MaxClimbYawDegrees);
 
             Vector3 velocity = body.velocity;
             Vector3 angular = body.angularVelocity;
             // The limits of 15 m/s and 40 rad/s match MaxBodySpeed and MaxBodySpin.
-            if (!IsFinite(velocity) || !IsFinite(angular) || velocity.sqrMagnitude > 15f * 15f || angular.sqrMagnitude > 40f * 40f)
+            if (!IsFinite(velocity) || !IsFinite(angular) || velocity.sqrMagnitude > MaxBodySpeed * MaxBodySpeed || angular.sqrMagnitude > MaxBodySpin * MaxBodySpin)
             {
                 // Non finite or pathological body motion: abandon the pending shot rather than
                 // feed it back in.
@@ -697,10 +697,10 @@ namespace DalvoRo.Modules.Combat
             // gun without pushing it.
             if (state.ClimbPitch > 0.02f || Mathf.Abs(state.ClimbYaw) > 0.02f)
             {
-                float holdGain = state.Inertia * 50f * Mathf.Clamp(ClimbScale, 0f, 2f);
+                float holdGain = state.Inertia * ClimbHoldGain * Mathf.Clamp(ClimbScale, 0f, 2f);
                 Vector3 holdTorque = -axisRight * (state.ClimbPitch * Mathf.Deg2Rad * holdGain)
                     + axisUp * (state.ClimbYaw * Mathf.Deg2Rad * holdGain);
-                holdTorque = ClampMagnitudeSafe(holdTorque, 4f);
+                holdTorque = ClampMagnitudeSafe(holdTorque, MaxSustainTorque);
                 if (IsFinite(holdTorque) && holdTorque.sqrMagnitude > 0f) body.AddTorque(holdTorque, ForceMode.Force);
             }
         }
@@ -760,7 +760,7 @@ namespace DalvoRo.Modules.Combat
             float rapidDelta = now - state.LastShotAt;
             // LastShotAt starts at -999, so the first shot never counts as rapid. A negative delta
             // is not counted as rapid either.
-            bool rapid = rapidDelta >= 0f && rapidDelta <= 0.25f;
+            bool rapid = rapidDelta >= 0f && rapidDelta <= BurstWindowSeconds;
             float heatGain = profile.HeatGain * Mathf.Clamp(BurstScale, 0f, 2f);
 
             // With one hand the trigger arm carries all the handling.
@@ -785,7 +785,7 @@ namespace DalvoRo.Modules.Combat
             // For example, healthy arms, movement 0.5 and fatigue 0.25 give 0.11 + 0.09 = 0.2, so
             // control is ×1.2. The cap of 1.2 limits control to ×2.2.
             float controlPenalty = Mathf.Clamp(handPenalty * 0.48f + triggerArmPenalty * 0.2f + foreArmPenalty * 0.34f
-                + movement * 0.22f + encumbrance * 0.18f + fatigue * 0.36f, 0f, 1.2f);
+                + movement * 0.22f + encumbrance * 0.18f + fatigue * 0.36f, 0f, MaxControlPenalty);
             float controlMultiplier = 1f + controlPenalty;
             float climbSupport = Mathf.Lerp(1f, 0.55f, gripSupport);
             float yawSupport = Mathf.Lerp(1f, 0.42f, gripSupport);
@@ -811,30 +811,30 @@ namespace DalvoRo.Modules.Combat
                 * (muffled ? 0.92f : 1f);
             // The velocity is capped at 2.4 m/s and the impulse at 10 N s. For example, 3.6 kg at
             // 1.5 m/s is 5.4 N s.
-            deltaVelocity = ClampFinite(deltaVelocity, 0f, 2.4f);
-            float linearImpulse = ClampFinite(held.MassKg * deltaVelocity, 0f, 10f);
+            deltaVelocity = ClampFinite(deltaVelocity, 0f, MaxDeltaVelocity);
+            float linearImpulse = ClampFinite(held.MassKg * deltaVelocity, 0f, MaxLinearImpulse);
             // Snap is an angular velocity capped at 9; times inertia it becomes an angular impulse
             // capped at 2.5. For example, inertia 0.07 at 4 gives 0.28.
             float snapVelocity = ClampFinite(profile.SnapDegrees * grip.Snap * userMultiplier * Mathf.Clamp(SnapScale, 0f, 2f)
                 * controlMultiplier * (1f + 0.25f * burstHeat) * snapGain * silencerMultiplier
-                * recoveryJitter * 0.42f, 0f, 9f);
-            float pitchImpulse = ClampFinite(held.Inertia * snapVelocity, 0f, 2.5f);
+                * recoveryJitter * SnapVelocityPerDegree, 0f, MaxSnapAngularVelocity);
+            float pitchImpulse = ClampFinite(held.Inertia * snapVelocity, 0f, MaxAngularImpulse);
             float yawVelocity = profile.YawDegrees * grip.Yaw * userMultiplier * (0.35f + 1.9f * burstHeat) * yawSupport
                 * (1f + foreArmPenalty * 0.6f + movement * 0.3f) * yawGain;
-            float yawImpulse = ClampFinite(held.Inertia * yawVelocity * 0.42f, 0f, 2.5f) * yawSign;
-            float rollImpulse = ClampFinite(held.Inertia * profile.RollDegrees * 0.42f * userMultiplier
+            float yawImpulse = ClampFinite(held.Inertia * yawVelocity * SnapVelocityPerDegree, 0f, MaxAngularImpulse) * yawSign;
+            float rollImpulse = ClampFinite(held.Inertia * profile.RollDegrees * SnapVelocityPerDegree * userMultiplier
                 * Mathf.Lerp(1f, 1.5f, handPenalty), 0f, 1.25f) * -yawSign;
 
             float climbPitchAdd = profile.ClimbDegrees * grip.Climb * userMultiplier * Mathf.Clamp(ClimbScale, 0f, 2f)
                 * controlMultiplier * climbSupport * (1f + 1.6f * burstHeat) * snapGain * silencerMultiplier;
             // Climb pitch is never negative, so the muzzle only rises. Yaw climb takes its side
             // from the drift.
-            climbPitchAdd = ClampFinite(climbPitchAdd, 0f, 24f);
-            float climbYawAdd = ClampFinite(profile.YawDegrees * grip.Yaw * userMultiplier * (0.25f + 1.6f * burstHeat) * yawSupport * (1f + foreArmPenalty * 0.6f) * yawGain, 0f, 12f) * yawSign;
+            climbPitchAdd = ClampFinite(climbPitchAdd, 0f, MaxClimbPitchDegrees);
+            float climbYawAdd = ClampFinite(profile.YawDegrees * grip.Yaw * userMultiplier * (0.25f + 1.6f * burstHeat) * yawSupport * (1f + foreArmPenalty * 0.6f) * yawGain, 0f, MaxClimbYawDegrees) * yawSign;
 
             float recoverySeconds = profile.RecoverySeconds * grip.Recovery * recoverySupport * Mathf.Clamp(RecoveryScale, 0.5f, 2f)
                 * (1f + burstHeat * 0.7f + triggerArmPenalty * 0.22f + foreArmPenalty * 0.34f + movement * 0.25f + encumbrance * 0.18f + fatigue * 0.6f) * recoveryGain;
-            recoverySeconds = ClampFinite(recoverySeconds, 0.08f, 0.9f);
+            recoverySeconds = ClampFinite(recoverySeconds, MinRecoverySeconds, MaxRecoverySeconds);
 
             float hapticStrength = ClampFinite(profile.HapticStrength * userMultiplier * Mathf.Clamp(HapticScale, 0f, 1.5f)
                 * Mathf.Lerp(0.85f, 1.15f, burstHeat) * (muffled ? 0.85f : 1f), 0f, 1f);
@@ -898,8 +898,8 @@ namespace DalvoRo.Modules.Combat
             state.KickTicksTotal = shot.ShoveTicks;
             state.KickTicksDone = 0;
 
-            state.ClimbPitch = Mathf.Clamp(state.ClimbPitch + shot.ClimbPitchAdd, 0f, 24f);
-            state.ClimbYaw = Mathf.Clamp(state.ClimbYaw + shot.ClimbYawAdd, -12f, 12f);
+            state.ClimbPitch = Mathf.Clamp(state.ClimbPitch + shot.ClimbPitchAdd, 0f, MaxClimbPitchDegrees);
+            state.ClimbYaw = Mathf.Clamp(state.ClimbYaw + shot.ClimbYawAdd, -MaxClimbYawDegrees, MaxClimbYawDegrees);
             state.RecoverySeconds = shot.RecoverySeconds;
             state.LastActivityAt = GalriBexClock.Now;
         }
@@ -1178,14 +1178,14 @@ namespace DalvoRo.Modules.Combat
                 WeaponRecoilState state = pair.Value;
                 // Inactive states are pruned here even if their last activity was recent, unlike
                 // the 1.5 s idle rule in StepStates.
-                if (state.Body == null || !state.Body || !state.Active || now - state.LastActivityAt > 1.5f)
+                if (state.Body == null || !state.Body || !state.Active || now - state.LastActivityAt > StateIdleSeconds)
                     StatePruneBuffer.Add(pair.Key);
             }
             for (int i = 0; i < StatePruneBuffer.Count; i++) States.Remove(StatePruneBuffer[i]);
             StatePruneBuffer.Clear();
             // If the forced prune still leaves eight states, all tracked states are dropped so a
             // new gun can be tracked.
-            if (force && States.Count >= 8) States.Clear();
+            if (force && States.Count >= MaxTrackedWeapons) States.Clear();
         }
 
         private static void TraceShot(HeldWeaponContext held, ShotDynamics shot, WeaponRecoilState state)
@@ -1193,7 +1193,7 @@ namespace DalvoRo.Modules.Combat
             float now = GalriBexClock.Now;
             if (now < _nextDebugTraceAt) return;
             // Shot traces are limited to one every 1.25 s.
-            _nextDebugTraceAt = now + 1.25f;
+            _nextDebugTraceAt = now + DebugTraceCooldown;
 
             string line = $"{held.Name} | {shot.Profile.WeaponType}/{shot.Profile.AmmoClass} ammo | "
                 + $"{(held.TwoHanded ? "two-hand" : "one-hand")} | "
