@@ -86,7 +86,7 @@ internal static class TracerEmbers
         if (e.Trail)
         {
             e.Trail.sharedMaterial = mat;
-            e.Trail.startWidth = size * RestSpeed;
+            e.Trail.startWidth = size * 0.6f;
             e.Trail.endWidth = 0f;
             e.Trail.time = 0.08f;
             Color a = color; a.a = 1f; e.Trail.startColor = a;

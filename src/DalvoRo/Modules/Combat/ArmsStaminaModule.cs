@@ -882,10 +882,9 @@ internal static class ArmsStaminaModule
         // beyond about 83°.
         float directionScore = Mathf.InverseLerp(0.12f, 0.74f, Vector3.Dot(gunForward, head.forward));
         float alignmentScore = Mathf.InverseLerp(0.02f, 0.58f, Vector3.Dot(directionToPoint, head.forward));
-        // The near bound shares AdsCandidateGrace (0.22), so changing that time grace also moves
-        // this distance bound. A rifle 0.4 m from the head scores 1 - 0.18/0.93 ≈ 0.81.
-        float distanceScore = 1f - Mathf.InverseLerp(AdsCandidateGrace, IsPistolLike(weapon.Type) ? 0.92f : 1.15f, distance);
-        float bracingScore = weapon.TwoHanded ? 1f : IsPistolLike(weapon.Type) ? SideBraceScale : 0.48f;
+        // A rifle 0.4 m from the head scores 1 - 0.18/0.93 ≈ 0.81.
+        float distanceScore = 1f - Mathf.InverseLerp(0.22f, IsPistolLike(weapon.Type) ? 0.92f : 1.15f, distance);
+        float bracingScore = weapon.TwoHanded ? 1f : IsPistolLike(weapon.Type) ? 0.78f : 0.48f;
 
         // A weapon pointing steeply up or down is rejected so holsters and hip
         // carry do not engage the aim mode.
@@ -1370,20 +1369,18 @@ internal static class ArmsStaminaModule
 
         Vector3 worldCenter = hasColliderBounds ? bounds.center : weapon.Gun.transform.position;
         // A span under 5 cm means the colliders gave no usable length, so a nominal one is laid
-        // around the center instead: 0.32 m for handguns, otherwise the 0.78 of SideBraceScale. It
+        // around the center instead: 0.32 m for handguns, otherwise 0.78. It
         // is placed 35% behind and 65% ahead, so a rifle with no colliders spans from 0.273 m back
         // to 0.507 m forward.
         if (!hasColliderBounds || !float.IsFinite(minForward) || !float.IsFinite(maxForward) || maxForward <= minForward + 0.05f)
         {
-            float fallbackLength = IsPistolLike(weapon.Type) ? 0.32f : SideBraceScale;
+            float fallbackLength = IsPistolLike(weapon.Type) ? 0.32f : 0.78f;
             float center = Vector3.Dot(worldCenter, forward);
             minForward = center - (fallbackLength * 0.35f);
             maxForward = center + (fallbackLength * 0.65f);
         }
 
-        // The lower bound reuses FullyRestedStabilityScalar (0.25 m), so retuning that constant
-        // also moves the minimum weapon length.
-        profile.WeaponLength = Mathf.Clamp(maxForward - minForward, FullyRestedStabilityScalar, 1.6f);
+        profile.WeaponLength = Mathf.Clamp(maxForward - minForward, 0.25f, 1.6f);
 
         // Support and mid-forward points sit at fixed fractions along the
         // weapon; the muzzle guard point sits near its front end.

@@ -648,7 +648,7 @@ namespace DalvoRo.Modules.Combat
             float bandProximity = bandSpan > 0.01f ? 1f - Mathf.Clamp01((distance - innerRange) / bandSpan) : 1f;
             // Severity runs from 0.55 at a band's outer edge to 1 at its inner edge, times the
             // medical exposure. For example 1 × 0.5 = 0.5.
-            float disorientationSeverity = Mathf.Clamp01(0.55f + LateAntiTankCueWindow * bandProximity) * medicalExposure;
+            float disorientationSeverity = Mathf.Clamp01(0.55f + 0.45f * bandProximity) * medicalExposure;
 
             int wounds = 0;
             if (ShrapnelEnabled && band.Wounds > 0 && coverExposure > 0.01f)
@@ -669,8 +669,8 @@ namespace DalvoRo.Modules.Combat
             if (!GalriBexRuntime.CinematicMode)
             {
                 // Severity 1 gives a pulse of 1.0, and severity 0.25 gives about 0.59.
-                ScreenFX.Pulse(Mathf.Clamp01(LateAntiTankCueWindow + 0.55f * disorientationSeverity));
-                VisualFX.VisualFXModule.OnSuppressed(Mathf.Clamp01(0.4f + MinYieldScale * disorientationSeverity));
+                ScreenFX.Pulse(Mathf.Clamp01(0.45f + 0.55f * disorientationSeverity));
+                VisualFX.VisualFXModule.OnSuppressed(Mathf.Clamp01(0.4f + 0.6f * disorientationSeverity));
                 if (wounds > 0) VisualFX.VisualFXModule.MedicalHit(Mathf.Clamp01(0.5f + 0.5f * disorientationSeverity));
             }
             // Exposure of at least 0.5 means two of the three body samples had a clear line.
