@@ -46,8 +46,8 @@ namespace DalvoRo.Modules.Slings
 
         internal  int Node { get; private set; } = -1;
         internal  bool Held   => _held;
-        internal bool NativeHeld => (bool)(UnityEngine.Object)_host && _host.HandCount() > 0;
-        internal Vector3 Position => (bool)(UnityEngine.Object)_rb ? _rb.position : Vector3.zero;
+        internal bool NativeHeld => _host && _host.HandCount() > 0;
+        internal Vector3 Position => _rb ? _rb.position : Vector3.zero;
 
         internal SlingHandle(Gun gun, Rigidbody gunBody, Vector3 rearLocal, Vector3 frontLocal)
         {
@@ -121,21 +121,21 @@ namespace DalvoRo.Modules.Slings
                     foreach (var word in words)
                     {
                         foreach (var p in poses)
-                            if ((bool)(UnityEngine.Object)p && ((UnityEngine.Object)p).name.ToLowerInvariant().Contains(word)) { _pose = p; break; }
-                        if ((bool)(UnityEngine.Object)_pose) break;
+                            if (p && p.name.ToLowerInvariant().Contains(word)) { _pose = p; break; }
+                        if (_pose) break;
                     }
-                    MelonLoader.MelonLogger.Msg("[GunSlings] Strap hand pose: " + ((bool)(UnityEngine.Object)_pose ? ((UnityEngine.Object)_pose).name : "gun trigger pose"));
+                    MelonLoader.MelonLogger.Msg("[GunSlings] Strap hand pose: " + (_pose ? _pose.name : "gun trigger pose"));
                 }
                 catch { _pose = null; }
             }
-            if ((bool)(UnityEngine.Object)_pose) return _pose;
+            if (_pose) return _pose;
             // This fallback is not cached. It follows whichever gun is passed and may be null.
-            return (bool)(UnityEngine.Object)gun && (bool)(UnityEngine.Object)gun.triggerGrip ? gun.triggerGrip.handPose : null;
+            return gun && gun.triggerGrip ? gun.triggerGrip.handPose : null;
         }
 
         internal void Poll(Vector3[] p, int count, int occupiedNode)
         {
-            if (!(bool)(UnityEngine.Object)_rb || !(bool)(UnityEngine.Object)_host) return;
+            if (!_rb || !_host) return;
             bool native = NativeHeld;
             // Grab and Release fire only on a change of native grip state.
             if (native && !_held) Grab(p, count, occupiedNode);
@@ -152,7 +152,7 @@ namespace DalvoRo.Modules.Slings
 
         internal void Target(Vector3[] p, int count, Transform palm)
         {
-            if (!(bool)(UnityEngine.Object)_rb || !(bool)(UnityEngine.Object)_host || _held) return;
+            if (!_rb || !_host || _held) return;
             // Seeding with Reach² means only segments within 0.45 m (0.2025 squared) can be
             // picked.
             float best = Reach * Reach;
@@ -179,7 +179,7 @@ namespace DalvoRo.Modules.Slings
 
         internal void Support(SlingHandle other, int count, float rest)
         {
-            if (!_held || !_carryAllowed || !(bool)(UnityEngine.Object)_gun) { DropRopes(); return; }
+            if (!_held || !_carryAllowed || !_gun) { DropRopes(); return; }
             // With two carrying handles, the lower Node ties to the rear and to the other handle,
             // and the higher Node ties to the front. A lone handle ties to both ends.
             bool separate = other._held && other._carryAllowed;
@@ -198,7 +198,7 @@ namespace DalvoRo.Modules.Slings
         /// </summary>
         static bool Near(Transform hand, Vector3[] p, int count, ref float best, ref int seg, ref Vector3 at, ref Vector3 handAt)
         {
-            if (!(bool)(UnityEngine.Object)hand) return false;
+            if (!hand) return false;
             bool found = false;
             Vector3 h = hand.position;
             for (int i = 0; i < count - 1; i++)
@@ -224,12 +224,12 @@ namespace DalvoRo.Modules.Slings
                 _rb.transform.position = at; _rb.isKinematic = false; _rb.velocity = Vector3.zero; _rb.angularVelocity = Vector3.zero; _target = at;
             }
             else { _rb.velocity = Vector3.zero; _rb.isKinematic = true; }
-            if ((bool)(UnityEngine.Object)_zone) _zone.enabled = armed;
+            if (_zone) _zone.enabled = armed;
         }
 
         internal void FixedStep(float dt)
         {
-            if (!(bool)(UnityEngine.Object)_rb || !_armed || _held || _rb.isKinematic || _host.HandCount() > 0) return;
+            if (!_rb || !_armed || _held || _rb.isKinematic || _host.HandCount() > 0) return;
             Vector3 step = _target - _rb.position;
             // Jumps over 0.3 m (0.09 squared) snap. Otherwise the handle chases by velocity, so
             // 0.1 m at dt 0.02 gives 5 m/s, capped at 15.
@@ -248,7 +248,7 @@ namespace DalvoRo.Modules.Slings
             // The native grip can land before Target armed the handle.
             if (!_armed) { _armed = true; _zone.enabled = true; }
             _rb.isKinematic = false;
-            _carryAllowed = GunSlingModule.CanCarry(_gunComponent) && (bool)(UnityEngine.Object)_gun;
+            _carryAllowed = GunSlingModule.CanCarry(_gunComponent) && _gun;
             // The gun is claimed only when carry is allowed at grab time.
             if (_carryAllowed) GunSlingModule.Claim(_gunComponent);
             _nextOwnerCheck = GalriBexClock.Unscaled + 0.25f;
@@ -258,10 +258,10 @@ namespace DalvoRo.Modules.Slings
         {
             if (!needed)
             {
-                if ((bool)(UnityEngine.Object)joint) UnityEngine.Object.Destroy(joint);
+                if (joint) UnityEngine.Object.Destroy(joint);
                 joint = null; return;
             }
-            if (!(bool)(UnityEngine.Object)joint)
+            if (!joint)
             {
                 joint = _rb.gameObject.AddComponent<ConfigurableJoint>();
                 joint.autoConfigureConnectedAnchor = false;
@@ -279,9 +279,9 @@ namespace DalvoRo.Modules.Slings
 
         void DropRopes()
         {
-            if ((bool)(UnityEngine.Object)_toRear) UnityEngine.Object.Destroy(_toRear);
-            if ((bool)(UnityEngine.Object)_toFront) UnityEngine.Object.Destroy(_toFront);
-            if ((bool)(UnityEngine.Object)_toOther) UnityEngine.Object.Destroy(_toOther);
+            if (_toRear) UnityEngine.Object.Destroy(_toRear);
+            if (_toFront) UnityEngine.Object.Destroy(_toFront);
+            if (_toOther) UnityEngine.Object.Destroy(_toOther);
             _toRear = _toFront = _toOther = null;
         }
 
@@ -292,14 +292,14 @@ namespace DalvoRo.Modules.Slings
 
         internal void Disarm()
         {
-            if (!(bool)(UnityEngine.Object)_rb) return;
+            if (!_rb) return;
             LetGo(); Release();
         }
 
         void LetGo()
         {
             // Detaching errors are swallowed so release and teardown still run.
-            try { if ((bool)(UnityEngine.Object)_host && _host.HandCount() > 0) _host.ClearAttachedHandsForDespawn(); } catch { }
+            try { if (_host && _host.HandCount() > 0) _host.ClearAttachedHandsForDespawn(); } catch { }
         }
 
         internal void Destroy()
@@ -308,7 +308,7 @@ namespace DalvoRo.Modules.Slings
             finally
             {
                 DropRopes();
-                if ((bool)(UnityEngine.Object)_root) UnityEngine.Object.Destroy(_root);
+                if (_root) UnityEngine.Object.Destroy(_root);
             }
         }
     }

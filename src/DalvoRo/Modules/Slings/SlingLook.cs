@@ -35,23 +35,23 @@ namespace DalvoRo.Modules.Slings
             colour = Mathf.Clamp(colour, 0, Fabric.Length - 1);
             var existing = Fabric[colour];
             // A cached material whose shader was lost is rebuilt.
-            if ((bool)(UnityEngine.Object)existing && (bool)(UnityEngine.Object)existing.shader) return existing;
+            if (existing && existing.shader) return existing;
             Textures();
             var albedo = Print(colour);
             // No print means nothing is cached, so the next call retries.
-            if (!(bool)(UnityEngine.Object)albedo) return null;
+            if (!albedo) return null;
             existing = Fabric[colour] = Build("GalriBex sling webbing " + ColourNames[colour], donor, albedo, _masFabric, Color.white, PrintScale);
-            if ((bool)(UnityEngine.Object)existing && !_logged)
+            if (existing && !_logged)
             {
                 _logged = true;
-                MelonLoader.MelonLogger.Msg("[GunSlings] Strap shader: " + ((UnityEngine.Object)existing.shader).name);
+                MelonLoader.MelonLogger.Msg("[GunSlings] Strap shader: " + existing.shader.name);
             }
             return existing;
         }
 
         internal static Material GetMetal(UnityEngine.Renderer donor)
         {
-            if ((bool)(UnityEngine.Object)_metal && (bool)(UnityEngine.Object)_metal.shader) return _metal;
+            if (_metal && _metal.shader) return _metal;
             Textures();
             _metal = Build("GalriBex sling hardware", donor, _plain, _masMetal, new Color(0.17f, 0.175f, 0.18f, 1f), Vector2.one);
             return _metal;
@@ -59,18 +59,18 @@ namespace DalvoRo.Modules.Slings
 
         internal static UnityEngine.Renderer Donor(Gun gun)
         {
-            if (!(bool)(UnityEngine.Object)gun) return null;
+            if (!gun) return null;
             try
             {
                 foreach (var renderer in gun.GetComponentsInChildren<UnityEngine.Renderer>(true))
                 {
                     // Disabled renderers are skipped because their material may not reflect the
                     // visible weapon.
-                    if (!(bool)(UnityEngine.Object)renderer || !renderer.enabled) continue;
+                    if (!renderer || !renderer.enabled) continue;
                     // Particle, line and trail renderers decorate the weapon but are not its body material.
-                    if ((bool)(UnityEngine.Object)renderer.TryCast<ParticleSystemRenderer>() ||
-                        (bool)(UnityEngine.Object)renderer.TryCast<LineRenderer>() ||
-                        (bool)(UnityEngine.Object)renderer.TryCast<TrailRenderer>()) continue;
+                    if (renderer.TryCast<ParticleSystemRenderer>() ||
+                        renderer.TryCast<LineRenderer>() ||
+                        renderer.TryCast<TrailRenderer>()) continue;
                     if (Usable(renderer.sharedMaterial)) return renderer;
                 }
             }
@@ -80,11 +80,11 @@ namespace DalvoRo.Modules.Slings
 
         static bool Usable(Material m)
         {
-            if (!(bool)(UnityEngine.Object)m || !(bool)(UnityEngine.Object)m.shader || !m.shader.isSupported) return false;
+            if (!m || !m.shader || !m.shader.isSupported) return false;
             // Queues from 2450 (AlphaTest) upward are cut-out or transparent, which is unsuitable
             // for an opaque strap.
             if (m.renderQueue >= 2450) return false;
-            string shader = ((UnityEngine.Object)m.shader).name ?? "";
+            string shader = m.shader.name ?? "";
             return shader.IndexOf("Hidden", System.StringComparison.OrdinalIgnoreCase) < 0 &&
                 shader.IndexOf("Unlit", System.StringComparison.OrdinalIgnoreCase) < 0 &&
                 shader.IndexOf("Transparent", System.StringComparison.OrdinalIgnoreCase) < 0 &&
@@ -101,7 +101,7 @@ namespace DalvoRo.Modules.Slings
 
         static Texture2D Print(int pattern)
         {
-            if ((bool)(UnityEngine.Object)Prints[pattern]) return Prints[pattern];
+            if (Prints[pattern]) return Prints[pattern];
             try
             {
                 var pixels = SlingPatterns.Build(pattern);
@@ -134,16 +134,16 @@ namespace DalvoRo.Modules.Slings
             Material template = null;
             try
             {
-                if ((bool)(UnityEngine.Object)donor)
+                if (donor)
                     foreach (var m in donor.sharedMaterials)
                         if (Usable(m)) { template = m; break; }
             }
             catch { template = null; }
 
-            if (!(bool)(UnityEngine.Object)template)
+            if (!template)
             {
                 var fallback = Milsim.MilsimBeacons.NewTexturedSceneMaterial(name, albedo, 0.05f, true);
-                if ((bool)(UnityEngine.Object)fallback)
+                if (fallback)
                 {
                     Tint(fallback, tint);
                     // The fallback also scales _EmissionMap so any emission lines up with the
@@ -199,10 +199,10 @@ namespace DalvoRo.Modules.Slings
 
         static void Textures()
         {
-            if (!(bool)(UnityEngine.Object)_plain) _plain = Flat("GalriBex sling plain", new Color(1f, 1f, 1f, 1f));
+            if (!_plain) _plain = Flat("GalriBex sling plain", new Color(1f, 1f, 1f, 1f));
             // R=0 keeps the weave non-metallic.
-            if (!(bool)(UnityEngine.Object)_masFabric) _masFabric = Flat("GalriBex sling MAS fabric", new Color(0.0f, 1.0f, 0.26f, 0.26f), true);
-            if (!(bool)(UnityEngine.Object)_masMetal) _masMetal = Flat("GalriBex sling MAS metal", new Color(0.85f, 1.0f, 0.48f, 0.48f), true);
+            if (!_masFabric) _masFabric = Flat("GalriBex sling MAS fabric", new Color(0.0f, 1.0f, 0.26f, 0.26f), true);
+            if (!_masMetal) _masMetal = Flat("GalriBex sling MAS metal", new Color(0.85f, 1.0f, 0.48f, 0.48f), true);
         }
 
         static Texture2D Flat(string name, Color c, bool linear = false)
@@ -220,10 +220,10 @@ namespace DalvoRo.Modules.Slings
             // rebuild lazily on the next Get call.
             for (int i = 0; i < Fabric.Length; i++)
             {
-                if ((bool)(UnityEngine.Object)Fabric[i]) Object.Destroy(Fabric[i]);
+                if (Fabric[i]) Object.Destroy(Fabric[i]);
                 Fabric[i] = null;
             }
-            if ((bool)(UnityEngine.Object)_metal) Object.Destroy(_metal);
+            if (_metal) Object.Destroy(_metal);
             _metal = null;
         }
     }
