@@ -85,9 +85,7 @@ sealed class SlingStrap
 		_frontL = profile.Front;
 
 		Transform zt = body.transform;
-		Vector3 qrL = _rearL;
-		Vector3 qfL = _frontL;
-		Vector3 a = zt.TransformPoint(qrL), b = zt.TransformPoint(qfL);
+		Vector3 a = zt.TransformPoint(_rearL), b = zt.TransformPoint(_frontL);
 		Vector3 fwd = (b - a).normalized;
 		// The side comes from the fire point, else the trigger grip, else the body. It is then
 		// flipped to point from the trigger grip toward the middle of the mounts.
