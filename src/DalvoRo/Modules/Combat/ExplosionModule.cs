@@ -753,8 +753,8 @@ namespace DalvoRo.Modules.Combat
         {
             // Ignores the given rally crate and uses a 0.35 m skin at the blast end, like
             // BlastSkin.
-            return !HasOpaqueBlocker(origin, target, sourceRoot, 0.35f, BodySkin, rallyId) &&
-                   !HasOpaqueBlocker(target, origin, sourceRoot, BodySkin, 0.35f, rallyId);
+            return !HasOpaqueBlocker(origin, target, sourceRoot, BlastSkin, BodySkin, rallyId) &&
+                   !HasOpaqueBlocker(target, origin, sourceRoot, BodySkin, BlastSkin, rallyId);
         }
         private static bool HasLineOfSight(Vector3 origin, Vector3 target, Transform sourceRoot)
         {
