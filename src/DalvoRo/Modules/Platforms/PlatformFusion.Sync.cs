@@ -39,7 +39,7 @@ internal static class PlatformFusion
     private static float _helloAt, _debugAt;
 
     internal static bool Connected => NetworkInfo.HasServer;
-    internal static ulong Local => FusionSyncCompat.TryGetLocalPlatformId(out var retainedId) ? retainedId : 0UL;
+    internal static ulong Local => FusionSyncCompat.TryGetLocalPlatformId(out var platformId) ? platformId : 0UL;
     internal static ulong Host => FusionPlatformIdReader.Get(PlayerIDManager.GetHostID());
     internal static string Epoch => _epoch;
 
