@@ -84,21 +84,21 @@ sealed class SlingStrap
 		_rearL = profile.Rear;
 		_frontL = profile.Front;
 
-		Transform zt = body.transform;
-		Vector3 a = zt.TransformPoint(_rearL), b = zt.TransformPoint(_frontL);
+		Transform bodyTransform = body.transform;
+		Vector3 a = bodyTransform.TransformPoint(_rearL), b = bodyTransform.TransformPoint(_frontL);
 		Vector3 fwd = (b - a).normalized;
 		// The side comes from the fire point, else the trigger grip, else the body. It is then
 		// flipped to point from the trigger grip toward the middle of the mounts.
 		Vector3 side = gun.firePointTransform ? gun.firePointTransform.right
-			: gun.triggerGrip ? gun.triggerGrip.transform.right : zt.right;
+			: gun.triggerGrip ? gun.triggerGrip.transform.right : bodyTransform.right;
 		side = Perp(side, fwd, Vector3.Cross(fwd, Vector3.up));
 		Vector3 trig = gun.triggerGrip ? gun.triggerGrip.transform.position : a;
 		Vector3 away = (a + b) * 0.5f - trig; away -= fwd * Vector3.Dot(away, fwd);
 		if (away.sqrMagnitude > 1e-4f && Vector3.Dot(away, side) < 0f) side = -side;
 
 		// Stored in gun space so the frame turns with the gun.
-		_fwdL = zt.InverseTransformDirection(fwd);
-		_sideL = zt.InverseTransformDirection(side);
+		_fwdL = bodyTransform.InverseTransformDirection(fwd);
+		_sideL = bodyTransform.InverseTransformDirection(side);
 
 		_donor = SlingLook.Donor(gun);
 
@@ -192,13 +192,13 @@ sealed class SlingStrap
 	{
 		if (!_body || !_object) { Hide(); return; }
 
-		Transform z = _body.transform;
+		Transform bodyTransform = _body.transform;
 		
-		Vector3 a = z.TransformPoint(_rearL);
-		Vector3 b = z.TransformPoint(_frontL);
+		Vector3 a = bodyTransform.TransformPoint(_rearL);
+		Vector3 b = bodyTransform.TransformPoint(_frontL);
 		
-		Vector3 fwd = z.TransformDirection(_fwdL);
-		Vector3 side = z.TransformDirection(_sideL);
+		Vector3 fwd = bodyTransform.TransformDirection(_fwdL);
+		Vector3 side = bodyTransform.TransformDirection(_sideL);
 		
 		float distance2 = Mathf.Min((a - eye).sqrMagnitude, (b - eye).sqrMagnitude);
 		if (distance2 > DrawDistance * DrawDistance || !Finite(a) || !Finite(b))
@@ -713,15 +713,15 @@ sealed class SlingStrap
 			_cupT[q++] = 24 + s; _cupT[q++] = 24 + s1; _cupT[q++] = 36;
 		}
 
-		var Fab = new List<Vector3>();
-		var fib = new List<Vector3>();
-		var Thread = new List<int>();
-		Box(Fab, fib, Thread, new(0f,  0.0106f, 0.0022f), new(0.0405f, 0.0028f, 0.0040f));
-		Box(Fab, fib, Thread, new(0f, -0.0106f, 0.0022f), new(0.0405f, 0.0028f, 0.0040f));
-		Box(Fab, fib, Thread, new(0f,  0f, -0.0026f), new(0.0349f, 0.0028f, 0.0040f));
-		Box(Fab, fib, Thread, new( 0.01885f, 0f, 0f), new(0.0028f, 0.024f, 0.0064f));
-		Box(Fab, fib, Thread, new(-0.01885f, 0f, 0f), new(0.0028f, 0.024f, 0.0064f));
-		_glideV = Fab.ToArray(); _glideN = fib.ToArray(); _glideT = Thread.ToArray();
+		var vertices = new List<Vector3>();
+		var normals = new List<Vector3>();
+		var triangles = new List<int>();
+		Box(vertices, normals, triangles, new(0f,  0.0106f, 0.0022f), new(0.0405f, 0.0028f, 0.0040f));
+		Box(vertices, normals, triangles, new(0f, -0.0106f, 0.0022f), new(0.0405f, 0.0028f, 0.0040f));
+		Box(vertices, normals, triangles, new(0f,  0f, -0.0026f), new(0.0349f, 0.0028f, 0.0040f));
+		Box(vertices, normals, triangles, new( 0.01885f, 0f, 0f), new(0.0028f, 0.024f, 0.0064f));
+		Box(vertices, normals, triangles, new(-0.01885f, 0f, 0f), new(0.0028f, 0.024f, 0.0064f));
+		_glideV = vertices.ToArray(); _glideN = normals.ToArray(); _glideT = triangles.ToArray();
 	}
 
 	static void Box(List<Vector3> v, List<Vector3> n, List<int> t, Vector3 c, Vector3 size)
