@@ -649,13 +649,13 @@ internal static class SnowTrails
                 continue;
             }
             // This probes from the bottom centre of the world bounds.
-            var P = bounds.center; P.y = bounds.min.y;
-            item.Touching = TryGround(P, 0.04f, rig, body, out var P2);
+            var bottom = bounds.center; bottom.y = bounds.min.y;
+            item.Touching = TryGround(bottom, 0.04f, rig, body, out var ground);
             if (!item.Touching) continue;
             if ((bounds.center - item.LastPos).sqrMagnitude < 0.0009f && now - item.LastStamp < 1.5f)
                 continue;
             item.LastPos = bounds.center; item.LastStamp = now;
-            StampCollider(collider, body, rig, P2, now);
+            StampCollider(collider, body, rig, ground, now);
         }
     }
 
