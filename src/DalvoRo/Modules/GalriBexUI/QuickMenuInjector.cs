@@ -132,6 +132,8 @@ namespace DalvoRo.Modules.GalriBexUI
         /// </summary>
         internal static void TryInject()
         {
+            // With the mod off the buttons are still injected, so the dashboard that turns it back
+            // on stays reachable.
             if (!GalriBexUIModule.Enabled && GalriBexRuntime.ModEnabled) return;
             if (_injected)
             {

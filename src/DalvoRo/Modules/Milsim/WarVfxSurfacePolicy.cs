@@ -6,7 +6,8 @@ internal static class WarVfxSurfacePolicy
 {
     /// <summary>
     /// The first match wins in this order, so "steel_concrete" resolves to Metal. Null or unmatched
-    /// names give Auto.
+    /// names give Auto. Wood, flesh, rubber, plastic and glass give Metal, the surface on which the
+    /// driver raises no ground dust.
     /// </summary>
     internal static WarVfxDriver.Surface Resolve(string name)
     {
