@@ -79,11 +79,6 @@ internal static class AmbienceModule
     // Stops the beds and destroys the root, then forgets references. The next Update builds a
     // fresh root and sources and plays them. Generated clips are kept.
     StopAll();
-    _go = null;
-    _windSource = null;
-    _rainSource = null;
-    _windStarted = false;
-    _rainStarted = false;
   }
 
   internal static void Update()
