@@ -244,7 +244,7 @@ public sealed class TwoPlayerRepairTests : IClassFixture<TwoPlayerTests.Cleanup>
     }
 
     /// <summary>The other player hosts a lobby this process joins as player 1; it waits until the mod may send.</summary>
-    static RawHost BobHosts()
+    internal static RawHost BobHosts()
     {
         var host = new RawHost((OtherId, "Bob"), (HostFixtureId, "Me"));
         Assert.True(OtherPlayer.WaitFor(() => FusionSyncModule.NetworkSendReady));

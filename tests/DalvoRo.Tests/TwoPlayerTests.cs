@@ -345,6 +345,25 @@ public sealed class TwoPlayerTests : IClassFixture<TwoPlayerTests.Cleanup>
     }
 
     [Fact]
+    public void AClientTakesAHostsMarkerOfAKindItDoesNotKnowAsAnEnemyMarker()
+    {
+        HostFixture.BeginBehindTheLock();
+        string[] sections = MilsimModule.Encode().Split('\u001d');
+        sections[14] = string.Join('\u001f', "1", HostFixtureId, "Me", "1", "9", "5", "0", "5", Level);
+        try
+        {
+            using var host = TwoPlayerRepairTests.BobHosts();
+            Assert.True(MilsimModule.ApplyRemoteState("Bob", string.Join('\u001d', sections)));
+            Assert.Equal(MilsimMarkerKind.Enemy, Assert.Single(MilsimModule.MapMarkers).Kind);
+        }
+        finally
+        {
+            EndLobby();
+            MilsimModule.ClearOwnMapMarkers(out _);
+        }
+    }
+
+    [Fact]
     public void InAMatchAVictimsKillConfirmationCountsAndARejectedTreatmentRefundsTheSupply()
     {
         HostFixture.BeginBehindTheLock();
