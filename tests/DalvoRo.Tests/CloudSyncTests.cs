@@ -333,10 +333,27 @@ public sealed class CloudSyncTests : IClassFixture<CloudReplacement>, IDisposabl
             Host.Program.Run(line);
         try
         {
-            var bounds = RefreshWebsiteMap()["boundsWorld"];
+            var package = RefreshWebsiteMap();
+            var bounds = package["boundsWorld"];
             Assert.Equal("-152 120 -135 122", string.Join(" ", new[] { "minX", "maxX", "minZ", "maxZ" }.Select(k => Math.Round(bounds[k].GetValue<float>()))));
+            // The scale is the padded frame's, the one the image shows.
+            Assert.Equal(0, package["diagnostics"]["retryCount"].GetValue<int>());
+            Assert.Equal(1f / package["coordinateTransform"]["scale"]["y"].GetValue<float>(), package["worldUnitsPerPixel"].GetValue<float>(), 5);
         }
         finally { foreach (var name in new[] { "Floor", "Level" }) UnityEngine.Object.Destroy(UnityEngine.GameObject.Find(name)); }
+    }
+
+    [Fact]
+    public void ADarkOverviewIsCapturedAgainAtHalfSizeAndThePackageGivesThatImagesScale()
+    {
+        Host.Program.Run("box Level/LevelPad 0 0.5 0 40 1 40");
+        try
+        {
+            var package = RefreshWebsiteMap();
+            Assert.Equal((1, 1024), (package["diagnostics"]["retryCount"].GetValue<int>(), package["overviewImage"]["width"].GetValue<int>()));
+            Assert.Equal(1f / package["coordinateTransform"]["scale"]["y"].GetValue<float>(), package["worldUnitsPerPixel"].GetValue<float>(), 5);
+        }
+        finally { UnityEngine.Object.Destroy(UnityEngine.GameObject.Find("Level")); }
     }
 
     /// <summary>Pairs, presses MAP > Refresh Website Map and reads the overview package it captured.</summary>

@@ -86,7 +86,10 @@ internal static class MapAtlasCaptureModule
                 // this counter is the only thing that makes the retry render differently from the
                 // first attempt.
                 diagnostics.RetryCount++;
-                image = CaptureOverview(bounds, plan.CreateFallback(), diagnostics);
+                // The retried image is the fallback plan's, so the package and the log take its scale.
+                plan = plan.CreateFallback();
+                diagnostics.SelectedWorldUnitsPerPixel = plan.WorldUnitsPerPixel;
+                image = CaptureOverview(bounds, plan, diagnostics);
                 // The retry can return null. ImageAnalysis.Failed then reports a black score of
                 // 1.0, so the result stays unusable and a failed package is saved.
                 analysis = image?.Pixels is { } pixels ? Analyze(pixels, image!.Width, image!.Height) : ImageAnalysis.Failed;
@@ -774,9 +777,11 @@ internal static class MapAtlasCaptureModule
 
             width = Math.Min(width, maxTexture);
             height = Math.Min(height, maxTexture);
-            // The coarser axis sets the reported m/px, because the texture may cover one axis at a
+            // The coarser axis of the camera's frame (padded, fitted to the aspect and at least the
+            // minimum extent) sets the reported m/px, because the texture may cover one axis at a
             // lower density than the other.
-            float actualWorldUnitsPerPixel = Math.Max(bounds.Width / Math.Max(1, width), bounds.Depth / Math.Max(1, height));
+            MapAtlasTransform frame = MapAtlasTransform.FromCameraFrame(bounds, width, height);
+            float actualWorldUnitsPerPixel = Math.Max(frame.FrameWidth / Math.Max(1, width), frame.FrameDepth / Math.Max(1, height));
             // Tile counts use the target density, not the clamped texture size. Example: 2000 m at
             // 0.32 m/px is 6250 px, which needs 4 columns of 2048.
             int columns = Math.Max(1, (int)Math.Ceiling(bounds.Width / Math.Max(0.001f, targetWorldUnitsPerPixel) / TileSize));
