@@ -70,6 +70,7 @@ public sealed class CombatTests
     [InlineData("M249 SAW", "MachineGun")]
     [InlineData("Mossberg 500 shotgun", "Shotgun")]
     [InlineData("M4 Rifle", "Rifle")]
+    [InlineData("G36", "Rifle")]
     public void TheClassifierTakesTheFirstMatchingClass(string name, string expected)
         => Assert.Equal(expected, WeaponClassifier.Classify(name).ToString());
 

@@ -106,9 +106,11 @@ internal static class WeaponClassifier
             return GalriBexWeaponType.Handgun;
 
         // Kept above Rifle because "battle rifle" contains "rifle" and "scar h" contains "scar".
+        // "g3" is not taken inside "g36", which is an assault rifle.
         if (ContainsAny(text,
-            "battle rifle", "battlerifle", "heavy rifle", "scar h", "scarh", "g3", "fal",
-            "m14", "hk417", "sr25", "sr 25"))
+            "battle rifle", "battlerifle", "heavy rifle", "scar h", "scarh", "fal",
+            "m14", "hk417", "sr25", "sr 25")
+            || (ContainsAny(text, "g3") && !ContainsAny(text, "g36")))
         {
             return GalriBexWeaponType.HeavyRifle;
         }
