@@ -77,10 +77,13 @@ public sealed class TwoPlayerMilsimTests : MilsimTestBase, IClassFixture<TwoPlay
         MoveTo(point.X + 2f, point.Y, point.Z);
         Hold(Far, 2);
         Assert.Equal("CAPTURING", MilsimModule.CaptureVerb);
+        // The capture runs on until the host has Bob's heartbeat from inside, however long that takes.
+        var inside = new Vector3(point.X - 2f, point.Y, point.Z);
+        BobAt(inside);
         float progress = MilsimModule.CaptureProgress01;
         Assert.InRange(progress, 0.2f, 0.6f);
 
-        Hold(new Vector3(point.X - 2f, point.Y, point.Z), 6);
+        Hold(inside, 6);
         Assert.Equal(("CONTESTED", progress, MilsimTeam.Unassigned), (MilsimModule.CaptureVerb, MilsimModule.CaptureProgress01, point.Owner));
         Assert.True(OtherPlayer.WaitFor(() => _bob.ReceivedModule<GalriBexCaptureStateHandler, GalriBexCaptureStateData>()
             .Any(s => s.Payload.StartsWith($"{point.Id},1,") && s.Payload.EndsWith(",1"))));
