@@ -153,15 +153,17 @@ public sealed class TwoPlayerSyncTests : MilsimTestBase, IClassFixture<TwoPlayer
             Assert.True(SlingSyncFusion.TryKey(other, out string otherKey));
             string value = $"{bobsKey}:3:2;{otherKey};x:0;999:0;{key}:1:0";
             peer.Send(NativeMessageTag.PlayerMetadata, RelayType.ToServer, NetWriter.Write(new PlayerMetadataData { SmallId = peer.SmallId, Key = SlingSyncFusion.Key, Value = value }));
-            WaitFor(() => false, 1.5);
             var remote = new List<GunSlingModule.Remote>();
-            SlingSyncFusion.Collect(remote);
+            // The metadata is waited for; the module then takes remote slings up within a game second.
+            Assert.True(WaitFor(() => { remote.Clear(); SlingSyncFusion.Collect(remote); return remote.Count > 0; }));
+            Host.Program.RunFrames(90);
             Assert.Equal(new[] { (bobs, 3, 2), (other, 0, 1) }, remote.Select(r => (r.Gun, r.Colour, r.Length)));
             Assert.All(remote, r => Assert.Equal(peer.SmallId, r.Owner));
             Assert.Equal("Another player already slung this gun", Press(bobs, true));
             Assert.Equal("That sling belongs to another player", Press(bobs, false));
             peer.Send(NativeMessageTag.PlayerMetadata, RelayType.ToServer, NetWriter.Write(new PlayerMetadataData { SmallId = peer.SmallId, Key = SlingSyncFusion.Key, Remove = true }));
-            WaitFor(() => false, 1.5);
+            Assert.True(WaitFor(() => { remote.Clear(); SlingSyncFusion.Collect(remote); return remote.Count == 0; }));
+            Host.Program.RunFrames(90);
             Assert.Equal("This gun has no sling", Press(bobs, false));
         }
         finally
